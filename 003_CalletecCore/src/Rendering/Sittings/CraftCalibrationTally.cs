@@ -1,0 +1,13 @@
+#nullable enable
+
+namespace Calletec.Core.Rendering.Sittings;
+
+/// <summary>
+/// FR-C7's tally over a run of calibration images: the availability counts and the seats left
+/// without a baseline.
+/// </summary>
+/// <seealso cref="CraftCalibrationPlanner"/>
+/// <seealso cref="CraftAvailabilitySet"/>
+public sealed record CraftCalibrationTally(
+    CraftAvailabilitySet Availability,
+    IReadOnlyList<int> SeatsWithNoBaseline);

@@ -1,0 +1,5 @@
+using UserControl = Avalonia.Controls.UserControl;
+namespace DradeDor.Ceremony.Views;
+public partial class  VersionCompareWizard: UserControl
+{
+}

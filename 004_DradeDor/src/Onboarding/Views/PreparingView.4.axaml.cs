@@ -1,0 +1,9 @@
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Markup.Xaml;
+
+namespace DradeDor.Onboarding.Views;
+
+public partial class PreparingView : global::Avalonia.Controls.UserControl
+{
+}

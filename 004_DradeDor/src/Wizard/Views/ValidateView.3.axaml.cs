@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace DradeDor.Wizard.Views
+{
+    public partial class ValidateView : UserControl
+    {
+    }
+}

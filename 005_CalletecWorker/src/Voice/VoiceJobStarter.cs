@@ -1,0 +1,1 @@
+namespace Calletec.Worker.Voice;

@@ -1,0 +1,18 @@
+namespace Calletec.Infrastructure.Hostinger;
+
+/// <summary>
+/// The store's remote withdrawal side (M154, HOSTINGER_RESEARCH.md A19).
+/// Deliberately absent from <see cref="IHostingerRunStores"/>.
+/// </summary>
+public interface IHostingerRemoteWithdrawStore
+{
+    /// <summary>
+    /// Whether an earlier finish reached its deletion and verification. Derived
+    /// from the host's artefact area being gone, so no flag exists that a
+    /// failure could strand.
+    /// </summary>
+    bool IsWithdrawn { get; }
+
+    /// <summary>Checks with the host whether the store has been withdrawn.</summary>
+    Task<bool> CheckWithdrawnAsync(CancellationToken cancellationToken = default);
+}

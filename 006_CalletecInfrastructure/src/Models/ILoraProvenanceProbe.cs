@@ -1,0 +1,13 @@
+namespace Calletec.Infrastructure.Models;
+
+using Calletec.Core.Rendering.Provenance;
+
+/// <summary>
+/// Reads the provenance a trained .safetensors file carries about itself (NZ_M230, NZ_SQLITE_PLAN
+/// §2.1 marks 11-12).
+/// </summary>
+public interface ILoraProvenanceProbe
+{
+    /// <summary>The metadata the file holds, or <see cref="LoraMetadata.Absent"/> when none is readable.</summary>
+    LoraMetadata Read(string checkpointPath);
+}

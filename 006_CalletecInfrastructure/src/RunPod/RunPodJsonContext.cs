@@ -1,0 +1,28 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Calletec.Infrastructure.RunPod.Model;
+
+namespace Calletec.Infrastructure.RunPod;
+
+[JsonSerializable(typeof(RunPodGpuListWire))]
+[JsonSerializable(typeof(RunPodDataCenterListWire))]
+[JsonSerializable(typeof(RunPodEndpointListWire))]
+[JsonSerializable(typeof(RunPodNetworkVolumeListWire))]
+[JsonSerializable(typeof(RunPodNetworkVolume))]
+[JsonSerializable(typeof(RunPodCreateNetworkVolume))]
+[JsonSerializable(typeof(RunPodErrorWire))]
+[JsonSerializable(typeof(RunPodSubmitWire))]
+[JsonSerializable(typeof(RunPodWorkerPatchWire))]
+[JsonSerializable(typeof(RunPodCreateEndpoint))]
+[JsonSerializable(typeof(RunPodUpdateEndpoint))]
+[JsonSerializable(typeof(RunPodEndpoint))]
+[JsonSerializable(typeof(RunPodWorkerListing))]
+[JsonSerializable(typeof(RunPodJobSubmission))]
+[JsonSerializable(typeof(RunPodJobStatus))]
+[JsonSerializable(typeof(RunPodHealth))]
+[JsonSerializable(typeof(RunPodPurgeResult))]
+[JsonSerializable(typeof(RunPodGpuType))]
+[JsonSerializable(typeof(RunPodDataCenter))]
+[JsonSerializable(typeof(JsonElement))]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, UseStringEnumConverter = true)]
+sealed partial class RunPodJsonContext : JsonSerializerContext;

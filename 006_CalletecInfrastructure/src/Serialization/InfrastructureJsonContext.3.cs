@@ -1,0 +1,63 @@
+namespace Calletec.Infrastructure.Serialization;
+
+using System.Text.Json.Serialization;
+using Calletec.Core.Analysis;
+using Calletec.Core.Evaluation;
+using Calletec.Core.Outputs;
+using Calletec.Core.Plans;
+using Calletec.Core.Rendering;
+using Calletec.Core.Rendering.Sittings;
+using Calletec.Infrastructure.Cloud;
+using Calletec.Infrastructure.Consent;
+using Calletec.Infrastructure.Hardware;
+using Calletec.Infrastructure.Hostinger;
+using Calletec.Infrastructure.Licensing;
+using Calletec.Infrastructure.Measurement;
+using Calletec.Infrastructure.Models;
+using Calletec.Infrastructure.OutputMark;
+using Calletec.Infrastructure.Pipeline;
+using Calletec.Infrastructure.RunPod;
+using Calletec.Infrastructure.Transport.RemoteJobApi;
+
+// The Infrastructure layer's source-generated STJ context.
+// Keep List<T> values and Dictionary<,> source-gen resolvable; do not reintroduce reflection STJ calls.
+[JsonSourceGenerationOptions(
+    WriteIndented = false,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    UseStringEnumConverter = true)]
+[JsonSerializable(typeof(RenderedFrameRecord))]
+[JsonSerializable(typeof(ProducedOutput))]
+[JsonSerializable(typeof(PipelineAnalyzeResult))]
+[JsonSerializable(typeof(PipelineCaptionResult))]
+[JsonSerializable(typeof(PipelineFramesResult))]
+[JsonSerializable(typeof(CaptionEntry))]
+[JsonSerializable(typeof(ImageAnalysis))]
+[JsonSerializable(typeof(ImageEvaluation))]
+[JsonSerializable(typeof(DatasetReadiness))]
+[JsonSerializable(typeof(RenderCostSample))]
+[JsonSerializable(typeof(LicenceWireJson.LicenceEnvelope))]
+[JsonSerializable(typeof(HostBindIdentityStore.HostBindIdentityEnvelope))]
+[JsonSerializable(typeof(JsonOutputMarkProfile.OutputMarkFile))]
+[JsonSerializable(typeof(JsonGpuSelectionStore.PersistedChoice))]
+[JsonSerializable(typeof(JsonTimeAnchorStore.PersistedAnchor))]
+[JsonSerializable(typeof(PlanRecord))]
+[JsonSerializable(typeof(SittingPlanRecord))]
+[JsonSerializable(typeof(StagedModelReceipt))]
+[JsonSerializable(typeof(VerifiedDownloader.PartMeta))]
+[JsonSerializable(typeof(JsonRemoteExecutionChoiceStore.Persisted))]
+[JsonSerializable(typeof(JsonCloudStorageChoiceStore.PersistedStorageChoice))]
+[JsonSerializable(typeof(JsonRentedGpuChoiceStore.PersistedRentedGpuChoice))]
+[JsonSerializable(typeof(JsonRunPlaceChoiceStore.PersistedRunPlaceChoice))]
+[JsonSerializable(typeof(JsonRenderSessionSettingsStore.PersistedRenderSessionSettings))]
+[JsonSerializable(typeof(JsonRenderSessionStore.PersistedRenderSession))]
+[JsonSerializable(typeof(JsonStandingStoreRecord.PersistedStandingStore))]
+[JsonSerializable(typeof(HostingerOAuthClientRegistrationStore.HostingerOAuthClientRegistrationPersisted))]
+[JsonSerializable(typeof(JsonCloudGpuProviderChoiceStore.CloudGpuProviderChoicePersisted))]
+[JsonSerializable(typeof(RemoteJobInput))]
+[JsonSerializable(typeof(RemoteStoreInput))]
+[JsonSerializable(typeof(System.Text.Json.JsonElement))]
+[JsonSerializable(typeof(PicturedConsentFile))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, string>))]
+internal sealed partial class InfrastructureJsonContext : JsonSerializerContext;
