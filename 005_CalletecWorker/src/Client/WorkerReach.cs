@@ -11,4 +11,8 @@ public enum WorkerReach
     Silent,
     AccessDenied,
     OtherWorker,
+    /// <summary>The advertised worker is this very process.</summary>
+    Own,
+    /// <summary>The worker answered but is still working, so it would not go.</summary>
+    Update,
 }

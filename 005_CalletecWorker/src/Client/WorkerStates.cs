@@ -9,6 +9,7 @@ public enum ForeignWorkerActivity
     Unknown = 0,
     Idle = 1,
     Working = 2,
+    Busy = Working,
 }
 
 public enum ReAttachState
@@ -17,6 +18,11 @@ public enum ReAttachState
     FinishedWhileAway = 1,
     WorkerDied = 2,
     Unknown = 3,
+    Finished = FinishedWhileAway,
+    Missing = WorkerDied,
+    NotFound = 4,
+    Attached = 5,
+    UnreachableOpenStale = 6,
 }
 
 public enum WorkerPresence
@@ -31,4 +37,5 @@ public enum WorkerStopOutcome
     Gone = 0,
     NotPermitted = 1,
     Failed = 2,
+    Stopped = Gone,
 }
