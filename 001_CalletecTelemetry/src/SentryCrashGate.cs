@@ -313,6 +313,16 @@ public static partial class SentryCrashGate
         }
     }
 
+    /// <summary>
+    /// Reads the <see cref="ConsentJsonProperty"/> bool from the preference file; throws when the file
+    /// is missing, is not JSON or holds no such bool.
+    /// </summary>
+    private static bool ReadConsentFile(string path)
+    {
+        using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(path));
+        return document.RootElement.GetProperty(ConsentJsonProperty).GetBoolean();
+    }
+
     private static string? ReadStampedDsn()
     {
         // The first SentryDsn entry with a non-blank value wins; blank entries are skipped and the
