@@ -311,11 +311,10 @@ public sealed class ManagedPythonRuntime : IPythonRuntime
         foreach (var issue in ManifestValidator.Validate(definition)
                      .Concat(ManifestValidator.ValidateLock(_manifest, definition)))
         {
-            // The three TorchCpu validation kinds map to TorchCpuTrap; every other manifest issue
+            // The two TorchCpu validation kinds map to TorchCpuTrap; every other manifest issue
             // maps to ManifestInvalid.
-            var kind = issue.Kind is ManifestValidationIssueKind.TorchCpuInPrimaryIndex
-                or ManifestValidationIssueKind.TorchCpuDependency
-                or ManifestValidationIssueKind.TorchCpuInLock
+            var kind = issue.Kind is ManifestValidationIssueKind.TorchCpuIndex
+                or ManifestValidationIssueKind.TorchCpuFallback
                 ? VerifyIssueKind.TorchCpuTrap
                 : VerifyIssueKind.ManifestInvalid;
             issues.Add(new VerifyIssue(kind, issue.Message));
@@ -677,17 +676,14 @@ public sealed class ManagedPythonRuntime : IPythonRuntime
     }
 
     /// <summary>
-    /// End-of-file, refused connection, timeout, unreachable network and unwritable storage return
+    /// A network failure (end-of-file, refused connection, timeout, unreachable network) and unwritable storage return
     /// false, so these failures end the run instead of retrying as Repair; every other cause,
     /// including unclassified ones, allows the retry.
     /// </summary>
     private static bool RebuildCanHelp(UvResult failed)
         => UvFailureReason.Classify(failed.ExitCode, failed.StandardError, failed.StandardOutput) switch
         {
-            UvFailureCause.EndOfFile
-                or UvFailureCause.ConnectionRefused
-                or UvFailureCause.TimedOut
-                or UvFailureCause.UnreachableNetwork
+            UvFailureCause.Network
                 or UvFailureCause.StorageUnwritable => false,
             _ => true,
         };

@@ -3,6 +3,7 @@
  * and repeat calls add nothing.
  */
 using Calletec.Runtime.Manifest;
+using Calletec.Runtime.Provisioning;
 using Calletec.Runtime.Resolution;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -20,6 +21,8 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton(RuntimeManifest.CreateDefault());
         services.TryAddSingleton(new RuntimeOptions());
         services.TryAddSingleton<IRuntimeResolver, RuntimeResolver>();
+        services.TryAddSingleton<IEnvironmentInspector, PythonEnvironmentInspector>();
+        services.TryAddSingleton<IEnvironmentRecorder, EnvironmentDigestRecorder>();
         services.TryAddSingleton<IPythonRuntime, ManagedPythonRuntime>();
 
         return services;

@@ -165,13 +165,13 @@ public sealed record RuntimeManifest
                         new PythonPackage(
                             "trustmark",
                             "==0.9.2",
-                            Uri: new Uri(
+                            DirectUrl: new Uri(
                                 "https://downloads.example/runtime/trustmark/" +
                                 "4a1a3ce97b3f81bb00b73bed4512038171508f87/" +
                                 "trustmark-0.9.2-py3-none-any.whl"),
-                            Sha256:
+                            ContentHash:
                                 "b0534ee69591a305f51bfbff52348d075d35e1bc3ec3c97dadabf8cac535c27f",
-                            SourceCommit:
+                            SourceRevision:
                                 "4a1a3ce97b3f81bb00b73bed4512038171508f87")
                     ]
                 },
@@ -193,13 +193,13 @@ public sealed record RuntimeManifest
                         new PythonPackage(
                             "musubi-tuner",
                             "==0.3.4",
-                            Uri: new Uri(
+                            DirectUrl: new Uri(
                                 "https://downloads.example/runtime/musubi-tuner/" +
                                 "8934cfbbb4b9bcfa8071ce209129f0c5eb5df2e6/no-hunyuan/" +
                                 "musubi_tuner-0.3.4-py3-none-any.whl"),
-                            Sha256:
+                            ContentHash:
                                 "a081017aceea3e38478cb5e0250316e1ea0a094766c4126fd75677835025f695",
-                            SourceCommit:
+                            SourceRevision:
                                 "8934cfbbb4b9bcfa8071ce209129f0c5eb5df2e6")
                     ],
                     Excludes = ["opencv-python"],
@@ -231,13 +231,13 @@ public sealed record RuntimeManifest
                         new PythonPackage(
                             "musubi-tuner",
                             "==0.3.4",
-                            Uri: new Uri(
+                            DirectUrl: new Uri(
                                 "https://downloads.example/runtime/musubi-tuner/" +
                                 "8934cfbbb4b9bcfa8071ce209129f0c5eb5df2e6/no-hunyuan/" +
                                 "musubi_tuner-0.3.4-py3-none-any.whl"),
-                            Sha256:
+                            ContentHash:
                                 "a081017aceea3e38478cb5e0250316e1ea0a094766c4126fd75677835025f695",
-                            SourceCommit:
+                            SourceRevision:
                                 "8934cfbbb4b9bcfa8071ce209129f0c5eb5df2e6")
                     ],
                     Excludes = ["opencv-python"],
@@ -255,13 +255,13 @@ public sealed record RuntimeManifest
                         new PythonPackage(
                             "qwen-tts",
                             "==0.1.1",
-                            Uri: new Uri(
+                            DirectUrl: new Uri(
                                 "https://downloads.example/runtime/qwen-tts/" +
                                 "6cafe5582caea83df269c36b1ce62d953a9cc66b/" +
                                 "transformers5/qwen_tts-0.1.1-py3-none-any.whl"),
-                            Sha256:
+                            ContentHash:
                                 "7b16eead8bd5c7ae5ee40eeb0e18eaba74ccd28c1dda2ece905ec92597287626",
-                            SourceCommit:
+                            SourceRevision:
                                 "6cafe5582caea83df269c36b1ce62d953a9cc66b"),
                         new PythonPackage("transformers", "==5.23.0"),
                         new PythonPackage("accelerate", "==1.16.0"),
