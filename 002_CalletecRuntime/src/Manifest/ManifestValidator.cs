@@ -48,7 +48,7 @@ public static class ManifestValidator
     /// </returns>
     public static bool IsShipped(RuntimePlatform platform) =>
 
-        platform is RuntimePlatform.WindowsX64 or RuntimePlatform.OsxArm64;
+        platform is RuntimePlatform.WindowsX64;
 
     /// <summary>
     ///     Whether a skip for a shipped platform names a replacement that can<br/>
@@ -636,7 +636,7 @@ public static class ManifestValidator
             }
 
             // A skip exists because some platform has shipped wheels for the pin and this one has none. Calletec
-            // ships on Windows x64 and macOS arm64, and on neither does the other; a "skip" for either is not a
+            // ships on Windows x64, where the CUDA index serves every pin; a "skip" there is not a
             // platform decision but a pin with no artefact there, and it would leave the host resolving a
             // different universe from the one the CI lock was resolved in and verified against — the same field
             // fails on the name-resolution platforms and not on the platforms it was carried from. A pin
