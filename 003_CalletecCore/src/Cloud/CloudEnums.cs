@@ -54,9 +54,3 @@ public enum CalletecTrainingSetupMode
     CloudOnly,
     Both,
 }
-
-public enum PollAttention
-{
-    Unattended,
-    Attended,
-}

@@ -4,13 +4,6 @@
  */
 namespace Calletec.Core.Hardware;
 
-public enum FeatureHardwareFit
-{
-    RunsHere,
-    RunsHereWithWarning,
-    CloudOnly,
-}
-
 public enum GpuArchitectureFit
 {
     Supported,

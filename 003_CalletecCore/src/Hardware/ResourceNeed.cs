@@ -118,3 +118,6 @@ public sealed class VoiceResourceEstimator : IResourceEstimator
             VramIsFreeMemory: true);
     }
 }
+
+/// <summary>What a feature is asked to estimate: the job kind it would run.</summary>
+public sealed record ResourceRequest(string JobKind);

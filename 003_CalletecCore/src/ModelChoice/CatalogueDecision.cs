@@ -4,7 +4,6 @@
  */
 using System.Diagnostics.CodeAnalysis;
 
-using Calletec.Core.Verification;
 
 namespace Calletec.Core.ModelChoice;
 

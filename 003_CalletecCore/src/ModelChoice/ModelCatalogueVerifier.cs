@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 
 using Calletec.Core.Licensing.Ed25519;
-using Calletec.Core.Verification;
 
 namespace Calletec.Core.ModelChoice;
 

@@ -51,8 +51,8 @@ public static class ModelChoicePolicy
         // When matching content is already installed, nothing needs downloading and only the files
         // on disk need checking; otherwise the recommendation waits for a download.
         var status = inputs.Installed.Any(recommended.HasSameContentAs)
-            ? ModelChoiceStatus.NeedsVerification
-            : ModelChoiceStatus.AwaitingDownload;
+            ? ModelChoiceStatus.ReadyToSwitch
+            : ModelChoiceStatus.ReadyToDownload;
 
         return new FeatureModelChoice(inputs.Feature, active, recommended, status);
     }

@@ -149,7 +149,7 @@ public sealed record AgeScreenPolicy
         // age.
         if (!reading.Ok)
         {
-            return Outcome(AgeScreenVerdict.Confirm, AgeScreenReason.ImageUnreadable, null);
+            return Outcome(AgeScreenVerdict.Confirm, AgeScreenReason.Unreadable, null);
         }
 
         double? youngest = null;

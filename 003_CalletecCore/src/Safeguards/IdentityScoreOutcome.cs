@@ -1,4 +1,4 @@
-namespace Calletec.Core.Safeguards;
+namespace Calletec.Core.Rendering;
 
 /// <summary>One image's reference-check result. Every field is numeric or short
 /// text, so the record carries no image content.</summary>

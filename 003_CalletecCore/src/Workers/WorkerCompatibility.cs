@@ -96,7 +96,7 @@ public static class WorkerCompatibilityRule
         // The refusal carries the worst worker's version, which is null when that worker reported
         // none.
         return new WorkerCompatibilityDecision(
-            Accepted: false,
+            IsAllowed: false,
             WorkerCompatibilityRefusalReason.StaleWorkerCannotServe,
             Describe(jobKind, fleet.EndpointVersion, worst.Version, behind.Count, fleet.Workers.Count),
             fleet.EndpointVersion,
