@@ -32,7 +32,7 @@ internal static class WorkerBackendScript
             runtime.EnsureBackendScripts();
             // This is reached only when the checkout has no copy, so the runtime is asked to
             // ensure its scripts only then.
-            var directory = runtime.Resolve(RuntimeComponent.PythonTrainingCuda).ScriptsDirectory;
+            var directory = runtime.Resolve(RuntimeComponent.Backend).ScriptsDirectory;
             if (!string.IsNullOrEmpty(directory))
             {
                 beside = Path.Combine(directory, scriptName);

@@ -137,13 +137,13 @@ internal static class WorkerRunnerCommon
 
         // Which channel a line arrived on is read off the line's own structured channel, not a text prefix.
         var lines = result.Output
-            .Where(line => line.Channel == OutputChannel.Error)
+            .Where(line => line.Channel == OutputChannel.StandardError)
             .Select(line => line.Text)
             .TakeLast(LogTailLimit)
             .ToArray();
         // Out of memory is tested first, so a tail with both an out-of-memory line and a busy line
         // is classed as OutOfMemory.
-        if (lines.Any(TrainingErrorClassifier.IsOutOfMemoryLine))
+        if (lines.Any(IsOutOfMemoryLine))
             return ChildFailureCause.OutOfMemory;
         if (lines.Any(IsGpuBusyLine))
             return ChildFailureCause.GpuBusy;
@@ -151,6 +151,12 @@ internal static class WorkerRunnerCommon
         // An empty stderr tail also ends here.
         return ChildFailureCause.Unknown;
     }
+
+    /// <summary>Whether a line carries one of the substrings an out-of-memory failure reports.</summary>
+    private static bool IsOutOfMemoryLine(string line) =>
+        OutOfMemorySignatures.Any(signature => line.Contains(signature, StringComparison.OrdinalIgnoreCase));
+
+    private static readonly string[] OutOfMemorySignatures = ["out of memory", "outofmemoryerror", "cuda oom"];
 
     /// <summary>Whether a line carries one of the substrings a busy or unavailable GPU reports.</summary>
     private static bool IsGpuBusyLine(string line) =>

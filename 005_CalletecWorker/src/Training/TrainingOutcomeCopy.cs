@@ -66,12 +66,12 @@ public static class TrainingOutcomeCopy
 
     public static string SessionEndedMessage(SessionEndReason reason)
     {
-        // Any reason other than Logoff or Update, including values added later, reads as a
+        // Any reason other than SignOut or CloseForUpdate, including values added later, reads as a
         // shutdown or restart.
         var opening = reason switch
         {
-            SessionEndReason.Logoff => "Training stopped because you signed out of Windows.",
-            SessionEndReason.Update => "Training stopped because Windows asked Calletec to close for an update.",
+            SessionEndReason.SignOut => "Training stopped because you signed out of Windows.",
+            SessionEndReason.CloseForUpdate => "Training stopped because Windows asked Calletec to close for an update.",
             _ => "Training stopped because Windows shut down or restarted.",
         };
         // Unlike the other endings, a session ending uses HoursKept instead of NothingLeft.
