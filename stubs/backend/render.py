@@ -6,7 +6,7 @@ For each prompt (--prompt, or one per line of --prompt-file, each with its --out
 matching line of --out-dir-file) it makes --count images of --width x --height: a photograph the
 likeness was trained on (named in the LoRA checkpoint's metadata; else a gradient) cropped and
 scaled, toned by the prompt's words and the seed, with the LoRA multiplier deciding how much of
-the photograph shows. Images are written as <out-dir>/<seed>-<n>.png; a progress line per step
+the photograph shows. Images are written as <out-dir>/frame<n>_<seed>.png; a progress line per step
 goes to stdout, and --manifest receives [{path, prompt, seed, width, height}]. Exit 1 with the
 reason on stderr when a model file is missing.
 """
@@ -66,7 +66,7 @@ def main():
             for _ in range(a.steps):
                 done += 1
                 print(json.dumps({"current": done, "total": total, "path": out_dir}), flush=True)
-            path = os.path.join(out_dir, f"{seed}-{n + 1}.png")
+            path = os.path.join(out_dir, f"frame{n + 1}_{seed}.png")
             render(prompt, seed, a.width, a.height, photos, multiplier).save(path)
             manifest.append({"path": path, "prompt": prompt, "seed": seed, "width": a.width, "height": a.height})
     with open(a.manifest, "w", encoding="utf-8") as f:
