@@ -69,3 +69,7 @@ public static class GpuHeldMb
     /// <summary>What is used on the card, never below zero nor above the card.</summary>
     public static int FromUsed(int totalMb, int usedMb) => Math.Clamp(usedMb, 0, Math.Max(0, totalMb));
 }
+
+/// <summary>What the model store holds of one of a profile's files.</summary>
+/// <param name="ByteGated">Whether the file is only whole above a known size (the raw model).</param>
+public sealed record ModelArtifactStatus(BaseModelArtifactRole Artifact, bool Present, bool ByteGated, long SizeBytes);

@@ -12,7 +12,7 @@ public sealed record MeasuredCard(string Name, string ShortName, double MemoryGb
 public static class HardwareMath
 {
     /// <summary>The least the raw model file weighs when it is whole.</summary>
-    public const long RawModelMinimumBytes = 20L * 1024 * 1024 * 1024;
+    public const long RawModelMinimumBytes = 26_283_332_608;
 
     /// <summary>Work drive space (GB) below which training cannot run, and below which it is tight.</summary>
     public const double DiskFailGb = 40, DiskWarnGb = 80;
