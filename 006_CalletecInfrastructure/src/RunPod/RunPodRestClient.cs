@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 
 using Calletec.Core;
 using Calletec.Infrastructure.RunPod.Model;
-using Calletec.Infrastructure.Serialization;
 
 namespace Calletec.Infrastructure.RunPod;
 

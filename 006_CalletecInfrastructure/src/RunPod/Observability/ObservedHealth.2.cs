@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 
-using Calletec.Core.RunPod.Observability;
 
 namespace Calletec.Infrastructure.RunPod.Observability;
 
