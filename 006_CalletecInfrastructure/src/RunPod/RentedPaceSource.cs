@@ -9,5 +9,7 @@ public enum RentedPaceSource
     ClassBound,
     NoTimedCardInClass,
     PoolNamesNoClass,
-    NoCardChosen
+    NoCardChosen,
+    NoPoolParsed,
+    ClassOutsideTheTable
 }

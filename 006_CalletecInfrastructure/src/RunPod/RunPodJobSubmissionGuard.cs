@@ -93,7 +93,7 @@ public sealed class RunPodJobSubmissionGuard : IRunPodJobSubmissionGuard
         // The health check asks for readiness at the costing's worker target without starting
         // workers. Its result is not inspected here and goes into the plan as it is.
         EndpointHealthGateResult health = await _healthGate
-            .EnsureReadyAsync(endpointId, costing.TargetMaxWorkers, startIfUnhealthy: false, cancellationToken)
+            .EnsureReadyAsync(endpointId, costing.TargetMaxWorkers, forceRestore: false, cancellationToken)
             .ConfigureAwait(false);
 
         return new GuardedSubmissionPlan(
