@@ -6,7 +6,6 @@
  * control client, one data client per endpoint) is kept and released by Dispose. One lock guards
  * the owned control and data clients, so concurrent reads for the same endpoint share one client.
  */
-using Calletec.Infrastructure.RunPod.Control;
 using Calletec.Infrastructure.RunPod.Model;
 
 namespace Calletec.Infrastructure.RunPod.Observability;
