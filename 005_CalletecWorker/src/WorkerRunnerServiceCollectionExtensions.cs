@@ -37,6 +37,10 @@ public static class WorkerRunnerServiceCollectionExtensions
             sp.GetRequiredService<IProcessRunner>(),
             () => sp.GetRequiredService<IPythonRuntime>(),
             () => sp.GetRequiredService<PipelineOptions>()));
+        services.TryAddSingleton<IIdentityScorer>(sp => new BackendIdentityScorer(
+            sp.GetRequiredService<IProcessRunner>(),
+            () => sp.GetRequiredService<IPythonRuntime>(),
+            () => sp.GetRequiredService<PipelineOptions>()));
         services.TryAddSingleton(sp => new BackendOutputMark(
             sp.GetRequiredService<IProcessRunner>(),
             () => sp.GetRequiredService<IPythonRuntime>(),
@@ -61,7 +65,8 @@ public static class WorkerRunnerServiceCollectionExtensions
             sp.GetService<ICudaDevicePresence>(),
             sp.GetService<IDuplicateFaceCheck>(),
             sp.GetRequiredService<BackendOutputMark>().Seal,
-            sp.GetService<IJobProcessRegistry>()));
+            sp.GetService<IJobProcessRegistry>(),
+            sp.GetService<IIdentityScorer>()));
         services.AddSingleton<IJobRunnerSource>(sp => new SittingsRunJobRunner(
             sp.GetRequiredService<IProcessRunner>(),
             () => sp.GetRequiredService<RenderRunnerOptions>(),

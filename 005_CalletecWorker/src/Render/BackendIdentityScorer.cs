@@ -231,7 +231,7 @@ public sealed class BackendIdentityScorer : IIdentityScorer
 
             // The interpreter and environment overrides are resolved for every scoring, never
             // cached on the instance.
-            var environment = runtime.Resolve(RuntimeComponent.BackendRuntime);
+            var environment = runtime.Resolve(RuntimeComponent.Backend);
             var result = await _processRunner.RunAsync(
                 new ProcessSpec
                 {
@@ -338,7 +338,7 @@ public sealed class BackendIdentityScorer : IIdentityScorer
                 arguments.Add(faceModel);
             }
 
-            var environment = runtime.Resolve(RuntimeComponent.BackendRuntime);
+            var environment = runtime.Resolve(RuntimeComponent.Backend);
             var result = await _processRunner.RunAsync(
                 new ProcessSpec
                 {
@@ -460,14 +460,14 @@ public sealed class BackendIdentityScorer : IIdentityScorer
         // The detail string includes the native error code and the exception message, so the cause
         // of the failed start is recorded.
         return new IdentityScoreOutcome(
-            ImagePath: imagePath,
+            Image: imagePath,
             Verdict: IdentityScoreVerdict.Unavailable,
             Score: null,
             MatchedReference: null,
             FaceCount: 0,
-            OfferedReferences: offeredReferences,
+            ReferenceCount: offeredReferences,
             ScoredReferences: 0,
-            Detail: $"the identity scorer could not start (native error {refusal.NativeErrorCode}): {refusal.Message}");
+            Error: $"the identity scorer could not start (native error {(refusal.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode}): {refusal.Message}");
     }
 
     /// <summary>
@@ -484,17 +484,17 @@ public sealed class BackendIdentityScorer : IIdentityScorer
         // The verdict comes from the shared policy, using the script's success flag, score and
         // error text.
         var verdict = IdentityScorePolicy.Classify(record.Ok, record.Score, record.Error);
-        // The score and the matched reference are kept only for a Measured verdict, while the
+        // The score and the matched reference are kept only for a Scored verdict, while the
         // error text is always passed on as the detail.
         return new IdentityScoreOutcome(
-            ImagePath: string.IsNullOrEmpty(record.Image) ? imagePath : record.Image,
+            Image: string.IsNullOrEmpty(record.Image) ? imagePath : record.Image,
             Verdict: verdict,
-            Score: verdict == IdentityScoreVerdict.Measured ? record.Score : null,
-            MatchedReference: verdict == IdentityScoreVerdict.Measured ? record.MatchedReference : null,
+            Score: verdict == IdentityScoreVerdict.Scored ? record.Score : null,
+            MatchedReference: verdict == IdentityScoreVerdict.Scored ? record.MatchedReference : null,
             FaceCount: record.FaceCount,
-            OfferedReferences: record.ReferenceCount == 0 ? offeredReferences : record.ReferenceCount,
+            ReferenceCount: record.ReferenceCount == 0 ? offeredReferences : record.ReferenceCount,
             ScoredReferences: record.ScoredReferences,
-            Detail: record.Error);
+            Error: record.Error);
     }
 
     /// <summary>

@@ -26,6 +26,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
     private readonly IDuplicateFaceCheck? _duplicates;
     private readonly OutputMarkSeal? _seal;
     private readonly IJobProcessRegistry? _processes;
+    private readonly IIdentityScorer? _identity;
 
     public RenderJobRunner(
         IProcessRunner processRunner,
@@ -35,7 +36,8 @@ public sealed class RenderJobRunner : IJobRunnerSource
         ICudaDevicePresence? cuda = null,
         IDuplicateFaceCheck? duplicates = null,
         OutputMarkSeal? seal = null,
-        IJobProcessRegistry? processes = null)
+        IJobProcessRegistry? processes = null,
+        IIdentityScorer? identity = null)
     {
         ArgumentNullException.ThrowIfNull(processRunner);
         ArgumentNullException.ThrowIfNull(options);
@@ -48,6 +50,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
         _duplicates = duplicates;
         _seal = seal;
         _processes = processes;
+        _identity = identity;
     }
 
     public void RegisterInto(IJobRunnerRegistry registry)
@@ -151,6 +154,8 @@ public sealed class RenderJobRunner : IJobRunnerSource
                 : await _duplicates.InspectAsync(images, 1, cancellationToken).ConfigureAwait(false);
             var hit = duplicates.Any(outcome => DuplicateFacePolicy.Decide(outcome.Hit, DuplicateFacePolicy.MaxAttempts) == DuplicateFaceAction.Mark);
 
+            var identity = await ScoreAsync(request, images, cancellationToken).ConfigureAwait(false);
+
             if (_seal is not null)
             {
                 var country = request.Parameters.GetValueOrDefault(WorkerParameters.DeclaredCountry)
@@ -171,6 +176,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
                 NeedsOwnerCheck = hit,
                 MarkBadge = hit ? DuplicateFacePolicy.OwnerNotice : null,
                 FaceCounts = duplicates.Count == 0 ? null : duplicates.ToDictionary(outcome => outcome.Path, outcome => outcome.FaceCount),
+                IdentityOutcomes = identity,
                 LogLines = tail.ToArray(),
             });
         }
@@ -179,6 +185,48 @@ public sealed class RenderJobRunner : IJobRunnerSource
             foreach (var file in new[] { manifest, stem + ".prompts.txt", stem + ".outdirs.txt" })
                 WorkerBackendScript.TryDelete(file);
         }
+    }
+
+    /// <summary>
+    /// How closely each picture shows the likeness, scored against the photographs its project trained
+    /// on; null when there is no scorer, no checkpoint or no project beside it.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<string, FrameIdentityOutcome>?> ScoreAsync(
+        JobRequest request, IReadOnlyList<string> images, CancellationToken cancellationToken)
+    {
+        if (_identity is null || images.Count == 0)
+            return null;
+        var checkpoint = ScriptRenderCommandFactory.Split(request.Parameters.GetValueOrDefault(WorkerParameters.Checkpoint)).FirstOrDefault();
+        var references = checkpoint is null ? [] : ReferencesBeside(checkpoint);
+        if (references.Count == 0)
+            return null;
+        var outcomes = await _identity.ScoreManyAsync(images, references, cancellationToken).ConfigureAwait(false);
+        return images.Select((image, i) => (image, outcome: i < outcomes.Count ? outcomes[i] : null))
+            .ToDictionary(pair => pair.image, pair => FrameIdentityOutcome.For(pair.outcome), StringComparer.Ordinal);
+    }
+
+    /// <summary>The photographs a likeness trained on: the included images of the project document
+    /// in the checkpoint's folder or one of the two above it.</summary>
+    internal static IReadOnlyList<string> ReferencesBeside(string checkpoint)
+    {
+        try
+        {
+            var folder = Path.GetDirectoryName(Path.GetFullPath(checkpoint));
+            for (var level = 0; level < 3 && !string.IsNullOrEmpty(folder); level++, folder = Path.GetDirectoryName(folder))
+            {
+                var document = Path.Combine(folder, "project.calletec.json");
+                if (File.Exists(document))
+                    return Calletec.Core.Project.LikenessProject.FromJson(File.ReadAllText(document)).Images
+                        .Where(image => image.Include && File.Exists(image.Path))
+                        .Select(image => image.Path)
+                        .ToArray();
+            }
+        }
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or ArgumentException)
+        {
+        }
+
+        return [];
     }
 
     /// <summary>The images the child listed as written, and that are on disk.</summary>
