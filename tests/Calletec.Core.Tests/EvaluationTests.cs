@@ -64,3 +64,30 @@ public class EvaluationTests
         Assert.Equal(analysis.Faces, JsonSerializer.Deserialize<ImageAnalysis>(json, CalletecJson.Options)!.Faces);
     }
 }
+
+public class AutoSelectTests
+{
+    private static AutoSelectCandidate C(string path, Framing framing, int score, string phash, bool gates = true, string? look = null)
+        => new(path, framing, score, "front", gates, phash, "neutral", look);
+
+    [Fact]
+    public void Selector_sets_aside_failures_duplicates_and_overflow_and_keeps_the_best()
+    {
+        var targets = new ReadinessTargets { Closeup = [1, 2], Medium = [0, 1], Full = [0, 1], TotalMin = 1, TotalMax = 10 };
+        var outcome = DatasetAutoSelector.Select(
+        [
+            C("a", Framing.Closeup, 90, "ffff000000000000"),
+            C("a-copy", Framing.Closeup, 80, "ffff000000000001"),
+            C("b", Framing.Closeup, 70, "0000ffff00000000"),
+            C("c", Framing.Closeup, 60, "00000000ffff0000"),
+            C("bad", Framing.Medium, 99, "000000000000ffff", gates: false),
+            C("m", Framing.Medium, 50, "0f0f0f0f0f0f0f0f"),
+        ], targets);
+
+        Assert.Equal(["a", "b", "m"], outcome.KeptPaths);
+        Assert.Equal(new SelectionDetail(SelectionReason.SetAsideNearDuplicate, "a"), outcome.Reasons["a-copy"]);
+        Assert.Equal(SelectionReason.PlacesFilled, outcome.Reasons["c"].Reason);
+        Assert.Equal(SelectionReason.BelowMinimum, outcome.Reasons["bad"].Reason);
+        Assert.Equal((2, 1, 3), (outcome.Closeup, outcome.Medium, outcome.SetAside));
+    }
+}
