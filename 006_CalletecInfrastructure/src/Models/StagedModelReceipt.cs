@@ -66,7 +66,7 @@ public sealed record StagedModelReceipt(
         // An empty or null digest, or a missing length, means there is nothing to prove, so no
         // receipt is written.
         if (artifact.ExpectedSha256 is not { Length: > 0 } sha
-            || artifact.ExpectedLength is not { } length)
+            || artifact.ExpectedLength is not (> 0 and var length))
         {
             return false;
         }

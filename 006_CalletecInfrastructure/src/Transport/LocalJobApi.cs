@@ -3,12 +3,28 @@
  * kind and admits it to the job service, which runs it and keeps its state; every other call reads
  * or steers the job service directly.
  */
+using Calletec.Core.Capabilities;
 using Calletec.Infrastructure.Jobs;
 
 namespace Calletec.Infrastructure.Transport;
 
-public sealed class LocalJobApi : IJobApi
+public sealed class LocalJobApi : IJobApi, IExecutionBackend
 {
+    /// <summary>
+    /// This machine: trains and renders, costs nothing per second, takes any payload, runs as
+    /// long as the job needs, and nothing leaves the owner's machine.
+    /// </summary>
+    public static BackendDeclaration Declared { get; } = new()
+    {
+        BackendId = "local",
+        Capabilities = new HashSet<Capability> { Capability.TrainAdapter, Capability.RenderImage },
+        Cost = BackendCost.PerSecond(0m),
+        Limits = new BackendLimits(),
+        Privacy = PrivacyPosture.NeverLeavesTheOwnersMachine,
+    };
+
+    public BackendDeclaration Declaration => Declared;
+
     private readonly IJobService _jobs;
     private readonly IJobRunnerRegistry _runners;
 
