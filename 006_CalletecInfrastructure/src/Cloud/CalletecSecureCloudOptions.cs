@@ -136,14 +136,14 @@ public static class CalletecSecureCloudOptionsLoader
 
     private static void ApplyEnvironment(CalletecSecureCloudOptions target)
     {
-        var baseUrl = Environment.GetEnvironmentVariable(BaseUrlEnvVar);
+        var baseUrl = System.Environment.GetEnvironmentVariable(BaseUrlEnvVar);
         // Uses the same absolute-URI rule as the file, and replaces a URL the file set.
         if (baseUrl is { Length: > 0 } && Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri))
         {
             target.BaseUrl = uri;
         }
 
-        var bearer = Environment.GetEnvironmentVariable(BearerEnvVar);
+        var bearer = System.Environment.GetEnvironmentVariable(BearerEnvVar);
         if (bearer is { Length: > 0 })
         {
             target.BearerToken = bearer;

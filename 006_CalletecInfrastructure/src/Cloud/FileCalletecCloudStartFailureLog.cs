@@ -53,7 +53,7 @@ public sealed class FileCalletecCloudStartFailureLog : ICalletecCloudStartFailur
             {
                 Directory.CreateDirectory(_folder);
                 TrimIfLarge();
-                File.AppendAllText(FilePath, line + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(FilePath, line + System.Environment.NewLine, Encoding.UTF8);
             }
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)

@@ -307,7 +307,7 @@ public sealed class OsCalletecCloudCredentialStore : ICalletecCloudCredentialSto
             // code or exception type name, never the stored text.
             File.AppendAllText(path,
                 $"{DateTimeOffset.UtcNow:O} The Calletec Cloud sign-in could not be read from {where} " +
-                $"({error}). Calletec treats this computer as signed out.{Environment.NewLine}");
+                $"({error}). Calletec treats this computer as signed out.{System.Environment.NewLine}");
         }
         catch (IOException)
         {

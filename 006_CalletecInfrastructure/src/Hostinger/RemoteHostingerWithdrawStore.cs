@@ -106,8 +106,8 @@ public sealed class RemoteHostingerWithdrawStore : IHostingerRemoteWithdrawStore
     {
         // The legacy variable is read only when the first is unset; a whitespace-only first
         // variable still wins and counts as absent.
-        string? raw = Environment.GetEnvironmentVariable(EnvironmentVariable)
-            ?? Environment.GetEnvironmentVariable(LegacyEnvironmentVariable);
+        string? raw = System.Environment.GetEnvironmentVariable(EnvironmentVariable)
+            ?? System.Environment.GetEnvironmentVariable(LegacyEnvironmentVariable);
         if (string.IsNullOrWhiteSpace(raw))
         {
             withdrawn = false;

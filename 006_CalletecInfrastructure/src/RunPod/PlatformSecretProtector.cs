@@ -112,7 +112,7 @@ public sealed class PlatformSecretProtector : ISecretProtector
         // The NUL separator keeps the two parts apart, so machine id "ab" with user "c" gives a
         // different seed from "a" with user "bc". Changing the machine id, the user name, the salt
         // or the info label changes the key and leaves every stored blob unreadable.
-        var seed = Encoding.UTF8.GetBytes(MachineId() + "\0" + Environment.UserName);
+        var seed = Encoding.UTF8.GetBytes(MachineId() + "\0" + System.Environment.UserName);
         try
         {
             // Produces exactly 32 bytes, the AES-256 key size AesGcm needs. The salt and info
@@ -169,7 +169,7 @@ public sealed class PlatformSecretProtector : ISecretProtector
 
         // Used when no id file is usable, as on macOS; the derived key then changes if the machine
         // is renamed.
-        return Environment.MachineName;
+        return System.Environment.MachineName;
     }
 
     /// <summary>

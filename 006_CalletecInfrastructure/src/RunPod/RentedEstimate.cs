@@ -200,7 +200,7 @@ public static class RentedSubmissionEstimate
             // An absent "baseModel" leaves the value null. The catalogue alone decides what that
             // resolves to or whether it throws.
             request.Parameters.TryGetValue("baseModel", out var baseModel);
-            profile = catalogue.Resolve(baseModel, BaseModelUse.Render);
+            profile = catalogue.Resolve(baseModel, BaseModelUse.Rendering);
         }
         catch (InvalidOperationException)
         {
@@ -265,7 +265,7 @@ public static class RentedSubmissionEstimate
         {
             // The model comes from the project's own record, not from the request, so the host and
             // the estimate plan against the same model.
-            profile = catalogue.Resolve(project.BaseModelKey, BaseModelUse.Train);
+            profile = catalogue.Resolve(project.BaseModelKey, BaseModelUse.Training);
         }
         catch (InvalidOperationException)
         {

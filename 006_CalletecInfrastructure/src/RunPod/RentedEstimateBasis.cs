@@ -14,5 +14,5 @@ public sealed record RentedEstimateBasis(
     double? SecondsPerStep = null,
     string? PaceCardName = null,
     int? PaceCardMemoryGb = null,
-    int? PaceMemoryGb = null,
+    double? PaceMemoryGb = null,
     RentedModelFetch? Fetch = null);

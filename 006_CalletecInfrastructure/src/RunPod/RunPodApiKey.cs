@@ -151,7 +151,7 @@ public readonly struct RunPodApiKey : IEquatable<RunPodApiKey>
 
         // An unset variable and a malformed one both yield None, so a caller cannot tell them
         // apart and can only check HasValue.
-        return TryParse(Environment.GetEnvironmentVariable(variable), out RunPodApiKey key) ? key : None;
+        return TryParse(System.Environment.GetEnvironmentVariable(variable), out RunPodApiKey key) ? key : None;
     }
 
     /// <summary>

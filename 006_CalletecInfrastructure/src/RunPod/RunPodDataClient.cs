@@ -253,7 +253,7 @@ public sealed class RunPodDataClient : IRunPodDataApi, IDisposable
         // The webhook is always null, so outcomes are learned only by polling or from the runsync
         // response. The policy goes through RunPodPolicyWire.From, which receives null from
         // RunSyncAsync when no policy was given.
-        var body = new RunPodSubmitWire(input, RunPodPolicyWire.From(policy), WebhookUrl: null);
+        var body = new RunPodSubmitWire(input, RunPodPolicyWire.From(policy), Webhook: null);
         string json = JsonSerializer.Serialize(body, RunPodJsonContext.Default.RunPodSubmitWire);
         // Both "run" and "runsync" are single-shot, because a repeated submission would queue a
         // second job.

@@ -48,11 +48,11 @@ public sealed class RunPodTransport
 
     /// <summary>One request, never repeated. <paramref name="synchronous"/> marks a call held open while a job runs.</summary>
     public Task<string> SendOnceAsync(
-        HttpMethod method, string path, string? json, bool synchronous, CancellationToken cancellationToken = default)
+        HttpMethod method, string path, string? body, bool synchronous, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(method);
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
-        return SendAsync(method, path, json, synchronous, cancellationToken);
+        return SendAsync(method, path, body, synchronous, cancellationToken);
     }
 
     private async Task<string> SendAsync(

@@ -354,7 +354,7 @@ public static class StandingStoreModel
     /// known sha256 and length are listed.
     /// </summary>
     /// <remarks>
-    /// For <see cref="BaseModelUse.Trainer"/> these are the profile's required artifacts; for
+    /// For <see cref="BaseModelUse.Training"/> these are the profile's required artifacts; for
     /// any other use, the required inference artifacts plus the VAE and the bf16 text encoder
     /// when the registry has them.
     /// </remarks>
@@ -366,7 +366,7 @@ public static class StandingStoreModel
         // registry's artifacts directly.
         var registry = Models.ModelRegistry.For(profile);
         var files = new List<StandingStoreModelFile>();
-        if (use == BaseModelUse.Trainer)
+        if (use == BaseModelUse.Training)
         {
             foreach (var artifact in profile.RequiredArtifacts)
             {
@@ -409,8 +409,8 @@ public static class StandingStoreModel
     {
         // Trainer files come first and keep their order. Refinement files are appended only when
         // their digest is new, so one shared file is counted once in Bytes.
-        var files = new List<StandingStoreModelFile>(FilesFor(profile, BaseModelUse.Trainer));
-        foreach (var file in FilesFor(profile, BaseModelUse.Refinement))
+        var files = new List<StandingStoreModelFile>(FilesFor(profile, BaseModelUse.Training));
+        foreach (var file in FilesFor(profile, BaseModelUse.Rendering))
         {
             if (files.Any(f => string.Equals(f.Sha256, file.Sha256, StringComparison.Ordinal)))
             {
@@ -599,7 +599,7 @@ public static class StandingStoreModel
         // Artifacts without a 64-character digest or a positive known length are left off quietly.
         // The file record's own checks still apply to the digest's characters and to the name.
         if (artifact.ExpectedSha256 is not { Length: 64, } digest
-            || artifact.ExpectedLength is not { } length
+            || (long?)artifact.ExpectedLength is not { } length
             || length <= 0)
         {
             return;

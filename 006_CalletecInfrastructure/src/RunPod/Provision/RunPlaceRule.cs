@@ -120,7 +120,7 @@ public sealed class RunPlaceRule
         var read = await feed.ReadAsync(cancellationToken).ConfigureAwait(false);
         // A read that is not fresh, or a fresh status without a reading, ends the same way. It
         // carries the read's own message and failure instead of resolving against partial data.
-        return read.Status is not DataCenterCatalogueStatus.Fresh
+        return read.Status is not DataCenterCatalogueStatus.Ready
             || read.Reading is null ? RunPlaceResult.CatalogueUnavailable(read) : Resolve(read.Reading, places.Choice);
     }
 
@@ -146,7 +146,7 @@ public sealed class RunPlaceRule
         ArgumentNullException.ThrowIfNull(s3Presence);
 
         var read = await feed.ReadAsync(cancellationToken).ConfigureAwait(false);
-        if (read.Status is not DataCenterCatalogueStatus.Fresh || read.Reading is null)
+        if (read.Status is not DataCenterCatalogueStatus.Ready || read.Reading is null)
         {
             return RunPlaceSurveyResult.CatalogueUnavailable(read);
         }
