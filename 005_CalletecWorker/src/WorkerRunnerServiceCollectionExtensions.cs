@@ -5,25 +5,20 @@
  * runner whose options the host does not register fails only its own jobs. CALLETEC_CUDA_PRESENT
  * (1 or 0) declares the CUDA answer for a machine whose device nodes can't be read.
  */
-using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.Models;
-using Calletec.Infrastructure.ModelChoice;
-using Calletec.Infrastructure.Outputs;
 using Calletec.Infrastructure.Pipeline;
 using Calletec.Infrastructure.Processes;
-using Calletec.Infrastructure.Transfer;
 using Calletec.Runtime;
 using Calletec.Worker.Hydration;
 using Calletec.Worker.Render;
 using Calletec.Worker.Sittings;
 using Calletec.Worker.Training;
-using Calletec.Worker.Voice;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Calletec.Worker;
 
-public static class WorkerRunnerServiceCollectionExtensions
+public static partial class WorkerRunnerServiceCollectionExtensions
 {
     public const string CudaPresentVariable = "CALLETEC_CUDA_PRESENT";
 
@@ -79,21 +74,12 @@ public static class WorkerRunnerServiceCollectionExtensions
         services.AddSingleton<IJobRunnerSource>(sp => new ModelHydrationJobRunner(
             () => sp.GetRequiredService<ModelHydrator>(),
             () => sp.GetRequiredService<ModelHydrationRunnerOptions>()));
-        services.AddSingleton<IJobRunnerSource>(sp => new PhotographHydrationJobRunner(
-            () => sp.GetRequiredService<IAssetTransport>(),
-            () => sp.GetRequiredService<ModelHydrationRunnerOptions>()));
-        services.AddSingleton<IJobRunnerSource>(sp => new VoiceJobRunner(
-            sp.GetRequiredService<IProcessRunner>(),
-            () => sp.GetRequiredService<VoiceRunnerOptions>(),
-            sp.GetRequiredService<IGpuLease>(),
-            sp.GetService<IPicturedConsentStore>(),
-            sp.GetService<JsonLinesProducedOutputStore>(),
-            sp.GetService<ICudaDevicePresence>(),
-            sp.GetService<IJobProcessRegistry>(),
-            sp.GetService<TimeProvider>(),
-            sp.GetService<IModelChoiceService>()));
+        AddShippedSetAndVoiceRunners(services);
         return services;
     }
+
+    /// <summary>The photographs-hydrate and voice runners (WorkerRunnerServiceCollectionExtensions.Voice.cs).</summary>
+    static partial void AddShippedSetAndVoiceRunners(IServiceCollection services);
 
     /// <summary>The CUDA reading a setting declares: 1 present, 0 absent, anything else read from the machine.</summary>
     public static ICudaDevicePresence CudaPresenceFromSetting(string? setting) => setting?.Trim() switch

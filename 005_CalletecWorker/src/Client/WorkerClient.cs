@@ -115,11 +115,4 @@ public static partial class WorkerClient
             }
         }
     }
-
-    /// <summary>True when a classification could not hear from the worker at all.</summary>
-    public static bool IsUnanswered(ReAttachResult result)
-    {
-        ArgumentNullException.ThrowIfNull(result);
-        return result.Why is WorkerReach.NotAnswering or WorkerReach.Silent or WorkerReach.NotAdvertised;
-    }
 }

@@ -4,15 +4,12 @@
  * and how many blocks it swaps, plus the guidance and negative prompt it renders with.
  */
 using Calletec.Core.Training;
-using Calletec.Infrastructure.ModelChoice;
 
 namespace Calletec.Worker.Render;
 
-public sealed class RenderRunnerOptions
+public sealed partial class RenderRunnerOptions
 {
     public required IBaseModelCatalogue Models { get; init; }
-
-    public IModelChoiceService? ModelChoice { get; init; }
 
     public RenderSettings Settings { get; init; } = new();
 

@@ -71,7 +71,13 @@ public sealed partial class TrainingPipelineRunner : IJobRunnerSource
         CudaDeviceGate.EnsureDevice(_cuda, TrainingJobKinds.Train);
         var options = _options();
         var hydratedRoot = _hydration?.Invoke() is { } h ? h.ModelsRootForJob?.Invoke() ?? h.ModelsRoot : null;
-        var projectPath = HydratedTrainingSet.ResolveProjectPath(request, hydratedRoot);
+        // The job's own project wins; a shipped set is looked for under the hydrated root
+        // (TrainingPipelineRunner.Hydrated.cs, HydratedTrainingSet.ResolveProjectPath).
+        var projectPath = request.Parameters.GetValueOrDefault(TrainingParameters.Project) is { } own && !string.IsNullOrWhiteSpace(own)
+            ? own
+            : null;
+        if (projectPath is null)
+            ResolveShippedProject(request, hydratedRoot, ref projectPath);
         if (projectPath is null || !File.Exists(projectPath))
             throw new InvalidOperationException(NoProjectSentence);
 
@@ -268,6 +274,9 @@ public sealed partial class TrainingPipelineRunner : IJobRunnerSource
                 .ThenBy(path => path, StringComparer.Ordinal)
                 .ToArray()
             : [];
+
+    /// <summary>The document of a shipped set hydrated under the root, when the job names one.</summary>
+    static partial void ResolveShippedProject(JobRequest request, string? hydratedRoot, ref string? projectPath);
 
     internal static string PhaseName(TrainingPhase phase) => phase switch
     {

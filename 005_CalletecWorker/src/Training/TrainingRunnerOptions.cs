@@ -4,15 +4,12 @@
  * pinned to. Built fresh per job by the app's composition.
  */
 using Calletec.Core.Training;
-using Calletec.Infrastructure.ModelChoice;
 
 namespace Calletec.Worker.Training;
 
-public sealed class TrainingRunnerOptions
+public sealed partial class TrainingRunnerOptions
 {
     public required IBaseModelCatalogue Models { get; init; }
-
-    public IModelChoiceService? ModelChoice { get; init; }
 
     /// <summary>accelerate's launcher; null runs the training script with the Python below.</summary>
     public string? AccelerateExecutable { get; init; }
