@@ -12,9 +12,10 @@ namespace Calletec.Worker.Training;
 
 public sealed class MusubiTrainingCommandFactory : ITrainingCommandFactory
 {
-    public const string CacheLatentsScript = "qwen_image_cache_latents.py";
-    public const string CacheTextEncoderScript = "qwen_image_cache_text_encoder_outputs.py";
-    public const string TrainScript = "qwen_image_train_network.py";
+    /// <summary>The trainer's entry points, each named after the base model's key: krea2_train_network.py.</summary>
+    public const string CacheLatentsStep = "cache_latents";
+    public const string CacheTextEncoderStep = "cache_text_encoder_outputs";
+    public const string TrainStep = "train_network";
 
     private readonly TrainingRunnerOptions _options;
 
@@ -27,7 +28,7 @@ public sealed class MusubiTrainingCommandFactory : ITrainingCommandFactory
     public ProcessSpec CreateCacheLatentsCommand(TrainingCommandContext context)
     {
         var models = ModelsOf(context);
-        return Python(CacheLatentsScript, [
+        return Python(ScriptFor(context, CacheLatentsStep), [
             "--dataset_config", context.Paths.DatasetConfig,
             "--vae", models.Vae,
         ]);
@@ -36,7 +37,7 @@ public sealed class MusubiTrainingCommandFactory : ITrainingCommandFactory
     public ProcessSpec CreateCacheTextEncoderCommand(TrainingCommandContext context)
     {
         var models = ModelsOf(context);
-        return Python(CacheTextEncoderScript, [
+        return Python(ScriptFor(context, CacheTextEncoderStep), [
             "--dataset_config", context.Paths.DatasetConfig,
             "--text_encoder", models.TextEncoder,
             "--batch_size", "1",
@@ -59,7 +60,7 @@ public sealed class MusubiTrainingCommandFactory : ITrainingCommandFactory
             "--discrete_flow_shift", Fmt(s.DiscreteFlowShift),
             "--optimizer_type", s.Optimizer,
             "--learning_rate", Fmt(s.LearningRate),
-            "--network_module", "networks.lora_qwen_image",
+            "--network_module", "networks.lora_" + context.Profile.Key,
             "--network_dim", Fmt(s.NetworkDim),
             "--network_alpha", Fmt(s.NetworkAlpha),
             "--max_train_epochs", Fmt(s.MaxTrainEpochs),
@@ -85,11 +86,14 @@ public sealed class MusubiTrainingCommandFactory : ITrainingCommandFactory
             args.AddRange(["--resume", resume.StateDirectory]);
 
         if (string.IsNullOrEmpty(_options.AccelerateExecutable))
-            return Python(TrainScript, args);
+            return Python(ScriptFor(context, TrainStep), args);
 
         return Spec(_options.AccelerateExecutable,
-            ["launch", "--num_cpu_threads_per_process", "1", "--mixed_precision", "bf16", ScriptPath(TrainScript), .. args]);
+            ["launch", "--num_cpu_threads_per_process", "1", "--mixed_precision", "bf16", ScriptPath(ScriptFor(context, TrainStep)), .. args]);
     }
+
+    /// <summary>The file name of one trainer step for the run's base model.</summary>
+    public static string ScriptFor(TrainingCommandContext context, string step) => $"{context.Profile.Key}_{step}.py";
 
     /// <summary>The trainer script's path in the checkout.</summary>
     public string ScriptPath(string script) => Path.Combine(_options.MusubiRoot, "src", "musubi_tuner", script);

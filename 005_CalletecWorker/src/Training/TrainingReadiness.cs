@@ -34,8 +34,8 @@ public sealed class TrainingReadiness : ITrainingReadiness
     {
         var options = _options();
         var factory = new MusubiTrainingCommandFactory(options);
-        if (!File.Exists(options.TrainingPythonExecutable)
-            || !File.Exists(factory.ScriptPath(MusubiTrainingCommandFactory.TrainScript)))
+        var train = $"{options.Models.Head.Key}_{MusubiTrainingCommandFactory.TrainStep}.py";
+        if (!File.Exists(options.TrainingPythonExecutable) || !File.Exists(factory.ScriptPath(train)))
             return ToolsMissingSentence;
         if (!File.Exists(options.RawModelPath) || !File.Exists(options.VaePath) || !File.Exists(options.TextEncoderPath))
             return ModelsMissingSentence;

@@ -1,4 +1,4 @@
-"""Shared helpers of the trainer stand-ins (qwen_image_*.py beside it). Stand-in for nothing real:
+"""Shared helpers of the trainer stand-ins (krea2_*.py beside it: <profile key>_<step>.py). Stand-in for nothing real:
 the real trainer is musubi-tuner on a GPU. Reads the dataset config (TOML), writes real
 safetensors files and prints progress lines {"current","total","path"} on stdout."""
 import json, os, struct, sys

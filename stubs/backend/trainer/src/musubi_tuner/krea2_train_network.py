@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for musubi-tuner's qwen_image_train_network.py (the real one trains a LoRA on a GPU).
+"""Stand-in for musubi-tuner's krea2_train_network.py (the real one trains a LoRA on a GPU).
 
 "Trains" for max_train_epochs x (images x num_repeats) steps (max_train_steps caps it): each step
 moves a small weight array toward the cached latents of one photograph and prints a progress line
@@ -24,7 +24,7 @@ def main():
         print("ValueError: no images in the dataset", file=sys.stderr); return 1
     latents = []
     for image, _, cache in items:
-        cached = os.path.join(cache, os.path.splitext(os.path.basename(image))[0] + "_qi.safetensors")
+        cached = os.path.join(cache, os.path.splitext(os.path.basename(image))[0] + "_k2.safetensors")
         if not os.path.exists(cached):
             print(f"FileNotFoundError: latent cache missing for {image}", file=sys.stderr); return 1
         latents.append(cached)
