@@ -4,12 +4,21 @@
  */
 namespace Calletec.Core.Licensing;
 
-/// <summary>The feature ids a licence includes.</summary>
-public sealed record LicenceCapabilities(IReadOnlyList<string> Features)
+/// <summary>The feature ids a licence includes; IsEverything includes every feature.</summary>
+public sealed record LicenceCapabilities(IReadOnlyList<string> Features, bool IsEverything = false)
 {
     public static LicenceCapabilities None { get; } = new([]);
 
-    public bool Includes(string featureId) => Features.Contains(featureId, StringComparer.Ordinal);
+    public bool Includes(string featureId) => IsEverything || Features.Contains(featureId, StringComparer.Ordinal);
+}
+
+/// <summary>The term a pass was sold for: its name as shown and its length in days (null for no end).</summary>
+public sealed record LicenceTerm(string DisplayName, int? Days);
+
+/// <summary>How long an ended pass keeps working before it stops.</summary>
+public static class LicenceGrace
+{
+    public static TimeSpan Default { get; } = TimeSpan.FromDays(7);
 }
 
 /// <summary>The signed content of a licence.</summary>
@@ -19,8 +28,10 @@ public sealed record LicencePayload
 
     public DateTimeOffset IssuedAtUtc { get; init; }
 
-    /// <summary>Null for a licence with no end.</summary>
-    public DateTimeOffset? ExpiresAtUtc { get; init; }
+    /// <summary><see cref="DateTimeOffset.MaxValue"/> for a licence with no end.</summary>
+    public DateTimeOffset ExpiresAtUtc { get; init; } = DateTimeOffset.MaxValue;
+
+    public LicenceTerm Term { get; init; } = new(string.Empty, null);
 
     public LicenceCapabilities Capabilities { get; init; } = LicenceCapabilities.None;
 }
