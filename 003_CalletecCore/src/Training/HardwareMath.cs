@@ -114,6 +114,22 @@ public static class HardwareMath
     public static ResourceTier DiskTier(double freeGb)
         => freeGb < DiskFailGb ? ResourceTier.Fail : freeGb < DiskWarnGb ? ResourceTier.Warn : ResourceTier.Pass;
 
+    /// <summary>The bytes one saved version (LoRA file) takes per unit of network rank.</summary>
+    public const long LoraBytesPerRank = 10L * 1024 * 1024;
+
+    /// <summary>
+    /// The work-drive room a run's saved versions take: one LoRA file per saved epoch, plus the
+    /// trainer state it keeps to be taken up again unless it continues from a saved state
+    /// (<paramref name="resume"/>, the worker's resume plan, not null).
+    /// </summary>
+    public static long TrainingDiskBytes(TrainingSettings settings, object? resume = null)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        var saves = (long)Math.Ceiling(Math.Max(1, settings.MaxTrainEpochs) / (double)Math.Max(1, settings.SaveEveryNEpochs));
+        var lora = LoraBytesPerRank * Math.Max(1, settings.NetworkDim);
+        return saves * lora + (resume is null ? 2 * lora : 0);
+    }
+
     /// <summary>Whether the raw model file is big enough to be whole.</summary>
     public static bool RawModelComplete(long sizeBytes) => sizeBytes >= RawModelMinimumBytes;
 
