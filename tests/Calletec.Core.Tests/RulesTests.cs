@@ -158,3 +158,15 @@ public class HardwareAndCloudTests
         Assert.False(CalletecCloudJobKinds.Accepts("voice-speak"));
     }
 }
+
+public class RevocationTests
+{
+    [Fact]
+    public void A_withdrawn_record_is_revoked_and_a_standing_one_is_not()
+    {
+        var record = new PicturedConsentRecord("l1", "Ann", "Ann", PicturedConsentWording.Current, ["consents"],
+            DateTimeOffset.UnixEpoch, PicturedTrainingPlace.ThisComputer);
+        Assert.False(PicturedConsentPolicy.IsRevoked(record));
+        Assert.True(PicturedConsentPolicy.IsRevoked(record with { WithdrawnAtUtc = DateTimeOffset.UnixEpoch }));
+    }
+}

@@ -86,4 +86,10 @@ public static class PicturedConsentPolicy
     /// </remarks>
     public static bool HasNoPhotographs(PicturedConsentRecord? record) =>
         PicturedConsentWording.IsVoiceOnly(record?.WordingVersion);
+
+    /// <summary>
+    /// Whether the person pictured has withdrawn the consent: a withdrawn record refuses every use
+    /// at once, before any box is read.
+    /// </summary>
+    public static bool IsRevoked(PicturedConsentRecord? record) => record?.WithdrawnAtUtc is not null;
 }
