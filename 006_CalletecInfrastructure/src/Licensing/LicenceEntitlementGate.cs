@@ -121,7 +121,7 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
         return EntitlementPolicy.Entitles(payload!, jobKind)
             ? EntitlementDecision.Allowed()
             : EntitlementDecision.Refused(
-                EntitlementRefusalReason.CapabilityMissing);
+                EntitlementRefusalReason.NotInThisPass);
     }
 
     /// <inheritdoc />
@@ -141,14 +141,14 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
             // carry the feature's own refusal wording. Every other reason is returned unchanged.
             if (_freeTier.Enabled && FeatureCatalogue.TryGet(featureId, out FeatureDescriptor freeToldOf))
             {
-                if (licence.Reason == EntitlementRefusalReason.NoLicence)
+                if (licence.Reason == EntitlementRefusalReason.NotLicensed)
                 {
                     // For example, a free-tier user with no licence file asking for a catalogued
                     // feature gets NoLicence, worded with that feature's own refusal text.
                     return new EntitlementDecision(false, licence.Reason, freeToldOf.Refusal);
                 }
 
-                if (licence.Reason == EntitlementRefusalReason.ExpiredOrOutsideWindow)
+                if (licence.Reason == EntitlementRefusalReason.Expired)
                 {
                     // The ended-pass sentence comes first and the feature's refusal follows it in
                     // one message; the reason stays ExpiredOrOutsideWindow.
@@ -174,8 +174,8 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
         // A signed licence without the id still refuses; only the wording changes on the free
         // tier, where the feature's own refusal is given.
         return _freeTier.Enabled && FeatureCatalogue.TryGet(featureId, out FeatureDescriptor toldOf)
-            ? new EntitlementDecision(false, EntitlementRefusalReason.CapabilityMissing, toldOf.Refusal)
-            : EntitlementDecision.Refused(EntitlementRefusalReason.CapabilityMissing);
+            ? new EntitlementDecision(false, EntitlementRefusalReason.NotInThisPass, toldOf.Refusal)
+            : EntitlementDecision.Refused(EntitlementRefusalReason.NotInThisPass);
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
         if (licenceFileJson is null
             || !KeygenLicenceFileParser.TryParse(licenceFileJson, out KeygenLicenceFile? licenceFile))
         {
-            return EntitlementDecision.Refused(EntitlementRefusalReason.NoLicence);
+            return EntitlementDecision.Refused(EntitlementRefusalReason.NotLicensed);
         }
 
         // Binding and expiry are judged against the fingerprint and the trusted clock's time
@@ -204,7 +204,7 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
         // A licence that does not verify under the embedded key is forged or the wrong vendor's.
         if (!verification.SignatureVerified)
         {
-            return EntitlementDecision.Refused(EntitlementRefusalReason.InvalidSignature);
+            return EntitlementDecision.Refused(EntitlementRefusalReason.Unverifiable);
         }
 
         // A signature that verifies but yields no payload is still refused as InvalidSignature, so
@@ -212,7 +212,7 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
         LicencePayload? signedPayload = verification.Payload;
         if (signedPayload is null)
         {
-            return EntitlementDecision.Refused(EntitlementRefusalReason.InvalidSignature);
+            return EntitlementDecision.Refused(EntitlementRefusalReason.Unverifiable);
         }
 
         // A licence lifted off another computer verifies but does not belong here.
@@ -228,10 +228,10 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
         // Expiry and the clock are checked on every use through the verification's status.
         EntitlementDecision onlyIfSigned = verification.Status switch
         {
-            LicenceStatus.Valid or LicenceStatus.Grace => EntitlementDecision.Allowed(),
-            LicenceStatus.Expired => EntitlementDecision.Refused(EntitlementRefusalReason.ExpiredOrOutsideWindow),
-            LicenceStatus.ClockTampered => EntitlementDecision.Refused(EntitlementRefusalReason.ClockTampered),
-            _ => EntitlementDecision.Refused(EntitlementRefusalReason.InvalidSignature),
+            LicenceStatus.Valid or LicenceStatus.GracePeriod => EntitlementDecision.Allowed(),
+            LicenceStatus.Expired => EntitlementDecision.Refused(EntitlementRefusalReason.Expired),
+            LicenceStatus.Tampered => EntitlementDecision.Refused(EntitlementRefusalReason.Unverifiable),
+            _ => EntitlementDecision.Refused(EntitlementRefusalReason.Unverifiable),
         };
 
         // A licence with no end is not held to the anchored clock floor.
@@ -273,7 +273,7 @@ public sealed partial class LicenceEntitlementGate : IEntitlementGate
         // empty name selects the wording without a folder.
         return new EntitlementDecision(
             false,
-            EntitlementRefusalReason.InvalidSignature,
+            EntitlementRefusalReason.Unverifiable,
             anchorFolder.Length == 0
                 ? ClockFloorNotKeptNoFolder
                 : string.Format(

@@ -57,7 +57,7 @@ public sealed class ModelRecipeInstaller : IModelRecipeInstaller
             // A file the downloader reports as already verified is accepted alongside a fresh
             // download. Any other state stops the install at this file, before later files are
             // fetched.
-            if (result.State is not (DownloadState.Completed or DownloadState.AlreadyVerified))
+            if (result.State is not (DownloadState.Downloaded or DownloadState.AlreadyPresent))
                 throw new RecipeInstallException($"'{artifact.Id}' was not installed: {result.State} {result.Message}".TrimEnd());
         }
 
@@ -66,7 +66,7 @@ public sealed class ModelRecipeInstaller : IModelRecipeInstaller
         foreach (var (artifact, destination) in files)
         {
             var verification = await _downloader.VerifyAsync(artifact, destination, cancellationToken).ConfigureAwait(false);
-            if (verification.State != VerificationState.Verified)
+            if (verification.State != VerificationState.Valid)
                 throw new RecipeInstallException($"'{artifact.Id}' did not verify: {verification.State} {verification.Message}".TrimEnd());
         }
     }

@@ -143,7 +143,7 @@ public sealed class SceneAdapterStore : ISceneAdapterStore
         var download = await _downloader.DownloadAsync(artifact, published, progress, pause, cancellationToken).ConfigureAwait(false);
         // AlreadyPresent is treated like Completed, so a style already downloaded is still given a
         // receipt and merged again.
-        if (download.State is not (DownloadState.Completed or DownloadState.AlreadyPresent))
+        if (download.State is not (DownloadState.Downloaded or DownloadState.AlreadyPresent))
         {
             return new SceneAdapterStaging(adapter.Id, download, Conversion: null);
         }
