@@ -471,11 +471,11 @@ public static class SceneAdapterConversion
             directory,
             fileName,
             new StagedModelReceipt(
-                ModelName: fileName,
+                Id: fileName,
                 Sha256: resultSha256,
                 Length: size,
-                InstalledAtUtc: DateTimeOffset.UtcNow,
-                SourceUrl: null));
+                StagedUtc: DateTimeOffset.UtcNow,
+                SourceUrl: null!));
 
         return new SceneAdapterConversionResult(destinationPath, SceneAdapterConversionState.Converted, modules, resultSha256);
     }
