@@ -41,7 +41,8 @@ public sealed class RunPodControlClient : IRunPodControlApi, IDisposable
     /// must join, and without it the last path segment would be replaced
     /// rather than extended.
     /// </remarks>
-    public static readonly Uri BaseAddress = new("https://api.runpod.io/v2/");
+    /// <remarks>CALLETEC_RUNPOD_CONTROL_URL points it elsewhere (a stand-in on this machine).</remarks>
+    public static readonly Uri BaseAddress = new(System.Environment.GetEnvironmentVariable("CALLETEC_RUNPOD_CONTROL_URL") is { Length: > 0 } url ? url : "https://api.runpod.io/v2/");
 
     /// <summary>
     /// The most pages an endpoint-list read will ask for before refusing.

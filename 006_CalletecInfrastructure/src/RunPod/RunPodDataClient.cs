@@ -31,7 +31,8 @@ namespace Calletec.Infrastructure.RunPod;
 public sealed class RunPodDataClient : IRunPodDataApi, IDisposable
 {
     /// <summary>The RunPod serverless data-plane origin.</summary>
-    public const string Host = "https://api.runpod.ai/v2/";
+    /// <remarks>CALLETEC_RUNPOD_DATA_URL points it elsewhere (a stand-in on this machine).</remarks>
+    public static readonly string Host = System.Environment.GetEnvironmentVariable("CALLETEC_RUNPOD_DATA_URL") is { Length: > 0 } url ? url : "https://api.runpod.ai/v2/";
 
     /// <summary>
     /// One transport per instance, bound to this client's HttpClient and key supplier; every

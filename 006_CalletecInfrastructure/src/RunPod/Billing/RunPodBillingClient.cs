@@ -20,7 +20,7 @@ public sealed class RunPodBillingClient : IRunPodBillingApi, IDisposable
     public const string HttpClientKey = "runpod-billing-http";
 
     /// <summary>RunPod's v2 host.</summary>
-    public static readonly Uri BaseAddress = new("https://api.runpod.io/v2/");
+    public static readonly Uri BaseAddress = RunPodControlClient.BaseAddress;
 
     private readonly RunPodTransport _transport;
     private readonly HttpClient _client;
