@@ -29,10 +29,12 @@ public sealed class HostingerOAuthFlow : IHostingerOAuthFlow, IDisposable
     /// one place changes it in all three.
     /// </summary>
     private const string CallbackUri = "http://127.0.0.1:8742/callback";
-    private const string AuthorizeUri = "https://auth.hostinger.com/api/external/v1/oauth-server/authorize";
-    private const string RegisterUri = "https://auth.hostinger.com/api/external/v1/oauth-server/register";
-    private const string TokenUri = "https://auth.hostinger.com/api/external/v1/oauth-server/token";
-    private const string RevokeUri = "https://auth.hostinger.com/api/external/v1/oauth-server/token/revoke";
+    // CALLETEC_HOSTINGER_AUTH_URL points the sign-in at another host (a stand-in on this machine).
+    private static readonly string AuthHost = System.Environment.GetEnvironmentVariable("CALLETEC_HOSTINGER_AUTH_URL") is { Length: > 0 } host ? host.TrimEnd('/') : "https://auth.hostinger.com";
+    private static readonly string AuthorizeUri = AuthHost + "/api/external/v1/oauth-server/authorize";
+    private static readonly string RegisterUri = AuthHost + "/api/external/v1/oauth-server/register";
+    private static readonly string TokenUri = AuthHost + "/api/external/v1/oauth-server/token";
+    private static readonly string RevokeUri = AuthHost + "/api/external/v1/oauth-server/token/revoke";
 
     private readonly IHostingerOAuthTokenStore _tokenStore;
     private readonly HostingerOAuthClientRegistrationStore _registration;
