@@ -75,7 +75,7 @@ public sealed class HostingerOAuthClientRegistrationStore
                 }
                 // Recording the file as absent lets the next EnsureLoaded skip a read instead of
                 // reloading a file that no longer exists.
-                _readFrom.Wrote(path, contents: null);
+                _readFrom.Wrote(path, text: null);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
