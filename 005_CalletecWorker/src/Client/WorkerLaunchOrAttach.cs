@@ -63,7 +63,7 @@ public sealed partial class WorkerLaunchOrAttach : IWorkerLaunchOrAttach
         ArgumentNullException.ThrowIfNull(request);
         var decision = _gate.EvaluateJob(request.Kind);
         if (!decision.IsAllowed)
-            throw new InvalidOperationException(decision.Reason);
+            throw new InvalidOperationException(decision.Message);
 
         var submitted = _prepare is null ? request : await _prepare(request, shipping, cancellationToken).ConfigureAwait(false);
         var options = await _options.ForNewWorkAsync(cancellationToken).ConfigureAwait(false);
