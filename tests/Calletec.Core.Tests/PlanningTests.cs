@@ -1,4 +1,6 @@
+using Calletec.Core.Capabilities;
 using Calletec.Core.Common;
+using Calletec.Core.Hardware;
 using Calletec.Core.Evaluation;
 using Calletec.Core.Jobs;
 using Calletec.Core.Project;
@@ -66,5 +68,46 @@ public class PlanningTests
         Assert.Equal(("l1", "krea2", TrainingPreset.Fast), (read.Id, read.BaseModelKey, read.Training.Preset));
         Assert.Equal(["a.jpg"], Calletec.Core.Transfer.UploadSelection.Accepted(read).Select(i => i.Path));
         Assert.Equal(DateTimeOffset.UnixEpoch, read.SavedUtc);
+    }
+}
+
+public class ChoiceTests
+{
+    private sealed class Backend(BackendDeclaration declaration) : Calletec.Core.Capabilities.IExecutionBackend
+    {
+        public BackendDeclaration Declaration { get; } = declaration;
+    }
+
+    [Fact]
+    public void Capability_resolution_honours_privacy_and_limits()
+    {
+        var rented = new Backend(new BackendDeclaration
+        {
+            BackendId = "rented", Capabilities = new HashSet<Capability> { Capability.TrainAdapter },
+            Limits = new BackendLimits { PayloadCeilingBytes = 100 }, Privacy = PrivacyPosture.RentedHardwareInTheOwnersAccount,
+        });
+        var resolver = new CapabilityResolver([rented]);
+
+        Assert.True(resolver.Resolve(Capability.TrainAdapter, new CapabilityContext { BytesMayLeaveTheOwnersMachine = true }).IsResolved);
+        Assert.Equal(CapabilityRefusalReason.NoBackendMeetsThePrivacyRequirement, resolver.Resolve(Capability.TrainAdapter, new CapabilityContext()).Refusal);
+        Assert.Equal(CapabilityRefusalReason.NoBackendServesTheCapability, resolver.Resolve(Capability.RenderImage, new CapabilityContext()).Refusal);
+        Assert.Equal(CapabilityRefusalReason.PayloadExceedsEveryBackendCeiling,
+            resolver.Resolve(Capability.TrainAdapter, new CapabilityContext { BytesMayLeaveTheOwnersMachine = true, PayloadBytes = 101 }).Refusal);
+    }
+
+    [Fact]
+    public void Gpu_choice_recommends_the_biggest_suitable_card_and_keeps_a_stored_pick()
+    {
+        GpuCandidate old = new(0, "GTX 1080", 8192, 8000, 6.1, true), small = new(1, "RTX 3060", 12288, 11000, 8.6, true), big = new(2, "RTX 4090", 24564, 24000, 8.9, false);
+        var ranked = GpuSuitability.Rank([old, small, big]);
+
+        Assert.Equal([2, 1, 0], ranked.Select(c => c.Card.Index));
+        Assert.True(ranked[0].Recommended);
+        Assert.False(ranked[2].Suitable);
+        Assert.True(GpuSuitability.WorthAsking([old, small, big]));
+        Assert.False(GpuSuitability.WorthAsking([old, big]));
+
+        Assert.Equal(1, GpuChoiceResolver.Resolve(new GpuSelection(1, "RTX 3060", 12288), [old, small, big]).Index);
+        Assert.Equal(2, GpuChoiceResolver.Resolve(new GpuSelection(0, "GTX 1080", 8192), [old, small, big]).Index);
     }
 }
