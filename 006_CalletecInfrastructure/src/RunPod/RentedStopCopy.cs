@@ -83,8 +83,8 @@ public static class RentedStopCopy
     /// </summary>
     private static string Opening(TrainingPhase phase) => phase switch
     {
-        TrainingPhase.Preparing => "Training stopped on the rented card while it was preparing your photographs.",
-        TrainingPhase.Captioning => "Training stopped on the rented card while it was reading your captions.",
+        TrainingPhase.CacheLatents => "Training stopped on the rented card while it was preparing your photographs.",
+        TrainingPhase.CacheTextEncoder => "Training stopped on the rented card while it was reading your captions.",
         _ => "Training stopped on the rented card while it was learning. The hours it ran are not saved.",
     };
 }

@@ -248,7 +248,7 @@ public sealed class RentedStorePlacer : IRentedStorePlacer
             var read = await _catalogue.ReadAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
             // Only a `Read` status yields the reading. Other statuses, and a `RunPodException`,
             // give null, and the choosers then fall back to list order.
-            return read.Status == GpuCatalogueStatus.Read ? read.Reading : null;
+            return read.Status == GpuCatalogueStatus.Ready ? read.Reading : null;
         }
         catch (RunPodException)
         {

@@ -49,7 +49,7 @@ public static class RentedSubmissionRate
         GpuCatalogueResult record = await catalogue.ReadAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
         // Any status other than Ok discards the reading, so only an Ok catalogue ever prices a
         // run.
-        GpuCatalogueReading? reading = record.Status == GpuCatalogueStatus.Ok ? record.Reading : null;
+        GpuCatalogueReading? reading = record.Status == GpuCatalogueStatus.Ready ? record.Reading : null;
         if (reading is null)
         {
             throw new UncostedSubmissionException(

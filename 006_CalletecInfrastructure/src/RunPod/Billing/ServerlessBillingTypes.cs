@@ -93,6 +93,17 @@ namespace Calletec.Infrastructure.RunPod.Billing
             BillingBucketSize.Year => "year",
             _ => "day"
         };
+        /// <summary>The billing path with this query's parameters, relative to the control plane's root.</summary>
+        public string ToRelativePath()
+        {
+            var state = new QueryState { query = new System.Text.StringBuilder("billing/serverless"), first = true };
+            if (StartTime is { } start) emit("startTime", FormatRfc3339(start), ref state);
+            if (EndTime is { } end) emit("endTime", FormatRfc3339(end), ref state);
+            emit("bucketSize", BucketSizeWire(BucketSize), ref state);
+            if (LastN is { } last) emit("lastN", last.ToString(System.Globalization.CultureInfo.InvariantCulture), ref state);
+            if (!string.IsNullOrWhiteSpace(ServerlessId)) emit("serverlessId", ServerlessId, ref state);
+            return state.query.ToString();
+        }
         private static void emit(string name, string value, ref ServerlessBillingQuery.QueryState state)
         {
             state.query.Append(state.first ? '?' : '&');
