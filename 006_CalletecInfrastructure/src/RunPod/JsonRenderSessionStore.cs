@@ -164,7 +164,7 @@ public sealed class JsonRenderSessionStore : IRenderSessionStore
             // wake, remembered, not ephemeral.
             var store = new RentedRunStore(
                 payload.VolumeId.Trim(), payload.DataCentre.Trim(),
-                coldWake: false, remembered: true, ephemeral: false);
+                mounted: false, adopted: true, standing: false, session: true);
             // Files without a LastFrameUtc fall back to the session's start.
             return new RenderSession(store, payload.BeganUtc.Value, payload.LastFrameUtc ?? payload.BeganUtc.Value, job);
         }

@@ -10,6 +10,7 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using Calletec.Infrastructure.Journal;
+using Calletec.Infrastructure.Serialization;
 
 public sealed class JsonRunPlaceChoiceStore : IRunPlaceChoiceStore
 {
@@ -53,7 +54,7 @@ public sealed class JsonRunPlaceChoiceStore : IRunPlaceChoiceStore
 
         var path = FilePath();
         var durable = JsonSerializer.Serialize(
-            new Persisted(value?.Anywhere, value?.Regions.ToArray()), Options);
+            new PersistedRunPlaceChoice(value?.Anywhere, value?.Regions.ToArray()), InfrastructureJsonContext.Default.PersistedRunPlaceChoice);
         if (!AtomicTextFile.TryReplace(path, durable))
         {
             return false;
@@ -85,7 +86,7 @@ public sealed class JsonRunPlaceChoiceStore : IRunPlaceChoiceStore
     {
         try
         {
-            var persisted = JsonSerializer.Deserialize<Persisted>(text, Options);
+            var persisted = JsonSerializer.Deserialize(text, InfrastructureJsonContext.Default.PersistedRunPlaceChoice);
             return persisted?.Anywhere is { } anywhere
                 ? new RunPlaceChoice(anywhere, persisted.Regions ?? [])
                 : null;
@@ -96,7 +97,5 @@ public sealed class JsonRunPlaceChoiceStore : IRunPlaceChoiceStore
         }
     }
 
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-
-    internal sealed record Persisted(bool? Anywhere, string[]? Regions);
+    internal sealed record PersistedRunPlaceChoice(bool? Anywhere, string[]? Regions);
 }

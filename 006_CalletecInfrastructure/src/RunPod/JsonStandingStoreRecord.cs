@@ -6,14 +6,13 @@
  */
 using System.Text.Json;
 using Calletec.Infrastructure.Journal;
+using Calletec.Infrastructure.Serialization;
 
 namespace Calletec.Infrastructure.RunPod;
 
 public sealed class JsonStandingStoreRecord : IStandingStoreRecord
 {
     public const string FileName = "standing-store.json";
-
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     private readonly string _path;
     private readonly object _gate = new();
@@ -87,7 +86,7 @@ public sealed class JsonStandingStoreRecord : IStandingStoreRecord
         {
             if (!File.Exists(_path))
                 return null;
-            var persisted = JsonSerializer.Deserialize<Persisted>(File.ReadAllText(_path), Options);
+            var persisted = JsonSerializer.Deserialize(File.ReadAllText(_path), InfrastructureJsonContext.Default.PersistedStandingStore);
             if (persisted?.VolumeId is not { Length: > 0 } volume)
                 return null;
             var leaving = persisted.LeavingVolumeId is { Length: > 0 } left
@@ -108,7 +107,7 @@ public sealed class JsonStandingStoreRecord : IStandingStoreRecord
 
     private bool Save(StandingStore store)
     {
-        var persisted = new Persisted(
+        var persisted = new PersistedStandingStore(
             store.Store.VolumeId,
             store.Store.DataCentre,
             store.Gigabytes,
@@ -120,7 +119,7 @@ public sealed class JsonStandingStoreRecord : IStandingStoreRecord
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             var temporary = _path + ".tmp";
-            File.WriteAllText(temporary, JsonSerializer.Serialize(persisted, Options));
+            File.WriteAllText(temporary, JsonSerializer.Serialize(persisted, InfrastructureJsonContext.Default.PersistedStandingStore));
             File.Move(temporary, _path, overwrite: true);
             return true;
         }
@@ -130,7 +129,7 @@ public sealed class JsonStandingStoreRecord : IStandingStoreRecord
         }
     }
 
-    private sealed record Persisted(
+    internal sealed record PersistedStandingStore(
         string? VolumeId,
         string? DataCentre,
         int Gigabytes,
@@ -139,5 +138,5 @@ public sealed class JsonStandingStoreRecord : IStandingStoreRecord
         string? LeavingVolumeId,
         string? LeavingDataCentre);
 
-    private sealed record PersistedLikeness(string Sha256, long Length);
+    internal sealed record PersistedLikeness(string Sha256, long Length);
 }

@@ -33,7 +33,7 @@ public static class MachineRegion
 
         try
         {
-            return OutputMark.DeclaredCountry.Assigned(currentRegion().TwoLetterISORegionName);
+            return Calletec.Core.Rendering.OutputMark.DeclaredCountry.Assigned(currentRegion().TwoLetterISORegionName);
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
                                               or PlatformNotSupportedException)
