@@ -16,6 +16,7 @@ using Calletec.Core.Outputs;
 using Calletec.Core.Pipelines;
 using Calletec.Core.Speech;
 using Calletec.Infrastructure.Consent;
+using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Models;
 using Calletec.Infrastructure.ModelChoice;
@@ -414,7 +415,7 @@ public sealed partial class VoiceJobRunner
         // to the GPU.
         if (_cuda?.Read().Answer == CudaDeviceAnswer.Absent) throw new InvalidOperationException(NoGpuSentence);
         // Scripts are placed, when the options ask for it, before the GPU turn is taken.
-        if (options.PlaceScripts) BackendScripts.Ensure(RuntimeComponent.Video, options.ScriptsDirectory);
+        if (options.PlaceScripts) BackendScripts.Ensure(RuntimeComponent.Voice, options.ScriptsDirectory);
 
         // A concurrent queue, because the line callback appends to it while the progress callback
         // copies it.
@@ -482,7 +483,7 @@ public sealed partial class VoiceJobRunner
                             WorkerRunnerCommon.AppendTail(tail, line.Text);
                             // The child's words for itself, which exit code 3
                             // alone could not say (D-52).
-                            if (line is { Channel: OutputChannel.StdErr, Text: var text }
+                            if (line is { Channel: OutputChannel.StandardError, Text: var text }
                                 && text.StartsWith("VOICE-REFUSED ", StringComparison.Ordinal))
                                 refusalCode = text["VOICE-REFUSED ".Length..].Trim();
                         },
