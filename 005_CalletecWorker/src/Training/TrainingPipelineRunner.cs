@@ -244,6 +244,9 @@ public sealed partial class TrainingPipelineRunner : IJobRunnerSource
             return;
 
         var stderr = result.Output.Where(o => o.Channel == OutputChannel.StandardError).Select(o => o.Text).TakeLast(TailLimit).ToArray();
+        // A run Windows ended by signing out or shutting down says so rather than that it failed.
+        if (Hosting.SessionEndSignal.Process.Reason is { } ended)
+            throw new TrainingFailureException(TrainingFailureKind.SessionEnded, phase, TrainingOutcomeCopy.SessionEndedMessage(ended), stderr);
         throw Classify(phase, result, stderr);
     }
 
