@@ -7,7 +7,7 @@ public static class PromptLineBoundaries
 {
     public const string Characters =
         "\n\r\f\v" +
-        "\u000B4" +
+        "\u001C\u001D\u001E\u0085" +
         "\u2028\u2029";
 
     private static readonly System.Buffers.SearchValues<char> Set =
