@@ -54,3 +54,21 @@ public class BranchTests
         Assert.Same(LoraMetadata.None, SafetensorsHeader.ReadMetadata("{not json"u8));
     }
 }
+
+public class WorkerCompatibilityTests
+{
+    [Fact]
+    public void A_job_needing_a_current_worker_is_refused_while_one_lags_naming_the_oldest()
+    {
+        var fleet = new Calletec.Core.Workers.WorkerFleetVersions(7,
+            [new("a", false, 7), new("b", false, 5), new("c", true, 8)]);
+
+        var refused = Calletec.Core.Workers.WorkerCompatibilityRule.Evaluate("render", true, fleet);
+        Assert.False(refused.IsAllowed);
+        Assert.Equal((Calletec.Core.Workers.WorkerCompatibilityRefusalReason.StaleWorkerCannotServe, 5), (refused.Reason, refused.WorkerVersion));
+
+        Assert.True(Calletec.Core.Workers.WorkerCompatibilityRule.Evaluate("render", false, fleet).IsAllowed);
+        Assert.True(Calletec.Core.Workers.WorkerCompatibilityRule.Evaluate("render", true,
+            new Calletec.Core.Workers.WorkerFleetVersions(7, [new("a", false, 7), new("d", false, null)])).IsAllowed);
+    }
+}
