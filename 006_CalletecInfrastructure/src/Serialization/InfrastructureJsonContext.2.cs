@@ -40,9 +40,9 @@ namespace Calletec.Infrastructure.Serialization;
 [JsonSerializable(typeof(IReadOnlyDictionary<string, string>))]
 [JsonSerializable(typeof(Dictionary<string, string>))]
 [JsonSerializable(typeof(Dictionary<string, string>))]
-// (type not in the build yet) [JsonSerializable(typeof(RenderedFrameRecord))]
+[JsonSerializable(typeof(RenderedFrameRecord))]
 [JsonSerializable(typeof(ProducedOutput))]
-// (type not in the build yet) [JsonSerializable(typeof(PipelineAnalyzeResult))]
+[JsonSerializable(typeof(PipelineAnalyzeResult))]
 [JsonSerializable(typeof(PipelineCaptionResult))]
 [JsonSerializable(typeof(PipelineFramesResult))]
 [JsonSerializable(typeof(CaptionEntry))]
@@ -71,7 +71,7 @@ namespace Calletec.Infrastructure.Serialization;
 // (type not in the build yet) [JsonSerializable(typeof(RemoteJobApi.RemoteJobInput))]
 // (type not in the build yet) [JsonSerializable(typeof(RemoteJobApi.RemoteStoreInput))]
 [JsonSerializable(typeof(JsonElement))]
-// (type not in the build yet) [JsonSerializable(typeof(PicturedConsentFile))]
+[JsonSerializable(typeof(PicturedConsentFile))]
 internal sealed partial class InfrastructureJsonContext : JsonSerializerContext
 {
 }

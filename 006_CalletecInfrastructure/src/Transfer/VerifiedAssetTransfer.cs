@@ -76,7 +76,7 @@ public sealed partial class VerifiedAssetTransfer : IAssetTransfer
     {
         ArgumentNullException.ThrowIfNull(asset);
         // Any direction other than FromThisComputer is treated as a collection.
-        if (Direction == TransferDirection.FromThisComputer)
+        if (Direction == TransferDirection.Up)
         {
             // Both paths get a null progress, so calls through TransferAsync report no progress.
             await UploadAsync(asset, null, cancellationToken).ConfigureAwait(false);
@@ -129,7 +129,7 @@ public sealed partial class VerifiedAssetTransfer : IAssetTransfer
         if (File.Exists(destination) && await IsFileVerifiedAsync(destination, asset, cancellationToken).ConfigureAwait(false))
         {
             Report(progress, "download", asset.Length, asset.Length, started);
-            return new AssetTransferResult(asset, TransferDirection.FromPodRun, 0, true, true, destination, _time.GetUtcNow() - started);
+            return new AssetTransferResult(asset, TransferDirection.Down, 0, true, true, destination, _time.GetUtcNow() - started);
         }
 
         // The part's length is the resume offset. For example, a 3 MiB part of a 5 MiB asset
@@ -251,7 +251,7 @@ public sealed partial class VerifiedAssetTransfer : IAssetTransfer
         // What actually crossed: bytes already staged before this pass should not make the
         // link look busier than it is.
         Meter.Record(received, elapsed);
-        return new AssetTransferResult(asset, TransferDirection.FromPodRun, received, resumed, false, destination, elapsed);
+        return new AssetTransferResult(asset, TransferDirection.Down, received, resumed, false, destination, elapsed);
     }
 
     /// <summary>

@@ -918,7 +918,7 @@ internal sealed class RentedLikenessCollector
                 // The staging area sends the transfer to exactly the chosen destination; the part
                 // file sits at PartPathFor of that same path.
                 var staging = new FixedDestinationStagingArea(destination);
-                var transfer = new VerifiedAssetTransfer(transport, staging, TransferDirection.Download, prefix, clock: _clock);
+                var transfer = new VerifiedAssetTransfer(transport, staging, TransferDirection.Down, prefix, timeProvider: _clock);
                 try
                 {
                     await CollectOneAsync(transfer, artifact.Asset, destination, collection, cancellation).ConfigureAwait(false);
