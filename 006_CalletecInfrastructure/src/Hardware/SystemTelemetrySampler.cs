@@ -78,7 +78,7 @@ namespace Calletec.Infrastructure.Hardware
                 SampleCpu(), SampleRam());
 
         /// <summary>Line N is GPU N, so a job's own `--cuda-device` is its own row.</summary>
-        public async Task<IReadOnlyList<(int GpuIndex, SystemTelemetrySample Sample)>> SampleLocalAdaptersAsync(
+        public async Task<IReadOnlyList<(int AdapterIndex, SystemTelemetrySample Sample)>> SampleLocalAdaptersAsync(
             CancellationToken cancellationToken = default)
         {
             // CPU is read once and reused for every adapter row, because each read moves the
