@@ -107,7 +107,7 @@ public sealed class FileAgeAttestationStore : IAgeAttestationStore
         unread = [];
         var read = AtomicTextFile.TryRead(_path);
         // No file yet counts as an empty store, not an error, so the first Save can create it.
-        if (read.Outcome == RecordReadOutcome.NotPresent)
+        if (read.Outcome == RecordReadOutcome.Absent)
         {
             return true;
         }

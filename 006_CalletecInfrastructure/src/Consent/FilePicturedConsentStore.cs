@@ -311,7 +311,7 @@ public sealed class FilePicturedConsentStore : IPicturedConsentStore
         var read = AtomicTextFile.TryRead(_path);
 
         // A file that is not there is the normal state before anyone has agreed to anything.
-        if (read.Outcome == RecordReadOutcome.Missing)
+        if (read.Outcome == RecordReadOutcome.Absent)
         {
             return (Readability.Readable, new());
         }

@@ -18,7 +18,6 @@ using Calletec.Core.Jobs;
 using Calletec.Core.Project;
 using Calletec.Core.Rendering.Sittings;
 using Calletec.Infrastructure.Jobs;
-using Calletec.Infrastructure.Plans;
 using Calletec.Infrastructure.Storage;
 using Calletec.Infrastructure.Transfer;
 
@@ -118,7 +117,7 @@ public static class PicturedConsentEnforcement
     public static void EnsureLocalVoiceAllowed(JobRequest request, IPicturedConsentStore? store, JobKindTable? kinds = null)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (RuleOf(request.Kind, kinds) is not JobConsentRule.VoiceUse)
+        if (RuleOf(request.Kind, kinds) is not JobConsentRule.LikenessCoversVoice)
         {
             return;
         }
@@ -352,18 +351,18 @@ public static class PicturedConsentEnforcement
     /// Only kinds with the ImageSubject rule count as rendering a likeness.
     /// </summary>
     private static bool RendersALikeness(string? kind, JobKindTable? kinds) =>
-        RuleOf(kind, kinds) is JobConsentRule.ImageSubject;
+        RuleOf(kind, kinds) is JobConsentRule.LikenessMustStand;
 
     /// <summary>
     /// Falls back to the shipped kind table when none is given; a kind the table does not list gets
-    /// JobConsentRule.None, and none of the gates here check it.
+    /// JobConsentRule.Undeclared, and none of the gates here check it.
     /// </summary>
     private static JobConsentRule RuleOf(string? kind, JobKindTable? kinds) =>
-        (kinds ?? JobKindTable.Shipped).TryGet(kind, out var declaration) ? declaration.Consent : JobConsentRule.None;
+        (kinds ?? JobKindTable.Shipped).TryGet(kind, out var declaration) ? declaration.Consent : JobConsentRule.Undeclared;
 
     // A job that shares a project's photographs, unless its training set was already shipped.
     private static bool IsTrainingUpload(JobRequest request, JobKindTable? kinds) =>
-        RuleOf(request.Kind, kinds) is JobConsentRule.SharesPhotographs
+        RuleOf(request.Kind, kinds) is JobConsentRule.UploadNeedsPermittingRecord
         && !TrainingSetParameters.IsShipped(request.Parameters)
         && request.Parameters.TryGetValue("project", out var projectPath)
         && !string.IsNullOrWhiteSpace(projectPath);
