@@ -41,8 +41,8 @@ public sealed class JobServiceTests
         var release = new TaskCompletionSource();
         runners.Register("count", async (request, context, token) =>
         {
-            await release.Task.WaitAsync(token);
             context.Report(new JobProgress { Phase = "count", Step = 1, TotalSteps = 2, Percent = 50 });
+            await release.Task.WaitAsync(token);
             context.Report(new JobProgress { Phase = "count", Step = 2, TotalSteps = 2, Percent = 100, Message = request.Parameters["what"] });
         });
 
@@ -53,10 +53,12 @@ public sealed class JobServiceTests
             await foreach (var progress in api.WatchProgressAsync(id))
             {
                 seen.Add(progress);
+                if (progress.Step == 1)
+                {
+                    release.TrySetResult();
+                }
             }
         });
-        await Task.Delay(100);
-        release.SetResult();
 
         var end = await EndOf(api, id);
         await watching.WaitAsync(TimeSpan.FromSeconds(10));
@@ -64,6 +66,7 @@ public sealed class JobServiceTests
         Assert.Equal(JobState.Succeeded, end.State);
         Assert.Equal("sheep", end.Progress?.Message);
         Assert.Contains(seen, progress => progress.Step == 1);
+        Assert.Contains(seen, progress => progress.Step == 2);
         Assert.Contains((await api.ListAsync()), job => job.Id == id && job.Kind == "count");
         var history = journal.HistoryOf(id).Value;
         Assert.Equal(JobJournalEntryKind.Submitted, history[0].Kind);
