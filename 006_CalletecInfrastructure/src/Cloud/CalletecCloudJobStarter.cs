@@ -283,6 +283,45 @@ public async Task<CalletecCloudJobStartResult?> TryCompleteAsync(
     }
 }
 
+/// <summary>
+/// Downloads a finished job's result into the folder: one file, or one per frame when the handle
+/// carries a frame count (each asked for under its own frame parameter). A likeness is kept under
+/// its likeness extension. Null when Cloud is not configured or the service gave no answer.
+/// </summary>
+public async Task<IReadOnlyList<string>?> TryDownloadResultAsync(
+    string jobId,
+    string resultHandle,
+    string destinationDirectory,
+    CancellationToken cancellationToken = default)
+{
+    ArgumentException.ThrowIfNullOrWhiteSpace(jobId);
+    ArgumentException.ThrowIfNullOrWhiteSpace(resultHandle);
+    ArgumentException.ThrowIfNullOrWhiteSpace(destinationDirectory);
+
+    if (!_client.IsConfigured)
+    {
+        return null;
+    }
+
+    try
+    {
+        var (clean, frames) = ResultFrames(resultHandle);
+        var paths = new List<string>(frames);
+        for (var frame = 0; frame < frames; frame++)
+        {
+            var handle = frames == 1 ? resultHandle : $"{clean}?{FrameParameter}={frame.ToString(CultureInfo.InvariantCulture)}";
+            var path = await _client.DownloadResultAsync(handle, destinationDirectory, jobId, cancellationToken).ConfigureAwait(false);
+            paths.Add(AsksForLikeness(resultHandle) ? KeptAsLikeness(path) ?? path : path);
+        }
+
+        return paths;
+    }
+    catch (Exception ex) when (IsNoAnswer(ex, cancellationToken))
+    {
+        return null;
+    }
+}
+
 /// <summary>Whether the handle spells the likeness question as its own parameter — exact, and
 /// leaving a longer parameter of the same name alone.</summary>
 internal static bool AsksForLikeness(string resultHandle)

@@ -284,7 +284,7 @@ public sealed class OwnKeyPathRetirement
     /// These three failures point at the key or the account rather than at the network.
     /// </summary>
     private static bool IsTheKey(RunPodFailure failure) =>
-        failure is RunPodFailure.Unauthorized or RunPodFailure.Forbidden or RunPodFailure.NotFound;
+        failure is RunPodFailure.KeyRejected or RunPodFailure.KeyNotPermitted or RunPodFailure.NotFound;
 
     /// <summary>
     /// Whether a rented run may still be using a store, or whether the records

@@ -23,48 +23,29 @@ namespace Calletec.Infrastructure.RunPod;
 /// way round — a caller that forgot the boolean still knows it is not done.
 /// </summary>
 public readonly record struct OwnKeyRetirementResult(
-    bool Finished,
-    string? Sentence,
+    bool MarkerWritten,
+    string? Copy,
     OwnKeyRetirementTone Tone)
 {
     /// <summary>Finished, with nothing to say.</summary>
-    public static OwnKeyRetirementResult AlreadyDone { get; } = new(Finished: true, Sentence: null, Tone: OwnKeyRetirementTone.Account);
+    public static OwnKeyRetirementResult AlreadyDone { get; } = new(MarkerWritten: true, Copy: null, Tone: OwnKeyRetirementTone.Account);
 
     /// <summary>
     /// Finished, with nothing to say, because nothing was ever held.
     /// </summary>
-    public static OwnKeyRetirementResult NothingHeld { get; } = new(Finished: true, Sentence: null, Tone: OwnKeyRetirementTone.Account);
+    public static OwnKeyRetirementResult NothingHeld { get; } = new(MarkerWritten: true, Copy: null, Tone: OwnKeyRetirementTone.Account);
 
     /// <summary>
     /// A failure, as a failure sentence. <paramref name="sentence"/> is the app's own
     /// sentence, never a raw exception message — the caller publishes it.
     /// </summary>
-    public static OwnKeyRetirementResult Failed(string sentence) => new(Finished: false, sentence, OwnKeyRetirementTone.Failure);
+    public static OwnKeyRetirementResult Failed(string sentence) => new(MarkerWritten: false, sentence, OwnKeyRetirementTone.Failure);
 
     /// <summary>
     /// <see cref="Sentence"/>, but only when it is a failure — the string a bare caller passed
     /// as the error and a UI caller publishes.
     /// </summary>
-    public string? FailureSentence => Tone == OwnKeyRetirementTone.Failure ? Sentence : null;
-}
-
-/// <summary>How loudly a retirement sentence should be said.</summary>
-public enum OwnKeyRetirementTone
-{
-    /// <summary>A fact about the person's RunPod account or bill, or nothing at all.</summary>
-    Account = 0,
-
-    /// <summary>Someone stopped or refused; nothing billable was removed.</summary>
-    Stop,
-
-    /// <summary>Something wanted the storage or the key files and could not have them.</summary>
-    Conflict,
-
-    /// <summary>Waiting for a start-up that did not come; Retire runs again at the next one.</summary>
-    Retryable,
-
-    /// <summary>Something could not be deleted or read; one the person must act on.</summary>
-    Failure,
+    public string? FailureSentence => Tone == OwnKeyRetirementTone.Failure ? Copy : null;
 }
 
 /// <summary>One endpoint the retirement left, and whether it was worked down to zero.</summary>
