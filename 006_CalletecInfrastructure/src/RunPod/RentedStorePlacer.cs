@@ -131,7 +131,7 @@ public sealed class RentedStorePlacer : IRentedStorePlacer
             throw new RentedStoreNotPlaceableException(rule.Choice, pool, rule.AnyStorePlaceUnread);
         // A null reading gives the first store place with `Nearest: false`.
         if (reading is null)
-            return new RentedStorePlace(holdingStores[0], Nearest: false);
+            return new RentedStorePlace(holdingStores[0], BesideTheCard: false);
         var member = CatalogueGpuOffers.TickedMember(reading, ticked);
         // Either no matching card or no stock among the rule's data centres throws. The exception
         // lists where the card is stocked outside them, or nothing if the card is unknown.
@@ -145,11 +145,11 @@ public sealed class RentedStorePlacer : IRentedStorePlacer
         // `Nearest: true`. Otherwise the card's best-stocked pinned place is mapped to the closest
         // store place, with `Nearest: false`.
         return placed.Count > 0
-            ? new RentedStorePlace(BestStocked(member, placed), Nearest: true)
+            ? new RentedStorePlace(BestStocked(member, placed), BesideTheCard: true)
             : new RentedStorePlace(
                 Nearest(BestStocked(member, CatalogueGpuOffers.PinnedDataCentres(member, pool)),
                     holdingStores, rule),
-                Nearest: false);
+                BesideTheCard: false);
     }
 
     /// <summary>
