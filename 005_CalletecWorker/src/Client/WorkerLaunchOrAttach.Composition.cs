@@ -3,6 +3,7 @@
  * a run that goes to a rented card; the render road, run state and ask are accepted for the
  * callers that pass them and not read here.
  */
+using Calletec.Core.Cloud;
 using Calletec.Core.Licensing;
 using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Journal;
@@ -32,7 +33,7 @@ public sealed partial class WorkerLaunchOrAttach
             return;
         _prepare = async (request, shipping, cancellationToken) =>
             request.Kind == TrainingJobKinds.Train
-            && executionChoice?.Choice is RemoteExecutionChoice.ShippedToTheCloud
+            && executionChoice?.Choice is RemoteExecutionChoice.OnARentedGpu
                 ? await shipper.ShipAsync(request, shipping ?? new Progress<Infrastructure.Jobs.JobProgress>(), cancellationToken).ConfigureAwait(false)
                 : request;
     }
