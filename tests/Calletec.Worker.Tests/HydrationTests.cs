@@ -1,4 +1,7 @@
+using System.Formats.Tar;
+using System.Security.Cryptography;
 using Calletec.Core.Training;
+using Calletec.Infrastructure.Transfer;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Models;
 using Calletec.Worker.Hosting;
@@ -58,6 +61,58 @@ public sealed class HydrationTests : IDisposable
 
         Assert.Equal("dit-turbo-bf16", File.ReadAllText(Path.Combine(root, "dit.safetensors")));
         Assert.Equal("The models for render are here; 1 fetched.", context.Reports[^1].Message);
+    }
+
+    private sealed class OneObject(string key, byte[] bytes) : IAssetTransport
+    {
+        public Task<long> GetLengthAsync(string k, CancellationToken cancellationToken = default) => Task.FromResult((long)bytes.Length);
+
+        public Task AppendAsync(string k, long offset, ReadOnlyMemory<byte> chunk, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public Task<RemoteAssetState> StatAsync(string k, CancellationToken cancellationToken = default) => Task.FromResult(new RemoteAssetState(k == key, bytes.Length, null));
+
+        public Task<Stream> OpenReadAsync(string k, long offset, CancellationToken cancellationToken = default)
+            => k == key ? Task.FromResult<Stream>(new MemoryStream(bytes)) : throw new FileNotFoundException(k);
+
+        public Task<bool> DeleteAsync(string k, CancellationToken cancellationToken = default) => Task.FromResult(false);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Photographs_hydrate_unpacks_the_named_set_under_its_digest_and_keeps_nothing_that_does_not_match(bool damaged)
+    {
+        var source = Path.Combine(_dir, "set");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "project.calletec.json"), "{}");
+        File.WriteAllText(Path.Combine(source, "a.jpg"), "photo");
+        var tar = new MemoryStream();
+        TarFile.CreateFromDirectory(source, tar, includeBaseDirectory: false);
+        var bytes = tar.ToArray();
+        var sha = Convert.ToHexStringLower(SHA256.HashData(bytes));
+        var key = "runs/r1/" + sha;
+        var served = damaged ? bytes.Select((b, i) => i == 600 ? (byte)(b ^ 1) : b).ToArray() : bytes;
+        var root = Path.Combine(_dir, "hydrated");
+        var registry = new JobRunnerRegistry(() => [new PhotographHydrationJobRunner(() => new OneObject(key, served), () => new ModelHydrationRunnerOptions { ModelsRoot = root })]);
+        registry.TryGet(PhotographHydrationJobKinds.Hydrate, out var run);
+        var request = new JobRequest(PhotographHydrationJobKinds.Hydrate)
+        {
+            Parameters = new Dictionary<string, string> { [TrainingSetParameters.StoreKey] = key, [TrainingSetParameters.Sha256] = sha, [TrainingSetParameters.Length] = bytes.Length.ToString() },
+        };
+
+        var running = run(request, new RecordingContext(request), CancellationToken.None);
+        if (damaged)
+        {
+            var e = await Assert.ThrowsAsync<InvalidOperationException>(() => running);
+            Assert.Equal(PhotographHydrationJobRunner.DamagedSentence, e.Message);
+            Assert.False(Directory.Exists(HydratedTrainingSet.DirectoryFor(root, sha)));
+        }
+        else
+        {
+            await running;
+            Assert.Equal("photo", File.ReadAllText(Path.Combine(HydratedTrainingSet.DirectoryFor(root, sha), "a.jpg")));
+            Assert.Equal(HydratedTrainingSet.DocumentPathFor(root, sha), HydratedTrainingSet.ResolveProjectPath(request, root));
+        }
     }
 
     [Theory]

@@ -6,6 +6,7 @@
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Models;
 using Calletec.Infrastructure.Pipeline;
+using Calletec.Infrastructure.Processes;
 
 namespace Calletec.Worker.Hydration;
 
@@ -41,7 +42,7 @@ public sealed class ModelHydrationJobRunner : IJobRunnerSource
         if (string.IsNullOrWhiteSpace(root))
             throw new InvalidOperationException(NoModelsRootSentence);
         Directory.CreateDirectory(root);
-        var progress = new Progress<JobProgress>(context.Report);
+        var progress = new SynchronousProgress<JobProgress>(context.Report);
         var results = await _hydrator().HydrateAsync(root, progress, cancellationToken).ConfigureAwait(false);
         var forKind = request.Parameters.GetValueOrDefault(ModelHydrationParameters.ForKind);
         var fetched = results.Count(result => result.State == DownloadState.Downloaded);

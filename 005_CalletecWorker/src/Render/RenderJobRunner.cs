@@ -118,7 +118,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
             }
 
             var tail = new ConcurrentQueue<string>();
-            var progress = new Progress<ProgressUpdate>(update => context.Report(new JobProgress
+            var progress = new SynchronousProgress<ProgressUpdate>(update => context.Report(new JobProgress
             {
                 Phase = "render",
                 Percent = update.Percent,

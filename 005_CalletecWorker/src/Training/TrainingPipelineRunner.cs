@@ -200,7 +200,7 @@ public sealed partial class TrainingPipelineRunner : IJobRunnerSource
                 _processes?.Register(context.JobId, process);
             },
         };
-        var progress = new Progress<ProgressUpdate>(update => context.Report(new JobProgress
+        var progress = new SynchronousProgress<ProgressUpdate>(update => context.Report(new JobProgress
         {
             Phase = PhaseName(phase),
             PhaseIndex = index,
