@@ -23,7 +23,7 @@ internal static class VoiceDownloadRemaining
         // recipe folder every recipe file counts at full length.
         ArgumentException.ThrowIfNullOrWhiteSpace(weightsDirectory);
         return VoiceModelArtifacts.All.Sum(file =>
-            StillToCome(Path.Combine(weightsDirectory, file.FileName), file.ExpectedLength ?? 0))
+            StillToCome(Path.Combine(weightsDirectory, file.FileName), file.ExpectedLength))
             + (ShippedModelChoice.Voice.Files.Sum(file =>
                 recipeFolder is null ? file.Length : StillToCome(Path.Combine(recipeFolder, file.Path), file.Length)));
     }

@@ -171,9 +171,9 @@ public sealed class ModelChoiceService : IModelChoiceService, IDisposable
             var choice = GetChoice(feature);
             // Only the two statuses that lead to a change claim the recommended key; a feature
             // that is already current leaves `_following` null.
-            if (choice is { Status: ModelChoiceStatus.Superseded or ModelChoiceStatus.UpdateAvailable } and { Recommended: { } headed })
+            if (choice is { Status: ModelChoiceStatus.ReadyToSwitch or ModelChoiceStatus.ReadyToDownload } and { Recommended: { } headed })
                 using (_gate.EnterScope()) _following = headed.Key;
-            if (choice is { Status: ModelChoiceStatus.UpdateAvailable, Recommended: { } toInstall })
+            if (choice is { Status: ModelChoiceStatus.ReadyToDownload, Recommended: { } toInstall })
             {
                 // The install runs without `_gate`, so a long download does not block other calls;
                 // `_following` covers the sweep meanwhile.
@@ -194,7 +194,7 @@ public sealed class ModelChoiceService : IModelChoiceService, IDisposable
                 // UpdateAvailable turns into Superseded, which the next step then switches to.
                 choice = GetChoice(feature);
             }
-            if (choice?.Status is ModelChoiceStatus.Superseded && choice.Recommended is { } recommended)
+            if (choice?.Status is ModelChoiceStatus.ReadyToSwitch && choice.Recommended is { } recommended)
             {
                 using (_gate.EnterScope())
                 {

@@ -52,7 +52,7 @@ namespace Calletec.Infrastructure.Serialization;
 [JsonSerializable(typeof(RenderCostSample))]
 [JsonSerializable(typeof(LicenceWireJson.LicenceEnvelope))]
 [JsonSerializable(typeof(HostBindIdentityStore.HostBindIdentityEnvelope))]
-// (type not in the build yet) [JsonSerializable(typeof(JsonOutputMarkProfile.OutputMarkFile))]
+[JsonSerializable(typeof(JsonOutputMarkProfile.OutputMarkFile))]
 // (type not in the build yet) [JsonSerializable(typeof(JsonGpuSelectionStore.PersistedChoice))]
 [JsonSerializable(typeof(JsonTimeAnchorStore.PersistedAnchor))]
 [JsonSerializable(typeof(PlanRecord))]

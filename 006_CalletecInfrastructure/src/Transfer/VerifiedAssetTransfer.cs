@@ -98,6 +98,67 @@ public sealed partial class VerifiedAssetTransfer : IAssetTransfer
     public string RemoteKeyFor(AssetReference asset) => RemoteAssetKey.For(_remotePrefix, asset);
 
     /// <summary>
+    /// Sends the staged copy of <paramref name="asset"/> to the store, resuming after what the
+    /// store already holds, and admits it only when the store states the asset's length and digest;
+    /// an arrival that does not match is deleted and refused.
+    /// </summary>
+    public async Task<AssetTransferResult> UploadAsync(
+        AssetReference asset,
+        IProgress<JobProgress>? progress,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(asset);
+        var key = RemoteKeyFor(asset);
+        var source = _staging.LocalPathFor(asset);
+        var started = _time.GetUtcNow();
+
+        // Bytes the store already holds intact are not sent again.
+        if (IsVerified(await _transport.StatAsync(key, cancellationToken).ConfigureAwait(false), asset))
+        {
+            Report(progress, "upload", asset.Length, asset.Length, started);
+            return new AssetTransferResult(asset, TransferDirection.Up, 0, true, true, key, _time.GetUtcNow() - started);
+        }
+
+        var existing = await SafeLengthAsync(key).ConfigureAwait(false);
+        if (existing > asset.Length)
+        {
+            await _transport.DeleteAsync(key, CancellationToken.None).ConfigureAwait(false);
+            existing = 0;
+        }
+
+        long sent = 0;
+        await using (var file = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, useAsync: true))
+        {
+            file.Position = existing;
+            var buffer = ArrayPool<byte>.Shared.Rent(ChunkSize);
+            try
+            {
+                while (existing + sent < asset.Length)
+                {
+                    var read = await file.ReadAsync(buffer.AsMemory(0, (int)Math.Min(ChunkSize, asset.Length - (existing + sent))), cancellationToken).ConfigureAwait(false);
+                    if (read == 0)
+                    {
+                        break;
+                    }
+
+                    await _transport.AppendAsync(key, existing + sent, buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                    sent += read;
+                    Report(progress, "upload", existing + sent, asset.Length, started);
+                }
+            }
+            finally
+            {
+                ArrayPool<byte>.Shared.Return(buffer);
+            }
+        }
+
+        await EnsureArrivedAsync(asset, await _transport.StatAsync(key, cancellationToken).ConfigureAwait(false), key).ConfigureAwait(false);
+        var elapsed = _time.GetUtcNow() - started;
+        Meter.Record(sent, elapsed);
+        return new AssetTransferResult(asset, TransferDirection.Up, sent, existing > 0, false, key, elapsed);
+    }
+
+    /// <summary>
     /// Collects an asset back from the pod run under this instance's prefix, continuing a partial
     /// download from exactly where it stopped.
     /// </summary>

@@ -251,7 +251,7 @@ public sealed class ChoiceRoutedJobApi : IJobApi, IExecutionBackend
     {
         // Either check failing keeps the job local. For example, kind "render" with the choice on
         // local goes to Local(), and any earlier shipment is released first.
-        if (!MayLeaveThisComputer(request.Kind) || _choice.Choice != RemoteExecutionChoice.RunPodService)
+        if (!MayLeaveThisComputer(request.Kind) || _choice.Choice != RemoteExecutionChoice.OnARentedGpu)
         {
             return (Local(), await ReleaseShipmentIfAnyAsync(request).ConfigureAwait(false));
         }
@@ -342,7 +342,7 @@ public sealed class ChoiceRoutedJobApi : IJobApi, IExecutionBackend
     }
 
     /// <summary>The backend the current choice selects.</summary>
-    private IJobApi ForSwitch() => _choice.Choice == RemoteExecutionChoice.RunPodService ? Rented() : Local();
+    private IJobApi ForSwitch() => _choice.Choice == RemoteExecutionChoice.OnARentedGpu ? Rented() : Local();
 
     /// <summary>
     /// Matches only the exact ordinal "render".
@@ -375,7 +375,7 @@ public sealed class ChoiceRoutedJobApi : IJobApi, IExecutionBackend
         // and remote is chosen, or when the journal records the job as rented. An unreadable
         // journal also counts as rented. For example, a fresh process with the choice on local and
         // an unrecorded id goes straight to local without building anything.
-        if ((built.Length == 0 && _choice.Choice == RemoteExecutionChoice.RunPodService) || RecordedAsRented(id))
+        if ((built.Length == 0 && _choice.Choice == RemoteExecutionChoice.OnARentedGpu) || RecordedAsRented(id))
         {
             var rented = Rented();
             if (await OwnsAsync(rented, id, cancellationToken).ConfigureAwait(false))
@@ -414,7 +414,7 @@ public sealed class ChoiceRoutedJobApi : IJobApi, IExecutionBackend
 
         // An unreadable journal makes AnyRecordedAsRented true, so listing still reaches the
         // rented backend.
-        if (_choice.Choice != RemoteExecutionChoice.RunPodService && !AnyRecordedAsRented())
+        if (_choice.Choice != RemoteExecutionChoice.OnARentedGpu && !AnyRecordedAsRented())
         {
             // Nothing chosen and nothing recorded as rented: no rented backend is built just to list it.
             yield break;

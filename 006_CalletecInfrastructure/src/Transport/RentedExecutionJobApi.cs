@@ -649,7 +649,7 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
         // Training reads baseModelKey and resolves for training; any other kind reads baseModel
         // and resolves for generation.
         var isTraining = string.Equals(request.Kind, "train-pipeline", StringComparison.Ordinal);
-        var use = isTraining ? BaseModelUse.Training : BaseModelUse.Generation;
+        var use = isTraining ? BaseModelUse.Training : BaseModelUse.Rendering;
         string? key;
         if (isTraining)
         {
