@@ -107,7 +107,7 @@ public sealed class CalletecCloudJobApi : IJobApi, IJobOwnership, IExecutionBack
             ExecutionTimeout = CalletecCloudJobJournalKinds.BelievedFor("train-pipeline"),
             ResultExpiry = TimeSpan.FromMinutes(30),
         },
-        Privacy = PrivacyPosture.DeclaredForwarding,
+        Privacy = PrivacyPosture.ThirdPartyHostedModel,
     };
 
     /// <summary>
