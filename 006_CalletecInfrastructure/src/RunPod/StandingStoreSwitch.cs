@@ -109,7 +109,7 @@ public sealed class StandingStoreSwitch : IDisposable
                 throw new StandingStoreRefusedException(StandingStoreCopy.NoS3Key);
             }
             var place = await _placer
-                .PlaceStandingAsync(avoiding: null, cancellationToken)
+                .PlaceStandingAsync(awayFrom: null, cancellationToken)
                 .ConfigureAwait(false);
             var store = await MakeAndProveAsync(place, cancellationToken).ConfigureAwait(false);
             // Gigabytes still comes from the model files here because nothing is recorded yet; the
@@ -203,7 +203,7 @@ public sealed class StandingStoreSwitch : IDisposable
             // The current data centre is passed as the place to avoid, so the placer is asked for
             // somewhere else.
             var place = await _placer
-                .PlaceStandingAsync(avoiding: standing.Store.DataCentre, cancellationToken)
+                .PlaceStandingAsync(awayFrom: standing.Store.DataCentre, cancellationToken)
                 .ConfigureAwait(false);
             // Gigabytes now reads the standing record's size, so the new store is made the same
             // size as the old.
@@ -316,7 +316,7 @@ public sealed class StandingStoreSwitch : IDisposable
         {
             try
             {
-                var place = await _placer.PlaceStandingAsync(avoiding: null, cancellationToken).ConfigureAwait(false);
+                var place = await _placer.PlaceStandingAsync(awayFrom: null, cancellationToken).ConfigureAwait(false);
                 // Compared ignoring case, so the same place returned in different case is not
                 // offered as a move.
                 better = string.Equals(place, standing.Store.DataCentre, StringComparison.OrdinalIgnoreCase) ? null : place;
