@@ -769,6 +769,58 @@ public async Task<Calletec.Core.Cloud.CalletecCloudJobStartResult?> TryStartAsyn
 }
 
             /// <summary>
+            /// Starts the job on the control plane, records it as in flight, sends its likeness or
+            /// photographs to the upload address the plane gave, and tells the plane its inputs are
+            /// ready. A start the plane did not answer is recorded as not started; a failed
+            /// inputs-ready is settled by reading the job back.
+            /// </summary>
+            private async Task<CalletecCloudJobStartResult?> StartAndUploadAsync(
+                CalletecCloudJobStartRequest request,
+                string? tierId,
+                JsonElement? input,
+                string? likenessPath,
+                string? photographsObject,
+                bool isTrain,
+                CancellationToken cancellationToken)
+            {
+                CalletecSecureCloudJob job;
+                try
+                {
+                    job = await _client.StartAsync(
+                            new CalletecSecureCloudStartRequest
+                            {
+                                Kind = request.Kind,
+                                Tier = tierId ?? string.Empty,
+                                Placement = Calletec.Core.Cloud.CalletecCloudPlacements.Resolve(request.Placement, _placement?.EuropeOnly),
+                                Input = input,
+                                Lane = isTrain && request.Lane is { } lane ? Calletec.Core.Cloud.CalletecCloudTrainLanes.WireName(lane) : null,
+                                RenderChoice = CalletecSecureCloudStartRequest.RenderChoiceFor(request.Kind, _placement?.EuropeOnlyChoice),
+                            },
+                            cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                catch (Exception ex) when (IsNoAnswer(ex, cancellationToken))
+                {
+                    return NoStart(request.Kind, isTrain, "start_unanswered");
+                }
+
+                _journal?.Record(new Calletec.Core.Cloud.CalletecCloudJournalEntry(job.Id, request.Kind, DateTimeOffset.UtcNow));
+                if (!await UploadAsync(job, likenessPath, photographsObject, cancellationToken).ConfigureAwait(false))
+                {
+                    return ToResult(job);
+                }
+
+                try
+                {
+                    return ToResult(await _client.InputsReadyAsync(job.Id, cancellationToken).ConfigureAwait(false));
+                }
+                catch (Exception ex)
+                {
+                    return await AfterInputsReadyFailedAsync(job.Id, ex, cancellationToken).ConfigureAwait(false);
+                }
+            }
+
+            /// <summary>
             /// Records why a start did not happen, under a new local reference. A training's
             /// failure is thrown with that reason and reference; any other kind answers null.
             /// </summary>
