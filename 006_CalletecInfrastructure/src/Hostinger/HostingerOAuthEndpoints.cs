@@ -9,19 +9,20 @@ namespace Calletec.Infrastructure.Hostinger;
 public static class HostingerOAuthEndpoints
 {
     /// <summary>The OAuth issuer.</summary>
-    public const string Issuer = "https://auth.hostinger.com";
+    // CALLETEC_HOSTINGER_AUTH_URL points the sign-in at another host (a stand-in on this machine).
+    public static readonly string Issuer = System.Environment.GetEnvironmentVariable("CALLETEC_HOSTINGER_AUTH_URL") is { Length: > 0 } host ? host.TrimEnd('/') : "https://auth.hostinger.com";
 
     /// <summary>RFC 7591 dynamic client registration (no Authorization header).</summary>
-    public const string Register = "https://auth.hostinger.com/api/external/v1/oauth-server/register";
+    public static readonly string Register = Issuer + "/api/external/v1/oauth-server/register";
 
     /// <summary>Authorization code endpoint, driven through the system browser.</summary>
-    public const string Authorize = "https://auth.hostinger.com/api/external/v1/oauth-server/authorize";
+    public static readonly string Authorize = Issuer + "/api/external/v1/oauth-server/authorize";
 
     /// <summary>Token exchange and refresh (both media types accepted).</summary>
-    public const string Token = "https://auth.hostinger.com/api/external/v1/oauth-server/token";
+    public static readonly string Token = Issuer + "/api/external/v1/oauth-server/token";
 
     /// <summary>RFC 7009 token revocation.</summary>
-    public const string Revoke = "https://auth.hostinger.com/api/external/v1/oauth-server/token/revoke";
+    public static readonly string Revoke = Issuer + "/api/external/v1/oauth-server/token/revoke";
 
     /// <summary>
     /// The loopback callback NZ registers. Hostinger requires the http scheme
