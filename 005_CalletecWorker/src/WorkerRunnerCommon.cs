@@ -126,7 +126,7 @@ internal static class WorkerRunnerCommon
 
     /// <summary>
     /// Which kind of ordinary run failure the child's own last error lines name, reading only the
-    /// child's stderr (<see cref="OutputChannel.Error"/>) and only its tail: the child's stdout can
+    /// child's stderr (<see cref="OutputChannel.StandardError"/>) and only its tail: the child's stdout can
     /// carry user-controlled text.
     /// </summary>
     public static ChildFailureCause CauseOf(ProcessResult result)
