@@ -53,7 +53,7 @@ namespace Calletec.Infrastructure.Serialization;
 [JsonSerializable(typeof(LicenceWireJson.LicenceEnvelope))]
 [JsonSerializable(typeof(HostBindIdentityStore.HostBindIdentityEnvelope))]
 [JsonSerializable(typeof(JsonOutputMarkProfile.OutputMarkFile))]
-// (type not in the build yet) [JsonSerializable(typeof(JsonGpuSelectionStore.PersistedChoice))]
+[JsonSerializable(typeof(JsonGpuSelectionStore.PersistedChoice))]
 [JsonSerializable(typeof(JsonTimeAnchorStore.PersistedAnchor))]
 [JsonSerializable(typeof(PlanRecord))]
 [JsonSerializable(typeof(SittingPlanRecord))]
