@@ -55,6 +55,15 @@ public sealed class CalletecCloudJobApi : IJobApi, IJobOwnership, IExecutionBack
     /// </summary>
     private readonly ConcurrentDictionary<JobId, CalletecCloudJournalEntry> _seen = new();
 
+    public CalletecCloudJobApi(ICalletecCloudJobJournal journal, ICalletecCloudJobPoll poll, TimeProvider? clock = null)
+    {
+        ArgumentNullException.ThrowIfNull(journal);
+        ArgumentNullException.ThrowIfNull(poll);
+        _journal = journal;
+        _poll = poll;
+        _clock = clock ?? TimeProvider.System;
+    }
+
     /// <summary>
     /// How long the watch waits between reads of the plane.
     /// </summary>
