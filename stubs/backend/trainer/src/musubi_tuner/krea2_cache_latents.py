@@ -4,6 +4,7 @@ GPU). For each dataset image it writes <cache>/<stem>_k2.safetensors holding the
 1/8 of the training resolution (a real latent-sized array derived from the photograph)."""
 import os, sys
 from PIL import Image
+sys.dont_write_bytecode = True  # keep the embedded stand-in folder free of caches
 import _standin as s
 
 

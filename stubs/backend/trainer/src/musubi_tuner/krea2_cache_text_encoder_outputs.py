@@ -3,6 +3,7 @@
 text encoder). For each caption it writes <cache>/<stem>_k2_te.safetensors holding a vector
 derived from the caption's words."""
 import hashlib, os, sys
+sys.dont_write_bytecode = True  # keep the embedded stand-in folder free of caches
 import _standin as s
 
 

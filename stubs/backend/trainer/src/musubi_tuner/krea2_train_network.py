@@ -7,6 +7,7 @@ and a "steps: N/T ... avr_loss=L" line. Every save_every_n_epochs it writes
 <output_dir>/<output_name>-NNNNNN.safetensors, and at the end <output_name>.safetensors, whose
 metadata names the photographs it learned from. --resume continues from a saved state folder."""
 import glob, json, os, sys, time
+sys.dont_write_bytecode = True  # keep the embedded stand-in folder free of caches
 import _standin as s
 
 
