@@ -22,5 +22,5 @@ public sealed record PreflightReport(IReadOnlyList<PreflightRow> Rows)
     /// Min returns the lowest Status, so this relies on ResourceTier ordering worse tiers below
     /// Green.
     /// </summary>
-    public ResourceTier Overall => Rows.Count == 0 ? ResourceTier.Green : Rows.Min(static row => row.Status);
+    public ResourceTier Overall => Rows.Count == 0 ? ResourceTier.Pass : Rows.Min(static row => row.Status);
 }

@@ -172,7 +172,7 @@ public static class PreflightReportBuilder
 
         // Training cannot start until the C++ runtime is present, so a machine
         // missing it is not reading ready; only a card verdict below this shows.
-        if (CppRuntimeRow(hardware) is null || machineTier <= ResourceTier.Tight)
+        if (CppRuntimeRow(hardware) is null || machineTier <= ResourceTier.Warn)
         {
             // A present C++ runtime leaves the tier as computed. A Tight or Refuses verdict
             // already says at least as much as the missing runtime would.
@@ -181,7 +181,7 @@ public static class PreflightReportBuilder
 
         // Reached only when the runtime is missing and both card and storage read Comfortable, so
         // a missing runtime caps the machine at Tight.
-        return ResourceTier.Tight;
+        return ResourceTier.Warn;
     }
 
     /// <summary>
@@ -259,7 +259,7 @@ public static class PreflightReportBuilder
             var required = CudaDriverRequirement.MinimumDriverMajor(CudaDriverRequirement.CudaMajorFromIndex(TrainingCudaIndexUrl));
             return new PreflightRow(
                 DriverCheck,
-                ResourceTier.Refuses,
+                ResourceTier.Fail,
                 string.Create(CultureInfo.InvariantCulture,
                     $"Your graphics driver is version {statedDriver}. Calletec needs {required} or newer to use the graphics card, and cannot check this card until the driver is updated."),
                 fix);
@@ -268,7 +268,7 @@ public static class PreflightReportBuilder
         // Both branches refuse and share the same fix; only the wording of the detail differs.
         return new PreflightRow(
             DriverCheck,
-            ResourceTier.Refuses,
+            ResourceTier.Fail,
             CudaDriverRequirement.Diagnosis(driver, TrainingCudaIndexUrl),
             fix);
     }
@@ -278,7 +278,7 @@ public static class PreflightReportBuilder
         // A missing runtime is reported as Tight, not Refuses. HardwareOverall reads the row's
         // presence, not its tier, to cap the machine.
         return hardware.CppRuntimeMissing
-            ? new PreflightRow(CppRuntimeCheck, ResourceTier.Tight, CppRuntimeMissingDetail, CppRuntimeFix)
+            ? new PreflightRow(CppRuntimeCheck, ResourceTier.Warn, CppRuntimeMissingDetail, CppRuntimeFix)
             : null;
     }
 
@@ -306,7 +306,7 @@ public static class PreflightReportBuilder
             // divides by 1024.0 to appear as "8.0 GB".
             return new PreflightRow(
                 GpuCheck,
-                ResourceTier.Refuses,
+                ResourceTier.Fail,
                 noCardDetail,
                 string.Create(CultureInfo.InvariantCulture,
                     $"Training here needs an NVIDIA graphics card with {HardwareMath.MinTotalVramMb(profile) / 1024.0:F1} GB of memory, and is comfortable at {profile.Vram.ComfortVramMb / 1024.0:F1} GB. It cannot run on the processor or on a card of another make."));
@@ -339,13 +339,13 @@ public static class PreflightReportBuilder
             NvidiaSmiOutcome.Failed when query.ErrorLine == "nvidia-smi was not found, but this is WSL with a GPU device" =>
                 new PreflightRow(
                     GpuCheck,
-                    ResourceTier.Refuses,
+                    ResourceTier.Fail,
                     "The graphics card could not be read: nvidia-smi was not found, but this is WSL with a GPU device.",
                     WslCardNotReadFix),
 
             NvidiaSmiOutcome.Failed => new PreflightRow(
                 GpuCheck,
-                ResourceTier.Refuses,
+                ResourceTier.Fail,
                 query.ErrorLine.Length == 0
                     ? string.Create(CultureInfo.InvariantCulture, $"The graphics card query failed (nvidia-smi exit code {query.ExitCode}) and gave no reason.")
                     : string.Create(CultureInfo.InvariantCulture, $"The graphics card query failed (nvidia-smi exit code {query.ExitCode}): {query.ErrorLine}"),
@@ -353,7 +353,7 @@ public static class PreflightReportBuilder
 
             NvidiaSmiOutcome.TimedOut => new PreflightRow(
                 GpuCheck,
-                ResourceTier.Refuses,
+                ResourceTier.Fail,
                 "The graphics card query did not answer in time. The NVIDIA driver is not responding.",
                 "Restart the computer, then open Calletec again. If it happens again, reinstall the NVIDIA driver."),
 
@@ -456,7 +456,7 @@ public static class PreflightReportBuilder
             + UnknownArchitectureNote(gpu);
         // Any non-Comfortable tier gets the block-swap advice. Since refusal for memory is lowered
         // to Tight, that advice never appears beside a memory refusal.
-        var fix = tier == ResourceTier.Comfortable
+        var fix = tier == ResourceTier.Pass
             ? null
             : $"Below {profile.Vram.ComfortVramMb} MB of VRAM: training will fall back to aggressive block-swap and run slower.";
 
@@ -483,7 +483,7 @@ public static class PreflightReportBuilder
         // card's name and total memory.
         return new PreflightRow(
             GpuCheck,
-            ResourceTier.Refuses,
+            ResourceTier.Fail,
             string.Create(CultureInfo.InvariantCulture,
                 $"{gpu.Name}: compute capability {gpu.ComputeCapability:0.0}, {gpu.TotalMb} MB total VRAM. {GpuSuitability.TooOldReason}"),
             $"{GpuSuitability.CardFloorSentence} Training and rendering cannot run on this card.");
@@ -538,11 +538,11 @@ public static class PreflightReportBuilder
 
         // A card short of memory is tight rather than refused: block-swap spills
         // what does not fit onto system memory.
-        if (ceiling == ResourceTier.Refuses)
+        if (ceiling == ResourceTier.Fail)
         {
             // This means GpuPresentTier never returns Refuses. Refusals of a card come only from
             // TooOldRow or the no-card rows.
-            return ResourceTier.Tight;
+            return ResourceTier.Warn;
         }
 
         // The memory a card has is what training fits against, and that is what
@@ -562,8 +562,8 @@ public static class PreflightReportBuilder
         // DiskTier, and Comfortable gets no fix.
         var fix = tier switch
         {
-            ResourceTier.Tight => "Under 60 GB free: a full RAW-model install plus latent caches may not fit. Free up space.",
-            ResourceTier.Refuses => "Under 25 GB free is not enough for the RAW model download and caches. Free up space.",
+            ResourceTier.Warn => "Under 60 GB free: a full RAW-model install plus latent caches may not fit. Free up space.",
+            ResourceTier.Fail => "Under 25 GB free is not enough for the RAW model download and caches. Free up space.",
             _ => null,
         };
 
@@ -600,7 +600,7 @@ public static class PreflightReportBuilder
         // This holds only if some drive can keep work and reads Comfortable. It decides whether
         // the app drive's advice points the user elsewhere.
         var canKeepWorkDriveExists = hardware.Drives.Any(
-            d => d.CanKeepWork && VolumeRefusal.StorageTier(d.FreeGb, d.CanKeepWork) == ResourceTier.Comfortable);
+            d => d.CanKeepWork && VolumeRefusal.StorageTier(d.FreeGb, d.CanKeepWork) == ResourceTier.Pass);
 
         // Rows are listed from most to least free space, whatever order the probe reported the
         // drives in.
@@ -616,9 +616,9 @@ public static class PreflightReportBuilder
             var cannotKeepNote = drive.CanKeepWork
                 ? tier switch
                 {
-                    ResourceTier.Refuses =>
+                    ResourceTier.Fail =>
                         "Not an option: under 25 GB free is not enough for the RAW model download and caches.",
-                    ResourceTier.Tight =>
+                    ResourceTier.Warn =>
                         "Tight for training: under 60 GB free. A full RAW-model install plus latent caches may not fit.",
                     _ => null,
                 }
@@ -628,7 +628,7 @@ public static class PreflightReportBuilder
             // The pointer to a ready drive is added only for the app drive, only when it is not
             // Comfortable, and only if some drive reads Comfortable.
             if (drive.CanKeepWork && drive.IsAppDrive
-                && tier != ResourceTier.Comfortable && canKeepWorkDriveExists)
+                && tier != ResourceTier.Pass && canKeepWorkDriveExists)
             {
                 fix += " When choosing where your work is kept, pick a drive that reads ready.";
             }
@@ -652,7 +652,7 @@ public static class PreflightReportBuilder
         var enough = hardware.TotalRamMb >= budgetMb;
         // RAM is never refused. For example, 16384 MB against a 32768 MB budget reads Tight and
         // shows the advice.
-        var tier = enough ? ResourceTier.Comfortable : ResourceTier.Tight;
+        var tier = enough ? ResourceTier.Pass : ResourceTier.Warn;
         var detail = string.Create(
             CultureInfo.InvariantCulture,
             $"{hardware.TotalRamMb} MB total system RAM.");
@@ -671,7 +671,7 @@ public static class PreflightReportBuilder
         {
             // A missing required model refuses. A missing optional one is Tight and only disables
             // the features that use it.
-            var tier = status.Artifact.Required ? ResourceTier.Refuses : ResourceTier.Tight;
+            var tier = status.Artifact.Required ? ResourceTier.Fail : ResourceTier.Warn;
             var fix = status.Artifact.Required
                 ? "Download this required model into the model store before training."
                 : "Optional model absent; the features that use it are unavailable.";
@@ -685,11 +685,11 @@ public static class PreflightReportBuilder
             var detail = string.Create(
                 CultureInfo.InvariantCulture,
                 $"Present but incomplete ({status.SizeBytes} bytes; a complete file is at least {26283332608L} bytes).");
-            return new PreflightRow(check, ResourceTier.Refuses, detail, "The download is truncated. Delete the partial file and re-download the full model.");
+            return new PreflightRow(check, ResourceTier.Fail, detail, "The download is truncated. Delete the partial file and re-download the full model.");
         }
 
         // A present, complete model always reads Comfortable and carries no fix.
-        return new PreflightRow(check, ResourceTier.Comfortable, "Present: " + status.Artifact.Description);
+        return new PreflightRow(check, ResourceTier.Pass, "Present: " + status.Artifact.Description);
     }
 
     private static PreflightRow RuntimeRow(RuntimeReadiness runtime)
@@ -699,10 +699,10 @@ public static class PreflightReportBuilder
         // Tight.
         return runtime.State switch
         {
-            RuntimeState.Ready => new PreflightRow(RuntimeCheck, ResourceTier.Comfortable, runtime.Detail ?? "Backend environment is provisioned and healthy."),
-            RuntimeState.NotProvisioned => new PreflightRow(RuntimeCheck, ResourceTier.Refuses, runtime.Detail ?? "The managed python runtime is not provisioned.", "Run 'calletec runtime install' to provision the backend environment."),
-            RuntimeState.Unhealthy => new PreflightRow(RuntimeCheck, ResourceTier.Tight, runtime.Detail ?? "The managed python runtime reported issues.", "Run 'calletec runtime doctor' for details, then 'calletec runtime repair'."),
-            _ => new PreflightRow(RuntimeCheck, ResourceTier.Tight, runtime.Detail ?? "Runtime state was not checked.", "Run 'calletec runtime doctor' to verify the backend environment."),
+            RuntimeState.Ready => new PreflightRow(RuntimeCheck, ResourceTier.Pass, runtime.Detail ?? "Backend environment is provisioned and healthy."),
+            RuntimeState.NotProvisioned => new PreflightRow(RuntimeCheck, ResourceTier.Fail, runtime.Detail ?? "The managed python runtime is not provisioned.", "Run 'calletec runtime install' to provision the backend environment."),
+            RuntimeState.Unhealthy => new PreflightRow(RuntimeCheck, ResourceTier.Warn, runtime.Detail ?? "The managed python runtime reported issues.", "Run 'calletec runtime doctor' for details, then 'calletec runtime repair'."),
+            _ => new PreflightRow(RuntimeCheck, ResourceTier.Warn, runtime.Detail ?? "Runtime state was not checked.", "Run 'calletec runtime doctor' to verify the backend environment."),
         };
     }
 }
