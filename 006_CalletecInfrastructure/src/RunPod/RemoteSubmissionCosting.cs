@@ -7,7 +7,7 @@
 namespace Calletec.Infrastructure.RunPod;
 
 /// <summary>The figures a remote submission's affordability is decided from.</summary>
-public sealed class RemoteSubmissionCosting
+public sealed record RemoteSubmissionCosting
 {
     public RemoteSubmissionCosting(
         TimeSpan estimatedDuration,
@@ -28,20 +28,20 @@ public sealed class RemoteSubmissionCosting
     }
 
     /// <summary>How long the work is expected to run.</summary>
-    public TimeSpan EstimatedDuration { get; }
+    public TimeSpan EstimatedDuration { get; init; }
 
     /// <summary>The hourly rate of the standing workers, in USD.</summary>
-    public decimal HourlyRateUsd { get; }
+    public decimal HourlyRateUsd { get; init; }
 
     /// <summary>The balance there is to pay with, in USD.</summary>
-    public decimal AvailableBalanceUsd { get; }
+    public decimal AvailableBalanceUsd { get; init; }
 
     /// <summary>The worker count the rate answers to.</summary>
-    public int TargetMaxWorkers { get; }
+    public int TargetMaxWorkers { get; init; }
 
     /// <summary>What the estimate was measured from; null when the caller gave raw figures.</summary>
-    public RentedEstimateBasis? EstimateBasis { get; }
+    public RentedEstimateBasis? EstimateBasis { get; init; }
 
     /// <summary>Whether the balance must cover the margin (Permitted) or only the estimate.</summary>
-    public RentedBalanceCeiling BalanceCeiling { get; }
+    public RentedBalanceCeiling BalanceCeiling { get; init; }
 }
