@@ -30,7 +30,6 @@ using Calletec.Infrastructure.RunPod.Account;
 using Calletec.Infrastructure.RunPod.Billing;
 using Calletec.Infrastructure.RunPod.Observability;
 using Calletec.Infrastructure.RunPod.Provision;
-using Calletec.Infrastructure.Scenes;
 using Calletec.Infrastructure.Transfer;
 using Calletec.Infrastructure.Transport;
 using Calletec.Runtime.Manifest;
