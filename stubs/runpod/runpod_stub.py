@@ -8,6 +8,10 @@ it was sent. Nothing here rents a card.
                                     read, update, delete, workers), networkvolumes, billing/serverless,
                                     user/balance
   Data plane     /data/{endpoint}/  run, runsync, status/{id}, cancel/{id}, retry/{id}, purge-queue, health
+  Volume S3      /s3/{dc}/{volume}/{key}  PUT, GET (with Range), HEAD, DELETE objects; GET /s3/{dc}/{volume}/
+                                    answers for a volume made in that data centre. The request must be
+                                    signed with the S3 key id given by --s3-key-id (the signature itself
+                                    is not checked).
 
 Keys: every call carries "Authorization: Bearer <key>". The account key (full access) and the run
 key (data plane only) are the ones given with --account-key / --run-key (or RUNPOD_STUB_ACCOUNT_KEY /
@@ -20,14 +24,15 @@ lowers the balance (GET /v2/user/balance) by its run time at the card's flex rat
 Point the app at it:
   CALLETEC_RUNPOD_CONTROL_URL=http://127.0.0.1:8790/v2/
   CALLETEC_RUNPOD_DATA_URL=http://127.0.0.1:8790/data/
+  CALLETEC_RUNPOD_S3_URL=http://127.0.0.1:8790/s3/{dc}/
 Start: python3 stubs/runpod/runpod_stub.py [--port 8790] [--balance 25]
 """
 import argparse, json, os, subprocess, threading, time, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import urlparse, parse_qs
+from urllib.parse import urlparse, parse_qs, unquote
 
 LOCK = threading.Lock()
-STATE = {"endpoints": {}, "volumes": {}, "jobs": {}, "balance": 25.0, "spent": []}
+STATE = {"endpoints": {}, "volumes": {}, "jobs": {}, "balance": 25.0, "spent": [], "objects": {}}
 ARGS = None
 
 GPUS = [
@@ -125,10 +130,58 @@ class Handler(BaseHTTPRequestHandler):
             return "run"
         return None
 
+    def s3(self, method, parts, raw_path):
+        header = self.headers.get("Authorization") or ""
+        if ("Credential=%s/" % ARGS.s3_key_id) not in header:
+            return self.answer(403, {"detail": "The S3 key was not recognised."})
+        dc, volume = parts[0].lower(), parts[1] if len(parts) > 1 else ""
+        known = STATE["volumes"].get(volume)
+        if known is None or (known.get("dataCenter") or "").lower() != dc:
+            return self.answer(404, {"detail": "No such bucket."})
+        key = "/".join(parts[2:])
+        objects = STATE["objects"]
+        if not key:
+            return self.answer(200, {"name": volume})
+        name = volume + "/" + key
+        if method == "PUT":
+            objects[name] = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+            return self.answer(200, {})
+        if name not in objects:
+            if method == "HEAD":
+                self.send_response(404); self.send_header("Content-Length", "0"); self.end_headers()
+                return
+            return self.answer(404, {"detail": "No such key."})
+        data = objects[name]
+        if method == "DELETE":
+            del objects[name]
+            self.send_response(204); self.send_header("Content-Length", "0"); self.end_headers()
+            return
+        if method == "HEAD":
+            self.send_response(200); self.send_header("Content-Length", str(len(data))); self.end_headers()
+            return
+        wanted = self.headers.get("Range")
+        status = 200
+        if wanted and wanted.startswith("bytes="):
+            first, _, last = wanted[6:].partition("-")
+            start = int(first or 0)
+            if start >= len(data) and len(data) > 0:
+                self.send_response(416); self.send_header("Content-Length", "0"); self.end_headers()
+                return
+            end = int(last) if last else len(data) - 1
+            data, status = data[start:end + 1], 206
+        self.send_response(status)
+        self.send_header("Content-Type", "application/octet-stream")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
     def route(self, method):
         url = urlparse(self.path)
         parts = [p for p in url.path.split("/") if p]
         query = parse_qs(url.query)
+        if parts[:1] == ["s3"]:
+            with LOCK:
+                return self.s3(method, [unquote(p) for p in parts[1:]], url.path)
         who = self.key_plane()
         if who is None:
             return self.answer(401, {"detail": "The API key was not recognised.", "status": 401, "title": "Unauthorized"})
@@ -270,6 +323,8 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self): self.route("POST")
     def do_PATCH(self): self.route("PATCH")
     def do_DELETE(self): self.route("DELETE")
+    def do_PUT(self): self.route("PUT")
+    def do_HEAD(self): self.route("HEAD")
 
 
 def main():
@@ -279,6 +334,7 @@ def main():
     parser.add_argument("--port", type=int, default=8790)
     parser.add_argument("--account-key", default=os.environ.get("RUNPOD_STUB_ACCOUNT_KEY", "rpa_STUBACCOUNTKEY"))
     parser.add_argument("--run-key", default=os.environ.get("RUNPOD_STUB_RUN_KEY", "rpa_STUBRUNKEY"))
+    parser.add_argument("--s3-key-id", default=os.environ.get("RUNPOD_STUB_S3_KEY_ID", "stub-s3-key"))
     parser.add_argument("--balance", type=float, default=25.0)
     parser.add_argument("--job-seconds", type=float, default=6.0)
     parser.add_argument("--backend", default=os.environ.get("RUNPOD_STUB_BACKEND"))
