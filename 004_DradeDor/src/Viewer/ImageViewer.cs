@@ -5,6 +5,7 @@
  * callback, so it can shut itself through the same path.
  */
 using Avalonia.Threading;
+using DradeDor.Controls;
 using DradeDor.Motion;
 using DradeDor.Navigation;
 using DradeDor.Wizard.FolderBrowsing;
