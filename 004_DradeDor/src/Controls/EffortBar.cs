@@ -59,7 +59,7 @@ public sealed class EffortBar : Border
 	{
 		Stop();
 		PseudoClasses.Set(":breathing", Breathing && !ReducedMotion);
-		if (Breathing && !ReducedMotion && IsVisible && this.IsAttachedToVisualTree())
+		if (Breathing && !ReducedMotion && IsVisible && TopLevel.GetTopLevel(this) is not null)
 		{
 			_breathing = new CancellationTokenSource();
 			_ = Breath.RunAsync(this, _breathing.Token);
@@ -106,7 +106,7 @@ public sealed class EffortCheck : Control
 	protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
 	{
 		base.OnPropertyChanged(change);
-		if (change.Property == ShownProperty && Shown && !ReducedMotion && this.IsAttachedToVisualTree())
+		if (change.Property == ShownProperty && Shown && !ReducedMotion && TopLevel.GetTopLevel(this) is not null)
 		{
 			_ = Motion.Fades.OpacityIn(TimeSpan.FromMilliseconds(200), Motion.SplineEasingFactory.FromControlPoints(0.33, 0, 0.10, 1))
 				.RunAsync(this, CancellationToken.None);

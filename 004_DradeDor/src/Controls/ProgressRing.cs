@@ -4,6 +4,7 @@
  */
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Media;
 
 namespace DradeDor.Controls;

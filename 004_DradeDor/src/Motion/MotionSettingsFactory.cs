@@ -129,7 +129,7 @@ public static class MotionSettingsFactory
             // newline cannot spoil the exact matches above.
             return string.Join(
                 Environment.NewLine,
-                result.Output.Where(line => line.Channel == OutputChannel.Stdout).Select(line => line.Text)).Trim();
+                result.Output.Where(line => line.Channel == OutputChannel.StandardOutput).Select(line => line.Text)).Trim();
         }
         catch (Exception exception) when (
             exception is ProcessStartException
