@@ -7,6 +7,7 @@
  */
 using System.ComponentModel;
 using System.Diagnostics;
+using DradeDor.Licensing;
 
 namespace DradeDor.Launching;
 
