@@ -1,18 +1,15 @@
+/*
+ * The motion preference the shell reads once: whether the owner asked for reduced motion, and the
+ * scale every animation's length is multiplied by (0 when motion is reduced).
+ */
 namespace DradeDor.Motion;
 
-/// <summary>The desktop's motion preference, read once when the app starts.</summary>
+/// <summary>The motion settings every animated surface reads.</summary>
 public interface IMotionSettings
 {
-	/// <summary>Whether the person asked the desktop for reduced motion.</summary>
-	bool ReducedMotion { get; }
+    /// <summary>True when the OS or the owner asked for reduced motion.</summary>
+    bool ReducedMotion { get; }
 
-	/// <summary>How far motion plays: 1 in full, 0 when reduced.</summary>
-	double MotionScale { get; }
-}
-
-/// <summary>Hands out animation frames; production uses <see cref="TopLevelFrameClock"/>.</summary>
-public interface IFrameClock
-{
-	/// <summary>Asks for one frame; false when there is nothing to ask.</summary>
-	bool RequestFrame(Action<TimeSpan> onFrame);
+    /// <summary>The factor animation lengths are multiplied by; 0 when motion is reduced.</summary>
+    double MotionScale { get; }
 }
