@@ -55,13 +55,13 @@ public static class PassTicketReading
             return PassStanding.AnotherComputer;
         }
 
-        // Expired maps to Grace, and only GraceEnded maps to Ended. Any status value not listed
+        // GracePeriod maps to Grace, and only Expired (past the grace) maps to Ended. Any status value not listed
         // reads as NotVerified rather than throwing.
         return verification.Status switch
         {
-            LicenceStatus.Active => PassStanding.Active,
-            LicenceStatus.Expired => PassStanding.Grace,
-            LicenceStatus.GraceEnded => PassStanding.Ended,
+            LicenceStatus.Valid => PassStanding.Active,
+            LicenceStatus.GracePeriod => PassStanding.Grace,
+            LicenceStatus.Expired => PassStanding.Ended,
             LicenceStatus.NotYetValid => PassStanding.NotStarted,
             _ => PassStanding.NotVerified,
         };

@@ -45,17 +45,17 @@ public sealed record PassUnlocks(
                 new PassUnlockRow(
                     "Scene styles",
                     "Curated looks for your pictures",
-                    Lit: false,
+                    Included: false,
                     PassTip.Of("Scene styles", ["A scene style gives a picture of your likeness a curated look."])),
                 new PassUnlockRow(
                     "Repairs and crops",
                     "Fixing and cropping your photographs",
-                    Lit: false,
+                    Included: false,
                     PassTip.Of("Repairs and crops", ["Calletec repairs a photograph and crops a close-up copy of it, on this computer."])),
                 new PassUnlockRow(
                     "More features",
                     "Whole sittings, advanced settings and more",
-                    Lit: false,
+                    Included: false,
                     new PassTip("What a pass can include", [], NotElsewhere(), string.Empty)));
         }
 
@@ -65,12 +65,12 @@ public sealed record PassUnlocks(
             ? new PassUnlockRow(
                 "Scene styles",
                 "Curated looks for your pictures",
-                Lit: true,
+                Included: true,
                 PassTip.Of("Scene styles", ["A scene style gives a picture of your likeness a curated look."]))
             : new PassUnlockRow(
                 "Scene styles",
                 "Not with this pass",
-                Lit: false,
+                Included: false,
                 PassTip.Of("Scene styles", ["This pass does not include it."]));
 
         // Keeps catalogue order and only the repair ids the capabilities include, so a pass with
@@ -85,12 +85,12 @@ public sealed record PassUnlocks(
             ? new PassUnlockRow(
                 "Repairs and crops",
                 "Not with this pass",
-                Lit: false,
+                Included: false,
                 PassTip.Of("Repairs and crops", ["This pass does not include it."]))
             : new PassUnlockRow(
                 "Repairs and crops",
                 Summarise(repairs.Select(descriptor => descriptor.Id)),
-                Lit: true,
+                Included: true,
                 new PassTip(
                     "Repairs and crops",
                     ["Calletec repairs a photograph and crops a close-up copy of it, on this computer."],
@@ -151,7 +151,7 @@ public sealed record PassUnlocks(
             return new PassUnlockRow(
                 "Every feature",
                 "Whole sittings, advanced settings and more",
-                Lit: true,
+                Included: true,
                 new PassTip("This pass includes", ["This pass includes every feature."], NotElsewhere(), string.Empty));
         }
 
@@ -168,7 +168,7 @@ public sealed record PassUnlocks(
             return new PassUnlockRow(
                 "No more features",
                 string.Empty,
-                Lit: false,
+                Included: false,
                 PassTip.Of("This pass includes", ["This pass includes no extra features."]));
         }
 
@@ -181,7 +181,7 @@ public sealed record PassUnlocks(
         return new PassUnlockRow(
             heading,
             Summarise(otherFeatures.Select(descriptor => descriptor.Id)),
-            Lit: true,
+            Included: true,
             new PassTip("This pass includes", [], [.. otherFeatures.Select(descriptor => descriptor.Name)], string.Empty));
     }
 

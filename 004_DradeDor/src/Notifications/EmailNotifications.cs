@@ -34,7 +34,7 @@ namespace DradeDor.Notifications;
 /// <see cref="ISettingsStore.EmailNotifications"/>.
 /// </para>
 /// </remarks>
-public sealed class EmailNotifications : ObservableObject, IDisposable
+public sealed partial class EmailNotifications : ObservableObject, IDisposable
 {
     private readonly ISettingsStore _settings;
     private readonly ICalletecCloudNotifier? _notifier;
