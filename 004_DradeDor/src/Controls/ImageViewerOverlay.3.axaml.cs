@@ -1,6 +1,6 @@
 /*
  * Builds the photo viewer overlay's visual pieces in code: a tip card whose heading and line list
- * bind to Title and Lines of the current data context, a host that shows the bound Tip through the
+ * bind to Heading and Lines of the current data context, a host that shows the bound Tip through the
  * "TipCardTemplate" resource, two zoom glyphs, and spaced stack panels for item lists. Each zoom
  * glyph's panel holds a hidden text block whose Foreground becomes the icon's Fill, so styles that
  * colour that text block recolour the icon. Resources are looked up once, when a builder runs, and
@@ -30,7 +30,7 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
 
         var heading = new TextBlock();
         heading.Classes.Add("tipHeading");
-        heading.Bind(TextBlock.TextProperty, new Binding("Title"));
+        heading.Bind(TextBlock.TextProperty, new Binding("Heading"));
         card.Children.Add(heading);
 
         var lines = new ItemsControl();

@@ -1,7 +1,7 @@
 /*
  * Builds, in code, the visual for one answer row in a list: a two-column grid with a radio mark on
  * the left and a stacked name, text line and suggestion marker on the right. The text parts bind
- * to Name, Line and IsAdvised on the row's data context, while the radio's checked state comes
+ * to Label, Choice and IsAdvised on the row's data context, while the radio's checked state comes
  * from the enclosing list item.
  */
 using System;
@@ -56,13 +56,13 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
         var name = new TextBlock();
         content.Children.Add(name);
         name.Classes.Add("answerName");
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Label"));
 
         var line = new TextBlock();
         content.Children.Add(line);
         line.Classes.Add("answerLine");
         // Line is shown through the ChoiceLine converter rather than as is.
-        line.Bind(TextBlock.TextProperty, new Binding("Line")
+        line.Bind(TextBlock.TextProperty, new Binding("Choice")
         {
             Converter = ChoiceLine,
         });

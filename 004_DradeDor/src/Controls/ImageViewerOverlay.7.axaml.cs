@@ -36,7 +36,7 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
             var caption = new TextBlock();
             panel.Children.Add(caption);
             caption.Classes.Add("framing");
-            caption.Bind(TextBlock.TextProperty, new Binding("Label"));
+            caption.Bind(TextBlock.TextProperty, new Binding("Text"));
             // The font size tracks the "Type.Caption" resource through an observable, so it
             // changes whenever that resource's value changes.
             caption.Bind(TextBlock.FontSizeProperty, caption.GetResourceObservable("Type.Caption"));
@@ -50,8 +50,8 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
         public static Control BuildText()
         {
             var text = new TextBlock();
-            // Shows whatever DisplayName the data context supplies.
-            text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            // Shows whatever Text the data context supplies.
+            text.Bind(TextBlock.TextProperty, new Binding("Text"));
             return text;
         }
     }

@@ -63,6 +63,9 @@ public partial class SettingsRow : ContentControl
     private const string SelectedPseudoClass = ":selected";
     private const string NavigatePseudoClass = ":navigate";
 
+    private Button? _expand;
+    private Button? _navigate;
+
     public static readonly StyledProperty<Geometry?> IconProperty =
         AvaloniaProperty.Register<SettingsRow, Geometry?>(nameof(Icon));
 
