@@ -31,7 +31,8 @@ namespace Calletec.Infrastructure.RunPod;
 public sealed class RunPodDataClient : IRunPodDataApi, IDisposable
 {
     /// <summary>The RunPod serverless data-plane origin.</summary>
-    public const string Host = "https://api.runpod.ai/v2/";
+    /// <remarks>CALLETEC_RUNPOD_DATA_URL points it elsewhere (a stand-in on this machine).</remarks>
+    public static readonly string Host = System.Environment.GetEnvironmentVariable("CALLETEC_RUNPOD_DATA_URL") is { Length: > 0 } url ? url : "https://api.runpod.ai/v2/";
 
     /// <summary>
     /// One transport per instance, bound to this client's HttpClient and key supplier; every
@@ -253,7 +254,7 @@ public sealed class RunPodDataClient : IRunPodDataApi, IDisposable
         // The webhook is always null, so outcomes are learned only by polling or from the runsync
         // response. The policy goes through RunPodPolicyWire.From, which receives null from
         // RunSyncAsync when no policy was given.
-        var body = new RunPodSubmitWire(input, RunPodPolicyWire.From(policy), WebhookUrl: null);
+        var body = new RunPodSubmitWire(input, RunPodPolicyWire.From(policy), Webhook: null);
         string json = JsonSerializer.Serialize(body, RunPodJsonContext.Default.RunPodSubmitWire);
         // Both "run" and "runsync" are single-shot, because a repeated submission would queue a
         // second job.
