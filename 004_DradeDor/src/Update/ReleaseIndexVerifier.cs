@@ -131,7 +131,7 @@ internal static class ReleaseIndexVerifier
 
         // Success carries no refusal or detail; the full package is already vouched for, and
         // DeltasAccepted reports only on the delta group.
-        return new ReleaseIndexDecision(Refusal: null, Detail: null, DeltasAccepted: acceptedDeltas);
+        return new ReleaseIndexDecision(Refusal: null, Detail: null, DeltasVouched: acceptedDeltas);
     }
 
     /// <summary>
@@ -222,11 +222,11 @@ internal static class ReleaseIndexVerifier
         // The version is written back in SemanticVersion's own form and the hash lowercased,
         // matching Sha256Hex output so the caller can compare with ordinal equality.
         setup = new ReleaseIndexSetup(
-            Path: row.File,
+            File: row.File,
             Version: rowVersion.ToString(),
             Sha256: row.Sha256!.ToLowerInvariant());
         // DeltasAccepted is always false for an installer decision.
-        return new ReleaseIndexDecision(Refusal: null, Detail: null, DeltasAccepted: false);
+        return new ReleaseIndexDecision(Refusal: null, Detail: null, DeltasVouched: false);
     }
 
     /// <summary>
@@ -380,7 +380,7 @@ internal static class ReleaseIndexVerifier
     /// Every refusal has DeltasAccepted false, so a refused decision never carries accepted deltas.
     /// </summary>
     private static ReleaseIndexDecision Refuse(UpdateRefusal reason, string? detail = null) =>
-        new(Refusal: reason, Detail: detail, DeltasAccepted: false);
+        new(Refusal: reason, Detail: detail, DeltasVouched: false);
 
     private static SemanticVersion? Parse(string? text) =>
         SemanticVersion.TryParse(text, out var version) ? version : null;
