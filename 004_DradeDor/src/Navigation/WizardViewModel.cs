@@ -87,6 +87,21 @@ public sealed partial class WizardViewModel : ObservableObject
         RaiseCommands();
     }
 
+    /// <summary>
+    /// Steps back from a completed walk: the last step is current again (entered as from ahead),
+    /// so a finish whose next place is still shut leaves the flow where it was.
+    /// </summary>
+    public void ReturnFromTheEnd()
+    {
+        if (!_isComplete)
+        {
+            return;
+        }
+        _isComplete = false;
+        OnPropertyChanged(nameof(IsComplete));
+        Arrive(_currentIndex, WizardDirection.Back);
+    }
+
     private void GoNext()
     {
         if (_isComplete)
