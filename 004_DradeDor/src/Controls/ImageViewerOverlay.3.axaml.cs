@@ -13,6 +13,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace DradeDor.Controls;
 

@@ -141,6 +141,15 @@ public partial class ImageViewerOverlay
 	private static TimeSpan GrowthTime(AppMotionTokens motion, bool reduced) =>
 		TimeSpan.FromMilliseconds(reduced ? Math.Min(motion.PanelMs, motion.ReducedMaxMs) : motion.PanelMs);
 
+	/// <summary>How a check read, in the words under its mark.</summary>
+	private static string ReadingOf(PhotographCheck check) => check.Reading switch
+	{
+		PhotographReading.Met => "As wanted",
+		PhotographReading.BelowIdeal => "Short of what is wanted",
+		PhotographReading.Refused => "Calletec will not train on this",
+		_ => "Not read",
+	};
+
 	protected override void OnDataContextChanged(EventArgs e)
 	{
 		base.OnDataContextChanged(e);

@@ -261,7 +261,7 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
             _correctionOpener = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() as Control;
 
             // Laid out, the panel's own controls are in the visual tree.
-            Dispatcher.UIThread.Post(FocusFirstOfCorrection, DispatcherPriority.Loaded);
+            Dispatcher.UIThread.Post(FocusCorrection, DispatcherPriority.Loaded);
             return;
         }
 

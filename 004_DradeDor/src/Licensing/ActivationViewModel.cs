@@ -1,0 +1,85 @@
+/*
+ * The pass tab: the person types the key of a pass they bought and asks to verify and activate it
+ * here. The activation service answers; its own words are shown as they come. Only a licence file
+ * the service hands back is saved, and the gate then reads it like any other: nothing here opens a
+ * feature by itself. With activation switched off (CALLETEC_ACTIVATION_URL set blank) the tab says
+ * so and offers nothing to press.
+ */
+using Calletec.Core.Licensing;
+using Calletec.Infrastructure.Licensing;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
+namespace DradeDor.Licensing;
+
+public sealed partial class ActivationViewModel : ObservableObject
+{
+	public const string Heading = "Your pass";
+	public const string KeyLabel = "Pass key";
+	public const string ActivateLabel = "Verify and activate";
+	public const string ActivatingNote = "Asking the licence service...";
+	public const string NotConfiguredNote = "Activation is not set up in this build.";
+
+	private readonly IKeygenActivation _activation;
+	private readonly IMachineFingerprint _machine;
+	private readonly ILicenceStore _store;
+
+	[ObservableProperty]
+	[NotifyCanExecuteChangedFor(nameof(ActivateCommand))]
+	private string _licenceKey = string.Empty;
+
+	[ObservableProperty]
+	[NotifyCanExecuteChangedFor(nameof(ActivateCommand))]
+	private bool _isActivating;
+
+	[ObservableProperty]
+	[NotifyPropertyChangedFor(nameof(HasOutcome))]
+	private string? _outcome;
+
+	[ObservableProperty]
+	private bool _outcomeIsFailure;
+
+	public ActivationViewModel(IKeygenActivation activation, IMachineFingerprint machine, ILicenceStore store)
+	{
+		ArgumentNullException.ThrowIfNull(activation);
+		ArgumentNullException.ThrowIfNull(machine);
+		ArgumentNullException.ThrowIfNull(store);
+		_activation = activation;
+		_machine = machine;
+		_store = store;
+	}
+
+	/// <summary>Whether activation can be asked for at all in this build.</summary>
+	public bool IsConfigured => _activation.IsConfigured;
+
+	/// <summary>Whether a licence file is kept on this computer.</summary>
+	public bool HoldsALicence => !string.IsNullOrWhiteSpace(_store.Current);
+
+	public bool HasOutcome => Outcome is not null;
+
+	private bool CanActivate() => IsConfigured && !IsActivating && !string.IsNullOrWhiteSpace(LicenceKey);
+
+	[RelayCommand(CanExecute = nameof(CanActivate))]
+	private async Task ActivateAsync(CancellationToken cancellationToken)
+	{
+		IsActivating = true;
+		Outcome = ActivatingNote;
+		OutcomeIsFailure = false;
+		try
+		{
+			var result = await _activation.ActivateAsync(LicenceKey.Trim(), _machine.Current, cancellationToken).ConfigureAwait(true);
+			// Only a licence file the service hands back is kept; a success without one saves nothing.
+			if (result.Succeeded && !string.IsNullOrWhiteSpace(result.Certificate))
+			{
+				_store.Save(result.Certificate);
+				OnPropertyChanged(nameof(HoldsALicence));
+			}
+			OutcomeIsFailure = !result.Succeeded;
+			Outcome = result.Message;
+		}
+		finally
+		{
+			IsActivating = false;
+		}
+	}
+}

@@ -1,0 +1,108 @@
+using Calletec.Core.Licensing;
+using Calletec.Core.Licensing.Clock;
+using Calletec.Core.Licensing.Features;
+using Calletec.Core.Licensing.Keygen;
+using Calletec.Infrastructure.Licensing;
+using DradeDor.Licensing;
+
+namespace DradeDor.Tests;
+
+/// <summary>Behind the licence check: a refused activation keeps nothing, and a feature without
+/// a pass shows as locked with the way to the pass.</summary>
+public sealed class LicenceTests
+{
+	private sealed class Activation(bool configured, ActivationResult answer) : IKeygenActivation
+	{
+		public int Asked;
+
+		public bool IsConfigured => configured;
+
+		public Task<ActivationResult> ActivateAsync(string licenceKey, string machineFingerprint, CancellationToken cancellationToken = default)
+		{
+			Asked++;
+			return Task.FromResult(answer);
+		}
+
+		public Task<ActivationResult> ValidateAsync(string licenceKey, string machineFingerprint, CancellationToken cancellationToken = default) =>
+			Task.FromResult(answer);
+
+		public Task<ActivationResult> DeactivateAsync(string licenceKey, string machineFingerprint, CancellationToken cancellationToken = default) =>
+			Task.FromResult(answer);
+	}
+
+	private sealed class ThisMachine : IMachineFingerprint
+	{
+		public string Current => "test-machine";
+	}
+
+	/// <summary>Never asked while no licence is kept; a call means the gate read past the empty store.</summary>
+	private sealed class UnusedVerifier : ILicenceVerifier
+	{
+		public LicenceVerification Verify(KeygenLicenceFile file, string machineFingerprint, DateTimeOffset nowUtc) =>
+			throw new InvalidOperationException("no licence to verify");
+	}
+
+	private sealed class Clock : ITrustedClock
+	{
+		public DateTimeOffset UtcNow => new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
+	}
+
+	private sealed class PassTab : IPassSurface
+	{
+		public int Shown;
+
+		public void ShowPass() => Shown++;
+	}
+
+	[Theory]
+	[InlineData(false, "The licence server does not know this key.")]
+	[InlineData(true, "The key is valid on this machine.")]
+	public async Task An_activation_that_hands_back_no_licence_file_keeps_nothing(bool succeeded, string words)
+	{
+		var store = new InMemoryLicenceStore();
+		var answer = succeeded
+			? ActivationResult.Ok(words)
+			: ActivationResult.Failed(ActivationFailureReason.KeyNotRecognised, words);
+		var pass = new ActivationViewModel(new Activation(true, answer), new ThisMachine(), store) { LicenceKey = " KEY-1234 " };
+
+		await pass.ActivateCommand.ExecuteAsync(null);
+
+		Assert.Equal(words, pass.Outcome);
+		Assert.Equal(!succeeded, pass.OutcomeIsFailure);
+		Assert.Null(store.Current);
+		Assert.False(pass.HoldsALicence);
+	}
+
+	[Fact]
+	public void Activation_switched_off_or_without_a_key_offers_nothing_to_press()
+	{
+		var activation = new Activation(false, ActivationResult.Failed(ActivationFailureReason.NotConfigured, "off"));
+		var off = new ActivationViewModel(activation, new ThisMachine(), new InMemoryLicenceStore()) { LicenceKey = "KEY" };
+		var empty = new ActivationViewModel(new Activation(true, ActivationResult.Ok("x")), new ThisMachine(), new InMemoryLicenceStore());
+
+		Assert.False(off.ActivateCommand.CanExecute(null));
+		Assert.False(empty.ActivateCommand.CanExecute(null));
+		Assert.Equal(0, activation.Asked);
+	}
+
+	[Theory]
+	[InlineData(FeatureId.RepairAll)]
+	[InlineData(FeatureId.TrainingAdvanced)]
+	[InlineData(FeatureId.ModelsUpdate)]
+	public void Without_a_pass_a_licensed_feature_is_locked_with_the_way_to_the_pass(string feature)
+	{
+		var store = new InMemoryLicenceStore();
+		var gate = new LicenceEntitlementGate(store, new UnusedVerifier(), new Clock(), new ThisMachine(), OwnMachineFreeTier.On);
+		using var watch = new EntitlementWatch(gate, store);
+		var tab = new PassTab();
+
+		var availability = watch.ForFeature(feature);
+		Assert.False(watch.ShowPass.CanExecute(null));
+		watch.Attach(tab);
+		watch.ShowPass.Execute(null);
+
+		Assert.False(availability.IsAvailable);
+		Assert.Equal(EntitlementDecision.MessageFor(EntitlementRefusalReason.NotLicensed), availability.Reason);
+		Assert.Equal(1, tab.Shown);
+	}
+}
