@@ -170,7 +170,7 @@ public partial class WizardShellView : UserControl
         entry.Classes.Add("stepEntry");
         // The step's DataContext is its own item, so the command is looked up on the enclosing
         // WizardShellView's DataContext.
-        entry.Bind(Button.CommandProperty, new Binding("DataContext.GoToStepCommand")
+        entry.Bind(Button.CommandProperty, new Binding("DataContext.GoBackToCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -180,7 +180,7 @@ public partial class WizardShellView : UserControl
         // An empty binding passes the step item itself, which tells GoToStepCommand which step was
         // pressed.
         entry.Bind(Button.CommandParameterProperty, new Binding());
-        entry.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+        entry.Bind(AutomationProperties.NameProperty, new Binding("SpokenName"));
 
         return new StackPanel
         {
