@@ -221,7 +221,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
         // A second visit re-asks nothing. State, not ShouldSkip: a saved session
         // that has sealed but not ticked (the restore's honest omission) still
         // needs to fill in here, and nothing false is claimed (item 49).
-        if ((_likeness.Lifecycle.State != LikenessState.Review) || _alreadyOnFile == true)
+        if ((_likeness.Lifecycle.State != LikenessState.Draft) || _alreadyOnFile == true)
         {
             // Never unticks an earlier signing (item 34). The assertion writes
             // no file, which Leave does, so an unwritable machine still refuses
@@ -360,8 +360,8 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
         // Review here, not the bare sealed bit (audit-4/§3.1): the bit outlives a
         // seal that fails its own guards, and gating on it would tick "Signed"
         // for an attestation nobody holds.
-        if (_likeness.Lifecycle.State == LikenessState.Review
-            && _likeness.Attest() == LikenessCeremony.Sealed)
+        if (_likeness.Lifecycle.State == LikenessState.Draft
+            && _likeness.Attest() == LikenessCeremony.ConsentSeal)
         {
             // Set only when Attest reports Sealed; this is what tells Leave to run the post-seal
             // hold.
