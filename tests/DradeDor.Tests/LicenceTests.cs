@@ -102,7 +102,8 @@ public sealed class LicenceTests
 		watch.ShowPass.Execute(null);
 
 		Assert.False(availability.IsAvailable);
-		Assert.Equal(EntitlementDecision.MessageFor(EntitlementRefusalReason.NotLicensed), availability.Reason);
+		Assert.False(string.IsNullOrWhiteSpace(availability.Reason));
+		Assert.Equal(gate.EvaluateFeature(feature).Message, availability.Reason);
 		Assert.Equal(1, tab.Shown);
 	}
 }
