@@ -107,3 +107,23 @@ public sealed class LicenceTests
 		Assert.Equal(1, tab.Shown);
 	}
 }
+
+/// <summary>The Pass page's reading of a licence that is missing or does not hold.</summary>
+public sealed class LicencePassPageTests
+{
+	[Theory]
+	[InlineData(false, PassStanding.None, "No pass yet")]
+	[InlineData(true, PassStanding.NotVerified, "Pass not verified")]
+	public void No_pass_or_an_unverified_one_reads_as_waiting_with_every_offer_unlit(bool present, PassStanding standing, string name)
+	{
+		var verification = present ? new LicenceVerification(false, null, true, LicenceStatus.Valid) : null;
+
+		var ticket = PassTicketReading.Read(verification, new DateTimeOffset(2026, 6, 1, 0, 0, 0, TimeSpan.Zero));
+		var unlocks = PassUnlocks.For(ticket.Standing, verification?.Payload);
+
+		Assert.Equal((standing, name, true), (ticket.Standing, ticket.Name, ticket.IsEmpty));
+		Assert.True(PassTicketReading.WaitsForAPass(ticket.Standing));
+		Assert.True(unlocks.IsOffer);
+		Assert.All(new[] { unlocks.SceneStyles, unlocks.Repairs, unlocks.More }, row => Assert.False(row.Included));
+	}
+}
