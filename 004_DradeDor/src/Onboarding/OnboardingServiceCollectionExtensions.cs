@@ -35,6 +35,12 @@ public static class OnboardingServiceCollectionExtensions
         services.TryAddSingleton<IFirstRunState, FirstRunState>();
         services.TryAddSingleton<IStartupRouter, StartupRouter>();
 
+        // The welcome step, the consent record it writes (settings/consent.json) and the likeness
+        // it seals. The step joins the onboarding steps once, however often this runs.
+        services.TryAddSingleton<IConsentRecord, JsonConsentRecord>();
+        services.TryAddSingleton<IOnboardingLikeness, OnboardingLikeness>();
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IOnboardingStep, DradeDor.Onboarding.ViewModels.WelcomeConsentStep>());
+
         // OnboardingFlowViewModel is transient, so each onboarding run gets a fresh flow.
         services.TryAddTransient<OnboardingFlowViewModel>();
         return services;

@@ -60,3 +60,14 @@ public sealed class AppContextInstallLocation : IAppInstallLocation
 {
     public string AppDirectory => AppContext.BaseDirectory;
 }
+
+/// <summary>The three ways the work can run, as the person reads them (<see cref="MachineSetupChoices"/>).</summary>
+public enum MachineSetupChoiceKind
+{
+    LocalTraining,
+    CloudOnly,
+    Both,
+}
+
+/// <summary>How a tools install ended: success, or the error and the install record's path.</summary>
+public sealed record RuntimeInstallOutcome(bool Succeeded, string? Error, string? RecordPath);
