@@ -85,6 +85,19 @@ public sealed class LicenceTests
 		Assert.Equal(0, activation.Asked);
 	}
 
+	[Fact]
+	public void A_kept_licence_file_that_does_not_read_shows_as_not_verified()
+	{
+		var store = new InMemoryLicenceStore();
+		var pass = new ActivationViewModel(new Activation(true, ActivationResult.Ok("x")), new ThisMachine(), store, new UnusedVerifier());
+		Assert.Equal(PassStanding.None, pass.Ticket.Standing);
+
+		store.Save("not a licence file");
+
+		Assert.Equal(PassStanding.NotVerified, pass.Ticket.Standing);
+		Assert.True(pass.Unlocks.IsOffer);
+	}
+
 	[Theory]
 	[InlineData(FeatureId.RepairAll)]
 	[InlineData(FeatureId.TrainingAdvanced)]

@@ -6,6 +6,7 @@
  * so and offers nothing to press.
  */
 using Calletec.Core.Licensing;
+using Calletec.Core.Licensing.Keygen;
 using Calletec.Infrastructure.Licensing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -23,6 +24,8 @@ public sealed partial class ActivationViewModel : ObservableObject
 	private readonly IKeygenActivation _activation;
 	private readonly IMachineFingerprint _machine;
 	private readonly ILicenceStore _store;
+	private readonly ILicenceVerifier? _verifier;
+	private readonly TimeProvider _clock;
 
 	[ObservableProperty]
 	[NotifyCanExecuteChangedFor(nameof(ActivateCommand))]
@@ -39,7 +42,8 @@ public sealed partial class ActivationViewModel : ObservableObject
 	[ObservableProperty]
 	private bool _outcomeIsFailure;
 
-	public ActivationViewModel(IKeygenActivation activation, IMachineFingerprint machine, ILicenceStore store)
+	public ActivationViewModel(IKeygenActivation activation, IMachineFingerprint machine, ILicenceStore store,
+		ILicenceVerifier? verifier = null, TimeProvider? clock = null)
 	{
 		ArgumentNullException.ThrowIfNull(activation);
 		ArgumentNullException.ThrowIfNull(machine);
@@ -47,6 +51,42 @@ public sealed partial class ActivationViewModel : ObservableObject
 		_activation = activation;
 		_machine = machine;
 		_store = store;
+		_verifier = verifier;
+		_clock = clock ?? TimeProvider.System;
+		_store.Changed += (_, _) =>
+		{
+			OnPropertyChanged(nameof(HoldsALicence));
+			OnPropertyChanged(nameof(Ticket));
+			OnPropertyChanged(nameof(Unlocks));
+		};
+	}
+
+	/// <summary>The pass this computer holds, in the Pass page's words.</summary>
+	public PassTicket Ticket => PassTicketReading.Read(Verification(), _clock.GetUtcNow());
+
+	/// <summary>What the pass opens, or what a pass would open.</summary>
+	public PassUnlocks Unlocks
+	{
+		get
+		{
+			var verification = Verification();
+			return PassUnlocks.For(PassTicketReading.Standing(verification), verification?.Payload);
+		}
+	}
+
+	/// <summary>The kept licence file, verified here and now; null when none is kept. A file that
+	/// does not even parse reads as one whose signature did not hold.</summary>
+	private LicenceVerification? Verification()
+	{
+		if (string.IsNullOrWhiteSpace(_store.Current))
+		{
+			return null;
+		}
+		if (_verifier is null || !KeygenLicenceFileParser.TryParse(_store.Current, out var file) || file is null)
+		{
+			return new LicenceVerification(false, null, false, LicenceStatus.Tampered);
+		}
+		return _verifier.Verify(file, _machine.Current, _clock.GetUtcNow());
 	}
 
 	/// <summary>Whether activation can be asked for at all in this build.</summary>

@@ -29,13 +29,30 @@ public sealed class ActivationView : UserControl
 		outcome.Bind(TextBlock.TextProperty, new Binding(nameof(ActivationViewModel.Outcome)));
 		outcome.Bind(IsVisibleProperty, new Binding(nameof(ActivationViewModel.HasOutcome)));
 		outcome.BindClass("error", new Binding(nameof(ActivationViewModel.OutcomeIsFailure)), null);
+		var ticketName = new TextBlock { Name = "PART_TicketName", FontWeight = FontWeight.SemiBold };
+		ticketName.Bind(TextBlock.TextProperty, new Binding("Ticket.Name"));
+		var ticketStatus = new TextBlock { Name = "PART_TicketStatus" };
+		ticketStatus.Bind(TextBlock.TextProperty, new Binding("Ticket.Spoken"));
+		var ticketTip = new PassTipCard();
+		ticketTip.Bind(DataContextProperty, new Binding("Ticket.Tip"));
+		var unlocksHeading = new TextBlock { FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 12, 0, 0) };
+		unlocksHeading.Bind(TextBlock.TextProperty, new Binding("Unlocks.Heading"));
+		var unlocks = new StackPanel { Spacing = 4 };
+		foreach (var row in new[] { "SceneStyles", "Repairs", "More" })
+		{
+			var line = new TextBlock { TextWrapping = TextWrapping.Wrap };
+			line.Bind(TextBlock.TextProperty, new Binding($"Unlocks.{row}.Title"));
+			line.BindClass("quiet", new Binding($"!Unlocks.{row}.Included"), null);
+			ToolTip.SetTip(line, new PassTipCard { [!DataContextProperty] = new Binding($"Unlocks.{row}.Tip") { Source = null } });
+			unlocks.Children.Add(line);
+		}
 		Content = new StackPanel
 		{
 			Margin = new Avalonia.Thickness(32, 24),
 			Spacing = 12,
 			MaxWidth = 640,
 			HorizontalAlignment = HorizontalAlignment.Left,
-			Children = { heading, key, activate, notConfigured, outcome },
+			Children = { heading, ticketName, ticketStatus, ticketTip, key, activate, notConfigured, outcome, unlocksHeading, unlocks },
 		};
 	}
 }
