@@ -70,6 +70,8 @@ public sealed partial class LogSurface : TemplatedControl
 	private readonly DispatcherTimer _copyAcknowledged;
 	private SelectableTextBlock? _body;
 	private ScrollViewer? _scroll;
+	private Button? _selectAll;
+	private Button? _copy;
 	private INotifyCollectionChanged? _watched;
 	private int _lineCount;
 	private bool _rebuildPending;
