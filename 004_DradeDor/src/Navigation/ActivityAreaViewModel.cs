@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DradeDor.Localization;
 using DradeDor.Motion;
 
 namespace DradeDor.Navigation;

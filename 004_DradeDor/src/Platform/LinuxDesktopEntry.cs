@@ -7,6 +7,7 @@
  * LauncherFor is the shared gate: without a launchable file nothing is offered or written.
  */
 using System.Text;
+using Infrastructure = Calletec.Infrastructure;
 
 namespace DradeDor.Platform;
 
