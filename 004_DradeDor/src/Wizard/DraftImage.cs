@@ -144,7 +144,7 @@ public sealed partial class DraftImage : ObservableObject
     /// A missing file or a None status rules the photograph out. Changes to both IsMissing and
     /// Evaluation re-announce this value and WillTrain.
     /// </summary>
-    public bool CanTrain => !IsMissing && Status != EvaluationStatus.None;
+    public bool CanTrain => !IsMissing && Status != EvaluationStatus.Fail;
 
     /// <summary>True when the student included this photograph and it can train.</summary>
     public bool WillTrain => Include && CanTrain;
