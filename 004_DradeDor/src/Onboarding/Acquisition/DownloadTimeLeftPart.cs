@@ -1,4 +1,3 @@
-using Calletec.Runtime.Management;
 
 namespace DradeDor.Onboarding.Acquisition;
 
