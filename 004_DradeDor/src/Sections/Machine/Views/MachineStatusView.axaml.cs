@@ -7,12 +7,10 @@ using Avalonia.Markup.Xaml;
 
 namespace DradeDor.Sections.Machine.Views;
 
-public class MachineStatusView : UserControl
+public partial class MachineStatusView : UserControl
 {
     public MachineStatusView()
     {
         InitializeComponent();
     }
-
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 }
