@@ -26,9 +26,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DradeDor.Controls;
 using DradeDor.Motion;
 using DradeDor.Navigation;
-using DradeDor.SectionHost;
 using DradeDor.Sections.CloudGpu.Views;
 using DradeDor.Themes;
+using Container = Avalonia.Styling.Container;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace DradeDor.Sections.About.Views;
 
@@ -281,7 +282,7 @@ public partial class AboutView : UserControl
             Subtitle = "The pictures are yours.",
         }, "SellingRow");
         sellingRow.SetValue(SettingsRow.IconProperty, Resource("Icon.Renders"));
-        sellingRow.Bind(SettingsRow.IsExpandedProperty, new Binding("IsSellingExpanded", BindingMode.TwoWay));
+        sellingRow.Bind(SettingsRow.IsExpandedProperty, new Binding("IsSellingExpanded") { Mode = BindingMode.TwoWay });
         sellingRow.Detail = Named(new TextBlock
         {
             Classes = { "rowProse" },
@@ -295,7 +296,7 @@ public partial class AboutView : UserControl
             Subtitle = "Fonts, models and components",
         }, "LicencesRow");
         licencesRow.SetValue(SettingsRow.IconProperty, Resource("Icon.ReadingMode"));
-        licencesRow.Bind(SettingsRow.IsExpandedProperty, new Binding("IsLicencesExpanded", BindingMode.TwoWay));
+        licencesRow.Bind(SettingsRow.IsExpandedProperty, new Binding("IsLicencesExpanded") { Mode = BindingMode.TwoWay });
 
         var fontList = new ItemsControl { ItemTemplate = new FuncDataTemplate<string>(BuildFontItem) };
         fontList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FontNames"));

@@ -397,7 +397,7 @@ public partial class WorkShellView : UserControl
         scope.Register("TabList", tabList);
         Grid.SetRow(tabList, 0);
         tabList.SetValue(MarginProperty, Res("Rail.ListMargin"));
-        tabList.Bind(ItemsControl.ItemsSourceProperty, new Binding("TopTabs"));
+        tabList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tabs"));
         // The template ignores its item and parent arguments and builds a fresh entry per item.
         // The entry reaches its WorkTab through the inherited DataContext.
         tabList.ItemTemplate = new FuncDataTemplate<WorkTab>((_, _) => BuildTabEntry());
@@ -442,7 +442,7 @@ public partial class WorkShellView : UserControl
 
         var footList = new ItemsControl { Name = "FootList" };
         scope.Register("FootList", footList);
-        footList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FootTabs"));
+        footList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Footer"));
         footList.ItemTemplate = new FuncDataTemplate<WorkTab>((_, _) => BuildFootEntry());
         foot.Children.Add(footList);
 
@@ -508,7 +508,7 @@ public partial class WorkShellView : UserControl
         // ProvideValue may return a plain value or a binding. Apply sets the first and binds the
         // second.
         Apply(title, FoldingBand.RowFloorProperty, new TextScaledExtension("160").ProvideValue(null!));
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("CurrentTitle"));
         title.Bind(IsVisibleProperty, new Binding("!IsImmersive"));
         title.SetValue(TextBlock.FontFamilyProperty, Res("Font.Display"));
         title.SetValue(TextBlock.FontSizeProperty, Res("Type.Title"));
@@ -525,7 +525,7 @@ public partial class WorkShellView : UserControl
         scope.Register("TitleSteps", titleSteps);
         // The converter filters CurrentScreen before it reaches this host. Of the templates added
         // below, the first one whose type matches the content builds the step markers.
-        titleSteps.Bind(ContentControl.ContentProperty, new Binding("CurrentScreen")
+        titleSteps.Bind(ContentControl.ContentProperty, new Binding("CurrentContent")
         {
             Converter = OnlyTheStepsScreenConverter.Instance,
         });
@@ -549,7 +549,7 @@ public partial class WorkShellView : UserControl
         };
         scope.Register("TabHost", tabHost);
         Grid.SetRow(tabHost, 1);
-        tabHost.Bind(ContentControl.ContentProperty, new Binding("CurrentScreen"));
+        tabHost.Bind(ContentControl.ContentProperty, new Binding("CurrentContent"));
         // These templates in the host's own DataTemplates are tried first when CurrentScreen is a
         // voice or add-voice view model.
         tabHost.DataTemplates.Add(new FuncDataTemplate<VoiceViewModel>((_, _) => BuildVoiceView()));
@@ -579,7 +579,7 @@ public partial class WorkShellView : UserControl
         // below. The pressable style is added later and has the more specific selector, so it wins
         // while the class is set. Both templates are typed to EffortLedgerViewModel, so other
         // Activity types match neither.
-        activityHost.BindClass("pressable", new Binding("ActivityIsPressable"), null);
+        activityHost.BindClass("pressable", new Binding("ActivityHasPlace"), null);
         activityHost.Styles.Add(new Style(x => x.OfType<ContentControl>().Name("ActivityHost"))
         {
             Setters =
@@ -607,7 +607,7 @@ public partial class WorkShellView : UserControl
         Grid.SetRow(toasts, 3);
         // Binds to Items on the Toasts object. The :empty style hides the list when there are no
         // items, so its top margin leaves no gap under the activity row.
-        toasts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Toasts.Items"));
+        toasts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Status.Toasts"));
         toasts.Styles.Add(new Style(x => x.OfType<ItemsControl>().Name("Toasts").Class(":empty"))
         {
             Setters = { new Setter(IsVisibleProperty, false) },

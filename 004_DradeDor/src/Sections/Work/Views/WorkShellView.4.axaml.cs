@@ -32,8 +32,6 @@ public partial class WorkShellView : UserControl
     /// <summary>Template for one rail item.</summary>
     internal static readonly FuncDataTemplate<object> RailItemTemplate = new((_, scope) => BuildRailItem(scope));
 
-    public WorkShellView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// The scope is the name scope of the generated item, so registering the badge in it lets the
     /// badge be found by the name ItemWorkBadge inside that item.
