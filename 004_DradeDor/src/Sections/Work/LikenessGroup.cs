@@ -119,12 +119,12 @@ public sealed partial class LikenessGroup : ObservableObject
     }
 
     /// <summary>
-    /// Any state other than Training or Trained reads as "Not started".
+    /// Any state other than Training, Ready or Trained reads as "Not started".
     /// </summary>
     public static string StateWord(LikenessProgress state) => state switch
     {
         LikenessProgress.Training => "Training",
-        LikenessProgress.Trained => "Ready",
+        LikenessProgress.Trained or LikenessProgress.Ready => "Ready",
         _ => "Not started",
     };
 
