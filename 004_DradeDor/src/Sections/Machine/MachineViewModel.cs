@@ -19,7 +19,6 @@ using DradeDor.FirstRun;
 using DradeDor.Sections.Settings;
 using Calletec.Core.Cloud;
 using Calletec.Core.Hardware;
-using Calletec.Core.Telemetry;
 using Calletec.Core.Training;
 using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Jobs;
