@@ -12,7 +12,6 @@ using DradeDor.Ceremony.Passage;
 using DradeDor.Likeness;
 using DradeDor.Navigation;
 using DradeDor.Sections.NewLikeness;
-using DradeDor.Sections.Training;
 using DradeDor.Wizard;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Worker.Client;
