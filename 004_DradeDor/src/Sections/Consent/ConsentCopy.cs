@@ -243,7 +243,7 @@ public static class ConsentCopy
     /// Whether this setup trains in the cloud and so uses the cloud agreement.
     /// </summary>
     public static bool UsesCloudWording(CalletecTrainingSetupMode setup) =>
-        setup is CalletecTrainingSetupMode.Cloud or CalletecTrainingSetupMode.Hybrid;
+        setup is CalletecTrainingSetupMode.CloudOnly or CalletecTrainingSetupMode.Both;
 
     /// <summary>
     /// Hybrid setups get the cloud wording too, because UsesCloudWording counts them as cloud. The
@@ -360,7 +360,7 @@ public static class ConsentCopy
                 "Consent was not recorded. Calletec could not read the consent records it already keeps" +
                 (string.IsNullOrWhiteSpace(filePath) ? string.Empty : $" in {filePath}") +
                 ", so it will not write over them. Move that file somewhere safe, then tick the consent box again.",
-            PicturedConsentNotSavedReason.NewerVersion =>
+            PicturedConsentNotSavedReason.NewerFormat =>
                 "Consent was not recorded. A newer version of Calletec wrote the consent records on this computer, so this version will not write over them. Update Calletec, then tick the consent box again.",
             _ =>
                 "Consent was not recorded. Calletec could not save it on this computer. Allow it to write to its data folder, then tick the consent box again."

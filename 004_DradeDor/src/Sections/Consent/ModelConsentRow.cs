@@ -3,6 +3,8 @@
  * timestamps and the training place into list text. Each label falls back to a neutral value, or
  * to null, when the status or its matching timestamp is absent.
  */
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
+
 namespace DradeDor.Sections.Consent;
 
 public sealed record ModelConsentRow(string ModelName, string PersonPictured, PicturedConsentStatus Consent, TrainingPlace TrainedAt, string? LikenessId = null, DateTimeOffset? GivenAtUtc = null, DateTimeOffset? WithdrawnAtUtc = null, string? FacePath = null, bool CoversVoice = false)

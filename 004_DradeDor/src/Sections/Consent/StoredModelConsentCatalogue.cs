@@ -160,7 +160,7 @@ public sealed class StoredModelConsentCatalogue(
                 ? named
                 : string.IsNullOrWhiteSpace(record.ModelName) ? "Unnamed likeness" : record.ModelName,
             PersonPictured: record.PersonPictured,
-            Status: record.WithdrawnAtUtc is null ? PicturedConsentStatus.Recorded : PicturedConsentStatus.Withdrawn,
+            Status: record.WithdrawnAtUtc is null ? PicturedConsentStatus.Given : PicturedConsentStatus.Withdrawn,
             TrainingPlace: record.TrainedAt == PicturedTrainingPlace.ThisComputer
                 ? TrainingPlace.ThisComputer : TrainingPlace.Trainer,
             LikenessId: record.LikenessId,

@@ -7,6 +7,7 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using Calletec.Infrastructure.Transfer;
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
 
 namespace DradeDor.Sections.Consent;
 
@@ -96,4 +97,11 @@ public sealed class ShippingCloudAgeScreen : ICloudAgeScreen
     /// The first read invokes the factory and may therefore be slower than later reads.
     /// </summary>
     public bool ScreensEveryPhotograph => _screens.Value;
+}
+
+/// <summary>Whether the training set shipped to a rented card is screened for age, photograph by photograph.</summary>
+public interface ICloudAgeScreen
+{
+    /// <summary>True when every photograph shipped is age-screened.</summary>
+    bool ScreensEveryPhotograph { get; }
 }
