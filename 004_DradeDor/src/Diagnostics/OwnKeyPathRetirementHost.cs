@@ -83,7 +83,7 @@ public sealed class OwnKeyPathRetirementHost : IHostedService
                 "Calletec could not finish removing its RunPod stores and keys. The next time you open Calletec it will try again.");
         }
 
-        string sentence = result.Sentence;
+        string sentence = result.Copy;
         // A null or empty sentence means there is nothing to journal.
         if (sentence is not { Length: > 0 }) return;
         try

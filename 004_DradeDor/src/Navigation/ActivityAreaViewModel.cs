@@ -159,14 +159,14 @@ public sealed class ActivityAreaViewModel : ObservableObject, IDisposable
         var what = busy ? _open[^1].What : null; // the most recent scope names the work
         // The first busy scope starts the elapsed ticker and records the busy-start time;
         // the last one out stops it.
-        if (busy && !_elapsed.IsRunning)
+        if (busy && _elapsed.Text is null)
         {
             // The clock and _busySince change only on these transitions, so a second scope opened
             // while the clock runs neither restarts the timer nor moves the start time.
             _elapsed.Start();
             _busySince = _time.GetUtcNow();
         }
-        else if (!busy && _elapsed.IsRunning)
+        else if (!busy && _elapsed.Text is not null)
         {
             _elapsed.Stop();
             _busySince = null;
