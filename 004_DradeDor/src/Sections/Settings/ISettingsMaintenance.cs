@@ -21,6 +21,10 @@ public interface ISettingsMaintenance
 
     Task<MaintenanceReport> FetchModelsAsync(
         IProgress<string>? liveOutput, IProgress<string>? technicalOutput, IProgress<MaintenanceLiveProgress>? detail,
+        CancellationToken cancellationToken = default);
+
+    Task<MaintenanceReport> FetchModelsAsync(
+        IProgress<string>? liveOutput, IProgress<string>? technicalOutput, IProgress<MaintenanceLiveProgress>? detail,
         bool keepOlder, CancellationToken cancellationToken = default);
 
     Task<MaintenanceReport> FetchOptionalModelsAsync(CancellationToken cancellationToken = default);

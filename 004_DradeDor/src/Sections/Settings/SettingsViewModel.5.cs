@@ -3,7 +3,7 @@
  * checks that maintenance is available and claims the single maintenance slot. It clears the
  * previous run's display and builds progress reporters that post every update to the UI thread. It
  * then runs the action on the thread pool and turns the returned report into displayed and
- * technical lines. RepairGapAsync sends training-tool gaps to InstallEachTrainingToolAsync, which
+ * technical lines. ScopedFixAsync sends training-tool gaps to InstallEachTrainingToolAsync, which
  * repeats the repair per tool and merges the reports; other gaps get a single repair, possibly
  * with an update-policy line. MaintenanceElapsedScope keeps the elapsed text current during a live
  * run.
@@ -143,12 +143,12 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     /// Repairs a named gap. When older versions were kept and updates are unavailable, the
     /// reason is added as the report's last line.
     /// </summary>
-    private async System.Threading.Tasks.Task<MaintenanceReport> RepairGapAsync(
+    private async System.Threading.Tasks.Task<MaintenanceReport> ScopedFixAsync(
         NamedToolsGap gap,
-        DradeDor.Navigation.Availability updates,
         System.IProgress<string>? live,
         System.IProgress<string> technical,
         System.IProgress<MaintenanceLiveProgress> detail,
+        DradeDor.Navigation.Availability updates,
         System.Threading.CancellationToken cancellationToken)
     {
         // Training tools skip the update-availability flag and the reason line added below.
@@ -172,12 +172,12 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     /// Runs one maintenance action off the UI thread and shows its outcome.
     /// </summary>
     private async System.Threading.Tasks.Task RunMaintenanceAsync(
-        string what,
         System.Func<System.IProgress<string>?, System.IProgress<string>, System.IProgress<MaintenanceLiveProgress>, System.Threading.Tasks.Task<MaintenanceReport>> action,
+        string what,
         bool reportsLive,
+        System.Threading.CancellationToken cancellationToken,
         bool fromNamedGap,
-        bool closesExamineToolsGap,
-        System.Threading.CancellationToken cancellationToken)
+        bool closesExamineToolsGap)
     {
         // An unavailable state without a Reason does not refuse here and falls through to the slot
         // check.
