@@ -41,7 +41,7 @@ public static class OutputMarkCopy
         {
             return NoCountry;
         }
-        var name = OutputMark.DeclaredCountry.EnglishNameOf(code);
+        var name = Calletec.Core.Rendering.OutputMark.DeclaredCountry.EnglishNameOf(code);
         // When the lookup finds no name, the raw code is shown as given, for example Your country
         // is ZZ.
         return name is null ? $"Your country is {code}." : $"Your country is {name}.";
