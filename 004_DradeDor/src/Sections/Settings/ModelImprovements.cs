@@ -11,7 +11,6 @@
  */
 using Avalonia.Threading;
 using DradeDor.Navigation;
-using DradeDor.Sections.Health;
 using DradeDor.Update;
 using Calletec.Core.ModelChoice;
 using Calletec.Infrastructure.ModelChoice;
