@@ -30,7 +30,7 @@ internal static class LinuxAddToAppsOffer
     #region Fields
 
     /// <summary>Where the mark lives in the bundle, as a resource URI; the application menu draws this file.</summary>
-    internal static readonly Uri IconResource = new("avares://DradeDor/Assets/calletec-mark.svg");
+    internal static readonly Uri IconResource = new("avares://dradedor/Assets/calletec-mark.svg");
 
     #endregion
 

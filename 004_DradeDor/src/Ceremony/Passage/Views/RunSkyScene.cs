@@ -603,7 +603,7 @@ internal static partial class RunSkyScene
         {
             // Loads from the application's bundled assets. An IOException or
             // InvalidOperationException gives null; other exceptions propagate.
-            using var stream = AssetLoader.Open(new Uri("avares://DradeDor/Assets/RunSky/" + name));
+            using var stream = AssetLoader.Open(new Uri("avares://dradedor/Assets/RunSky/" + name));
             using var data = SKData.Create(stream);
             using var encoded = SKImage.FromEncodedData(data);
             // Forces the decoded pixels into a raster image so the stream, data and encoded image

@@ -61,7 +61,7 @@ public partial class AboutView : UserControl
         // Identity: mark, name and tagline, and the version of this copy.
         var mark = Named(new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://DradeDor/Assets/everyday-mark-locked.png"))),
+            Source = new Bitmap(AssetLoader.Open(new Uri("avares://dradedor/Assets/everyday-mark-locked.png"))),
             Height = 64,
             Stretch = Stretch.Uniform,
             VerticalAlignment = VerticalAlignment.Center,
