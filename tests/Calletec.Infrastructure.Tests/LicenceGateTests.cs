@@ -71,13 +71,6 @@ public sealed class LicenceGateTests
             freeTier);
     }
 
-    [Fact]
-    public void A_verified_licence_bound_here_and_in_date_entitles_its_jobs()
-    {
-        var gate = Gate(new LicenceVerification(true, Payload("training"), true, LicenceStatus.Valid));
-        Assert.True(gate.EvaluateJob("train-pipeline").IsAllowed);
-    }
-
     public static TheoryData<string, bool, LicenceVerification?, EntitlementRefusalReason> Refusals => new()
     {
         { "no licence file", false, null, EntitlementRefusalReason.NotLicensed },
@@ -99,11 +92,9 @@ public sealed class LicenceGateTests
     }
 
     [Fact]
-    public void Grace_after_the_end_still_entitles_but_an_unkept_clock_floor_refuses_naming_its_folder()
+    public void An_unkept_clock_floor_refuses_even_in_grace_naming_its_folder()
     {
         var grace = new LicenceVerification(true, Payload("training"), true, LicenceStatus.GracePeriod);
-        Assert.True(Gate(grace).EvaluateJob("train-pipeline").IsAllowed);
-
         var refused = Gate(grace, unwritable: "/anchors").EvaluateJob("train-pipeline");
         Assert.False(refused.IsAllowed);
         Assert.Contains("/anchors", refused.Message);

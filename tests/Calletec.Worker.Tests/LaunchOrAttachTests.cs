@@ -40,11 +40,13 @@ public sealed class LaunchOrAttachTests : IAsyncDisposable
         }
     }
 
-    private sealed class RefusingGate : IEntitlementGate
+    // As the real gate answers with no licence: ungated kinds pass, gated ones are refused.
+    private sealed class UnlicensedGate : IEntitlementGate
     {
         public bool GivesFreeTier => false;
 
-        public EntitlementDecision EvaluateJob(string jobKind) => EntitlementDecision.Refused(EntitlementRefusalReason.NotLicensed);
+        public EntitlementDecision EvaluateJob(string jobKind) =>
+            EntitlementPolicy.IsGated(jobKind) ? EntitlementDecision.Refused(EntitlementRefusalReason.NotLicensed) : EntitlementDecision.Allowed();
 
         public EntitlementDecision EvaluateFeature(string featureId) => EntitlementDecision.Refused(EntitlementRefusalReason.NotLicensed);
     }
@@ -55,21 +57,21 @@ public sealed class LaunchOrAttachTests : IAsyncDisposable
     public async Task The_first_job_launches_a_worker_and_the_next_attaches_to_it()
     {
         var launcher = new InProcessLauncher(this);
-        var passage = new WorkerLaunchOrAttach(new Options(LockPath), launcher, new InMemoryJobJournal(), new PermissiveEntitlementGate(),
+        var passage = new WorkerLaunchOrAttach(new Options(LockPath), launcher, new InMemoryJobJournal(), new UnlicensedGate(),
             TimeSpan.FromSeconds(10), TimeSpan.FromMilliseconds(500));
 
-        await passage.BeginPassageAsync(new JobRequest("render"), CancellationToken.None);
+        await passage.BeginPassageAsync(new JobRequest("analyze"), CancellationToken.None);
         await passage.BeginPassageAsync(new JobRequest("prep"), CancellationToken.None);
 
         Assert.Equal(1, launcher.Launches);
-        Assert.Equal(["render", "prep"], _api.Submitted.Select(r => r.Kind));
+        Assert.Equal(["analyze", "prep"], _api.Submitted.Select(r => r.Kind));
     }
 
     [Fact]
     public async Task A_job_the_licence_does_not_cover_is_refused_before_any_worker_starts()
     {
         var launcher = new InProcessLauncher(this);
-        var passage = new WorkerLaunchOrAttach(new Options(LockPath), launcher, new InMemoryJobJournal(), new RefusingGate(),
+        var passage = new WorkerLaunchOrAttach(new Options(LockPath), launcher, new InMemoryJobJournal(), new UnlicensedGate(),
             TimeSpan.FromSeconds(10), TimeSpan.FromMilliseconds(500));
 
         var e = await Assert.ThrowsAsync<InvalidOperationException>(() => passage.BeginPassageAsync(new JobRequest("train-pipeline"), CancellationToken.None));
@@ -82,10 +84,10 @@ public sealed class LaunchOrAttachTests : IAsyncDisposable
     {
         WorkerInfo.Write(LockPath, WorkerInfo.ForCurrentProcess("calletec-jobs-nobody"));
         var launcher = new InProcessLauncher(this);
-        var passage = new WorkerLaunchOrAttach(new Options(LockPath), launcher, new InMemoryJobJournal(), new PermissiveEntitlementGate(),
+        var passage = new WorkerLaunchOrAttach(new Options(LockPath), launcher, new InMemoryJobJournal(), new UnlicensedGate(),
             TimeSpan.FromSeconds(10), TimeSpan.FromMilliseconds(300));
 
-        await Assert.ThrowsAsync<WorkerNotServingException>(() => passage.BeginPassageAsync(new JobRequest("render"), CancellationToken.None));
+        await Assert.ThrowsAsync<WorkerNotServingException>(() => passage.BeginPassageAsync(new JobRequest("prep"), CancellationToken.None));
         Assert.Equal(0, launcher.Launches);
     }
 
@@ -101,7 +103,7 @@ public sealed class LaunchOrAttachTests : IAsyncDisposable
             JobJournalEntry.Submitted(lost, "train-pipeline", null, at),
             JobJournalEntry.StateChanged(lost, JobState.Running, at.AddMinutes(1)),
         ]);
-        var passage = new WorkerLaunchOrAttach(new Options(LockPath), new InProcessLauncher(this), journal, new PermissiveEntitlementGate(),
+        var passage = new WorkerLaunchOrAttach(new Options(LockPath), new InProcessLauncher(this), journal, new UnlicensedGate(),
             TimeSpan.FromSeconds(10), TimeSpan.FromMilliseconds(200));
 
         var done = await passage.ClassifyAsync(finished, CancellationToken.None);
