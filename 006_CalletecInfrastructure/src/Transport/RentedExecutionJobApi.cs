@@ -237,8 +237,8 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
             costing.HourlyRateUsd,
             costing.AvailableBalanceUsd,
             0.5,
-            estimateVarianceBound: null,
-            prepaidLease: null,
+            queueBuffer: null,
+            lowPriority: null,
             estimateBasis: costing.EstimateBasis,
             balanceCeiling: RemoteRunRecord.BalanceCeilingOf(request));
         // The result is null when there is no choice, no placement rule or no readable catalogue,
@@ -286,7 +286,7 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
                 : await _lifecycle.AcquirePlacedAsync(RoleFor(request.Kind), placement, cancellationToken).ConfigureAwait(false);
             // Any status other than Found, or Found without a lease, becomes an exception carrying
             // the status and detail, and the catch below cleans up what was shipped.
-            if (acquired.Status is not RentedEndpointAcquisitionStatus.Found || acquired.Lease is not { } foundLease)
+            if (acquired.Status is not RentedEndpointStatus.Ready || acquired.Lease is not { } foundLease)
             {
                 throw new RentedEndpointUnavailableException(acquired.Status, acquired.Detail);
             }
@@ -486,7 +486,7 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
                 when (RentedEndpointPause.Signals(paused) && unpauses < PausedSubmitRetries)
             {
                 // Any unpause result other than Unpaused rethrows the paused exception unchanged.
-                if (await lease.UnpauseAsync(cancellationToken).ConfigureAwait(false) is not RentedEndpointUnpauseStatus.Unpaused)
+                if (await lease.UnpauseAsync(cancellationToken).ConfigureAwait(false) is not RentedEndpointUnpause.Raised)
                 {
                     throw;
                 }
@@ -551,7 +551,7 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
             }
 
             // The catalogue is read with no client argument.
-            read = await _catalogue.ReadAsync(client: null, cancellationToken).ConfigureAwait(false);
+            read = await _catalogue.ReadAsync(excludedTypes: null, cancellationToken).ConfigureAwait(false);
         }
         // An unreadable catalogue refuses nothing.
         catch (RunPodException)
@@ -561,7 +561,7 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
 
         // Any status other than Reading, or a missing reading, is treated like an unreadable
         // catalogue and refuses nothing.
-        if (read.Status is not GpuCatalogueStatus.Reading || read.Reading is not { } reading)
+        if (read.Status is not GpuCatalogueStatus.Ready || read.Reading is not { } reading)
         {
             return null;
         }
