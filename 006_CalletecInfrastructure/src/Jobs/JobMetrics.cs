@@ -13,6 +13,7 @@ public sealed class JobMetrics : IDisposable
     private readonly Meter _meter;
     private readonly Counter<long> _completed;
     private readonly Histogram<double> _duration;
+    private readonly Counter<long> _entitlement;
     private Func<IEnumerable<Measurement<int>>>? _active;
 
     public JobMetrics(IMeterFactory? meterFactory = null)
@@ -20,6 +21,7 @@ public sealed class JobMetrics : IDisposable
         _meter = meterFactory?.Create(TelemetryNames.JobsMeter) ?? new Meter(TelemetryNames.JobsMeter);
         _completed = _meter.CreateCounter<long>("calletec.jobs.completed", description: "Jobs that reached an end, by kind and state.");
         _duration = _meter.CreateHistogram<double>("calletec.jobs.duration", unit: "s", description: "Running time of finished jobs.");
+        _entitlement = _meter.CreateCounter<long>("calletec.jobs.entitlement", description: "Entitlement decisions on gated jobs, by kind and reason.");
         _meter.CreateObservableGauge(
             "calletec.jobs.active",
             () => Volatile.Read(ref _active)?.Invoke() ?? [],
@@ -41,6 +43,15 @@ public sealed class JobMetrics : IDisposable
         {
             _duration.Record(seconds, kindTag);
         }
+    }
+
+    /// <summary>Counts one entitlement decision on a gated job, tagged with its kind and reason.</summary>
+    public void RecordEntitlement(string kind, Calletec.Core.Licensing.EntitlementDecision decision)
+    {
+        ArgumentNullException.ThrowIfNull(decision);
+        _entitlement.Add(1,
+            new KeyValuePair<string, object?>("job.kind", kind),
+            new KeyValuePair<string, object?>("entitlement.reason", decision.Reason.ToString()));
     }
 
     public void Dispose() => _meter.Dispose();

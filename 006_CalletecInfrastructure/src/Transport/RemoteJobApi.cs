@@ -197,7 +197,7 @@ public sealed partial class RemoteJobApi : IJobApi, PolyType.IShapeable<IJobApi>
         // here.
         _restrictedKey = restrictedKey ?? (() => RunPodApiKey.None);
         // Captures the catalogue, so a later Resolve reaches the same instance.
-        _resolveProfile = models is null ? null : key => models.Resolve(key, BaseModelUse.Train);
+        _resolveProfile = models is null ? null : key => models.Resolve(key, BaseModelUse.Training);
         _shipper = shipper ?? TrainingSetShipper.Unavailable;
         // The collector exists only when stores are given. CollectsTheLikeness and every collector
         // path depend on this.
@@ -319,7 +319,7 @@ public sealed partial class RemoteJobApi : IJobApi, PolyType.IShapeable<IJobApi>
         => Task.FromResult<IReadOnlyList<JobSnapshot>>(_ledger.Snapshots());
 
     public IAsyncEnumerable<JobProgress> WatchProgressAsync(JobId id, CancellationToken cancellationToken = default)
-        => WatchProgressAsync(id, PollAttention.Watched, cancellationToken);
+        => WatchProgressAsync(id, PollAttention.Attended, cancellationToken);
 
     public IAsyncEnumerable<JobProgress> WatchProgressAsync(JobId id, PollAttention attention,
         CancellationToken cancellationToken = default)
@@ -528,8 +528,8 @@ public sealed partial class RemoteJobApi : IJobApi, PolyType.IShapeable<IJobApi>
 
             storeInput = new RemoteStoreInput(store.Endpoint.ToString(), store.Bucket, store.Region, store.Prefix,
                 store.Mounted,
-                carriesKey ? store.Key.RevealAccessKeyId() : null,
-                carriesKey ? store.Key.RevealSecret() : null);
+                carriesKey ? store.Key.AccessKeyId : null,
+                carriesKey ? store.Key.SecretAccessKey : null);
         }
 
         // The size check runs on the exact serialized bytes. Those same bytes are parsed back into
@@ -950,7 +950,7 @@ public sealed partial class RemoteJobApi : IJobApi, PolyType.IShapeable<IJobApi>
             ExecutionTimeout = RunPodLimits.CalletecExecutionTimeout,
             ResultExpiry = RunPodLimits.AsyncResultRetention
         },
-        Privacy = PrivacyPosture.RentedCloud
+        Privacy = PrivacyPosture.RentedHardwareInTheOwnersAccount
     };
 
     /// <summary>

@@ -386,7 +386,7 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
             return (request, swept);
         }
 
-        return (await _shipper.ShipAsync(request, store: null, cancellationToken).ConfigureAwait(false), swept);
+        return (await _shipper.ShipAsync(request, progress: null!, cancellationToken).ConfigureAwait(false), swept);
     }
 
     /// <summary>
@@ -936,9 +936,9 @@ public sealed class RentedExecutionJobApi : IJobApi, IJobOwnership, IExecutionBa
     /// </summary>
     private static JobProgressModel Stamp(JobProgressModel progress, RentedRunObservation reading, long queuedAtRunPodMs)
     {
-        // A stage the transport reports from Transferring through Finishing is kept; this range
+        // A stage the transport reports from Sending through RemovingStore is kept; this range
         // test relies on the order of RentedRunStage's members.
-        var keepsStage = progress.RentedStage is >= RentedRunStage.Transferring and <= RentedRunStage.Finishing;
+        var keepsStage = progress.RentedStage is >= RentedRunStage.Sending and <= RentedRunStage.RemovingStore;
         return progress with
         {
             RentedStage = keepsStage ? progress.RentedStage : reading.Stage,
