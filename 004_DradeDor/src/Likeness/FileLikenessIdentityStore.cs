@@ -578,8 +578,8 @@ public sealed class FileLikenessIdentityStore : ILikenessIdentityStore
 	private bool ReadCreated()
 	{
 		RecordRead file = AtomicTextFile.TryRead(_createdPath);
-		if (file.Outcome == RecordReadOutcome.Missing) { _createdReadable = true; return true; }
-		if (file.Outcome != RecordReadOutcome.Found) return false;
+		if (file.Outcome == RecordReadOutcome.Absent) { _createdReadable = true; return true; }
+		if (file.Outcome != RecordReadOutcome.Read) return false;
 		try
 		{
 			Dictionary<string, string>? read = AppJson.Deserialize(file.Text!, AppJsonContext.Default.DictionaryStringString);
@@ -807,8 +807,8 @@ public sealed class FileLikenessIdentityStore : ILikenessIdentityStore
 	{
 		names = NewNames();
 		RecordRead file = AtomicTextFile.TryRead(path);
-		if (file.Outcome == RecordReadOutcome.Missing) return true;
-		if (file.Outcome != RecordReadOutcome.Found) return false;
+		if (file.Outcome == RecordReadOutcome.Absent) return true;
+		if (file.Outcome != RecordReadOutcome.Read) return false;
 		try
 		{
 			Dictionary<string, string>? read = AppJson.Deserialize(file.Text!, AppJsonContext.Default.DictionaryStringString);
@@ -827,8 +827,8 @@ public sealed class FileLikenessIdentityStore : ILikenessIdentityStore
 	private LikenessIdentity? Read()
 	{
 		RecordRead file = AtomicTextFile.TryRead(_path);
-		if (file.Outcome == RecordReadOutcome.Missing) { _identityUnreadable = false; return null; }
-		if (file.Outcome != RecordReadOutcome.Found) { _identityUnreadable = true; return _current; }
+		if (file.Outcome == RecordReadOutcome.Absent) { _identityUnreadable = false; return null; }
+		if (file.Outcome != RecordReadOutcome.Read) { _identityUnreadable = true; return _current; }
 		try
 		{
 			var read = AppJson.DeserializeOptions<LikenessIdentity>(file.Text!, Options);

@@ -119,7 +119,7 @@ public sealed class JsonConsentRecord : IConsentRecord
         var raw = AtomicTextFile.TryRead(FilePath());
         // Distinct from Missing deliberately: a disk or permission fault must not be read as "never
         // attested", because that would let the next attestation overwrite the whole file.
-        if (raw.Outcome == RecordReadOutcome.Unavailable)
+        if (raw.Outcome == RecordReadOutcome.Failed)
         {
             _current = new PersistedConsent();
             _readFailed = true;

@@ -384,7 +384,7 @@ public sealed class FileDraftStore : IDraftStore
         }
 
         RecordRead area = AtomicTextFile.TryRead(path);
-        if (area.Outcome != RecordReadOutcome.Found || area.Text is null || string.Equals(area.Text, _basis, StringComparison.Ordinal))
+        if (area.Outcome != RecordReadOutcome.Read || area.Text is null || string.Equals(area.Text, _basis, StringComparison.Ordinal))
         {
             return false;
         }
@@ -445,7 +445,7 @@ public sealed class FileDraftStore : IDraftStore
                 && string.Equals(adoption.Path, path, StringComparison.Ordinal))
             {
                 RecordRead area = AtomicTextFile.TryRead(path);
-                if (area.Outcome == RecordReadOutcome.Found
+                if (area.Outcome == RecordReadOutcome.Read
                     && string.Equals(area.Text, adoption.Text, StringComparison.Ordinal))
                 {
                     setAside = MoveAside(path, adoption.Reason);
@@ -479,13 +479,13 @@ public sealed class FileDraftStore : IDraftStore
         text = null;
         locked = false;
         RecordRead area = AtomicTextFile.TryRead(path);
-        if (area.Outcome == RecordReadOutcome.Locked)
+        if (area.Outcome == RecordReadOutcome.Failed)
         {
             locked = true;
             return false;
         }
 
-        if (area.Outcome != RecordReadOutcome.Found || string.IsNullOrEmpty(area.Text))
+        if (area.Outcome != RecordReadOutcome.Read || string.IsNullOrEmpty(area.Text))
         {
             return false;
         }
@@ -559,14 +559,14 @@ public sealed class FileDraftStore : IDraftStore
 
                 _claimed = null;
                 RecordRead area = AtomicTextFile.TryRead(path);
-                if (area.Outcome == RecordReadOutcome.Locked)
+                if (area.Outcome == RecordReadOutcome.Failed)
                 {
                     // Someone else owns the file. This window has done nothing wrong, so its temporary
                     // unreadability must not rename that process's valid draft.
                     return null;
                 }
 
-                if (area.Outcome != RecordReadOutcome.Found || string.IsNullOrEmpty(area.Text))
+                if (area.Outcome != RecordReadOutcome.Read || string.IsNullOrEmpty(area.Text))
                 {
                     _claimed = path;
                     return null;
@@ -647,7 +647,7 @@ public sealed class FileDraftStore : IDraftStore
         }
 
         RecordRead old = AtomicTextFile.TryRead(legacy);
-        if (old.Outcome != RecordReadOutcome.Found || string.IsNullOrEmpty(old.Text))
+        if (old.Outcome != RecordReadOutcome.Read || string.IsNullOrEmpty(old.Text))
         {
             _servingLegacy = true;
             return legacy;
@@ -656,7 +656,7 @@ public sealed class FileDraftStore : IDraftStore
         if (File.Exists(path))
         {
             RecordRead current = AtomicTextFile.TryRead(path);
-            if (current.Outcome != RecordReadOutcome.Found)
+            if (current.Outcome != RecordReadOutcome.Read)
             {
                 // Another process occupies one side: the merge resumes once it lets go, so the
                 // legacy draft waits under its own name until then.
@@ -697,7 +697,7 @@ public sealed class FileDraftStore : IDraftStore
         }
 
         RecordRead moved = AtomicTextFile.TryRead(path);
-        if (moved.Outcome == RecordReadOutcome.Found && string.Equals(moved.Text, old.Text, StringComparison.Ordinal))
+        if (moved.Outcome == RecordReadOutcome.Read && string.Equals(moved.Text, old.Text, StringComparison.Ordinal))
         {
             TryDelete(legacy);
             return path;
@@ -771,7 +771,7 @@ public sealed class FileDraftStore : IDraftStore
             {
                 // Our own copy, and still the file's own text: only then may it be removed later.
                 RecordRead area = AtomicTextFile.TryRead(old);
-                if (area.Outcome == RecordReadOutcome.Found && string.Equals(area.Text, _basis, StringComparison.Ordinal))
+                if (area.Outcome == RecordReadOutcome.Read && string.Equals(area.Text, _basis, StringComparison.Ordinal))
                 {
                     adopted = _basis;
                 }
@@ -815,7 +815,7 @@ public sealed class FileDraftStore : IDraftStore
             }
 
             RecordRead area = AtomicTextFile.TryRead(path);
-            if (area.Outcome != RecordReadOutcome.Found || !string.Equals(area.Text, _basis, StringComparison.Ordinal))
+            if (area.Outcome != RecordReadOutcome.Read || !string.Equals(area.Text, _basis, StringComparison.Ordinal))
             {
                 return false;
             }
@@ -827,12 +827,12 @@ public sealed class FileDraftStore : IDraftStore
             }
 
             RecordRead taken = AtomicTextFile.TryRead(leftPath);
-            if (taken.Outcome == RecordReadOutcome.Missing)
+            if (taken.Outcome == RecordReadOutcome.Absent)
             {
                 return true;
             }
 
-            if (left.Text is null || taken.Outcome != RecordReadOutcome.Found || !string.Equals(taken.Text, left.Text, StringComparison.Ordinal))
+            if (left.Text is null || taken.Outcome != RecordReadOutcome.Read || !string.Equals(taken.Text, left.Text, StringComparison.Ordinal))
             {
                 // Another instance's state, or a change the read could not name: left alone.
                 return false;

@@ -5,6 +5,8 @@
  * stored in ModelsOverride and RuntimeOverride, which lets callers tell explicit folders from
  * derived ones.
  */
+using Calletec.Infrastructure.Journal;
+
 namespace DradeDor.Onboarding.Acquisition;
 
 /// <summary>The folders a chosen data root's pieces live under.</summary>

@@ -82,13 +82,13 @@ public sealed class JsonComputeIntentStore : IComputeIntentStore
         }
 
         var read = AtomicTextFile.TryRead(FilePath());
-        if (read.Outcome is not RecordReadOutcome.Present)
+        if (read.Outcome is not RecordReadOutcome.Read)
         {
             _current = ComputeIntent.Unanswered;
             _foreign = false;
             // A missing file counts as loaded, so it is not looked for again. An unreadable file
             // leaves _loaded false, so the next Current or Save tries the read again.
-            _loaded = read.Outcome is not RecordReadOutcome.Unreadable;
+            _loaded = read.Outcome is not RecordReadOutcome.Failed;
             return;
         }
 

@@ -239,13 +239,13 @@ public sealed class JsonDataRootStore : IDataRootStore
         var read = AtomicTextFile.TryRead(path);
         // A refused read leaves the cached state and stamp untouched, so the next access tries
         // again.
-        if (read.Outcome == RecordReadOutcome.Refused)
+        if (read.Outcome == RecordReadOutcome.Failed)
         {
             return;
         }
         if (_readFrom.Took(read))
         {
-            if (read.Outcome == RecordReadOutcome.Found)
+            if (read.Outcome == RecordReadOutcome.Read)
             {
                 (_current, _previous, _modelsKept) = Parse(read.Text!);
                 // _record is kept only alongside a parsed layout, and DecideOnce needs it before
