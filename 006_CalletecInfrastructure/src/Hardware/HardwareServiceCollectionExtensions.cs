@@ -6,7 +6,6 @@
  * the adapter and the render road each receive the PinnedGpuIndex delegate rather than a fixed
  * index, so they look up the chosen card each time they need it.
  */
-using Calletec.Runtime.Compute;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 

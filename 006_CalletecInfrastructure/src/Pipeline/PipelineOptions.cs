@@ -7,23 +7,23 @@ namespace Calletec.Infrastructure.Pipeline;
 public sealed class PipelineOptions
 {
     /// <summary>Where the modules and runs folders live, when not located beside the entry script.</summary>
-    public string BackendDirectory { get; init; } = string.Empty;
+    public string BackendDirectory { get; set; } = string.Empty;
 
     /// <summary>The face detector file.</summary>
-    public string? FaceModelPath { get; init; }
+    public string? FaceModelPath { get; set; }
 
     /// <summary>The face embedder the recognition runs score against.</summary>
-    public string? FaceEmbedderModelPath { get; init; }
+    public string? FaceEmbedderModelPath { get; set; }
 
     /// <summary>The age estimator.</summary>
-    public string? AgeModelPath { get; init; }
+    public string? AgeModelPath { get; set; }
 
     /// <summary>The OCR models.</summary>
-    public string? TextModelPath { get; init; }
+    public string? TextModelPath { get; set; }
 
     /// <summary>The person-mask model the person run outlines.</summary>
-    public string? PersonModelPath { get; init; }
+    public string? PersonModelPath { get; set; }
 
     /// <summary>The inpaint pack the editor builds on.</summary>
-    public string? InpaintModelPath { get; init; }
+    public string? InpaintModelPath { get; set; }
 }
