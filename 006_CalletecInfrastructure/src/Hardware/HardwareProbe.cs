@@ -1,13 +1,17 @@
 /*
  * Reads the machine at one moment: the cards through the device tool, the free and total space of
  * the drive that holds the work path, and the physical memory. A card query that did not answer
- * leaves the card list empty and says so in NvidiaSmiAvailable and CardQuery.
+ * leaves the card list empty and says so in NvidiaSmiAvailable and CardQuery. On Windows it also
+ * reads whether the Visual C++ runtime the wheels need is installed.
  */
 namespace Calletec.Infrastructure.Hardware;
 
 public sealed class HardwareProbe : IHardwareProbe
 {
     private const double BytesPerGb = 1024d * 1024d * 1024d;
+
+    /// <summary>The oldest Visual C++ runtime (2015-2022 line) the training and rendering wheels start on.</summary>
+    public static readonly Version CppRuntimeMinimum = new(14, 40);
 
     private readonly INvidiaSmiShim _nvidiaSmi;
     private readonly IMemoryStatusSource _memory;
@@ -51,7 +55,17 @@ public sealed class HardwareProbe : IHardwareProbe
             DiskFreeGb = 0,
             DiskTotalGb = 0,
             TotalRamMb = TotalRamMb(),
+            CppRuntimeMissing = OperatingSystem.IsWindows() && !CppRuntimePresent(),
         };
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static bool CppRuntimePresent()
+    {
+        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x64");
+        return key?.GetValue("Installed") is int installed && installed == 1
+            && key.GetValue("Major") is int major && key.GetValue("Minor") is int minor
+            && new Version(major, minor) >= CppRuntimeMinimum;
     }
 
     private int TotalRamMb()

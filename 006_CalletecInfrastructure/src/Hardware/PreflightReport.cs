@@ -14,7 +14,7 @@ public sealed record RuntimeReadiness(RuntimeState State, string? Detail)
     public static RuntimeReadiness NotProvisioned(string detail) => new(RuntimeState.NotProvisioned, detail);
 }
 
-public sealed record PreflightRow(string Check, ResourceTier Status, string Detail, string Fix);
+public sealed record PreflightRow(string Check, ResourceTier Status, string Detail, string? Fix = null);
 
 public sealed record PreflightReport(IReadOnlyList<PreflightRow> Rows)
 {

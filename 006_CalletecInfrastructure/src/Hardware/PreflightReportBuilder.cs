@@ -404,7 +404,7 @@ public static class PreflightReportBuilder
             heldMb,
             // The card query failed, which is a different fact from the card
             // being absent.
-            CardQueryUnknown: !hardware.HasCudaGpu && CardQueryFailedRow(hardware.CardQuery) is not null);
+            CardUnread: !hardware.HasCudaGpu && CardQueryFailedRow(hardware.CardQuery) is not null);
     }
 
     /// <summary>
