@@ -325,6 +325,8 @@ public static partial class ServiceCollectionExtensions
         // Process running and the per-job process registry.
         services.TryAddSingleton<IProcessRunner, ProcessRunner>();
         services.TryAddSingleton<IJobProcessRegistry, JobProcessRegistry>();
+        // The uv runner the managed Python runtime provisions its environments with.
+        services.TryAddSingleton<Calletec.Runtime.Provisioning.IUvRunner, Calletec.Infrastructure.Runtime.ProcessUvRunner>();
         // Returns the same collection, so calls can be chained.
         return services;
     }
