@@ -1,8 +1,8 @@
 /*
- * The rented-execution half of ServiceCollectionExtensions: the choice-aware catalogue, cloud and
- * S3 facades with the Hostinger provider they route to, the routing job API over the rented
- * backends, rented execution with its costing and age-screened shipper, and the Hostinger
- * registrations. AddCalletecInfrastructure calls AddProviderChoiceParts where these lines stood.
+ * The rented-execution half of ServiceCollectionExtensions: Hostinger's object storage
+ * credentials and run stores, the routing job API over the rented backends, and rented execution
+ * with its costing and age-screened shipper. AddCalletecInfrastructure calls
+ * AddHostingerRunStoreParts where those lines stood.
  */
 using Calletec.Core.Licensing;
 using Calletec.Core.Workers;
@@ -27,6 +27,7 @@ using Calletec.Infrastructure.RunPod.Account;
 using Calletec.Infrastructure.RunPod.Billing;
 using Calletec.Infrastructure.RunPod.Observability;
 using Calletec.Infrastructure.RunPod.Provision;
+using Calletec.Infrastructure.Scenes;
 using Calletec.Infrastructure.Transfer;
 using Calletec.Infrastructure.Transport;
 using Calletec.Runtime.Manifest;
@@ -39,37 +40,12 @@ namespace Calletec.Infrastructure;
 
 public static partial class ServiceCollectionExtensions
 {
-    static partial void AddProviderChoiceParts(IServiceCollection services)
+    static partial void AddHostingerRunStoreParts(IServiceCollection services)
     {
-        // GpuCatalogueFeed also stays registered under its own type, so RunPodCloudProvider
-        // receives the RunPod list directly. Code that asks for the interface gets the facade,
-        // which can also reach HostingerGpuCatalogueFeed from AddCalletecHostingerInfrastructure.
-        services.TryAddSingleton<IGpuCatalogueFeed>(sp => new ChoiceAwareGpuCatalogueFeed(
-            sp.GetRequiredService<ICloudGpuProviderChoiceStore>(),
-            sp.GetRequiredService<GpuCatalogueFeed>(),
-            sp.GetRequiredService<HostingerGpuCatalogueFeed>()));
-        services.TryAddSingleton<IDataCenterCatalogueFeed>(sp => new ChoiceAwareDataCenterCatalogueFeed(
-            sp.GetRequiredService<ICloudGpuProviderChoiceStore>(),
-            sp.GetRequiredService<DataCenterCatalogueFeed>(),
-            sp.GetRequiredService<HostingerDataCenterCatalogueFeed>()));
-        // Registered here so that HostingerCloudProvider and the Hostinger catalogue feeds
-        // required by the facades exist whenever this method has run. That method uses TryAdd
-        // throughout, so a later call through UseHostingerCloudProvider adds nothing.
-        AddCalletecHostingerInfrastructure(services);
-        // Callers of ICloudProvider get the facade. Both concrete providers stay resolvable by
-        // their own types, which BuildRentedExecutionJobApi uses to tie each backend to one
-        // provider.
-        services.TryAddSingleton<ICloudProvider>(sp => new ChoiceAwareCloudProvider(
-            sp.GetRequiredService<ICloudGpuProviderChoiceStore>(),
-            sp.GetRequiredService<RunPodCloudProvider>(),
-            sp.GetRequiredService<HostingerCloudProvider>()));
         // Hostinger's object storage credentials and run stores. First-wins
         // via TryAdd.
         services.TryAddSingleton<IHostingerObjectStorageCredentials, ProviderKeyHostingerObjectStorageCredentials>();
         services.TryAddSingleton<IHostingerRunStores, HostingerRunStores>();
-        // The presence check wraps only the host probe and takes no provider choice directly.
-        services.TryAddSingleton<IS3ApiPresence>(
-            sp => new ChoiceAwareS3ApiPresence(sp.GetRequiredService<S3ApiHostProbe>()));
     }
 
     /// <summary>
@@ -325,118 +301,6 @@ public static partial class ServiceCollectionExtensions
                 "run can be paid for before it starts. Nothing has been submitted.",
                 panic);
         }
-    }
-
-
-    /// <summary>
-    /// Registers the Hostinger provider: its credential store, VPS, SSH and
-    /// account clients, runner bootstrap, teardown, endpoint lifecycle,
-    /// catalogues and the <c>HostingerCloudProvider</c> itself.
-    /// </summary>
-    public static IServiceCollection AddCalletecHostingerInfrastructure(
-        this IServiceCollection services)
-    {
-        ArgumentNullException.ThrowIfNull(services);
-
-        // The credential store needs the OAuth token store, the data paths and the secret
-        // protector, which AddCalletecInfrastructure registers. If this method is used without
-        // them, resolving the store throws from GetRequiredService.
-        services.TryAddSingleton<IHostingerCredentialStore>(sp => new OAuthBridgedHostingerCredentialStore(
-            sp.GetRequiredService<IHostingerOAuthTokenStore>(),
-            sp.GetRequiredService<IAppDataPaths>(),
-            sp.GetRequiredService<ISecretProtector>()));
-
-        services.TryAddSingleton<IHostingerVmRegistry, EnvironmentHostingerVmRegistry>();
-
-        services.TryAddSingleton<HostingerRunnerRegistry>();
-        // Registered by concrete type with an optional withdraw store. BuildRentedExecutionJobApi
-        // picks it for a backend whose provider Id is "hostinger".
-        services.TryAddSingleton<HostingerJobSubmissionGuard>(sp =>
-            new HostingerJobSubmissionGuard(
-                sp.GetService<IHostingerRemoteWithdrawStore>()));
-        // The API token is fetched from the credential store each time the client calls the
-        // delegate, so a token saved later is used without rebuilding the client. timeout is
-        // passed as null.
-        services.TryAddSingleton<IHostingerVpsApi>(sp =>
-        {
-            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
-            return new HostingerVpsClient(
-                () => credentials.GetApiToken(),
-                timeout: null);
-        });
-        // The SSH private key PEM is read per use in the same way, never captured at registration.
-        services.TryAddSingleton<IHostingerSshExecutor>(sp =>
-        {
-            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
-            return new HostingerSshExecutor(
-                () => credentials.GetSshPrivateKeyPem());
-        });
-        // The bootstrap combines the VPS client, the SSH executor and its own PEM delegate over
-        // the same credential store.
-        services.TryAddSingleton<HostingerRunnerBootstrap>(sp =>
-        {
-            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
-            return new HostingerRunnerBootstrap(
-                sp.GetRequiredService<IHostingerVpsApi>(),
-                sp.GetRequiredService<IHostingerSshExecutor>(),
-                sshPrivateKeyPem: () => credentials.GetSshPrivateKeyPem());
-        });
-
-        services.TryAddSingleton<HostingerTeardown>();
-        // The withdraw store and time provider are optional here. The idle timeout is
-        // HostingerLimits.DefaultIdleTimeout.
-        services.TryAddSingleton<HostingerEndpointLifecycle>(sp => new HostingerEndpointLifecycle(
-            sp.GetRequiredService<IHostingerCredentialStore>(),
-            sp.GetRequiredService<IHostingerVpsApi>(),
-            sp.GetRequiredService<HostingerRunnerBootstrap>(),
-            sp.GetRequiredService<HostingerTeardown>(),
-            sp.GetRequiredService<IHostingerVmRegistry>(),
-            sp.GetRequiredService<HostingerRunnerRegistry>(),
-            remoteWithdraw: sp.GetService<IHostingerRemoteWithdrawStore>(),
-            idleTimeout: HostingerLimits.DefaultIdleTimeout,
-            timeProvider: sp.GetService<TimeProvider>()));
-
-        // The Hostinger catalogues, read by the choice-aware facades in
-        // AddCalletecInfrastructure when this provider is chosen.
-        services.TryAddSingleton<HostingerGpuCatalogueFeed>();
-        services.TryAddSingleton<HostingerDataCenterCatalogueFeed>();
-
-        // Like the VPS client, the account client reads the API token per call and gets a null
-        // timeout.
-        services.TryAddSingleton<IHostingerAccountApi>(sp =>
-        {
-            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
-            return new HostingerAccountClient(() => credentials.GetApiToken(), timeout: null);
-        });
-
-        // The provider receives the same runner registry and lifecycle singletons registered
-        // above, so it and the lifecycle work on one shared registry.
-        services.TryAddSingleton<HostingerCloudProvider>(sp => new HostingerCloudProvider(
-            sp.GetRequiredService<IHostingerCredentialStore>(),
-            sp.GetRequiredService<HostingerGpuCatalogueFeed>(),
-            sp.GetRequiredService<HostingerDataCenterCatalogueFeed>(),
-            sp.GetRequiredService<HostingerRunnerRegistry>(),
-            sp.GetRequiredService<HostingerEndpointLifecycle>(),
-            sp.GetRequiredService<IHostingerAccountApi>(),
-            sp.GetService<IHostingerRemoteWithdrawStore>()));
-        return services;
-    }
-
-
-    /// <summary>
-    /// Registers the Hostinger provider; the same as
-    /// <c>AddCalletecHostingerInfrastructure</c>.
-    /// </summary>
-    /// <param name="services">The service collection.</param>
-    /// <returns>The same service collection.</returns>
-    public static IServiceCollection UseHostingerCloudProvider(
-        this IServiceCollection services)
-    {
-        ArgumentNullException.ThrowIfNull(services);
-
-        // This simply forwards, and every registration there uses TryAdd, so calling both methods
-        // is harmless.
-        return services.AddCalletecHostingerInfrastructure();
     }
 
 

@@ -128,8 +128,13 @@ public static partial class ServiceCollectionExtensions
             sp.GetRequiredService<IProviderKeyStore>(),
             sp.GetRequiredService<TimeProvider>(),
             key => new RunPodControlClient(() => key)));
-        // The choice-aware facades, the Hostinger provider and its stores (ServiceCollectionExtensions.Rented.cs).
-        AddProviderChoiceParts(services);
+        // GpuCatalogueFeed also stays registered under its own type, so RunPodCloudProvider
+        // receives the RunPod list directly. Code that asks for the interface gets the facade,
+        // which can also reach HostingerGpuCatalogueFeed from AddCalletecHostingerInfrastructure.
+        services.TryAddSingleton<IGpuCatalogueFeed>(sp => new ChoiceAwareGpuCatalogueFeed(
+            sp.GetRequiredService<ICloudGpuProviderChoiceStore>(),
+            sp.GetRequiredService<GpuCatalogueFeed>(),
+            sp.GetRequiredService<HostingerGpuCatalogueFeed>()));
         // This follows the GPU feed's pattern. The feed obtains keys from IProviderKeyStore and
         // builds a RunPodControlClient from the key it is handed, and that client's key delegate
         // returns the captured key.
@@ -137,6 +142,10 @@ public static partial class ServiceCollectionExtensions
             sp.GetRequiredService<IProviderKeyStore>(),
             sp.GetRequiredService<TimeProvider>(),
             key => new RunPodControlClient(() => key)));
+        services.TryAddSingleton<IDataCenterCatalogueFeed>(sp => new ChoiceAwareDataCenterCatalogueFeed(
+            sp.GetRequiredService<ICloudGpuProviderChoiceStore>(),
+            sp.GetRequiredService<DataCenterCatalogueFeed>(),
+            sp.GetRequiredService<HostingerDataCenterCatalogueFeed>()));
         services.TryAddSingleton<IEndpointProvisionerResolver, EndpointProvisionerResolver>();
         // The factory only wraps a key-to-client function and reads no key itself; whoever calls
         // it supplies the key.
@@ -170,6 +179,17 @@ public static partial class ServiceCollectionExtensions
             sp.GetRequiredService<CloudExecutionPlaneFactory>(),
             sp.GetRequiredService<IRentedEndpointLifecycle>(),
             sp.GetRequiredService<Calletec.Infrastructure.RunPod.Account.IRunPodAccountApi>()));
+        // Registered here so that HostingerCloudProvider and the Hostinger catalogue feeds
+        // required by the facades exist whenever this method has run. That method uses TryAdd
+        // throughout, so a later call through UseHostingerCloudProvider adds nothing.
+        AddCalletecHostingerInfrastructure(services);
+        // Callers of ICloudProvider get the facade. Both concrete providers stay resolvable by
+        // their own types, which BuildRentedExecutionJobApi uses to tie each backend to one
+        // provider.
+        services.TryAddSingleton<ICloudProvider>(sp => new ChoiceAwareCloudProvider(
+            sp.GetRequiredService<ICloudGpuProviderChoiceStore>(),
+            sp.GetRequiredService<RunPodCloudProvider>(),
+            sp.GetRequiredService<HostingerCloudProvider>()));
 
         // The environment-first plan source, wrapped by the stamped source.
         services.TryAddSingleton<EnvironmentEndpointProvisionPlanSource>();
@@ -192,6 +212,8 @@ public static partial class ServiceCollectionExtensions
                 sp.GetRequiredService<IProviderKeyStore>(),
                 install: () => RentedStoreInstall.ReadOrMint(appRoot));
         });
+        // Hostinger's object storage credentials and run stores (ServiceCollectionExtensions.Rented.cs).
+        AddHostingerRunStoreParts(services);
         // Ownership receives the raw root string, not IAppDataPaths, along with the shared journal
         // and clock.
         services.TryAddSingleton<IRentedRunStoreOwnership>(sp => new RentedRunStoreOwnership(
@@ -214,6 +236,9 @@ public static partial class ServiceCollectionExtensions
             sp => new JsonOutputMarkProfile(sp.GetRequiredService<IAppDataPaths>()));
         // The S3 API presence, backed by the host probe. First-wins via TryAdd.
         services.TryAddSingleton<S3ApiHostProbe>();
+        // The presence check wraps only the host probe and takes no provider choice directly.
+        services.TryAddSingleton<IS3ApiPresence>(
+            sp => new ChoiceAwareS3ApiPresence(sp.GetRequiredService<S3ApiHostProbe>()));
         // The rented store placer. First-wins via TryAdd, a test's own
         // registration is kept.
         services.TryAddSingleton<IRentedStorePlacer>(sp => new RentedStorePlacer(
@@ -331,8 +356,8 @@ public static partial class ServiceCollectionExtensions
         return services;
     }
 
-    /// <summary>The provider-choice registrations; written in ServiceCollectionExtensions.Rented.cs.</summary>
-    static partial void AddProviderChoiceParts(IServiceCollection services);
+    /// <summary>Hostinger's run-store registrations; written in ServiceCollectionExtensions.Rented.cs.</summary>
+    static partial void AddHostingerRunStoreParts(IServiceCollection services);
 
 
     /// <summary>
@@ -364,6 +389,118 @@ public static partial class ServiceCollectionExtensions
                 targetMaxWorkers));
 
         return services;
+    }
+
+
+    /// <summary>
+    /// Registers the Hostinger provider: its credential store, VPS, SSH and
+    /// account clients, runner bootstrap, teardown, endpoint lifecycle,
+    /// catalogues and the <c>HostingerCloudProvider</c> itself.
+    /// </summary>
+    public static IServiceCollection AddCalletecHostingerInfrastructure(
+        this IServiceCollection services)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+
+        // The credential store needs the OAuth token store, the data paths and the secret
+        // protector, which AddCalletecInfrastructure registers. If this method is used without
+        // them, resolving the store throws from GetRequiredService.
+        services.TryAddSingleton<IHostingerCredentialStore>(sp => new OAuthBridgedHostingerCredentialStore(
+            sp.GetRequiredService<IHostingerOAuthTokenStore>(),
+            sp.GetRequiredService<IAppDataPaths>(),
+            sp.GetRequiredService<ISecretProtector>()));
+
+        services.TryAddSingleton<IHostingerVmRegistry, EnvironmentHostingerVmRegistry>();
+
+        services.TryAddSingleton<HostingerRunnerRegistry>();
+        // Registered by concrete type with an optional withdraw store. BuildRentedExecutionJobApi
+        // picks it for a backend whose provider Id is "hostinger".
+        services.TryAddSingleton<HostingerJobSubmissionGuard>(sp =>
+            new HostingerJobSubmissionGuard(
+                sp.GetService<IHostingerRemoteWithdrawStore>()));
+        // The API token is fetched from the credential store each time the client calls the
+        // delegate, so a token saved later is used without rebuilding the client. timeout is
+        // passed as null.
+        services.TryAddSingleton<IHostingerVpsApi>(sp =>
+        {
+            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
+            return new HostingerVpsClient(
+                () => credentials.GetApiToken(),
+                timeout: null);
+        });
+        // The SSH private key PEM is read per use in the same way, never captured at registration.
+        services.TryAddSingleton<IHostingerSshExecutor>(sp =>
+        {
+            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
+            return new HostingerSshExecutor(
+                () => credentials.GetSshPrivateKeyPem());
+        });
+        // The bootstrap combines the VPS client, the SSH executor and its own PEM delegate over
+        // the same credential store.
+        services.TryAddSingleton<HostingerRunnerBootstrap>(sp =>
+        {
+            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
+            return new HostingerRunnerBootstrap(
+                sp.GetRequiredService<IHostingerVpsApi>(),
+                sp.GetRequiredService<IHostingerSshExecutor>(),
+                sshPrivateKeyPem: () => credentials.GetSshPrivateKeyPem());
+        });
+
+        services.TryAddSingleton<HostingerTeardown>();
+        // The withdraw store and time provider are optional here. The idle timeout is
+        // HostingerLimits.DefaultIdleTimeout.
+        services.TryAddSingleton<HostingerEndpointLifecycle>(sp => new HostingerEndpointLifecycle(
+            sp.GetRequiredService<IHostingerCredentialStore>(),
+            sp.GetRequiredService<IHostingerVpsApi>(),
+            sp.GetRequiredService<HostingerRunnerBootstrap>(),
+            sp.GetRequiredService<HostingerTeardown>(),
+            sp.GetRequiredService<IHostingerVmRegistry>(),
+            sp.GetRequiredService<HostingerRunnerRegistry>(),
+            remoteWithdraw: sp.GetService<IHostingerRemoteWithdrawStore>(),
+            idleTimeout: HostingerLimits.DefaultIdleTimeout,
+            timeProvider: sp.GetService<TimeProvider>()));
+
+        // The Hostinger catalogues, read by the choice-aware facades in
+        // AddCalletecInfrastructure when this provider is chosen.
+        services.TryAddSingleton<HostingerGpuCatalogueFeed>();
+        services.TryAddSingleton<HostingerDataCenterCatalogueFeed>();
+
+        // Like the VPS client, the account client reads the API token per call and gets a null
+        // timeout.
+        services.TryAddSingleton<IHostingerAccountApi>(sp =>
+        {
+            IHostingerCredentialStore credentials = sp.GetRequiredService<IHostingerCredentialStore>();
+            return new HostingerAccountClient(() => credentials.GetApiToken(), timeout: null);
+        });
+
+        // The provider receives the same runner registry and lifecycle singletons registered
+        // above, so it and the lifecycle work on one shared registry.
+        services.TryAddSingleton<HostingerCloudProvider>(sp => new HostingerCloudProvider(
+            sp.GetRequiredService<IHostingerCredentialStore>(),
+            sp.GetRequiredService<HostingerGpuCatalogueFeed>(),
+            sp.GetRequiredService<HostingerDataCenterCatalogueFeed>(),
+            sp.GetRequiredService<HostingerRunnerRegistry>(),
+            sp.GetRequiredService<HostingerEndpointLifecycle>(),
+            sp.GetRequiredService<IHostingerAccountApi>(),
+            sp.GetService<IHostingerRemoteWithdrawStore>()));
+        return services;
+    }
+
+
+    /// <summary>
+    /// Registers the Hostinger provider; the same as
+    /// <c>AddCalletecHostingerInfrastructure</c>.
+    /// </summary>
+    /// <param name="services">The service collection.</param>
+    /// <returns>The same service collection.</returns>
+    public static IServiceCollection UseHostingerCloudProvider(
+        this IServiceCollection services)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+
+        // This simply forwards, and every registration there uses TryAdd, so calling both methods
+        // is harmless.
+        return services.AddCalletecHostingerInfrastructure();
     }
 
 

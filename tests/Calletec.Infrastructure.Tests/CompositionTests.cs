@@ -48,5 +48,8 @@ public sealed class CompositionTests
         Assert.Equal("hello", end?.Progress?.Message);
         Assert.Contains(await api.ListAsync(), job => job.Id == id);
         Assert.False(provider.GetRequiredService<IContentFilter>().Screen("a nude portrait").Allowed);
+        // The rented screens' collaborators resolve through the provider choice (RunPod unless Hostinger is chosen).
+        Assert.Equal("runpod", provider.GetRequiredService<ICloudProvider>().Id);
+        Assert.NotNull(provider.GetRequiredService<Calletec.Infrastructure.RunPod.StandingStoreSwitch>());
     }
 }
