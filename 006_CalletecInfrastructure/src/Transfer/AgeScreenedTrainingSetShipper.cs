@@ -201,9 +201,9 @@ public sealed class AgeScreenedTrainingSetShipper : ITrainingSetShipper
         if (_disposal is null)
             return fallback;
 
-        // Only outcomes refused with reason ConfirmSharingUnsafe go to the disposal. Refusals for
+        // Only outcomes refused with reason UnderTheRefusalLine go to the disposal. Refusals for
         // any other reason leave the files in place and get the fallback wording.
-        var effective = decision.Refused.Where(outcome => outcome.Reason == AgeScreenReason.ConfirmSharingUnsafe).ToArray();
+        var effective = decision.Refused.Where(outcome => outcome.Reason == AgeScreenReason.UnderTheRefusalLine).ToArray();
         if (effective.Length == 0)
             return fallback;
 
