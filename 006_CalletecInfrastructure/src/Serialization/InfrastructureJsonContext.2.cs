@@ -68,8 +68,8 @@ namespace Calletec.Infrastructure.Serialization;
 [JsonSerializable(typeof(JsonStandingStoreRecord.PersistedStandingStore))]
 [JsonSerializable(typeof(HostingerOAuthClientRegistrationStore.HostingerOAuthClientRegistrationPersisted))]
 [JsonSerializable(typeof(JsonCloudGpuProviderChoiceStore.CloudGpuProviderChoicePersisted))]
-// (type not in the build yet) [JsonSerializable(typeof(RemoteJobApi.RemoteJobInput))]
-// (type not in the build yet) [JsonSerializable(typeof(RemoteJobApi.RemoteStoreInput))]
+[JsonSerializable(typeof(RemoteJobApi.RemoteJobInput))]
+[JsonSerializable(typeof(RemoteJobApi.RemoteStoreInput))]
 [JsonSerializable(typeof(JsonElement))]
 [JsonSerializable(typeof(PicturedConsentFile))]
 internal sealed partial class InfrastructureJsonContext : JsonSerializerContext
