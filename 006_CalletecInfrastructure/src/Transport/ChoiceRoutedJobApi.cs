@@ -59,7 +59,7 @@ public sealed class ChoiceRoutedJobApi : IJobApi, IExecutionBackend
     /// without building a real backend.
     /// </summary>
     private static readonly CapabilityResolver RentedSuppliers = new(
-        [new DeclaredOnly(RemoteJobApi.Declared), new DeclaredOnly(HostingerBackend.Declared)]);
+        [new DeclaredOnly(RemoteJobApi.Declared), new DeclaredOnly(Calletec.Infrastructure.Hostinger.HostingerCloudProvider.Declared)]);
 
     /// <summary>
     /// Every leave check uses this one context, which judges the rented case as if bytes may leave
