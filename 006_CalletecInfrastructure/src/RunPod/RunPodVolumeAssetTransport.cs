@@ -18,7 +18,7 @@ public sealed class RunPodVolumeAssetTransport : IAssetTransport, IDisposable
 {
     private const string EmptyPayloadHash = "e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855";
 
-    private readonly RentedRunStore _store;
+    private readonly string _bucket;
     private readonly Func<S3CompatibleKey> _key;
     private readonly HttpClient _http;
     private readonly bool _ownsHttp;
@@ -26,15 +26,27 @@ public sealed class RunPodVolumeAssetTransport : IAssetTransport, IDisposable
     private readonly string _region;
 
     public RunPodVolumeAssetTransport(RentedRunStore store, Func<S3CompatibleKey> key, HttpClient? http = null)
+        : this(
+            RunPodS3Api.EndpointFor((store ?? throw new ArgumentNullException(nameof(store))).DataCentre),
+            RunPodS3Api.RegionFor(store.DataCentre),
+            store.VolumeId,
+            key,
+            http)
     {
-        ArgumentNullException.ThrowIfNull(store);
+    }
+
+    /// <summary>A bucket of another S3-compatible store (a Hostinger server's object storage).</summary>
+    internal RunPodVolumeAssetTransport(Uri endpoint, string region, string bucket, Func<S3CompatibleKey> key, HttpClient? http = null)
+    {
+        ArgumentNullException.ThrowIfNull(endpoint);
+        ArgumentException.ThrowIfNullOrWhiteSpace(bucket);
         ArgumentNullException.ThrowIfNull(key);
-        _store = store;
+        _bucket = bucket;
         _key = key;
         _ownsHttp = http is null;
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        _endpoint = RunPodS3Api.EndpointFor(store.DataCentre);
-        _region = RunPodS3Api.RegionFor(store.DataCentre);
+        _endpoint = endpoint;
+        _region = region;
     }
 
     /// <summary>Throws unless the volume's bucket answers, so an unreachable store is told before any copy.</summary>
@@ -162,7 +174,7 @@ public sealed class RunPodVolumeAssetTransport : IAssetTransport, IDisposable
         if (!credentials.HasValue)
             throw new InvalidOperationException("No S3 key is stored, so the rented store cannot be reached.");
 
-        var path = "/" + Uri.EscapeDataString(_store.VolumeId)
+        var path = "/" + Uri.EscapeDataString(_bucket)
             + (key is null ? "/" : "/" + string.Join('/', key.Trim().Trim('/').Split('/').Select(Uri.EscapeDataString)));
         var basePath = _endpoint.AbsolutePath.TrimEnd('/');
         var canonicalPath = basePath + path;
