@@ -5,7 +5,6 @@
  * size and visibility are plain observable display values.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using Calletec.Core.Updates;
 
 namespace DradeDor.Onboarding;
 

@@ -683,7 +683,7 @@ public sealed partial class InstallProgress : ObservableObject, IDisposable
         {
             // Files of unknown or zero length are left out of both totals, so they never move the
             // amount.
-            var expected = row.Artifact.ExpectedLength ?? 0L;
+            var expected = row.Artifact.ExpectedLength;
             if (expected <= 0)
             {
                 continue;

@@ -76,7 +76,7 @@ public static class AcquisitionServiceCollectionExtensions
     /// </summary>
     internal static Func<IReadOnlyList<RuntimeComponent>> RuntimeComponentsOnFile(IServiceProvider services) =>
         () => RuntimeComponentsHere.For(
-            services.GetService<IComputeIntentStore>()?.Current ?? ComputeIntent.CpuOnly,
+            services.GetService<IComputeIntentStore>()?.Current ?? ComputeIntent.Unanswered,
             LocalGpuPlatform.CanHostCuda,
             services.GetService<PhotographToolsInstallScope>()?.OnlyPhotographTools ?? false);
 }

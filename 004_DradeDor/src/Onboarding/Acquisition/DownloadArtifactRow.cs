@@ -459,7 +459,8 @@ public sealed partial class DownloadArtifactRow : ObservableObject, IDownloadLis
     public void SeedStaged(long stagedBytes)
     {
         // A row that cannot be downloaded, or has no known length, is never seeded.
-        if (!IsDownloadable || Artifact.ExpectedLength is not { } total || total <= 0 || stagedBytes <= 0) return;
+        long total = Artifact.ExpectedLength;
+        if (!IsDownloadable || total <= 0 || stagedBytes <= 0) return;
         // Staged bytes are capped at the expected length. For example, 1,500 staged bytes of a
         // 1,000-byte file give 1,000 bytes and 100 percent.
         _baselineBytes = Math.Min(stagedBytes, total);
@@ -524,7 +525,7 @@ public sealed partial class DownloadArtifactRow : ObservableObject, IDownloadLis
         // The report's total is used when it is positive, otherwise the artifact's expected
         // length; with neither, the update is dropped entirely.
         long total = progress.BytesTotal <= 0
-            ? Artifact.ExpectedLength ?? 0
+            ? Artifact.ExpectedLength
             : progress.BytesTotal;
         if (total <= 0) return;
 
@@ -582,7 +583,7 @@ public sealed partial class DownloadArtifactRow : ObservableObject, IDownloadLis
         Percent = 100;
         // Takes the expected length when it is known, so the figure reads as full; otherwise it
         // keeps the bytes last counted.
-        BytesDone = Artifact.ExpectedLength ?? BytesDone;
+        BytesDone = Artifact.ExpectedLength > 0 ? Artifact.ExpectedLength : BytesDone;
         EtaSeconds = null;
         EtaText = null;
         // Files that block setup get the longer ready sentence.

@@ -132,7 +132,7 @@ public sealed partial class DownloadListGroup : ObservableObject, IDisposable
             // The caption gains a full stop so it reads as a sentence before WhatItIs.
             if (Caption is { } s) said.Add($"{s}.");
             said.Add(WhatItIs);
-            return new SetupTip(Name, said);
+            return new SetupTip(Name, said, null);
         }
     }
 
@@ -173,7 +173,7 @@ public sealed partial class DownloadListGroup : ObservableObject, IDisposable
         long total = 0;
         foreach (DownloadArtifactRow line in Here().SelectMany(row => row.Files))
         {
-            long size = line.Artifact.ExpectedLength ?? 0;
+            long size = line.Artifact.ExpectedLength;
             // Files with a missing or non-positive expected length are left out of both sums, so
             // the percentage covers only files of known size.
             if (size <= 0 || line.State == DownloadRowState.OnTheRentedMachine) continue;

@@ -889,7 +889,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
                     continue;
                 }
 
-                long expected = row.Artifact.ExpectedLength ?? 0;
+                long expected = row.Artifact.ExpectedLength;
                 if (expected <= 0)
                 {
                     continue;
@@ -1728,7 +1728,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
             if (staged > 0)
             {
                 _dispatcher.Post(() => row.SeedStaged(staged));
-                remaining += Math.Max((row.Artifact.ExpectedLength ?? 0) - staged, 0);
+                remaining += Math.Max((row.Artifact.ExpectedLength) - staged, 0);
                 startable.Add(row);
                 continue;
             }
@@ -1748,7 +1748,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
                 _dispatcher.Post(row.MarkPending);
             }
 
-            remaining += Math.Max((row.Artifact.ExpectedLength ?? 0) - staged, 0);
+            remaining += Math.Max((row.Artifact.ExpectedLength) - staged, 0);
             startable.Add(row);
         }
 
@@ -1942,7 +1942,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
         // The receipt must then name a non-empty digest other than the expected one, and the file
         // must be exactly the length the receipt recorded.
         if (verification.Exists
-            && verification.State is VerificationState.Partial or VerificationState.Mismatch
+            && verification.State is VerificationState.LengthMismatch or VerificationState.HashMismatch
             && !string.IsNullOrEmpty(artifact.ExpectedSha256))
         {
             StagedModelReceipt? receipt = StagedModelReceipt.TryRead(modelsRoot, artifact.FileName);
@@ -1978,6 +1978,11 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
 
         candidates.Add(full);
     }
+
+    /// <summary>A stop the connection may recover from: no answer at all, a timeout, too many asks, or the
+    /// server's own trouble; a refusal (another 4xx) is not.</summary>
+    private static bool IsTransientStop(DownloadIncompleteException stop) =>
+        stop.StatusCode is null or 408 or 429 or >= 500;
 
     /// <summary>
     /// Whether the models left to download do not fit on the drive; posts the refusal when they
@@ -2072,7 +2077,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
                 }
 
                 stages = true;
-                bytes += Math.Max(file.Artifact.ExpectedLength ?? 0, 0);
+                bytes += Math.Max(file.Artifact.ExpectedLength, 0);
             }
 
             if (!stages)
@@ -2212,7 +2217,8 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
         {
             // Rows with no positive known length, or not coming here, are left out of the
             // estimate. They still receive whatever the reading holds for their Id below.
-            if (row.Artifact.ExpectedLength is not { } expected || expected <= 0
+            long expected = row.Artifact.ExpectedLength;
+            if (expected <= 0
                 || !row.IsDownloadable || !ComesHere(row))
             {
                 // What is not transferring here does not count toward the estimate.
@@ -2309,7 +2315,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
         long total = 0;
         foreach (DownloadArtifactRow row in StartableRows())
         {
-            long expected = row.Artifact.ExpectedLength ?? 0;
+            long expected = row.Artifact.ExpectedLength;
             if (expected > 0)
             {
                 // Clamped at zero, so a row reporting more bytes than expected never lowers the
@@ -2465,7 +2471,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
                 break;
             }
             catch (DownloadIncompleteException ex)
-                when (mayReconnect && ModelHydrationJobRunner.IsTransientStop(ex))
+                when (mayReconnect && IsTransientStop(ex))
             {
                 if (!await ReconnectAsync(row, pause, "The connection dropped.", attempt)
                     .ConfigureAwait(false))

@@ -414,7 +414,7 @@ public sealed class DownloadPartRow : ObservableObject, IDownloadListRow
         {
             // A file whose listed length is missing or not positive is skipped, so it neither
             // raises the total nor counts as done.
-            var size = file.Artifact.ExpectedLength ?? 0;
+            var size = file.Artifact.ExpectedLength;
             if (size <= 0)
                 continue;
 

@@ -143,7 +143,7 @@ public sealed class ModelsLocation(IFolderPicker picker, IDataRootStore store,
 
         // A null models folder lets the layout use its default under the data folder. No ownership
         // or hardlink check runs for it.
-        return Commit(DataRootLayout.For(current.Root, modelsFolder: null, current.RuntimeOverride),
+        return Commit(DataRootLayout.For(current.Root, modelsOverride: null, current.RuntimeOverride),
             current.ModelsRoot, chosen: false);
     }
 
@@ -178,8 +178,7 @@ public sealed class ModelsLocation(IFolderPicker picker, IDataRootStore store,
         {
             // The refusal names the exact folder, so the person knows where to grant access.
             return new ModelsLocationResult(false, unchanged,
-                FormattableString.Invariant($"Calletec is not allowed to write to {layout.ModelsRoot}. "
-                    + "Allow it to write there, then choose it again."));
+                FormattableString.Invariant($"Calletec is not allowed to write to {layout.ModelsRoot}. Allow it to write there, then choose it again."));
         }
     }
 }

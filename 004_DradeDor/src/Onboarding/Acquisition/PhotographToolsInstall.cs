@@ -278,7 +278,7 @@ internal static class RuntimeComponentsHere
     /// <summary>
     /// Every runtime component, for an install of the whole program.
     /// </summary>
-    public static IReadOnlyList<RuntimeComponent> All { get; } = [RuntimeComponent.Backend, RuntimeComponent.V2ImageEngine, RuntimeComponent.V3ImageEngine];
+    public static IReadOnlyList<RuntimeComponent> All { get; } = [RuntimeComponent.Backend, RuntimeComponent.Training, RuntimeComponent.Inference];
 
     /// <summary>
     /// Only the photograph tools.

@@ -13,8 +13,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
-using Calletec.Core.Models;
-using Calletec.Core.Queue;
 using DradeDor.Platform;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Journal;
@@ -207,7 +205,7 @@ namespace DradeDor.Onboarding.Acquisition
             // The plan kind is read once for the whole run and reset straight away, so even a
             // failed resume leaves the next call as a plain install.
             PlanKind kind = _planKind;
-            _planKind = PlanKind.Install;
+            _planKind = PlanKind.Provision;
 
             IReadOnlyList<RuntimeComponent> order = _components();
             int total = order.Count;
@@ -599,7 +597,7 @@ namespace DradeDor.Onboarding.Acquisition
                 StartedUtc = began,
                 Done = true,
             });
-            return new RuntimeInstallResult(true);
+            return new RuntimeInstallResult(true, null);
         }
 
         /// <summary>
@@ -1080,9 +1078,9 @@ namespace DradeDor.Onboarding.Acquisition
         private static string Describe(RuntimeComponent component) =>
             component switch
             {
-                RuntimeComponent.Images => "image tools",
+                RuntimeComponent.Inference => "image tools",
                 RuntimeComponent.Training => "training tools",
-                RuntimeComponent.Pictures => "picture tools",
+                RuntimeComponent.Backend => "picture tools",
                 _ => component.ToString().ToLowerInvariant(),
             };
 
@@ -1102,15 +1100,15 @@ namespace DradeDor.Onboarding.Acquisition
             // root or falls back to the app data root.
             switch (failed.Cause)
             {
-                case UvFailureCause.DiskFull:
+                case UvFailureCause.StorageFull:
                     return $"{NotEnoughDiskSpace} Installing the {label} stopped because the drive at {StorageLocation()} is full, or its quota is used up. Free some space there, then choose Try again.";
-                case UvFailureCause.NoPermission:
+                case UvFailureCause.StorageUnwritable:
                     return UnwritableSentence($"Installing the {label} stopped", StorageLocation(), _underWsl);
-                case UvFailureCause.Interrupted:
+                case UvFailureCause.ToolStopped:
                     return $"Installing the {label} stopped before it finished: the install tool was closed or stopped by something outside Calletec. Choose Try again to carry on.";
-                case UvFailureCause.ToolMissing:
+                case UvFailureCause.ToolNotStarted:
                     return ToolMissingSentence;
-                case UvFailureCause.PreparationFailed:
+                case UvFailureCause.InstallNotPrepared:
                     // A preparation failure names the file when the tool's error output gave one.
                     if (failed.File is { } preparation)
                     {
@@ -1118,7 +1116,7 @@ namespace DradeDor.Onboarding.Acquisition
                     }
 
                     return $"Installing the {label} could not begin: Calletec could not write to its folder. Check that it can be written to, then choose Try again.";
-                case UvFailureCause.NoInternetConnection:
+                case UvFailureCause.Network:
                     return $"Installing the {label} stopped because Calletec could not reach the internet. Check the connection, then choose Try again.";
                 default:
                     return $"Installing the {label} did not finish. You can try again.";

@@ -199,7 +199,7 @@ public sealed partial class RuntimeInstallStep : ObservableObject, IWizardStep, 
 
     /// <summary>The bare elapsed of the running attempt, for a row that already shows a sub-line; null while the
     /// clock is not running.</summary>
-    public string? ElapsedFigure => _runBegan is { } began && _elapsed.IsRunning ? Compact(_time.GetUtcNow() - began) : null;
+    public string? ElapsedFigure => _runBegan is { } began && _elapsed.Text is not null ? Compact(_time.GetUtcNow() - began) : null;
 
     /// <summary>The row's figure: the unpack's own elapsed while an unpack runs, otherwise the downloaded size,
     /// otherwise the elapsed figure.</summary>
@@ -249,6 +249,12 @@ public sealed partial class RuntimeInstallStep : ObservableObject, IWizardStep, 
     }
 
     public bool IsInstalled => _succeeded;
+
+    /// <summary>Whether the tools were installed by this run rather than found already here.</summary>
+    public bool InstalledThisRun => _succeeded && _tookFor is not null;
+
+    /// <summary>Whether the tools are unpacking: the unpack's own clock runs.</summary>
+    public bool IsUnpacking => UnpackElapsed is not null;
 
     /// <summary>
     /// Success wins over a failure flag, so a step that succeeded never reads as failed.
