@@ -1,0 +1,61 @@
+using Avalonia.Animation.Easings;
+using DradeDor.Motion;
+using DradeDor.Navigation;
+using DradeDor.Onboarding;
+using DradeDor.Onboarding.ViewModels;
+using DradeDor.Sections.Settings;
+using DradeDor.Tests.Start;
+
+namespace DradeDor.Tests.Onboarding;
+
+/// <summary>The Welcome step: the attestation gates Forward, Forward writes the consent record, the crash toggle is kept.</summary>
+public sealed class WelcomeConsentStepTests
+{
+    private sealed class Inline : IUiDispatcher
+    {
+        public bool CheckAccess() => true;
+
+        public void Post(Action action) => action();
+    }
+
+    private static WelcomeConsentStep StepOn(TempProfile profile, ISettingsStore? settings = null) => new(
+        TimeProvider.System,
+        new OnboardingLikeness(),
+        new JsonConsentRecord(profile),
+        new AppMotion(true, TimeSpan.Zero, TimeSpan.Zero, new LinearEasing(), TimeSpan.Zero),
+        new Inline(),
+        settings: settings);
+
+    [Fact]
+    public void Forward_waits_for_the_attestation_then_writes_the_consent_record()
+    {
+        using var profile = new TempProfile();
+        var step = StepOn(profile);
+        step.Initialize();
+        step.Enter(WizardDirection.Forward);
+
+        Assert.False(step.Validate().CanAdvance);
+        Assert.False(File.Exists(Path.Combine(profile.Root, "settings", "consent.json")));
+
+        step.IsAttested = true;
+        Assert.True(step.Validate().CanAdvance);
+        step.Leave(WizardDirection.Forward);
+
+        Assert.True(File.Exists(Path.Combine(profile.Root, "settings", "consent.json")));
+        Assert.True(((IConsentRecord)new JsonConsentRecord(profile)).Covers(2));
+        // A second start finds the record and skips the step.
+        Assert.True(StepOn(profile).ShouldSkip());
+    }
+
+    [Fact]
+    public void The_crash_report_choice_is_kept_in_the_settings_store()
+    {
+        using var profile = new TempProfile();
+        var step = StepOn(profile, new JsonSettingsStore(profile));
+
+        step.CrashReportsConsent = true;
+
+        Assert.True(new JsonSettingsStore(profile).CrashReportsConsent);
+        Assert.Null(step.CrashReportsSaveNote);
+    }
+}
