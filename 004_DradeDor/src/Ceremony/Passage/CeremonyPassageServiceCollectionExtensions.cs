@@ -2,7 +2,7 @@
  * Wires the attestation passage into the dependency container with one call. Because dependencies
  * go through TryAdd, a host can substitute any of them by registering it before calling this.
  */
-using DradeDor.Engine;
+using Calletec.Worker.Client;
 using DradeDor.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;

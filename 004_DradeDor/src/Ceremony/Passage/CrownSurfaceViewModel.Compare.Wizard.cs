@@ -17,7 +17,7 @@ namespace DradeDor.Ceremony.Passage;
 public partial class CrownSurfaceViewModel
 {
     public SetupTip BackTip { get; } =
-        new("Back", ["The pair before, or from your choice back to the last pair."]);
+        new("Back", ["The pair before, or from your choice back to the last pair."], null);
 
     /// <summary>“Keep this choice” names the version you will keep — not a generic bottom-bar action.</summary>
     public string KeepLabel => CompareCopy.KeepLabel(Tally);
@@ -48,7 +48,7 @@ public partial class CrownSurfaceViewModel
     /// Any version other than Earlier is treated as the recommended one in the tip's sentence.
     /// </summary>
     private static SetupTip NewKeepTip(CompareEpoch kept)
-        => new(CompareCopy.KeepLabelFor(kept), [CompareCopy.ScenesWillUse(kept != CompareEpoch.Earlier)]);
+        => new(CompareCopy.KeepLabelFor(kept), [CompareCopy.ScenesWillUse(kept != CompareEpoch.Earlier)], null);
 
     /// <summary>
     /// The walk's whole derived framing re-read from the answers: the row dots, the position line,
@@ -91,7 +91,7 @@ public partial class CrownSurfaceViewModel
         for (var i = 0; i < Rows.Count; i++)
         {
             // Judged follows the row's vote; Current marks the open pair's zero-based index.
-            dots.Add(new RunPairDot(Judged: Rows[i].IsVoted, Current: i == CurrentPairIndex));
+            dots.Add(new RunPairDot(IsAnswered: Rows[i].IsVoted, IsCurrent: i == CurrentPairIndex));
         }
 
         return dots;

@@ -184,6 +184,13 @@ public partial class CrownSurfaceViewModel
         }
     }
 
+    /// <summary>
+    /// Compare opens once two kept versions and the first scene stand, while no compare is open,
+    /// none has closed this run and the likeness is not retired.
+    /// </summary>
+    public bool CompareAvailable =>
+        !IsComparing && !_compareClosed && !_likenessRetired && Candidates.Count >= 2 && FirstScenePath is not null;
+
     public bool IsComparing
     {
         get => _isComparing;

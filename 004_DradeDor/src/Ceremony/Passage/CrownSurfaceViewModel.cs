@@ -12,7 +12,7 @@ using System.Globalization;
 using Avalonia.Animation.Easings;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DradeDor.Ceremony.Crown;
+using DradeDor.Viewer;
 using DradeDor.Controls;
 using DradeDor.Motion;
 using DradeDor.Onboarding;
@@ -699,7 +699,7 @@ public sealed partial class CrownSurfaceViewModel : ObservableObject
         // Render is called on every accepted picture. Only a FirstScene answer on a likeness that
         // is not retired lights the tick; any other answer leaves the tick unchanged.
         var outcome = _likeness.Render();
-        if (outcome == LikenessCeremony.FirstScene && !_likenessRetired)
+        if (outcome == LikenessCeremony.FirstSceneTick && !_likenessRetired)
         {
             FirstSceneTickLit = true;
         }
@@ -1058,7 +1058,7 @@ public sealed partial class CrownSurfaceViewModel : ObservableObject
         // CompletePassage(true) is called on every call, replays included; the crown counts only
         // when the likeness answers Crowned.
         var result = _likeness.CompletePassage(true);
-        CrownEarned = result == LikenessCeremony.Crowned;
+        CrownEarned = result == LikenessCeremony.Crown;
         // Keeps at most the two newest checkpoints, oldest first. Example: with paths a, b, c and
         // d the candidates are c then d, and d becomes the recommended checkpoint.
         Candidates = checkpoints.Count switch

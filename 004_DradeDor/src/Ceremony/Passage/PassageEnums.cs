@@ -92,14 +92,6 @@ public enum TurboPrefetchState
     Unavailable,
 }
 
-/// <summary>The one override a rented-GPU refusal may offer.</summary>
-public enum RentedRefusalOverride
-{
-    None,
-    StartAnyway,
-    TryAnyway,
-}
-
 /// <summary>How many of a compare's pictures came back.</summary>
 public enum CompareOutcome
 {
@@ -112,4 +104,25 @@ public enum CompareOutcome
 public enum CompareExpression
 {
     AsItCame,
+}
+
+/// <summary>Which strip the run body shows under the line.</summary>
+public enum RunStrip
+{
+    None,
+    Model,
+    Record,
+    Pictures,
+}
+
+/// <summary>How a first look (the first scene, or the compare pictures) ended.</summary>
+public enum FirstLightResult
+{
+    Success,
+    Cancelled,
+    Faulted,
+    NoPath,
+    NoTrigger,
+    NoWorker,
+    RenderModelArriving,
 }

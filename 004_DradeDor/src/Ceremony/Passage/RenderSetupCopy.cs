@@ -46,6 +46,7 @@ public static class RenderSetupCopy
     public const string GenericFailureNotice = "The first scene could not be rendered. "
                                                + "Your likeness is kept. Repair the tools in Settings, "
                                                + "then make a scene.";
+    public const string PassageUnseenModelHeadline = "The render model is on this machine, but the render tools could not find it";
     public const string PassageArrivingLead = "The render model is not on this machine yet.";
     public const string PassageArrivingWithoutFigure = "Training continues, "
                                                        + "and the picture model can download in the background while it runs.";

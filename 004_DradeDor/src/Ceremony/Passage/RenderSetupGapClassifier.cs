@@ -31,7 +31,7 @@ public static class RenderSetupGapClassifier
             return new RenderSetupGap(RenderSetupKind.ArrivingModel,
                 arriving.Waiting ?? "Training continues, and the picture model can download in the background while it runs.",
                 Detail: null,
-                OffersSettings: false);
+                PromisesScenes: false);
 
         // Missing-model phrasing is tested before any digest rule, so a reason that mentions both
         // "render model" and "Recorded manifest digest" lands here, not in the drift or runtime
@@ -47,7 +47,7 @@ public static class RenderSetupGapClassifier
                 return new RenderSetupGap(RenderSetupKind.BrokenRuntime,
                     "The first scene could not be rendered. Your likeness is kept. Repair the tools in Settings, then make a scene.",
                     OwnerSafeDetail(workerReason),
-                    OffersSettings: false);
+                    PromisesScenes: false);
             }
 
             // Unseen only when the snapshot says the model is here and the inferred id is exactly
@@ -64,7 +64,7 @@ public static class RenderSetupGapClassifier
                     ? "The render model is on this machine, but the render tools could not find it. Your likeness is kept."
                     : "The render model is not on this machine yet. Your likeness is kept.",
                 workerReason,
-                OffersSettings: false);
+                PromisesScenes: false);
         }
 
         // C1/C2: digest-only stamp/pins disagreement — honestly current, not a
@@ -77,7 +77,7 @@ public static class RenderSetupGapClassifier
             return new RenderSetupGap(RenderSetupKind.BrokenRuntime,
                 "The first scene could not be rendered. Your likeness is kept. Repair the tools in Settings, then make a scene.",
                 OwnerSafeDetail(workerReason),
-                OffersSettings: false);
+                PromisesScenes: false);
 
         // Null, blank or unrecognised reasons, with the model here or no snapshot at all, produce
         // no gap.

@@ -150,7 +150,7 @@ public sealed class RunHeaderViewModel : ObservableObject, IDisposable
         var phase = _host.Phase;
         // During the ceremony the title and the row both show the passage's commands, and no next
         // steps or note exist.
-        if (phase == PassagePhase.Ceremony)
+        if (phase == PassagePhase.Passage)
         {
             Commands = _host.Passage.RunCommands;
             // Assigned from the Commands getter, so when the passage list equals the previous one
