@@ -9,6 +9,7 @@ namespace DradeDor.Sections.Library.Voice;
 using System.Globalization;
 using DradeDor.Ceremony.Passage;
 using Calletec.Infrastructure.Jobs;
+using Calletec.Worker.Client;
 
 /// <summary>What <see cref="IVoiceJobs"/> reports while a voice passage runs: whether it is
 /// waiting its turn for the GPU, which sentence of how many it is on, and the estimated

@@ -11,7 +11,6 @@ namespace DradeDor.Sections.Library.Voice;
 
 using DradeDor.Ceremony;
 using DradeDor.Ceremony.Passage;
-using DradeDor.Jobs;
 using DradeDor.Licensing;
 using DradeDor.Likeness;
 using DradeDor.Navigation;
@@ -21,6 +20,7 @@ using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.Licensing;
+using Calletec.Worker.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -82,12 +82,11 @@ public static class VoiceServiceCollectionExtensions
             sp.GetRequiredService<IListen>(),
             sp.GetRequiredService<IVoiceFiles>(),
             sp.GetRequiredService<IUiDispatcher>(),
-            libraryRoot: id => Path.Combine(LikenessesRoot(sp) ?? Path.GetTempPath(), id, "voice"),
+            voiceDirectory: id => Path.Combine(LikenessesRoot(sp) ?? Path.GetTempPath(), id, "voice"),
             states: sp.GetRequiredService<LikenessVoiceStates>()));
         services.TryAddTransient<AddVoiceViewModel>(sp => new AddVoiceViewModel(
             sp.GetService<IPicturedConsentStore>(),
-            sp.GetService<ILikenessRegistry>(),
-            likenessesRoot: null));
+            sp.GetService<ILikenessRegistry>()));
         return services;
     }
 
