@@ -16,6 +16,21 @@ public sealed record LibraryEntry(string Id, string Name, LikenessLifecycle Life
 {
     /// <summary>The lifecycle's state.</summary>
     public LikenessState State => Lifecycle.State;
+
+    /// <summary>When it was first trained, when known.</summary>
+    public DateTimeOffset? CreatedAt { get; init; }
+
+    /// <summary>Where it stands, in words, for the library's card.</summary>
+    public string Summary => State switch
+    {
+        LikenessState.Draft => "Draft",
+        LikenessState.Attested => "Not trained yet",
+        LikenessState.Trained => "Trained",
+        _ => "Retired",
+    };
+
+    /// <summary>Whether the library offers to rename it: a retired likeness keeps its name.</summary>
+    public bool CanRename => State is not LikenessState.Retired;
 }
 
 /// <summary>The likenesses kept on this machine.</summary>
