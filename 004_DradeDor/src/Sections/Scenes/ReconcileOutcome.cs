@@ -1,5 +1,3 @@
-using Calletec.Core.Scenes;
-using Calletec.Infrastructure.Database;
 using Calletec.Infrastructure.Journal;
 
 namespace DradeDor.Sections.Scenes;

@@ -18,9 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DradeDor.Ceremony.Cards;
-using DradeDor.Ceremony.Consent;
-using DradeDor.Ceremony.Faces;
 using DradeDor.Ceremony.Passage;
 using DradeDor.Controls;
 using DradeDor.Likeness;
@@ -29,17 +26,12 @@ using DradeDor.Sections.CloudGpu;
 using DradeDor.Sections.Library;
 using DradeDor.Sections.Retirement;
 using DradeDor.Sections.Settings;
-using DradeDor.Stats;
-using DradeDor.Stats.Scenes;
-using DradeDor.Threading;
 using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.RunPod.Billing;
-using Calletec.Infrastructure.Workspace;
 using Calletec.Core.Cloud;
 using Calletec.Core.Lifecycle;
 using Calletec.Core.Rendering;
-using Calletec.Core.Trainings;
 
 namespace DradeDor.Sections.Scenes;
 
