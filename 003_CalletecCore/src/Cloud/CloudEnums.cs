@@ -14,6 +14,7 @@ public enum CloudHomeRegion
 {
     Europe,
     NorthAmerica,
+    Unknown,
 }
 
 public enum CloudStorageChoice

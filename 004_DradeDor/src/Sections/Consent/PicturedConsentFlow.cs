@@ -12,6 +12,7 @@ using DradeDor.Wizard;
 using Calletec.Core.Cloud;
 using Calletec.Core.Consent;
 using Calletec.Infrastructure.Consent;
+using Calletec.Worker.Training;
 
 namespace DradeDor.Sections.Consent;
 

@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Journal;
+using Calletec.Infrastructure.Models;
 using DradeDor.Onboarding.Acquisition;
 
 namespace DradeDor.Sections.Machine;

@@ -11,7 +11,6 @@
  */
 using System.Security.Cryptography;
 using DradeDor.Composition;
-using DradeDor.Janitor.Maintenance;
 using DradeDor.Onboarding.Acquisition;
 using Calletec.Core.Rendering.Adapters;
 using Calletec.Infrastructure.Jobs;

@@ -35,17 +35,11 @@ using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.Models;
 using Calletec.Infrastructure.OutputMark;
 using Calletec.Core.Cloud;
-using Calletec.Core.Frames;
-using DradeDor.Sections.Capture;
 using Calletec.Infrastructure.Pipeline;
 using Calletec.Telemetry;
-using Calletec.Worker.Pipeline;
-using Calletec.Worker.Pipeline.Reconstruct;
-using Calletec.Worker.Pipeline.Train;
 using Calletec.Runtime;
 using Calletec.Runtime.Manifest;
 using Calletec.Runtime.Resolution;
-using Calletec.Runtime.Transport;
 
 namespace DradeDor.Sections.Settings;
 

@@ -10,16 +10,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DradeDor.Configuration;
-using DradeDor.Pickers;
-using DradeDor.Presentation;
-using DradeDor.Telemetry;
-using DradeDor.Texts;
-using Calletec.Core.Diagnostics;
-using Calletec.Core.Session;
-using Calletec.Core.State;
-using Calletec.Runtime.Detection;
-using Calletec.Runtime.Management;
 using Calletec.Runtime.Manifest;
 using Calletec.Telemetry;
 
