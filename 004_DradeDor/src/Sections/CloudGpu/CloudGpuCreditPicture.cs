@@ -84,7 +84,7 @@ namespace DradeDor.Sections.CloudGpu
         public RunPodCreditCoverage? Coverage { get; }
 
         // The balance as a figure, or a dash where no balance has been read.
-        public string Figure => _figure ?? (Reading is { IsRead: true, BalanceUsd: { } balance } ? RunPodCost.FormatAvailable(balance) : "—");
+        public string Figure => _figure ?? (Reading is { State: RunPodCreditState.Read, BalanceUsd: { } balance } ? RunPodCost.FormatAvailable(balance) : "—");
 
         // True only where reading the credit failed and a retry might resolve it.
         public bool CanRetry { get; }
@@ -130,9 +130,9 @@ namespace DradeDor.Sections.CloudGpu
             // The balance counts as known only where IsRead is true and BalanceUsd has a value. A
             // reading in flight says it is reading, and any other unread state takes its reason
             // from RunPodSetupCopy.
-            if (reading is not { IsRead: true, BalanceUsd: { } balance })
+            if (reading is not { State: RunPodCreditState.Read, BalanceUsd: { } balance })
             {
-                var say = reading is { State: RunPodReadingState.InFlight }
+                var say = reading is { State: RunPodCreditState.InFlight }
                     ? "Reading your credit"
                     : RunPodSetupCopy.CreditUnreadReason(reading);
                 return new(reading, price, coverage: null, squares: [], headline: null, say, tipHeading: null, tipLine: null, tipQuiet: null);

@@ -10,6 +10,7 @@ using System.Globalization;
 using DradeDor.Controls;
 using Calletec.Core.Licensing;
 using Calletec.Core.Rendering;
+using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Infrastructure.RunPod.Provision;
 using Calletec.Infrastructure.Transfer;
@@ -352,13 +353,13 @@ public static class RentedRefusalCopy
             var failure = runPod?.Failure;
             return failure switch
             {
-                RunPodFailure.DeviceKeyMissing =>
+                RunPodFailure.NoKey =>
                     Row(RentedRefusalKind.NoAccountKey, new RentedRefusalFacts(null, null, null, false, null)),
-                RunPodFailure.NotRecognised =>
+                RunPodFailure.KeyRejected =>
                     Row(RentedRefusalKind.AccountKeyNotRecognised, new RentedRefusalFacts(null, null, null, false, null)),
-                RunPodFailure.NotPermitted =>
+                RunPodFailure.KeyNotPermitted =>
                     Row(RentedRefusalKind.AccountKeyCannotManageEndpoints, new RentedRefusalFacts(null, null, null, false, null)),
-                RunPodFailure.Unreachable or RunPodFailure.RateLimited or RunPodFailure.ServerError =>
+                RunPodFailure.Unreachable or RunPodFailure.RateLimited or RunPodFailure.ServiceError =>
                     Row(TransientKind(failure), new RentedRefusalFacts(null, null, null, false, null)),
                 _ => Row(RentedRefusalKind.StoreNotCreated, new RentedRefusalFacts(null, runPod?.Detail, null, false, null)),
             };
@@ -391,9 +392,9 @@ public static class RentedRefusalCopy
             // ProviderRefused with RunPod's detail.
             return runPod?.Failure switch
             {
-                RunPodFailure.NotRecognised =>
+                RunPodFailure.KeyRejected =>
                     Row(RentedRefusalKind.AccountKeyNotRecognised, new RentedRefusalFacts(null, null, null, false, null)),
-                RunPodFailure.NotPermitted =>
+                RunPodFailure.KeyNotPermitted =>
                     Row(RentedRefusalKind.AccountKeyCannotManageEndpoints, new RentedRefusalFacts(null, null, null, false, null)),
                 _ => Row(RentedRefusalKind.ProviderRefused, new RentedRefusalFacts(null, runPod?.Detail, null, false, null)),
             };
@@ -526,16 +527,16 @@ public static class RentedRefusalCopy
     /// <summary><c>null</c> when the endpoint's own status names no fault.</summary>
     public static RentedRefusalKind? StatusKind(RentedEndpointStatus status) => status switch
     {
-        RentedEndpointStatus.NoAccountKey => RentedRefusalKind.NoAccountKey,
+        RentedEndpointStatus.NoProvisioningKey => RentedRefusalKind.NoAccountKey,
         RentedEndpointStatus.NoRestrictedKey => RentedRefusalKind.NoRestrictedKey,
-        RentedEndpointStatus.NoStoredWorkerImage => RentedRefusalKind.NoWorkerImage,
-        RentedEndpointStatus.NoCardTicked => RentedRefusalKind.NoCardTicked,
-        RentedEndpointStatus.NoPlaceForTheRun => RentedRefusalKind.NoPlaceForTheRun,
+        RentedEndpointStatus.NotConfigured => RentedRefusalKind.NoWorkerImage,
+        RentedEndpointStatus.NoPoolChosen => RentedRefusalKind.NoCardTicked,
+        RentedEndpointStatus.PlaceRefused => RentedRefusalKind.NoPlaceForTheRun,
         RentedEndpointStatus.ProviderRefused => RentedRefusalKind.ProviderRefused,
         RentedEndpointStatus.RestrictedKeyCannotSubmit => RentedRefusalKind.RestrictedKeyCannotSubmit,
-        RentedEndpointStatus.RestrictedKeyNotRecognised => RentedRefusalKind.RestrictedKeyNotRecognised,
-        RentedEndpointStatus.AccountKeyCannotManageEndpoints => RentedRefusalKind.AccountKeyCannotManageEndpoints,
-        RentedEndpointStatus.AccountKeyNotRecognised => RentedRefusalKind.AccountKeyNotRecognised,
+        RentedEndpointStatus.RestrictedKeyRejected => RentedRefusalKind.RestrictedKeyNotRecognised,
+        RentedEndpointStatus.ProvisioningKeyNotPermitted => RentedRefusalKind.AccountKeyCannotManageEndpoints,
+        RentedEndpointStatus.ProvisioningKeyRejected => RentedRefusalKind.AccountKeyNotRecognised,
         RentedEndpointStatus.EndpointBusy => RentedRefusalKind.EndpointBusy,
         _ => null,
     };
@@ -547,7 +548,7 @@ public static class RentedRefusalCopy
     private static RentedRefusalKind TransientKind(RunPodFailure? failure) => failure switch
     {
         RunPodFailure.RateLimited => RentedRefusalKind.RunPodRateLimited,
-        RunPodFailure.ServerError => RentedRefusalKind.RunPodServerError,
+        RunPodFailure.ServiceError => RentedRefusalKind.RunPodServerError,
         _ => RentedRefusalKind.RunPodUnreachable,
     };
 
@@ -564,14 +565,14 @@ public static class RentedRefusalCopy
         // comes with a store-creation fault.
         return fault.Failure switch
         {
-            RunPodFailure.DeviceKeyMissing => RentedRefusalKind.NoKeyStored,
-            RunPodFailure.NotRecognised => Plane(fault) switch
+            RunPodFailure.NoKey => RentedRefusalKind.NoKeyStored,
+            RunPodFailure.KeyRejected => Plane(fault) switch
             {
                 RunPodPlane.Control => RentedRefusalKind.AccountKeyNotRecognised,
                 RunPodPlane.Data => RentedRefusalKind.RestrictedKeyNotRecognised,
                 _ => RentedRefusalKind.KeyNotRecognised,
             },
-            RunPodFailure.NotPermitted => Plane(fault) switch
+            RunPodFailure.KeyNotPermitted => Plane(fault) switch
             {
                 RunPodPlane.Control => RentedRefusalKind.AccountKeyCannotManageEndpoints,
                 RunPodPlane.Data => RentedRefusalKind.RestrictedKeyCannotSubmit,
@@ -587,7 +588,7 @@ public static class RentedRefusalCopy
             RunPodFailure.Conflict => fault.SignalsNoGpuSupply()
                 ? RentedRefusalKind.NoCardFree
                 : RentedRefusalKind.RunPodConflict,
-            RunPodFailure.ServerError => RentedRefusalKind.RunPodServerError,
+            RunPodFailure.ServiceError => RentedRefusalKind.RunPodServerError,
             _ => RentedRefusalKind.RunPodUnexpected,
         };
     }
@@ -707,7 +708,7 @@ public static class RentedRefusalCopy
         var code = parts[0].ToUpperInvariant() switch { "US" => "US", "CA" => "CA", _ => parts[1].ToUpperInvariant() };
         // A code EnglishNameOf cannot name gives null, which PlacementTip turns into no tip at
         // all.
-        return OutputMark.DeclaredCountry.EnglishNameOf(code) is { } name ? WithTheWhereEnglishUsesIt(name) : null;
+        return Calletec.Core.Rendering.OutputMark.DeclaredCountry.EnglishNameOf(code) is { } name ? WithTheWhereEnglishUsesIt(name) : null;
     }
 
     /// <summary>

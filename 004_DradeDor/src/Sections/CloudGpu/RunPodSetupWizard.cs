@@ -42,8 +42,8 @@ public static class RunPodSetupWizard
     {
         // Only IsSet is used from each presence, so a plan counts as done because a key is stored,
         // not because the key has been tried.
-        var account = store.Presence(ProviderKeyKind.Account);
-        var run = store.Presence(ProviderKeyKind.Run);
+        var account = store.Presence(ProviderKeyKind.Provisioning);
+        var run = store.Presence(ProviderKeyKind.Restricted);
         // Only the account and run keys are tested here, so the S3 pair does not hold the keys
         // plan back.
         var keysIn = account.IsSet && run.IsSet;

@@ -369,7 +369,7 @@ public partial class CloudGpuView : UserControl
         turnOn.Bind(Button.CommandProperty, new Binding("TurnOnCalletecCloudCommand"));
         // The FallbackValue of false keeps the button hidden when OptIn is null or lacks
         // CanTurnOn.
-        turnOn.Bind(Visual.IsVisibleProperty, new Binding("OptIn.CanTurnOn") { FallbackValue = false });
+        turnOn.Bind(Visual.IsVisibleProperty, new Binding("CalletecCloudOptIn.CanTurnOn") { FallbackValue = false });
         body.Children.Add(turnOn);
 
         var turnOff = Named(new Button
@@ -509,12 +509,12 @@ public partial class CloudGpuView : UserControl
         word.Bind(TextBlock.TextProperty, new Binding("CreditWord"));
         figureLine.Children.Add(word);
 
-        var stateLine = Named(new TextBlock(), "CreditsStateLine");
+        var stateLine = Named(new TextBlock(), "Credit.Line");
         stateLine.Classes.Add("caption");
-        stateLine.Bind(TextBlock.TextProperty, new Binding("Credit.StateLine"));
+        stateLine.Bind(TextBlock.TextProperty, new Binding("Credit.Line"));
         // The state line is hidden while Credit.StateLine is null or empty, so an empty line takes
         // no space.
-        stateLine.Bind(Visual.IsVisibleProperty, new Binding("Credit.StateLine") { Converter = StringConverters.IsNotNullOrEmpty });
+        stateLine.Bind(Visual.IsVisibleProperty, new Binding("Credit.Line") { Converter = StringConverters.IsNotNullOrEmpty });
         body.Children.Add(stateLine);
 
         // A Panel stacks its children in one cell, so the training line and the readout overlap in
@@ -524,7 +524,7 @@ public partial class CloudGpuView : UserControl
         var minHeight = Scaled("16");
         // Scaled may return a binding or a plain value; a binding is bound, and anything else is
         // set directly.
-        if (minHeight is IBinding minHeightBinding)
+        if (minHeight is BindingBase minHeightBinding)
         {
             captionSlot.Bind(Layoutable.MinHeightProperty, minHeightBinding);
         }
@@ -587,12 +587,12 @@ public partial class CloudGpuView : UserControl
         turnOn.Content = "Turn on Calletec Cloud";
         // Commands come through OptIn; the null fallback leaves the button with no command when
         // OptIn is missing.
-        turnOn.Bind(Button.CommandProperty, new Binding("OptIn.TurnOnCommand") { FallbackValue = null });
+        turnOn.Bind(Button.CommandProperty, new Binding("CalletecCloudOptIn.TurnOnCommand") { FallbackValue = null });
         turnOn.Bind(Visual.IsVisibleProperty, new Binding("CanTurnOnCalletecCloud"));
         acts.Children.Add(turnOn);
 
         var turnOff = Named(new Button { Content = "Turn off Calletec Cloud" }, "TurnOffCalletecCloud");
-        turnOff.Bind(Button.CommandProperty, new Binding("OptIn.TurnOffCommand") { FallbackValue = null });
+        turnOff.Bind(Button.CommandProperty, new Binding("CalletecCloudOptIn.TurnOffCommand") { FallbackValue = null });
         turnOff.Bind(Visual.IsVisibleProperty, new Binding("ShowTurnOffCalletecCloud"));
         acts.Children.Add(turnOff);
 
@@ -667,7 +667,7 @@ public partial class CloudGpuView : UserControl
             Converter = BoolConverters.Or,
             Bindings =
             {
-                new Binding("OptIn.HasPlacement") { FallbackValue = false },
+                new Binding("CalletecCloudOptIn.HasPlacement") { FallbackValue = false },
                 new Binding("ShowTiers"),
             },
         });
@@ -677,7 +677,7 @@ public partial class CloudGpuView : UserControl
         jobs.Children.Add(body);
 
         var placement = Named(new CalletecCloudOptInView(), "CalletecCloudPlacement");
-        placement.Bind(DataContextProperty, new Binding("OptIn"));
+        placement.Bind(DataContextProperty, new Binding("CalletecCloudOptIn"));
         body.Children.Add(placement);
 
         // The settings row starts expanded so the tier picker shows at once, with its icon taken

@@ -33,7 +33,7 @@ public sealed partial class RunPlaceChoiceView : UserControl
 
         // A change that lands while the view is hidden would otherwise stay
         // off the screen, so refresh again once it is shown.
-        if (change.Property == IsVisibleProperty && change.GetNewValue<bool>())
+        if (change.Property == IsVisibleProperty && change.NewValue is true)
         {
             TryRefresh();
         }

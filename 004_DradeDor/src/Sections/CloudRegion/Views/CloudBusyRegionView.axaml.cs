@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 
 namespace DradeDor.Sections.CloudRegion.Views;
 
-public class CloudBusyRegionView : UserControl
+public partial class CloudBusyRegionView : UserControl
 {
     public CloudBusyRegionView()
     {
