@@ -6,4 +6,9 @@ namespace DradeDor.Onboarding.Views;
 
 public partial class PreparingView : global::Avalonia.Controls.UserControl
 {
+    /// <summary>Loads the setup screen's markup (PreparingView.2.axaml).</summary>
+    public PreparingView()
+    {
+        InitializeComponent();
+    }
 }
