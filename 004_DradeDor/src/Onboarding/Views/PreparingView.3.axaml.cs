@@ -3,7 +3,6 @@
  * the tile displays then comes from bindings against the data context the host assigns.
  */
 using Avalonia.Controls;
-using DradeDor.Onboarding.Machine;
 
 namespace DradeDor.Onboarding.Views;
 
@@ -13,11 +12,11 @@ namespace DradeDor.Onboarding.Views;
 /// gauge and the words of the Enter action. The host panel is focusable and
 /// shows the step's setup card as its tooltip.
 /// </summary>
-public partial class PreparingView : UserControl
+public partial class MachineTileView : UserControl
 {
     // XAML-declared members are assigned by the generated initialiser.
 #pragma warning disable CS8618
-    public PreparingView()
+    public MachineTileView()
 #pragma warning restore CS8618
     {
         // Loads the markup and assigns named elements such as PART_TileNote, so it must run before

@@ -16,7 +16,7 @@ using Avalonia.Threading;
 
 namespace DradeDor.Onboarding.Views;
 
-public partial class PreparingView : UserControl
+public partial class MachineTileView : UserControl
 {
     // PointerEntered/PointerExited bubble, so an exit can arrive while the pointer is
     // still over the host. The exit only closes the tooltip when keyboard focus hasn't
