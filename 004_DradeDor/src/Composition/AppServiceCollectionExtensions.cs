@@ -12,6 +12,7 @@ using Avalonia;
 using DradeDor.Ceremony.Passage;
 using DradeDor.Controls;
 using DradeDor.Diagnostics;
+using DradeDor.Launching;
 using DradeDor.Motion;
 using DradeDor.Wizard;
 using DradeDor.Wizard.FolderBrowsing;
@@ -74,8 +75,8 @@ public static partial class AppServiceCollectionExtensions
             sp.GetRequiredService<IWorkInProgress>(),
             sp.GetRequiredService<INoticeBox>(),
             sp.GetService<TimeProvider>(),
-            confirm: null,
-            work: sp.GetService<IRunState>()));
+            settleCap: null,
+            runs: sp.GetService<IRunState>()));
         // The view model, busy state and window are singletons, so every consumer shares one main
         // window and its state.
         services.TryAddSingleton<MainWindowViewModel>();
@@ -88,10 +89,9 @@ public static partial class AppServiceCollectionExtensions
         // Shell status, activity and run state.
         services.TryAddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
         services.TryAddSingleton<StatusAreaViewModel>();
-        // Job activity view models and progress listeners are transient: each resolution gets a
-        // fresh instance, unlike the singleton areas around them.
+        // Job activity view models are transient: each resolution gets a fresh instance, unlike
+        // the singleton areas around them.
         services.TryAddTransient<JobActivityViewModel>();
-        services.TryAddTransient<JobProgressListener>();
         services.TryAddSingleton<IWorkInProgress, WorkInProgress>();
         services.TryAddSingleton<ActivityAreaViewModel>();
         // The factory resolves IRunInFlight once; the IRunState registration below forwards to

@@ -181,7 +181,7 @@ public static class AppWorkerComposition
     {
         var resolver = sp.GetRequiredService<IRuntimeResolver>();
         var staged = sp.GetRequiredService<IStagedModelLocator>();
-        var trainPython = resolver.Resolve(RuntimeComponent.TrainPython).InterpreterPath;
+        var trainPython = resolver.Resolve(RuntimeComponent.Training).InterpreterPath;
 
         var runtimeRoot = ResolveRuntimeRoot(sp);
 
@@ -244,7 +244,7 @@ public static class AppWorkerComposition
                 TrainerSource.DirectoryIfPresent(ResolveRuntimeRoot(sp),
                     PinnedTrainerRevision(),
                     TrainerSource.InstalledPackageDirectory(
-                        resolver.Resolve(RuntimeComponent.TrainPython),
+                        resolver.Resolve(RuntimeComponent.Training),
                         RuntimeManifest.CreateDefault().PythonVersion)) ?? string.Empty),
             DitPath = EnvOr(TurboDitEnvVar,
                 staged.PathIfStaged("dit-turbo-bf16") ?? string.Empty),
@@ -272,35 +272,28 @@ public static class AppWorkerComposition
     private static PipelineOptions BuildPipelineOptions(IServiceProvider sp)
     {
         var backendScripts = sp.GetService<IRuntimeResolver>()
-            ?.Resolve(RuntimeComponent.FileIo).ScriptsDirectory;
-        var options = new PipelineOptions();
+            ?.Resolve(RuntimeComponent.Backend).ScriptsDirectory;
+        var staged = sp.GetService<IStagedModelLocator>();
 
         // In the checkout, python/backend; otherwise the staged runtime-pack scripts
         // directory. CALLETEC_BACKEND_DIR wins.
         var envBackendDir = Environment.GetEnvironmentVariable(BackendDirEnvVar);
-        options.BackendDirectory = envBackendDir is { Length: > 0 }
-            ? Path.GetFullPath(envBackendDir)
-            : ResolveBackendDirectory(RepoRoot(), backendScripts);
+        var options = new PipelineOptions
+        {
+            BackendDirectory = envBackendDir is { Length: > 0 }
+                ? Path.GetFullPath(envBackendDir)
+                : ResolveBackendDirectory(RepoRoot(), backendScripts),
 
-        // Identity and age evidence models, when staged.
-        options.FaceEmbedderModelPath = sp
-            .GetService<IStagedModelLocator>()
-            ?.PathIfStaged("face-embedder-sface");
-        options.AgeModelPath = sp
-            .GetService<IStagedModelLocator>()
-            ?.PathIfStaged("age-estimator-mivolo-v2");
+            // Identity and age evidence models, when staged.
+            FaceEmbedderModelPath = staged?.PathIfStaged("face-embedder-sface"),
+            AgeModelPath = staged?.PathIfStaged("age-estimator-mivolo-v2"),
 
-        // The masking assets: text detector, person segmenter and inpainter; each
-        // null when not staged.
-        options.TextModelPath = sp
-            .GetService<IStagedModelLocator>()
-            ?.PathIfStaged("text-detector-ppocrv3");
-        options.PersonModelPath = sp
-            .GetService<IStagedModelLocator>()
-            ?.PathIfStaged("person-segmenter-mediapipe");
-        options.InpaintModelPath = sp
-            .GetService<IStagedModelLocator>()
-            ?.PathIfStaged("inpainter-migan");
+            // The masking assets: text detector, person segmenter and inpainter; each
+            // null when not staged.
+            TextModelPath = staged?.PathIfStaged("text-detector-ppocrv3"),
+            PersonModelPath = staged?.PathIfStaged("person-segmenter-mediapipe"),
+            InpaintModelPath = staged?.PathIfStaged("inpainter-migan"),
+        };
         return options;
     }
 
@@ -325,7 +318,7 @@ public static class AppWorkerComposition
         return Path.GetFullPath(
             Path.Combine(
                 sp.GetRequiredService<IRuntimeResolver>()
-                    .Resolve(RuntimeComponent.TrainPython).EnvironmentDirectory,
+                    .Resolve(RuntimeComponent.Training).EnvironmentDirectory,
                 "..", ".."));
     }
 
@@ -336,7 +329,7 @@ public static class AppWorkerComposition
     private static string? PinnedTrainerRevision()
     {
         var manifest = RuntimeManifest.CreateDefault();
-        foreach (var package in manifest.GetComponent(RuntimeComponent.TrainPython).Packages)
+        foreach (var package in manifest.GetComponent(RuntimeComponent.Training).Packages)
         {
             if (package.IsDirect && !string.IsNullOrWhiteSpace(package.SourceRevision))
             {
@@ -434,7 +427,7 @@ public static class AppWorkerComposition
 
         if (stagedDirectory is { Length: > 0 })
         {
-            BackendScripts.Ensure(RuntimeComponent.FileIo, stagedDirectory);
+            BackendScripts.Ensure(RuntimeComponent.Backend, stagedDirectory);
             return stagedDirectory;
         }
 

@@ -19,6 +19,7 @@ using DradeDor.FirstRun;
 using DradeDor.Licensing;
 using DradeDor.Onboarding;
 using DradeDor.Ceremony.Passage;
+using DradeDor.Viewer;
 using Calletec.Core.Licensing;
 
 namespace DradeDor.Views;
@@ -242,7 +243,7 @@ public sealed partial class RootShellViewModel : ObservableObject, IDisposable
             _onboarding.Wizard,
             _activityFactory(),
             _status,
-            trainingSectionAvailable: false);
+            hosted: false);
         // An onboarding that is already complete when it is built never fires Completed.
         // Hand off now rather than showing the empty step and waiting for it.
         if (_onboarding.IsComplete)
