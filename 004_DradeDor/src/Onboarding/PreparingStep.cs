@@ -248,7 +248,7 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
     private Task<bool> ChooseTheStoreAsync()
     {
         DataRoot.Enter(WizardDirection.Forward);
-        var validation = DataRoot.Validate();
+        var validation = DataRoot.CommitChosenRoot();
         if (!validation.CanAdvance)
         {
             Stop(validation.Reason, forDisk: !DataRoot.HasEnoughSpace);
