@@ -114,6 +114,17 @@ public sealed class ChosenVersion : IChosenVersion
 		}
 	}
 
+	public bool HistoryIsWhole
+	{
+		get
+		{
+			lock (_gate)
+			{
+				return _unwritten.Count == 0;
+			}
+		}
+	}
+
 	public ChosenVersionRecord? Current
 	{
 		get

@@ -28,6 +28,9 @@ public interface IChosenVersion
 	/// <summary>Every record written, oldest first.</summary>
 	IReadOnlyList<ChosenVersionRecord> History { get; }
 
+	/// <summary>Whether every choice made has reached the journal, so the history is the whole of it.</summary>
+	bool HistoryIsWhole { get; }
+
 	/// <summary>The last record written, or null before any.</summary>
 	ChosenVersionRecord? Current { get; }
 

@@ -35,7 +35,7 @@ public sealed record CopyChoice
         ArgumentNullException.ThrowIfNull(copies);
         var list = new System.Collections.Generic.List<string>();
         list.AddRange(copies);
-        return new CopyChoice(new ReadOnlyList<string>(list), null);
+        return new CopyChoice(new System.Collections.ObjectModel.ReadOnlyCollection<string>(list), null);
     }
 
     public static CopyChoice CouldNotTell(UnreadableRecord unreadable)

@@ -12,7 +12,6 @@ using System.Globalization;
 using DradeDor.Onboarding.Acquisition;
 using DradeDor.Sections.Settings;
 using DradeDor.Serialization;
-using DradeDor.Sections.Evaluate;
 using DradeDor.Wizard.FolderBrowsing;
 using Calletec.Core.Common;
 using Calletec.Infrastructure.Jobs;

@@ -12,7 +12,6 @@
 using DradeDor.Likeness;
 using Calletec.Core.Common;
 using Calletec.Core.Captions;
-using Calletec.Core.LoRAs;
 using Calletec.Core.Training;
 using DradeDor.Navigation;
 using DradeDor.Serialization;

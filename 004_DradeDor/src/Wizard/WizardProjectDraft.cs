@@ -22,10 +22,10 @@ public sealed class WizardProjectDraft : IWizardProjectDraft, System.IDisposable
     /// These initial values are what a fresh draft plans and captions with until the wizard sets
     /// them.
     /// </summary>
-    private Calletec.Core.Common.SubjectClass _subjectClass = Calletec.Core.Common.SubjectClass.HumanCharacter;
+    private Calletec.Core.Common.SubjectClass _subjectClass = Calletec.Core.Common.SubjectClass.Person;
     private string _trigger = string.Empty;
     private string _descriptor = string.Empty;
-    private Calletec.Core.Common.CaptionStyle _captionStyle = Calletec.Core.Common.CaptionStyle.NaturalSentence;
+    private Calletec.Core.Common.CaptionStyle _captionStyle = Calletec.Core.Common.CaptionStyle.Detailed;
     /// <summary>
     /// Starts as the default settings, which AdoptActiveRecipe treats as untouched and so still
     /// eligible for a recipe.

@@ -7,14 +7,12 @@
  * handlers, which turn its set-aside and save-failed events into warnings on the shared status
  * area, marshalled to the UI thread when a dispatcher is present.
  */
-using DradeDor.Journal;
 using DradeDor.Likeness;
 using DradeDor.Navigation;
 using DradeDor.Onboarding.Acquisition;
 using DradeDor.Sections.Consent;
 using Calletec.Core.Training;
 using Calletec.Infrastructure.Hardware;
-using Calletec.Infrastructure.Job;
 using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.ModelChoice;
 using Calletec.Infrastructure.Models;

@@ -291,7 +291,7 @@ public sealed class BackendPhotographReader : IPhotographReader
             // as a whole afterwards.
             Directory.CreateDirectory(scratch);
             var mapPath = Path.Combine(scratch, "map.json");
-            var environment = runtime.Resolve(RuntimeComponent.BackendWorker);
+            var environment = runtime.Resolve(RuntimeComponent.Backend);
 
             // The worker converts the one source into the scratch directory and writes a map of the
             // outputs it created to --map-out.
@@ -503,7 +503,7 @@ public sealed class BackendPhotographReader : IPhotographReader
 
             // No scripts directory reported means no script; a path that is given but lacks the
             // file also yields null.
-            var data = runtime.Resolve(RuntimeComponent.BackendWorker).ScriptsDirectory;
+            var data = runtime.Resolve(RuntimeComponent.Backend).ScriptsDirectory;
             if (!string.IsNullOrEmpty(data))
             {
                 path = Path.Combine(data, ScriptName);

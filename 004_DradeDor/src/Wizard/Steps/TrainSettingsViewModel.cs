@@ -105,8 +105,8 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
         // The optimiser choices come from the same list the Optimizer setter validates against, so
         // the combobox never offers a value the setter would reject.
         OptimizerOptions = TrainingSettings.ValidOptimizers;
-        TimestepOptions = new[] { TimestepSampling.Sigmoid, TimestepSampling.Shift, TimestepSampling.Uniform };
-        LoraTargetOptions = new[] { LoraTarget.Both, LoraTarget.Text };
+        TimestepOptions = new[] { TimestepSampling.Krea2Shift, TimestepSampling.Shift, TimestepSampling.FluxShift };
+        LoraTargetOptions = new[] { LoraTarget.AllLinear, LoraTarget.AttentionOnly };
         // Plans before any free VRAM or GPU context is known, so the estimate properties have a
         // plan to read from the start. Warnings stays empty until Recompute first runs, which
         // happens on a knob, GPU context or free VRAM change, or on Refresh.
@@ -606,9 +606,9 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
     {
         foreach (PresetCardViewModel card in Presets)
         {
-            // Only a card whose preset is Futuristic reads the high-fidelity entitlement; every
+            // Only a card whose preset is HighFidelity reads the high-fidelity entitlement; every
             // other card is marked available.
-            card.Availability = card.Preset == TrainingPreset.Futuristic
+            card.Availability = card.Preset == TrainingPreset.HighFidelity
                 ? Entitlement("training.high-fidelity")
                 : Availability.Available;
         }

@@ -21,7 +21,7 @@ using DradeDor.Controls;
 using DradeDor.Licensing;
 using DradeDor.Navigation;
 using DradeDor.Wizard.FolderBrowsing;
-using DradeDor.Wizard.ViewModels;
+using DradeDor.Viewer;
 using Calletec.Core.Analysis;
 using Calletec.Core.Common;
 using Calletec.Core.Evaluation;
@@ -1146,8 +1146,8 @@ public sealed partial class ValidateStep : ObservableObject, IMainWizardStep
                 !t.IsMissing && SelectedVerdict.Scope switch
                 {
                     ValidateVerdictScope.Ideal => t.Status == EvaluationStatus.Ideal,
-                    ValidateVerdictScope.AtLeastMinimum => t.Status is EvaluationStatus.Ideal or EvaluationStatus.Minimum,
-                    _ => t.Status == EvaluationStatus.Reject,
+                    ValidateVerdictScope.AtLeastMinimum => t.Status is EvaluationStatus.Ideal or EvaluationStatus.Min,
+                    _ => t.Status == EvaluationStatus.Fail,
                 });
         }
 

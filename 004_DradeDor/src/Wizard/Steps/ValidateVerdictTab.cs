@@ -1,6 +1,4 @@
-using DradeDor.Wizard.Feeds;
 using Calletec.Core.Analysis;
-using Calletec.Core.Diagnostics;
 
 namespace DradeDor.Wizard.Steps;
 
