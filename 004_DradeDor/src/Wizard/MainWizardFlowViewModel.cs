@@ -1,15 +1,14 @@
 /*
- * The work wizard's flow: the main wizard steps that hold the slots the flow is built for, walked
- * in slot order on one wizard, inside the shared wizard frame hosted by the work shell's tab. A
- * step's navigation signal refreshes Back/Next. Completed fires once, when the walk is done, and
- * Dispose undoes the subscriptions.
+ * One guided flow of the work shell: the work wizard's steps that hold the slots asked for, in
+ * slot order, walked by one wizard and framed by a hosted wizard shell. Completed is raised once,
+ * when the wizard completes (or at once for a flow that is complete when built).
  */
 using System.ComponentModel;
+using DradeDor.Motion;
 using DradeDor.Navigation;
 
 namespace DradeDor.Wizard;
 
-/// <summary>A walk over some slots of the work wizard.</summary>
 public sealed class MainWizardFlowViewModel : IDisposable
 {
     private readonly List<IWizardNavigationSignal> _navigationSignals = [];
@@ -20,20 +19,20 @@ public sealed class MainWizardFlowViewModel : IDisposable
         IEnumerable<IMainWizardStep> steps,
         JobActivityViewModel activity,
         StatusAreaViewModel status,
-        IReadOnlyCollection<WizardSlot> slots)
+        IReadOnlyCollection<WizardSlot>? slots = null,
+        IAppMotion? motion = null)
     {
         ArgumentNullException.ThrowIfNull(steps);
         ArgumentNullException.ThrowIfNull(activity);
         ArgumentNullException.ThrowIfNull(status);
-        ArgumentNullException.ThrowIfNull(slots);
 
-        Steps = [.. steps.Where(step => slots.Contains(step.Slot)).OrderBy(step => step.Slot)];
+        Steps = [.. steps.Where(step => slots is null || slots.Contains(step.Slot)).OrderBy(step => step.Slot)];
         if (Steps.Count == 0)
         {
-            throw new ArgumentException("The work wizard has no step for the slots asked for.", nameof(slots));
+            throw new ArgumentException("The flow holds none of the slots it was asked for.", nameof(slots));
         }
 
-        Wizard = new WizardViewModel(Steps);
+        Wizard = motion is null ? new WizardViewModel(Steps) : new WizardViewModel(Steps, motion);
         Wizard.PropertyChanged += OnWizardPropertyChanged;
         foreach (var step in Steps)
         {
@@ -44,18 +43,14 @@ public sealed class MainWizardFlowViewModel : IDisposable
             }
         }
         Shell = new WizardShellViewModel(Wizard, activity, status, hosted: true);
-        if (Wizard.IsComplete)
-        {
-            RaiseCompleted();
-        }
     }
 
-    /// <summary>The steps walked, in slot order.</summary>
+    /// <summary>The flow's steps in slot order.</summary>
     public IReadOnlyList<IMainWizardStep> Steps { get; }
 
     public WizardViewModel Wizard { get; }
 
-    /// <summary>The frame the work shell's tab shows.</summary>
+    /// <summary>The frame the work shell shows for this flow.</summary>
     public WizardShellViewModel Shell { get; }
 
     public bool IsComplete => Wizard.IsComplete;
@@ -79,21 +74,12 @@ public sealed class MainWizardFlowViewModel : IDisposable
 
     private void OnWizardPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(WizardViewModel.IsComplete) && Wizard.IsComplete)
+        if (e.PropertyName == nameof(WizardViewModel.IsComplete) && Wizard.IsComplete && !_completedRaised)
         {
-            RaiseCompleted();
+            _completedRaised = true;
+            Completed?.Invoke(this, EventArgs.Empty);
         }
     }
 
     private void OnStepNavigationChanged(object? sender, EventArgs e) => Wizard.RefreshNavigation();
-
-    private void RaiseCompleted()
-    {
-        if (_completedRaised)
-        {
-            return;
-        }
-        _completedRaised = true;
-        Completed?.Invoke(this, EventArgs.Empty);
-    }
 }

@@ -1,135 +1,153 @@
 /*
- * Takes what a camera records about where and when out of a finished photograph before it leaves
- * the machine or is handed out: in a JPEG the APP1 segments (Exif and XMP) and comments, in a PNG
- * the eXIf, text and time chunks. Only JPEG and PNG can be cleaned; any other format is reported
- * as one that cannot be checked, and its bytes are never taken for clean.
+ * Takes what the camera recorded out of a photograph before it leaves the computer: in a JPEG the
+ * EXIF and XMP segments (APP1) and the IPTC segment (APP13), in a PNG the eXIf, text and time
+ * chunks. The picture data is copied byte for byte. A file that is neither a JPEG nor a PNG, or
+ * that does not parse as one, cannot be checked and is never called clean.
  */
+using System.Buffers.Binary;
+using System.Text;
+
 namespace Calletec.Infrastructure.Transport;
 
-/// <summary>Checks for and removes camera metadata in JPEG and PNG photographs.</summary>
 public static class PhotographLocationStripper
 {
     private static readonly byte[] PngSignature = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
 
     private static readonly HashSet<string> PngMetadataChunks = new(StringComparer.Ordinal)
     {
-        "eXIf", "tEXt", "iTXt", "zTXt", "tIME",
+        "eXIf", "tEXt", "zTXt", "iTXt", "tIME",
     };
 
-    /// <summary>Whether this photograph's format is one the stripper can clean.</summary>
-    public static bool CleansPhotograph(ReadOnlySpan<byte> photograph) => IsJpeg(photograph) || IsPng(photograph);
+    /// <summary>Whether the photograph is in a format this stripper can rewrite and parses as it.</summary>
+    public static bool CleansPhotograph(byte[] photograph)
+        => CheckForMetadata(photograph) is not PhotographMetadataCheck.CannotBeChecked;
 
-    /// <summary>Whether the photograph already carries no camera metadata.</summary>
-    public static bool IsAlreadyClean(ReadOnlySpan<byte> photograph) => CheckForMetadata(photograph) == PhotographMetadataCheck.Clean;
-
-    /// <summary>What the camera recorded in the photograph.</summary>
-    public static PhotographMetadataCheck CheckForMetadata(ReadOnlySpan<byte> photograph)
+    public static PhotographMetadataCheck CheckForMetadata(byte[] photograph)
     {
+        ArgumentNullException.ThrowIfNull(photograph);
         if (IsJpeg(photograph))
         {
-            return JpegSegments(photograph, out var segments)
-                ? segments.Exists(IsJpegMetadata) ? PhotographMetadataCheck.CarriesMetadata : PhotographMetadataCheck.Clean
-                : PhotographMetadataCheck.CannotBeChecked;
+            var segments = JpegSegments(photograph);
+            if (segments is null)
+                return PhotographMetadataCheck.CannotBeChecked;
+            return segments.Any(s => IsJpegMetadata(photograph, s))
+                ? PhotographMetadataCheck.CarriesMetadata
+                : PhotographMetadataCheck.Clean;
         }
+
         if (IsPng(photograph))
         {
-            return PngChunks(photograph, out var chunks)
-                ? chunks.Any(chunk => PngMetadataChunks.Contains(chunk.Type)) ? PhotographMetadataCheck.CarriesMetadata : PhotographMetadataCheck.Clean
-                : PhotographMetadataCheck.CannotBeChecked;
+            var chunks = PngChunks(photograph);
+            if (chunks is null)
+                return PhotographMetadataCheck.CannotBeChecked;
+            return chunks.Any(c => PngMetadataChunks.Contains(c.Type))
+                ? PhotographMetadataCheck.CarriesMetadata
+                : PhotographMetadataCheck.Clean;
         }
+
         return PhotographMetadataCheck.CannotBeChecked;
     }
 
-    /// <summary>The photograph without its camera metadata.</summary>
-    /// <exception cref="InvalidOperationException">The format is not one the stripper can clean, or the file is damaged.</exception>
-    public static byte[] Strip(ReadOnlySpan<byte> photograph)
+    /// <summary>The photograph without its recorded metadata.</summary>
+    /// <exception cref="PhotographNotStrippableException">The file is not a JPEG or PNG that parses.</exception>
+    public static byte[] Strip(byte[] photograph)
     {
-        using var clean = new MemoryStream(photograph.Length);
-        if (IsJpeg(photograph) && JpegSegments(photograph, out var segments))
+        ArgumentNullException.ThrowIfNull(photograph);
+        if (IsJpeg(photograph) && JpegSegments(photograph) is { } segments)
         {
-            clean.Write(photograph[..2]);
+            using var kept = new MemoryStream(photograph.Length);
+            kept.Write(photograph, 0, 2);
             foreach (var segment in segments)
             {
-                if (!IsJpegMetadata(segment))
-                {
-                    clean.Write(photograph.Slice(segment.Start, segment.Length));
-                }
+                if (!IsJpegMetadata(photograph, segment))
+                    kept.Write(photograph, segment.Start, segment.Length);
             }
-            clean.Write(photograph[segments[^1].End..]);
-            return clean.ToArray();
+
+            var scan = segments.Count == 0 ? 2 : segments[^1].Start + segments[^1].Length;
+            kept.Write(photograph, scan, photograph.Length - scan);
+            return kept.ToArray();
         }
-        if (IsPng(photograph) && PngChunks(photograph, out var chunks))
+
+        if (IsPng(photograph) && PngChunks(photograph) is { } chunks)
         {
-            clean.Write(PngSignature);
-            foreach (var chunk in chunks.Where(chunk => !PngMetadataChunks.Contains(chunk.Type)))
+            using var kept = new MemoryStream(photograph.Length);
+            kept.Write(PngSignature);
+            foreach (var chunk in chunks)
             {
-                clean.Write(photograph.Slice(chunk.Start, chunk.Length));
+                if (!PngMetadataChunks.Contains(chunk.Type))
+                    kept.Write(photograph, chunk.Start, chunk.Length);
             }
-            return clean.ToArray();
+
+            return kept.ToArray();
         }
-        throw new InvalidOperationException("This photograph is in a format Calletec cannot remove location data from.");
+
+        throw new PhotographNotStrippableException(
+            "A photograph is in a format Calletec cannot remove location data from, so it was not sent.");
     }
 
-    private readonly record struct Span(int Start, int Length, byte Marker, string Type)
+    private static bool IsJpeg(byte[] bytes) => bytes.Length >= 4 && bytes[0] == 0xFF && bytes[1] == 0xD8;
+
+    private static bool IsPng(byte[] bytes) => bytes.Length >= 8 && bytes.AsSpan(0, 8).SequenceEqual(PngSignature);
+
+    private readonly record struct Part(int Start, int Length, byte Marker, string Type);
+
+    /// <summary>The marker segments before the image data (start of scan), or null when they do not parse.</summary>
+    private static List<Part>? JpegSegments(byte[] bytes)
     {
-        public int End => Start + Length;
-    }
-
-    private static bool IsJpeg(ReadOnlySpan<byte> bytes) => bytes.Length > 3 && bytes[0] == 0xFF && bytes[1] == 0xD8;
-
-    private static bool IsPng(ReadOnlySpan<byte> bytes) => bytes.Length > PngSignature.Length && bytes[..PngSignature.Length].SequenceEqual(PngSignature);
-
-    /// <summary>APP1 (Exif, XMP), APP13 (IPTC) and comments carry what the camera recorded.</summary>
-    private static bool IsJpegMetadata(Span segment) => segment.Marker is 0xE1 or 0xED or 0xFE;
-
-    /// <summary>The segments before the image data; false when the file is damaged.</summary>
-    private static bool JpegSegments(ReadOnlySpan<byte> bytes, out List<Span> segments)
-    {
-        segments = [];
-        int at = 2;
+        var parts = new List<Part>();
+        var at = 2;
         while (at + 4 <= bytes.Length)
         {
             if (bytes[at] != 0xFF)
+                return null;
+            var marker = bytes[at + 1];
+            if (marker == 0xFF)
             {
-                return false;
+                at++;
+                continue;
             }
-            byte marker = bytes[at + 1];
-            int length = (bytes[at + 2] << 8) | bytes[at + 3];
-            if (length < 2 || at + 2 + length > bytes.Length)
-            {
-                return false;
-            }
-            segments.Add(new Span(at, 2 + length, marker, string.Empty));
-            at += 2 + length;
-            // The scan data follows the start-of-scan header and is kept as it is.
+
             if (marker == 0xDA)
-            {
-                return true;
-            }
+                return parts;
+            var length = BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(at + 2, 2));
+            if (length < 2 || at + 2 + length > bytes.Length)
+                return null;
+            parts.Add(new Part(at, 2 + length, marker, string.Empty));
+            at += 2 + length;
         }
-        return false;
+
+        return null;
     }
 
-    /// <summary>Every chunk of the PNG; false when the file is damaged.</summary>
-    private static bool PngChunks(ReadOnlySpan<byte> bytes, out List<Span> chunks)
+    private static bool IsJpegMetadata(byte[] bytes, Part segment)
     {
-        chunks = [];
-        int at = PngSignature.Length;
+        if (segment.Marker == 0xED)
+            return true;
+        if (segment.Marker != 0xE1)
+            return false;
+        var payload = Encoding.ASCII.GetString(bytes, segment.Start + 4, Math.Min(29, segment.Length - 4));
+        return payload.StartsWith("Exif", StringComparison.Ordinal)
+            || payload.StartsWith("http://ns.adobe.com/xap/1.0/", StringComparison.Ordinal)
+            || payload.StartsWith("http://ns.adobe.com/xmp", StringComparison.Ordinal);
+    }
+
+    /// <summary>Every chunk up to and with IEND, or null when they do not parse.</summary>
+    private static List<Part>? PngChunks(byte[] bytes)
+    {
+        var parts = new List<Part>();
+        var at = 8;
         while (at + 12 <= bytes.Length)
         {
-            long length = ((long)bytes[at] << 24) | ((long)bytes[at + 1] << 16) | ((long)bytes[at + 2] << 8) | bytes[at + 3];
-            if (at + 12 + length > bytes.Length)
-            {
-                return false;
-            }
-            var type = System.Text.Encoding.ASCII.GetString(bytes.Slice(at + 4, 4));
-            chunks.Add(new Span(at, (int)(12 + length), 0, type));
-            at += (int)(12 + length);
+            var length = BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(at, 4));
+            if (length > int.MaxValue - 12 || at + 12 + (long)length > bytes.Length)
+                return null;
+            var type = Encoding.ASCII.GetString(bytes, at + 4, 4);
+            parts.Add(new Part(at, 12 + (int)length, 0, type));
+            at += 12 + (int)length;
             if (type == "IEND")
-            {
-                return true;
-            }
+                return parts;
         }
-        return false;
+
+        return null;
     }
 }

@@ -1,44 +1,49 @@
 /*
- * Says how long something will take in the rounded words a person would use ("about ten
- * minutes", "about two hours"), and says nothing where no honest figure can be given: no
- * estimate, a negative or non-finite one, or one under two minutes.
+ * Says a duration the way a person would: "about ten minutes", "about an hour", "about 3 hours".
+ * Below two minutes, or with no trustworthy figure (null, negative, not a number), there is no
+ * wording: a near-zero or unknown estimate is not worth a number, and callers show their own.
  */
 using System.Globalization;
 
 namespace DradeDor.Onboarding.Acquisition;
 
-/// <summary>Durations in rounded words.</summary>
+/// <summary>Durations in honest, rounded words.</summary>
 public static class HonestDuration
 {
     private static readonly string[] Words =
-        ["zero", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten"];
+        ["zero", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten", "eleven", "twelve"];
 
-    /// <summary>The words for <paramref name="seconds"/>, or null when no honest figure can be said.</summary>
+    /// <summary>The duration of <paramref name="seconds"/> in words; null below two minutes or without a figure.</summary>
     public static string? Describe(double? seconds)
     {
-        if (seconds is not { } value || !double.IsFinite(value) || value < 120)
+        if (seconds is not { } s || double.IsNaN(s) || double.IsInfinity(s) || s < 120)
         {
             return null;
         }
 
-        var minutes = value / 60.0;
+        double minutes = s / 60d;
         if (minutes < 55)
         {
-            // Under ten minutes by the minute, then by five minutes.
-            var rounded = minutes < 10 ? (int)Math.Round(minutes) : (int)Math.Round(minutes / 5.0) * 5;
-            return $"about {Say(rounded)} minutes";
+            // Up to ten minutes to the minute, then to the nearest five.
+            int said = minutes < 10 ? (int)Math.Round(minutes) : (int)(Math.Round(minutes / 5d) * 5);
+            return $"about {Number(said)} minutes";
         }
 
-        var hours = Math.Round(minutes / 60.0 * 2, MidpointRounding.AwayFromZero) / 2;
-        if (hours <= 1)
+        double hours = minutes / 60d;
+        if (hours < 1.5)
         {
             return "about an hour";
         }
-        return hours % 1 == 0
-            ? $"about {Say((int)hours)} hours"
-            : $"about {hours.ToString("0.#", CultureInfo.InvariantCulture)} hours";
+
+        if (hours < 36)
+        {
+            return $"about {Number((int)Math.Round(hours))} hours";
+        }
+
+        int days = (int)Math.Round(hours / 24d);
+        return days == 1 ? "about a day" : $"about {Number(days)} days";
     }
 
-    private static string Say(int count) =>
-        count >= 0 && count < Words.Length ? Words[count] : count.ToString(CultureInfo.InvariantCulture);
+    private static string Number(int value) =>
+        value >= 0 && value < Words.Length ? Words[value] : value.ToString(CultureInfo.InvariantCulture);
 }

@@ -1,37 +1,35 @@
 /*
- * Compares paths the app owns the way this platform's file system does: each is made full (and
- * loses a trailing separator) before the comparison, and case is folded where the file system
- * folds it.
+ * Path comparisons for the files Calletec owns: full paths with no trailing separator, compared
+ * without case on Windows and with case elsewhere.
  */
 namespace DradeDor.Sections.Settings;
 
-/// <summary>Path comparisons for the folders the app owns.</summary>
+/// <summary>Compares paths the way this machine's file system does.</summary>
 public static class OwnedPath
 {
-    private static readonly StringComparison Comparison =
-        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+    private static StringComparison Comparison =>
+        OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
-    /// <summary>The full path, without a trailing separator.</summary>
-    public static string Full(string path)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(path);
-        var full = Path.GetFullPath(path);
-        var root = Path.GetPathRoot(full);
-        return full.Length > (root?.Length ?? 0) ? Path.TrimEndingDirectorySeparator(full) : full;
-    }
+    /// <summary>The full path, with no trailing separator.</summary>
+    public static string Full(string path) =>
+        Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
 
-    /// <summary>Whether the two paths name the same place.</summary>
-    public static bool Same(string a, string b) => string.Equals(Full(a), Full(b), Comparison);
+    /// <summary>Whether two paths name the same place.</summary>
+    public static bool Same(string a, string b) =>
+        string.Equals(Full(a), Full(b), Comparison);
 
     /// <summary>Whether <paramref name="path"/> lies strictly inside <paramref name="folder"/>.</summary>
     public static bool IsInside(string path, string folder)
     {
-        var full = Full(path);
-        var container = Full(folder);
-        var prefix = container.EndsWith(Path.DirectorySeparatorChar) ? container : container + Path.DirectorySeparatorChar;
-        return full.Length > prefix.Length && full.StartsWith(prefix, Comparison);
+        string full = Full(path);
+        string root = Full(folder);
+        return full.Length > root.Length
+            && full.StartsWith(root, Comparison)
+            && (full[root.Length] == Path.DirectorySeparatorChar || full[root.Length] == Path.AltDirectorySeparatorChar
+                || root.EndsWith(Path.DirectorySeparatorChar));
     }
 
     /// <summary>Whether <paramref name="path"/> is <paramref name="folder"/> or lies inside it.</summary>
-    public static bool IsSameOrInside(string path, string folder) => Same(path, folder) || IsInside(path, folder);
+    public static bool IsSameOrInside(string path, string folder) =>
+        Same(path, folder) || IsInside(path, folder);
 }

@@ -436,7 +436,7 @@ public sealed class BackendPhotographReader : IPhotographReader
         try
         {
             // Reading the whole file is the cost this memo avoids paying twice for one version.
-            clean = PhotographLocationStripper.IsAlreadyClean(File.ReadAllBytes(made.FullName));
+            clean = PhotographLocationStripper.CheckForMetadata(File.ReadAllBytes(made.FullName)) == PhotographMetadataCheck.Clean;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
