@@ -268,23 +268,23 @@ public static partial class AppServiceCollectionExtensions
         services.TryAddSingleton(sp => new ModelImprovements(
                 // Resolve the service on each pass instead of capturing it: prefetch
                 // then skips while no data root is chosen.
-                choices: () =>
+                service: () =>
                 {
                     var store = sp.GetService<IDataRootStore>();
                     return store?.Current is null
                         ? null
                         : sp.GetService<IModelChoiceService>();
                 },
-                ui: sp.GetRequiredService<IUiDispatcher>(),
-                space: sp.GetService<IFreeSpaceProbe>() ?? new DriveInfoFreeSpaceProbe(),
-                meter: sp.GetRequiredService<IMeteredConnection>(),
-                state: sp.GetService<IRunState>(),
+                dispatcher: sp.GetRequiredService<IUiDispatcher>(),
+                freeSpace: sp.GetService<IFreeSpaceProbe>() ?? new DriveInfoFreeSpaceProbe(),
+                metered: sp.GetRequiredService<IMeteredConnection>(),
+                runState: sp.GetService<IRunState>(),
                 work: sp.GetService<IWorkInProgress>(),
-                download: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } updates
+                updateCalletec: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } updates
                     ? ModelImprovements.Through(updates)
                     : null,
-                gpuTotalMb: sp.GetRequiredService<GpuMemoryReading>().ReadAsync,
-                coordinator: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } coordinator
+                gpuMemory: sp.GetRequiredService<GpuMemoryReading>().ReadAsync,
+                canUpdateHere: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } coordinator
                     ? () => CanUpdateHere(coordinator)
                     : null));
         // The comparison is ordinal and case-sensitive: only the exact value "calletec.worker"
