@@ -16,6 +16,7 @@ using DradeDor.Onboarding.Acquisition;
 using DradeDor.Onboarding.ViewModels;
 using DradeDor.Sections.About;
 using DradeDor.Sections.CloudGpu;
+using DradeDor.Sections.Consent;
 using DradeDor.Sections.Home;
 using DradeDor.Sections.Library.Voice;
 using DradeDor.Sections.Machine;

@@ -30,6 +30,7 @@ using DradeDor.Sections;
 using DradeDor.Sections.Settings;
 using DradeDor.Sections.Work;
 using DradeDor.Update;
+using DradeDor.Viewer;
 using DradeDor.Views;
 using Calletec.Core.Cloud;
 using Calletec.Infrastructure.Pipeline;
