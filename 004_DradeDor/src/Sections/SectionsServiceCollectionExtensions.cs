@@ -181,7 +181,7 @@ public static class SectionsServiceCollectionExtensions
             services.TryAddSingleton<RunPodCredit>(
                 sp => new RunPodCredit(
                     sp.GetRequiredService<IRunPodAccountApi>(),
-                    sp.GetService<Infrastructure.RunPod.IProviderKeyStore>(),
+                    sp.GetService<Calletec.Infrastructure.RunPod.IProviderKeyStore>(),
                     sp.GetService<DradeDor.Licensing.ILinkLauncher>(),
                     sp.GetService<DradeDor.Navigation.IUiDispatcher>(),
                     sp.GetService<TimeProvider>()));
@@ -190,7 +190,7 @@ public static class SectionsServiceCollectionExtensions
         // region reader.
         services.TryAddSingleton<CloudHomeRegionSource>(
             sp => new CloudHomeRegionSource(
-                sp.GetService<Infrastructure.Cloud.ICalletecCloudHomeRegionReader>(),
+                sp.GetService<Calletec.Infrastructure.Cloud.ICalletecCloudHomeRegionReader>(),
                 sp.GetService<DradeDor.Navigation.IUiDispatcher>()));
         // Arguments are positional and must follow the constructor's order exactly, including the
         // literal false between the job starter and the train lane store. Only
@@ -199,42 +199,42 @@ public static class SectionsServiceCollectionExtensions
         services.TryAddSingleton<CloudGpuViewModel>(
             sp => new CloudGpuViewModel(
                 sp.GetRequiredService<ReadingModeViewModel>(),
-                sp.GetService<Infrastructure.RunPod.IProviderKeyStore>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IProviderKeyStore>(),
                 sp.GetService<DradeDor.Licensing.ILinkLauncher>(),
                 sp.GetService<RentedEndpointSetup>(),
-                sp.GetService<Infrastructure.RunPod.ICloudStorageChoiceStore>(),
-                sp.GetService<Infrastructure.RunPod.IGpuCatalogueFeed>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.ICloudStorageChoiceStore>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IGpuCatalogueFeed>(),
                 sp.GetService<IWizardProjectDraft>(),
-                sp.GetService<Infrastructure.RunPod.IRentedGpuChoiceStore>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IRentedGpuChoiceStore>(),
                 sp.GetService<Navigation.IRunState>(),
                 sp.GetService<DradeDor.Navigation.IUiDispatcher>(),
-                sp.GetService<Infrastructure.RunPod.IDataCenterCatalogueFeed>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IDataCenterCatalogueFeed>(),
                 sp.GetService<RentedCardPlacementReading>(),
-                sp.GetService<Infrastructure.RunPod.IRentedRunStores>(),
-                sp.GetService<Infrastructure.RunPod.IRentedRunStoreOwnership>(),
-                sp.GetService<Infrastructure.RunPod.IS3ApiPresence>(),
-                sp.GetService<Infrastructure.RunPod.IRunPlaceChoiceStore>(),
-                sp.GetService<Infrastructure.RunPod.IRenderSessionSettingsStore>(),
-                sp.GetService<Infrastructure.RunPod.IRenderSessionStore>(),
-                sp.GetService<Infrastructure.RunPod.StandingStoreSwitch>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IRentedRunStores>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IRentedRunStoreOwnership>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IS3ApiPresence>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IRunPlaceChoiceStore>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IRenderSessionSettingsStore>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.IRenderSessionStore>(),
+                sp.GetService<Calletec.Infrastructure.RunPod.StandingStoreSwitch>(),
                 sp.GetService<TimeProvider>(),
-                sp.GetService<Infrastructure.Cloud.ICloudGpuProviderChoiceStore>(),
+                sp.GetService<Calletec.Infrastructure.Cloud.ICloudGpuProviderChoiceStore>(),
                 sp.GetService<DradeDor.Controls.INoticeBox>(),
                 sp.GetService<RunPodCredit>(),
-                sp.GetService<Core.Cloud.ICalletecCloudTierCatalog>(),
-                sp.GetService<Core.Cloud.ICalletecCloudCapabilityCatalog>(),
-                sp.GetService<Core.Cloud.ICalletecCloudOptInStore>(),
-                sp.GetService<Core.Cloud.ICalletecTrainingSetupChoice>(),
-                sp.GetService<Core.Cloud.ICalletecCloudTierSelectionStore>(),
-                sp.GetService<Core.Cloud.ICalletecCloudAllowance>(),
-                sp.GetService<Core.Cloud.ICalletecCloudJobStarter>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudTierCatalog>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudCapabilityCatalog>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudOptInStore>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecTrainingSetupChoice>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudTierSelectionStore>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudAllowance>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudJobStarter>(),
                 false,
-                sp.GetService<Core.Cloud.ICalletecCloudTrainLaneStore>(),
-                sp.GetService<Core.Cloud.ICalletecCloudTrainLaneQuoter>(),
-                sp.GetService<Infrastructure.Cloud.ICalletecCloudSession>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudTrainLaneStore>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudTrainLaneQuoter>(),
+                sp.GetService<Calletec.Infrastructure.Cloud.ICalletecCloudSession>(),
                 sp.GetService<Diagnostics.ITechnicalRecord>(),
-                sp.GetService<Core.Cloud.ICalletecCloudCreditCheckout>(),
-                sp.GetService<Core.Cloud.ICalletecCloudStartFailureLog>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudCreditCheckout>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudStartFailureLog>(),
                 sp.GetService<CloudHomeRegionSource>()));
 
         // Built by hand because several inputs are derived from other services rather than
