@@ -609,7 +609,7 @@ public static class RentedRefusalCopy
             return RunPodPlane.Control;
         // Any host other than the two RunPod hosts gives Unknown, and BareKind then uses the
         // generic key sentences.
-        return string.Equals(uri.Host, new Uri("https://api.runpod.ai/v2/").Host, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(uri.Host, new Uri(RunPodDataClient.Host).Host, StringComparison.OrdinalIgnoreCase)
             ? RunPodPlane.Data
             : RunPodPlane.Unknown;
     }
