@@ -1,5 +1,5 @@
 /*
- * Opens Cloud GPU from a screen that has no way to it of its own; the shell implements it.
+ * Opens the Cloud GPU screen from a screen that has no way to it of its own; the shell implements it.
  */
 namespace DradeDor.Navigation;
 
