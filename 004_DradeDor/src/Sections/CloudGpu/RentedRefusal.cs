@@ -48,6 +48,14 @@ public enum RentedRefusalDoor
     YourPass,
 }
 
+/// <summary>The way past a refusal that a refused screen may offer.</summary>
+public enum RentedRefusalOverride
+{
+    None,
+    StartAnyway,
+    TryAnyway,
+}
+
 /// <summary>Which RunPod host a faulted call went to.</summary>
 public enum RunPodPlane
 {
