@@ -32,6 +32,9 @@ public interface IRunState
 
     /// <summary>Raised when <see cref="Presence"/> changes.</summary>
     event EventHandler? Changed;
+
+    /// <summary>Asks the worker and the job record whether a run is really going, and answers the presence learned.</summary>
+    Task<RunPresence> ConfirmAsync();
 }
 
 /// <summary>The training run in flight.</summary>
@@ -42,9 +45,6 @@ public interface IRunInFlight : IRunState
 
     /// <summary>Holds the run for the caller until the result is disposed.</summary>
     IDisposable Hold();
-
-    /// <summary>Asks the worker and the job record whether a run is really going, and answers the presence learned.</summary>
-    Task<RunPresence> ConfirmAsync();
 
     /// <summary>True when the worker still has work.</summary>
     Task<bool> WorkerHoldsWorkAsync(CancellationToken cancellationToken);

@@ -364,8 +364,8 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
         // Only the producer's own attached statement is a fact about away: ReAttachState.Attached, and live being
         // a completed snapshot (or the journal naming one when the router could not read it) — design decision Q14.
         if (e.Result is not (
-            { State: ReAttachState.Attached, Live.State: JobState.Completed } or
-            { State: ReAttachState.Attached, FromJournal.State: JobState.Completed, Live: null }))
+            { State: ReAttachState.Attached, Live.State: JobState.Succeeded } or
+            { State: ReAttachState.Attached, FromJournal.State: JobState.Succeeded, Live: null }))
         {
             // Anything else, including an attached result whose state is not Completed, leaves the
             // held finish untouched.
