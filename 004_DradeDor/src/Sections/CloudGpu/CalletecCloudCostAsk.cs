@@ -43,7 +43,7 @@ internal static class CalletecCloudCostAsk
     /// </summary>
     internal static async Task<Answer> AskAsync(
         ICalletecCloudJobStarter? starter, INoticeBox? box, CalletecCloudJobStartRequest request,
-        string act, string what, bool confirmTakesFocus, CancellationToken cancellationToken)
+        string act, string what, bool confirmTakesFocus, CancellationToken cancellationToken = default)
     {
         if (box is null || starter is not ICalletecCloudJobQuote quoter)
         {

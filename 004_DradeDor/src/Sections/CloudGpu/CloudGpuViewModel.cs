@@ -330,6 +330,47 @@ public sealed partial class CloudGpuViewModel : ObservableObject
         Post(RefreshAll);
     }
 
+    /// <summary>
+    /// Whether the account is read as holding no credits: the allowance is read again first, and a
+    /// read that fails says nothing either way.
+    /// </summary>
+    public async Task<bool> ReadsNoCalletecCloudCreditsAsync()
+    {
+        if (CalletecCloudOptIn is null)
+            return false;
+        await CalletecCloudOptIn.RefreshAllowanceAsync().ConfigureAwait(true);
+        return CalletecCloudOptIn.AllowanceSnapshot is { AvailableCredits: <= 0 };
+    }
+
+    /// <summary>
+    /// Starts a Calletec Cloud training from the quoted request, carrying the owner's upload
+    /// acceptance and the saved local request the service files its results against. A start the
+    /// service refuses throws with its words; one it does not answer is logged and comes back null.
+    /// </summary>
+    public async Task<CalletecCloudJobStartResult?> TryStartCalletecCloudTrainJobAsync(
+        CalletecCloudJobStartRequest quoted,
+        CalletecCloudUploadAcceptance? acceptance,
+        Calletec.Infrastructure.Jobs.JobRequest? saved,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(quoted);
+        if (_jobStarter is null)
+            return null;
+        var request = new CalletecCloudJobStartRequest
+        {
+            Kind = quoted.Kind,
+            TierId = quoted.TierId ?? Tiers?.SelectedTierId,
+            Input = quoted.Input,
+            Placement = quoted.Placement,
+            ArtifactsFor = saved ?? quoted.ArtifactsFor,
+            Lane = quoted.Lane,
+            UploadAcceptance = acceptance ?? quoted.UploadAcceptance,
+        };
+        var started = await _jobStarter.TryStartAsync(request, cancellationToken).ConfigureAwait(true);
+        _ = CalletecCloudOptIn?.RefreshAllowanceAsync(CancellationToken.None);
+        return started;
+    }
+
     /// <summary>Raised by the New likeness screen when where it trains changed.</summary>
     public void NotifyTrainingSetupChoiceChanged()
     {

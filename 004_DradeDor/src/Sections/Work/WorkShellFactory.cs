@@ -27,7 +27,6 @@ using DradeDor.Sections.Consent;
 using DradeDor.Sections.Scenes;
 using DradeDor.Sections.Settings;
 using Calletec.Core.Cloud;
-using Calletec.Core.Provenance;
 
 namespace DradeDor.Sections.Work;
 
