@@ -11,11 +11,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using DradeDor.Picture.Views;
-using DradeDor.Resources.Strings;
-using DradeDor.Sections.Computer.Views;
 using DradeDor.Sections.Machine.Views;
-using DradeDor.Sections.Run.Views;
 
 public partial class PassageView : UserControl {
    /// <summary>
