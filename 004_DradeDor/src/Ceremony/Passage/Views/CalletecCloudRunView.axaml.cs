@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 
 namespace DradeDor.Ceremony.Passage.Views;
 
-public class CalletecCloudRunView : UserControl
+public partial class CalletecCloudRunView : UserControl
 {
     public CalletecCloudRunView()
     {
