@@ -267,7 +267,7 @@ public sealed class BackendSceneCutout : ISceneCutout
 
             // The interpreter must be a non-blank path that exists on disk; otherwise the answer
             // is the Script gap.
-            var env = runtime.Resolve(RuntimeComponent.Python);
+            var env = runtime.Resolve(RuntimeComponent.Backend);
             if (string.IsNullOrWhiteSpace(env.InterpreterPath) || !File.Exists(env.InterpreterPath))
             {
                 return null;

@@ -144,21 +144,14 @@ public sealed class RenderedFrameReconciler
             var image = new SceneImage(
                 record.Path,
                 record.Prompt,
-                IsVideo: false,
+                IsFirstScene: false,
                 // Resolved through the CURRENT name when the run carries an identity, so a
                 // rename reaches an image the old caption was stamped on.
-                Likeness: run is null ? null : ShownName(likenessId, run.LikenessName),
-                Tone: null,
+                LikenessDisplay: run is null ? null : ShownName(likenessId, run.LikenessName),
                 // The run's MADE stamp, not this frame's completion.
-                RenderedAt: run is null ? null : TrainedRunOption.FormatStamp(run.MadeUtc),
-                MotionPrompt: null,
-                Complexity: null,
-                Edit: null,
-                CompletedAtUtc: record.CompletedUtc,
+                RunMadeOn: run is null ? null : TrainedRunOption.FormatStamp(run.MadeUtc),
+                RenderedAt: record.CompletedUtc,
                 FaceCount: record.FaceCount,
-                Look: null,
-                null,
-                // This version's own identity check, as the render recorded it.
                 IdentityVerdict: record.IdentityVerdict,
                 IdentityScore: record.IdentityScore,
                 LikenessId: likenessId);

@@ -207,7 +207,7 @@ public sealed class BackendSceneGrader : ISceneGrader
             await File.WriteAllLinesAsync(listPath, sourcePaths, cancellationToken).ConfigureAwait(false);
             // The same runtime component whose scripts directory the search may have used also
             // supplies the interpreter and base environment.
-            var resolved = runtime.Resolve(RuntimeComponent.NewEngine);
+            var resolved = runtime.Resolve(RuntimeComponent.Backend);
             var spec = new ProcessSpec
             {
                 FileName = resolved.InterpreterPath,
@@ -301,7 +301,7 @@ public sealed class BackendSceneGrader : ISceneGrader
             runtime.EnsureBackendScripts();
             // An empty or null scripts directory skips this location rather than combining a
             // relative path.
-            var managed = runtime.Resolve(RuntimeComponent.NewEngine).ScriptsDirectory;
+            var managed = runtime.Resolve(RuntimeComponent.Backend).ScriptsDirectory;
             if (!string.IsNullOrEmpty(managed))
             {
                 var beneath = Path.Combine(managed, ScriptName);

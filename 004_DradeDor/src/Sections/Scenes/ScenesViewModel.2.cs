@@ -327,8 +327,8 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
         get => Activity.HasMeasuredProgress &&
                (!RendersOnARentedGpu || RentedRender.Stage switch
                {
-                   RentedRunStage.PreparingGpu => _figureIsTheCardsOwn,
-                   RentedRunStage.Packaging => true,
+                   RentedRunStage.Running => _figureIsTheCardsOwn,
+                   RentedRunStage.Sending => true,
                    _ => false,
                });
     }
@@ -355,20 +355,20 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     {
         switch (e.PropertyName)
         {
-            case nameof(AppActivity.IsBusy):
-            case nameof(AppActivity.IsDone):
+            case nameof(JobActivityViewModel.IsBusy):
+            case nameof(JobActivityViewModel.IsDone):
                 RefreshRenderEffort();
                 break;
-            case nameof(AppActivity.Message):
+            case nameof(JobActivityViewModel.Message):
                 RefreshRenderEffort();
                 NotifyRenderBandChanged();
                 break;
-            case nameof(AppActivity.Percent):
-            case nameof(AppActivity.HasMeasuredProgress):
+            case nameof(JobActivityViewModel.Percent):
+            case nameof(JobActivityViewModel.HasMeasuredProgress):
                 // The flag is set only when measured progress arrives during PreparingGpu;
                 // OnRenderEffortReadoutChanged clears it when the stage moves on, so the percent
                 // shows only for progress measured in that stage.
-                if (RentedRender.Stage is RentedRunStage.PreparingGpu && Activity.HasMeasuredProgress)
+                if (RentedRender.Stage is RentedRunStage.Running && Activity.HasMeasuredProgress)
                     _figureIsTheCardsOwn = true;
                 OnPropertyChanged(nameof(ShowsRenderPercent));
                 SyncLedgerPercent();
@@ -378,17 +378,17 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
 
     private void OnRenderEffortReadoutChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(RentedReadout.Stage))
+        if (e.PropertyName == nameof(RentedMachineReadoutViewModel.Stage))
         {
             // Only a Stage change clears the flag here, and only when the new stage is not
             // PreparingGpu.
-            if (RentedRender.Stage is not RentedRunStage.PreparingGpu)
+            if (RentedRender.Stage is not RentedRunStage.Running)
                 _figureIsTheCardsOwn = false;
         }
 
         // Rent, stage or card changes can alter the row reached and the stage list, so the ledger
         // is refreshed before the headline and message are raised.
-        if (e.PropertyName is nameof(RentedReadout.IsRented) or nameof(RentedReadout.Stage) or nameof(RentedReadout.HasCard))
+        if (e.PropertyName is nameof(RentedMachineReadoutViewModel.IsRented) or nameof(RentedMachineReadoutViewModel.Stage) or nameof(RentedMachineReadoutViewModel.HasCard))
         {
             RefreshRenderEffort();
             NotifyRenderBandChanged();
@@ -453,7 +453,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
 
         var rented = RendersOnARentedGpu;
         // A standing session is a rented render whose stage is SessionRunning or SessionCircuit.
-        var standing = rented && RentedRender.Stage is RentedRunStage.SessionRunning or RentedRunStage.SessionCircuit;
+        var standing = rented && RentedRender.Stage is RentedRunStage.StoreStanding or RentedRunStage.StoreStays;
         // The stage list is shown again only when it never was or when rented or standing changed;
         // a local render turning rented shows RentedRenderStages once and keeps it.
         if (!_renderLedgerBuilt || _renderLedgerRented != rented || _renderLedgerStanding != standing)
@@ -479,12 +479,12 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
         {
             null => 0,
             RentedRunStage.Queued => 0,
-            RentedRunStage.Packaging => 1,
+            RentedRunStage.Sending => 1,
             RentedRunStage.Starting => hasCard ? 4 : 2,
-            RentedRunStage.TransferringPackage => 4,
-            RentedRunStage.PreparingGpu => workerSpoke ? 6 : 5,
-            RentedRunStage.Rendering => 7,
-            RentedRunStage.Downloading => 8,
+            RentedRunStage.PreparingStore => 4,
+            RentedRunStage.Running => workerSpoke ? 6 : 5,
+            RentedRunStage.Collecting => 7,
+            RentedRunStage.RemovingStore => 8,
             var unknown => throw new ArgumentOutOfRangeException(nameof(stage), stage, "A rented stage the ledger has no row for."),
         };
 

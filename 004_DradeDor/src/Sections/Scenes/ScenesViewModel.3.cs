@@ -431,7 +431,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
 
     public bool OffersCalletecCloudOnScenes =>
         UsesCalletecCloudBranding
-        && _trainingSetupChoice?.Mode is CalletecTrainingSetupMode.CloudOnly or CalletecTrainingSetupMode.CloudAndLocal;
+        && _trainingSetupChoice?.Mode is CalletecTrainingSetupMode.CloudOnly or CalletecTrainingSetupMode.Both;
 
     public CalletecCloudTierPickerViewModel? CalletecCloudTierPicker => _calletecTierPicker;
 

@@ -310,7 +310,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     /// host CUDA and no rented route is open.
     /// </summary>
     public bool IsSceneStylePickerEnabled =>
-        _executionChoice?.Choice is not RemoteExecutionChoice.Remote
+        _executionChoice?.Choice is not RemoteExecutionChoice.OnARentedGpu
         || (LocalGpuPlatform.CanHostCuda && !ARentedRouteIsOpen);
 
     /// <summary>
@@ -372,7 +372,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     private async Task<RenderRoadDecision?> ChooseRenderRoadAsync(CancellationToken cancellationToken)
     {
         RenderRoadDecision? road = null;
-        if (_executionChoice?.Choice is RemoteExecutionChoice.Remote)
+        if (_executionChoice?.Choice is RemoteExecutionChoice.OnARentedGpu)
         {
             _renderRoadPending = true;
             NotifyRentedRenderChanged();
@@ -598,7 +598,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     /// <summary>
     /// Null throws; the link and open command re-evaluate now that a surface exists.
     /// </summary>
-    public void AttachCloudGpu(ICloudGpuSurface surface)
+    public void AttachCloudGpu(DradeDor.Navigation.ICloudGpuSurface surface)
     {
         ArgumentNullException.ThrowIfNull(surface);
         _cloudGpu = surface;

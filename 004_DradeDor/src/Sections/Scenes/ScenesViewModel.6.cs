@@ -38,6 +38,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     {
         Complete,
         Stop,
+        Fail,
         Clear,
     }
 

@@ -838,7 +838,7 @@ namespace DradeDor.Sections.Scenes
         /// The Cloud GPU surface is mutable and may be null, and the library and retirement factory
         /// below it are readonly.
         /// </summary>
-        private ICloudGpuSurface _cloudGpu;
+        private DradeDor.Navigation.ICloudGpuSurface _cloudGpu;
         private readonly ILikenessLibrary _library;
         private readonly RetirementViewModelFactory _retirementFactory;
 
