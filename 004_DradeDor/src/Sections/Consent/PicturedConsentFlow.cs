@@ -12,7 +12,7 @@ using DradeDor.Wizard;
 using Calletec.Core.Cloud;
 using Calletec.Core.Consent;
 using Calletec.Infrastructure.Consent;
-using Calletec.Worker.Training;
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
 
 namespace DradeDor.Sections.Consent;
 
@@ -56,7 +56,7 @@ public sealed partial class PicturedConsentFlow : ObservableObject
         _clock = clock;
         _place = place;
         _modelName = modelName;
-        _trainingSetup = trainingSetup ?? (() => CalletecTrainingSetupMode.OffThisComputer);
+        _trainingSetup = trainingSetup ?? (() => CalletecTrainingSetupMode.CloudOnly);
         _changed = changed;
         _dispatcher = dispatcher;
         _draftId = _draft.LikenessId;

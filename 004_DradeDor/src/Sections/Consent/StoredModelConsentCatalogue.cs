@@ -152,22 +152,19 @@ public sealed class StoredModelConsentCatalogue(
     {
         // The name is chosen in this order: the identity store's name, then the record's
         // ModelName, then "Unnamed likeness". For example, a record with no likeness id and the
-        // ModelName "Ana" shows "Ana". Any place other than ThisComputer maps to Trainer, and
-        // VoiceName is always null here.
+        // ModelName "Ana" shows "Ana".
         var named = string.IsNullOrWhiteSpace(record.LikenessId) ? null : identities?.NameOf(record.LikenessId);
         return new ModelConsentRow(
             ModelName: !string.IsNullOrWhiteSpace(named)
                 ? named
                 : string.IsNullOrWhiteSpace(record.ModelName) ? "Unnamed likeness" : record.ModelName,
             PersonPictured: record.PersonPictured,
-            Status: record.WithdrawnAtUtc is null ? PicturedConsentStatus.Given : PicturedConsentStatus.Withdrawn,
-            TrainingPlace: record.TrainedAt == PicturedTrainingPlace.ThisComputer
-                ? TrainingPlace.ThisComputer : TrainingPlace.Trainer,
+            Consent: record.WithdrawnAtUtc is null ? PicturedConsentStatus.Given : PicturedConsentStatus.Withdrawn,
+            TrainedAt: record.TrainedAt,
             LikenessId: record.LikenessId,
-            RecordedAtUtc: record.RecordedAtUtc,
+            GivenAtUtc: record.RecordedAtUtc,
             WithdrawnAtUtc: record.WithdrawnAtUtc,
-            VoiceName: null,
-            PermitsVoice: PicturedConsentPolicy.PermitsVoice(record));
+            CoversVoice: PicturedConsentPolicy.PermitsVoice(record));
     }
 
     /// <summary>Finds one likeness's face wherever either place kept it, for this computer's Outcomes page
@@ -286,7 +283,7 @@ public sealed class StoredModelConsentCatalogue(
             // Captions are read in ordinal file-name order, so the same dataset always yields the
             // same picture. The framing marker is matched ignoring case, and a caption whose
             // picture file is missing is passed over.
-            var marker = CaptionComposer.FramingText(Framing.CloseUp);
+            var marker = CaptionComposer.FramingText(Framing.Closeup);
             foreach (var caption in Directory.EnumerateFiles(dataset, "*.txt")
                 .Order(StringComparer.Ordinal))
             {

@@ -56,7 +56,7 @@ public sealed class TrainingAgeQuestionRow : ObservableObject
         IsRefused = outcome.Verdict == AgeScreenVerdict.Refused;
         // True only for a refused outcome whose reason is TooYoung. A refused outcome with any
         // other reason is refused but not under the line.
-        IsUnderTheLine = IsRefused && outcome.Reason == AgeScreenReason.TooYoung;
+        IsUnderTheLine = IsRefused && outcome.Reason == AgeScreenReason.UnderTheRefusalLine;
         Outcome = outcome;
         Reason = ReasonFor(outcome);
 
@@ -129,9 +129,9 @@ public sealed class TrainingAgeQuestionRow : ObservableObject
             ? "This photograph may show someone under 18, so Calletec will not train on it."
             : outcome.Reason switch
             {
-                AgeScreenReason.AdultNotClearlyClear => "Calletec reads the person pictured as too close to 18 to be sure.",
-                AgeScreenReason.SeveralPeople => "More than one face is in this photograph.",
-                AgeScreenReason.FaceNotClear => "No face here is clear enough to read an age from.",
+                AgeScreenReason.NearTheThreshold => "Calletec reads the person pictured as too close to 18 to be sure.",
+                AgeScreenReason.MoreThanOneFace => "More than one face is in this photograph.",
+                AgeScreenReason.NoClearFace => "No face here is clear enough to read an age from.",
                 _ => "Calletec could not open this photograph to check it.",
             };
     }

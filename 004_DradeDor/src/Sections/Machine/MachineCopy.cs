@@ -423,7 +423,7 @@ public static class MachineCopy
         // counts only when saving here, and the match below holds only when the minimum exceeds
         // the install by exactly this plus the download room.
         var savedVersionsBytes = savesHere
-            ? HardwareMath.TrainingDiskBytes(new TrainingSettings(), (ResumePlan?)null)
+            ? HardwareMath.TrainingDiskBytes(new TrainingSettings(), (Calletec.Worker.Training.ResumePlan?)null)
             : 0L;
 
         // The comparison is exact byte equality, so a remainder that is off by even one byte drops

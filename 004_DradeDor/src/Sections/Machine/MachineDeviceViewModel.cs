@@ -1189,8 +1189,8 @@ namespace DradeDor.Sections.Machine
             {
                 ResourceTier tier = HardwareMath.HostCpuTier(processorFacts.LogicalProcessorCount);
                 // Every tier other than Ok reads 'Too little' and lights the warning.
-                ProcessorSufficiencyText = tier == ResourceTier.Ok ? "Enough" : "Too little";
-                ProcessorSufficiencyIsWarn = tier != ResourceTier.Ok;
+                ProcessorSufficiencyText = tier == ResourceTier.Pass ? "Enough" : "Too little";
+                ProcessorSufficiencyIsWarn = tier != ResourceTier.Pass;
             }
             else
             {
@@ -1201,8 +1201,8 @@ namespace DradeDor.Sections.Machine
             if (facts is { TotalRamMb: > 0 } ramFacts)
             {
                 ResourceTier tier = HardwareMath.HostRamTier(profile, ramFacts.TotalRamMb);
-                MemorySufficiencyText = tier == ResourceTier.Ok ? "Enough" : "Too little";
-                MemorySufficiencyIsWarn = tier != ResourceTier.Ok;
+                MemorySufficiencyText = tier == ResourceTier.Pass ? "Enough" : "Too little";
+                MemorySufficiencyIsWarn = tier != ResourceTier.Pass;
             }
             else
             {

@@ -254,7 +254,7 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         // Cached because _cts is disposed in Dispose, and reading Token from a disposed source
         // throws.
         _token = _cts.Token;
-        Local = new MachineDeviceViewModel(LocalDeviceId, "Graphics card", local: true, describe: "");
+        Local = new MachineDeviceViewModel(LocalDeviceId, "Graphics card", isLocal: true, detail: "");
         Devices = [Local];
         // The host panel wraps Local, so the host tile and the first card share one device view
         // model.
@@ -856,7 +856,7 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         }
 
         // With no intent store, the local intent is assumed.
-        var answer = WhatThisChoiceBrings.For(_registry, _computeIntent?.Current ?? ComputeIntent.Local, trainsHere: true);
+        var answer = WhatThisChoiceBrings.For(_registry, _computeIntent?.Current ?? ComputeIntent.ThisMachine, trainsHere: true);
         var basePresent = _modelPresence?.IsPresent ?? false;
         var willRunOn = ToolsAreHere();
         // An answer that keeps no base weights does not train here.
@@ -891,7 +891,7 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
             var resolver = _runtimeResolver();
             // Each component needs a dev-mode environment or an interpreter file on disk. All
             // returns true when the component list is empty.
-            return RuntimeComponentsHere.For(_computeIntent?.Current ?? ComputeIntent.Local, true)
+            return RuntimeComponentsHere.For(_computeIntent?.Current ?? ComputeIntent.ThisMachine, true)
                 .All(component =>
                 {
                     var environment = resolver.Resolve(component);
@@ -1045,7 +1045,7 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         if (!_rented.TryGetValue(worker, out var device))
         {
             device = new MachineDeviceViewModel(worker, MachineCopy.RentedDeviceName(_rented.Count + 1),
-                local: false, Describe(progress));
+                isLocal: false, Describe(progress));
             _rented[worker] = device;
             Devices.Add(device);
         }
@@ -1431,7 +1431,7 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         {
             // Only pending or running jobs are followed; finished jobs in the list are skipped on
             // each tick.
-            if (snapshot.State is not (JobState.Pending or JobState.Running))
+            if (snapshot.State is not (JobState.Queued or JobState.Running))
             {
                 continue;
             }

@@ -142,7 +142,7 @@ public sealed class ModelFetchPreview : IModelFetchPreview
             count++;
             // An artifact with no declared length adds nothing, so Bytes can be lower than what
             // the transfer actually carries.
-            bytes += artifact.ExpectedLength ?? 0;
+            bytes += artifact.ExpectedLength;
             // True when a wrong-length or drifted file already sits at the destination.
             replaces |= File.Exists(destination);
         }
@@ -198,9 +198,9 @@ public sealed class ModelFetchPreview : IModelFetchPreview
         // the receipt, not a re-hash, is how the digest is spoken: a receipt that describes the file speaks for the hash it
         // carries; one that does not leaves the reading unchecked.
         StagedModelReceipt? receipt = StagedModelReceipt.TryRead(modelsRoot, artifact.FileName);
-        // The receipt is asked about the measured length with no write time. The digests are
+        // The receipt is asked about the measured length with no digest. The digests are
         // compared case-insensitively, so upper- and lower-case hex agree.
-        return receipt is not null && receipt.Describes(actual, lastWriteUtc: null)
+        return receipt is not null && receipt.Describes(actual, actualSha256: null)
             ? (string.Equals(receipt.Sha256, artifact.ExpectedSha256, StringComparison.OrdinalIgnoreCase)
                 ? ArtifactReading.Staged
                 : ArtifactReading.Drifted)

@@ -78,8 +78,8 @@ public readonly record struct NamedToolsGap(
             // Any component other than Photo or Train, Render included, reads as the render tools.
             return Component switch
             {
-                RuntimeComponent.Photo => "Repair the photograph tools",
-                RuntimeComponent.Train => "Repair the training tools",
+                RuntimeComponent.Backend => "Repair the photograph tools",
+                RuntimeComponent.Training => "Repair the training tools",
                 _ => "Repair the render tools",
             };
         }
@@ -98,7 +98,7 @@ public readonly record struct NamedToolsGap(
     public static NamedToolsGap PhotographToolsNotInstalled { get; } =
         new(
             NamedToolsGapKind.IncompleteTools,
-            RuntimeComponent.Photo,
+            RuntimeComponent.Backend,
             null,
             "The photograph tools are not installed yet.",
             "About " + PhotographToolsInstallSize
@@ -111,12 +111,12 @@ public readonly record struct NamedToolsGap(
     public static NamedToolsGap TrainingToolsNotInstalled { get; } =
         new(
             NamedToolsGapKind.IncompleteTools,
-            RuntimeComponent.Train,
+            RuntimeComponent.Training,
             null,
             "The training tools are not on this computer yet.",
             "About " + ByteSize.About(RuntimeComponentsHere.BytesFor([
-                RuntimeComponent.Train,
-                RuntimeComponent.Render,
+                RuntimeComponent.Training,
+                RuntimeComponent.Inference,
             ])) + ". Calletec will install the training and render tools so this computer can train. Your models on disk will not be downloaded again.",
             "Install the training tools");
 }
@@ -249,7 +249,7 @@ public static class NamedToolsGapClassifier
         var id = InferMissingModelArtifactId(reason);
         gap = new NamedToolsGap(
             NamedToolsGapKind.MissingModel,
-            RuntimeComponent.Render,
+            RuntimeComponent.Inference,
             id,
             "A model Calletec needs is not on this machine yet.",
             "Calletec will fetch the missing model. Other models that are already Ready will not be downloaded again.",
@@ -274,16 +274,16 @@ public static class NamedToolsGapClassifier
             || reason.Contains("trainer directory", StringComparison.OrdinalIgnoreCase)
             || reason.Contains("accelerate", StringComparison.OrdinalIgnoreCase))
         {
-            return RuntimeComponent.Train;
+            return RuntimeComponent.Training;
         }
 
         if (reason.Contains("photograph tools", StringComparison.OrdinalIgnoreCase)
             || reason.Contains("photograph pipeline", StringComparison.OrdinalIgnoreCase))
         {
-            return RuntimeComponent.Photo;
+            return RuntimeComponent.Backend;
         }
 
-        return RuntimeComponent.Render;
+        return RuntimeComponent.Inference;
     }
 
     static string WithoutQuotedPackageNames(string reason)
@@ -330,15 +330,15 @@ public static class NamedToolsGapClassifier
 
     static string DescribeTools(RuntimeComponent component) => component switch
     {
-        RuntimeComponent.Photo => "photograph tools",
-        RuntimeComponent.Train => "training tools",
+        RuntimeComponent.Backend => "photograph tools",
+        RuntimeComponent.Training => "training tools",
         _ => "render tools",
     };
 
     static string ScopedLabelFor(RuntimeComponent component) => component switch
     {
-        RuntimeComponent.Photo => "Fix the photograph tools",
-        RuntimeComponent.Train => "Fix the training tools",
+        RuntimeComponent.Backend => "Fix the photograph tools",
+        RuntimeComponent.Training => "Fix the training tools",
         _ => "Fix the render tools",
     };
 

@@ -412,15 +412,15 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
 
         // Only the photograph tools get an expected byte count and a size text. For every other
         // component, expectedBytes is 0 and sizeText ends up null.
-        long expectedBytes = gap.Component == RuntimeComponent.Photograph ? RuntimeComponentsHere.BytesFor([gap.Component]) : 0;
-        string? sizeText = gap.Component == RuntimeComponent.Photograph
+        long expectedBytes = gap.Component == RuntimeComponent.Backend ? RuntimeComponentsHere.BytesFor([gap.Component]) : 0;
+        string? sizeText = gap.Component == RuntimeComponent.Backend
             ? PhotographToolsSize.About
             : (expectedBytes > 0 ? ByteSize.About(expectedBytes) : null);
 
         // The photograph tools' standing is also handed to their own install watch,
         // which is finished however the repair ends.
         IProgress<MaintenanceLiveProgress>? detailSink = detail;
-        if (gap.Component == RuntimeComponent.Photograph && _photographTools is not null)
+        if (gap.Component == RuntimeComponent.Backend && _photographTools is not null)
         {
             // The wrapper is made even when detail is null, so the watch still hears each standing
             // when no page is listening.
@@ -520,7 +520,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         {
             // Runs on success, failure, refusal and exception alike, so the photograph watch is
             // not left open by any of these exits.
-            if (gap.Component == RuntimeComponent.Photograph)
+            if (gap.Component == RuntimeComponent.Backend)
             {
                 _photographTools?.Finish();
             }
@@ -570,7 +570,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     /// to be a model at all, so it is treated as damaged rather than as an unrecorded
     /// model.</summary>
     private static bool TooShortToBeAModel(ModelArtifactDescriptor artifact, long? measured)
-        => measured is { } length && length < Math.Max(1L, (artifact.ExpectedLength ?? 0L) / 8L);
+        => measured is { } length && length < Math.Max(1L, artifact.ExpectedLength / 8L);
 
     /// <summary>The file read in small pieces so a weight of a few gigabytes is never
     /// one allocation. Null only when it could not be read, which the caller reads as
@@ -703,11 +703,11 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         // InstallPackages step.
         return UvFailureReason.Classify(failed.Result.ExitCode, failed.Result.StandardError, failed.Result.StandardOutput) switch
         {
-            UvFailureCause.FileNotWritable when file is { Length: > 0 } => $"{verb} the {tools} did not finish: Calletec could not write {file}.",
-            UvFailureCause.DiskFull => $"{verb} the {tools} did not finish: the drive ran out of room during {stage}.",
-            UvFailureCause.WriteRefused => $"{verb} the {tools} did not finish: the drive would not take the write during {stage}. It may be full.",
-            UvFailureCause.Offline => $"{verb} the {tools} did not finish: Calletec could not reach the internet during {stage}.",
-            UvFailureCause.Stopped => $"{verb} the {tools} did not finish: the install tool was stopped during {stage}.",
+            UvFailureCause.StorageUnwritable when file is { Length: > 0 } => $"{verb} the {tools} did not finish: Calletec could not write {file}.",
+            UvFailureCause.StorageFull => $"{verb} the {tools} did not finish: the drive ran out of room during {stage}.",
+            UvFailureCause.StorageUnwritable => $"{verb} the {tools} did not finish: the drive would not take the write during {stage}. It may be full.",
+            UvFailureCause.Network => $"{verb} the {tools} did not finish: Calletec could not reach the internet during {stage}.",
+            UvFailureCause.ToolStopped => $"{verb} the {tools} did not finish: the install tool was stopped during {stage}.",
             UvFailureCause.ToolNotStarted when !uvStaged => $"{verb} the {tools} did not finish: Calletec could not download its install tool. {ToolNotStartedNextStep}",
             UvFailureCause.ToolNotStarted => $"{verb} the {tools} did not finish: Calletec could not start its install tool. {ToolNotStartedNextStep}",
             _ => $"{verb} the {tools} did not finish at {stage}.",
@@ -845,13 +845,13 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     /// </summary>
     private static string DescribeRepairStep(UvStepPurpose purpose) => purpose switch
     {
-        UvStepPurpose.InstallPython => "the Python install",
-        UvStepPurpose.CreateEnvironment => "the environment step",
-        UvStepPurpose.InstallGpuPackages => "the GPU package step",
+        UvStepPurpose.PythonInstall => "the Python install",
+        UvStepPurpose.CreateVenv => "the environment step",
+        UvStepPurpose.InstallTorch => "the GPU package step",
         UvStepPurpose.InstallPackages => "the package step",
-        UvStepPurpose.WriteStamp => "recording the stamp",
-        UvStepPurpose.CheckInstalled => "checking what was installed",
-        UvStepPurpose.PlaceTrainerFiles => "placing the trainer files",
+        UvStepPurpose.RecordDigest => "recording the stamp",
+        UvStepPurpose.ConfirmRecordedEnv => "checking what was installed",
+        UvStepPurpose.PlaceTrainerSource => "placing the trainer files",
         _ => "the install",
     };
 
@@ -972,9 +972,9 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     /// </summary>
     private static string Describe(RuntimeComponent component) => component switch
     {
-        RuntimeComponent.Photograph => "photograph tools",
+        RuntimeComponent.Backend => "photograph tools",
         RuntimeComponent.Training => "training tools",
-        RuntimeComponent.Render => "render tools",
+        RuntimeComponent.Inference => "render tools",
         _ => component.ToString(),
     };
 
@@ -1322,7 +1322,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     {
         // Without an expected digest and length there is nothing to record, so neither a receipt
         // nor a line is written.
-        if (artifact.ExpectedSha256 is not { Length: > 0 } || artifact.ExpectedLength is not { } expectedLength)
+        if (artifact.ExpectedSha256 is not { Length: > 0 } || artifact.ExpectedLength <= 0)
         {
             return;
         }
@@ -1348,7 +1348,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     /// </summary>
     private static string Describe(VerificationState state) => state switch
     {
-        VerificationState.Verified => "verified",
+        VerificationState.Valid => "verified",
         VerificationState.Missing => "not on disk",
         VerificationState.LengthMismatch => "wrong size",
         VerificationState.HashMismatch => "does not match",
@@ -1384,7 +1384,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     /// </summary>
     private static ModelGroupState StateOf(VerificationState state) => state switch
     {
-        VerificationState.Verified => ModelGroupState.InPlace,
+        VerificationState.Valid => ModelGroupState.InPlace,
         VerificationState.Missing => ModelGroupState.Absent,
         VerificationState.LengthMismatch or VerificationState.HashMismatch => ModelGroupState.Mismatch,
         _ => ModelGroupState.InPlace,
@@ -1652,7 +1652,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
             }
 
             // With no total reported yet, the size the manifest expects stands in for it.
-            long expected = progress.BytesTotal > 0 ? progress.BytesTotal : _artifact.ExpectedLength ?? 0L;
+            long expected = progress.BytesTotal > 0 ? progress.BytesTotal : _artifact.ExpectedLength;
             // Transferred bytes are used whenever a total or any transfer has been reported. Only
             // with neither is arrived estimated from the percent of the expected size, and with no
             // expected size it is 0.

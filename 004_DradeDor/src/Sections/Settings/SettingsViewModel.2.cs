@@ -641,7 +641,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
 
         // Records the gap and its origin and clears the repair-return state before announcing. The
         // scoped repair then runs with this gap in place.
-        _namedToolsGap = NamedToolsGap.PhotographToolsNotInstalled;
+        _namedToolsGap = DradeDor.Sections.Settings.NamedToolsGap.PhotographToolsNotInstalled;
         _namedToolsGapOrigin = NamedToolsGapOrigin.StoppedRun;
         _showsRepairReturn = false;
         AnnounceNamedToolsGap();

@@ -712,8 +712,8 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         var component = gap.Kind == NamedToolsGapKind.MissingModel ? "the missing model"
             : gap.Component switch
             {
-                RuntimeComponent.Core => "the photograph tools",
-                RuntimeComponent.TrainingTools => "the training tools",
+                RuntimeComponent.Backend => "the photograph tools",
+                RuntimeComponent.Training => "the training tools",
                 _ => "the render tools"
             };
         // Example: Kind MissingModel with Component Core gives "Fetching the missing model";
@@ -729,7 +729,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     public bool IsPhotographToolsFirstInstall
         => _namedToolsGap is { } gap
            && gap.IsFirstInstall
-           && gap.Component == RuntimeComponent.Core;
+           && gap.Component == RuntimeComponent.Backend;
 
     /// <summary>Whether a training run holds the runtime right now.</summary>
     public bool IsTrainingRunning => _runState?.Presence == RunPresence.Held;
@@ -941,7 +941,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
             {
                 // With no compute intent kept, the ask is made as for LocalTraining.
                 AskToInstallTrainingTools(
-                    _computeIntent?.Current ?? ComputeIntent.LocalTraining);
+                    _computeIntent?.Current ?? ComputeIntent.ThisMachine);
             }
         });
     }

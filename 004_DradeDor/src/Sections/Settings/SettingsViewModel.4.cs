@@ -302,7 +302,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
 
     /// <summary>True for the named gap of incomplete photograph tools, whose repair also settles the start-up guard.</summary>
     private static bool ClosesPhotographToolsExamine(NamedToolsGap gap)
-        => gap.Component == BundledComponent.ExamineTools && gap.Kind == NamedToolsGapKind.IncompleteTools;
+        => gap.Component == Calletec.Runtime.Manifest.RuntimeComponent.Backend && gap.Kind == NamedToolsGapKind.IncompleteTools;
 
     /// <summary>
     /// Wraps an action that takes no progress reporters: the three reporters are ignored, nothing
@@ -407,7 +407,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     {
         // A null property name means all properties changed, so it is treated as a change to
         // Working.
-        if (e.PropertyName is null or nameof(IWorkCoordinator.Working))
+        if (e.PropertyName is null or nameof(IWorkInProgress.Working))
         {
             OnRunInFlightChanged(sender, EventArgs.Empty);
         }

@@ -46,7 +46,7 @@ public sealed class VoiceFeatureFiles : IFeatureFiles
     /// <summary>
     /// An artifact with no expected length adds nothing to the total.
     /// </summary>
-    public long TotalBytes => Transcriber.Sum(a => a.ExpectedLength ?? 0L) + Recipe.DownloadBytes;
+    public long TotalBytes => Transcriber.Sum(a => a.ExpectedLength) + Recipe.DownloadBytes;
     public string Folder => _modelsDirectory();
 
     /// <summary>
@@ -71,7 +71,7 @@ public sealed class VoiceFeatureFiles : IFeatureFiles
         // A file owes nothing only when it exists at exactly its expected length: a 300-byte
         // partial of a 1000-byte file still owes all 1000.
         long owed =
-            Transcriber.Sum(a => StillToCome(Path.Combine(root, a.FileName), a.ExpectedLength ?? 0));
+            Transcriber.Sum(a => StillToCome(Path.Combine(root, a.FileName), a.ExpectedLength));
         var recipe = Recipe;
         var service = _service();
         // With a service, the recipe is measured against the folder model choice would read it
@@ -107,7 +107,7 @@ public sealed class VoiceFeatureFiles : IFeatureFiles
             // Only a fresh download or an already-present file counts. Any other state throws,
             // naming the artifact and its state, and TrimEnd drops the trailing space when there
             // is no message.
-            if (result.State is not (DownloadState.Succeeded or DownloadState.AlreadyPresent))
+            if (result.State is not (DownloadState.Downloaded or DownloadState.AlreadyPresent))
             {
                 throw new RecipeInstallException(
                     $"'{artifact.Id}' was not downloaded: {result.State} {result.Message}".TrimEnd());
