@@ -1,0 +1,99 @@
+using System.Text.Json;
+using Calletec.Core.Rendering;
+using Calletec.Infrastructure.Journal;
+using Calletec.Infrastructure.Scenes;
+using DradeDor.Navigation;
+using DradeDor.Sections.Scenes;
+
+namespace DradeDor.Tests.Scenes;
+
+public sealed class SceneGalleryTests : IDisposable
+{
+    private sealed class Inline : IUiDispatcher
+    {
+        public bool CheckAccess() => true;
+        public void Post(Action action) => action();
+    }
+
+    private sealed class DataRoot(string root) : IAppDataPaths
+    {
+        public string Root { get; } = root;
+        public string JournalPath => Path.Combine(Root, "journal.jsonl");
+        public string JournalDatabasePath => Path.Combine(Root, "journal.db");
+    }
+
+    private sealed class FlagsNamed(string flagged) : IOutputNsfwClassifier
+    {
+        public Task<NsfwClassification> ClassifyAsync(string imagePath, CancellationToken cancellationToken = default) =>
+            Task.FromResult(Path.GetFileName(imagePath) == flagged ? new NsfwClassification(true, 1.0, "test") : NsfwClassification.Clean);
+    }
+
+    private readonly string _root = Directory.CreateTempSubdirectory("scenes-gallery-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private string Picture(string name)
+    {
+        var folder = Path.Combine(_root, "renders");
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, name);
+        File.WriteAllBytes(path, [0x89, 0x50, 0x4E, 0x47]);
+        return path;
+    }
+
+    private void Rendered(params string[] paths)
+    {
+        var store = new JsonLinesRenderedFrameStore(new DataRoot(_root));
+        Directory.CreateDirectory(Path.GetDirectoryName(store.FilePath)!);
+        File.AppendAllLines(store.FilePath, paths.Select(path => JsonSerializer.Serialize(
+            new RenderedFrameRecord { Path = path, Prompt = "ana person, on a beach", JobId = "job-1", CompletedUtc = DateTimeOffset.UnixEpoch },
+            new JsonSerializerOptions(JsonSerializerDefaults.Web))));
+    }
+
+    private RenderedFrameReconciler Reconciler(ISceneGallery gallery, IFinishedSceneStore scenes, IOutputNsfwClassifier nsfw) =>
+        new(new JsonLinesRenderedFrameStore(new DataRoot(_root)), nsfw, gallery, new Inline(), new DataRoot(_root), scenes);
+
+    [Fact]
+    public async Task Renders_the_store_never_heard_of_are_recovered_once_and_found_again_after_a_restart()
+    {
+        var kept = Picture("kept.png");
+        var lost = Picture("lost.png");
+        var withheld = Picture("withheld.png");
+        Rendered(kept, lost, withheld, Path.Combine(_root, "renders", "gone.png"));
+        var scenes = new JsonLinesFinishedSceneStore(new DataRoot(_root));
+        scenes.Remember(new SceneImage(kept, "ana person", IsFirstScene: false));
+
+        var gallery = new SceneGallery();
+        var outcome = await Reconciler(gallery, scenes, new FlagsNamed("withheld.png"))
+            .ReconcileAsync(new HashSet<string>([kept], StringComparer.OrdinalIgnoreCase));
+
+        Assert.Equal(new ReconcileOutcome(Admitted: 1, Withheld: 1), outcome);
+        Assert.Equal([lost], gallery.Images.Select(image => image.Path));
+        Assert.True(File.Exists(Path.Combine(_root, "scenes", RenderedFrameReconciler.WatermarkFileName)));
+
+        // After a restart: the store has both pictures, and the watermark keeps the log from
+        // being read again.
+        var afterRestart = new JsonLinesFinishedSceneStore(new DataRoot(_root));
+        Assert.Equal([kept, lost], afterRestart.Recall().Select(scene => scene.Path));
+        var again = new SceneGallery();
+        var second = await Reconciler(again, afterRestart, new FlagsNamed("none"))
+            .ReconcileAsync(new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        Assert.Equal(new ReconcileOutcome(0, 0), second);
+        Assert.Empty(again.Images);
+    }
+
+    [Fact]
+    public void A_forgotten_scene_leaves_the_store_and_an_unknown_one_says_so()
+    {
+        var scenes = new JsonLinesFinishedSceneStore(new DataRoot(_root));
+        var one = Picture("one.png");
+        var two = Picture("two.png");
+        scenes.Remember(new SceneImage(one, "p", false, LikenessDisplay: "Ana", FaceCount: 1));
+        scenes.Remember(new SceneImage(two, "p", false));
+
+        Assert.Equal(SceneForgetResult.Forgotten, scenes.ForgetScene(one));
+        Assert.Equal(SceneForgetResult.NotRemembered, scenes.ForgetScene(one));
+        var left = Assert.Single(new JsonLinesFinishedSceneStore(new DataRoot(_root)).Recall());
+        Assert.Equal(two, left.Path);
+    }
+}
