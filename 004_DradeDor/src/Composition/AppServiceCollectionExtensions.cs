@@ -12,6 +12,7 @@ using Avalonia;
 using DradeDor.Ceremony.Passage;
 using DradeDor.Controls;
 using DradeDor.Diagnostics;
+using DradeDor.Launching;
 using DradeDor.Motion;
 using DradeDor.Wizard;
 using DradeDor.Wizard.FolderBrowsing;
@@ -29,6 +30,7 @@ using DradeDor.Sections;
 using DradeDor.Sections.Settings;
 using DradeDor.Sections.Work;
 using DradeDor.Update;
+using DradeDor.Viewer;
 using DradeDor.Views;
 using Calletec.Core.Cloud;
 using Calletec.Infrastructure.Pipeline;
@@ -74,8 +76,8 @@ public static partial class AppServiceCollectionExtensions
             sp.GetRequiredService<IWorkInProgress>(),
             sp.GetRequiredService<INoticeBox>(),
             sp.GetService<TimeProvider>(),
-            confirm: null,
-            work: sp.GetService<IRunState>()));
+            settleCap: null,
+            runs: sp.GetService<IRunState>()));
         // The view model, busy state and window are singletons, so every consumer shares one main
         // window and its state.
         services.TryAddSingleton<MainWindowViewModel>();
@@ -88,10 +90,9 @@ public static partial class AppServiceCollectionExtensions
         // Shell status, activity and run state.
         services.TryAddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
         services.TryAddSingleton<StatusAreaViewModel>();
-        // Job activity view models and progress listeners are transient: each resolution gets a
-        // fresh instance, unlike the singleton areas around them.
+        // Job activity view models are transient: each resolution gets a fresh instance, unlike
+        // the singleton areas around them.
         services.TryAddTransient<JobActivityViewModel>();
-        services.TryAddTransient<JobProgressListener>();
         services.TryAddSingleton<IWorkInProgress, WorkInProgress>();
         services.TryAddSingleton<ActivityAreaViewModel>();
         // The factory resolves IRunInFlight once; the IRunState registration below forwards to
@@ -268,23 +269,23 @@ public static partial class AppServiceCollectionExtensions
         services.TryAddSingleton(sp => new ModelImprovements(
                 // Resolve the service on each pass instead of capturing it: prefetch
                 // then skips while no data root is chosen.
-                choices: () =>
+                service: () =>
                 {
                     var store = sp.GetService<IDataRootStore>();
                     return store?.Current is null
                         ? null
                         : sp.GetService<IModelChoiceService>();
                 },
-                ui: sp.GetRequiredService<IUiDispatcher>(),
-                space: sp.GetService<IFreeSpaceProbe>() ?? new DriveInfoFreeSpaceProbe(),
-                meter: sp.GetRequiredService<IMeteredConnection>(),
-                state: sp.GetService<IRunState>(),
+                dispatcher: sp.GetRequiredService<IUiDispatcher>(),
+                freeSpace: sp.GetService<IFreeSpaceProbe>() ?? new DriveInfoFreeSpaceProbe(),
+                metered: sp.GetRequiredService<IMeteredConnection>(),
+                runState: sp.GetService<IRunState>(),
                 work: sp.GetService<IWorkInProgress>(),
-                download: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } updates
+                updateCalletec: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } updates
                     ? ModelImprovements.Through(updates)
                     : null,
-                gpuTotalMb: sp.GetRequiredService<GpuMemoryReading>().ReadAsync,
-                coordinator: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } coordinator
+                gpuMemory: sp.GetRequiredService<GpuMemoryReading>().ReadAsync,
+                canUpdateHere: sp.GetService<DradeDor.Update.UpdateCoordinator>() is { } coordinator
                     ? () => CanUpdateHere(coordinator)
                     : null));
         // The comparison is ordinal and case-sensitive: only the exact value "calletec.worker"

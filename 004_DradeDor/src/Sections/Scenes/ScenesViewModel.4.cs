@@ -18,9 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DradeDor.Ceremony.Cards;
-using DradeDor.Ceremony.Consent;
-using DradeDor.Ceremony.Faces;
 using DradeDor.Ceremony.Passage;
 using DradeDor.Controls;
 using DradeDor.Likeness;
@@ -29,17 +26,12 @@ using DradeDor.Sections.CloudGpu;
 using DradeDor.Sections.Library;
 using DradeDor.Sections.Retirement;
 using DradeDor.Sections.Settings;
-using DradeDor.Stats;
-using DradeDor.Stats.Scenes;
-using DradeDor.Threading;
 using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.RunPod.Billing;
-using Calletec.Infrastructure.Workspace;
 using Calletec.Core.Cloud;
 using Calletec.Core.Lifecycle;
 using Calletec.Core.Rendering;
-using Calletec.Core.Trainings;
 
 namespace DradeDor.Sections.Scenes;
 
@@ -318,7 +310,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     /// host CUDA and no rented route is open.
     /// </summary>
     public bool IsSceneStylePickerEnabled =>
-        _executionChoice?.Choice is not RemoteExecutionChoice.Remote
+        _executionChoice?.Choice is not RemoteExecutionChoice.OnARentedGpu
         || (LocalGpuPlatform.CanHostCuda && !ARentedRouteIsOpen);
 
     /// <summary>
@@ -380,7 +372,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     private async Task<RenderRoadDecision?> ChooseRenderRoadAsync(CancellationToken cancellationToken)
     {
         RenderRoadDecision? road = null;
-        if (_executionChoice?.Choice is RemoteExecutionChoice.Remote)
+        if (_executionChoice?.Choice is RemoteExecutionChoice.OnARentedGpu)
         {
             _renderRoadPending = true;
             NotifyRentedRenderChanged();
@@ -606,7 +598,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     /// <summary>
     /// Null throws; the link and open command re-evaluate now that a surface exists.
     /// </summary>
-    public void AttachCloudGpu(ICloudGpuSurface surface)
+    public void AttachCloudGpu(DradeDor.Navigation.ICloudGpuSurface surface)
     {
         ArgumentNullException.ThrowIfNull(surface);
         _cloudGpu = surface;

@@ -18,18 +18,19 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DradeDor.Ceremony.Passage;
+using Calletec.Worker.Client;
 using DradeDor.Controls;
 using DradeDor.Likeness;
 using DradeDor.Licensing;
 using DradeDor.Motion;
 using DradeDor.Navigation;
+using DradeDor.Viewer;
 using DradeDor.Onboarding.Acquisition;
 using DradeDor.Sections.CloudGpu;
 using DradeDor.Sections.CloudRegion;
 using DradeDor.Sections.Library;
 using DradeDor.Sections.Retirement;
 using DradeDor.Sections.Settings;
-using DradeDor.Shell;
 using Calletec.Core.Cloud;
 using Calletec.Core.Rendering;
 using Calletec.Infrastructure.Cloud;
@@ -837,7 +838,7 @@ namespace DradeDor.Sections.Scenes
         /// The Cloud GPU surface is mutable and may be null, and the library and retirement factory
         /// below it are readonly.
         /// </summary>
-        private ICloudGpuSurface _cloudGpu;
+        private DradeDor.Navigation.ICloudGpuSurface _cloudGpu;
         private readonly ILikenessLibrary _library;
         private readonly RetirementViewModelFactory _retirementFactory;
 

@@ -35,17 +35,11 @@ using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.Models;
 using Calletec.Infrastructure.OutputMark;
 using Calletec.Core.Cloud;
-using Calletec.Core.Frames;
-using DradeDor.Sections.Capture;
 using Calletec.Infrastructure.Pipeline;
 using Calletec.Telemetry;
-using Calletec.Worker.Pipeline;
-using Calletec.Worker.Pipeline.Reconstruct;
-using Calletec.Worker.Pipeline.Train;
 using Calletec.Runtime;
 using Calletec.Runtime.Manifest;
 using Calletec.Runtime.Resolution;
-using Calletec.Runtime.Transport;
 
 namespace DradeDor.Sections.Settings;
 
@@ -647,7 +641,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
 
         // Records the gap and its origin and clears the repair-return state before announcing. The
         // scoped repair then runs with this gap in place.
-        _namedToolsGap = NamedToolsGap.PhotographToolsNotInstalled;
+        _namedToolsGap = DradeDor.Sections.Settings.NamedToolsGap.PhotographToolsNotInstalled;
         _namedToolsGapOrigin = NamedToolsGapOrigin.StoppedRun;
         _showsRepairReturn = false;
         AnnounceNamedToolsGap();
