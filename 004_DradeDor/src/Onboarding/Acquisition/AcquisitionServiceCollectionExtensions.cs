@@ -14,7 +14,9 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 
 using DradeDor.FirstRun;
 using Calletec.Infrastructure.Hardware;
+using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.Models;
+using Calletec.Infrastructure.Runtime;
 using Calletec.Infrastructure.Pipeline;
 using Calletec.Runtime;
 using Calletec.Runtime.Manifest;
@@ -31,7 +33,16 @@ public static class AcquisitionServiceCollectionExtensions
         services.TryAddSingleton<IAppInstallLocation, AppContextInstallLocation>();
         services.TryAddSingleton<IDataRootStore, JsonDataRootStore>();
         services.TryAddSingleton<IDownloadStagingProbe, FileSystemDownloadStagingProbe>();
-        services.TryAddSingleton<IRuntimeInstaller, PythonRuntimeInstaller>();
+        // The installer takes the runtime as a factory, so it is built here: the runtime, the staged
+        // uv, the runtime folder under the chosen data root, and the components the intent needs.
+        services.TryAddSingleton<IRuntimeInstaller>(sp => new PythonRuntimeInstaller(
+            () => sp.GetRequiredService<IPythonRuntime>(),
+            sp.GetRequiredService<IAppDataPaths>(),
+            sp.GetService<IStagedUv>(),
+            () => sp.GetService<IDataRootStore>()?.Current?.RuntimeRoot,
+            RuntimeComponentsOnFile(sp),
+            sp.GetService<TimeProvider>(),
+            sp.GetService<IFreeSpaceProbe>()));
         // Registered as singletons, so the scope is shared between the surface
         // and the install and announces on Changed (item 44).
         services.TryAddSingleton<PhotographToolsInstallScope>();
