@@ -36,7 +36,8 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
         IAppDataPaths paths,
         IUiDispatcher dispatcher,
         TimeProvider clock,
-        IStartupLog? log = null)
+        IStartupLog? log = null,
+        DeclaredCountryChoice? country = null)
     {
         Hardware = hardware ?? throw new ArgumentNullException(nameof(hardware));
         DataRoot = dataRoot ?? throw new ArgumentNullException(nameof(dataRoot));
@@ -46,6 +47,7 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
         ArgumentNullException.ThrowIfNull(dispatcher);
         _clock = clock ?? throw new ArgumentNullException(nameof(clock));
         _log = log;
+        Country = country;
 
         Runtime.PropertyChanged += OnPartChanged;
         Downloads.PropertyChanged += OnPartChanged;
@@ -71,6 +73,12 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
     public RuntimeInstallStep Runtime { get; }
 
     public DownloadManagerStep Downloads { get; }
+
+    /// <summary>
+    /// The country the output mark is decided by, asked on this screen: the mark's model files come
+    /// here only where the confirmed country marks pictures. Null where no choice is registered.
+    /// </summary>
+    public DeclaredCountryChoice? Country { get; }
 
     /// <summary>The screen's headline, strip and footer.</summary>
     public InstallProgress Progress { get; }
