@@ -68,6 +68,13 @@ public static class AcquisitionServiceCollectionExtensions
         // runs, so it may be absent and yield null.
         services.AddSingleton<IVendoredArtifacts>(sp => new VendoredArtifacts(
             () => sp.GetService<PipelineOptions>()));
+        // With CALLETEC_MODEL_MIRROR_URL set, the registry's addresses point at the mirror on this
+        // machine (stubs/model-server); the files' lengths and digests stay as published.
+        if (MirroredModelRegistry.FromEnvironment() is { } mirror)
+        {
+            services.Replace(ServiceDescriptor.Singleton<IModelRegistry>(sp => new MirroredModelRegistry(
+                ModelRegistry.For(sp.GetRequiredService<Calletec.Core.Training.IBaseModelProfile>()), mirror)));
+        }
         services.AddSingleton<IModelPresence>(sp => new ComputeIntentModelPresence(
             sp.GetRequiredService<IComputeIntentStore>(),
             sp.GetRequiredService<IModelRegistry>(),
