@@ -163,7 +163,7 @@ public static partial class AppServiceCollectionExtensions
         services.AddSingleton<IMainWizardStep, TrainSettingsStep>();
 
         // Ceremony passage and the sections.
-        services.TryAddSingleton<ITurboPrefetch, TurboPrefetch>();
+        services.TryAddSingleton<ITurboPrefetch, NoOpTurboPrefetch>();
         services.TryAddSingleton<IRenderModelArrival, RenderModelArrivalProbe>();
         services.AddCalletecCeremonyPassage();
         services.AddCalletecSections();
