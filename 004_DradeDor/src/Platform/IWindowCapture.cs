@@ -89,6 +89,34 @@ internal sealed class CapturedFrame
 }
 
 /// <summary>
+/// Lists the windows that can be captured, takes one snapshot of a window, or starts a session on it.
+/// </summary>
+internal interface IWindowCapture
+{
+    /// <summary>Whether this computer can capture windows at all.</summary>
+    bool IsSupported { get; }
+
+    /// <summary>The windows that can be captured now.</summary>
+    IReadOnlyList<CapturableWindow> ListWindows();
+
+    /// <summary>One frame of <paramref name="window"/>, or null when none came within <paramref name="timeout"/>.</summary>
+    CapturedFrame? Snapshot(CapturableWindow window, TimeSpan timeout);
+
+    /// <summary>A running capture of <paramref name="window"/>, or null when it could not start.</summary>
+    IWindowCaptureSession? Start(CapturableWindow window);
+}
+
+/// <summary>A running capture of one window; the newest frame on each ask.</summary>
+internal interface IWindowCaptureSession : IDisposable
+{
+    /// <summary>True once the window is gone or the capture failed; the owner then starts a new session.</summary>
+    bool IsClosed { get; }
+
+    /// <summary>The newest frame, or null when none has arrived since the last ask.</summary>
+    CapturedFrame? TryGetFrame();
+}
+
+/// <summary>
 /// Where window capture is not supported, nothing is captured: every call is <c>null</c> and nothing is listed.
 /// </summary>
 internal sealed class UnsupportedWindowCapture : IWindowCapture
