@@ -30,6 +30,7 @@ using DradeDor.Sections.NewLikeness;
 using DradeDor.Sections.NewLikeness.Views;
 using DradeDor.Sections.Scenes;
 using DradeDor.Themes;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace DradeDor.Sections.Work.Views;
 
@@ -55,7 +56,7 @@ public partial class WorkShellView : UserControl
         TextOptions.SetTextRenderingMode(this, TextRenderingMode.Antialias);
 
         Resources.Add("NavEntryContent", BuildNavEntryContent());
-        Resources.Add("GroupItemTemplate", BuildGroupItemTemplate());
+        Resources.Add("GroupItemTemplate", RailItemTemplate);
 
         AddStyles();
 
@@ -400,7 +401,7 @@ public partial class WorkShellView : UserControl
         tabList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tabs"));
         // The template ignores its item and parent arguments and builds a fresh entry per item.
         // The entry reaches its WorkTab through the inherited DataContext.
-        tabList.ItemTemplate = new FuncDataTemplate<WorkTab>((_, _) => BuildTabEntry());
+        tabList.ItemTemplate = new FuncDataTemplate<WorkTab>((_, scope) => BuildTabEntry(scope));
         rail.Children.Add(tabList);
 
         // Horizontal scrolling is disabled, so group entries are measured at the pane's width
@@ -423,7 +424,7 @@ public partial class WorkShellView : UserControl
         };
         scope.Register("GroupList", groupList);
         groupList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Groups"));
-        groupList.ItemTemplate = new FuncDataTemplate<LikenessGroup>((_, _) => BuildGroupEntry());
+        groupList.ItemTemplate = new FuncDataTemplate<LikenessGroup>((_, _) => BuildNavGroup());
         groupScroll.Content = groupList;
 
         var foot = new StackPanel();
@@ -530,11 +531,11 @@ public partial class WorkShellView : UserControl
             Converter = OnlyTheStepsScreenConverter.Instance,
         });
         titleSteps.DataTemplates.Add(new FuncDataTemplate<NewLikenessViewModel>((_, _) => BuildNewLikenessSteps()));
-        titleSteps.DataTemplates.Add(new FuncDataTemplate<CloudGpuViewModel>((_, _) => BuildCloudGpuSteps()));
+        titleSteps.DataTemplates.Add(new FuncDataTemplate<CloudGpuViewModel>((_, _) => BuildCloudGpuTitle()));
         titleSteps.DataTemplates.Add(new FuncDataTemplate<ScenesViewModel>((_, _) => BuildScenesSteps()));
-        titleSteps.DataTemplates.Add(new FuncDataTemplate<RunHeaderViewModel>((_, _) => BuildRunHeaderSteps()));
-        titleSteps.DataTemplates.Add(new FuncDataTemplate<VoiceViewModel>((_, _) => BuildVoiceSteps()));
-        titleSteps.DataTemplates.Add(new FuncDataTemplate<CalletecCloudRunViewModel>((_, _) => BuildCloudRunSteps()));
+        titleSteps.DataTemplates.Add(new FuncDataTemplate<RunHeaderViewModel>((_, _) => BuildRunHeader()));
+        titleSteps.DataTemplates.Add(new FuncDataTemplate<VoiceViewModel>((_, _) => BuildVoiceTitle()));
+        titleSteps.DataTemplates.Add(new FuncDataTemplate<CalletecCloudRunViewModel>((_, _) => BuildCloudRunHeader()));
         screenTitle.Children.Add(titleSteps);
 
         // The negative margin and matching padding cancel on the left, top and bottom at 4 each.
@@ -552,8 +553,8 @@ public partial class WorkShellView : UserControl
         tabHost.Bind(ContentControl.ContentProperty, new Binding("CurrentContent"));
         // These templates in the host's own DataTemplates are tried first when CurrentScreen is a
         // voice or add-voice view model.
-        tabHost.DataTemplates.Add(new FuncDataTemplate<VoiceViewModel>((_, _) => BuildVoiceView()));
-        tabHost.DataTemplates.Add(new FuncDataTemplate<AddVoiceViewModel>((_, _) => BuildAddVoiceView()));
+        tabHost.DataTemplates.Add(new FuncDataTemplate<VoiceViewModel>((_, _) => BuildVoice()));
+        tabHost.DataTemplates.Add(new FuncDataTemplate<AddVoiceViewModel>((_, _) => BuildAddVoice()));
         area.Children.Add(tabHost);
 
         var activityRow = new Panel
@@ -585,7 +586,7 @@ public partial class WorkShellView : UserControl
             Setters =
             {
                 new Setter(ContentControl.ContentTemplateProperty,
-                    new FuncDataTemplate<EffortLedgerViewModel>((_, _) => BuildActivityLine())),
+                    new FuncDataTemplate<EffortLedgerViewModel>((_, scope) => BuildActivityStill(scope))),
             },
         });
         activityHost.Styles.Add(new Style(x => x.OfType<ContentControl>().Name("ActivityHost").Class("pressable"))
@@ -593,7 +594,7 @@ public partial class WorkShellView : UserControl
             Setters =
             {
                 new Setter(ContentControl.ContentTemplateProperty,
-                    new FuncDataTemplate<EffortLedgerViewModel>((_, _) => BuildPressableActivityLine())),
+                    new FuncDataTemplate<EffortLedgerViewModel>((_, scope) => BuildActivityLine(scope))),
             },
         });
         activityRow.Children.Add(activityHost);

@@ -44,13 +44,13 @@ public partial class WorkShellView : UserControl
         // The selected and shut classes are added or removed as IsSelected and IsShut change, so
         // styles that match navEntry can restyle the entry for each state.
         item.BindClass("selected", new Binding("IsSelected"), null);
-        item.BindClass("shut", new Binding("IsShut"), null);
-        item.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        item.BindClass("shut", new Binding("IsInert"), null);
+        item.Bind(ToolTip.TipProperty, new Binding("PointerTip"));
         // The tooltip still shows while the button is disabled.
         ToolTip.SetShowOnDisabled(item, true);
         KeyboardTip.SetRaisesOnFocus(item, true);
-        item.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
-        item.Bind(AutomationProperties.HelpTextProperty, new Binding("AutomationHelpText"));
+        item.Bind(AutomationProperties.NameProperty, new Binding("SpokenName"));
+        item.Bind(AutomationProperties.HelpTextProperty, new Binding("Reason"));
         item.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
         // The command lives on the shell's view model, not on the entry, so the binding climbs to
         // the nearest UserControl ancestor and reads SelectItemCommand from its DataContext.
@@ -95,10 +95,10 @@ public partial class WorkShellView : UserControl
         BindResource(workBadge, Layoutable.MarginProperty, "Rail.SelectionBarMargin");
         BindResource(workBadge, Border.CornerRadiusProperty, "Selection.BarRadius");
         BindResource(workBadge, Border.BackgroundProperty, "Brush.Accent");
-        workBadge.Bind(Visual.IsVisibleProperty, new Binding("HasActiveWork"));
+        workBadge.Bind(Visual.IsVisibleProperty, new Binding("ShowsWorkBadge"));
         // If Work or Work.Current is null, the fallback leaves reduced motion off instead of
         // leaving the property unset.
-        workBadge.Bind(EffortBar.ReducedMotionProperty, new Binding("Work.Current.ReducedMotion") { FallbackValue = false });
+        workBadge.Bind(EffortBar.ReducedMotionProperty, new Binding("Group.Work.ReducedMotion") { FallbackValue = false });
 
         // Icon and status size to their content, and the label takes the remaining width between
         // them.
@@ -119,7 +119,7 @@ public partial class WorkShellView : UserControl
         BindResource(icon, Layoutable.HeightProperty, "Icon.Size.Rail");
         // NavIconConverter turns the Icon value into path data, and Stretch.None keeps that
         // geometry at its natural scale within the fixed icon box.
-        icon.Bind(Path.DataProperty, new Binding("Icon") { Converter = NavIconConverter.Instance });
+        icon.Bind(Path.DataProperty, new Binding("IconId") { Converter = NavIconConverter.Instance });
 
         var label = new TextBlock
         {
@@ -130,7 +130,7 @@ public partial class WorkShellView : UserControl
         label.Classes.Add("navLabel");
         Grid.SetColumn(label, 1);
         row.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Title"));
         BindResource(label, TextBlock.FontFamilyProperty, "Font.Body");
         BindResource(label, TextBlock.FontSizeProperty, "Type.Body");
 
@@ -140,8 +140,8 @@ public partial class WorkShellView : UserControl
         row.Children.Add(status);
         // If the Work.Current.Elapsed path cannot be resolved, the fallback leaves the text empty.
         // The text only shows while HasActiveWork is true.
-        status.Bind(TextBlock.TextProperty, new Binding("Work.Current.Elapsed") { FallbackValue = null });
-        status.Bind(Visual.IsVisibleProperty, new Binding("HasActiveWork"));
+        status.Bind(TextBlock.TextProperty, new Binding("Group.Work.Active.Title") { FallbackValue = null });
+        status.Bind(Visual.IsVisibleProperty, new Binding("ShowsWorkBadge"));
         BindResource(status, TextBlock.FontFamilyProperty, "Font.Mono");
         BindResource(status, TextBlock.FontSizeProperty, "Type.MonoSize");
         BindResource(status, TextBlock.ForegroundProperty, "Brush.Ink.Low");

@@ -16,6 +16,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using DradeDor.Controls;
 
+using Path = Avalonia.Controls.Shapes.Path;
+
 namespace DradeDor.Sections.Work.Views;
 
 /// <summary>
@@ -45,8 +47,8 @@ public partial class WorkShellView : UserControl
         header.Classes.Add("groupHeader");
         // Adds the "selected" class while IsSelected is true and removes it when it becomes false.
         header.BindClass("selected", new Binding("IsSelected"), null);
-        header.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
-        header.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+        header.Bind(ToolTip.TipProperty, new Binding("PointerTip"));
+        header.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         header.Bind(AutomationProperties.HelpTextProperty, new Binding("HelpText"));
         header.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
         // The header's own data context is the group, so the command is taken from the nearest
@@ -103,7 +105,7 @@ public partial class WorkShellView : UserControl
         Grid.SetColumn(chevron, 0);
         // Groups without entries hide the chevron. The Auto column then takes no width, so the
         // name moves to the leading edge.
-        chevron.Bind(IsVisibleProperty, new Binding("HasEntries"));
+        chevron.Bind(IsVisibleProperty, new Binding("CanFold"));
 
         var chevronIcons = new Panel();
         chevron.Child = chevronIcons;
@@ -135,7 +137,7 @@ public partial class WorkShellView : UserControl
         // root's scope is what lets it be looked up by name.
         groupName.Name = "GroupName";
         scope.Register("GroupName", groupName);
-        groupName.Bind(TextBlock.TextProperty, new Binding("Label"));
+        groupName.Bind(TextBlock.TextProperty, new Binding("Name"));
         ApplyResource(groupName, TextBlock.FontFamilyProperty, "Font.Body");
         ApplyResource(groupName, TextBlock.FontSizeProperty, "Type.BodyLarge");
         groupName.FontWeight = FontWeight.SemiBold;
@@ -159,7 +161,7 @@ public partial class WorkShellView : UserControl
         ApplyResource(effortBar, Border.CornerRadiusProperty, "Selection.BarRadius");
         ApplyResource(effortBar, Border.BackgroundProperty, "Brush.Accent");
         effortBar.VerticalAlignment = VerticalAlignment.Center;
-        effortBar.Bind(IsVisibleProperty, new Binding("IsBusy"));
+        effortBar.Bind(IsVisibleProperty, new Binding("ShowsStateEffort"));
         // If "Accessibility.ReducedMotion" cannot be resolved on the data context, the property
         // falls back to false.
         effortBar.Bind(EffortBar.ReducedMotionProperty, new Binding("Accessibility.ReducedMotion")
@@ -174,7 +176,7 @@ public partial class WorkShellView : UserControl
         groupState.Bind(TextBlock.TextProperty, new Binding("StateText"));
         // Hidden through HasStateText rather than an empty string, so the trailing spacing does
         // not reserve room for an absent label.
-        groupState.Bind(IsVisibleProperty, new Binding("HasStateText"));
+        groupState.Bind(IsVisibleProperty, new Binding("ShowsStateWord"));
         ApplyResource(groupState, TextBlock.FontFamilyProperty, "Font.Body");
         ApplyResource(groupState, TextBlock.FontSizeProperty, "Type.Caption");
         groupState.FontWeight = FontWeight.Normal;
@@ -189,7 +191,7 @@ public partial class WorkShellView : UserControl
         openHost.Child = openEntries;
         // Only the list control is hidden on collapse; its "openOnly" host stays in the tree.
         openEntries.Bind(IsVisibleProperty, new Binding("!IsCollapsed"));
-        openEntries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
+        openEntries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
         ApplyResource(openEntries, ItemsControl.ItemTemplateProperty, "GroupItemTemplate");
 
         // Entries while the rail is folded.
@@ -198,10 +200,10 @@ public partial class WorkShellView : UserControl
         foldedHost.Classes.Add("foldedOnly");
         var foldedEntries = new ItemsControl();
         foldedHost.Child = foldedEntries;
-        // The folded list has its own ShowFoldedEntries flag instead of reusing IsCollapsed. Both
-        // lists share the same Entries source and item template.
-        foldedEntries.Bind(IsVisibleProperty, new Binding("ShowFoldedEntries"));
-        foldedEntries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
+        // The folded list follows the same IsCollapsed flag. Both
+        // lists share the same Items source and item template.
+        foldedEntries.Bind(IsVisibleProperty, new Binding("!IsCollapsed"));
+        foldedEntries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
         ApplyResource(foldedEntries, ItemsControl.ItemTemplateProperty, "GroupItemTemplate");
 
         return root;

@@ -30,15 +30,15 @@ namespace DradeDor.Sections.Work.Views
             button.Classes.Add("footEntry");
             // The "selected" style class follows the item's IsSelected value.
             button.BindClass("selected", new Binding("IsSelected"), null!);
-            button.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            button.Bind(ToolTip.TipProperty, new Binding("UnavailableHint"));
             // Keeps the tooltip visible while the button is disabled, for example when the command
             // cannot execute.
             ToolTip.SetShowOnDisabled(button, true);
-            button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
-            button.Bind(AutomationProperties.HelpTextProperty, new Binding("HelpText"));
+            button.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+            button.Bind(AutomationProperties.HelpTextProperty, new Binding("UnavailableHint"));
             // The button's own data context is the navigation item, so the command is read from
             // the enclosing ItemsControl's data context instead.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.SelectCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });

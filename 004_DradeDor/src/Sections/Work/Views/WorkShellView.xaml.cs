@@ -41,7 +41,7 @@ namespace DradeDor.Sections.Work.Views
             button.Bind(AutomationProperties.HelpTextProperty, new Binding("UnavailableHint"));
             // AncestorLevel 2 skips the nearest ItemsControl and takes the next one outward, whose
             // DataContext holds SelectTabCommand.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.SelectTabCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.SelectCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
