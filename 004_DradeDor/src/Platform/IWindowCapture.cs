@@ -108,3 +108,18 @@ internal sealed class UnsupportedWindowCapture : IWindowCapture
     /// <inheritdoc />
     public IWindowCaptureSession? Start(CapturableWindow window) => null;
 }
+
+/// <summary>Lists the windows that can be recorded and records one.</summary>
+internal interface IWindowCapture
+{
+    /// <summary>Whether this platform can record a window at all.</summary>
+    public bool IsSupported { get; }
+
+    public IReadOnlyList<CapturableWindow> ListWindows();
+
+    /// <summary>One picture of <paramref name="window"/>, or null when none came within <paramref name="timeout"/>.</summary>
+    public CapturedFrame? Snapshot(CapturableWindow window, TimeSpan timeout);
+
+    /// <summary>Starts recording <paramref name="window"/>; null when it cannot be recorded.</summary>
+    public IWindowCaptureSession? Start(CapturableWindow window);
+}

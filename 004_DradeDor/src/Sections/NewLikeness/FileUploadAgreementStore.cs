@@ -557,7 +557,7 @@ public sealed class FileUploadAgreementStore : IUploadAgreementStore
         text = null;
         var read = AtomicTextFile.TryRead(_path);
         // A missing file, like a blank one below, reads as an empty store with the text left null.
-        if (read.Outcome == RecordReadOutcome.Missing)
+        if (read.Outcome == RecordReadOutcome.Absent)
         {
             loaded = Loaded.Kept;
             return Kept.Empty();

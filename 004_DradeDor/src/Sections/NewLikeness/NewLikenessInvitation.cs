@@ -26,7 +26,6 @@ public static class NewLikenessInvitation
         // With TotalMin 20 and TotalMax 40 the sentence reads "20 to 40 photographs make the
         // strongest likeness."
         return System.FormattableString.Invariant(
-            $"Drop photographs of one person here. {targets.TotalMin} to {targets.TotalMax} photographs " +
-            "make the strongest likeness.");
+            $"Drop photographs of one person here. {targets.TotalMin} to {targets.TotalMax} photographs make the strongest likeness.");
     }
 }

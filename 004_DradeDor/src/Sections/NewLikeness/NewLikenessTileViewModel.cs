@@ -15,10 +15,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DradeDor.Wizard;
 using DradeDor.Wizard.FolderBrowsing;
-using DradeDor.Wizard.ViewModels;
 using Calletec.Core.Common;
 using Calletec.Core.Evaluation;
-using Calletec.Infrastructure.Evaluation.Readers;
 
 namespace DradeDor.Sections.NewLikeness;
 

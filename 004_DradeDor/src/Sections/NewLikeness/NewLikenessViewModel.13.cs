@@ -22,18 +22,16 @@ using CommunityToolkit.Mvvm.Input;
 using DradeDor.Ceremony.Passage;
 using DradeDor.Composition;
 using DradeDor.Likeness;
-using DradeDor.Runtime;
 using DradeDor.Sections.Consent;
-using DradeDor.Sections.Env;
-using DradeDor.Sections.Metrics;
 using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Sections.Settings;
-using DradeDor.Sections.Train;
 using DradeDor.Sections.Work;
 using DradeDor.Wizard;
 using Calletec.Core.Cloud;
 using Calletec.Infrastructure.Runtime;
 using Microsoft.Win32;
+
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
 
 namespace DradeDor.Sections.NewLikeness;
 
@@ -128,7 +126,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         {
             // Judged at the place a second training would use, which can differ from
             // AgeWarning.Place, the place today's Start is judged at.
-            var place = TrainsAgainOnCalletecCloud ? TrainingPlace.CalletecCloud : TrainingPlace.ThisComputer;
+            var place = TrainsAgainOnCalletecCloud ? TrainingPlace.Cloud : TrainingPlace.ThisComputer;
             // The shared gates come first; TrainAgainHeldBy turns a failed gate into its first
             // worded reason.
             if (!StartGatesHold(place))
@@ -544,7 +542,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
 
         // Short-circuit order: the rented card is recorded whenever this is not a Calletec Cloud
         // training, but a failed record blocks only when the choice is CloudGpu.
-        if (!AsksForCalletecCloudTrain && !RecordRentedCardForTheSubmit() && WhereTrainingRuns == RemoteExecutionChoice.CloudGpu)
+        if (!AsksForCalletecCloudTrain && !RecordRentedCardForTheSubmit() && WhereTrainingRuns == RemoteExecutionChoice.OnARentedGpu)
         {
             RaiseAndLatch(Controls.Notice.DeadEnd(GestureFailedHeading, RentedCardNotSavedRefusal));
             return;
@@ -574,7 +572,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             _calletecTrainLane?.RememberWhereLastTrainRan(true);
             if (_machineCanHostCuda)
             {
-                _executionChoice?.TrySetChoice(RemoteExecutionChoice.ThisComputer);
+                _executionChoice?.TrySetChoice(RemoteExecutionChoice.OnThisMachine);
             }
 
             ReturnTheSwitchToThisComputer();

@@ -36,7 +36,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// Makes the sharpened copy of <paramref name="image"/> and records it in <see cref="SharpenedCopies"/>, or what
     /// went wrong in <see cref="SharpenProblems"/>.
     /// </summary>
-    internal async Task MakeSharpenedAsync(DraftImage image)
+    internal async Task MakeSharpenedCopyAsync(DraftImage image)
     {
         // Clears any earlier problem first, so a retry that succeeds does not leave a stale
         // message behind.

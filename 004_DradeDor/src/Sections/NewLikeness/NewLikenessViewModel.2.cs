@@ -19,8 +19,10 @@ using DradeDor.Navigation;
 using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Sections.Work;
 using DradeDor.Wizard;
-using DradeDor.Wizard.ViewModels;
 using Calletec.Infrastructure.Processes;
+
+using DradeDor.Viewer;
+using DradeDor.Wizard.Steps;
 
 namespace DradeDor.Sections.NewLikeness;
 

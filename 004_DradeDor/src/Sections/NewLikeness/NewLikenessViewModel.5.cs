@@ -26,7 +26,6 @@ using DradeDor.Sections.Settings;
 using DradeDor.Sections.Work;
 using DradeDor.Wizard;
 using DradeDor.Wizard.FolderBrowsing;
-using DradeDor.Wizard.ViewModels;
 using Calletec.Core.Cloud;
 using Calletec.Core.Consent;
 using Calletec.Core.Safeguards;
@@ -35,9 +34,13 @@ using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Infrastructure.Transport;
 using Calletec.Runtime.Resolution;
-using Calletec.Worker.Safeguards;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
+
+using DradeDor.Viewer;
+using DradeDor.Wizard.Steps;
 
 namespace DradeDor.Sections.NewLikeness;
 
@@ -264,7 +267,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // The remote GPU choice forces Cloud wording only when the setup's own wording is not
         // already cloud wording. For example, a non-cloud setup with SeriousGpu chosen gets the
         // Cloud text.
-        var remoteService = _executionChoice is not null && WhereTrainingRuns == RemoteExecutionChoice.SeriousGpu && !ConsentCopy.UsesCloudWording(setup);
+        var remoteService = _executionChoice is not null && WhereTrainingRuns == RemoteExecutionChoice.OnARentedGpu && !ConsentCopy.UsesCloudWording(setup);
         var taskMode = remoteService ? CalletecTrainingSetupMode.Cloud : setup;
         // The tick is read before the wording changes so that a tick lost to the new wording can
         // be detected afterwards.
@@ -554,9 +557,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     }
 
     // The place the run will occupy: the remote choice is the cloud, every other value is this machine.
-    private void RaiseAgeWarningPlace() => AgeWarning.Place = WhereTrainingRuns == RemoteExecutionChoice.SeriousGpu
+    private void RaiseAgeWarningPlace() => AgeWarning.Place = WhereTrainingRuns == RemoteExecutionChoice.OnARentedGpu
         ? TrainingPlace.Cloud
-        : TrainingPlace.ThisMachine;
+        : TrainingPlace.ThisComputer;
 
     /// <summary>
     /// Forwards the shared services to the other constructor, with the platform's case folding for

@@ -30,7 +30,6 @@ using DradeDor.Sections.Work;
 using DradeDor.Wizard;
 using DradeDor.Wizard.FolderBrowsing;
 using DradeDor.Wizard.Steps;
-using DradeDor.Wizard.ViewModels;
 using Calletec.Core.Common;
 using Calletec.Core.Evaluation;
 using Calletec.Core.Cloud;
@@ -40,6 +39,11 @@ using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Infrastructure.Consent;
 using Calletec.Runtime.Resolution;
+
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
+
+using DradeDor.Viewer;
+using DradeDor.Wizard.Steps;
 
 namespace DradeDor.Sections.NewLikeness;
 
@@ -211,9 +215,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// </summary>
     public IReadOnlyList<NewLikenessSetKind> SetKinds { get; } =
     [
-        new NewLikenessSetKind(Framing.CloseUp, "Close-up", "Close-ups", "The face fills much of the frame. The likeness lives there."),
+        new NewLikenessSetKind(Framing.Closeup, "Close-up", "Close-ups", "The face fills much of the frame. The likeness lives there."),
         new NewLikenessSetKind(Framing.Medium, "Medium", "Medium", "Head and shoulders, down to the waist."),
-        new NewLikenessSetKind(Framing.FullBody, "Full body", "Full body", "The whole person, head to feet."),
+        new NewLikenessSetKind(Framing.Full, "Full body", "Full body", "The whole person, head to feet."),
     ];
 
     public string SetAddedLine { get; private set; } = string.Empty;
@@ -405,10 +409,10 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // be filtered.
         _shotCatalogue = new[]
         {
-            new NewLikenessFilterOption("Close-up", Framing.CloseUp),
+            new NewLikenessFilterOption("Close-up", Framing.Closeup),
             new NewLikenessFilterOption("Medium", Framing.Medium),
-            new NewLikenessFilterOption("Full body", Framing.FullBody),
-            new NewLikenessFilterOption("Unclear", Framing.Unclear),
+            new NewLikenessFilterOption("Full body", Framing.Full),
+            new NewLikenessFilterOption("Unclear", Framing.Unknown),
         };
 
         _facingCatalogue = new[]

@@ -19,25 +19,14 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DradeDor.CheckInstall;
-using DradeDor.Cli;
 using DradeDor.Controls;
 using DradeDor.FirstRun;
-using DradeDor.Generation;
-using DradeDor.Gpu;
-using DradeDor.History;
-using DradeDor.Jobs;
 using DradeDor.Likeness;
-using DradeDor.LlmHarness;
-using DradeDor.Logging;
 using DradeDor.Onboarding;
 using DradeDor.Onboarding.Acquisition;
-using DradeDor.OpenAi;
 using DradeDor.Ceremony.Passage;
 using DradeDor.Sections.CloudGpu;
-using DradeDor.Sections.LikenessCard;
 using DradeDor.Sections.NewLikeness.WindowRecording;
-using DradeDor.Sections.Progress;
 using DradeDor.Sections.Settings;
 using DradeDor.Sections.Work;
 using DradeDor.Sections.Retirement;
@@ -45,14 +34,8 @@ using DradeDor.Wizard;
 using Calletec.Core.Analysis;
 using Calletec.Core.Cloud;
 using Calletec.Core.Lifecycle;
-using Calletec.Core.Runs;
 using DradeDor.Navigation;
-using DradeDor.Support;
-using Calletec.Infrastructure.Services.RunpodGpu;
 using DradeDor.Ceremony;
-using DradeDor.Tier;
-using Calletec.Core.Cloud.Tiers;
-using Calletec.Infrastructure.Services.CalletecCloud;
 using Calletec.Infrastructure.RunPod;
 
 namespace DradeDor.Sections.NewLikeness;
@@ -399,7 +382,7 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
         {
             // The list pattern needs exactly two non-null cards; anything else gives no selection.
             if(WhereTrainingRunsSides is not [{} thisComputer,{} cloud])return null;
-            var chosen=WhereTrainingRuns==RemoteExecutionChoice.RentedGpu?cloud:thisComputer;
+            var chosen=WhereTrainingRuns==RemoteExecutionChoice.OnARentedGpu?cloud:thisComputer;
             // A side that is not ready gives null, so the control shows nothing selected instead
             // of a side that cannot train.
             return chosen.IsReady?chosen:null;
@@ -556,11 +539,11 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
             // These overrides ignore the stored switch. For example, with the switch on `LocalGpu`
             // and a card that cannot host training, the answer is `RentedGpu`.
             if(OnlyTheRentedSideCanTrain||SendsBothToCalletecCloudNow)
-                return RemoteExecutionChoice.RentedGpu;
+                return RemoteExecutionChoice.OnARentedGpu;
             // A stored rented pick whose side is no longer set up reads as this computer, but the
             // stored position itself stays rented.
-            if(_switchPosition==RemoteExecutionChoice.RentedGpu&&!OffersRentedGpu)
-                return RemoteExecutionChoice.LocalGpu;
+            if(_switchPosition==RemoteExecutionChoice.OnARentedGpu&&!OffersRentedGpu)
+                return RemoteExecutionChoice.OnThisMachine;
             return _switchPosition;
         }
     }
@@ -571,7 +554,7 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
     /// computer.
     /// </summary>
     private bool SendsBothToCalletecCloudNow
-        =>_switchPosition==RemoteExecutionChoice.LocalGpu
+        =>_switchPosition==RemoteExecutionChoice.OnThisMachine
           &&_computeIntent?.Current==ComputeIntent.Both
           &&_calletecCloudGpu is not null&&_calletecJobStarter is not null
           &&OffersRentedGpu&&IsCalletecCloudTrainReady
@@ -587,7 +570,7 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
         {
             // Turns the effective side into an option and returns null when that option is not
             // offered, for example when neither side is.
-            var chosen=WhereTrainingRuns==RemoteExecutionChoice.RentedGpu
+            var chosen=WhereTrainingRuns==RemoteExecutionChoice.OnARentedGpu
                 ?WhereTrainingRunsOption.RentedGpu
                 :WhereTrainingRunsOption.ThisComputer;
             return WhereTrainingRunsOptions.Contains(chosen)?chosen:null;
@@ -603,22 +586,22 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
     public bool TrainsOnThisMachine
     {
         // Only assigning true selects a side; assigning false does nothing.
-        get=>WhereTrainingRuns==RemoteExecutionChoice.LocalGpu;
+        get=>WhereTrainingRuns==RemoteExecutionChoice.OnThisMachine;
         set
         {
             if(value)
-                ChooseWhereTrainingRuns(RemoteExecutionChoice.LocalGpu);
+                ChooseWhereTrainingRuns(RemoteExecutionChoice.OnThisMachine);
         }
     }
 
     /// <summary>Whether this training runs on a rented GPU.</summary>
     public bool TrainsOnARentedGpu
     {
-        get=>WhereTrainingRuns==RemoteExecutionChoice.RentedGpu;
+        get=>WhereTrainingRuns==RemoteExecutionChoice.OnARentedGpu;
         set
         {
             if(value)
-                ChooseWhereTrainingRuns(RemoteExecutionChoice.RentedGpu);
+                ChooseWhereTrainingRuns(RemoteExecutionChoice.OnARentedGpu);
         }
     }
 
@@ -646,7 +629,7 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
                             : "Calletec did not ask where the training will run. Training asks for a graphics card no Mac has, so this computer was never one of the answers.";
             // A rented run names the cloud service when it is ready, the cloud-only note when
             // settings ask for the rented GPU, and otherwise the provider's own wording.
-            if(WhereTrainingRuns==RemoteExecutionChoice.RentedGpu)
+            if(WhereTrainingRuns==RemoteExecutionChoice.OnARentedGpu)
             {
                 if(IsCalletecCloudTrainReady)
                     return "The training will run on Calletec Cloud. Your photographs leave this computer for that run.";
@@ -736,13 +719,13 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
         // With no execution choice, nothing is re-checked and nothing is announced.
         if(_executionChoice is null)return;
         // A rented side that is no longer set up gives way to this computer when it can train.
-        if(_switchPosition==RemoteExecutionChoice.RentedGpu
+        if(_switchPosition==RemoteExecutionChoice.OnARentedGpu
            &&!OffersRentedGpu
            &&OffersThisComputer)
         {
             // Unlike the temporary fallback in `WhereTrainingRuns`, this stores this computer as
             // the pick and records it for the submit.
-            _switchPosition=RemoteExecutionChoice.LocalGpu;
+            _switchPosition=RemoteExecutionChoice.OnThisMachine;
             RecordWhereTrainingRunsForTheSubmit();
         }
         // The tier is checked before the announcement, so listeners read the settled state; the
@@ -767,7 +750,7 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
         if(_executionChoice is null)return;
         // Remembers whether the stored choice asked for the rented side before the switch is set
         // to its opening position.
-        _lastTrainAskedForCalletecCloud=_executionChoice.Choice==RemoteExecutionChoice.RentedGpu;
+        _lastTrainAskedForCalletecCloud=_executionChoice.Choice==RemoteExecutionChoice.OnARentedGpu;
         // The opening position ignores the stored choice and depends only on what this computer
         // can offer.
         _switchPosition=ResolveOpeningSwitchPosition();
@@ -777,8 +760,8 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
     private RemoteExecutionChoice ResolveOpeningSwitchPosition()
     {
         // This machine when it can run the training, otherwise the rented side.
-        if(!_machineCanHostCuda||!OffersThisComputer)return RemoteExecutionChoice.RentedGpu;
-        return RemoteExecutionChoice.LocalGpu;
+        if(!_machineCanHostCuda||!OffersThisComputer)return RemoteExecutionChoice.OnARentedGpu;
+        return RemoteExecutionChoice.OnThisMachine;
     }
 
     /// <summary>
@@ -790,14 +773,14 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
         // With no choice or a card that cannot host training, the switch does not move;
         // `WhereTrainingRuns` already forces the rented side.
         if(_executionChoice is null||!_machineCanHostCuda)return;
-        if(choice==RemoteExecutionChoice.RentedGpu&&!OffersRentedGpu)return;
+        if(choice==RemoteExecutionChoice.OnARentedGpu&&!OffersRentedGpu)return;
         // Choosing the current position again records nothing and announces nothing.
         if(_switchPosition==choice)return;
         _switchPosition=choice;
         RecordWhereTrainingRunsForTheSubmit();
         AnnounceExecutionChoiceChanged();
         // Choosing the rented side reads its cards, and choosing this computer forgets them.
-        if(choice==RemoteExecutionChoice.RentedGpu)ReadRentedCards();
+        if(choice==RemoteExecutionChoice.OnARentedGpu)ReadRentedCards();
         else ForgetRentedCards();
     }
 }

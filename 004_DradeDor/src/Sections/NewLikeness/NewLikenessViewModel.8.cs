@@ -14,30 +14,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DradeDor.Ceremony;
 using DradeDor.Ceremony.Passage;
-using DradeDor.Dialogs;
 using DradeDor.Likeness;
 using DradeDor.Navigation;
 using DradeDor.Sections.CloudGpu;
-using DradeDor.Sections.Downloads;
-using DradeDor.Sections.Guide;
 using DradeDor.Sections.Library;
-using DradeDor.Sections.Retreat;
-using DradeDor.Sections.NewLikeness.Steps;
 using DradeDor.Sections.NewLikeness.WindowRecording;
-using Calletec.Application.Folders;
-using DradeDor.Settings;
 using DradeDor.Wizard;
 using Calletec.Core.Cloud;
 using Calletec.Core.Evaluation;
-using Calletec.Core.Files;
-using Calletec.Core.Folders;
-using Calletec.Core.Infrastructure;
-using Calletec.Core.Manifests;
-using Calletec.Core.Quality;
-using Calletec.Core.WorkerEvents;
 using DradeDor.Sections.Work;
 using MsLogging = Microsoft.Extensions.Logging;
-using Calletec.Core.Evaluation.Targets;
 
 namespace DradeDor.Sections.NewLikeness;
 
@@ -65,11 +51,11 @@ public sealed partial class NewLikenessViewModel
         var recorded = _executionChoice.TrySetChoice(choice);
         // Only the Cloud side is tested, so any choice other than Cloud counts as asking for this
         // computer.
-        var asked = choice is RemoteExecutionChoice.Cloud;
+        var asked = choice is RemoteExecutionChoice.OnARentedGpu;
         // True only when the store accepted the write and its read-back lands on the same side.
         // For example, asking for Cloud and reading ThisComputer back gives false, even if
         // TrySetChoice returned true.
-        return recorded && (_executionChoice.Choice == RemoteExecutionChoice.Cloud) == asked;
+        return recorded && (_executionChoice.Choice == RemoteExecutionChoice.OnARentedGpu) == asked;
     }
 
     // The switch is put back on this computer when this machine can host the training, and
@@ -84,12 +70,12 @@ public sealed partial class NewLikenessViewModel
         }
         // Already on this computer: returning here keeps the announcement and the rented-card
         // reset from firing for a non-change.
-        if (_switchPosition == RemoteExecutionChoice.ThisComputer)
+        if (_switchPosition == RemoteExecutionChoice.OnThisMachine)
         {
             return;
         }
         // Only the screen's own position moves; the execution-choice store is not written here.
-        _switchPosition = RemoteExecutionChoice.ThisComputer;
+        _switchPosition = RemoteExecutionChoice.OnThisMachine;
         AnnounceExecutionChoiceChanged();
         // Nothing asks for the rented card while this machine is the one training.
         ForgetRentedCards();

@@ -24,9 +24,7 @@ using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Wizard;
 using Calletec.Core.Cloud;
 using Calletec.Core.Evaluation;
-using Calletec.Core.Quality;
 using DradeDor.Sections.Library;
-using Calletec.Core.Evaluation.Targets;
 
 // The gallery and the narrowing over it.
 //

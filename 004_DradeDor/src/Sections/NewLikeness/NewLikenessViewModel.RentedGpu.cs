@@ -9,7 +9,6 @@
  */
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using DradeDor.Runtime;
 using Calletec.Core.Training;
 using Calletec.Infrastructure.RunPod;
 

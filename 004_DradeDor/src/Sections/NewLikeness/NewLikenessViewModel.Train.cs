@@ -24,7 +24,6 @@ using DradeDor.Wizard.FolderBrowsing;
 using Calletec.Core.Consent;
 using Calletec.Core.Cloud;
 using Calletec.Core.Safeguards;
-using Calletec.Worker.Safeguards;
 
 namespace DradeDor.Sections.NewLikeness;
 

@@ -20,7 +20,6 @@ using DradeDor.Ceremony.Passage;
 using DradeDor.Controls;
 using DradeDor.Diagnostics;
 using DradeDor.FirstRun;
-using DradeDor.Format;
 using DradeDor.Licensing;
 using DradeDor.Likeness;
 using DradeDor.Navigation;
@@ -30,7 +29,6 @@ using DradeDor.Sections.CloudRegion;
 using DradeDor.Sections.Library;
 using DradeDor.Sections.Settings;
 using DradeDor.Sections.Work;
-using DradeDor.Legality;
 using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Sections.Retirement;
 using DradeDor.Wizard;
@@ -42,7 +40,9 @@ using Calletec.Infrastructure.Cloud;
 using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Runtime.Resolution;
-using Calletec.Worker.Safeguards;
+
+using DradeDor.Viewer;
+using DradeDor.Wizard.Steps;
 
 namespace DradeDor.Sections.NewLikeness;
 

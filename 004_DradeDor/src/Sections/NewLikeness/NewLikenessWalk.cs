@@ -15,6 +15,9 @@ using Calletec.Core.Training;
 using System.Linq;
 using System.Threading.Tasks;
 
+using DradeDor.Viewer;
+using DradeDor.Wizard.Steps;
+
 namespace DradeDor.Sections.NewLikeness;
 
 /// <summary>

@@ -160,11 +160,11 @@ internal static class PhotographTipText
 
     /// <summary>The five reasons for which a photograph was passed over in selection.</summary>
     private static bool PassedOver(SelectionReason reason) => reason is
-        SelectionReason.AngleBeside
-            or SelectionReason.LightingBeside
-            or SelectionReason.Curation
-            or SelectionReason.MidSpan
-            or SelectionReason.DetailWorn;
+        SelectionReason.SetAsideNearDuplicate
+            or SelectionReason.BelowMinimum
+            or SelectionReason.Unframed
+            or SelectionReason.PlacesFilled
+            or SelectionReason.LookFilled;
 
     /// <summary>The opening followed by the curation line, or the opening alone when there is none.</summary>
     private static string Because(string opening, SelectionDetail curation, Calletec.Core.Common.Framing framing)

@@ -7,7 +7,6 @@ using Avalonia;
 
 using DradeDor.Controls;
 using DradeDor.Wizard;
-using DradeDor.Wizard.ViewModels;
 using Calletec.Core.Analysis;
 using Calletec.Core.Common;
 using Calletec.Core.Evaluation;
@@ -529,7 +528,7 @@ internal static class PhotographVerdictText
         {
             Framing.Closeup => "close-up",
             Framing.Medium => "medium shot",
-            Framing.Fullbody => "full-body shot",
+            Framing.Full => "full-body shot",
             _ => null,
         };
     }
@@ -671,7 +670,7 @@ internal static class PhotographVerdictText
     {
         Framing.Closeup => "Close-up",
         Framing.Medium => "Medium",
-        Framing.Fullbody => "Full body",
+        Framing.Full => "Full body",
         _ => "Unclear",
     };
 
@@ -886,14 +885,14 @@ internal static class PhotographVerdictText
     }
 
     /// <summary>How curation refused the photograph, as the word the review shows it by.</summary>
-    internal static string DropWord(SelectionDetail? detail, Framing framing = Framing.Unclear) => detail?.Reason switch
+    internal static string DropWord(SelectionDetail? detail, Framing framing = Framing.Unknown) => detail?.Reason switch
     {
-        SelectionReason.NearDuplicate => detail.DominatedBy is { } better
+        SelectionReason.SetAsideNearDuplicate => detail.DominatedBy is { } better
             ? $"Too like {PathLeaf.Of(better)}"
             : TooAlikeWord,
-        SelectionReason.FramingFull => KindFullWordFor(framing),
-        SelectionReason.LookFull => LookFullWord,
-        SelectionReason.Unclear => FramingText(Framing.Unclear),
+        SelectionReason.PlacesFilled => KindFullWordFor(framing),
+        SelectionReason.LookFilled => LookFullWord,
+        SelectionReason.Unframed => FramingText(Framing.Unknown),
         _ => SetAsideWord,
     };
 
@@ -902,29 +901,29 @@ internal static class PhotographVerdictText
     {
         Framing.Closeup => "Close-ups full",
         Framing.Medium => "Medium full",
-        Framing.Fullbody => "Full body full",
+        Framing.Full => "Full body full",
         _ => KindFullWord,
     };
 
     /// <summary>How a photograph curation kept or refused is kept, in the user's own words.</summary>
-    internal static string? CurationLine(SelectionDetail? detail, Framing framing = Framing.Unclear) => Curation(detail, framing);
+    internal static string? CurationLine(SelectionDetail? detail, Framing framing = Framing.Unknown) => Curation(detail, framing);
 
     /// <summary>How a photograph curation kept or refused is kept, in the user's own words.</summary>
-    private static string? Curation(SelectionDetail? detail, Framing framing = Framing.Unclear)
+    private static string? Curation(SelectionDetail? detail, Framing framing = Framing.Unknown)
     {
         return detail?.Reason switch
         {
-            SelectionReason.BestOfGroup =>
+            SelectionReason.KeptForVariety =>
                 "Kept for the angle and expression it brings, as the best of its group.",
-            SelectionReason.FramingClassKept =>
+            SelectionReason.KeptOnScore =>
                 "Kept on score, among the best of its framing.",
-            SelectionReason.NearDuplicate =>
+            SelectionReason.SetAsideNearDuplicate =>
                 detail.DominatedBy is { } better
                     ? $"Nearly the same shot as {PathLeaf.Of(better)}, which scored higher."
                     : "Nearly the same shot as one that scored higher.",
-            SelectionReason.FramingFull => KindFullReason(framing),
-            SelectionReason.LookFull => LookFullReason,
-            SelectionReason.Unclear => "No face was measured, so it has no framing group to sit in.",
+            SelectionReason.PlacesFilled => KindFullReason(framing),
+            SelectionReason.LookFilled => LookFullReason,
+            SelectionReason.Unframed => "No face was measured, so it has no framing group to sit in.",
             _ => null,
         };
     }
@@ -934,7 +933,7 @@ internal static class PhotographVerdictText
     {
         Framing.Closeup => "Its close-ups already had enough better scoring photographs.",
         Framing.Medium => "Its medium shots already had enough better scoring photographs.",
-        Framing.Fullbody => "Its full body shots already had enough better scoring photographs.",
+        Framing.Full => "Its full body shots already had enough better scoring photographs.",
         _ => "Its framing already had enough better scoring photographs.",
     };
 
@@ -973,7 +972,7 @@ internal static class PhotographVerdictText
     [
         new PhotographTrait(FramingText(Framing.Closeup)),
         new PhotographTrait(FramingText(Framing.Medium)),
-        new PhotographTrait(FramingText(Framing.Fullbody)),
+        new PhotographTrait(FramingText(Framing.Full)),
     ];
 
     /// <summary>The five ways a face can be turned, as the correction names them.</summary>
@@ -990,7 +989,7 @@ internal static class PhotographVerdictText
     private static readonly string[] Directions = ["front", "left", "right", "up", "down"];
 
     /// <summary>The framings, in the order of <see cref="ShotTraits"/>.</summary>
-    private static readonly Framing[] Shots = [Framing.Closeup, Framing.Medium, Framing.Fullbody];
+    private static readonly Framing[] Shots = [Framing.Closeup, Framing.Medium, Framing.Full];
 
     /// <summary>The figure each framing is drawn as, in the order of <see cref="ShotTraits"/>.</summary>
     private static readonly PhotographFramingShape[] ShotShapes =

@@ -17,6 +17,6 @@ public sealed record WhereTrainingRunsOption
     public RemoteExecutionChoice Choice { get; }
     public string Title { get; }
 
-    public static WhereTrainingRunsOption ThisComputer { get; } = new(RemoteExecutionChoice.ThisComputer, "This computer");
-    public static WhereTrainingRunsOption RentedGpu { get; } = new(RemoteExecutionChoice.RentedGpu, "A GPU you rent");
+    public static WhereTrainingRunsOption ThisComputer { get; } = new(RemoteExecutionChoice.OnThisMachine, "This computer");
+    public static WhereTrainingRunsOption RentedGpu { get; } = new(RemoteExecutionChoice.OnARentedGpu, "A GPU you rent");
 }

@@ -7,14 +7,20 @@ namespace DradeDor.Sections.NewLikeness.WindowRecording;
 /// </summary>
 internal enum RecorderTickKind
 {
-    /// <summary>No recording is running.</summary>
-    Waiting,
+    /// <summary>The window went away, so the recording ended.</summary>
+    Closed,
 
-    /// <summary>The window changed size, so no frame could be taken.</summary>
-    Resizing,
+    /// <summary>No new frame arrived since the last poll.</summary>
+    Nothing,
 
-    /// <summary>A frame was taken.</summary>
-    Frame,
+    /// <summary>The window changed size, so the kept area no longer fits it.</summary>
+    Resized,
+
+    /// <summary>The window's frames come through black: it protects what it shows.</summary>
+    Protected,
+
+    /// <summary>A frame was kept.</summary>
+    Kept,
 }
 
 /// <summary>
