@@ -1,11 +1,11 @@
 /*
- * Picks the window capture for this computer. The Windows capture session (WindowCaptureSession)
- * stays out of the build while its Direct3D device is missing, so every computer gets the capture
- * that lists nothing, and the recording screen says it cannot record windows here.
+ * Makes the window capture of this platform. Recording a window needs Windows Graphics Capture;
+ * its device half (WindowCaptureDevice) is not in this code, so every platform gets the capture
+ * that reports recording a window as unsupported.
  */
 namespace DradeDor.Platform;
 
-/// <summary>Makes the <see cref="IWindowCapture"/> the recording screen uses.</summary>
+/// <summary>Makes the window capture of this platform.</summary>
 internal static class WindowCaptureFactory
 {
     public static IWindowCapture Create() => UnsupportedWindowCapture.Instance;
