@@ -14,6 +14,7 @@ using DradeDor.Wizard;
 using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.Models;
+using Calletec.Infrastructure.Runtime;
 
 namespace DradeDor.Onboarding.Acquisition;
 
@@ -30,7 +31,7 @@ internal static class DataRootChoice
         "Calletec could not keep that folder private to you. Choose a new folder inside your home folder.";
 
   /// <summary>
-  /// CouldNotPrepare returns this for any IOException that FileDraftStore.IsDiskFull does not treat
+  /// CouldNotPrepare returns this for any IOException that StorageFault.IsStorageFull does not treat
   /// as a full disk.
   /// </summary>
   internal const string NotPreparedRefusal =
@@ -56,7 +57,7 @@ internal static class DataRootChoice
   /// Maps the IOException from any step of TryPersist to one of the two preparation refusals.
   /// </summary>
   internal static string CouldNotPrepare(IOException failure) =>
-    FileDraftStore.IsDiskFull(failure) ? DriveFullRefusal : NotPreparedRefusal;
+    StorageFault.IsStorageFull(failure) ? DriveFullRefusal : NotPreparedRefusal;
 
   /// <summary>
   /// Listeners are keyed by store instance. They run only after a TryPersist on that same instance
