@@ -118,7 +118,7 @@ public sealed class PhotographIntake : IPhotographIntake
 
             try
             {
-                var bytes = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
+                var bytes = await File.ReadAllBytesAsync(path, CancellationToken.None).ConfigureAwait(false);
                 copies.Add(Land(root, bytes, Path.GetExtension(path), Path.GetFileNameWithoutExtension(path)));
             }
             catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
