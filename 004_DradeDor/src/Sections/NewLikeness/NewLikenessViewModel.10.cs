@@ -710,7 +710,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         string.Equals(entry.Id, current, StringComparison.OrdinalIgnoreCase) &&
         entry.State == LikenessState.AwaitingPhotographs &&
         entry.Has.HasFlag(LikenessParts.Pictures) &&
-        entry.StateOf(LikenessParts.Voice) is null or LikenessPartState.NotAttempted;
+        entry.StateOf(LikenessParts.Voice) is null or LikenessPartState.None;
 
     // Why: resuming an attempt that fell back to the first step (nothing built earlier) with no
     // pictures recorded asks for them now — chosen as a later leap from the real state, never

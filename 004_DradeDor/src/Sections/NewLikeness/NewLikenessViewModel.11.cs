@@ -312,7 +312,7 @@ public sealed partial class NewLikenessViewModel
 
         // Only an Available status with a reading fills the list. The pin is the rule's data
         // centre ids, which limit the in-stock cards below.
-        if (cards is { Status: GpuCatalogueStatus.Available, Reading: { } reading })
+        if (cards is { Status: GpuCatalogueStatus.Ready, Reading: { } reading })
         {
             _rentedCardsReading = reading;
             _rentedCardsPin = placed.Rule.DataCenterIds;

@@ -385,7 +385,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         ArgumentException.ThrowIfNullOrWhiteSpace(recording);
         // Parked offers older than the keep time go first.
         RecordingSound.SweepOlderThan(VoiceOfferFolderPath, _clock.GetUtcNow() - VoiceOfferKeptFor,
-            current: _voiceOffer);
+            keep: _voiceOffer);
         // With no learner, no qualifying Likeness, or after disposal, no offer is made; an owned
         // file is deleted so it is not left orphaned, while a caller's file is left where it is.
         if (_disposed || VoiceFromVideo is null || VoiceOfferLikeness() is null)

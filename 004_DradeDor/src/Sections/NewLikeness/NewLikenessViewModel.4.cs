@@ -87,7 +87,7 @@ namespace DradeDor.Sections.NewLikeness
 			// Finished; any one of the three stopping counts as stopped.
 			IntakeEnd ended = reading.End == IntakeEnd.Stopped || fromFrames.End == IntakeEnd.Stopped || fromFiles.End == IntakeEnd.Stopped
 				? IntakeEnd.Stopped
-				: IntakeEnd.Finished;
+				: IntakeEnd.Completed;
 			if (ended == IntakeEnd.Stopped)
 			{
 				// A stop reports only the stop, with wording that depends on whether anything

@@ -63,8 +63,8 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             // compared in the condition below.
             var path = kept[i].Analysis.Path;
             // An owner already asked about since this folder was chosen is asked once, not once per set.
-            if (verdict.Verdict == AgeScreenVerdict.Young
-                && verdict.Reason == AgeScreenReason.FaceTooSmall
+            if (verdict.Verdict == AgeScreenVerdict.Refused
+                && verdict.Reason == AgeScreenReason.NoClearFace
                 && !attested.Contains(verdict.ContentSha256)
                 && !string.Equals(path, verdict.Path, StringComparison.Ordinal))
             {
@@ -118,10 +118,10 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         for (var i = 0; i < decision.Outcomes.Count; i++)
         {
             var verdict = decision.Outcomes[i];
-            var refused = verdict.Verdict == AgeScreenVerdict.Young;
+            var refused = verdict.Verdict == AgeScreenVerdict.Refused;
 
             // A photograph whose age could not be told is asked about only until it has been confirmed.
-            if (!refused && !(verdict.Verdict == AgeScreenVerdict.Unknown && !_ageQuestion.Confirmed.Contains(verdict.ContentSha256)))
+            if (!refused && !(verdict.Verdict == AgeScreenVerdict.Confirm && !_ageQuestion.Confirmed.Contains(verdict.ContentSha256)))
             {
                 continue;
             }
@@ -238,7 +238,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// <summary>
     /// With no training setup choice, the wording falls back to Cloud.
     /// </summary>
-    private CalletecTrainingSetupMode TrainingSetupMode => _trainingSetupChoice?.Mode ?? CalletecTrainingSetupMode.Cloud;
+    private CalletecTrainingSetupMode TrainingSetupMode => _trainingSetupChoice?.Mode ?? CalletecTrainingSetupMode.CloudOnly;
 
     /// <summary>Follows this draft's Train-step choice so the agreement wording keeps up with it.</summary>
     private void WatchTrainingSetup(IComputeIntentStore? intent)
@@ -268,7 +268,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // already cloud wording. For example, a non-cloud setup with SeriousGpu chosen gets the
         // Cloud text.
         var remoteService = _executionChoice is not null && WhereTrainingRuns == RemoteExecutionChoice.OnARentedGpu && !ConsentCopy.UsesCloudWording(setup);
-        var taskMode = remoteService ? CalletecTrainingSetupMode.Cloud : setup;
+        var taskMode = remoteService ? CalletecTrainingSetupMode.CloudOnly : setup;
         // The tick is read before the wording changes so that a tick lost to the new wording can
         // be detected afterwards.
         var wasAgreed = UploadAgreement.Agreed;

@@ -395,11 +395,11 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // Two presets; neither has text for its last field.
         Qualities = new[]
         {
-            new PresetCardViewModel(TrainingPreset.Faster,
+            new PresetCardViewModel(TrainingPreset.Fast,
                 "Faster",
                 "A shorter run, so the likeness arrives sooner.",
                 string.Empty),
-            new PresetCardViewModel(TrainingPreset.Higher,
+            new PresetCardViewModel(TrainingPreset.HighFidelity,
                 "Higher quality",
                 "A longer run, for a closer likeness.",
                 string.Empty),

@@ -38,6 +38,8 @@ using DradeDor.Navigation;
 using DradeDor.Ceremony;
 using Calletec.Infrastructure.RunPod;
 
+using ICloudGpuSurface = DradeDor.Navigation.ICloudGpuSurface;
+
 namespace DradeDor.Sections.NewLikeness;
 
 /// <summary>
@@ -145,17 +147,17 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
         // The list was copied before this call, so the form reset that follows cannot change what
         // is swept. An empty list skips the sweep entirely.
         if(going.Count>0)
-            SweepAway(going,discloseCopies:true);
+            SweepAway(going, clearsTheSet: true);
         // The form is reset and the name blanked before the identity is forgotten.
         BeginANewLikeness();
         Name=string.Empty;
         _identities?.Forget(likenessId);
     }
 
-    /// <summary>Whether any part of this likeness has moved past <see cref="LikenessPartState.NotStarted"/>.</summary>
+    /// <summary>Whether any part of this likeness has moved past <see cref="LikenessPartState.None"/>.</summary>
     private bool HasAPartMade(string likenessId)
         =>_registry?.Likenesses.FirstOrDefault(entry=>string.Equals(entry.Id,likenessId,StringComparison.OrdinalIgnoreCase))
-            is { } entry&&entry.Parts.Any(part=>part.State!=DradeDor.Likeness.LikenessPartState.NotStarted);
+            is { } entry&&entry.Parts.Any(part=>part.State!=DradeDor.Likeness.LikenessPartState.None);
 
     /// <summary>
     /// Unlike `StillShows`, this is false when there is no current likeness or the id is blank.

@@ -428,7 +428,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
                 _cloudTrainPressed |= pressed;
                 // A kept run is watched with no state and resuming false. A fresh start below
                 // passes its reported state and resuming true.
-                watch = _cloudTrainings?.Watch(kept, state: null, reason: null, resuming: false,
+                watch = _cloudTrainings?.Watch(kept, state: null, terminalReason: null, startedHere: false,
                     trigger: null, descriptor: null);
             }
             else
@@ -442,7 +442,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
                 // projects root as the fallback.
                 string filing = _cloudTrainProjectFolder ?? CloudTrainDeliveryFolder()!;
                 CalletecCloudJournalEntry entry = new(jobId, "train-pipeline", _clock.GetUtcNow(), filing,
-                    filing: null, likeness);
+                    Filing: null, likeness);
                 // Only a run still going is journalled for polling.
                 if (_calletecJobStarter is ICalletecCloudJobPoll && !CalletecCloudJobStates.IsTerminal(started.State))
                     _cloudJobs?.Record(entry);
@@ -459,7 +459,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
                 CloudTrainStatus = stated ?? CloudTrainStartedCopy;
                 AnnounceCloudTrainHoldChanged();
                 watch = _cloudTrainings?.Watch(entry, started.State, started.TerminalReason,
-                    resuming: true, trigger: _draft.Trigger, descriptor: _draft.Descriptor);
+                    startedHere: true, trigger: _draft.Trigger, descriptor: _draft.Descriptor);
             }
 
             // No watching was made: the finally block clears the job fields because watch is null.
@@ -751,8 +751,8 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// <summary>Whether the settings are the plain defaults or the standard preset's.</summary>
     private bool IsTheUntouchedDefault(TrainingSettings settings) =>
         settings == new TrainingSettings() ||
-        settings == TrainingSettings.ForPreset(TrainingPreset.Standard) ||
-        settings == _draft.SettingsForPreset(TrainingPreset.Standard);
+        settings == TrainingSettings.ForPreset(TrainingPreset.Balanced) ||
+        settings == _draft.SettingsForPreset(TrainingPreset.Balanced);
 
     /// <summary>
     /// The time shown beside the estimate, in words.

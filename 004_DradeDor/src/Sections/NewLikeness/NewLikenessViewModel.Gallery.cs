@@ -685,12 +685,12 @@ public sealed partial class NewLikenessViewModel
         {
             if (TrainAgainRefusal is { } refusal)
             {
-                SayCloudTrain(refusal, failed: true, progress: null, asked: true);
+                SayCloudTrain(refusal, failed: true, box: null, latch: true);
                 return Task.CompletedTask;
             }
         }
         // The returned task is CloudTrain as it stands after beginning.
-        BeginCalletecCloudTrain(asked: true);
+        BeginCalletecCloudTrain(pressed: true);
         return CloudTrain;
     }
 
@@ -730,7 +730,7 @@ public sealed partial class NewLikenessViewModel
         // A train kept from before is taken up again.
         if (KeptCloudTrain is not null)
         {
-            BeginCalletecCloudTrain(asked: false);
+            BeginCalletecCloudTrain(pressed: false);
         }
 
         // The journal is watched for the job being taken up.

@@ -609,7 +609,7 @@ public sealed partial class NewLikenessViewModel
             // Collects the content hashes of frames refused as underage. Refusals for other
             // reasons play no part in the attestation.
             var underTheLine = decision.Refused
-                .Where(outcome => outcome.Reason == AgeScreenReason.Underage)
+                .Where(outcome => outcome.Reason == AgeScreenReason.UnderTheRefusalLine)
                 .Select(outcome => outcome.ContentSha256)
                 .ToArray();
             // Recorded only when the answer covers the frames refused as underage.
@@ -653,7 +653,7 @@ public sealed partial class NewLikenessViewModel
 
             // Begin receives, as an ordinal set, only the content hashes whose verdict is Adult.
             Begin(new HashSet<string>(
-                decision.Outcomes.Where(outcome => outcome.Verdict == AgeScreenVerdict.Adult).Select(outcome => outcome.ContentSha256),
+                decision.Outcomes.Where(outcome => outcome.Verdict == AgeScreenVerdict.Accepted).Select(outcome => outcome.ContentSha256),
                 StringComparer.Ordinal));
         }
     }
@@ -687,7 +687,7 @@ public sealed partial class NewLikenessViewModel
     {
         // There is nothing to refuse when the store was read or no frame was refused as underage.
         if (attestationsRead
-            || !decision.Refused.Any(outcome => outcome.Reason == AgeScreenReason.Underage))
+            || !decision.Refused.Any(outcome => outcome.Reason == AgeScreenReason.UnderTheRefusalLine))
         {
             return false;
         }
@@ -737,7 +737,7 @@ public sealed partial class NewLikenessViewModel
         // repeats among the owners.
         var refusedNow = new HashSet<string>(
             decision.Refused
-                .Where(outcome => outcome.Reason == AgeScreenReason.Underage)
+                .Where(outcome => outcome.Reason == AgeScreenReason.UnderTheRefusalLine)
                 .Select(outcome => outcome.ContentSha256),
             StringComparer.Ordinal);
         // The owners' photographs whose bytes on disk were refused now are added after the record's own.

@@ -44,6 +44,8 @@ using Calletec.Runtime.Resolution;
 using DradeDor.Viewer;
 using DradeDor.Wizard.Steps;
 
+using ICloudGpuSurface = DradeDor.Navigation.ICloudGpuSurface;
+
 namespace DradeDor.Sections.NewLikeness;
 
 public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCloudTrainWatch, IDisposable, INamesItsTab, IScreenWithSteps, WindowRecording.IWindowRecordingHost
