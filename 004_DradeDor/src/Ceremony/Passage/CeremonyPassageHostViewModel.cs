@@ -830,7 +830,7 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
         Crown.PhotographCount = photographCount;
         // The rented card the run goes out on is latched while the run is out, so the
         // passage stays true after the choice is cleared.
-        if (_executionChoice?.Choice is RemoteExecutionChoice.ShippedToTheCloud)
+        if (_executionChoice?.Choice is RemoteExecutionChoice.OnARentedGpu)
         {
             // The provider id is read at submission and kept apart from the choice, so the passage
             // still holds it for RecordMinted after the choice is cleared.
@@ -1093,7 +1093,7 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
             {
                 // A run we can follow: keep watching it to completion exactly as if we had
                 // started it ourselves.
-                if (_executionChoice?.Choice is RemoteExecutionChoice.ShippedToTheCloud)
+                if (_executionChoice?.Choice is RemoteExecutionChoice.OnARentedGpu)
                 {
                     // The rented mark is restored only while the choice still says the run went to
                     // the cloud.
@@ -2424,7 +2424,7 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
     /// went out to a rented card renders one picture at a time instead.
     /// </summary>
     private bool MakesBatchesHere() =>
-        _executionChoice?.Choice is not RemoteExecutionChoice.ShippedToTheCloud;
+        _executionChoice?.Choice is not RemoteExecutionChoice.OnARentedGpu;
 
     /// <summary>
     /// The comparison one picture at a time: each sample submitted, watched to its end,

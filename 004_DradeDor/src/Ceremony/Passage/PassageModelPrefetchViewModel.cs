@@ -181,7 +181,7 @@ public sealed class PassageModelPrefetchViewModel : ObservableObject
         // Seeding first means the title and size show even when nothing is staged and the method
         // returns early.
         SeedArtifact(artifact);
-        var length = artifact.ExpectedLength;
+        long? length = artifact.ExpectedLength;
         // An unknown (null) or non-positive size, or nothing staged, leaves `Percent` and `State`
         // as they were and only sets the status.
         if (length is not > 0 || stagedBytes <= 0)

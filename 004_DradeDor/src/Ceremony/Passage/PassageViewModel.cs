@@ -877,6 +877,9 @@ public sealed partial class PassageViewModel : ObservableObject, IDisposable
 
     public IRelayCommand StoppedRepairCommand => _stoppedRepairCommand;
 
+    /// <summary>Whether the stopped screen leads with the repair of the gap the run stopped on.</summary>
+    public bool ShowsStoppedRepairPrimary => HasStopped && _stoppedToolsGap is not null;
+
     /// <summary>The tools gap behind a failed run, or none when the failure was something else.</summary>
     public void SetStoppedToolsGap(NamedToolsGap? gap)
     {
@@ -913,7 +916,7 @@ public sealed partial class PassageViewModel : ObservableObject, IDisposable
             return "The missing model is on this computer now. Train again when you are ready.";
         return gap.Component switch
         {
-            RuntimeComponent.Photographs => "The photograph tools are repaired. Train again when you are ready.",
+            RuntimeComponent.Backend => "The photograph tools are repaired. Train again when you are ready.",
             RuntimeComponent.Training => "The training tools are repaired. Train again when you are ready.",
             _ => "The render tools are repaired. Train again when you are ready."
         };
@@ -2080,9 +2083,9 @@ public sealed partial class PassageViewModel : ObservableObject, IDisposable
         _notice?.Show(DradeDor.Controls.Notice.Decision(
             heading: StopTrainingAskHeading,
             body: StopTrainingAskBody,
-            confirmLabel: StopTrainingAnswer,
-            declineLabel: KeepTrainingAnswer,
-            onConfirm: () => { if (_cancelCommand.CanExecute(null)) _cancelCommand.Execute(null); }));
+            goOnLabel: StopTrainingAnswer,
+            wayOutLabel: KeepTrainingAnswer,
+            goOn: () => { if (_cancelCommand.CanExecute(null)) _cancelCommand.Execute(null); }));
     }
 
     /// <summary>Stops the blocking worker, asking first when the block supplied a question.</summary>
@@ -2096,9 +2099,9 @@ public sealed partial class PassageViewModel : ObservableObject, IDisposable
         _notice?.Show(DradeDor.Controls.Notice.Decision(
             heading: ask.Heading,
             body: ask.Body,
-            confirmLabel: BlockingWorkerStopLabel!,
-            declineLabel: ask.WayOutLabel,
-            onConfirm: () => { if (_stopBlockingWorkerCommand.CanExecute(null)) _stopBlockingWorkerCommand.Execute(null); }));
+            goOnLabel: BlockingWorkerStopLabel!,
+            wayOutLabel: ask.WayOutLabel,
+            goOn: () => { if (_stopBlockingWorkerCommand.CanExecute(null)) _stopBlockingWorkerCommand.Execute(null); }));
     }
 
     /// <summary>Overrides the block, asking first when the block supplied a question.</summary>
@@ -2112,9 +2115,9 @@ public sealed partial class PassageViewModel : ObservableObject, IDisposable
         _notice?.Show(DradeDor.Controls.Notice.Decision(
             heading: ask.Heading,
             body: ask.Body,
-            confirmLabel: OverrideLabel!,
-            declineLabel: ask.WayOutLabel,
-            onConfirm: () => { if (_overrideCommand.CanExecute(null)) _overrideCommand.Execute(null); }));
+            goOnLabel: OverrideLabel!,
+            wayOutLabel: ask.WayOutLabel,
+            goOn: () => { if (_overrideCommand.CanExecute(null)) _overrideCommand.Execute(null); }));
     }
 
     private void RequestBlockingWorkerStop()
@@ -2436,7 +2439,7 @@ public sealed partial class PassageViewModel : ObservableObject, IDisposable
         // row 2, both timed from when that wait began; anything later sits on row 3.
         switch (RentedStage.GetValueOrDefault())
         {
-            case RentedRunStage.Waiting:
+            case RentedRunStage.Queued:
                 ledger.Advance(0, StageBegan());
                 break;
             case RentedRunStage.Starting:
@@ -2887,10 +2890,6 @@ public sealed partial class PassageViewModel : ObservableObject, IDisposable
 
     private void OnRunPartChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // The ledger's own clock ticks change nothing this screen reads
-        if (sender is EffortLedgerViewModel && e.PropertyName is nameof(EffortLedgerViewModel.ElapsedText)
-            or nameof(EffortLedgerViewModel.OverallElapsedText))
-            return;
         RefreshRun();
     }
 
