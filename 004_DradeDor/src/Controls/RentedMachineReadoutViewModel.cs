@@ -1,194 +1,141 @@
 /*
- * What a run on a rented card shows of that card: whether the run is rented at all, the card asked
- * for and the one confirmed, its data centre, the stage the run is at and how long it has waited
- * there, and whether no card of the asked kind came free. Enter starts following a rented run;
- * Apply reads each progress report and says what changed; Clear forgets the run.
+ * The readout of work running on a rented card: whether the work is rented, the card asked for
+ * and the card it got, where it is placed, the stage it has reached, and how long it has waited
+ * for a card. Enter marks a run this process has just sent; Apply folds in each progress frame
+ * and says what it changed; Clear forgets the run; Refresh re-reads the wait against the clock.
  */
-using CommunityToolkit.Mvvm.ComponentModel;
+using System.Globalization;
 using Calletec.Infrastructure.Jobs;
+using CommunityToolkit.Mvvm.ComponentModel;
+using DradeDor.Ceremony.Passage;
 
 namespace DradeDor.Controls;
 
-/// <summary>The work a rented card does.</summary>
-public enum RentedWork
+/// <summary>What a rented card is doing for one run.</summary>
+public sealed partial class RentedMachineReadoutViewModel(TimeProvider clock, RentedWork work) : ObservableObject
 {
-    Training,
-    Rendering,
-}
+    private long? _waitingSince;
 
-/// <summary>What one progress report changed in the readout.</summary>
-[Flags]
-public enum RentedReadoutChange
-{
-    None = 0,
-    Entered = 1,
-    Left = 2,
-    Ended = 4,
-    StageChanged = 8,
-    CardChanged = 16,
-}
+    /// <summary>The work the card runs.</summary>
+    public RentedWork Work { get; } = work;
 
-public sealed class RentedMachineReadoutViewModel : ObservableObject
-{
-    private readonly TimeProvider _clock;
-    private readonly RentedWork _work;
+    [ObservableProperty]
     private bool _isRented;
-    private string? _requestedCard;
-    private string? _card;
-    private string? _dataCentre;
-    private string? _providerId;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StageText), nameof(IsWaiting), nameof(StateLine))]
     private RentedRunStage? _stage;
-    private DateTimeOffset? _stageBegan;
-    private bool _noCardFree;
 
-    public RentedMachineReadoutViewModel(TimeProvider clock, RentedWork work)
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCard), nameof(CardName), nameof(StateLine))]
+    private string? _card;
+
+    [ObservableProperty]
+    private string? _requestedCard;
+
+    [ObservableProperty]
+    private string? _dataCentre;
+
+    [ObservableProperty]
+    private string? _cloudGpuProviderId;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(NoCardFreeSentence))]
+    private bool _isNoCardFree;
+
+    [ObservableProperty]
+    private TimeSpan? _waited;
+
+    public bool HasCard => !string.IsNullOrWhiteSpace(Card);
+
+    public string? CardName => HasCard ? Card : RequestedCard;
+
+    /// <summary>Still waiting for a card to start the work.</summary>
+    public bool IsWaiting => IsRented && Stage is null or RentedRunStage.Queued or RentedRunStage.Starting && !HasCard;
+
+    public string? NoCardFreeSentence => IsNoCardFree
+        ? "No rented card is free right now. The run waits for one, and nothing is charged while it waits."
+        : null;
+
+    public string? StageText => Stage switch
     {
-        _clock = clock ?? throw new ArgumentNullException(nameof(clock));
-        _work = work;
-    }
-
-    public bool IsRented => _isRented;
-
-    public string? CloudGpuProviderId => _providerId;
-
-    public RentedRunStage? Stage => _stage;
-
-    /// <summary>The card the run was asked to rent.</summary>
-    public string? RequestedCard => _requestedCard;
-
-    /// <summary>The card the provider confirmed, or null before it did.</summary>
-    public string? Card => _card;
-
-    public string? CardName => _card is null ? null : RentedRunCopy.ShortName(_card) ?? _card.Trim();
-
-    public string? DataCentre => _dataCentre;
-
-    public bool HasCard => _card is not null;
-
-    public bool IsWaiting => _stage == RentedRunStage.Queued;
-
-    public bool IsNoCardFree => _isRented && _noCardFree;
-
-    public string? NoCardFreeSentence => IsNoCardFree ? RentedRunCopy.NoCardFreeFact(_card ?? _requestedCard, Waited) : null;
-
-    /// <summary>How long the run has been at its current stage, or null outside a rented run.</summary>
-    public TimeSpan? Waited => _isRented && _stageBegan is { } began ? _clock.GetUtcNow() - began : null;
-
-    public string StageText => _stage switch
-    {
-        RentedRunStage.Queued => "Waiting for a card",
-        RentedRunStage.Starting => "Starting the card",
-        RentedRunStage.Running => _work == RentedWork.Training ? "Training on the card" : "Making pictures on the card",
-        RentedRunStage.Sending => "Sending the photographs",
-        RentedRunStage.PreparingStore => "Preparing the store",
+        null => null,
+        RentedRunStage.Queued => "Asking for a card",
+        RentedRunStage.Starting => HasCard ? "Starting on the card" : "Asking for a card",
+        RentedRunStage.Sending => "Sending your likeness",
+        RentedRunStage.PreparingStore => "Setting up storage",
+        RentedRunStage.Running => Work == RentedWork.Render ? "Making the scene" : "Training",
         RentedRunStage.Collecting => "Bringing the results back",
-        RentedRunStage.RemovingStore => "Removing the store",
-        RentedRunStage.StoreStanding => "Done on the card",
-        RentedRunStage.StoreStays => "Ended on the card; the store stays",
-        _ => "Renting a card",
+        RentedRunStage.RemovingStore => "Removing the storage",
+        _ => "Finishing",
     };
 
-    /// <summary>The stage, with the card and its data centre once known; null outside a rented run.</summary>
-    public string? StateLine
-    {
-        get
-        {
-            if (!_isRented)
-                return null;
-            var line = StageText;
-            if (CardName is { } card)
-                line += " · " + card;
-            if (_dataCentre is { Length: > 0 } place)
-                line += " · " + place;
-            if (IsWaiting && Waited is { } waited)
-                line += " · " + RentedRunCopy.Waited(waited);
-            return line;
-        }
-    }
+    public string? StateLine => !IsRented
+        ? null
+        : CardName is { } card && StageText is { } stage
+            ? string.Create(CultureInfo.CurrentCulture, $"{stage} on {card}.")
+            : StageText;
 
-    /// <summary>Starts following a rented run; false when one is already followed.</summary>
-    public bool Enter(string? requestedCard, int? storeDataCentresCarrying = null, string? providerId = null)
+    /// <summary>Marks a run this process has just sent to a rented card; true when the readout changed.</summary>
+    public bool Enter(string? requestedCard, int? storeDataCentresCarrying, string? providerId)
     {
-        if (_isRented)
-            return false;
-        _isRented = true;
-        _requestedCard = string.IsNullOrWhiteSpace(requestedCard) ? null : requestedCard.Trim();
-        _providerId = providerId;
-        _stageBegan = _clock.GetUtcNow();
-        RaiseAll();
+        if (IsRented && RequestedCard == requestedCard && CloudGpuProviderId == providerId) return false;
+        IsRented = true;
+        RequestedCard = requestedCard;
+        CloudGpuProviderId = providerId;
+        _waitingSince = clock.GetTimestamp();
+        Waited = TimeSpan.Zero;
         return true;
     }
 
-    /// <summary>Reads one progress report of the run.</summary>
+    /// <summary>Folds one progress frame in, and says what it changed.</summary>
     public RentedReadoutChange Apply(JobProgress progress)
     {
         ArgumentNullException.ThrowIfNull(progress);
         var change = RentedReadoutChange.None;
-        var rentedReport = progress.RentedStage is not null || progress.RentedCard is not null;
-        if (!rentedReport)
+        if (progress.RentedStage is { } stage)
         {
-            if (_isRented && progress.WorkerId is null && progress.GpuPool is null)
+            if (!IsRented)
             {
-                Clear();
-                return RentedReadoutChange.Left;
+                IsRented = true;
+                _waitingSince = clock.GetTimestamp();
+                change |= RentedReadoutChange.Entered;
             }
-            return change;
+            if (Stage != stage)
+            {
+                Stage = stage;
+                change |= RentedReadoutChange.StageChanged;
+            }
         }
-
-        if (!_isRented)
+        else if (IsRented && progress.WorkerId is not null && !progress.Done && progress.Error is null && !progress.Cancelled)
         {
-            _isRented = true;
-            _stageBegan = _clock.GetUtcNow();
-            change |= RentedReadoutChange.Entered;
+            Clear();
+            return RentedReadoutChange.Left;
         }
-        if (progress.RentedStage is { } stage && stage != _stage)
+        if (progress.RentedCard is { Length: > 0 } card && card != Card)
         {
-            _stage = stage;
-            _stageBegan = _clock.GetUtcNow();
-            change |= RentedReadoutChange.StageChanged;
-            if (stage is RentedRunStage.StoreStanding or RentedRunStage.StoreStays)
-                change |= RentedReadoutChange.Ended;
-        }
-        if (progress.RentedCard is { Length: > 0 } card && !string.Equals(card, _card, StringComparison.Ordinal))
-        {
-            _card = card;
+            Card = card;
             change |= RentedReadoutChange.CardChanged;
         }
-        if (progress.RentedDataCentre is { Length: > 0 } place && !string.Equals(place, _dataCentre, StringComparison.Ordinal))
-        {
-            _dataCentre = place;
-            change |= RentedReadoutChange.CardChanged;
-        }
-        if (progress.RentedNoWorkerConfirmed != _noCardFree)
-        {
-            _noCardFree = progress.RentedNoWorkerConfirmed;
-            change |= RentedReadoutChange.StageChanged;
-        }
-        if (change != RentedReadoutChange.None)
-            RaiseAll();
+        if (progress.RentedDataCentre is { Length: > 0 } centre) DataCentre = centre;
+        IsNoCardFree = IsRented && progress.RentedNoWorkerConfirmed;
+        if (IsRented && (progress.Done || progress.Cancelled || progress.Error is not null)) change |= RentedReadoutChange.Ended;
+        Refresh();
         return change;
     }
 
-    /// <summary>Re-reads the waited time and the lines built on it.</summary>
-    public void Refresh()
-    {
-        OnPropertyChanged(nameof(Waited));
-        OnPropertyChanged(nameof(StateLine));
-        OnPropertyChanged(nameof(NoCardFreeSentence));
-    }
-
+    /// <summary>Forgets the run.</summary>
     public void Clear()
     {
-        _isRented = false;
-        _requestedCard = null;
-        _card = null;
-        _dataCentre = null;
-        _providerId = null;
-        _stage = null;
-        _stageBegan = null;
-        _noCardFree = false;
-        RaiseAll();
+        IsRented = false;
+        Stage = null;
+        Card = null;
+        RequestedCard = null;
+        DataCentre = null;
+        CloudGpuProviderId = null;
+        IsNoCardFree = false;
+        _waitingSince = null;
+        Waited = null;
     }
 
-    private void RaiseAll() => OnPropertyChanged(string.Empty);
+    /// <summary>Re-reads how long the run has waited for a card.</summary>
+    public void Refresh() =>
+        Waited = _waitingSince is { } since && IsWaiting ? clock.GetElapsedTime(since) : null;
 }

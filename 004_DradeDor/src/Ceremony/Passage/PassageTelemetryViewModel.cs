@@ -1,86 +1,73 @@
 /*
- * Reads this machine while a run trains: Start samples the telemetry sampler every two seconds
- * (once at once), each reading raised as Sampled on the UI dispatcher; Stop ends the sampling.
- * IsSampling says whether the timer runs. A failed reading is skipped.
+ * This machine's readout while work runs here: a sample of the GPU, memory and processor every
+ * two seconds while started (raised as Sampled), and the highest graphics memory seen since the
+ * peak was last forgotten. Samples land on the UI thread. IsSampling says whether the timer runs.
  */
-using CommunityToolkit.Mvvm.ComponentModel;
 using Calletec.Infrastructure.Hardware;
+using CommunityToolkit.Mvvm.ComponentModel;
 using DradeDor.Navigation;
 
 namespace DradeDor.Ceremony.Passage;
 
-public sealed class PassageTelemetryViewModel : ObservableObject, IDisposable
+/// <summary>The local machine's live readout.</summary>
+public sealed partial class PassageTelemetryViewModel(ISystemTelemetrySampler sampler, TimeProvider clock, IUiDispatcher dispatcher) : ObservableObject, IDisposable
 {
-    internal static readonly TimeSpan Every = TimeSpan.FromSeconds(2);
-
-    private readonly ISystemTelemetrySampler _sampler;
-    private readonly TimeProvider _clock;
-    private readonly IUiDispatcher _dispatcher;
+    private static readonly TimeSpan Every = TimeSpan.FromSeconds(2);
     private ITimer? _timer;
-    private CancellationTokenSource? _sampling;
-    private int _reading;
-    private bool _disposed;
+    private int _sampling;
 
-    public PassageTelemetryViewModel(ISystemTelemetrySampler sampler, TimeProvider clock, IUiDispatcher dispatcher)
-    {
-        _sampler = sampler ?? throw new ArgumentNullException(nameof(sampler));
-        _clock = clock ?? throw new ArgumentNullException(nameof(clock));
-        _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
-    }
+    [ObservableProperty]
+    private SystemTelemetrySample? _latest;
 
+    [ObservableProperty]
+    private int? _peakVramUsedMb;
+
+    /// <summary>Raised on the UI thread with each sample.</summary>
     public event EventHandler<SystemTelemetrySample>? Sampled;
 
     public bool IsSampling => _timer is not null;
 
+    /// <summary>Starts sampling; a second start changes nothing.</summary>
     public void Start()
     {
-        if (_disposed || _timer is not null)
-            return;
-        _sampling = new CancellationTokenSource();
-        var token = _sampling.Token;
-        _timer = _clock.CreateTimer(_ => _ = SampleAsync(token), null, TimeSpan.Zero, Every);
+        if (_timer is not null) return;
+        _timer = clock.CreateTimer(_ => _ = SampleAsync(), null, TimeSpan.Zero, Every);
         OnPropertyChanged(nameof(IsSampling));
     }
 
+    /// <summary>Stops sampling and keeps the last sample.</summary>
     public void Stop()
     {
-        if (_timer is null)
-            return;
+        if (_timer is null) return;
         _timer.Dispose();
         _timer = null;
-        _sampling?.Cancel();
-        _sampling?.Dispose();
-        _sampling = null;
         OnPropertyChanged(nameof(IsSampling));
     }
 
-    public void Dispose()
-    {
-        Stop();
-        _disposed = true;
-    }
+    public void Dispose() => Stop();
 
-    private async Task SampleAsync(CancellationToken token)
+    /// <summary>Forgets the highest graphics memory seen.</summary>
+    public void ForgetPeak() => PeakVramUsedMb = null;
+
+    private async Task SampleAsync()
     {
-        // One reading at a time: a tick that finds the last reading still out is skipped.
-        if (Interlocked.Exchange(ref _reading, 1) == 1)
-            return;
+        if (Interlocked.Exchange(ref _sampling, 1) == 1) return;
         try
         {
-            var sample = await _sampler.SampleAsync(token).ConfigureAwait(false);
-            _dispatcher.Post(() =>
+            var sample = await sampler.SampleAsync().ConfigureAwait(false);
+            dispatcher.Post(() =>
             {
-                if (!token.IsCancellationRequested)
-                    Sampled?.Invoke(this, sample);
+                // A sample that lands after a stop is dropped.
+                if (_timer is null) return;
+                Latest = sample;
+                if (sample.VramUsedMb is int used && (PeakVramUsedMb is null || used > PeakVramUsedMb)) PeakVramUsedMb = used;
+                Sampled?.Invoke(this, sample);
             });
         }
-        catch (Exception)
-        {
-            // A reading that failed or was cancelled is skipped; the next tick tries again.
-        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or TimeoutException) { }
         finally
         {
-            Volatile.Write(ref _reading, 0);
+            Volatile.Write(ref _sampling, 0);
         }
     }
 }
