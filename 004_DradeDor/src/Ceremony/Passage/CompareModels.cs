@@ -179,6 +179,12 @@ public sealed partial class CompareRowViewModel : ObservableObject
 
     public bool IsVoted => Vote is not null || IsNeither;
 
+    public bool LeftChosen => Vote is { } vote && vote == Left.Epoch;
+
+    public bool RightChosen => Vote is { } vote && vote == Right.Epoch;
+
+    public bool NeitherChosen => IsNeither;
+
     public bool IsJudgeable => Cells.All(c => c.IsShown);
 
     public bool IsWaiting => Cells.Any(c => c.IsWaiting);
@@ -189,21 +195,21 @@ public sealed partial class CompareRowViewModel : ObservableObject
     {
         IsNeither = false;
         Vote = epoch;
-        OnPropertyChanged(nameof(IsVoted));
+        RaiseChoice();
     }
 
     public void SetNeither()
     {
         Vote = null;
         IsNeither = true;
-        OnPropertyChanged(nameof(IsVoted));
+        RaiseChoice();
     }
 
     public void ClearVote()
     {
         Vote = null;
         IsNeither = false;
-        OnPropertyChanged(nameof(IsVoted));
+        RaiseChoice();
     }
 
     public void AssignSides(bool mostRecentOnLeft)
@@ -211,6 +217,15 @@ public sealed partial class CompareRowViewModel : ObservableObject
         _mostRecentOnLeft = mostRecentOnLeft;
         OnPropertyChanged(nameof(Left));
         OnPropertyChanged(nameof(Right));
+        RaiseChoice();
+    }
+
+    private void RaiseChoice()
+    {
+        OnPropertyChanged(nameof(IsVoted));
+        OnPropertyChanged(nameof(LeftChosen));
+        OnPropertyChanged(nameof(RightChosen));
+        OnPropertyChanged(nameof(NeitherChosen));
     }
 
     private void OnCellChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -15,6 +15,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -259,7 +260,7 @@ public partial class VersionCompareWizard : UserControl
         Content = surface;
         surface[Border.BackgroundProperty] = Resource("Brush.Ground");
         // When IsOpen is false the whole page, footer included, is hidden.
-        surface.Bind(IsVisibleProperty, new Binding("IsOpen"));
+        surface.Bind(IsVisibleProperty, new Binding("IsComparing"));
         // Binds the height to the viewport of the nearest ScrollViewer ancestor, so the page fills
         // exactly the visible area instead of growing with its content. With no such ancestor the
         // binding cannot resolve and the height stays automatic.
@@ -296,9 +297,9 @@ public partial class VersionCompareWizard : UserControl
         names.Register("PairBrief", pairBrief);
         Grid.SetRow(pairBrief, 1);
         // Shown only while the walk is running, like the pair, the notes and the vote buttons.
-        pairBrief.Bind(IsVisibleProperty, new Binding("IsWalking"));
-        pairBrief.Bind(TextBlock.TextProperty, new Binding("CurrentPair.Brief"));
-        pairBrief.Bind(ToolTip.TipProperty, new Binding("CurrentPair.Brief"));
+        pairBrief.Bind(IsVisibleProperty, new Binding("IsPairViewShown"));
+        pairBrief.Bind(TextBlock.TextProperty, new Binding("CurrentRow.Label"));
+        pairBrief.Bind(ToolTip.TipProperty, new Binding("CurrentRow.Label"));
         root.Children.Add(pairBrief);
 
         // The pair itself, each side with its vote button beneath.
@@ -312,7 +313,7 @@ public partial class VersionCompareWizard : UserControl
         // an 8px gap, then the vote buttons.
         names.Register("PairView", pairView);
         Grid.SetRow(pairView, 2);
-        pairView.Bind(IsVisibleProperty, new Binding("IsWalking"));
+        pairView.Bind(IsVisibleProperty, new Binding("IsPairViewShown"));
         root.Children.Add(pairView);
 
         // The left box hugs the right edge of its half and the right box hugs the left edge of its
@@ -327,8 +328,8 @@ public partial class VersionCompareWizard : UserControl
         names.Register("LeftSide", leftSide);
         // Adds "chosen" while LeftChosen is true. FallbackValue false keeps the class off when
         // there is no CurrentPair, so no ring or tick shows then.
-        leftSide.BindClass("chosen", new Binding("CurrentPair.LeftChosen") { FallbackValue = false }, null);
-        leftSide.Bind(ContentControl.ContentProperty, new Binding("CurrentPair.Left"));
+        leftSide.BindClass("chosen", new Binding("CurrentRow.LeftChosen") { FallbackValue = false }, null);
+        leftSide.Bind(ContentControl.ContentProperty, new Binding("CurrentRow.Left"));
         // The as-cast gives null if the stored object isn't an IDataTemplate; the side then shows
         // its content with no template.
         leftSide.ContentTemplate = compareSide as IDataTemplate;
@@ -344,8 +345,8 @@ public partial class VersionCompareWizard : UserControl
 
         var rightSide = new ContentControl { Name = "RightSide", Tag = RightTag };
         names.Register("RightSide", rightSide);
-        rightSide.BindClass("chosen", new Binding("CurrentPair.RightChosen") { FallbackValue = false }, null);
-        rightSide.Bind(ContentControl.ContentProperty, new Binding("CurrentPair.Right"));
+        rightSide.BindClass("chosen", new Binding("CurrentRow.RightChosen") { FallbackValue = false }, null);
+        rightSide.Bind(ContentControl.ContentProperty, new Binding("CurrentRow.Right"));
         rightSide.ContentTemplate = compareSide as IDataTemplate;
         rightBox.Child = rightSide;
 
@@ -372,7 +373,7 @@ public partial class VersionCompareWizard : UserControl
         voteLeft.Bind(Button.CommandProperty, new Binding("VoteLeftCommand"));
         // The "!" prefix negates the bound value, which makes this button the exact counterpart of
         // the one below.
-        voteLeft.Bind(IsVisibleProperty, new Binding("!CurrentPair.LeftChosen"));
+        voteLeft.Bind(IsVisibleProperty, new Binding("!CurrentRow.LeftChosen"));
         leftVotes.Children.Add(voteLeft);
 
         var votedLeft = new Button
@@ -384,7 +385,7 @@ public partial class VersionCompareWizard : UserControl
             Content = "This one",
         };
         votedLeft.Bind(Button.CommandProperty, new Binding("VoteLeftCommand"));
-        votedLeft.Bind(IsVisibleProperty, new Binding("CurrentPair.LeftChosen"));
+        votedLeft.Bind(IsVisibleProperty, new Binding("CurrentRow.LeftChosen"));
         leftVotes.Children.Add(votedLeft);
 
         // The same overlay of a plain and a "primary" button as on the left, sized from the right
@@ -405,7 +406,7 @@ public partial class VersionCompareWizard : UserControl
         };
         names.Register("VoteRight", voteRight);
         voteRight.Bind(Button.CommandProperty, new Binding("VoteRightCommand"));
-        voteRight.Bind(IsVisibleProperty, new Binding("!CurrentPair.RightChosen"));
+        voteRight.Bind(IsVisibleProperty, new Binding("!CurrentRow.RightChosen"));
         rightVotes.Children.Add(voteRight);
 
         var votedRight = new Button
@@ -417,7 +418,7 @@ public partial class VersionCompareWizard : UserControl
             Content = "This one",
         };
         votedRight.Bind(Button.CommandProperty, new Binding("VoteRightCommand"));
-        votedRight.Bind(IsVisibleProperty, new Binding("CurrentPair.RightChosen"));
+        votedRight.Bind(IsVisibleProperty, new Binding("CurrentRow.RightChosen"));
         rightVotes.Children.Add(votedRight);
 
         // The tally at the end of the walk.
@@ -436,7 +437,7 @@ public partial class VersionCompareWizard : UserControl
         Grid.SetRow(tallyView, 2);
         tallyView[Border.BackgroundProperty] = Resource("Brush.Surface");
         tallyView[Border.CornerRadiusProperty] = Resource("Corner.Surface");
-        tallyView.Bind(IsVisibleProperty, new Binding("IsTallyShown"));
+        tallyView.Bind(IsVisibleProperty, new Binding("IsOnTally"));
         root.Children.Add(tallyView);
 
         var tallyStack = new StackPanel { Spacing = 16 };
@@ -468,7 +469,7 @@ public partial class VersionCompareWizard : UserControl
         names.Register("TallyBars", tallyBars);
         // The grid's automation name is the summary text, so assistive tools get one readable
         // sentence instead of three bars.
-        tallyBars.Bind(AutomationProperties.NameProperty, new Binding("TallySummary"));
+        tallyBars.Bind(AutomationProperties.NameProperty, new Binding("TallyLine"));
         tallyStack.Children.Add(tallyBars);
 
         // Places one label, bar and figure in the given row at columns 0, 2 and 4. The row must be
@@ -511,15 +512,15 @@ public partial class VersionCompareWizard : UserControl
 
         var tallyNote = new TextBlock { Classes = { "compare-quiet" } };
         // Shown only while TallyNote is not null.
-        tallyNote.Bind(IsVisibleProperty, new Binding("TallyNote") { Converter = ObjectConverters.IsNotNull });
-        tallyNote.Bind(TextBlock.TextProperty, new Binding("TallyNote"));
+        tallyNote.Bind(IsVisibleProperty, new Binding("TallySkippedLine") { Converter = ObjectConverters.IsNotNull });
+        tallyNote.Bind(TextBlock.TextProperty, new Binding("TallySkippedLine"));
         tallyStack.Children.Add(tallyNote);
 
         var stopNote = new TextBlock { Classes = { "compare-quiet" } };
         // Unlike the tally note, visibility here comes from its own HasStopNote flag and not from
         // the text.
-        stopNote.Bind(IsVisibleProperty, new Binding("HasStopNote"));
-        stopNote.Bind(TextBlock.TextProperty, new Binding("StopNote"));
+        stopNote.Bind(IsVisibleProperty, new Binding("CompareDetail") { Converter = ObjectConverters.IsNotNull });
+        stopNote.Bind(TextBlock.TextProperty, new Binding("CompareDetail"));
         tallyStack.Children.Add(stopNote);
 
         var tallyVerdict = new TextBlock
@@ -530,7 +531,7 @@ public partial class VersionCompareWizard : UserControl
         };
         names.Register("TallyVerdict", tallyVerdict);
         // The verdict line under the bars, bound to VerdictText.
-        tallyVerdict.Bind(TextBlock.TextProperty, new Binding("VerdictText"));
+        tallyVerdict.Bind(TextBlock.TextProperty, new Binding("RecommendationLine"));
         tallyStack.Children.Add(tallyVerdict);
 
         // Shown when no picture could be made at all.
@@ -545,7 +546,7 @@ public partial class VersionCompareWizard : UserControl
         // Shown in row 2 in place of the pair or the tally while IsNoneMade is true.
         names.Register("NoneMadeView", noneMadeView);
         Grid.SetRow(noneMadeView, 2);
-        noneMadeView.Bind(IsVisibleProperty, new Binding("IsNoneMade"));
+        noneMadeView.Bind(IsVisibleProperty, new Binding("AllPicturesUnavailable"));
         root.Children.Add(noneMadeView);
 
         // Fixed wording; only the detail line below comes from the DataContext.
@@ -570,21 +571,21 @@ public partial class VersionCompareWizard : UserControl
             TextWrapping = TextWrapping.Wrap,
         };
         // The detail line shows only while NoneMadeDetail is not null.
-        noneMadeDetail.Bind(IsVisibleProperty, new Binding("NoneMadeDetail") { Converter = ObjectConverters.IsNotNull });
-        noneMadeDetail.Bind(TextBlock.TextProperty, new Binding("NoneMadeDetail"));
+        noneMadeDetail.Bind(IsVisibleProperty, new Binding("CompareDetail") { Converter = ObjectConverters.IsNotNull });
+        noneMadeDetail.Bind(TextBlock.TextProperty, new Binding("CompareDetail"));
         noneMadeView.Children.Add(noneMadeDetail);
 
         var tryAgain = new Button { HorizontalAlignment = HorizontalAlignment.Center, Content = "Try again" };
         // The only action in this panel; the footer below still shows whatever its own flags
         // allow.
-        tryAgain.Bind(Button.CommandProperty, new Binding("RetryCommand"));
+        tryAgain.Bind(Button.CommandProperty, new Binding("TryAgainCommand"));
         noneMadeView.Children.Add(tryAgain);
 
         // Neither, and the notes under the pair.
         var underPair = new StackPanel { Spacing = 6, Margin = new Thickness(0, 12, 0, 0) };
         // Row 3 sits between the pair and the footer, and shows only while walking.
         Grid.SetRow(underPair, 3);
-        underPair.Bind(IsVisibleProperty, new Binding("IsWalking"));
+        underPair.Bind(IsVisibleProperty, new Binding("IsPairViewShown"));
         root.Children.Add(underPair);
 
         var neitherVotes = new Panel { HorizontalAlignment = HorizontalAlignment.Center };
@@ -595,12 +596,12 @@ public partial class VersionCompareWizard : UserControl
         var voteNeither = new Button { Name = "VoteNeither", Classes = { "quiet" }, Content = "Neither" };
         names.Register("VoteNeither", voteNeither);
         voteNeither.Bind(Button.CommandProperty, new Binding("VoteNeitherCommand"));
-        voteNeither.Bind(IsVisibleProperty, new Binding("!CurrentPair.NeitherChosen"));
+        voteNeither.Bind(IsVisibleProperty, new Binding("!CurrentRow.NeitherChosen"));
         neitherVotes.Children.Add(voteNeither);
 
         var votedNeither = new Button { Classes = { "primary" }, Content = "Neither" };
         votedNeither.Bind(Button.CommandProperty, new Binding("VoteNeitherCommand"));
-        votedNeither.Bind(IsVisibleProperty, new Binding("CurrentPair.NeitherChosen"));
+        votedNeither.Bind(IsVisibleProperty, new Binding("CurrentRow.NeitherChosen"));
         neitherVotes.Children.Add(votedNeither);
 
         var waitingNote = new TextBlock
@@ -611,7 +612,7 @@ public partial class VersionCompareWizard : UserControl
         };
         // Each of the three notes has its own flag, and nothing here makes them exclusive; if
         // several flags are true, the StackPanel shows them in order.
-        waitingNote.Bind(IsVisibleProperty, new Binding("CurrentPair.IsWaiting"));
+        waitingNote.Bind(IsVisibleProperty, new Binding("CurrentRow.IsWaiting"));
         underPair.Children.Add(waitingNote);
 
         var skippedNote = new TextBlock
@@ -621,7 +622,7 @@ public partial class VersionCompareWizard : UserControl
             Text = "This pair is skipped: one picture could not be made.",
         };
         // Shown while CurrentPair.IsSkipped is true, one of the three independent notes.
-        skippedNote.Bind(IsVisibleProperty, new Binding("CurrentPair.IsSkipped"));
+        skippedNote.Bind(IsVisibleProperty, new Binding("CurrentRow.IsSkipped"));
         underPair.Children.Add(skippedNote);
 
         var noPairNote = new TextBlock
@@ -631,7 +632,7 @@ public partial class VersionCompareWizard : UserControl
             Text = "No pair can be judged. Calletec keeps the most recent version, or ask for the missing pictures again.",
         };
         // Bound to a page-level flag, not to CurrentPair.
-        noPairNote.Bind(IsVisibleProperty, new Binding("NoPairJudgeable"));
+        noPairNote.Bind(IsVisibleProperty, new Binding("ShowsNothingToJudgeLine"));
         underPair.Children.Add(noPairNote);
 
         // The footer: where the walk is, its keys and its actions.
@@ -670,7 +671,7 @@ public partial class VersionCompareWizard : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         // The dots and the "pair n of m" text hide together when ShowsPairDots is false.
-        position.Bind(IsVisibleProperty, new Binding("ShowsPairDots"));
+        position.Bind(IsVisibleProperty, new Binding("ShowsPairPosition"));
         walkWhere.Children.Add(position);
 
         var pairDots = new ItemsControl { Name = "PairDots", VerticalAlignment = VerticalAlignment.Center };
@@ -683,7 +684,7 @@ public partial class VersionCompareWizard : UserControl
         // The template ignores its item and flag arguments and builds the same dot for each
         // RunPairDot. ItemsControl gives each dot its item as DataContext, and a FuncDataTemplate
         // of this type matches only RunPairDot items.
-        pairDots.ItemTemplate = new FuncDataTemplate<RunPairDot>((_, _) => BuildPairDot());
+        pairDots.ItemTemplate = new FuncDataTemplate<RunPairDot>((_, _) => BuildPair());
         position.Children.Add(pairDots);
 
         var pairPosition = new TextBlock
@@ -697,7 +698,7 @@ public partial class VersionCompareWizard : UserControl
         pairPosition[TextBlock.FontSizeProperty] = Resource("Type.Body");
         pairPosition[TextBlock.ForegroundProperty] = Resource("Brush.Ink.Low");
         // Bound to PairPositionText in low-ink body text.
-        pairPosition.Bind(TextBlock.TextProperty, new Binding("PairPositionText"));
+        pairPosition.Bind(TextBlock.TextProperty, new Binding("PairPositionLine"));
         position.Children.Add(pairPosition);
 
         var walkKeys = new StackPanel
@@ -737,10 +738,10 @@ public partial class VersionCompareWizard : UserControl
 
         var pairBack = new Button { Name = "PairBack", Content = "Back" };
         names.Register("PairBack", pairBack);
-        pairBack.Bind(Button.CommandProperty, new Binding("BackCommand"));
+        pairBack.Bind(Button.CommandProperty, new Binding("PreviousPairCommand"));
         // Each footer button binds its visibility to a separate Can… flag and not to its command's
         // state, so a hidden button and a disabled command are kept apart.
-        pairBack.Bind(IsVisibleProperty, new Binding("CanGoBack"));
+        pairBack.Bind(IsVisibleProperty, new Binding("ShowsPairNavigation"));
         // The tip text goes through TipCardConverter before it becomes the tooltip.
         pairBack.Bind(ToolTip.TipProperty, new Binding("BackTip") { Converter = TipCardConverter.Instance });
         walkActions.Children.Add(pairBack);
@@ -748,15 +749,15 @@ public partial class VersionCompareWizard : UserControl
         var pairNext = new Button { Name = "PairNext", Content = "Next" };
         names.Register("PairNext", pairNext);
         // Next runs NextCommand and shows only while CanGoNext is true.
-        pairNext.Bind(Button.CommandProperty, new Binding("NextCommand"));
-        pairNext.Bind(IsVisibleProperty, new Binding("CanGoNext"));
+        pairNext.Bind(Button.CommandProperty, new Binding("NextPairCommand"));
+        pairNext.Bind(IsVisibleProperty, new Binding("ShowsPairNext"));
         walkActions.Children.Add(pairNext);
 
         var pairStop = new Button { Name = "PairStop", Content = "Stop" };
         names.Register("PairStop", pairStop);
         // Stop shows only while CanStop is true and runs StopCommand.
-        pairStop.Bind(IsVisibleProperty, new Binding("CanStop"));
-        pairStop.Bind(Button.CommandProperty, new Binding("StopCommand"));
+        pairStop.Bind(IsVisibleProperty, new Binding("IsSampleInFlight"));
+        pairStop.Bind(Button.CommandProperty, new Binding("StopSampleCommand"));
         walkActions.Children.Add(pairStop);
 
         var pairKeep = new Button { Name = "PairKeep", Classes = { "primary" } };
@@ -764,8 +765,8 @@ public partial class VersionCompareWizard : UserControl
         // The primary Keep button takes its caption from KeepLabel, so its wording is set by the
         // DataContext.
         pairKeep.Bind(ContentControl.ContentProperty, new Binding("KeepLabel"));
-        pairKeep.Bind(Button.CommandProperty, new Binding("KeepCommand"));
-        pairKeep.Bind(IsVisibleProperty, new Binding("CanKeep"));
+        pairKeep.Bind(Button.CommandProperty, new Binding("FinishCompareCommand"));
+        pairKeep.Bind(IsVisibleProperty, new Binding("CompareCanFinish"));
         pairKeep.Bind(ToolTip.TipProperty, new Binding("KeepTip") { Converter = TipCardConverter.Instance });
         walkActions.Children.Add(pairKeep);
 
