@@ -283,7 +283,7 @@ public sealed partial class EmailNotifications : ObservableObject, IDisposable
         // Sending the real address lets the cloud compare it with the sign-in.
         // ConfigureAwait(true) resumes on the captured context before Save raises property
         // changes.
-        var result = await _notifier!.NotifyAsync(address, CalletecCloudNotifyEvent.Check, cancellationToken)
+        var result = await _notifier!.NotifyAsync(address, CalletecCloudNotifyEvent.AddressCheck, cancellationToken)
                                      .ConfigureAwait(true);
 
         // The panel can have been closed or switched off while awaiting. The preferences on disk
@@ -307,12 +307,12 @@ public sealed partial class EmailNotifications : ObservableObject, IDisposable
                 MarkNotOffered();
                 return EmailTurnOnAnswer.NotOffered;
 
-            case CalletecCloudNotifyOutcome.NotSignedIn:
+            case CalletecCloudNotifyOutcome.SignedOut:
                 _turnOnAtSignIn = true;
                 RaiseState();
                 return EmailTurnOnAnswer.NeedsSignIn;
 
-            // Any other outcome, such as Unreachable, leaves the stored preferences untouched.
+            // Any other outcome, such as Failed, leaves the stored preferences untouched.
             default:
                 return EmailTurnOnAnswer.CouldNotCheck;
         }
@@ -385,7 +385,7 @@ public sealed partial class EmailNotifications : ObservableObject, IDisposable
             return;
         _probed = true;
 
-        var result = await _notifier.NotifyAsync(string.Empty, CalletecCloudNotifyEvent.Check).ConfigureAwait(true);
+        var result = await _notifier.NotifyAsync(string.Empty, CalletecCloudNotifyEvent.AddressCheck).ConfigureAwait(true);
         // Only NotAvailable changes anything; every other answer leaves the block offered.
         if (result == CalletecCloudNotifyOutcome.NotAvailable)
             OnUi(MarkNotOffered);
@@ -453,7 +453,7 @@ public sealed partial class EmailNotifications : ObservableObject, IDisposable
             Send(
                 ready
                 ? CalletecCloudNotifyEvent.SetupReady
-                : CalletecCloudNotifyEvent.SetupFailed,
+                : CalletecCloudNotifyEvent.SetupStopped,
                 $"setup:{run}");
         }
 
@@ -615,8 +615,8 @@ public sealed partial class EmailNotifications : ObservableObject, IDisposable
         }
         catch (Exception)
         {
-            // Any failure counts as unreachable; the reason is not carried.
-            result = CalletecCloudNotifyOutcome.Unreachable;
+            // Any failure counts as failed; the reason is not carried.
+            result = CalletecCloudNotifyOutcome.Failed;
         }
 
         OnUi(() =>
