@@ -13,6 +13,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using DradeDor.Controls;
 using DradeDor.Sections.CloudGpu.Views;
 using DradeDor.Sections.Scenes;
 
@@ -56,7 +57,7 @@ public partial class ScenesPicturesStepView : UserControl
             thumb.Classes.Add("thumb");
             // The button's own data context is the picture item, so the command is taken from the
             // nearest ancestor UserControl's data context instead.
-            thumb.Bind(Button.CommandProperty, new Binding("DataContext.SelectPictureCommand")
+            thumb.Bind(Button.CommandProperty, new Binding("DataContext.ShowPictureCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
