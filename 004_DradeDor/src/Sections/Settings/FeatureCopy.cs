@@ -164,11 +164,10 @@ public static class FeatureCopy
             // are about hardware — so a "newer Calletec" hold arrives with the same status (the
             // hold is a second value beside the Status; IQ-030 IQ-033). Ask the hold before
             // believing the claim: one the adapter does nothing for is not an improvement.
-            ModelChoiceStatus.Recommended when choice.Hold is { } hold
+            ModelChoiceStatus.Held when choice.Hold is { } hold
                 && ModelRecommendationsCopy.ForHold(hold) is not null => BetterNeedsUpdate,
-            ModelChoiceStatus.Recommended => BestForThisPc,
-            ModelChoiceStatus.Available or ModelChoiceStatus.Switching => BetterOnItsWay,
-            ModelChoiceStatus.Current => BestForThisPc,
+            ModelChoiceStatus.ReadyToDownload or ModelChoiceStatus.ReadyToSwitch => BetterOnItsWay,
+            ModelChoiceStatus.UpToDate => BestForThisPc,
             _ => AsShipped,
         };
     }

@@ -669,11 +669,11 @@ public sealed class ModelImprovements : IDisposable
 
         // Counts only choices held for room whose hold has page copy; it matters only when no
         // offer is left below.
-        var heldForRoom = picks.Any(c => c?.Status == ModelChoiceStatus.NeedsRoom
+        var heldForRoom = picks.Any(c => c?.Status == ModelChoiceStatus.Held
             && c.Hold is { } hold
             && ModelRecommendationsCopy.ForHold(hold) is not null);
 
-        var offer = picks.FirstOrDefault(c => c.Status is ModelChoiceStatus.Update or ModelChoiceStatus.Notice);
+        var offer = picks.FirstOrDefault(c => c.Status is ModelChoiceStatus.ReadyToDownload or ModelChoiceStatus.ReadyToSwitch);
 
         // Applies only when a GPU query exists but gave no answer and the offer needs GPU memory;
         // the look-again timer then retries.
@@ -735,7 +735,7 @@ public sealed class ModelImprovements : IDisposable
 
         // Only Update offers pass the room and cost gate; Notice offers go straight to the
         // download.
-        if (offer.Status == ModelChoiceStatus.Update)
+        if (offer.Status == ModelChoiceStatus.ReadyToDownload)
         {
             var folder = service.FolderOf(recipe);
             // Only the bytes still missing are asked for, so a half-finished download needs room

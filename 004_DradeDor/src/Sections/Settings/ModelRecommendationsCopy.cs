@@ -130,14 +130,14 @@ public static class ModelRecommendationsCopy
     /// </summary>
     public static string ForHold(ModelChoiceHold hold) => hold switch
     {
-        ModelChoiceHold.CheckForUpdates => UpdateAvailable,
-        ModelChoiceHold.NeedsNewerApp => UpdateAvailable,
+        ModelChoiceHold.NeedsNewerCalletec => UpdateAvailable,
 
         // These holds have no line of their own.
-        ModelChoiceHold.Capturing => null,
-        ModelChoiceHold.AJobIsUsingThem => null,
-        ModelChoiceHold.NotEnoughSpace => null,
-        ModelChoiceHold.NotReady => null,
+        ModelChoiceHold.UnknownFamily => null,
+        ModelChoiceHold.InvalidRecipe => null,
+        ModelChoiceHold.LicenceNotAllowed => null,
+        ModelChoiceHold.DoesNotFitGpu => null,
+        ModelChoiceHold.KeyReused => null,
 
         _ => throw new ArgumentOutOfRangeException(
             nameof(hold), hold, "Every held reason is ruled on."),
