@@ -67,10 +67,10 @@ public sealed class WhatThisChoiceBrings
     public long PreflightBytes(long remainingBytes, bool toolsAreIn) =>
         Math.Max(0, remainingBytes) + (toolsAreIn ? 0 : RuntimeBytes) + MarginBytes;
 
-    /// <summary>The minimum and comfortable free space a drive is measured against for this choice.</summary>
-    public DriveSpaceLines SpaceLines(bool toolsAreIn)
+    /// <summary>The minimum and comfortable free space a drive is measured against for this choice; models already here count as in.</summary>
+    public DriveSpaceLines SpaceLines(bool toolsAreIn, bool modelsAreIn = false)
     {
-        long minimum = PreflightBytes(ArtifactBytes, toolsAreIn);
+        long minimum = PreflightBytes(modelsAreIn ? 0 : ArtifactBytes, toolsAreIn);
         return new DriveSpaceLines(minimum, minimum + MarginBytes);
     }
 

@@ -5,6 +5,7 @@
  */
 using Calletec.Core.Consent;
 using Calletec.Infrastructure.Consent;
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
 
 namespace DradeDor.Sections.Consent;
 

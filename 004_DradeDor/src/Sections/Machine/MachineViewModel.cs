@@ -856,7 +856,7 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         }
 
         // With no intent store, the local intent is assumed.
-        var answer = WhatThisChoiceBrings.For(_registry, _computeIntent?.Current ?? ComputeIntent.ThisMachine, trainsHere: true);
+        var answer = WhatThisChoiceBrings.For(_registry, _computeIntent?.Current ?? ComputeIntent.ThisMachine, machineCanHostCuda: true);
         var basePresent = _modelPresence?.IsPresent ?? false;
         var willRunOn = ToolsAreHere();
         // An answer that keeps no base weights does not train here.

@@ -113,7 +113,7 @@ public sealed class ModelFetchPreview : IModelFetchPreview
 
             // what fetching would bring is only what the operator chose, read through the same interpretation the wizard uses.
             if (_intent is not null && _models is not null
-                && !Onboarding.Acquisition.WhatThisChoiceBrings.For(_models, _intent.Current, assetsStaged: true).Stages(artifact))
+                && !Onboarding.Acquisition.WhatThisChoiceBrings.For(_models, _intent.Current, machineCanHostCuda: true).Stages(artifact))
             {
                 continue;
             }
