@@ -222,6 +222,26 @@ public sealed partial class CloudGpuViewModel : ObservableObject
 
     public bool ShowCloudRunReadoutSignedOut => false;
 
+    // --- Title status -----------------------------------------------------------------------------
+
+    /// <summary>Calletec Cloud's standing in one word, as the screen's title shows it.</summary>
+    public string StatusAutomationName =>
+        !IsCalletecCloudOn ? "Off"
+        : IsCalletecCloudNotAvailable ? "Not available"
+        : !IsSignedIn ? "Signed out"
+        : "On";
+
+    /// <summary>On, signed in and answering.</summary>
+    public bool DotGood => IsCalletecCloudOn && IsSignedIn && !IsCalletecCloudNotAvailable;
+
+    /// <summary>On, but signed out or not answering.</summary>
+    public bool DotWarn => IsCalletecCloudOn && !DotGood;
+
+    public bool WordGood => DotGood;
+
+    /// <summary>Off: the dot and the word stay quiet.</summary>
+    public bool Quiet => !IsCalletecCloudOn;
+
     // --- Credits ------------------------------------------------------------------------------------
 
     /// <summary>The credit as the card draws it.</summary>
