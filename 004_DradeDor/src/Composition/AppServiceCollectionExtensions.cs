@@ -253,7 +253,7 @@ public static partial class AppServiceCollectionExtensions
             return new DataRootModelChoice(
                 state: () => sp.GetService<IDataRootStore>()?.Current,
                 defaultRoot: AppDataPaths.DefaultRoot,
-                createAt: (state, recipes) => sp.CreateService(new ModelChoiceOptions
+                createAt: (state, recipes) => ModelChoiceServiceCollectionExtensions.CreateService(sp, new ModelChoiceOptions
                 {
                     StateDirectory = state,
                     RecipesRoot = recipes,
