@@ -1,0 +1,148 @@
+using System.Net;
+using System.Security.Cryptography;
+using Calletec.Core.Training;
+using Calletec.Infrastructure.Hardware;
+using Calletec.Infrastructure.Jobs;
+using Calletec.Infrastructure.Models;
+using DradeDor.FirstRun;
+using DradeDor.Navigation;
+using DradeDor.Onboarding;
+using DradeDor.Onboarding.Acquisition;
+using DradeDor.Sections.Settings;
+using DradeDor.Tests.Start;
+
+namespace DradeDor.Tests.Onboarding;
+
+/// <summary>The setup screen walks its stages to Ready and leaves the marker a second start reads.</summary>
+public sealed class PreparingStepTests
+{
+    private sealed class Inline : IUiDispatcher
+    {
+        public bool CheckAccess() => true;
+
+        public void Post(Action action) => action();
+    }
+
+    private sealed class Room : IFreeSpaceProbe
+    {
+        public long? GetAvailableFreeBytes(string path) => 500_000_000_000;
+
+        public string? GetVolumeRoot(string path) => "/";
+    }
+
+    private sealed class App(string directory) : IAppInstallLocation
+    {
+        public string AppDirectory => directory;
+    }
+
+    private sealed class Picker : IFolderPicker
+    {
+        public Task<string?> PickFolderAsync(string title, CancellationToken cancellationToken = default) => Task.FromResult<string?>(null);
+    }
+
+    /// <summary>A machine with one 24 GB card.</summary>
+    private sealed class Probe : IHardwareProbe
+    {
+        public Task<HardwareSnapshot> ProbeAsync(string workPath, CancellationToken cancellationToken = default) => ProbeGpusAsync(cancellationToken);
+
+        public Task<HardwareSnapshot> ProbeGpusAsync(CancellationToken cancellationToken = default) => Task.FromResult(new HardwareSnapshot
+        {
+            Gpus = [new GpuInfo("Card", 24_576, 0, 24_576, ComputeCapability: 8.9, DriverVersion: "580.00")],
+            NvidiaSmiAvailable = true,
+            DiskPath = "/",
+            DiskFreeGb = 500,
+            DiskTotalGb = 1000,
+            TotalRamMb = 65_536,
+        });
+    }
+
+    /// <summary>Tools already in: the install and its check both answer yes.</summary>
+    private sealed class ToolsIn : IRuntimeInstaller
+    {
+        public Task<RuntimeInstallResult> InstallAsync(IProgress<JobProgress> progress, CancellationToken cancellationToken) =>
+            Task.FromResult(new RuntimeInstallResult(true, null));
+
+        public Task<bool> VerifyInstalledAsync(CancellationToken cancellationToken) => Task.FromResult(true);
+    }
+
+    private sealed class Registry(params ModelArtifactDescriptor[] artifacts) : IModelRegistry
+    {
+        public IBaseModelProfile Profile { get; } = new Krea2Profile();
+
+        public IReadOnlyList<ModelArtifactDescriptor> Artifacts => artifacts;
+
+        public bool TryGet(string id, out ModelArtifactDescriptor artifact)
+        {
+            artifact = artifacts.FirstOrDefault(a => a.Id == id)!;
+            return artifact is not null;
+        }
+    }
+
+    [Fact]
+    public async Task Setup_walks_to_ready_writes_its_marker_and_a_second_start_skips_it()
+    {
+        using var profile = new TempProfile();
+        var body = RandomNumberGenerator.GetBytes(32 * 1024);
+        using var listener = new HttpListener();
+        int port = Random.Shared.Next(20_000, 60_000);
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                context.Response.ContentLength64 = body.Length;
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        var artifact = new ModelArtifactDescriptor
+        {
+            Id = "face-embedder-sface",
+            FileName = "model.bin",
+            Description = "A checked model file.",
+            Component = "backend",
+            Required = true,
+            ExpectedLength = body.Length,
+            ExpectedSha256 = Convert.ToHexStringLower(SHA256.HashData(body)),
+            Url = new Uri($"http://127.0.0.1:{port}/model.bin"),
+        };
+
+        var dispatcher = new Inline();
+        var app = new App(Path.Combine(profile.Root, "app", "bin"));
+        var store = new JsonDataRootStore(profile);
+        var intent = new JsonComputeIntentStore(profile);
+        intent.Save(ComputeIntent.ThisMachine);
+        using var transport = new HttpClientDownloadTransport();
+        var hardware = new HardwareCertificationStep(new Probe(), new JsonGpuSelectionStore(profile), app, new Krea2Profile(), dispatcher, machineCanHostCuda: true);
+        var dataRoot = new DataRootStep(new Picker(), store, new Room(), new HardlinkProbe(), app);
+        var runtime = new RuntimeInstallStep(new ToolsIn(), profile, new JobActivityViewModel(), dispatcher, TimeProvider.System);
+        var downloads = new DownloadManagerStep(
+            new Registry(artifact), new VerifiedDownloader(transport, new Room()), new Room(), store,
+            new FileSystemDownloadStagingProbe(), profile, dispatcher, TimeProvider.System,
+            new BandwidthThrottle(TimeProvider.System), new JsonSettingsStore(profile),
+            computeIntent: intent, machineCanHostCuda: true);
+        var setup = new PreparingStep(hardware, dataRoot, runtime, downloads, profile, dispatcher, TimeProvider.System);
+
+        setup.Initialize();
+        Assert.False(setup.ShouldSkip());
+        Assert.False(setup.Validate().CanAdvance);
+        setup.Enter(WizardDirection.Forward);
+        await setup.RunTask!.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.True(setup.IsPrepared, setup.Failure);
+        Assert.Equal(PreparingStage.Ready, setup.Stage);
+        Assert.True(setup.Validate().CanAdvance);
+        Assert.True(FirstRunMarkers.Exists(profile, FirstRunMarkers.PreparingReady));
+        Assert.Equal(body, File.ReadAllBytes(Path.Combine(store.Current!.ModelsRoot, "model.bin")));
+        // The machine check reported on this machine's card.
+        Assert.NotEmpty(hardware.Rows);
+        listener.Stop();
+
+        var again = new PreparingStep(hardware, dataRoot, runtime, downloads, profile, dispatcher, TimeProvider.System);
+        Assert.True(again.ShouldSkip());
+    }
+}
