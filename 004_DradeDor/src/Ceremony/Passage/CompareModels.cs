@@ -189,7 +189,8 @@ public sealed partial class CompareRowViewModel : ObservableObject
 
     public bool IsWaiting => Cells.Any(c => c.IsWaiting);
 
-    public bool IsSkipped => !IsJudgeable && !IsWaiting && Cells.Any(c => c.IsUnavailable);
+    /// <summary>A pair that can no longer be judged: a picture is missing and none is being made.</summary>
+    public bool IsSkipped => !IsJudgeable && !IsWaiting;
 
     public void SetVote(CompareEpoch epoch)
     {
