@@ -26,7 +26,6 @@ using DradeDor.Sections.Settings;
 using DradeDor.Sections.Work;
 using DradeDor.Wizard;
 using DradeDor.Wizard.FolderBrowsing;
-using DradeDor.Wizard.ViewModels;
 using Calletec.Core.Cloud;
 using Calletec.Core.Consent;
 using Calletec.Core.Safeguards;
@@ -35,9 +34,13 @@ using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Infrastructure.Transport;
 using Calletec.Runtime.Resolution;
-using Calletec.Worker.Safeguards;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+
+using TrainingPlace = Calletec.Core.Consent.PicturedTrainingPlace;
+
+using DradeDor.Viewer;
+using DradeDor.Wizard.Steps;
 
 namespace DradeDor.Sections.NewLikeness;
 
@@ -60,8 +63,8 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             // compared in the condition below.
             var path = kept[i].Analysis.Path;
             // An owner already asked about since this folder was chosen is asked once, not once per set.
-            if (verdict.Verdict == AgeScreenVerdict.Young
-                && verdict.Reason == AgeScreenReason.FaceTooSmall
+            if (verdict.Verdict == AgeScreenVerdict.Refused
+                && verdict.Reason == AgeScreenReason.NoClearFace
                 && !attested.Contains(verdict.ContentSha256)
                 && !string.Equals(path, verdict.Path, StringComparison.Ordinal))
             {
@@ -115,10 +118,10 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         for (var i = 0; i < decision.Outcomes.Count; i++)
         {
             var verdict = decision.Outcomes[i];
-            var refused = verdict.Verdict == AgeScreenVerdict.Young;
+            var refused = verdict.Verdict == AgeScreenVerdict.Refused;
 
             // A photograph whose age could not be told is asked about only until it has been confirmed.
-            if (!refused && !(verdict.Verdict == AgeScreenVerdict.Unknown && !_ageQuestion.Confirmed.Contains(verdict.ContentSha256)))
+            if (!refused && !(verdict.Verdict == AgeScreenVerdict.Confirm && !_ageQuestion.Confirmed.Contains(verdict.ContentSha256)))
             {
                 continue;
             }
@@ -235,7 +238,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// <summary>
     /// With no training setup choice, the wording falls back to Cloud.
     /// </summary>
-    private CalletecTrainingSetupMode TrainingSetupMode => _trainingSetupChoice?.Mode ?? CalletecTrainingSetupMode.Cloud;
+    private CalletecTrainingSetupMode TrainingSetupMode => _trainingSetupChoice?.Mode ?? CalletecTrainingSetupMode.CloudOnly;
 
     /// <summary>Follows this draft's Train-step choice so the agreement wording keeps up with it.</summary>
     private void WatchTrainingSetup(IComputeIntentStore? intent)
@@ -264,8 +267,8 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // The remote GPU choice forces Cloud wording only when the setup's own wording is not
         // already cloud wording. For example, a non-cloud setup with SeriousGpu chosen gets the
         // Cloud text.
-        var remoteService = _executionChoice is not null && WhereTrainingRuns == RemoteExecutionChoice.SeriousGpu && !ConsentCopy.UsesCloudWording(setup);
-        var taskMode = remoteService ? CalletecTrainingSetupMode.Cloud : setup;
+        var remoteService = _executionChoice is not null && WhereTrainingRuns == RemoteExecutionChoice.OnARentedGpu && !ConsentCopy.UsesCloudWording(setup);
+        var taskMode = remoteService ? CalletecTrainingSetupMode.CloudOnly : setup;
         // The tick is read before the wording changes so that a tick lost to the new wording can
         // be detected afterwards.
         var wasAgreed = UploadAgreement.Agreed;
@@ -554,9 +557,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     }
 
     // The place the run will occupy: the remote choice is the cloud, every other value is this machine.
-    private void RaiseAgeWarningPlace() => AgeWarning.Place = WhereTrainingRuns == RemoteExecutionChoice.SeriousGpu
+    private void RaiseAgeWarningPlace() => AgeWarning.Place = WhereTrainingRuns == RemoteExecutionChoice.OnARentedGpu
         ? TrainingPlace.Cloud
-        : TrainingPlace.ThisMachine;
+        : TrainingPlace.ThisComputer;
 
     /// <summary>
     /// Forwards the shared services to the other constructor, with the platform's case folding for

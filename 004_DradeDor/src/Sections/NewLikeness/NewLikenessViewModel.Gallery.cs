@@ -24,9 +24,7 @@ using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Wizard;
 using Calletec.Core.Cloud;
 using Calletec.Core.Evaluation;
-using Calletec.Core.Quality;
 using DradeDor.Sections.Library;
-using Calletec.Core.Evaluation.Targets;
 
 // The gallery and the narrowing over it.
 //
@@ -687,12 +685,12 @@ public sealed partial class NewLikenessViewModel
         {
             if (TrainAgainRefusal is { } refusal)
             {
-                SayCloudTrain(refusal, failed: true, progress: null, asked: true);
+                SayCloudTrain(refusal, failed: true, box: null, latch: true);
                 return Task.CompletedTask;
             }
         }
         // The returned task is CloudTrain as it stands after beginning.
-        BeginCalletecCloudTrain(asked: true);
+        BeginCalletecCloudTrain(pressed: true);
         return CloudTrain;
     }
 
@@ -732,7 +730,7 @@ public sealed partial class NewLikenessViewModel
         // A train kept from before is taken up again.
         if (KeptCloudTrain is not null)
         {
-            BeginCalletecCloudTrain(asked: false);
+            BeginCalletecCloudTrain(pressed: false);
         }
 
         // The journal is watched for the job being taken up.
