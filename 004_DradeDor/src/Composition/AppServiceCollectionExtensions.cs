@@ -163,7 +163,7 @@ public static partial class AppServiceCollectionExtensions
         services.AddSingleton<IMainWizardStep, TrainSettingsStep>();
 
         // Ceremony passage and the sections.
-        services.TryAddSingleton<ITurboPrefetch, TurboPrefetch>();
+        services.TryAddSingleton<ITurboPrefetch, NoOpTurboPrefetch>();
         services.TryAddSingleton<IRenderModelArrival, RenderModelArrivalProbe>();
         services.AddCalletecCeremonyPassage();
         services.AddCalletecSections();
@@ -253,7 +253,7 @@ public static partial class AppServiceCollectionExtensions
             return new DataRootModelChoice(
                 state: () => sp.GetService<IDataRootStore>()?.Current,
                 defaultRoot: AppDataPaths.DefaultRoot,
-                createAt: (state, recipes) => sp.CreateService(new ModelChoiceOptions
+                createAt: (state, recipes) => ModelChoiceServiceCollectionExtensions.CreateService(sp, new ModelChoiceOptions
                 {
                     StateDirectory = state,
                     RecipesRoot = recipes,
