@@ -146,6 +146,9 @@ public sealed partial class CloudGpuViewModel : ObservableObject
             RunPlaceChoice = new RunPlaceChoiceViewModel(places);
         if (credit is not null)
             credit.Changed += (_, _) => OnPropertyChanged(nameof(RunPodCredit));
+        // Built when the tab first opens: a Calletec Cloud already on is asked at once.
+        if (IsCalletecCloudOn)
+            _ = RefreshCalletecCloudAsync();
     }
 
     // --- Calletec Cloud -------------------------------------------------------------------------
