@@ -146,6 +146,9 @@ public sealed partial class CloudGpuViewModel : ObservableObject
             RunPlaceChoice = new RunPlaceChoiceViewModel(places);
         if (credit is not null)
             credit.Changed += (_, _) => OnPropertyChanged(nameof(RunPodCredit));
+        // Built when the tab first opens: a Calletec Cloud already on is asked at once.
+        if (IsCalletecCloudOn)
+            _ = RefreshCalletecCloudAsync();
     }
 
     // --- Calletec Cloud -------------------------------------------------------------------------
@@ -221,6 +224,26 @@ public sealed partial class CloudGpuViewModel : ObservableObject
     public bool ShowCloudRunReadout => false;
 
     public bool ShowCloudRunReadoutSignedOut => false;
+
+    // --- Title status -----------------------------------------------------------------------------
+
+    /// <summary>Calletec Cloud's standing in one word, as the screen's title shows it.</summary>
+    public string StatusAutomationName =>
+        !IsCalletecCloudOn ? "Off"
+        : IsCalletecCloudNotAvailable ? "Not available"
+        : !IsSignedIn ? "Signed out"
+        : "On";
+
+    /// <summary>On, signed in and answering.</summary>
+    public bool DotGood => IsCalletecCloudOn && IsSignedIn && !IsCalletecCloudNotAvailable;
+
+    /// <summary>On, but signed out or not answering.</summary>
+    public bool DotWarn => IsCalletecCloudOn && !DotGood;
+
+    public bool WordGood => DotGood;
+
+    /// <summary>Off: the dot and the word stay quiet.</summary>
+    public bool Quiet => !IsCalletecCloudOn;
 
     // --- Credits ------------------------------------------------------------------------------------
 
