@@ -1,56 +1,86 @@
 /*
- * This machine's readout while work runs here: a sample of the GPU, memory and processor every
- * two seconds while started, and the highest graphics memory seen since the peak was last
- * forgotten. Samples land on the UI thread.
+ * Reads this machine while a run trains: Start samples the telemetry sampler every two seconds
+ * (once at once), each reading raised as Sampled on the UI dispatcher; Stop ends the sampling.
+ * IsSampling says whether the timer runs. A failed reading is skipped.
  */
-using Calletec.Infrastructure.Hardware;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Calletec.Infrastructure.Hardware;
 using DradeDor.Navigation;
 
 namespace DradeDor.Ceremony.Passage;
 
-/// <summary>The local machine's live readout.</summary>
-public sealed partial class PassageTelemetryViewModel(ISystemTelemetrySampler sampler, TimeProvider clock, IUiDispatcher dispatcher) : ObservableObject
+public sealed class PassageTelemetryViewModel : ObservableObject, IDisposable
 {
-    private static readonly TimeSpan Every = TimeSpan.FromSeconds(2);
+    internal static readonly TimeSpan Every = TimeSpan.FromSeconds(2);
+
+    private readonly ISystemTelemetrySampler _sampler;
+    private readonly TimeProvider _clock;
+    private readonly IUiDispatcher _dispatcher;
     private ITimer? _timer;
-    private int _sampling;
+    private CancellationTokenSource? _sampling;
+    private int _reading;
+    private bool _disposed;
 
-    [ObservableProperty]
-    private SystemTelemetrySample? _latest;
-
-    [ObservableProperty]
-    private int? _peakVramUsedMb;
-
-    /// <summary>Starts sampling; a second start changes nothing.</summary>
-    public void Start() => _timer ??= clock.CreateTimer(_ => _ = SampleAsync(), null, TimeSpan.Zero, Every);
-
-    /// <summary>Stops sampling and keeps the last sample.</summary>
-    public void Stop()
+    public PassageTelemetryViewModel(ISystemTelemetrySampler sampler, TimeProvider clock, IUiDispatcher dispatcher)
     {
-        _timer?.Dispose();
-        _timer = null;
+        _sampler = sampler ?? throw new ArgumentNullException(nameof(sampler));
+        _clock = clock ?? throw new ArgumentNullException(nameof(clock));
+        _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
     }
 
-    /// <summary>Forgets the highest graphics memory seen.</summary>
-    public void ForgetPeak() => PeakVramUsedMb = null;
+    public event EventHandler<SystemTelemetrySample>? Sampled;
 
-    private async Task SampleAsync()
+    public bool IsSampling => _timer is not null;
+
+    public void Start()
     {
-        if (Interlocked.Exchange(ref _sampling, 1) == 1) return;
+        if (_disposed || _timer is not null)
+            return;
+        _sampling = new CancellationTokenSource();
+        var token = _sampling.Token;
+        _timer = _clock.CreateTimer(_ => _ = SampleAsync(token), null, TimeSpan.Zero, Every);
+        OnPropertyChanged(nameof(IsSampling));
+    }
+
+    public void Stop()
+    {
+        if (_timer is null)
+            return;
+        _timer.Dispose();
+        _timer = null;
+        _sampling?.Cancel();
+        _sampling?.Dispose();
+        _sampling = null;
+        OnPropertyChanged(nameof(IsSampling));
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        _disposed = true;
+    }
+
+    private async Task SampleAsync(CancellationToken token)
+    {
+        // One reading at a time: a tick that finds the last reading still out is skipped.
+        if (Interlocked.Exchange(ref _reading, 1) == 1)
+            return;
         try
         {
-            var sample = await sampler.SampleAsync().ConfigureAwait(false);
-            dispatcher.Post(() =>
+            var sample = await _sampler.SampleAsync(token).ConfigureAwait(false);
+            _dispatcher.Post(() =>
             {
-                Latest = sample;
-                if (sample.VramUsedMb is int used && (PeakVramUsedMb is null || used > PeakVramUsedMb)) PeakVramUsedMb = used;
+                if (!token.IsCancellationRequested)
+                    Sampled?.Invoke(this, sample);
             });
         }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException or TimeoutException) { }
+        catch (Exception)
+        {
+            // A reading that failed or was cancelled is skipped; the next tick tries again.
+        }
         finally
         {
-            Volatile.Write(ref _sampling, 0);
+            Volatile.Write(ref _reading, 0);
         }
     }
 }
