@@ -24,11 +24,9 @@ using DradeDor.Sections.CloudGpu;
 using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Sections.Work;
 using DradeDor.Wizard;
-using DradeDor.Wizard.ViewModels;
 using Calletec.Core.Cloud;
 using Calletec.Core.Common;
 using Calletec.Core.Evaluation;
-using Calletec.Core.Models;
 using Calletec.Infrastructure.Models;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Infrastructure.RunPod.Provision;
@@ -314,7 +312,7 @@ public sealed partial class NewLikenessViewModel
 
         // Only an Available status with a reading fills the list. The pin is the rule's data
         // centre ids, which limit the in-stock cards below.
-        if (cards is { Status: GpuCatalogueStatus.Available, Reading: { } reading })
+        if (cards is { Status: GpuCatalogueStatus.Ready, Reading: { } reading })
         {
             _rentedCardsReading = reading;
             _rentedCardsPin = placed.Rule.DataCenterIds;

@@ -20,17 +20,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DradeDor.Ceremony;
 using DradeDor.Ceremony.Passage;
-using DradeDor.Jobs;
 using DradeDor.Likeness;
 using DradeDor.Navigation;
-using DradeDor.Runtime;
 using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Sections.Work;
 using DradeDor.Wizard;
-using DradeDor.Wizard.Pages.Training;
-using Calletec.Core.Catalog;
 using Calletec.Core.Evaluation;
-using Calletec.Core.ImageProcessing;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Processes;
 using Calletec.Runtime;
@@ -92,7 +87,7 @@ namespace DradeDor.Sections.NewLikeness
 			// Finished; any one of the three stopping counts as stopped.
 			IntakeEnd ended = reading.End == IntakeEnd.Stopped || fromFrames.End == IntakeEnd.Stopped || fromFiles.End == IntakeEnd.Stopped
 				? IntakeEnd.Stopped
-				: IntakeEnd.Finished;
+				: IntakeEnd.Completed;
 			if (ended == IntakeEnd.Stopped)
 			{
 				// A stop reports only the stop, with wording that depends on whether anything
