@@ -1,0 +1,99 @@
+using System.Runtime.CompilerServices;
+using Calletec.Infrastructure.Jobs;
+using Calletec.Infrastructure.Journal;
+using Calletec.Worker.Client;
+using DradeDor.Likeness;
+using DradeDor.Navigation;
+using DradeDor.Sections.Scenes;
+
+namespace DradeDor.Tests.Scenes;
+
+public sealed class SceneRenderTests : IDisposable
+{
+    private sealed class Inline : IUiDispatcher
+    {
+        public bool CheckAccess() => true;
+        public void Post(Action action) => action();
+    }
+
+    private sealed class DataRoot(string root) : IAppDataPaths
+    {
+        public string Root { get; } = root;
+        public string JournalPath => Path.Combine(Root, "journal.jsonl");
+        public string JournalDatabasePath => Path.Combine(Root, "journal.db");
+    }
+
+    private sealed class OneRun(TrainedRun run) : ITrainedRuns
+    {
+        public IReadOnlyList<TrainedRun> Runs => [run];
+        public event EventHandler Changed { add { } remove { } }
+    }
+
+    private sealed class Worker(JobId id) : IWorkerLaunchOrAttach
+    {
+        public JobRequest? Asked { get; private set; }
+        public Task<JobId> BeginPassageAsync(JobRequest request, CancellationToken cancellationToken) { Asked = request; return Task.FromResult(id); }
+        public Task<JobId> BeginPassageAsync(JobRequest request, IProgress<JobProgress>? shipping, CancellationToken cancellationToken) => BeginPassageAsync(request, cancellationToken);
+        public Task<ReAttachResult> ClassifyAsync(JobId job, CancellationToken cancellationToken) => throw new NotSupportedException();
+    }
+
+    private sealed class Jobs(Func<JobProgress> last) : IJobService
+    {
+        public JobId Submit(JobSubmission submission) => throw new NotSupportedException();
+        public JobSnapshot GetStatus(JobId id) => throw new NotSupportedException();
+        public IReadOnlyList<JobSnapshot> List() => [];
+        public bool Cancel(JobId id) => true;
+        public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
+        public Task<bool> ResumeAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
+        public async IAsyncEnumerable<JobProgress> WatchProgress(JobId id, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await Task.Yield();
+            yield return new JobProgress { Phase = "render", Step = 1, TotalSteps = 8 };
+            yield return last();
+        }
+    }
+
+    private readonly string _root = Directory.CreateTempSubdirectory("scenes-render-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public async Task Render_sends_the_frame_and_the_likeness_to_the_worker_and_keeps_the_picture()
+    {
+        var checkpoint = Path.Combine(_root, "runs", "ana-7f3c", "ana.safetensors");
+        Directory.CreateDirectory(Path.GetDirectoryName(checkpoint)!);
+        File.WriteAllText(checkpoint, "weights");
+        var run = new TrainedRun("ohwx", checkpoint, "Ana", DateTimeOffset.UnixEpoch)
+        {
+            Descriptor = "woman", LikenessKey = "7f3c", LikenessId = "7f3c", BaseModelKey = "base", ModelRecipeKey = "recipe",
+        };
+        var paths = new DataRoot(_root);
+        var store = new JsonLinesFinishedSceneStore(paths);
+        var worker = new Worker(new JobId(Guid.NewGuid()));
+        string? picture = null;
+        var jobs = new Jobs(() =>
+        {
+            picture = Path.Combine(worker.Asked!.Parameters["outDir"], "scene-1.png");
+            File.WriteAllBytes(picture, [0x89, 0x50, 0x4E, 0x47]);
+            return new JobProgress { Done = true, Checkpoints = [picture] };
+        });
+        var scenes = new ScenesViewModel(new Inline(), new SceneGallery(), worker: worker, jobs: jobs,
+            finishedScenes: store, trainedRuns: new OneRun(run), appDataPaths: paths);
+        scenes.Shape = SceneShapeOption.All.First(shape => shape.Name == "Portrait");
+        scenes.Scene = "on a beach at dusk";
+
+        await scenes.RenderCommand.ExecuteAsync(null);
+
+        var asked = worker.Asked!;
+        Assert.Equal("render", asked.Kind);
+        Assert.Equal(checkpoint, asked.Parameters["checkpoint"]);
+        Assert.Contains("ohwx", asked.Parameters["prompt"]);
+        Assert.Contains("on a beach at dusk", asked.Parameters["prompt"]);
+        Assert.Equal("832", asked.Parameters["width"]);
+        Assert.Equal("1248", asked.Parameters["height"]);
+        Assert.True(int.TryParse(asked.Parameters["seed"], out _));
+        Assert.Equal(picture, scenes.PictureInHand?.Path);
+        Assert.Equal([picture], store.Recall().Select(scene => scene.Path));
+        Assert.True(scenes.IsPicturesStep);
+    }
+}
