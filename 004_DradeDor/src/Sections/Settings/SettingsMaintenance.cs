@@ -28,7 +28,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     internal const long PreflightMarginBytes = 1_000_000_000L;
 
     /// <summary>The folder, beside the models, that a replaced model is kept in.</summary>
-    internal const string SupersededFolderName = "superseded";
+    internal const string SupersededFolderName = SupersededStore.FolderName;
 
     /// <summary>What the status beside the spinner says while a component is repaired.</summary>
     public const string RepairingStatus = "Repairing.";
