@@ -24,7 +24,7 @@ public static class Program
     internal const string CompositorFailureProbeVariable = "CALLETEC_VERIFY_COMPOSITOR_FAILURE";
 
     /// <summary>How long a second window waits for the first to let go of the guard.</summary>
-    internal static readonly TimeSpan WindowHandOver = TimeSpan.FromSeconds(5);
+    internal static readonly TimeSpan WindowHandOver = TimeSpan.Zero;
 
     internal const string AlreadyRunningCopy = "Calletec is already open on this computer.";
 

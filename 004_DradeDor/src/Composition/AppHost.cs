@@ -14,6 +14,7 @@ using Calletec.Infrastructure.Pipeline;
 using Calletec.Runtime;
 using Calletec.Runtime.Resolution;
 using Calletec.Telemetry;
+using Calletec.Worker;
 using DradeDor.Diagnostics;
 using DradeDor.Launching;
 using DradeDor.Licensing;
@@ -60,6 +61,7 @@ public static class AppHost
         services.AddCalletecInfrastructure();
         services.AddCalletecHardware();
         services.AddCalletecPipeline();
+        services.AddCalletecWorkerRunners();
         services.AddCalletecSecureCloud();
         services.AddCalletecLicensingEnforcement();
 
