@@ -59,12 +59,12 @@ public static class ImageRecipePins
             return null;
 
         var read = AtomicTextFile.TryRead(path);
-        // Only Missing and Unreadable end here; any other outcome goes on to parse read.Text.
+        // Only Absent and Failed end here; any other outcome goes on to parse read.Text.
         switch (read.Outcome)
         {
-            case RecordReadOutcome.Missing:
+            case RecordReadOutcome.Absent:
                 return null;
-            case RecordReadOutcome.Unreadable:
+            case RecordReadOutcome.Failed:
                 throw new IOException(
                     "The saved wizard draft cannot be read, so its model recipe pin is unknown.");
         }
