@@ -7,7 +7,9 @@ service): a small HTTP server answering the calls the desktop's cloud clients ma
             POST /v1/auth/email/finish {handle} -> 202 until the link is "followed"
             (GET /stub/follow?handle=... or --auto-follow), then {bearer, account}
   Account   GET /v1/account/allowance, POST /v1/account/credit-checkout (a link only:
-            nothing is ever marked paid), GET /v1/cloud/home-region, GET /v1/cloud/connection-country
+            nothing is ever marked paid), GET /v1/cloud/home-region, GET /v1/cloud/connection-country,
+            POST /v1/account/notify {email, event} (409 unless it is the signed-in address, 429 after
+            --mail-limit mails; a sent mail is printed, never delivered)
   Catalogue GET /v1/catalog/tiers, GET /v1/catalog/islands/{id}
   Jobs      POST /v1/jobs, GET /v1/jobs/{id}, POST /v1/jobs/{id}/{complete,cancel,inputs-ready,artifacts},
             GET /v1/jobs/{id}/result?handle=..., POST /v1/cloud/quote, GET /v1/cloud/estimate,
@@ -28,7 +30,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs
 
 LOCK = threading.Lock()
-STATE = {"bearers": set(), "pending": {}, "jobs": {}, "credits": 20.0, "reserved": 0.0, "uploads": {}, "keys": {}}
+STATE = {"bearers": set(), "pending": {}, "jobs": {}, "credits": 20.0, "reserved": 0.0, "uploads": {}, "keys": {}, "accounts": {}, "mails": []}
 ARGS = None
 TIERS = [{"tierId": "basic", "displayName": "Basic", "pricePerJobUsd": 1.5},
          {"tierId": "standard", "displayName": "Standard", "pricePerJobUsd": 3.0},
@@ -144,6 +146,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.answer(202, {"state": "waiting"})
             bearer = "cc_" + uuid.uuid4().hex
             STATE["bearers"].add(bearer)
+            STATE["accounts"][bearer] = pending["email"]
             STATE["pending"].pop(body["handle"])
             return self.answer(200, {"bearer": bearer, "account": pending["email"]})
         return self.answer(404, {"detail": "No such route."})
@@ -155,6 +158,18 @@ class Handler(BaseHTTPRequestHandler):
                                      "reservedCredits": round(STATE["reserved"], 4), "listPriceUsd": 1.0})
         if parts == ["account", "credit-checkout"] and method == "POST":
             return self.answer(200, {"url": "http://%s:%d/checkout/%s" % (ARGS.host, ARGS.port, uuid.uuid4().hex)})
+        if parts == ["account", "notify"] and method == "POST":
+            body = self.json_body()
+            bearer = (self.headers.get("Authorization") or "")[7:].strip()
+            account = STATE["accounts"].get(bearer)
+            email = (body.get("email") or "").strip()
+            if account is None or email.lower() != account.lower():
+                return self.answer(409, {"detail": "That is not the address of the signed-in account."})
+            if len(STATE["mails"]) >= ARGS.mail_limit:
+                return self.answer(429, {"detail": "No more mails for now."})
+            STATE["mails"].append({"to": email, "event": body.get("event")})
+            print("mail to %s: %s" % (email, body.get("event")), flush=True)
+            return self.answer(200, {"sent": True})
         if parts == ["cloud", "home-region"]:
             return self.answer(200, {"region": ARGS.region})
         if parts == ["cloud", "connection-country"]:
@@ -238,6 +253,7 @@ def main():
     parser.add_argument("--country", default="DE")
     parser.add_argument("--auto-follow", action="store_true", help="treat every e-mailed link as followed at once")
     parser.add_argument("--backend", default=os.environ.get("CALLETEC_CLOUD_STUB_BACKEND"))
+    parser.add_argument("--mail-limit", type=int, default=50)
     parser.add_argument("--quiet", action="store_true")
     ARGS = parser.parse_args()
     STATE["credits"] = ARGS.credits

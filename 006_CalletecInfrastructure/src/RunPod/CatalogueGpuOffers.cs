@@ -1,8 +1,10 @@
 /*
  * Reads one card's offer out of a GPU catalogue reading: the catalogue entry of the card the user
  * ticked, its stock in the places a run is pinned to, and the places outside the pin that stock
- * it. A card with no per-place stock reported is judged on its overall availability.
+ * it. A card with no per-place stock reported is judged on its overall availability. It also lists
+ * every card that can be rented in the pinned places now.
  */
+using Calletec.Core.Training;
 using Calletec.Infrastructure.RunPod.Model;
 
 namespace Calletec.Infrastructure.RunPod;
@@ -61,5 +63,34 @@ public static class CatalogueGpuOffers
             return IsInStock(member.Availability) ? candidates : [];
         return [.. candidates.Where(id => stocks.Any(stock =>
             string.Equals(stock.Id, id, StringComparison.OrdinalIgnoreCase) && IsInStock(stock.Availability)))];
+    }
+
+    /// <summary>
+    /// Every card of the reading that the pinned places have in stock now and that clears the
+    /// rented memory floor and the least memory <paramref name="profile"/> trains in, with its pool
+    /// and its best stock there.
+    /// </summary>
+    public static IEnumerable<(RentableGpu Card, string Pool, RunPodAvailability Stock)> InStockNow(
+        IBaseModelProfile profile, GpuCatalogueReading reading, IReadOnlyList<string> pin)
+    {
+        ArgumentNullException.ThrowIfNull(profile);
+        ArgumentNullException.ThrowIfNull(reading);
+        ArgumentNullException.ThrowIfNull(pin);
+        var leastMb = HardwareMath.MinTotalVramMb(profile);
+        foreach (var quote in reading.Pools)
+        {
+            foreach (var member in quote.EligibleCards)
+            {
+                if (!GpuOfferPolicy.MeetsRentedMemoryFloor(member.MemoryGb)
+                    || HardwareMath.CatalogueMemoryMb(member.MemoryGb) < leastMb)
+                    continue;
+                var stock = PinnedStock(member, pin);
+                if (!IsInStock(stock))
+                    continue;
+                var card = new RentableGpu(member.Id, member.Name, member.MemoryGb,
+                    member.ServerlessPricePerHour ?? quote.ServerlessPricePerHour);
+                yield return (card, quote.Pool, stock);
+            }
+        }
     }
 }
