@@ -5,6 +5,7 @@ using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.ModelChoice;
+using Calletec.Infrastructure.Models;
 using Calletec.Infrastructure.Outputs;
 using Calletec.Infrastructure.Processes;
 using Calletec.Worker.Render;
@@ -62,7 +63,7 @@ public sealed class VoiceRunnerTests
 
         public Task<CatalogueCheck> CheckAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
 
-        public FeatureModelChoice GetChoice(string feature) => throw new NotSupportedException();
+        public FeatureModelChoice GetChoice(string feature) => new(feature, ShippedModelChoice.Voice, ShippedModelChoice.Voice, ModelChoiceStatus.UpToDate);
 
         public Task<FeatureModelChoice> FollowRecommendationAsync(string feature, IProgress<JobProgress> progress, CancellationToken cancellationToken) => throw new NotSupportedException();
 
@@ -139,5 +140,60 @@ public sealed class VoiceRunnerTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task Preparing_a_voice_sends_the_clips_and_the_recipes_range_and_a_clip_the_child_refuses_is_said_in_that_range()
+    {
+        var dir = Directory.CreateTempSubdirectory("calletec-voice-").FullName;
+        try
+        {
+            var paths = new AppDataPaths(dir);
+            var consent = new FilePicturedConsentStore(paths);
+            consent.Save(new PicturedConsentRecord("ada", "Ada", "Ada", PicturedConsentWording.VoiceOnly,
+                [PicturedConsentWording.ConsentsBox, PicturedConsentWording.VoiceBox], DateTimeOffset.UtcNow, PicturedTrainingPlace.ThisComputer));
+            var options = new VoiceRunnerOptions { PythonExecutable = "/usr/bin/python3", ScriptsDirectory = dir, ModelRoot = Path.Combine(dir, "models"), LikenessesRoot = Path.Combine(dir, "likenesses") };
+            foreach (var artifact in VoiceModelArtifacts.All)
+                Sparse(Path.Combine(options.ModelRoot, artifact.FileName), artifact.ExpectedLength);
+            var weights = Path.Combine(dir, "qwen3-tts");
+            foreach (var file in ShippedModelChoice.Voice.Files)
+                Sparse(Path.Combine(weights, file.Path), file.Length);
+            var clip = Path.Combine(dir, "clip.wav");
+            File.WriteAllBytes(clip, [0]);
+
+            var refuse = false;
+            var children = new ScriptedProcessRunner((spec, _) => refuse
+                ? new ProcessResult(3, false, [new ProcessOutputLine(OutputChannel.StandardError, "VOICE-REFUSED clip-too-short")])
+                : new ProcessResult(0, false, []));
+            var runner = new VoiceJobRunner(children, () => options, new GpuLease(), consent, models: new HeldVoiceRecipe(weights));
+            var registry = new JobRunnerRegistry(() => [runner]);
+            registry.TryGet(VoiceJobKinds.Prepare, out var run);
+            var request = new JobRequest(VoiceJobKinds.Prepare)
+            {
+                Parameters = new Dictionary<string, string> { [VoiceParameters.LikenessId] = "ada", [VoiceParameters.Clips] = clip },
+            };
+
+            await run(request, new RecordingContext(request), CancellationToken.None);
+            var spec = Assert.Single(children.Specs);
+            Assert.EndsWith("voice_prepare.py", spec.Arguments[0], StringComparison.Ordinal);
+            Assert.Equal(options.VoiceDirectory("ada"), ScriptedProcessRunner.ValueAfter(spec, "--out-dir"));
+            Assert.Equal(clip, ScriptedProcessRunner.ValueAfter(spec, "--clips"));
+            var min = ScriptedProcessRunner.ValueAfter(spec, "--reference-min-seconds");
+
+            refuse = true;
+            var refusal = await Assert.ThrowsAsync<InvalidOperationException>(() => run(request, new RecordingContext(request), CancellationToken.None));
+            Assert.StartsWith($"That clip is shorter than {min} seconds.", refusal.Message, StringComparison.Ordinal);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    private static void Sparse(string path, long length)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var stream = File.Create(path);
+        stream.SetLength(length);
     }
 }
