@@ -10,6 +10,7 @@ using Calletec.Core.Licensing.Keygen;
 using Calletec.Infrastructure.Licensing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DradeDor.Navigation;
 
 namespace DradeDor.Licensing;
 
@@ -26,6 +27,7 @@ public sealed partial class ActivationViewModel : ObservableObject
 	private readonly ILicenceStore _store;
 	private readonly ILicenceVerifier? _verifier;
 	private readonly TimeProvider _clock;
+	private ICloudGpuSurface? _cloudGpu;
 
 	[ObservableProperty]
 	[NotifyCanExecuteChangedFor(nameof(ActivateCommand))]
@@ -96,6 +98,19 @@ public sealed partial class ActivationViewModel : ObservableObject
 	public bool HoldsALicence => !string.IsNullOrWhiteSpace(_store.Current);
 
 	public bool HasOutcome => Outcome is not null;
+
+	/// <summary>Gives the pass tab the shell's way to the Cloud GPU card.</summary>
+	public void AttachCloudGpu(ICloudGpuSurface surface)
+	{
+		ArgumentNullException.ThrowIfNull(surface);
+		_cloudGpu = surface;
+		OpenCloudGpuCommand.NotifyCanExecuteChanged();
+	}
+
+	private bool CanOpenCloudGpu() => _cloudGpu is not null;
+
+	[RelayCommand(CanExecute = nameof(CanOpenCloudGpu))]
+	private void OpenCloudGpu() => _cloudGpu?.Show();
 
 	private bool CanActivate() => IsConfigured && !IsActivating && !string.IsNullOrWhiteSpace(LicenceKey);
 

@@ -167,6 +167,9 @@ public sealed partial class CloudGpuViewModel : ObservableObject
 
     public bool OffersCalletecCloud => IsCalletecCloudConfigured;
 
+    /// <summary>Whether the screen has anything to offer here: a rented card on the owner's own account, or Calletec Cloud.</summary>
+    public bool IsAvailable => _offersOwnAccount || OffersCalletecCloud;
+
     public bool UsesCalletecCloudBranding => OffersCalletecCloud;
 
     public bool IsCalletecCloudProvider => OffersCalletecCloud;

@@ -22,6 +22,9 @@ public sealed record RunPodCreditReading(
     DateTimeOffset? ReadAt = null,
     string? TheirWords = null)
 {
+    /// <summary>Whether this reading holds a balance RunPod read.</summary>
+    public bool IsRead => State == RunPodCreditState.Read;
+
     /// <summary>The account's balance has not been asked for yet.</summary>
     public static RunPodCreditReading NotRead { get; } =
         new(RunPodCreditState.NotRead);
