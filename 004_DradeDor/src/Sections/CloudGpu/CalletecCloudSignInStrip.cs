@@ -91,6 +91,9 @@ public sealed partial class CalletecCloudSignInStrip : ObservableObject, IDispos
         Refresh();
     }
 
+    /// <summary>Raised when a sign-in is given up.</summary>
+    public event EventHandler? Cancelled;
+
     /// <summary>Stops waiting for the link; the strip asks again.</summary>
     public void Cancel()
     {
@@ -99,6 +102,7 @@ public sealed partial class CalletecCloudSignInStrip : ObservableObject, IDispos
         _wait = null;
         _pending = null;
         Refresh();
+        Cancelled?.Invoke(this, EventArgs.Empty);
     }
 
     private async Task SendAsync(string email)
