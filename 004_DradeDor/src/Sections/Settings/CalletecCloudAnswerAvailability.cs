@@ -11,10 +11,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DradeDor.Controls;
 using DradeDor.Diagnostics;
 using DradeDor.Navigation;
+using DradeDor.Sections.CloudGpu;
 using Calletec.Core.Cloud;
 using Calletec.Infrastructure.Cloud;
 
-namespace DradeDor.Sections.CloudGpu;
+namespace DradeDor.Sections.Settings;
 
 /// <summary>What Settings shows of Calletec Cloud as one value.</summary>
 public enum CalletecCloudAvailabilityAnswer
