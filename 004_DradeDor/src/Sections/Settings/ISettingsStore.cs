@@ -1,8 +1,10 @@
 /*
  * The owner's app-wide preferences: crash-report consent, the download bandwidth share, the
- * navigation pane's width, the gallery tile size, the likenesses folded in the pane, and which
- * features are switched on.
+ * navigation pane's width, the gallery tile size, the likenesses folded in the pane, which
+ * features are switched on, and the e-mail notification choice.
  */
+using DradeDor.Notifications;
+
 namespace DradeDor.Sections.Settings;
 
 /// <summary>The owner's saved preferences.</summary>
@@ -22,6 +24,9 @@ public partial interface ISettingsStore
 
     /// <summary>The ids of the likenesses folded in the navigation pane.</summary>
     IReadOnlyList<string> CollapsedLikenesses { get; set; }
+
+    /// <summary>What the owner chose for e-mail notifications; Off before any choice.</summary>
+    EmailNotificationSettings EmailNotifications { get; set; }
 
     /// <summary>Whether the feature named by <paramref name="feature"/> is switched on.</summary>
     bool IsFeatureOn(string feature);

@@ -5,6 +5,7 @@
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using DradeDor.Notifications;
 using Calletec.Infrastructure.Journal;
 
 namespace DradeDor.Sections.Settings;
@@ -78,6 +79,12 @@ public sealed partial class JsonSettingsStore : ISettingsStore
     {
         get => Current.CollapsedLikenesses ?? [];
         set => Change(s => s with { CollapsedLikenesses = [.. value ?? []] });
+    }
+
+    public EmailNotificationSettings EmailNotifications
+    {
+        get => Current.EmailNotifications ?? EmailNotificationSettings.Off;
+        set => Change(s => s with { EmailNotifications = value });
     }
 
     public bool IsFeatureOn(string feature)
@@ -164,5 +171,8 @@ public sealed partial class JsonSettingsStore : ISettingsStore
 
         [JsonPropertyName("features")]
         public Dictionary<string, bool>? Features { get; init; }
+
+        [JsonPropertyName("emailNotifications")]
+        public EmailNotificationSettings? EmailNotifications { get; init; }
     }
 }

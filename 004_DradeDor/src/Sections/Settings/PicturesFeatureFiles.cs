@@ -51,7 +51,7 @@ public sealed class PicturesFeatureFiles : IFeatureFiles
     public string? ModelFeature => "image";
 
     /// <summary>The pictures' parts only: Pictures is one of two roles riding in the step.</summary>
-    public long TotalBytes => Rows().Sum(row => row.Artifact.ExpectedLength ?? 0L);
+    public long TotalBytes => Rows().Sum(row => row.Artifact.ExpectedLength);
 
     public string Folder => _folder();
 
@@ -68,7 +68,7 @@ public sealed class PicturesFeatureFiles : IFeatureFiles
     /// </summary>
     public long StillToDownload()
         => Rows().Where(row => !row.IsComplete)
-            .Sum(row => Math.Max(0L, (row.Artifact.ExpectedLength ?? 0L) - row.BytesDone));
+            .Sum(row => Math.Max(0L, row.Artifact.ExpectedLength - row.BytesDone));
 
     /// <remarks>
     /// If the step is already busy, this waits behind that download rather than starting a
