@@ -4,6 +4,7 @@
  * prompt, the run gate, the training tools, the repair's ledger entry, the live reporters, and the
  * links to the model improvements and the e-mail notifications.
  */
+using System.ComponentModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using DradeDor.Controls;
@@ -583,14 +584,133 @@ public sealed partial class SettingsViewModel
 
     // -- E-mail notifications -------------------------------------------------------
 
+    private bool _emailSignInOpen;
+    private RelayCommand? _emailSignInCommand;
+    private RelayCommand? _cancelEmailSignInCommand;
+    private RelayCommand? _forgetEmailAddressCommand;
+
     private void ConnectEmail(EmailNotifications? email)
     {
         _email = email!;
+        if (email is null)
+            return;
+        email.PropertyChanged += OnEmailChanged;
+        _ = email.ProbeAsync();
     }
 
     private void DisconnectEmail()
     {
+        if (_email is not null)
+            _email.PropertyChanged -= OnEmailChanged;
         _email?.Dispose();
+    }
+
+    /// <summary>Whether the e-mail block is shown: the cloud is configured and still knows this build.</summary>
+    public bool ShowsEmailNotifications => _email?.IsOffered == true;
+
+    /// <summary>The line under the e-mail switch, by whether the person is signed in.</summary>
+    public string EmailNotificationsSummary => _email?.IsSignedIn == true
+        ? EmailNotificationsCopy.SettingsCaption
+        : EmailNotificationsCopy.SignInFirst;
+
+    /// <summary>Whether the sign-in e-mail needs can be opened from here.</summary>
+    public bool EmailSignInAvailable =>
+        ShowsEmailNotifications && _email!.IsSignedIn == false && CloudSignIn is not null && !_emailSignInOpen;
+
+    /// <summary>Whether the sign-in strip opened for e-mail stands open.</summary>
+    public bool EmailSignInLinkSent => _emailSignInOpen && _email?.IsSignedIn != true;
+
+    public IRelayCommand EmailSignInCommand => _emailSignInCommand ??= new RelayCommand(
+        () => { _emailSignInOpen = true; RaiseEmail(); },
+        () => EmailSignInAvailable);
+
+    public IRelayCommand CancelEmailSignInCommand => _cancelEmailSignInCommand ??= new RelayCommand(
+        () => { _emailSignInOpen = false; CloudSignIn?.Cancel(); RaiseEmail(); },
+        () => EmailSignInLinkSent);
+
+    /// <summary>
+    /// The e-mail switch: on while mail is on or waits for a sign-in. Turning it on checks the
+    /// address with the cloud, opening the sign-in when one is needed; turning it off keeps the
+    /// address and the choices.
+    /// </summary>
+    public bool EmailNotificationsEnabled
+    {
+        get => _email is { } email && (email.IsOn || email.IsWaitingForSignIn);
+        set
+        {
+            if (_email is null || value == EmailNotificationsEnabled)
+                return;
+            if (value)
+            {
+                _ = TurnOnEmailAsync();
+                return;
+            }
+            _emailSignInOpen = false;
+            _email.TurnOff();
+            RaiseEmail();
+        }
+    }
+
+    private async Task TurnOnEmailAsync()
+    {
+        var answer = await _email.TurnOnAsync().ConfigureAwait(true);
+        if (answer == EmailTurnOnAnswer.NeedsSignIn && CloudSignIn is not null)
+            _emailSignInOpen = true;
+        else if (answer == EmailTurnOnAnswer.On)
+            _emailSignInOpen = false;
+        _dispatcher.Post(RaiseEmail);
+    }
+
+    public bool ShowEmailNotificationChoices => _email?.IsOn == true;
+
+    public string EmailRecipientText => EmailNotificationsCopy.GoesTo(_email?.MaskedAddress);
+
+    public bool HasEmailRecipient => _email?.WillSend == true;
+
+    public bool EmailNotifySetup
+    {
+        get => _email?.Current.Setup == true;
+        set => _email?.ChooseSetupMail(value);
+    }
+
+    public bool EmailNotifyModels
+    {
+        get => _email?.Current.Models == true;
+        set => _email?.ChooseModelsMail(value);
+    }
+
+    public bool EmailNotifyTraining
+    {
+        get => _email?.Current.Training == true;
+        set => _email?.ChooseTrainingMail(value);
+    }
+
+    /// <summary>Whether an address is kept to forget.</summary>
+    public bool EmailConfigured => _email?.Current.Address is not null;
+
+    public IRelayCommand ForgetEmailAddressCommand => _forgetEmailAddressCommand ??= new RelayCommand(
+        () => _email?.ForgetAddress(),
+        () => EmailConfigured);
+
+    private void OnEmailChanged(object? sender, PropertyChangedEventArgs e) => _dispatcher.Post(RaiseEmail);
+
+    private void RaiseEmail()
+    {
+        OnPropertyChanged(nameof(ShowsEmailNotifications));
+        OnPropertyChanged(nameof(EmailNotificationsSummary));
+        OnPropertyChanged(nameof(EmailSignInAvailable));
+        OnPropertyChanged(nameof(EmailSignInLinkSent));
+        OnPropertyChanged(nameof(EmailNotificationsEnabled));
+        OnPropertyChanged(nameof(ShowEmailNotificationChoices));
+        OnPropertyChanged(nameof(EmailRecipientText));
+        OnPropertyChanged(nameof(HasEmailRecipient));
+        OnPropertyChanged(nameof(EmailNotifySetup));
+        OnPropertyChanged(nameof(EmailNotifyModels));
+        OnPropertyChanged(nameof(EmailNotifyTraining));
+        OnPropertyChanged(nameof(EmailConfigured));
+        _emailSignInCommand?.NotifyCanExecuteChanged();
+        _cancelEmailSignInCommand?.NotifyCanExecuteChanged();
+        _forgetEmailAddressCommand?.NotifyCanExecuteChanged();
     }
 
     // -- The maintenance hold and the repair's entry -----------------------------------
