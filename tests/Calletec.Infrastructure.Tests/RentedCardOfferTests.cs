@@ -36,3 +36,39 @@ public class RentedCardOfferTests
         Assert.False(GpuOfferPolicy.IsLesserThan(80, 80));
     }
 }
+
+/// <summary>Where a rented run may go, before and after the owner chose.</summary>
+public class RunPlaceRuleTests
+{
+    private sealed class Feed : IDataCenterCatalogueFeed
+    {
+        public Task<DataCenterCatalogueResult> ReadAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult(DataCenterCatalogueResult.Ready(new DataCenterCatalogueReading(DateTimeOffset.UnixEpoch,
+            [
+                new RunPodDataCenter("EU-RO-1", "Romania", "Europe", true, ["NVME"]),
+                new RunPodDataCenter("US-TX-3", "Texas", "North America", true, ["NVME"]),
+            ])));
+    }
+
+    private sealed class Places : IRunPlaceChoiceStore
+    {
+        public RunPlaceChoice? Choice { get; set; }
+
+        public bool IsChosen => Choice is not null;
+    }
+
+    [Fact]
+    public async Task Before_a_place_is_chosen_the_run_goes_where_the_place_screen_shows_and_after_where_it_was_chosen()
+    {
+        var places = new Places();
+        var shown = RunPlaceChoice.DefaultFor(System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName);
+
+        var unchosen = await Calletec.Infrastructure.RunPod.Provision.RunPlaceRule.ResolveAsync(new Feed(), places);
+        Assert.True(unchosen.IsPlaced);
+        Assert.Equal(shown.Anywhere ? ["EU-RO-1", "US-TX-3"] : ["EU-RO-1"], unchosen.Rule!.DataCenterIds);
+
+        places.Choice = RunPlaceChoice.EuropeOnly;
+        var chosen = await Calletec.Infrastructure.RunPod.Provision.RunPlaceRule.ResolveAsync(new Feed(), places);
+        Assert.Equal(["EU-RO-1"], chosen.Rule!.DataCenterIds);
+    }
+}

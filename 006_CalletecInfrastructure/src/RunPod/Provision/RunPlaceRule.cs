@@ -121,7 +121,7 @@ public sealed class RunPlaceRule
         // A read that is not fresh, or a fresh status without a reading, ends the same way. It
         // carries the read's own message and failure instead of resolving against partial data.
         return read.Status is not DataCenterCatalogueStatus.Ready
-            || read.Reading is null ? RunPlaceResult.CatalogueUnavailable(read) : Resolve(read.Reading, places.Choice);
+            || read.Reading is null ? RunPlaceResult.CatalogueUnavailable(read) : Resolve(read.Reading, ChoiceOf(places));
     }
 
     /// <summary>Read the feed, ask the S3 host of every place which supports network volumes, then answer for the store as well.</summary>
@@ -135,8 +135,12 @@ public sealed class RunPlaceRule
         var surveyed = await SurveyAsync(feed, s3Presence, cancellationToken).ConfigureAwait(false);
         // A null survey means the catalogue was not read, and its message and failure are carried
         // through to the refusal unchanged.
-        return surveyed.Survey is null ? RunPlaceResult.CatalogueUnavailable(surveyed.Message, surveyed.Failure) : surveyed.Survey.Resolve(places.Choice);
+        return surveyed.Survey is null ? RunPlaceResult.CatalogueUnavailable(surveyed.Message, surveyed.Failure) : surveyed.Survey.Resolve(ChoiceOf(places));
     }
+
+    /// <summary>The stored choice; before one is stored, the one the place screen shows (this machine's country's default).</summary>
+    private static RunPlaceChoice ChoiceOf(IRunPlaceChoiceStore places) =>
+        places.Choice ?? RunPlaceChoice.DefaultFor(System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName);
 
     /// <summary>Read the feed, ask the S3 host of every place which supports network volumes, and keep that survey as its own result, so it can be held between answers rather than taken again. A place nobody asked of counts as unanswered.</summary>
     /// <exception cref="ArgumentNullException">When the feed or the S3 presence are missing.</exception>
