@@ -148,9 +148,9 @@ public static class TrainingErrorClassifier
     {
         return phase switch
         {
-            TrainingPhase.Preparing =>
+            TrainingPhase.CacheLatents =>
                 "Training stopped while it was preparing your photographs. Your photographs are unchanged, and nothing left this machine.",
-            TrainingPhase.Captioning =>
+            TrainingPhase.CacheTextEncoder =>
                 "Training stopped while it was reading your captions. Your photographs are unchanged, and nothing left this machine.",
             _ =>
                 "Training stopped while it was learning. Every hour already completed is saved, and nothing left this machine.",
@@ -172,12 +172,12 @@ public static class TrainingErrorClassifier
         var sentences = new HashSet<string>
         {
             OutOfMemoryMessage,
-            OwnerFailure(TrainingPhase.Learning),
-            OwnerFailure(TrainingPhase.Preparing),
-            OwnerFailure(TrainingPhase.Captioning),
-            RentedStopCopy.Stopped(TrainingPhase.Learning),
-            RentedStopCopy.Stopped(TrainingPhase.Preparing),
-            RentedStopCopy.Stopped(TrainingPhase.Captioning),
+            OwnerFailure(TrainingPhase.Train),
+            OwnerFailure(TrainingPhase.CacheLatents),
+            OwnerFailure(TrainingPhase.CacheTextEncoder),
+            RentedStopCopy.Stopped(TrainingPhase.Train),
+            RentedStopCopy.Stopped(TrainingPhase.CacheLatents),
+            RentedStopCopy.Stopped(TrainingPhase.CacheTextEncoder),
             "Calletec has not been told what a rented hour costs or what this account holds, so it cannot check that the run can be paid for before it starts. Nothing has been submitted.",
             "Calletec could not read what this account holds, so it cannot check that the run can be paid for before it starts. Nothing has been submitted.",
             "This installation has not been told which GPU pools a rented run may use, so Calletec cannot say what an hour of it costs. Nothing has been submitted.",

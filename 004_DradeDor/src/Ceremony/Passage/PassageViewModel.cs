@@ -31,6 +31,7 @@ using System.Globalization;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using MachineCopy = DradeDor.Sections.Machine.MachineCopy;
 
 namespace DradeDor.Ceremony.Passage;
 

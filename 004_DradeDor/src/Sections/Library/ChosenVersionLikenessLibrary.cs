@@ -11,7 +11,7 @@ using DradeDor.Navigation;
 namespace DradeDor.Sections.Library;
 
 /// <summary>The likenesses this machine has trained, from <see cref="IChosenVersion"/>.</summary>
-public sealed class ChosenVersionLikenessLibrary : ILikenessLibrary, ILikenessRecordedNames
+public sealed class ChosenVersionLikenessLibrary : ILikenessLibrary, ILikenessRecordedNames, ILikenessTrainingRecord
 {
     private readonly IChosenVersion _versions;
     private readonly ILikenessIdentityStore? _identities;
@@ -39,6 +39,12 @@ public sealed class ChosenVersionLikenessLibrary : ILikenessLibrary, ILikenessRe
         _removed.Add(id);
         _entries = _entries.Where(entry => !string.Equals(entry.Id, id, StringComparison.Ordinal)).ToList();
     }
+
+    /// <summary>A training delivered here becomes a chosen version of its own, the only candidate.</summary>
+    public void RecordTrained(string? name, string checkpoint, string? trigger, IReadOnlyList<string> folders,
+        string? descriptor, string? baseModelKey = null, string? recipeKey = null) =>
+        _versions.Choose(name ?? string.Empty, checkpoint, trigger, [checkpoint], ownerPicked: false, folders,
+            descriptor, baseModelKey, recipeKey);
 
     public IReadOnlyList<string> RecordedNamesOf(string likenessId) =>
         _names.TryGetValue(likenessId, out var names) ? names : [];

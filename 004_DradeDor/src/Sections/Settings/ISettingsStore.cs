@@ -23,6 +23,9 @@ public partial interface ISettingsStore
     /// <summary>The ids of the likenesses folded in the navigation pane.</summary>
     IReadOnlyList<string> CollapsedLikenesses { get; set; }
 
+    /// <summary>What the owner chose for e-mail news; <see cref="DradeDor.Notifications.EmailNotificationSettings.Off"/> before any choice.</summary>
+    DradeDor.Notifications.EmailNotificationSettings EmailNotifications { get; set; }
+
     /// <summary>Whether the feature named by <paramref name="feature"/> is switched on.</summary>
     bool IsFeatureOn(string feature);
 

@@ -80,6 +80,12 @@ public sealed partial class JsonSettingsStore : ISettingsStore
         set => Change(s => s with { CollapsedLikenesses = [.. value ?? []] });
     }
 
+    public DradeDor.Notifications.EmailNotificationSettings EmailNotifications
+    {
+        get => Current.EmailNotifications ?? DradeDor.Notifications.EmailNotificationSettings.Off;
+        set => Change(s => s with { EmailNotifications = value });
+    }
+
     public bool IsFeatureOn(string feature)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(feature);
@@ -161,6 +167,9 @@ public sealed partial class JsonSettingsStore : ISettingsStore
 
         [JsonPropertyName("collapsedLikenesses")]
         public string[]? CollapsedLikenesses { get; init; }
+
+        [JsonPropertyName("emailNotifications")]
+        public DradeDor.Notifications.EmailNotificationSettings? EmailNotifications { get; init; }
 
         [JsonPropertyName("features")]
         public Dictionary<string, bool>? Features { get; init; }

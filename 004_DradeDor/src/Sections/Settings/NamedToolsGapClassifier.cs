@@ -144,6 +144,19 @@ public static class NamedToolsGapClassifier
     const string NothingChangedSuffix = " Nothing has been changed.";
 
     /// <summary>
+    /// Opens the summary of a gap whose model is on disk but unseen by the render tools, where
+    /// the scoped repair re-finds it rather than fetching it.
+    /// </summary>
+    public const string ScopedGapSummaryPrefix = "The render tools need a repair. ";
+
+    /// <summary>The repair note for a model on disk that the render tools could not find.</summary>
+    public const string ScopedRepairNote =
+        "Calletec will repair the render tools so they find the model already on this machine. Your models on disk will not be downloaded again.";
+
+    /// <summary>The repair button's label for a model on disk that the render tools could not find.</summary>
+    public const string ScopedRepairLabel = "Repair the render tools";
+
+    /// <summary>
     /// Classify a terminal line. Returns null for unknown wording — callers
     /// must show the line unchanged and offer only a scope-free retry.
     /// </summary>

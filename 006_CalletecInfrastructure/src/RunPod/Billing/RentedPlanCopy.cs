@@ -27,6 +27,16 @@ public static class RentedPlanCopy
         _ => string.Empty,
     };
 
+    /// <summary>
+    /// Whether a message is the refusal of a run the RunPod balance does not cover (as
+    /// InsufficientBalanceException words it), recognised by its fixed wording around the amounts.
+    /// </summary>
+    public static bool IsBalanceRefusal(string? message) =>
+        message is not null
+        && System.Text.RegularExpressions.Regex.IsMatch(
+            message,
+            @"^Your RunPod balance is \$[0-9.]+, and this run needs \$[0-9.]+ before it starts\. Add at least \$[0-9.]+ of credit on RunPod, then start it again\.$");
+
     public static string Readout(decimal quoteUsd, decimal actualUsd) =>
         string.Format(
             CultureInfo.InvariantCulture,
