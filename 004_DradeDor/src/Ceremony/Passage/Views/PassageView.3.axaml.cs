@@ -15,10 +15,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using DradeDor.Controls;
-using DradeDor.Core;
-using DradeDor.Icons;
-using DradeDor.Reckoning.Claims;
-using Microsoft.Win32;
 
 namespace DradeDor.Ceremony.Passage.Views;
 
