@@ -46,7 +46,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             // With no rented card chosen there is nothing to quote, so the pair is (null, null),
             // which callers read as no estimate.
             if (card is null) return (null, null);
-            return (TrainingExecutionChoiceCopy.RentedEstimate(SelectedQuality?.Name, card.EstimatedMinutes, card.ShortName),
+            return (TrainingExecutionChoiceCopy.RentedEstimate(SelectedQuality?.Title, card.EstimatedMinutes, card.ShortName),
                     TrainingExecutionChoiceCopy.RentedEstimateFigure(card.EstimatedMinutes));
         }
         // The on-device path turns planned minutes into seconds; for example an EstMinutes of 12
@@ -59,7 +59,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // about ten minutes.", "about ten minutes.").
         var time = seconds + ".";
         var estimate = SelectedQuality is { } quality
-            ? string.Create(CultureInfo.InvariantCulture, $"{quality.Name} takes {time}")
+            ? string.Create(CultureInfo.InvariantCulture, $"{quality.Title} takes {time}")
             : string.Create(CultureInfo.InvariantCulture, $"Training takes {time}");
         // The same time string feeds both halves, so the line and the figure printed beside it
         // always agree.
@@ -708,7 +708,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     // name it holds goes with it.
     private static bool IsTheAttemptOnScreen(DradeDor.Likeness.LikenessEntry entry, string current) =>
         string.Equals(entry.Id, current, StringComparison.OrdinalIgnoreCase) &&
-        entry.State == LikenessState.AwaitingPhotographs &&
+        entry.State == LikenessProgress.Empty &&
         entry.Has.HasFlag(LikenessParts.Pictures) &&
         entry.StateOf(LikenessParts.Voice) is null or LikenessPartState.None;
 
@@ -771,7 +771,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// empty string, which RecordedParts reads back as Pictures.
     /// </summary>
     internal static string FormatParts(LikenessParts parts) =>
-        string.Join(',', PartsThisBuildKnows().Where(parts.HasFlag).Select(part => part.ToString()));
+        string.Join(',', PartsThisBuildKnows().Where(part => parts.HasFlag(part)).Select(part => part.ToString()));
 
     // Why: a toggle is a direct user gesture, not a recaption. Only the raised gesture's handler sets ChosenParts; host reflection is side-effect-free.
     private void OnPartTicked()

@@ -1024,7 +1024,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     {
         // Only IsOpen is followed, since it is the only preview property that Step and the Show
         // properties read.
-        if (string.Equals(args.PropertyName, nameof(FolderPreviewViewModel.IsOpen), StringComparison.Ordinal))
+        if (string.Equals(args.PropertyName, nameof(Wizard.FolderBrowsing.FolderPreviewViewModel.IsOpen), StringComparison.Ordinal))
         {
             RaiseStep();
         }

@@ -547,11 +547,11 @@ public sealed partial class NewLikenessViewModel : ObservableObject, DradeDor.Ce
 		{
 			return;
 		}
-		// One video among the paths sends the whole list to `AbsorbVideosAsync`, photographs
+		// One video among the paths sends the whole list to `BeginImportPathsAsync`, photographs
 		// included, and this method does nothing more with them.
 		if (paths.Any(VideoFormats.IsAccepted))
 		{
-			await AbsorbVideosAsync(paths).ConfigureAwait(true);
+			await BeginImportPathsAsync(paths).ConfigureAwait(true);
 			return;
 		}
 		if (RefuseUnlessAgreed())

@@ -675,7 +675,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // the registry, or no registry, still passes.
         if (_registry?.Likenesses.FirstOrDefault(entry =>
                 string.Equals(entry.Id, id, StringComparison.OrdinalIgnoreCase)) is { } found
-            && found.State != LikenessState.Draft)
+            && found.State != LikenessProgress.Empty)
         {
             _renamingId = null;
             return;

@@ -669,13 +669,13 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // With no project documents, no request is built and null is returned.
         if (_projectDocuments == null) return null;
         // Saved under the current identity's name, else the typed name trimmed.
-        string projectPath = await _projectDocuments.SaveAsync(_draft, _identities?.Current?.Name ?? Name.Trim());
+        string projectPath = await _projectDocuments.SaveAsync(_draft, _identities?.Current?.Name ?? Name.Trim(), CancellationToken.None);
         // Kept for TrainOnCalletecCloudAsync, which files the journal entry under it.
         _cloudTrainProjectFolder = Path.GetDirectoryName(projectPath);
         // Snapshotted so the awaits below work on a fixed set of included images.
         DraftImage[] inSet = _draft.IncludedImages.ToArray();
         IReadOnlySet<string> confirmed = await PassageAutoStarter.CarriedAgeConfirmationsAsync(
-            projectPath, inSet, _ageQuestion.Confirmed);
+            projectPath, inSet, _ageQuestion.Confirmed, CancellationToken.None);
         Dictionary<string, string> parameters = new(StringComparer.Ordinal) { ["project"] = projectPath };
         // Added only when there are confirmations to format.
         if (AgeScreenGate.FormatConfirmed(confirmed) is { } confirmedNames)

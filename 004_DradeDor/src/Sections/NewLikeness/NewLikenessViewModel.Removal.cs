@@ -337,7 +337,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject
         // and a copy they shared with a remaining photograph stays named.
         var released = PhotographCopies.PathsOf(going);
         var stillNamed = PhotographCopies.NamedBy(_draft);
-        var foldCase = FolderBrowsing.BackendPhotographReader.PlatformFoldsCase;
+        var foldCase = Wizard.FolderBrowsing.BackendPhotographReader.PlatformFoldsCase;
         // Looked up off this thread, within its budget.
         var sourcesLookTask = PhotographCopies.SourcesStillThereAsync(
             projectsRoot,

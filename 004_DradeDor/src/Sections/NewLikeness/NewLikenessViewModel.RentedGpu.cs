@@ -85,10 +85,10 @@ public sealed partial class NewLikenessViewModel
     {
         get
         {
-            // The fetch line follows the default card, not the selected one. It is null when no
-            // card is the default, when that card has no fetch, or when no choice is offered and
-            // RentedCards is empty.
-            var fetch = RentedCards.FirstOrDefault(static card => card.IsDefault)?.Fetch;
+            // The fetch line follows the default card (the cheapest, first in the list), not the
+            // selected one. It is null when that card has no fetch, or when no choice is offered
+            // and RentedCards is empty.
+            var fetch = RentedCards.FirstOrDefault()?.Fetch;
             return fetch is null ? null : TrainingExecutionChoiceCopy.ModelFetchLine(fetch);
         }
     }

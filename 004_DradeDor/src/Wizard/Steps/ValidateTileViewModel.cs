@@ -183,4 +183,8 @@ public sealed partial class PresetCardViewModel : ObservableObject
 
     [ObservableProperty]
     private DradeDor.Navigation.Availability _availability = DradeDor.Navigation.Availability.Available;
+
+    /// <summary>How long a training on this preset takes, in words; restated with each plan.</summary>
+    [ObservableProperty]
+    private string? _time;
 }
