@@ -54,7 +54,7 @@ public static class AppHost
         // The runtime lives under the chosen data root; until one is chosen, under the default.
         services.TryAddSingleton(sp => new RuntimeOptions
         {
-            RuntimeRoot = sp.GetService<IDataRootStore>()?.Current?.RuntimeRoot ?? Path.Combine(defaultRoot, "runtime"),
+            RuntimeRoot = AppRuntimeComposition.RuntimeRootFor(sp.GetService<IDataRootStore>()),
             UvExecutable = Environment.GetEnvironmentVariable("CALLETEC_UV") is { Length: > 0 } uv ? uv : "uv",
         });
         services.AddCalletecRuntime();
