@@ -29,7 +29,7 @@ public sealed class VoiceScreenHandOff : IVoiceFromVideo
         var voice = _openVoiceScreen(likenessId, likenessName ?? string.Empty);
         // A screen that did not open, or whose gate is not ready, gives a completed task with
         // nothing read, which the caller cannot tell from success.
-        if (voice?.Gate is not { Gate: ClarityGate.Ready })
+        if (voice?.Gate is not { Gate: VoiceGate.Open })
         {
             return Task.CompletedTask;
         }
