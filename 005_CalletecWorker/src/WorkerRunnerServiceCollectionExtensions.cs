@@ -75,6 +75,7 @@ public static partial class WorkerRunnerServiceCollectionExtensions
             () => sp.GetRequiredService<ModelHydrator>(),
             () => sp.GetRequiredService<ModelHydrationRunnerOptions>()));
         AddShippedSetAndVoiceRunners(services);
+        AddAgeScreen(services);
         return services;
     }
 

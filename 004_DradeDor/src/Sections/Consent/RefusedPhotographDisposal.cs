@@ -83,7 +83,7 @@ public sealed class RefusedPhotographDisposal : IRefusedPhotographDisposal
             .ToArray();
         foreach (AgeScreenOutcome outcome in refused)
         {
-            if (outcome.Reason != AgeScreenReason.RefusedPhotograph)
+            if (outcome.Reason != AgeScreenReason.UnderTheRefusalLine)
             {
                 continue;
             }

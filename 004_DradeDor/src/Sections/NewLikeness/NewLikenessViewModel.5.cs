@@ -477,13 +477,13 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         PicturedConsent.PropertyChanged += (_, e) =>
         {
             // A consent tick changes the photograph buttons as well as the fold.
-            if (string.Equals(e.PropertyName, nameof(InPictureConsentViewModel.Consents), StringComparison.Ordinal))
+            if (string.Equals(e.PropertyName, nameof(PicturedConsentFlow.Consents), StringComparison.Ordinal))
             {
                 RaisePhotographActions();
             }
 
             // The not-recorded line and the recorded time refresh only the fold.
-            if (e.PropertyName is nameof(InPictureConsentViewModel.Consents) or nameof(InPictureConsentViewModel.ShowsNotRecordedLine) or nameof(InPictureConsentViewModel.RecordedAt))
+            if (e.PropertyName is nameof(PicturedConsentFlow.Consents) or nameof(PicturedConsentFlow.ShowsNotRecordedLine) or nameof(PicturedConsentFlow.RecordedAt))
             {
                 RaiseConsentFold();
             }

@@ -94,6 +94,21 @@ public static class RetiredLikenesses
         }
         return byId;
     }
+
+    /// <summary>
+    /// The retired likenesses whose deleted files are all still gone: a record whose files stand on
+    /// disk again does not make its likeness history.
+    /// </summary>
+    public static IReadOnlyDictionary<string, RetirementRecord> Read(IRetirementJournal journal, Func<string, bool> pathExists)
+    {
+        ArgumentNullException.ThrowIfNull(pathExists);
+        return Read(journal)
+            .Where(entry => !(entry.Value.DeletedPaths ?? []).Any(pathExists))
+            .ToDictionary(entry => entry.Key, entry => entry.Value, StringComparer.Ordinal);
+    }
+
+    /// <summary>Whether a file or folder is on disk.</summary>
+    public static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 }
 
 /// <summary>Applies the retention rules to the records kept about retired likenesses.</summary>
