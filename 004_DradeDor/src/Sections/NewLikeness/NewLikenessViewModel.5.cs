@@ -29,6 +29,7 @@ using DradeDor.Wizard.FolderBrowsing;
 using Calletec.Core.Cloud;
 using Calletec.Core.Consent;
 using Calletec.Core.Safeguards;
+using Calletec.Worker.Safeguards;
 using Calletec.Infrastructure.Cloud;
 using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.RunPod;

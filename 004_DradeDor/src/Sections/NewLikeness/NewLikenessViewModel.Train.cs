@@ -24,6 +24,7 @@ using DradeDor.Wizard.FolderBrowsing;
 using Calletec.Core.Consent;
 using Calletec.Core.Cloud;
 using Calletec.Core.Safeguards;
+using Calletec.Worker.Safeguards;
 
 namespace DradeDor.Sections.NewLikeness;
 

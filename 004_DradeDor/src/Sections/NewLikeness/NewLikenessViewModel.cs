@@ -40,6 +40,7 @@ using Calletec.Infrastructure.Cloud;
 using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Runtime.Resolution;
+using Calletec.Worker.Safeguards;
 
 using DradeDor.Viewer;
 using DradeDor.Wizard.Steps;
