@@ -41,7 +41,7 @@ public sealed class PassageStartTests
     }
 
     /// <summary>The worker: takes the training, refuses any render, and tells how the training went.</summary>
-    private sealed class Worker(IReadOnlyList<JobProgress> frames) : IWorkerLaunchOrAttach, IJobService
+    private sealed class Worker(IReadOnlyList<JobProgress> frames, ReAttachResult? classified = null) : IWorkerLaunchOrAttach, IJobService
     {
         public List<JobRequest> Begun { get; } = [];
         public JobId Training { get; } = JobId.New();
@@ -58,7 +58,7 @@ public sealed class PassageStartTests
         }
 
         public Task<ReAttachResult> ClassifyAsync(JobId job, CancellationToken cancellationToken) =>
-            Task.FromResult(new ReAttachResult(ReAttachState.NotFound));
+            Task.FromResult(classified ?? new ReAttachResult(ReAttachState.NotFound));
 
         public async IAsyncEnumerable<JobProgress> WatchProgress(JobId id, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
@@ -162,5 +162,33 @@ public sealed class PassageStartTests
         var chosen = Assert.Single(versions.Written);
         Assert.Contains(chosen.CheckpointPath, host.Crown.Candidates);
         Assert.False(chosen.OwnerPicked);
+    }
+
+    [Fact]
+    public void A_recorded_run_whose_worker_does_not_answer_is_left_going_and_its_record_kept_for_the_next_visit()
+    {
+        var dir = Directory.CreateTempSubdirectory("passage-reattach-").FullName;
+        try
+        {
+            var records = new FilePassageRecordStore(Path.Combine(dir, "passage.json"));
+            var job = JobId.New();
+            records.Begin(new PassageRecord(job, Path.Combine(dir, "likeness.json"), DateTimeOffset.UnixEpoch));
+            var worker = new Worker([], new ReAttachResult(ReAttachState.Running, Why: WorkerReach.NotAnswering));
+            var (flow, host) = TrainingFlow(worker);
+
+            using var starter = new PassageAutoStarter(
+                flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
+                new WizardProjectDraft(new Krea2Profile()), new Documents(), records);
+            host.WatchTask?.GetAwaiter().GetResult();
+
+            Assert.Empty(worker.Begun);
+            Assert.Equal(job, host.JobId);
+            Assert.True(host.RunLeftGoing);
+            Assert.Equal(job, new FilePassageRecordStore(Path.Combine(dir, "passage.json")).Current?.JobId);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
     }
 }

@@ -408,7 +408,7 @@ public sealed class PassageAutoStarter : IDisposable
                     record.CloudGpuProviderId, NamedOrNull(document?.ModelRecipeKey))
                 .ConfigureAwait(true);
 
-            if (attached == ReAttachState.Attached && passage.Host.RunLeftGoing)
+            if (attached == ReAttachState.Running && passage.Host.RunLeftGoing)
             {
                 return true;
             }
