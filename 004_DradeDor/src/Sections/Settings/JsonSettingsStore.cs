@@ -5,6 +5,7 @@
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using DradeDor.Notifications;
 using Calletec.Infrastructure.Journal;
 
 namespace DradeDor.Sections.Settings;
@@ -80,9 +81,9 @@ public sealed partial class JsonSettingsStore : ISettingsStore
         set => Change(s => s with { CollapsedLikenesses = [.. value ?? []] });
     }
 
-    public DradeDor.Notifications.EmailNotificationSettings EmailNotifications
+    public EmailNotificationSettings EmailNotifications
     {
-        get => Current.EmailNotifications ?? DradeDor.Notifications.EmailNotificationSettings.Off;
+        get => Current.EmailNotifications ?? EmailNotificationSettings.Off;
         set => Change(s => s with { EmailNotifications = value });
     }
 
@@ -168,10 +169,10 @@ public sealed partial class JsonSettingsStore : ISettingsStore
         [JsonPropertyName("collapsedLikenesses")]
         public string[]? CollapsedLikenesses { get; init; }
 
-        [JsonPropertyName("emailNotifications")]
-        public DradeDor.Notifications.EmailNotificationSettings? EmailNotifications { get; init; }
-
         [JsonPropertyName("features")]
         public Dictionary<string, bool>? Features { get; init; }
+
+        [JsonPropertyName("emailNotifications")]
+        public EmailNotificationSettings? EmailNotifications { get; init; }
     }
 }
