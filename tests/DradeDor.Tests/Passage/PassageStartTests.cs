@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 using Avalonia.Animation.Easings;
 using Calletec.Core.Licensing;
 using Calletec.Core.Lifecycle;
@@ -41,9 +42,11 @@ public sealed class PassageStartTests
     }
 
     /// <summary>The worker: takes the training, refuses any render, and tells how the training went.</summary>
-    private sealed class Worker(IReadOnlyList<JobProgress> frames, ReAttachResult? classified = null) : IWorkerLaunchOrAttach, IJobService
+    private sealed class Worker(IReadOnlyList<JobProgress> frames, ReAttachResult? classified = null, ChannelReader<JobProgress>? live = null)
+        : IWorkerLaunchOrAttach, IJobService
     {
         public List<JobRequest> Begun { get; } = [];
+        public List<string> Verbs { get; } = [];
         public JobId Training { get; } = JobId.New();
 
         public Task<JobId> BeginPassageAsync(JobRequest request, CancellationToken cancellationToken) =>
@@ -67,14 +70,30 @@ public sealed class PassageStartTests
                 await Task.Yield();
                 yield return frame;
             }
+            if (live is not null)
+            {
+                await foreach (var frame in live.ReadAllAsync(cancellationToken))
+                {
+                    yield return frame;
+                }
+            }
         }
 
         public JobId Submit(JobSubmission submission) => throw new NotSupportedException();
         public JobSnapshot GetStatus(JobId id) => throw new NotSupportedException();
         public IReadOnlyList<JobSnapshot> List() => [];
         public bool Cancel(JobId id) => false;
-        public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
-        public Task<bool> ResumeAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
+        public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default)
+        {
+            Verbs.Add($"pause {id}");
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> ResumeAsync(JobId id, CancellationToken cancellationToken = default)
+        {
+            Verbs.Add($"resume {id}");
+            return Task.FromResult(true);
+        }
     }
 
     private sealed class Versions : IChosenVersion
@@ -190,5 +209,35 @@ public sealed class PassageStartTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task The_run_header_pauses_and_resumes_the_training_on_the_worker()
+    {
+        var live = Channel.CreateUnbounded<JobProgress>();
+        var worker = new Worker([], live: live.Reader);
+        var (flow, host) = TrainingFlow(worker);
+        using var starter = new PassageAutoStarter(
+            flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
+            new WizardProjectDraft(new Krea2Profile()), new Documents());
+        using var header = new RunHeaderViewModel(host, () => { });
+        var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Passage.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(PassageViewModel.CurrentStep)) shown.TrySetResult();
+        };
+        live.Writer.TryWrite(new JobProgress { Phase = "train", Step = 10, TotalSteps = 100, Epoch = 1, TotalEpochs = 3, Percent = 10 });
+        await shown.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var pause = Assert.Single(header.Commands, command => command.Kind == RunCommandKind.Pause);
+        pause.Command.Execute(null);
+        await host.PauseVerbTask!;
+        var resume = Assert.Single(header.Commands, command => command.Kind == RunCommandKind.Resume);
+        resume.Command.Execute(null);
+        await host.ResumeVerbTask!;
+
+        Assert.Equal([$"pause {worker.Training}", $"resume {worker.Training}"], worker.Verbs);
+        Assert.Contains(header.Commands, command => command.Kind == RunCommandKind.Pause);
+        live.Writer.Complete();
     }
 }
