@@ -240,4 +240,44 @@ public sealed class PassageStartTests
         Assert.Contains(header.Commands, command => command.Kind == RunCommandKind.Pause);
         live.Writer.Complete();
     }
+
+    [Fact]
+    public async Task Keeping_the_version_the_owner_preferred_in_the_compare_records_it_as_chosen()
+    {
+        var worker = new Worker(
+        [
+            new JobProgress
+            {
+                Phase = "train", Step = 100, TotalSteps = 100, Percent = 100, Done = true,
+                Checkpoints = ["/run/ada-e1.safetensors", "/run/ada-e2.safetensors"],
+            },
+        ]);
+        var versions = new Versions();
+        var (flow, host) = TrainingFlow(worker, versions: versions);
+        using var starter = new PassageAutoStarter(
+            flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
+            new WizardProjectDraft(new Krea2Profile()), new Documents());
+        await versions.Chosen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var crown = host.Crown;
+        for (var prompt = 0; prompt < ComparePrompts.Count; prompt++)
+        {
+            crown.BindMatrixCell(prompt, CompareEpoch.MostRecent, $"/pictures/{prompt}-recent.png");
+            crown.BindMatrixCell(prompt, CompareEpoch.Earlier, $"/pictures/{prompt}-earlier.png");
+        }
+        crown.ShowFirstScene("/pictures/first.png");
+        crown.OpenCompareCommand.Execute(null);
+        while (!crown.IsOnTally)
+        {
+            var row = crown.CurrentRow!;
+            (row.Left.Epoch == CompareEpoch.Earlier ? crown.VoteLeftCommand : crown.VoteRightCommand).Execute(null);
+        }
+        crown.FinishCompareCommand.Execute(null);
+
+        Assert.Equal(2, versions.Written.Count);
+        var kept = versions.Written[^1];
+        Assert.Equal("/run/ada-e1.safetensors", kept.CheckpointPath);
+        Assert.True(kept.OwnerPicked);
+        Assert.Equal(["/run/ada-e1.safetensors", "/run/ada-e2.safetensors"], kept.Candidates);
+    }
 }
