@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 using Avalonia.Animation.Easings;
 using Calletec.Core.Licensing;
 using Calletec.Core.Lifecycle;
@@ -41,9 +42,11 @@ public sealed class PassageStartTests
     }
 
     /// <summary>The worker: takes the training, refuses any render, and tells how the training went.</summary>
-    private sealed class Worker(IReadOnlyList<JobProgress> frames) : IWorkerLaunchOrAttach, IJobService
+    private sealed class Worker(IReadOnlyList<JobProgress> frames, ReAttachResult? classified = null, ChannelReader<JobProgress>? live = null)
+        : IWorkerLaunchOrAttach, IJobService
     {
         public List<JobRequest> Begun { get; } = [];
+        public List<string> Verbs { get; } = [];
         public JobId Training { get; } = JobId.New();
 
         public Task<JobId> BeginPassageAsync(JobRequest request, CancellationToken cancellationToken) =>
@@ -58,7 +61,7 @@ public sealed class PassageStartTests
         }
 
         public Task<ReAttachResult> ClassifyAsync(JobId job, CancellationToken cancellationToken) =>
-            Task.FromResult(new ReAttachResult(ReAttachState.NotFound));
+            Task.FromResult(classified ?? new ReAttachResult(ReAttachState.NotFound));
 
         public async IAsyncEnumerable<JobProgress> WatchProgress(JobId id, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
@@ -67,14 +70,30 @@ public sealed class PassageStartTests
                 await Task.Yield();
                 yield return frame;
             }
+            if (live is not null)
+            {
+                await foreach (var frame in live.ReadAllAsync(cancellationToken))
+                {
+                    yield return frame;
+                }
+            }
         }
 
         public JobId Submit(JobSubmission submission) => throw new NotSupportedException();
         public JobSnapshot GetStatus(JobId id) => throw new NotSupportedException();
         public IReadOnlyList<JobSnapshot> List() => [];
         public bool Cancel(JobId id) => false;
-        public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
-        public Task<bool> ResumeAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
+        public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default)
+        {
+            Verbs.Add($"pause {id}");
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> ResumeAsync(JobId id, CancellationToken cancellationToken = default)
+        {
+            Verbs.Add($"resume {id}");
+            return Task.FromResult(true);
+        }
     }
 
     private sealed class Versions : IChosenVersion
@@ -162,5 +181,103 @@ public sealed class PassageStartTests
         var chosen = Assert.Single(versions.Written);
         Assert.Contains(chosen.CheckpointPath, host.Crown.Candidates);
         Assert.False(chosen.OwnerPicked);
+    }
+
+    [Fact]
+    public void A_recorded_run_whose_worker_does_not_answer_is_left_going_and_its_record_kept_for_the_next_visit()
+    {
+        var dir = Directory.CreateTempSubdirectory("passage-reattach-").FullName;
+        try
+        {
+            var records = new FilePassageRecordStore(Path.Combine(dir, "passage.json"));
+            var job = JobId.New();
+            records.Begin(new PassageRecord(job, Path.Combine(dir, "likeness.json"), DateTimeOffset.UnixEpoch));
+            var worker = new Worker([], new ReAttachResult(ReAttachState.Running, Why: WorkerReach.NotAnswering));
+            var (flow, host) = TrainingFlow(worker);
+
+            using var starter = new PassageAutoStarter(
+                flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
+                new WizardProjectDraft(new Krea2Profile()), new Documents(), records);
+            host.WatchTask?.GetAwaiter().GetResult();
+
+            Assert.Empty(worker.Begun);
+            Assert.Equal(job, host.JobId);
+            Assert.True(host.RunLeftGoing);
+            Assert.Equal(job, new FilePassageRecordStore(Path.Combine(dir, "passage.json")).Current?.JobId);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task The_run_header_pauses_and_resumes_the_training_on_the_worker()
+    {
+        var live = Channel.CreateUnbounded<JobProgress>();
+        var worker = new Worker([], live: live.Reader);
+        var (flow, host) = TrainingFlow(worker);
+        using var starter = new PassageAutoStarter(
+            flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
+            new WizardProjectDraft(new Krea2Profile()), new Documents());
+        using var header = new RunHeaderViewModel(host, () => { });
+        var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Passage.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(PassageViewModel.CurrentStep)) shown.TrySetResult();
+        };
+        live.Writer.TryWrite(new JobProgress { Phase = "train", Step = 10, TotalSteps = 100, Epoch = 1, TotalEpochs = 3, Percent = 10 });
+        await shown.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var pause = Assert.Single(header.Commands, command => command.Kind == RunCommandKind.Pause);
+        pause.Command.Execute(null);
+        await host.PauseVerbTask!;
+        var resume = Assert.Single(header.Commands, command => command.Kind == RunCommandKind.Resume);
+        resume.Command.Execute(null);
+        await host.ResumeVerbTask!;
+
+        Assert.Equal([$"pause {worker.Training}", $"resume {worker.Training}"], worker.Verbs);
+        Assert.Contains(header.Commands, command => command.Kind == RunCommandKind.Pause);
+        live.Writer.Complete();
+    }
+
+    [Fact]
+    public async Task Keeping_the_version_the_owner_preferred_in_the_compare_records_it_as_chosen()
+    {
+        var worker = new Worker(
+        [
+            new JobProgress
+            {
+                Phase = "train", Step = 100, TotalSteps = 100, Percent = 100, Done = true,
+                Checkpoints = ["/run/ada-e1.safetensors", "/run/ada-e2.safetensors"],
+            },
+        ]);
+        var versions = new Versions();
+        var (flow, host) = TrainingFlow(worker, versions: versions);
+        using var starter = new PassageAutoStarter(
+            flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
+            new WizardProjectDraft(new Krea2Profile()), new Documents());
+        await versions.Chosen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var crown = host.Crown;
+        for (var prompt = 0; prompt < ComparePrompts.Count; prompt++)
+        {
+            crown.BindMatrixCell(prompt, CompareEpoch.MostRecent, $"/pictures/{prompt}-recent.png");
+            crown.BindMatrixCell(prompt, CompareEpoch.Earlier, $"/pictures/{prompt}-earlier.png");
+        }
+        crown.ShowFirstScene("/pictures/first.png");
+        crown.OpenCompareCommand.Execute(null);
+        while (!crown.IsOnTally)
+        {
+            var row = crown.CurrentRow!;
+            (row.Left.Epoch == CompareEpoch.Earlier ? crown.VoteLeftCommand : crown.VoteRightCommand).Execute(null);
+        }
+        crown.FinishCompareCommand.Execute(null);
+
+        Assert.Equal(2, versions.Written.Count);
+        var kept = versions.Written[^1];
+        Assert.Equal("/run/ada-e1.safetensors", kept.CheckpointPath);
+        Assert.True(kept.OwnerPicked);
+        Assert.Equal(["/run/ada-e1.safetensors", "/run/ada-e2.safetensors"], kept.Candidates);
     }
 }
