@@ -73,6 +73,7 @@ public static class AppHost
         services.TryAddSingleton<IConsentRecord, JsonConsentRecord>();
         services.TryAddSingleton<ILinkLauncher, ProcessLinkLauncher>();
         services.AddHostedService<LeftoverCopySweepHost>();
+        services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.AddHostedService<OwnKeyPathRetirementHost>();
         services.AddHostedService<HardwareMetrics>();
 
