@@ -48,6 +48,19 @@ public sealed class WelcomeConsentStepTests
     }
 
     [Fact]
+    public void Ticking_the_attestation_opens_Next_in_the_onboarding_flow()
+    {
+        using var profile = new TempProfile();
+        var step = StepOn(profile);
+        using var flow = new OnboardingFlowViewModel([step], new AppMotion(true, TimeSpan.Zero, TimeSpan.Zero, new LinearEasing(), TimeSpan.Zero));
+        Assert.NotNull(flow.Wizard.NextBlockedReason);
+
+        step.IsAttested = true;
+
+        Assert.Null(flow.Wizard.NextBlockedReason);
+    }
+
+    [Fact]
     public void The_crash_report_choice_is_kept_in_the_settings_store()
     {
         using var profile = new TempProfile();
