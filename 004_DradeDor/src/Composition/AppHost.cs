@@ -72,6 +72,8 @@ public static class AppHost
         // Resolved by the app and registered nowhere else.
         services.TryAddSingleton<IConsentRecord, JsonConsentRecord>();
         services.TryAddSingleton<ILinkLauncher, ProcessLinkLauncher>();
+        services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
+        services.TryAddSingleton<Func<IPythonRuntime>>(sp => () => sp.GetRequiredService<IPythonRuntime>());
         services.AddHostedService<LeftoverCopySweepHost>();
         services.AddHostedService<OwnKeyPathRetirementHost>();
         services.AddHostedService<HardwareMetrics>();
