@@ -136,6 +136,8 @@ public static class SectionsServiceCollectionExtensions
         // test clock, was added first.
         services.TryAddSingleton<TimeProvider>(TimeProvider.System);
         services.TryAddSingleton<RetirementViewModelFactory>();
+        // Launch housekeeping: records past their retention hold, and voices that should be gone.
+        services.AddHostedService<RecordRetentionAtLaunchHost>();
 
         services.TryAddSingleton<Navigation.IWorkInProgress, Navigation.WorkInProgress>();
         services.TryAddSingleton<Navigation.ActivityAreaViewModel>();
