@@ -1,5 +1,5 @@
 /*
- * Records the tick: the draft likeness's consent, in the wording shown for the training setup, at
+ * Records the tick: the draft likeness's consent, under the pictured-consent wording, at
  * the place the training runs, keeping a voice box already given. A failed write leaves the box
  * unticked and says the record was not saved.
  */
@@ -30,7 +30,7 @@ public sealed partial class PicturedConsentFlow
                 LikenessId: draftId,
                 PersonPictured: name,
                 ModelName: name,
-                WordingVersion: ConsentCopy.AgreementVersionFor(_trainingSetup()),
+                WordingVersion: PicturedConsentWording.Current,
                 BoxesTicked: KeptVoiceBox(existing),
                 RecordedAtUtc: _clock.GetUtcNow(),
                 TrainedAt: place,
