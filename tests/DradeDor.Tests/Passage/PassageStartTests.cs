@@ -136,6 +136,26 @@ public sealed class PassageStartTests
         return (flow, host);
     }
 
+    /// <summary>Waits until <paramref name="condition"/> holds, checked now and on each change of <paramref name="source"/>.</summary>
+    private static Task Until(System.ComponentModel.INotifyPropertyChanged source, Func<bool> condition)
+    {
+        var met = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        source.PropertyChanged += (_, _) =>
+        {
+            if (condition()) met.TrySetResult();
+        };
+        if (condition()) met.TrySetResult();
+        return met.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>Waits until the host has followed the training to its end and tried the first look.</summary>
+    private static async Task CrownedAsync(CeremonyPassageHostViewModel host, Versions versions)
+    {
+        await versions.Chosen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await host.WatchTask!.WaitAsync(TimeSpan.FromSeconds(10));
+        await host.FirstSceneTask!.ContinueWith(_ => { }, TaskScheduler.Default).WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
     [Fact]
     public void A_training_the_pass_refuses_starts_nothing_and_shows_the_pass_remedy()
     {
@@ -168,7 +188,7 @@ public sealed class PassageStartTests
         using var starter = new PassageAutoStarter(
             flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
             new WizardProjectDraft(new Krea2Profile()), new Documents());
-        await versions.Chosen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await CrownedAsync(host, versions);
 
         var training = Assert.Single(worker.Begun, request => request.Kind == "train-pipeline");
         Assert.Contains("/projects/ada/likeness.json", training.Parameters.Values);
@@ -184,7 +204,7 @@ public sealed class PassageStartTests
     }
 
     [Fact]
-    public void A_recorded_run_whose_worker_does_not_answer_is_left_going_and_its_record_kept_for_the_next_visit()
+    public async Task A_recorded_run_whose_worker_does_not_answer_is_left_going_and_its_record_kept_for_the_next_visit()
     {
         var dir = Directory.CreateTempSubdirectory("passage-reattach-").FullName;
         try
@@ -198,7 +218,7 @@ public sealed class PassageStartTests
             using var starter = new PassageAutoStarter(
                 flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
                 new WizardProjectDraft(new Krea2Profile()), new Documents(), records);
-            host.WatchTask?.GetAwaiter().GetResult();
+            await host.WatchTask!.WaitAsync(TimeSpan.FromSeconds(10));
 
             Assert.Empty(worker.Begun);
             Assert.Equal(job, host.JobId);
@@ -221,13 +241,9 @@ public sealed class PassageStartTests
             flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
             new WizardProjectDraft(new Krea2Profile()), new Documents());
         using var header = new RunHeaderViewModel(host, () => { });
-        var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        host.Passage.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(PassageViewModel.CurrentStep)) shown.TrySetResult();
-        };
         live.Writer.TryWrite(new JobProgress { Phase = "train", Step = 10, TotalSteps = 100, Epoch = 1, TotalEpochs = 3, Percent = 10 });
-        await shown.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Until(host.Passage, () => host.Passage.CurrentStep == 10);
+        await Until(header, () => header.Commands.Any(command => command.Kind == RunCommandKind.Pause));
 
         var pause = Assert.Single(header.Commands, command => command.Kind == RunCommandKind.Pause);
         pause.Command.Execute(null);
@@ -257,7 +273,7 @@ public sealed class PassageStartTests
         using var starter = new PassageAutoStarter(
             flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
             new WizardProjectDraft(new Krea2Profile()), new Documents());
-        await versions.Chosen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await CrownedAsync(host, versions);
 
         var crown = host.Crown;
         for (var prompt = 0; prompt < ComparePrompts.Count; prompt++)
