@@ -19,7 +19,6 @@ using DradeDor.Onboarding.Acquisition;
 using DradeDor.Sections.CloudGpu;
 using DradeDor.Sections.CloudRegion;
 using DradeDor.Sections.Consent;
-using CloudAgreementGate = DradeDor.Sections.Consent.CloudAgreementGate;
 using DradeDor.Sections.Library;
 using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Sections.Retirement;

@@ -23,7 +23,6 @@ using DradeDor.Platform;
 using DradeDor.Sections.CloudGpu;
 using DradeDor.Sections.CloudRegion;
 using DradeDor.Sections.Consent;
-using CloudAgreementGate = DradeDor.Sections.Consent.CloudAgreementGate;
 using DradeDor.Sections.Library;
 using DradeDor.Sections.Retirement;
 using DradeDor.Sections.Settings;
