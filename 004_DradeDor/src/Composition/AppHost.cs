@@ -75,6 +75,7 @@ public static class AppHost
         services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.TryAddSingleton<Func<IPythonRuntime>>(sp => () => sp.GetRequiredService<IPythonRuntime>());
         services.AddHostedService<LeftoverCopySweepHost>();
+        services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.AddHostedService<OwnKeyPathRetirementHost>();
         services.AddHostedService<HardwareMetrics>();
 
