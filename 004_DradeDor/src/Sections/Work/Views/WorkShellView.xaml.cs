@@ -39,19 +39,9 @@ namespace DradeDor.Sections.Work.Views
             ToolTip.SetShowOnDisabled(button, true);
             button.Bind(AutomationProperties.NameProperty, new Binding("Label"));
             button.Bind(AutomationProperties.HelpTextProperty, new Binding("UnavailableHint"));
-            // AncestorLevel 2 skips the nearest ItemsControl and takes the next one outward, whose
-            // DataContext holds SelectTabCommand.
+            // The nearest ItemsControl (the tab list) has the shell as its DataContext, which holds
+            // SelectCommand.
             button.Bind(Button.CommandProperty, new Binding("DataContext.SelectCommand")
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-                {
-                    AncestorType = typeof(ItemsControl),
-                    AncestorLevel = 2
-                }
-            });
-            // The parameter is the DataContext of the nearest ItemsControl ancestor, not the
-            // button's own data context.
-            button.Bind(Button.CommandParameterProperty, new Binding("DataContext")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -59,6 +49,9 @@ namespace DradeDor.Sections.Work.Views
                     AncestorLevel = 1
                 }
             });
+            // An empty binding passes the entry's own tab, so the shared command knows which was
+            // clicked.
+            button.Bind(Button.CommandParameterProperty, new Binding());
             border.Child = button;
 
             // A Panel places all children in the same cell, so the bar, dot and label row overlap,
