@@ -61,6 +61,21 @@ public sealed class WelcomeConsentStepTests
     }
 
     [Fact]
+    public void Next_past_the_tick_moves_the_flow_on_once_the_seal_hold_ends()
+    {
+        using var profile = new TempProfile();
+        var step = StepOn(profile);
+        using var flow = new OnboardingFlowViewModel([step], new AppMotion(true, TimeSpan.Zero, TimeSpan.Zero, new LinearEasing(), TimeSpan.Zero));
+        using var completed = new ManualResetEventSlim();
+        flow.Completed += (_, _) => completed.Set();
+
+        step.IsAttested = true;
+        ((System.Windows.Input.ICommand)flow.Wizard.NextCommand).Execute(null);
+
+        Assert.True(completed.Wait(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public void The_crash_report_choice_is_kept_in_the_settings_store()
     {
         using var profile = new TempProfile();

@@ -34,7 +34,7 @@ namespace DradeDor.Onboarding.ViewModels;
 /// sealed is already signed and sealed, so it always restores here and will not
 /// go missing (<see cref="ShouldSkip"/>).
 /// </summary>
-public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingStep, IWizardNavigationSignal, IDisposable
+public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingStep, IWizardNavigationSignal, IOnboardingAdvanceSignal, IDisposable
 {
     private readonly IOnboardingLikeness _likeness;
     private readonly IConsentRecord _consent;
