@@ -612,10 +612,11 @@ public sealed partial class InstallProgress : ObservableObject, IDisposable
 
     /// <summary>
     /// Adds the seconds to the TimeProvider's local time and formats it as a 24-hour clock: 5400
-    /// seconds at 13:00 gives "14:30".
+    /// seconds at 13:00 gives "14:30". Whole days are left out (the clock reads the same), so an
+    /// estimate past the calendar's end still gives a time.
     /// </summary>
     private string ClockIn(double seconds) =>
-        _clock.GetLocalNow().AddSeconds(seconds)
+        _clock.GetLocalNow().AddSeconds(seconds % 86400)
             .ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
