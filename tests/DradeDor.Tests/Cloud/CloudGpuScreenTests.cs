@@ -10,13 +10,6 @@ namespace DradeDor.Tests.Cloud;
 /// <summary>The Cloud GPU screen's Calletec Cloud card: on, signed in, credits, and buying more.</summary>
 public sealed class CloudGpuScreenTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private sealed class OptIn : ICalletecCloudOptInStore
     {
         public bool IsOptedIn { get; private set; }
@@ -79,7 +72,7 @@ public sealed class CloudGpuScreenTests
     }
 
     private static CloudGpuViewModel Screen(OptIn optIn, Session session, Links links, decimal credits) => new(
-        new ReadingModeViewModel(new ReadingModeSettings()), null, links, null, null, null, null, null, null, new Inline(),
+        new ReadingModeViewModel(new ReadingModeSettings()), null, links, null, null, null, null, null, null, new InlineUiDispatcher(),
         null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
         optIn, null, null, new Allowance(credits), null, false, null, null, session, null, new Checkout(), null, null);
 

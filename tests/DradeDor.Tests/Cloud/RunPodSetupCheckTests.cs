@@ -9,13 +9,6 @@ namespace DradeDor.Tests.Cloud;
 /// <summary>The Cloud GPU check of an own RunPod account: the endpoints are made, and the setup is marked as it stands.</summary>
 public sealed class RunPodSetupCheckTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private sealed class Lifecycle(RentedEndpointReadiness answer) : IRentedEndpointLifecycle
     {
         public int Checks;
@@ -61,7 +54,7 @@ public sealed class RunPodSetupCheckTests
     }
 
     private static CloudGpuViewModel Screen(Keys keys, RentedEndpointSetup setup) => new(
-        new ReadingModeViewModel(new ReadingModeSettings()), keys, null, setup, null, null, null, null, null, new Inline(),
+        new ReadingModeViewModel(new ReadingModeSettings()), keys, null, setup, null, null, null, null, null, new InlineUiDispatcher(),
         null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
         null, null, null, null, null, false, null, null, null, null, null, null, null);
 

@@ -8,13 +8,6 @@ namespace DradeDor.Tests.Consent;
 /// <summary>Models and consents: a withdrawal asks first, is saved, and takes the stored voice with it.</summary>
 public sealed class ConsentWithdrawTests
 {
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private sealed class Catalogue(bool voiceGoes) : IModelConsentCatalogue
     {
         public ModelConsentRow Row { get; private set; } = new(
@@ -37,8 +30,8 @@ public sealed class ConsentWithdrawTests
 
     private static (ModelsAndConsentsViewModel Screen, NoticeBox Box) Open(Catalogue catalogue)
     {
-        var box = new NoticeBox(new InlineDispatcher());
-        return (new ModelsAndConsentsViewModel(catalogue, box, new InlineDispatcher()), box);
+        var box = new NoticeBox(new InlineUiDispatcher());
+        return (new ModelsAndConsentsViewModel(catalogue, box, new InlineUiDispatcher()), box);
     }
 
     [Fact]

@@ -10,13 +10,6 @@ namespace DradeDor.Tests.Onboarding;
 /// <summary>The machine check: its rows judge the probed machine, and the chosen card is kept.</summary>
 public sealed class HardwareCertificationStepTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private sealed class App(string directory) : IAppInstallLocation
     {
         public string AppDirectory => directory;
@@ -41,7 +34,7 @@ public sealed class HardwareCertificationStepTests
     {
         var step = new HardwareCertificationStep(
             new Probe(gpus), new JsonGpuSelectionStore(profile), new App(Path.Combine(profile.Root, "app")),
-            new Krea2Profile(), new Inline(), machineCanHostCuda: true);
+            new Krea2Profile(), new InlineUiDispatcher(), machineCanHostCuda: true);
         step.Initialize();
         step.Enter(WizardDirection.Forward);
         await step.CertifyTask!;

@@ -12,13 +12,6 @@ namespace DradeDor.Tests.Onboarding;
 /// <summary>The model downloads of the setup screen, from a loopback file server, checked by length and SHA-256.</summary>
 public sealed class ModelDownloadsTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private sealed class Room : IFreeSpaceProbe
     {
         public long? GetAvailableFreeBytes(string path) => 500_000_000_000;
@@ -91,7 +84,7 @@ public sealed class ModelDownloadsTests
         using var transport = new HttpClientDownloadTransport();
         var step = new DownloadManagerStep(
             new Registry(artifact), new VerifiedDownloader(transport, new Room()), new Room(), store,
-            new FileSystemDownloadStagingProbe(), profile, new Inline(), TimeProvider.System,
+            new FileSystemDownloadStagingProbe(), profile, new InlineUiDispatcher(), TimeProvider.System,
             new BandwidthThrottle(TimeProvider.System), new JsonSettingsStore(profile),
             computeIntent: intent, machineCanHostCuda: true);
 

@@ -16,13 +16,6 @@ namespace DradeDor.Tests.Onboarding;
 /// <summary>The setup screen walks its stages to Ready and leaves the marker a second start reads.</summary>
 public sealed class PreparingStepTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private sealed class Room : IFreeSpaceProbe
     {
         public long? GetAvailableFreeBytes(string path) => 500_000_000_000;
@@ -111,7 +104,7 @@ public sealed class PreparingStepTests
             Url = new Uri($"http://127.0.0.1:{port}/model.bin"),
         };
 
-        var dispatcher = new Inline();
+        var dispatcher = new InlineUiDispatcher();
         var app = new App(Path.Combine(profile.Root, "app", "bin"));
         var store = new JsonDataRootStore(profile);
         var intent = new JsonComputeIntentStore(profile);

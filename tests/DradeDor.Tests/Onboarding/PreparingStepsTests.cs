@@ -14,13 +14,6 @@ namespace DradeDor.Tests.Onboarding;
 /// <summary>The setup screen's steps: the data root it settles and the tools it installs through uv.</summary>
 public sealed class PreparingStepsTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private sealed class Picker(string? folder) : IFolderPicker
     {
         public Task<string?> PickFolderAsync(string title, CancellationToken cancellationToken = default) => Task.FromResult(folder);
@@ -101,7 +94,7 @@ public sealed class PreparingStepsTests
         var installer = new PythonRuntimeInstaller(
             () => provider.GetRequiredService<IPythonRuntime>(), profile,
             runtimeRoot: () => runtimeRoot, components: () => [RuntimeComponent.Backend]);
-        var step = new RuntimeInstallStep(installer, profile, new JobActivityViewModel(), new Inline(), TimeProvider.System);
+        var step = new RuntimeInstallStep(installer, profile, new JobActivityViewModel(), new InlineUiDispatcher(), TimeProvider.System);
 
         step.Enter(WizardDirection.Forward);
         var outcome = await step.EnsureInstalledAsync();

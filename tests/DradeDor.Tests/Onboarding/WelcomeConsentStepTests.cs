@@ -11,19 +11,12 @@ namespace DradeDor.Tests.Onboarding;
 /// <summary>The Welcome step: the attestation gates Forward, Forward writes the consent record, the crash toggle is kept.</summary>
 public sealed class WelcomeConsentStepTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-
-        public void Post(Action action) => action();
-    }
-
     private static WelcomeConsentStep StepOn(TempProfile profile, ISettingsStore? settings = null) => new(
         TimeProvider.System,
         new OnboardingLikeness(),
         new JsonConsentRecord(profile),
         new AppMotion(true, TimeSpan.Zero, TimeSpan.Zero, new LinearEasing(), TimeSpan.Zero),
-        new Inline(),
+        new InlineUiDispatcher(),
         settings: settings);
 
     [Fact]

@@ -21,12 +21,6 @@ namespace DradeDor.Tests.Passage;
 /// </summary>
 public sealed class PassageStartTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-        public void Post(Action action) => action();
-    }
-
     private sealed class RefusingGate : IEntitlementGate
     {
         public bool GivesFreeTier => false;
@@ -122,7 +116,7 @@ public sealed class PassageStartTests
     private static (MainWizardFlowViewModel Flow, CeremonyPassageHostViewModel Host) TrainingFlow(
         Worker worker, IEntitlementWatch? entitlements = null, IChosenVersion? versions = null)
     {
-        var dispatcher = new Inline();
+        var dispatcher = new InlineUiDispatcher();
         var passage = new PassageViewModel(TimeProvider.System, dispatcher: dispatcher, entitlements: entitlements);
         var crown = new CrownSurfaceViewModel(
             new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),

@@ -9,12 +9,6 @@ namespace DradeDor.Tests.Scenes;
 
 public sealed class SceneGalleryTests : IDisposable
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-        public void Post(Action action) => action();
-    }
-
     private sealed class DataRoot(string root) : IAppDataPaths
     {
         public string Root { get; } = root;
@@ -51,7 +45,7 @@ public sealed class SceneGalleryTests : IDisposable
     }
 
     private RenderedFrameReconciler Reconciler(ISceneGallery gallery, IFinishedSceneStore scenes, IOutputNsfwClassifier nsfw) =>
-        new(new JsonLinesRenderedFrameStore(new DataRoot(_root)), nsfw, gallery, new Inline(), new DataRoot(_root), scenes);
+        new(new JsonLinesRenderedFrameStore(new DataRoot(_root)), nsfw, gallery, new InlineUiDispatcher(), new DataRoot(_root), scenes);
 
     [Fact]
     public async Task Renders_the_store_never_heard_of_are_recovered_once_and_found_again_after_a_restart()

@@ -10,12 +10,6 @@ namespace DradeDor.Tests.Scenes;
 
 public sealed class SceneRenderTests : IDisposable
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-        public void Post(Action action) => action();
-    }
-
     private sealed class DataRoot(string root) : IAppDataPaths
     {
         public string Root { get; } = root;
@@ -77,7 +71,7 @@ public sealed class SceneRenderTests : IDisposable
             File.WriteAllBytes(picture, [0x89, 0x50, 0x4E, 0x47]);
             return new JobProgress { Done = true, Checkpoints = [picture] };
         });
-        var scenes = new ScenesViewModel(new Inline(), new SceneGallery(), worker: worker, jobs: jobs,
+        var scenes = new ScenesViewModel(new InlineUiDispatcher(), new SceneGallery(), worker: worker, jobs: jobs,
             finishedScenes: store, trainedRuns: new OneRun(run), appDataPaths: paths);
         scenes.Shape = SceneShapeOption.All.First(shape => shape.Name == "Portrait");
         scenes.Scene = "on a beach at dusk";

@@ -4,17 +4,11 @@ namespace DradeDor.Tests.Start;
 
 public sealed class ActivityAreaTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-        public void Post(Action action) => action();
-    }
-
     [Fact]
     public void The_area_names_the_newest_open_work_and_clears_when_the_last_closes()
     {
         var work = new WorkInProgress();
-        using var area = new ActivityAreaViewModel(new Inline(), work: work);
+        using var area = new ActivityAreaViewModel(new InlineUiDispatcher(), work: work);
 
         var load = area.Begin("Loading the photographs");
         var save = area.Begin("Saving the draft");

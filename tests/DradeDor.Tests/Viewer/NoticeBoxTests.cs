@@ -6,17 +6,10 @@ namespace DradeDor.Tests;
 /// <summary>The app's notice slot: a notice asks, and the answer reaches the caller once.</summary>
 public sealed class NoticeBoxTests
 {
-	private sealed class InlineDispatcher : IUiDispatcher
-	{
-		public bool CheckAccess() => true;
-
-		public void Post(Action action) => action();
-	}
-
 	[Fact]
 	public void Go_on_answer_closes_the_box_and_reaches_the_caller_once()
 	{
-		var box = new NoticeBox(new InlineDispatcher());
+		var box = new NoticeBox(new InlineUiDispatcher());
 		var changes = 0;
 		box.Changed += (_, _) => changes++;
 		var wentOn = 0;
@@ -40,7 +33,7 @@ public sealed class NoticeBoxTests
 	[InlineData(false, 0)]
 	public void Escape_runs_the_way_out_only_where_the_notice_says_so(bool decision, int expectedWayOut)
 	{
-		var box = new NoticeBox(new InlineDispatcher());
+		var box = new NoticeBox(new InlineUiDispatcher());
 		var first = 0;
 		var wayOut = 0;
 		box.Show(decision
@@ -57,7 +50,7 @@ public sealed class NoticeBoxTests
 	[Fact]
 	public void A_notice_shown_by_an_answer_stays_on_screen()
 	{
-		var box = new NoticeBox(new InlineDispatcher());
+		var box = new NoticeBox(new InlineUiDispatcher());
 		box.Show(Notice.Decision("Delete?", "It cannot be undone.", "Delete",
 			() => box.Show(Notice.DeadEnd("That did not go through", "The file is in use.")), "Keep"));
 
@@ -71,7 +64,7 @@ public sealed class NoticeBoxTests
 	[Fact]
 	public void A_close_that_finds_nothing_announces_nothing()
 	{
-		var box = new NoticeBox(new InlineDispatcher());
+		var box = new NoticeBox(new InlineUiDispatcher());
 		var changes = 0;
 		box.Changed += (_, _) => changes++;
 		box.Show(Notice.Answer("Saved", "Your choice is kept."));

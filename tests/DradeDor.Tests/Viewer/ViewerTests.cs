@@ -9,13 +9,6 @@ namespace DradeDor.Tests;
 /// Take out choice handed back to the set, and the set's commit on close.</summary>
 public sealed class ViewerTests
 {
-	private sealed class InlineDispatcher : IUiDispatcher
-	{
-		public bool CheckAccess() => true;
-
-		public void Post(Action action) => action();
-	}
-
 	private sealed class NoImages : IOriginalImageLoader
 	{
 		public Task<IImage?> LoadAsync(string path, CancellationToken cancellationToken) => Task.FromResult<IImage?>(null);
@@ -60,7 +53,7 @@ public sealed class ViewerTests
 	}
 
 	private static ImageViewerViewModel Open(IImageViewerSet set, int index = 0) =>
-		new(set, index, () => { }, new NoImages(), new InlineDispatcher());
+		new(set, index, () => { }, new NoImages(), new InlineUiDispatcher());
 
 	[Fact]
 	public void Zoom_steps_from_fit_through_the_magnified_range_and_back()
@@ -155,7 +148,7 @@ public sealed class ViewerTests
 	public void The_viewer_slot_opens_a_set_and_closing_commits_it_once()
 	{
 		var set = new ReviewSet(2);
-		var viewer = new ImageViewer(new InlineDispatcher(), images: new NoImages());
+		var viewer = new ImageViewer(new InlineUiDispatcher(), images: new NoImages());
 		var changes = 0;
 		viewer.Changed += (_, _) => changes++;
 

@@ -6,12 +6,6 @@ namespace DradeDor.Tests.Voice;
 
 public sealed class VoiceSampleTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-        public void Post(Action action) => action();
-    }
-
     private sealed class Open : IVoiceAvailability
     {
         public VoiceGateReading Read(string likenessId) => new(VoiceGate.Open);
@@ -40,7 +34,7 @@ public sealed class VoiceSampleTests
         try
         {
             var screen = new VoiceViewModel(new Open(), new NoJobs(), new WavFileMicrophone(() => null), new CopyingSoundPlayer(() => null),
-                new LoopbackListen(() => null), NoVoiceFiles.Instance, new Inline(), id => Path.Combine(folder, id, "voice"));
+                new LoopbackListen(() => null), NoVoiceFiles.Instance, new InlineUiDispatcher(), id => Path.Combine(folder, id, "voice"));
 
             var shortTake = Wav(folder, 5, 12000);
             screen.Judge(new SoundTake(shortTake, WavShape.Seconds(shortTake), 0.4));
