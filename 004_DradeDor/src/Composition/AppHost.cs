@@ -12,6 +12,7 @@ using Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Licensing;
 using Calletec.Infrastructure.Pipeline;
 using Calletec.Runtime;
+using Calletec.Runtime.Manifest;
 using Calletec.Runtime.Resolution;
 using Calletec.Telemetry;
 using Calletec.Worker;
@@ -56,6 +57,10 @@ public static class AppHost
         {
             RuntimeRoot = AppRuntimeComposition.RuntimeRootFor(sp.GetService<IDataRootStore>()),
             UvExecutable = Environment.GetEnvironmentVariable("CALLETEC_UV") is { Length: > 0 } uv ? uv : "uv",
+            // A development interpreter (CALLETEC_DEV_PYTHON) stands for every component's environment.
+            DevInterpreters = Environment.GetEnvironmentVariable("CALLETEC_DEV_PYTHON") is { Length: > 0 } dev
+                ? Enum.GetValues<RuntimeComponent>().ToDictionary(c => c, _ => dev)
+                : new Dictionary<RuntimeComponent, string>(),
         });
         services.AddCalletecRuntime();
         services.AddCalletecInfrastructure();
@@ -74,6 +79,7 @@ public static class AppHost
         services.TryAddSingleton<ILinkLauncher, ProcessLinkLauncher>();
         services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.TryAddSingleton<Func<IPythonRuntime>>(sp => () => sp.GetRequiredService<IPythonRuntime>());
+        services.TryAddSingleton<Func<IRuntimeResolver>>(sp => () => sp.GetRequiredService<IRuntimeResolver>());
         services.AddHostedService<LeftoverCopySweepHost>();
         services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.AddHostedService<OwnKeyPathRetirementHost>();
