@@ -32,7 +32,7 @@ public sealed class RenderRunnerTests : IDisposable
     private static ScriptedProcessRunner Child(int exit = 0, string stderr = "") => new((spec, progress) =>
     {
         var manifest = new List<object>();
-        var seed = int.Parse(ScriptedProcessRunner.ValueAfter(spec, "--seed"));
+        var seed = long.Parse(ScriptedProcessRunner.ValueAfter(spec, "--seed"));
         var dirs = spec.Arguments.Contains("--out-dir")
             ? [ScriptedProcessRunner.ValueAfter(spec, "--out-dir")]
             : File.ReadAllLines(ScriptedProcessRunner.ValueAfter(spec, "--out-dir-file"));
@@ -80,7 +80,8 @@ public sealed class RenderRunnerTests : IDisposable
         {
             [WorkerParameters.Prompt] = "ohwx ada on a beach",
             [WorkerParameters.OutDir] = outDir,
-            [WorkerParameters.Seed] = "7",
+            // A seed as the passage derives it: the unsigned 32-bit range.
+            [WorkerParameters.Seed] = "3565972568",
             [WorkerParameters.Checkpoint] = "/likeness/ada.safetensors",
             [WorkerParameters.LoraMultiplier] = "0.8",
             [WorkerParameters.MarkOutput] = "true",
@@ -93,7 +94,7 @@ public sealed class RenderRunnerTests : IDisposable
         Assert.Equal("3.5", ScriptedProcessRunner.ValueAfter(spec, "--guidance-scale"));
         Assert.Equal("blurry", ScriptedProcessRunner.ValueAfter(spec, "--negative"));
         Assert.Equal("6", ScriptedProcessRunner.ValueAfter(spec, "--blocks-to-swap"));
-        var picture = Path.Combine(outDir, "frame1_7.png");
+        var picture = Path.Combine(outDir, "frame1_3565972568.png");
         Assert.Equal([(picture, true)], sealedPaths);
         var done = context.Reports[^1];
         Assert.True(done.Done);

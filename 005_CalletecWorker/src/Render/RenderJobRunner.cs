@@ -69,6 +69,13 @@ public sealed class RenderJobRunner : IJobRunnerSource
                     ? value
                     : throw new InvalidOperationException($"The render's '{key}' must be a whole number.")
                 : fallback;
+        // A seed spans the unsigned 32-bit range the app derives seeds in.
+        long Seed(string key) =>
+            p.GetValueOrDefault(key) is { Length: > 0 } text
+                ? long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) && value >= 0
+                    ? value
+                    : throw new InvalidOperationException($"The render's '{key}' must be a whole number.")
+                : 0;
         double? Number(string key) =>
             p.GetValueOrDefault(key) is { Length: > 0 } text
                 ? double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value)
@@ -81,7 +88,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
             Width: Whole(WorkerParameters.Width, 1024),
             Height: Whole(WorkerParameters.Height, 1024),
             Steps: Whole(WorkerParameters.Steps, 8),
-            Seed: Whole(WorkerParameters.Seed, 0),
+            Seed: Seed(WorkerParameters.Seed),
             GuidanceScale: Number(WorkerParameters.GuidanceScale) ?? options.Settings.GuidanceScale,
             Negative: options.Settings.Negative,
             LoraMultiplier: Number(WorkerParameters.LoraMultiplier) ?? 1.0,

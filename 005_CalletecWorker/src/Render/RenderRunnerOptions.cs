@@ -70,7 +70,7 @@ public sealed record RenderKnobs(
     int Width,
     int Height,
     int Steps,
-    int Seed,
+    long Seed,
     double GuidanceScale,
     string Negative,
     double LoraMultiplier,
