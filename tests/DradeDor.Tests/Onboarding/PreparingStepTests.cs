@@ -138,4 +138,56 @@ public sealed class PreparingStepTests
         var again = new PreparingStep(hardware, dataRoot, runtime, downloads, profile, dispatcher, TimeProvider.System);
         Assert.True(again.ShouldSkip());
     }
+
+    /// <summary>A clock that moves only when told.</summary>
+    private sealed class StillClock : TimeProvider
+    {
+        private long _ticks;
+
+        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+
+        public override long GetTimestamp() => _ticks;
+
+        public override DateTimeOffset GetUtcNow() => new DateTimeOffset(2026, 12, 18, 20, 0, 0, TimeSpan.Zero).AddTicks(_ticks);
+
+        public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
+
+        public void Advance(TimeSpan by) => _ticks += by.Ticks;
+    }
+
+    [Fact]
+    public async Task A_transfer_so_slow_its_end_falls_past_the_calendar_still_reads_as_a_clock()
+    {
+        using var profile = new TempProfile();
+        var clock = new StillClock();
+        var dispatcher = new InlineUiDispatcher();
+        var app = new App(Path.Combine(profile.Root, "app", "bin"));
+        var store = new JsonDataRootStore(profile);
+        var intent = new JsonComputeIntentStore(profile);
+        intent.Save(ComputeIntent.ThisMachine);
+        using var transport = new HttpClientDownloadTransport();
+        var hardware = new HardwareCertificationStep(new Probe(), new JsonGpuSelectionStore(profile), app, new Krea2Profile(), dispatcher, machineCanHostCuda: true);
+        var dataRoot = new DataRootStep(new Picker(), store, new Room(), new HardlinkProbe(), app);
+        var runtime = new RuntimeInstallStep(new ToolsIn(), profile, new JobActivityViewModel(), dispatcher, clock);
+        var downloads = new DownloadManagerStep(
+            new Registry(), new VerifiedDownloader(transport, new Room()), new Room(), store,
+            new FileSystemDownloadStagingProbe(), profile, dispatcher, clock,
+            new BandwidthThrottle(clock), new JsonSettingsStore(profile),
+            computeIntent: intent, machineCanHostCuda: true);
+        var setup = new PreparingStep(hardware, dataRoot, runtime, downloads, profile, dispatcher, clock);
+        setup.Initialize();
+        setup.Enter(WizardDirection.Forward);
+        await setup.RunTask!.WaitAsync(TimeSpan.FromSeconds(30));
+
+        // One byte of a 26 GB part in eleven days: about 800 million years left.
+        long done = 0;
+        setup.Downloads.Alongside = () => new DownloadTimeLeftPart("dit", done, 26_000_000_000, Arriving: true, SetupWaits: true);
+        setup.Downloads.EstimateTimeLeft();
+        clock.Advance(TimeSpan.FromSeconds(1_000_000));
+        done = 1;
+
+        var fault = Record.Exception(() => setup.Progress.Begin());
+
+        Assert.Null(fault);
+    }
 }
