@@ -128,6 +128,8 @@ public static partial class AppServiceCollectionExtensions
         services.TryAddSingleton<IPhotographFetch, PhotographFetch>();
         services.TryAddSingleton<IDroppedFilePromise>(_ => DroppedFilePromiseFactory.Create());
         services.TryAddSingleton<IPhotographPicker, AvaloniaPhotographPicker>();
+        // The screens that ask whether the runtime is here (New likeness, Settings, Machine) take the resolver as a delegate.
+        services.TryAddSingleton<Func<Calletec.Runtime.Resolution.IRuntimeResolver>>(sp => () => sp.GetRequiredService<Calletec.Runtime.Resolution.IRuntimeResolver>());
 
         // Folder browsing for the wizard project step (EPIC 14.0): enumerate and page the
         // selected folder's photographs, show thumbnails.
