@@ -18,6 +18,9 @@ public sealed class PassageStep : IMainWizardStep, IDisposable
     /// <summary>The run host: the passage, the crown and the worker calls between them.</summary>
     public CeremonyPassageHostViewModel Host { get; }
 
+    /// <summary>The run's title bar, set by the work shell that shows this step.</summary>
+    public RunHeaderViewModel? Header { get; set; }
+
     public WizardSlot Slot => WizardSlot.TrainRun;
 
     public string Id => Slot.ToString();
@@ -38,5 +41,9 @@ public sealed class PassageStep : IMainWizardStep, IDisposable
 
     public bool ShouldSkip() => false;
 
-    public void Dispose() => Host.Dispose();
+    public void Dispose()
+    {
+        Header?.Dispose();
+        Host.Dispose();
+    }
 }

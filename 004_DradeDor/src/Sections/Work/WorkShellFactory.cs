@@ -616,6 +616,7 @@ public sealed class WorkShellFactory : IDisposable, ILikenessGroupActions
                         host.Host.Passage.AttachPhotographs(new WorkShellPhotographsSurface(_shell));
                         host.Host.Passage.AttachCloudGpu(new WorkShellCloudGpuSurface(_shell));
                         host.Host.AttachSettings(new WorkShellSettingsSurface(_shell, _settings()));
+                        host.Header = new RunHeaderViewModel(host.Host, () => _shell?.Show("scenes"));
                         _settings().AttachRepairReturn(new WorkShellRepairReturnSurface(_shell, host.Host.Passage));
                     }
             }

@@ -16,7 +16,8 @@ public sealed class OnlyTheStepsScreenConverter : IValueConverter
     public static OnlyTheStepsScreenConverter Instance { get; } = new();
 
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value is IScreenWithSteps or CloudGpuViewModel or VoiceViewModel or CalletecCloudRunViewModel ? value : null;
+        value is WizardShellViewModel { Wizard.CurrentStep: PassageStep { Header: { } header } } ? header
+        : value is IScreenWithSteps or CloudGpuViewModel or VoiceViewModel or CalletecCloudRunViewModel ? value : null;
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         throw new NotSupportedException();
