@@ -74,7 +74,6 @@ public static class AppHost
         services.TryAddSingleton<ILinkLauncher, ProcessLinkLauncher>();
         services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.TryAddSingleton<Func<IPythonRuntime>>(sp => () => sp.GetRequiredService<IPythonRuntime>());
-        services.TryAddSingleton<Func<Calletec.Runtime.Resolution.IRuntimeResolver>>(sp => () => sp.GetRequiredService<Calletec.Runtime.Resolution.IRuntimeResolver>());
         services.AddHostedService<LeftoverCopySweepHost>();
         services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.AddHostedService<OwnKeyPathRetirementHost>();
