@@ -1,6 +1,6 @@
 /*
  * Where the transparent copy of a picture is written: beside the other exports, named after the
- * picture with a ".transparent.png" ending, so the cutout script and the export agree on one path.
+ * picture with a ".cutout.png" ending (what cutout_frame.py writes), so the cutout script and the export agree on one path.
  */
 namespace DradeDor.Sections.Scenes;
 
@@ -9,5 +9,5 @@ public static class SceneCutoutPath
 {
     /// <summary>The transparent copy of <paramref name="sourcePath"/> in <paramref name="destinationDirectory"/>.</summary>
     public static string For(string sourcePath, string destinationDirectory) =>
-        Path.Combine(destinationDirectory, Path.GetFileNameWithoutExtension(sourcePath) + ".transparent.png");
+        Path.Combine(destinationDirectory, Path.GetFileNameWithoutExtension(sourcePath) + ".cutout.png");
 }
