@@ -414,6 +414,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
             _fetchModelsCommand, _removePreviousCommand, _restorePreviousCommand, _confirmPromptCommand,
             _resetMachineSetupCommand
         };
+
+        // The first recalculation replaces the placeholder above.
+        _ = RefreshFiguresAsync(CancellationToken.None);
     }
 
     /// <summary>

@@ -306,13 +306,13 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Both Hostinger services must be present, plus either selectable or already connected. A
-    /// connected account therefore stays visible, and can be disconnected, even after the provider
-    /// choice stops offering it.
+    /// Both Hostinger services must be present, plus either the provider choice (which offers
+    /// Hostinger once connected, so connecting is asked here) or a connected account. A connected
+    /// account therefore stays visible, and can be disconnected, even without the provider choice.
     /// </summary>
     public bool ShowsHostingerOAuth => _hostingerOAuth is not null
                                        && _hostingerTokens is not null
-                                       && (CanSelectHostinger || IsHostingerConnected);
+                                       && (_providerChoice is not null || IsHostingerConnected);
 
     /// <summary>
     /// No token store reads as not connected.
