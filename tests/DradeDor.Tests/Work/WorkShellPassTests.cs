@@ -13,12 +13,6 @@ namespace DradeDor.Tests.Work;
 /// <summary>Behind the licence check: a locked feature's "See your pass" opens the shell's pass tab.</summary>
 public sealed class WorkShellPassTests
 {
-    private sealed class Inline : IUiDispatcher
-    {
-        public bool CheckAccess() => true;
-        public void Post(Action action) => action();
-    }
-
     private sealed class NoLicenceToVerify : ILicenceVerifier
     {
         public LicenceVerification Verify(KeygenLicenceFile file, string machineFingerprint, DateTimeOffset nowUtc) =>
@@ -41,7 +35,7 @@ public sealed class WorkShellPassTests
         var store = new InMemoryLicenceStore();
         var gate = new LicenceEntitlementGate(store, new NoLicenceToVerify(), new Clock(), new ThisMachine(), OwnMachineFreeTier.On);
         using var watch = new EntitlementWatch(gate, store);
-        using var activity = new ActivityAreaViewModel(new Inline());
+        using var activity = new ActivityAreaViewModel(new InlineUiDispatcher());
         var pass = new object();
         var shell = new WorkShellViewModel(
             [new WorkTab("new-likeness", "New likeness", () => new object(), () => true, "")],
