@@ -3,7 +3,7 @@
  * column holds the side menu (tab list, scrolling group list, footer list and a width sizer) and
  * the right column holds the screen area (title band with step markers, current screen, activity
  * line and toasts). Every part binds by path to the DataContext. That gives the view model control
- * of TopTabs, Groups, FootTabs, PaneWidth, IsImmersive, CurrentScreen, Activity and Toasts. Styles
+ * of RailTabs, Groups, Footer, PaneWidth, IsAtHome, CurrentContent, Activity and Status.Toasts. Styles
  * added first give the wide look, and a width query on the menu swaps in the folded look. Named
  * parts go into one NameScope that is attached and completed only after both halves are built.
  */
@@ -323,8 +323,8 @@ public partial class WorkShellView : UserControl
         var navPane = new Border { Name = "NavPane" };
         scope.Register("NavPane", navPane);
         Grid.SetColumn(navPane, 0);
-        // The "!" inverts the bool, so the menu is hidden while IsImmersive is true.
-        navPane.Bind(IsVisibleProperty, new Binding("!IsImmersive"));
+        // The "!" inverts the bool, so the menu is hidden while IsAtHome is true.
+        navPane.Bind(IsVisibleProperty, new Binding("!IsAtHome"));
         navPane.SetValue(Border.BackgroundProperty, Res("Brush.Surface.Sunken"));
 
         // While the WorkShell grid is at most 799 wide, these styles apply together. For example,
@@ -398,7 +398,7 @@ public partial class WorkShellView : UserControl
         scope.Register("TabList", tabList);
         Grid.SetRow(tabList, 0);
         tabList.SetValue(MarginProperty, Res("Rail.ListMargin"));
-        tabList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tabs"));
+        tabList.Bind(ItemsControl.ItemsSourceProperty, new Binding("RailTabs"));
         // The template ignores its item and parent arguments and builds a fresh entry per item.
         // The entry reaches its WorkTab through the inherited DataContext.
         tabList.ItemTemplate = new FuncDataTemplate<WorkTab>((_, scope) => BuildTabEntry(scope));
@@ -492,7 +492,7 @@ public partial class WorkShellView : UserControl
         };
         scope.Register("ScreenTitle", screenTitle);
         Grid.SetRow(screenTitle, 0);
-        screenTitle.Bind(IsVisibleProperty, new Binding("!IsImmersive"));
+        screenTitle.Bind(IsVisibleProperty, new Binding("!IsAtHome"));
         area.Children.Add(screenTitle);
 
         var title = new TextBlock
@@ -510,7 +510,7 @@ public partial class WorkShellView : UserControl
         // second.
         Apply(title, FoldingBand.RowFloorProperty, new TextScaledExtension("160").ProvideValue(null!));
         title.Bind(TextBlock.TextProperty, new Binding("CurrentTitle"));
-        title.Bind(IsVisibleProperty, new Binding("!IsImmersive"));
+        title.Bind(IsVisibleProperty, new Binding("!IsAtHome"));
         title.SetValue(TextBlock.FontFamilyProperty, Res("Font.Display"));
         title.SetValue(TextBlock.FontSizeProperty, Res("Type.Title"));
         title.SetValue(TextBlock.ForegroundProperty, Res("Brush.Ink.High"));
