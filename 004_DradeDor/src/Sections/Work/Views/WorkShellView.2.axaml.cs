@@ -456,6 +456,7 @@ public partial class WorkShellView : UserControl
         paneSizer.SetValue(ThemeProperty, Res("PaneSizer"));
         paneSizer.SetValue(WidthProperty, Res("Rail.SizerWidth"));
         paneSizer.SetValue(MarginProperty, Res("Rail.SizerMargin"));
+        WireSizer(paneSizer);
         // Screen readers get a name and key help for the sizer. The help text describes the keys
         // the user is told to use.
         AutomationProperties.SetName(paneSizer, "Menu width");

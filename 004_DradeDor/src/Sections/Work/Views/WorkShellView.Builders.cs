@@ -1,7 +1,7 @@
 /*
  * The parts of the work shell that WorkShellView.2 builds and no other part defines: the spacing
- * the title and activity rows share, the content of a rail entry (icon and label), a toast, and
- * the rename/delete menu a likeness group opens on a context request.
+ * the title and activity rows share, the content of a rail entry (icon and label), the rail's
+ * sizer, a toast, and the rename/delete menu a likeness group opens on a context request.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -46,6 +46,36 @@ public partial class WorkShellView
         line.Children.Add(label);
         return line;
     });
+
+    /// <summary>
+    /// The rail's sizer: a drag resizes the pane and keeps the width once it ends; Left and Right
+    /// step it, Home puts it back.
+    /// </summary>
+    private void WireSizer(Avalonia.Controls.Primitives.Thumb sizer)
+    {
+        // Without a PaneSizer theme the thumb gets a plain face, so there is something to drag.
+        if (sizer.Theme is null)
+            sizer.Template = new FuncControlTemplate<Avalonia.Controls.Primitives.Thumb>((thumb, _) =>
+                new Border { Background = thumb.Background ?? Brushes.Transparent });
+        sizer.Focusable = true;
+        sizer.DragDelta += (_, e) =>
+        {
+            if (DataContext is WorkShellViewModel shell) shell.ResizePane(shell.PaneWidth + e.Vector.X);
+        };
+        sizer.DragCompleted += (_, _) => (DataContext as WorkShellViewModel)?.CommitPaneWidth();
+        sizer.KeyDown += (_, e) =>
+        {
+            if (DataContext is not WorkShellViewModel shell) return;
+            if (e.Key == Key.Home) shell.ResetPaneWidth();
+            else if (e.Key is Key.Left or Key.Right)
+            {
+                shell.ResizePane(shell.PaneWidth + (e.Key == Key.Left ? -PaneKeyStep : PaneKeyStep));
+                shell.CommitPaneWidth();
+            }
+            else return;
+            e.Handled = true;
+        };
+    }
 
     /// <summary>One toast of the status area: its message, marked as a warning or an error.</summary>
     private static Control BuildToast()
