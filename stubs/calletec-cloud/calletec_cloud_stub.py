@@ -5,7 +5,8 @@ service): a small HTTP server answering the calls the desktop's cloud clients ma
 
   Sign-in   POST /v1/auth/email/start {email, installId} -> a matching code and a handle;
             POST /v1/auth/email/finish {handle} -> 202 until the link is "followed"
-            (GET /stub/follow?handle=... or --auto-follow), then {bearer, account}
+            (GET /stub/follow?handle=..., the link printed in place of a mail, or --auto-follow),
+            then {bearer, account}
   Account   GET /v1/account/allowance, POST /v1/account/credit-checkout (a link only:
             nothing is ever marked paid), GET /v1/cloud/home-region, GET /v1/cloud/connection-country,
             POST /v1/account/notify {email, event} (409 unless it is the signed-in address, 429 after
@@ -133,6 +134,8 @@ class Handler(BaseHTTPRequestHandler):
                 return self.answer(422, {"detail": "That is not an e-mail address."})
             handle = uuid.uuid4().hex
             STATE["pending"][handle] = {"email": email, "followed": ARGS.auto_follow, "expires": time.time() + 900}
+            # The e-mailed link, printed in place of a mail.
+            print("sign-in link to %s: http://%s:%d/stub/follow?handle=%s" % (email, ARGS.host, ARGS.port, handle), flush=True)
             return self.answer(200, {"handle": handle, "matchingCode": handle[:6].upper(),
                                      "expiresAt": time.strftime("%Y-%m-%dT%H:%M:%SZ", time.gmtime(time.time() + 900)),
                                      "intervalSeconds": 2, "installId": body.get("installId") or ""})
