@@ -249,6 +249,8 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
             await certifying.ConfigureAwait(true);
         }
 
+        // The machine's verdict answers where training runs, unless it leaves the question open.
+        Downloads.ApplyHardwareVerdict(Hardware.Overall);
         return true;
     }
 

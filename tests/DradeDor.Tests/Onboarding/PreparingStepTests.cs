@@ -108,7 +108,8 @@ public sealed class PreparingStepTests
         var app = new App(Path.Combine(profile.Root, "app", "bin"));
         var store = new JsonDataRootStore(profile);
         var intent = new JsonComputeIntentStore(profile);
-        intent.Save(ComputeIntent.ThisMachine);
+        // No answer is stored: the machine check answers where training runs.
+
         using var transport = new HttpClientDownloadTransport();
         var hardware = new HardwareCertificationStep(new Probe(), new JsonGpuSelectionStore(profile), app, new Krea2Profile(), dispatcher, machineCanHostCuda: true);
         var dataRoot = new DataRootStep(new Picker(), store, new Room(), new HardlinkProbe(), app);
