@@ -61,7 +61,8 @@ public static partial class WorkerRunnerServiceCollectionExtensions
             sp.GetService<IDuplicateFaceCheck>(),
             sp.GetRequiredService<BackendOutputMark>().Seal,
             sp.GetService<IJobProcessRegistry>(),
-            sp.GetService<IIdentityScorer>()));
+            sp.GetService<IIdentityScorer>(),
+            sp.GetService<Calletec.Infrastructure.Consent.IPicturedConsentStore>()));
         services.AddSingleton<IJobRunnerSource>(sp => new SittingsRunJobRunner(
             sp.GetRequiredService<IProcessRunner>(),
             () => sp.GetRequiredService<RenderRunnerOptions>(),

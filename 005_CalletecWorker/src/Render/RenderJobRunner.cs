@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 using Calletec.Core.Rendering;
+using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Pipeline;
 using Calletec.Infrastructure.Processes;
@@ -27,6 +28,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
     private readonly OutputMarkSeal? _seal;
     private readonly IJobProcessRegistry? _processes;
     private readonly IIdentityScorer? _identity;
+    private readonly IPicturedConsentStore? _consent;
 
     public RenderJobRunner(
         IProcessRunner processRunner,
@@ -37,7 +39,8 @@ public sealed class RenderJobRunner : IJobRunnerSource
         IDuplicateFaceCheck? duplicates = null,
         OutputMarkSeal? seal = null,
         IJobProcessRegistry? processes = null,
-        IIdentityScorer? identity = null)
+        IIdentityScorer? identity = null,
+        IPicturedConsentStore? consent = null)
     {
         ArgumentNullException.ThrowIfNull(processRunner);
         ArgumentNullException.ThrowIfNull(options);
@@ -51,6 +54,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
         _seal = seal;
         _processes = processes;
         _identity = identity;
+        _consent = consent;
     }
 
     public void RegisterInto(IJobRunnerRegistry registry)
@@ -101,6 +105,8 @@ public sealed class RenderJobRunner : IJobRunnerSource
 
     private async Task RunAsync(JobRequest request, IJobContext context, CancellationToken cancellationToken)
     {
+        // A likeness whose consent was withdrawn is not rendered here (the local render gate).
+        if (_consent is not null) PicturedConsentEnforcement.EnsureLocalRenderAllowed(request, _consent);
         CudaDeviceGate.EnsureDevice(_cuda, WorkerJobKinds.Render);
         var options = _options();
         var stem = Path.Combine(Path.GetTempPath(), $"calletec-render-{Guid.NewGuid():N}");
