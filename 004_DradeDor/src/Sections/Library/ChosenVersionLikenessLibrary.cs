@@ -38,6 +38,8 @@ public sealed class ChosenVersionLikenessLibrary : ILikenessLibrary, ILikenessRe
     {
         _removed.Add(id);
         _entries = _entries.Where(entry => !string.Equals(entry.Id, id, StringComparison.Ordinal)).ToList();
+        // The identity goes too, so the rail and the registry no longer offer a retired likeness.
+        _identities?.Forget(id);
     }
 
     /// <summary>A training delivered here becomes a chosen version of its own, the only candidate.</summary>
