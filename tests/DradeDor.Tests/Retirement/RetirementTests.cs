@@ -1,6 +1,8 @@
 using Calletec.Core.Consent;
 using Calletec.Core.Lifecycle;
 using Calletec.Infrastructure.Consent;
+using DradeDor.Likeness;
+using DradeDor.Sections.Library;
 using DradeDor.Sections.Retirement;
 using DradeDor.Tests.Start;
 
@@ -129,5 +131,22 @@ public sealed class RetirementTests : IDisposable
 
         Assert.Equal(2, journal.ReadAll().Count);
         Assert.Equal(DateTimeOffset.UnixEpoch.AddDays(1), Assert.Single(retired).Value.RetiredUtc);
+    }
+
+    [Fact]
+    public void A_likeness_the_library_takes_off_after_retirement_leaves_the_rail()
+    {
+        var versions = new ChosenVersion(new JsonLinesChosenVersionJournal(_profile));
+        string run = Path.Combine(_profile.Root, "likenesses", "ada1", "runs", "ada-ada1");
+        versions.Choose("Ada", Path.Combine(run, "ada.safetensors"), "ohwx", [], false, [run], null, null, null);
+        var identities = new FileLikenessIdentityStore(_profile, TimeProvider.System, versions);
+        var rail = new LikenessRegistry(identities, versions);
+        var library = new ChosenVersionLikenessLibrary(versions, identities, new InlineUiDispatcher(), null);
+        Assert.Contains(rail.Likenesses, entry => entry.Id == "ada1");
+
+        library.Remove("ada1");
+
+        Assert.DoesNotContain(rail.Likenesses, entry => entry.Id == "ada1");
+        Assert.Empty(library.Entries);
     }
 }
