@@ -616,10 +616,13 @@ public sealed class WorkShellFactory : IDisposable, ILikenessGroupActions
                         host.Host.Passage.AttachPhotographs(new WorkShellPhotographsSurface(_shell));
                         host.Host.Passage.AttachCloudGpu(new WorkShellCloudGpuSurface(_shell));
                         host.Host.AttachSettings(new WorkShellSettingsSurface(_shell, _settings()));
-                        host.Header = new RunHeaderViewModel(host.Host, () => _shell?.Show("scenes"));
                         _settings().AttachRepairReturn(new WorkShellRepairReturnSurface(_shell, host.Host.Passage));
                     }
             }
+            // Each passage step gets its run title bar, also when the flow is built while the shell
+            // is still being made (a run left going); Make a scene opens Scenes.
+            foreach (var host in flow.Steps.OfType<PassageStep>())
+                host.Header = new RunHeaderViewModel(host.Host, () => _shell?.Show("scenes"));
             // Raised only for the Training tab's flow, after its steps are wired.
             TrainingFlowBuilt?.Invoke(this, flow);
         }
