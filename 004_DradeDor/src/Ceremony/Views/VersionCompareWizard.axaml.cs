@@ -506,9 +506,9 @@ public partial class VersionCompareWizard : UserControl
         }
 
         // The three rows are most recent, earlier and neither, at rows 0, 2 and 4.
-        AddTallyRow(0, "Most recent", "RecentPercent", "RecentText");
-        AddTallyRow(2, "Earlier", "EarlierPercent", "EarlierText");
-        AddTallyRow(4, "Neither", "NeitherPercent", "NeitherText");
+        AddTallyRow(0, "Most recent", "TallyMostRecentPercent", "TallyMostRecent");
+        AddTallyRow(2, "Earlier", "TallyEarlierPercent", "TallyEarlier");
+        AddTallyRow(4, "Neither", "TallyNeitherPercent", "TallyNeither");
 
         var tallyNote = new TextBlock { Classes = { "compare-quiet" } };
         // Shown only while TallyNote is not null.
