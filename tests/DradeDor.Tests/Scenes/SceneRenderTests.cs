@@ -1,3 +1,4 @@
+using Calletec.Core.Rendering;
 using System.Runtime.CompilerServices;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Journal;
@@ -47,6 +48,16 @@ public sealed class SceneRenderTests : IDisposable
         }
     }
 
+    private sealed class CopyingGrader : ISceneGrader
+    {
+        public bool IsAvailable => true;
+        public Task<IReadOnlyList<SceneGradeResult>> GradeAsync(IReadOnlyList<string> sourcePaths, SceneLook look, CancellationToken cancellationToken = default)
+        {
+            foreach (var source in sourcePaths) File.Copy(source, look.GradedPath(source));
+            return Task.FromResult<IReadOnlyList<SceneGradeResult>>([.. sourcePaths.Select(source => new SceneGradeResult(source, look.GradedPath(source), true, null!))]);
+        }
+    }
+
     private readonly string _root = Directory.CreateTempSubdirectory("scenes-render-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
@@ -89,5 +100,31 @@ public sealed class SceneRenderTests : IDisposable
         Assert.Equal(picture, scenes.PictureInHand?.Path);
         Assert.Equal([picture], store.Recall().Select(scene => scene.Path));
         Assert.True(scenes.IsPicturesStep);
+    }
+
+    [Fact]
+    public async Task A_look_puts_the_graded_copy_in_hand_so_the_well_and_the_export_read_it()
+    {
+        var checkpoint = Path.Combine(_root, "runs", "ana-7f3c", "ana.safetensors");
+        Directory.CreateDirectory(Path.GetDirectoryName(checkpoint)!);
+        File.WriteAllText(checkpoint, "weights");
+        var run = new TrainedRun("ohwx", checkpoint, "Ana", DateTimeOffset.UnixEpoch) { LikenessKey = "7f3c", LikenessId = "7f3c" };
+        var worker = new Worker(new JobId(Guid.NewGuid()));
+        var jobs = new Jobs(() =>
+        {
+            var picture = Path.Combine(worker.Asked!.Parameters["outDir"], "scene-1.png");
+            File.WriteAllBytes(picture, [0x89, 0x50, 0x4E, 0x47]);
+            return new JobProgress { Done = true, Checkpoints = [picture] };
+        });
+        var scenes = new ScenesViewModel(new InlineUiDispatcher(), new SceneGallery(), worker: worker, jobs: jobs,
+            trainedRuns: new OneRun(run), appDataPaths: new DataRoot(_root), grader: new CopyingGrader());
+        await scenes.RenderCommand.ExecuteAsync(null);
+        var original = scenes.PictureInHand!.Path;
+
+        scenes.Look = SceneLook.Graded[0];
+
+        Assert.Equal(SceneLook.Graded[0].GradedPath(original), scenes.PictureInHand!.DisplayPath);
+        scenes.Look = SceneLook.None;
+        Assert.Equal(original, scenes.PictureInHand!.DisplayPath);
     }
 }

@@ -1,3 +1,4 @@
+using Calletec.Core.Speech;
 using Calletec.Infrastructure.Jobs;
 using DradeDor.Navigation;
 using DradeDor.Sections.Library.Voice;
@@ -46,6 +47,33 @@ public sealed class VoiceSampleTests
             screen.Judge(new SoundTake(goodTake, WavShape.Seconds(goodTake), 0.4));
             Assert.Equal(TakeState.Passed, screen.TakeState);
             Assert.Null(screen.RefusalTitle);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void A_trim_moves_a_part_end_a_word_at_a_time_and_stops_at_the_shortest_length()
+    {
+        var folder = Directory.CreateTempSubdirectory("voice-trim-").FullName;
+        try
+        {
+            var screen = new VoiceViewModel(new Open(), new NoJobs(), new WavFileMicrophone(() => null), new CopyingSoundPlayer(() => null),
+                new LoopbackListen(() => null), NoVoiceFiles.Instance, new InlineUiDispatcher(), id => Path.Combine(folder, id, "voice"));
+            // Ten words of 0.8 s, one a second, all of one voice, read as one 10-second part.
+            var words = Enumerable.Range(0, 10).Select(i => new RecordingWord("w" + i, i + 0.1, i + 0.9, "A")).ToList();
+            screen.ShowTimeline(new RecordingAnalysis(Path.Combine(folder, "talk.wav"), "en", 10, "stand-in",
+                [new RecordingSpeaker("A", 8, 10)], words, [new RecordingPart("A", 0, 9, 0, 10)], 9, 14));
+            var part = Assert.Single(screen.Parts);
+
+            part.EndInCommand.Execute(null);
+            Assert.Equal(9.0, screen.Parts[0].Seconds, 3);
+
+            screen.Parts[0].EndInCommand.Execute(null);
+            Assert.Equal(9.0, screen.Parts[0].Seconds, 3);
+            Assert.Equal("That leaves 8.0 seconds. A part needs at least 9 seconds.", screen.Parts[0].TrimCaption);
         }
         finally
         {
