@@ -643,7 +643,6 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         // The sweep is posted rather than run, so ageing reads device state on the dispatcher
         // thread, as every Apply does.
         _dispatcher.Post(Sweep);
-        WatchNewJobs(token);
         // The drive is read on its own, longer cadence rather than every tick. The counter is
         // reset on Start, so a restarted timer reads the drive on its first tick.
         if (_drive is not null
@@ -657,12 +656,14 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         }
         // At most one sampling pass at a time: while the previous pass still holds the flag, this
         // tick skips sampling.
-        if (_sampler is null || Interlocked.CompareExchange(ref _sampling, 1, 0) != 0)
+        if (_sampler is not null && Interlocked.CompareExchange(ref _sampling, 1, 0) == 0)
         {
-            return;
+            _ = SampleOnceAsync(_sampler, token);
         }
 
-        _ = SampleOnceAsync(_sampler, token);
+        // Jobs are listed last: a worker that does not answer holds this tick until its connect
+        // times out, and the drive and the gauges must not wait for it.
+        WatchNewJobs(token);
     }
 
     /// <summary>
