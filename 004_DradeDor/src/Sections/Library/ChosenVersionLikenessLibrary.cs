@@ -38,7 +38,7 @@ public sealed class ChosenVersionLikenessLibrary : ILikenessLibrary, ILikenessRe
     {
         _removed.Add(id);
         _entries = _entries.Where(entry => !string.Equals(entry.Id, id, StringComparison.Ordinal)).ToList();
-        // The identity goes too, so the rail and the registry no longer offer a retired likeness.
+        // The rail lists likenesses from the identity store: a retired id is forgotten there too.
         _identities?.Forget(id);
     }
 
