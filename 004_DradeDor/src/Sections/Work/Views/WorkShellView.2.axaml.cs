@@ -3,7 +3,7 @@
  * column holds the side menu (tab list, scrolling group list, footer list and a width sizer) and
  * the right column holds the screen area (title band with step markers, current screen, activity
  * line and toasts). Every part binds by path to the DataContext. That gives the view model control
- * of RailTabs, Groups, Footer, PaneWidth, IsAtHome, CurrentContent, Activity and Status.Toasts. Styles
+ * of RailTabs, Groups, Footer, PaneWidth, IsAtHome, CurrentContent, ActivityLedger and Status.Toasts. Styles
  * added first give the wide look, and a width query on the menu swaps in the folded look. Named
  * parts go into one NameScope that is attached and completed only after both halves are built.
  */
@@ -576,7 +576,7 @@ public partial class WorkShellView : UserControl
             VerticalContentAlignment = VerticalAlignment.Stretch,
         };
         scope.Register("ActivityHost", activityHost);
-        activityHost.Bind(ContentControl.ContentProperty, new Binding("Activity"));
+        activityHost.Bind(ContentControl.ContentProperty, new Binding("ActivityLedger"));
         // The pressable class follows ActivityIsPressable and picks between the two templates
         // below. The pressable style is added later and has the more specific selector, so it wins
         // while the class is set. Both templates are typed to EffortLedgerViewModel, so other
