@@ -26,10 +26,10 @@ public sealed class WorkerDoorTests
         await served.SubmitAsync(new JobRequest("caption"));
 
         handlers[PosixSignal.SIGTERM](new PosixSignalContext(PosixSignal.SIGTERM));
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => served.SubmitAsync(new JobRequest("caption")));
         Assert.Equal(AppWorkerEntry.JobDoor.ClosedMessage, refused.Message);
         Assert.Single(inner.Submitted);
-        await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 }
