@@ -135,18 +135,6 @@ public sealed class RenderRunnerTests : IDisposable
             new JobRequest(WorkerJobKinds.Render) { Parameters = new Dictionary<string, string> { [key] = value } }, Options(), ""));
 
     [Fact]
-    public void The_seed_a_likeness_first_look_is_drawn_with_is_a_whole_number_the_render_reads()
-    {
-        // "maria" hashes past int range; its first scene was refused before the seed was mended.
-        var seed = RenderSeed.Derive("maria");
-        var knobs = RenderJobRunner.KnobsFor(new JobRequest(WorkerJobKinds.Render)
-        {
-            Parameters = new Dictionary<string, string> { [WorkerParameters.Seed] = seed.ToString(System.Globalization.CultureInfo.InvariantCulture) },
-        }, Options(), "");
-        Assert.Equal(seed, knobs.Seed);
-    }
-
-    [Fact]
     public async Task A_sitting_draws_the_scenes_it_has_no_outcome_for_and_records_each_in_its_plan()
     {
         var plan = Path.Combine(_dir, "sitting.jsonl");

@@ -68,6 +68,8 @@ public static class AppHost
         services.AddCalletecPipeline();
         services.AddCalletecWorkerRunners();
         services.AddCalletecSecureCloud();
+        // Rented and Calletec Cloud submissions go through the routing job API, each run estimated as it is sent.
+        services.AddCalletecRentedExecution(Calletec.Infrastructure.RunPod.RentedSubmissionEstimate.For);
         services.AddCalletecLicensingEnforcement();
 
         services.AddDradeDor();
@@ -81,7 +83,6 @@ public static class AppHost
         services.TryAddSingleton<Func<IPythonRuntime>>(sp => () => sp.GetRequiredService<IPythonRuntime>());
         services.TryAddSingleton<Func<IRuntimeResolver>>(sp => () => sp.GetRequiredService<IRuntimeResolver>());
         services.AddHostedService<LeftoverCopySweepHost>();
-        services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.AddHostedService<OwnKeyPathRetirementHost>();
         services.AddHostedService<HardwareMetrics>();
 

@@ -242,12 +242,13 @@ public sealed class PassageStartTests
         var pause = Assert.Single(header.Commands, command => command.Kind == RunCommandKind.Pause);
         pause.Command.Execute(null);
         await host.PauseVerbTask!;
+        await Until(header, () => header.Commands.Any(command => command.Kind == RunCommandKind.Resume));
         var resume = Assert.Single(header.Commands, command => command.Kind == RunCommandKind.Resume);
         resume.Command.Execute(null);
         await host.ResumeVerbTask!;
+        await Until(header, () => header.Commands.Any(command => command.Kind == RunCommandKind.Pause));
 
         Assert.Equal([$"pause {worker.Training}", $"resume {worker.Training}"], worker.Verbs);
-        Assert.Contains(header.Commands, command => command.Kind == RunCommandKind.Pause);
         live.Writer.Complete();
     }
 
