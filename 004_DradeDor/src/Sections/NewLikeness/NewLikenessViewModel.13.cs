@@ -937,9 +937,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             RecordTheStep();
         }
 
-        // A pending rename is kept when moving to Choose or Review; Parts and Train leave it
-        // pending.
-        if (_renamingId != null && step is not (NewLikenessStep.Parts or NewLikenessStep.Train))
+        // A pending rename is kept when moving to Choose or Review; Parts, Name (where it is
+        // typed) and Train leave it pending.
+        if (_renamingId != null && step is not (NewLikenessStep.Parts or NewLikenessStep.Name or NewLikenessStep.Train))
         {
             KeepTheAskedName();
             _renamingId = null;
