@@ -5,6 +5,7 @@ using Calletec.Core.Training;
 using Calletec.Runtime;
 using Calletec.Runtime.Resolution;
 using DradeDor.Composition;
+using DradeDor.Likeness;
 using DradeDor.Onboarding.Acquisition;
 using DradeDor.Sections.NewLikeness;
 using DradeDor.Wizard;
@@ -103,5 +104,34 @@ public sealed class ScreenJobsTests
 
         Assert.NotNull(resolver);
         Assert.Same(provider.GetRequiredService<IRuntimeResolver>(), resolver());
+    }
+
+    private sealed class DataRoot(string root) : Calletec.Infrastructure.Journal.IAppDataPaths
+    {
+        public string Root => root;
+        public string JournalPath => Path.Combine(root, "journal");
+        public string JournalDatabasePath => Path.Combine(root, "journal.db");
+    }
+
+    [Fact]
+    public void A_rename_asked_from_the_rail_opens_the_Name_step_and_keeps_the_typed_name()
+    {
+        using var root = new TempRoot();
+        var identities = new FileLikenessIdentityStore(new DataRoot(root.Folder), TimeProvider.System);
+        var vera = identities.StartNew("Vera");
+        var versions = new ChosenVersion(new JsonLinesChosenVersionJournal(Path.Combine(root.Folder, "versions.jsonl")));
+        var draft = new WizardProjectDraft(new Krea2Profile()) { Trigger = "Vera" };
+        draft.LoadImages([Photograph("/photos/a.jpg", 150, "0000000000000000")]);
+        var screen = new NewLikenessViewModel(draft, new JobProjectImportService(InertPhotographIntake.Instance),
+            new FolderPreviewViewModel(), InertThumbnailLoader.Instance, new InlineUiDispatcher(),
+            identities: identities, registry: new LikenessRegistry(identities, versions));
+
+        Assert.True(screen.AskForTheName());
+        Assert.Equal(NewLikenessStep.Name, screen.Step);
+        screen.Name = "Oriel";
+        screen.BackCommand.Execute(null);
+
+        Assert.Equal(NewLikenessStep.Choose, screen.Step);
+        Assert.Equal("Oriel", identities.NameOf(vera.Id));
     }
 }
