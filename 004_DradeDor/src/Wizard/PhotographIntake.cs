@@ -119,7 +119,10 @@ public sealed class PhotographIntake : IPhotographIntake
             try
             {
                 var bytes = await File.ReadAllBytesAsync(path, CancellationToken.None).ConfigureAwait(false);
-                copies.Add(Land(root, bytes, Path.GetExtension(path), Path.GetFileNameWithoutExtension(path)));
+                var copy = Land(root, bytes, Path.GetExtension(path), Path.GetFileNameWithoutExtension(path));
+                // Where the copy came from, so a delete can give back the copies of files still there.
+                if (PhotographSource.Of(path) is { } source) PhotographCopies.RecordSource(copy, source);
+                copies.Add(copy);
             }
             catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
             {

@@ -35,6 +35,8 @@ public sealed class IntakeTests
         Assert.All(read, image => Assert.StartsWith(intake.IntakeRoot!, image.Path, StringComparison.Ordinal));
         Assert.All(read, image => Assert.True(File.Exists(image.Path)));
         Assert.Equal(6, Directory.GetFiles(chosen, "*.jpg").Length);
+        // Each copy records the file it came from, so deleting the likeness can give the copies back.
+        Assert.All(read, image => Assert.True(PhotographCopies.CopiedFromAFile(root.Current!.ProjectsRoot, image.Path)));
     }
 
     [Fact]
