@@ -29,7 +29,11 @@ public sealed class EffortBar : Border
 		},
 	};
 
-	private CancellationTokenSource? _breathing;
+	public EffortBar()
+	{
+		// A looping animation runs from a style while the pseudo-class is set; it can't be Run.
+		Styles.Add(new Style(x => x.OfType<EffortBar>().Class(":breathing")) { Animations = { Breath } });
+	}
 
 	public bool Breathing { get => GetValue(BreathingProperty); set => SetValue(BreathingProperty, value); }
 	public bool ReducedMotion { get => GetValue(ReducedMotionProperty); set => SetValue(ReducedMotionProperty, value); }
@@ -38,12 +42,6 @@ public sealed class EffortBar : Border
 	{
 		base.OnAttachedToVisualTree(e);
 		Restate();
-	}
-
-	protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
-	{
-		base.OnDetachedFromVisualTree(e);
-		Stop();
 	}
 
 	protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
@@ -55,24 +53,7 @@ public sealed class EffortBar : Border
 		}
 	}
 
-	private void Restate()
-	{
-		Stop();
-		PseudoClasses.Set(":breathing", Breathing && !ReducedMotion);
-		if (Breathing && !ReducedMotion && IsVisible && TopLevel.GetTopLevel(this) is not null)
-		{
-			_breathing = new CancellationTokenSource();
-			_ = Breath.RunAsync(this, _breathing.Token);
-		}
-	}
-
-	private void Stop()
-	{
-		_breathing?.Cancel();
-		_breathing?.Dispose();
-		_breathing = null;
-		Opacity = 1d;
-	}
+	private void Restate() => PseudoClasses.Set(":breathing", Breathing && !ReducedMotion);
 }
 
 /// <summary>A tick drawn in <see cref="Stroke"/> once the work it marks is done
