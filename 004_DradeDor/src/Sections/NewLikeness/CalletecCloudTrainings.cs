@@ -558,9 +558,9 @@ public sealed class CalletecCloudTrainings
 
             // The journal is cleared only once the result has been recorded.
             _journal()?.Clear(jobId);
-            // recorded being false means no single checkpoint was found, so the delivery is not
-            // listed, yet the journal is cleared all the same.
-            return new(recorded ? CalletecCloudTrainEnd.Succeeded : CalletecCloudTrainEnd.Delivered);
+            // recorded being false means no single checkpoint was found, so what came back is not
+            // a likeness, yet the journal is cleared all the same.
+            return new(recorded ? CalletecCloudTrainEnd.Finished : CalletecCloudTrainEnd.NotALikeness);
         }
 
         // For every terminal state other than success, the journal is cleared before the outcome
@@ -626,7 +626,7 @@ public sealed class CalletecCloudTrainings
     private static string? Checkpoint(string jobId, string destination, IReadOnlyList<string>? delivered)
     {
         const string modelExtension = ".safetensors";
-        // Several delivered paths give no checkpoint, so a succeeded job then ends as Delivered.
+        // Several delivered paths give no checkpoint, so a succeeded job then ends as NotALikeness.
         if (delivered is { Count: > 1 })
             return null;
 

@@ -68,9 +68,7 @@ public enum PhotographTipVerdict
 public enum CalletecCloudTrainEnd
 {
     Unknown,
-    Succeeded,
     Finished,
-    Delivered,
     DeliveryFailed,
     NotALikeness,
     Failed,
