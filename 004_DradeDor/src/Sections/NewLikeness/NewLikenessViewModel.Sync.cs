@@ -38,6 +38,8 @@ public sealed partial class NewLikenessViewModel
         SyncTiles(tally);
         RecomposeSetPicture();
         RecomposeTrainSummary();
+        // The training plan follows the set, so the cloud quote and start carry its photographs.
+        Recompute();
         FollowTheSetWithTheStep();
 
         OnPropertyChanged(nameof(Advice));
