@@ -68,7 +68,9 @@ public enum PhotographTipVerdict
 public enum CalletecCloudTrainEnd
 {
     Unknown,
+    Succeeded,
     Finished,
+    Delivered,
     DeliveryFailed,
     NotALikeness,
     Failed,
