@@ -57,7 +57,12 @@ public static class ProtectedPaths
         // An id that is not one plain folder name could reach outside the projects folder.
         if (likenessId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || likenessId is "." or "..")
             return [];
-        string folder = Path.Combine(projectsRoot, likenessId);
-        return Directory.Exists(folder) ? [folder] : [];
+        // A project folder is named "<name>-<id>" (WizardProjectDocument), as the retirement screen matches it, or "<id>".
+        return Directory.Exists(projectsRoot)
+            ? Directory.EnumerateDirectories(projectsRoot)
+                .Where(folder => Path.GetFileName(folder) is var leaf
+                    && (leaf == likenessId || leaf.EndsWith("-" + likenessId, StringComparison.OrdinalIgnoreCase)))
+                .ToList()
+            : [];
     }
 }
