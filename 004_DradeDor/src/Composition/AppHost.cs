@@ -81,7 +81,6 @@ public static class AppHost
         services.TryAddSingleton<ILinkLauncher, ProcessLinkLauncher>();
         services.TryAddSingleton<Calletec.Infrastructure.RunPod.OwnKeyPathRetirement>();
         services.TryAddSingleton<Func<IPythonRuntime>>(sp => () => sp.GetRequiredService<IPythonRuntime>());
-        services.TryAddSingleton<Func<IRuntimeResolver>>(sp => () => sp.GetRequiredService<IRuntimeResolver>());
         services.AddHostedService<LeftoverCopySweepHost>();
         services.AddHostedService<OwnKeyPathRetirementHost>();
         services.AddHostedService<HardwareMetrics>();
