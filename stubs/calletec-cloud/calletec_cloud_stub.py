@@ -20,13 +20,16 @@ service): a small HTTP server answering the calls the desktop's cloud clients ma
 Every /v1 call but sign-in needs "Authorization: Bearer <token>": the --bearer given, or one it
 handed out at sign-in; any other is refused with 401. A job is queued, then running, then
 "succeeded" after --job-seconds; its credits are reserved at start and taken when it ends.
-The result is the job's input echoed (or what --backend CMD prints given the input on stdin).
+A render's result is a picture made by the backend stand-in (stubs/backend/render.py) from the
+likeness the app put to its upload URL and the input's prompt, seed, width and height (run by
+$CALLETEC_RENDER_PYTHON, else this python: it needs Pillow and numpy), served as <handle>.png;
+any other job's result is its input echoed (or what --backend CMD prints given the input on stdin).
 
 Point the app at it: CALLETEC_SECURE_CLOUD_BASE_URL=http://127.0.0.1:8791 and
 CALLETEC_SECURE_CLOUD_BEARER_TOKEN=<the --bearer> (a non-plane host never gets a stored bearer).
 Start: python3 stubs/calletec-cloud/calletec_cloud_stub.py [--port 8791] [--credits 20]
 """
-import argparse, json, os, subprocess, threading, time, uuid
+import argparse, json, os, subprocess, sys, tempfile, threading, time, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs
 
@@ -37,6 +40,8 @@ TIERS = [{"tierId": "basic", "displayName": "Basic", "pricePerJobUsd": 1.5},
          {"tierId": "standard", "displayName": "Standard", "pricePerJobUsd": 3.0},
          {"tierId": "premium", "displayName": "Premium", "pricePerJobUsd": 6.0}]
 PRICE = {"basic": 1.5, "standard": 3.0, "premium": 6.0}
+RENDER = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "backend", "render.py")
+UPLOADS = tempfile.mkdtemp(prefix="calletec-cloud-stub-")
 
 
 def job_view(job):
@@ -57,9 +62,31 @@ def job_view(job):
     return view
 
 
+def render(job):
+    """The picture the backend stand-in makes from the uploaded likeness and the input's parameters."""
+    params = (job["input"] or {}).get("parameters") or {}
+    likeness = STATE["uploads"].get(job["id"] + "/likeness")
+    if not likeness:
+        raise RuntimeError("no likeness was uploaded")
+    out = tempfile.mkdtemp(dir=UPLOADS)
+    # The stand-in renderer only checks that its model files exist: the likeness stands in for them.
+    done = subprocess.run([os.environ.get("CALLETEC_RENDER_PYTHON") or sys.executable, RENDER, "--dit", likeness, "--vae", likeness, "--text-encoder", likeness,
+                           "--lora", likeness, "--prompt", params.get("prompt") or "", "--seed", str(params.get("seed") or 0),
+                           "--width", str(params.get("width") or 1024), "--height", str(params.get("height") or 1024),
+                           "--out-dir", out, "--manifest", os.path.join(out, "manifest.json")], capture_output=True, timeout=600)
+    if done.returncode != 0:
+        raise RuntimeError(done.stderr.decode(errors="replace").strip() or "render failed")
+    with open(os.path.join(out, "manifest.json"), encoding="utf-8") as f:
+        with open(json.load(f)[0]["path"], "rb") as picture:
+            return picture.read()
+
+
 def settle(job):
     try:
-        if ARGS.backend:
+        if job["kind"] == "render" and not ARGS.backend:
+            job["result"] = render(job)
+            job["resultName"] = "result-" + job["id"] + ".png"
+        elif ARGS.backend:
             done = subprocess.run(ARGS.backend, shell=True, input=json.dumps(job["input"]), capture_output=True, timeout=600)
             if done.returncode != 0:
                 raise RuntimeError(done.stderr.decode(errors="replace").strip() or "backend failed")
@@ -117,7 +144,10 @@ class Handler(BaseHTTPRequestHandler):
                     return self.answer(200, {"followed": True})
                 return self.answer(404, {"detail": "No such sign-in."})
             if parts[:1] == ["upload"] and method == "PUT":
-                STATE["uploads"]["/".join(parts[1:])] = len(self.read())
+                path = os.path.join(UPLOADS, "-".join(parts[1:]))
+                with open(path, "wb") as f:
+                    f.write(self.read())
+                STATE["uploads"]["/".join(parts[1:])] = path
                 return self.answer(200, {})
             if parts[:3] == ["v1", "auth", "email"]:
                 return self.sign_in(parts[3:], self.json_body())
@@ -236,7 +266,7 @@ class Handler(BaseHTTPRequestHandler):
                 job_view(job)
                 if job["state"] != "succeeded":
                     return self.answer(409, {"detail": "The job has no result yet."})
-                return self.answer(200, raw=job["result"], name=job["resultHandle"] + ".json")
+                return self.answer(200, raw=job["result"], name=job.get("resultName", job["resultHandle"] + ".json"))
         return self.answer(404, {"detail": "No such route."})
 
     def do_GET(self): self.route("GET")

@@ -164,6 +164,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
         OnPropertyChanged(nameof(IsFrameStep));
         OnPropertyChanged(nameof(IsSceneStep));
         OnPropertyChanged(nameof(IsPicturesStep));
+        OnPropertyChanged(nameof(IsMoreBelowVisible));
 
         RaiseStepBar();
     }
