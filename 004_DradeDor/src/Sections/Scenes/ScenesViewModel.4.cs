@@ -793,6 +793,8 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     {
         if (sender is RetirementViewModel closed) closed.Closed -= OnRetirementClosed;
         Retirement = null;
+        // A retired likeness's runs leave the list: the trained runs are read again.
+        OnLibraryEntriesChanged();
     }
 
     /// <summary>
