@@ -43,7 +43,7 @@ public sealed class ActivationView : UserControl
 			var line = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			line.Bind(TextBlock.TextProperty, new Binding($"Unlocks.{row}.Title"));
 			line.BindClass("quiet", new Binding($"!Unlocks.{row}.Included"), null);
-			ToolTip.SetTip(line, new PassTipCard { [!DataContextProperty] = new Binding($"Unlocks.{row}.Tip") { Source = null } });
+			ToolTip.SetTip(line, new PassTipCard { [!DataContextProperty] = new Binding($"Unlocks.{row}.Tip") });
 			unlocks.Children.Add(line);
 		}
 		Content = new StackPanel
