@@ -237,7 +237,8 @@ public static class SectionsServiceCollectionExtensions
                 sp.GetService<Diagnostics.ITechnicalRecord>(),
                 sp.GetService<Calletec.Core.Cloud.ICalletecCloudCreditCheckout>(),
                 sp.GetService<Calletec.Core.Cloud.ICalletecCloudStartFailureLog>(),
-                sp.GetService<CloudHomeRegionSource>()));
+                sp.GetService<CloudHomeRegionSource>(),
+                sp.GetService<Calletec.Core.Cloud.ICalletecCloudJobJournal>()));
 
         // Built by hand because several inputs are derived from other services rather than
         // resolved directly.

@@ -3,7 +3,9 @@ using Calletec.Infrastructure.Cloud;
 using DradeDor.Licensing;
 using DradeDor.Navigation;
 using DradeDor.Sections.CloudGpu;
+using DradeDor.Sections;
 using DradeDor.Sections.Settings;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DradeDor.Tests.Cloud;
 
@@ -48,6 +50,24 @@ public sealed class CloudGpuScreenTests
     {
         public Task<CalletecCloudAllowanceSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default) =>
             Task.FromResult(new CalletecCloudAllowanceSnapshot(credits, 0m));
+    }
+
+    /// <summary>The account as the service keeps it: a job holds its price until it ends, then it is spent.</summary>
+    private sealed class Account : ICalletecCloudAllowance
+    {
+        public decimal Credits { get; set; } = 20m;
+
+        public decimal Held { get; set; }
+
+        public Task<CalletecCloudAllowanceSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult(new CalletecCloudAllowanceSnapshot(Credits - Held, Held));
+    }
+
+    private sealed class DataRoot(string root) : Calletec.Infrastructure.Journal.IAppDataPaths
+    {
+        public string Root => root;
+        public string JournalPath => Path.Combine(root, "journal");
+        public string JournalDatabasePath => Path.Combine(root, "journal.db");
     }
 
     private sealed class Checkout : ICalletecCloudCreditCheckout
@@ -106,5 +126,48 @@ public sealed class CloudGpuScreenTests
         Assert.True(screen.ShowBuyCreditsOutcome);
         // Nothing is paid here: the credits stay as the service last reported them.
         Assert.Equal("0", screen.Credit.Figure);
+    }
+
+    [Fact]
+    public async Task A_cloud_job_ending_turns_its_held_credits_into_spent_ones_on_the_screen()
+    {
+        var root = Directory.CreateTempSubdirectory("cloud-held-").FullName;
+        try
+        {
+            var optIn = new OptIn();
+            var session = new Session();
+            var account = new Account();
+            var services = new ServiceCollection();
+            services.AddSingleton<IUiDispatcher>(new InlineUiDispatcher());
+            services.AddSingleton<ICalletecCloudOptInStore>(optIn);
+            services.AddSingleton<ICalletecCloudSession>(session);
+            services.AddSingleton<ICalletecCloudAllowance>(account);
+            services.AddSingleton<ICalletecCloudJobJournal>(new JsonCalletecCloudJobJournal(new DataRoot(root)));
+            services.AddCalletecSections();
+            using var provider = services.BuildServiceProvider();
+            var screen = provider.GetRequiredService<CloudGpuViewModel>();
+            var journal = provider.GetRequiredService<ICalletecCloudJobJournal>();
+            optIn.SetOptedIn(true);
+            session.SignIn();
+            await screen.RefreshCalletecCloudAsync();
+
+            // A training starts: the service holds its price and the start is journalled.
+            account.Held = 6m;
+            journal.Record(new CalletecCloudJournalEntry("job-1", "train-pipeline", DateTimeOffset.UtcNow));
+            Assert.True(screen.ShowHeldLine);
+            Assert.Equal("14", screen.Credit.Figure);
+
+            // It ends: the service spends what it held, and the watch clears the journal.
+            account.Credits = 14m;
+            account.Held = 0m;
+            journal.Clear("job-1");
+
+            Assert.False(screen.ShowHeldLine);
+            Assert.Equal("14", screen.Credit.Figure);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
     }
 }

@@ -105,7 +105,8 @@ public sealed partial class CloudGpuViewModel : ObservableObject
         ITechnicalRecord? technicalRecord,
         ICalletecCloudCreditCheckout? checkout,
         ICalletecCloudStartFailureLog? startFailures,
-        CloudHomeRegionSource? homeRegion)
+        CloudHomeRegionSource? homeRegion,
+        ICalletecCloudJobJournal? cloudJobs = null)
     {
         ArgumentNullException.ThrowIfNull(reading);
         _reading = reading;
@@ -146,6 +147,9 @@ public sealed partial class CloudGpuViewModel : ObservableObject
             RunPlaceChoice = new RunPlaceChoiceViewModel(places);
         if (credit is not null)
             credit.Changed += (_, _) => OnPropertyChanged(nameof(RunPodCredit));
+        // A job taken up or ended moves credits between held and spent: the allowance is read again.
+        if (cloudJobs is not null)
+            cloudJobs.Changed += (_, _) => Post(() => { if (IsSignedIn) _ = CalletecCloudOptIn?.RefreshAllowanceAsync(); });
         // Built when the tab first opens: a Calletec Cloud already on is asked at once.
         if (IsCalletecCloudOn)
             _ = RefreshCalletecCloudAsync();
