@@ -85,6 +85,14 @@ public static partial class AppServiceCollectionExtensions
         services.TryAddSingleton<MainWindow>();
 
         services.TryAddSingleton<WorkShellFactory>(CreateWorkShellFactory);
+        // Train again on the passage takes the cloud's path, through the new-likeness screen, when
+        // Calletec Cloud is where that screen trains.
+        services.TryAddSingleton<ICalletecCloudTrainAgain>(sp => new DradeDor.Sections.NewLikeness.NewLikenessCloudTrainAgain(
+            () => sp.GetService<DradeDor.Sections.NewLikeness.NewLikenessViewModel>(),
+            () => sp.GetService<DradeDor.Sections.CloudGpu.CloudGpuViewModel>(),
+            sp.GetRequiredService<ICalletecCloudJobStarter>(),
+            sp.GetService<ICalletecCloudJobJournal>(),
+            watch => sp.GetRequiredService<WorkShellFactory>().FollowCloudTrainWatch(watch)));
         services.TryAddSingleton<RootShellViewModel>(CreateRootShellViewModel);
 
         // Shell status, activity and run state.
