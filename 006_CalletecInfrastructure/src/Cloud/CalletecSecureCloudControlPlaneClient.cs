@@ -73,13 +73,13 @@ public sealed class CalletecSecureCloudControlPlaneClient : ICalletecSecureCloud
     }
 
     public Task<CalletecSecureCloudJob> GetStatusAsync(string jobId, CancellationToken cancellationToken = default) =>
-        JobAsync(Request(HttpMethod.Get, JobPath(jobId)), cancellationToken);
+        JobAsync(Request(HttpMethod.Get, JobPath(jobId)), cancellationToken, unknownIsNull: true);
 
     public Task<CalletecSecureCloudJob> CompleteAsync(string jobId, CancellationToken cancellationToken = default) =>
-        JobAsync(Request(HttpMethod.Post, JobPath(jobId) + "/complete"), cancellationToken);
+        JobAsync(Request(HttpMethod.Post, JobPath(jobId) + "/complete"), cancellationToken, unknownIsNull: true);
 
     public Task<CalletecSecureCloudJob> CancelAsync(string jobId, CancellationToken cancellationToken = default) =>
-        JobAsync(Request(HttpMethod.Post, JobPath(jobId) + "/cancel"), cancellationToken);
+        JobAsync(Request(HttpMethod.Post, JobPath(jobId) + "/cancel"), cancellationToken, unknownIsNull: true);
 
     public Task<CalletecSecureCloudJob> InputsReadyAsync(string jobId, CancellationToken cancellationToken = default) =>
         JobAsync(Request(HttpMethod.Post, JobPath(jobId) + "/inputs-ready"), cancellationToken);
@@ -304,9 +304,19 @@ public sealed class CalletecSecureCloudControlPlaneClient : ICalletecSecureCloud
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
     }
 
-    private async Task<CalletecSecureCloudJob> JobAsync(HttpRequestMessage message, CancellationToken cancellationToken)
+    /// <summary>One job call; with <paramref name="unknownIsNull"/>, a job the service has no record
+    /// of (404) is answered null, as the job readers expect.</summary>
+    private async Task<CalletecSecureCloudJob> JobAsync(HttpRequestMessage message, CancellationToken cancellationToken, bool unknownIsNull = false)
     {
-        var text = await TextAsync(message, cancellationToken).ConfigureAwait(false);
+        string text;
+        using (message)
+        {
+            using var response = await SendAsync(message, cancellationToken).ConfigureAwait(false);
+            if (unknownIsNull && response.StatusCode == HttpStatusCode.NotFound)
+                return null!;
+            await EnsureAnsweredAsync(response, cancellationToken).ConfigureAwait(false);
+            text = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+        }
         var dto = JsonSerializer.Deserialize(text, CalletecCloudJsonContext.Default.JobDto)
             ?? throw new JsonException("Calletec Cloud answered a job call with no job.");
         return new CalletecSecureCloudJob

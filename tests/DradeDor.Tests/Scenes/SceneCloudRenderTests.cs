@@ -26,7 +26,7 @@ public sealed class SceneCloudRenderTests : IDisposable
     }
 
     /// <summary>The cloud as the screen sees it: quotes, starts, reads, delivers, completes.</summary>
-    private sealed class Cloud(bool delivers) : ICalletecCloudJobStarter, ICalletecCloudJobPoll, ICalletecCloudJobQuote,
+    private sealed class Cloud(bool delivers, string? withdrawn = null) : ICalletecCloudJobStarter, ICalletecCloudJobPoll, ICalletecCloudJobQuote,
         ICalletecCloudTierCatalog, ICalletecCloudOptInStore, ICalletecCloudTierSelectionStore, ICalletecTrainingSetupChoice,
         ICalletecCloudSession, ICalletecCloudJobJournal, ITechnicalRecord
     {
@@ -38,6 +38,7 @@ public sealed class SceneCloudRenderTests : IDisposable
         public Task<decimal?> TryQuoteAsync(CalletecCloudJobStartRequest request, CancellationToken cancellationToken = default) => Task.FromResult<decimal?>(1.5m);
         public Task<CalletecCloudJobStartResult> TryStartAsync(CalletecCloudJobStartRequest request, CancellationToken cancellationToken = default)
         {
+            if (withdrawn is not null) throw new Calletec.Infrastructure.Consent.RevokedModelException(withdrawn);
             Started = request;
             return Task.FromResult(new CalletecCloudJobStartResult { JobId = "job-1", State = "queued" });
         }
@@ -152,5 +153,18 @@ public sealed class SceneCloudRenderTests : IDisposable
         Assert.Null(scenes.PictureInHand);
         Assert.Empty(store.Recall());
         Assert.False(scenes.IsRendering);
+    }
+
+    [Fact]
+    public async Task A_render_of_a_likeness_whose_consent_was_withdrawn_is_refused_in_the_consents_words()
+    {
+        var cloud = new Cloud(delivers: true, withdrawn: "Consent for this likeness was withdrawn.");
+        var (scenes, box, _) = Screen(cloud);
+
+        await RenderConfirmingTheCost(scenes, box);
+
+        Assert.Contains(scenes.Status.Toasts, toast => toast.Message == "Consent for this likeness was withdrawn.");
+        Assert.DoesNotContain(scenes.Status.Toasts, toast => toast.Message == ScenesViewModel.RendererLostCopy);
+        Assert.Null(cloud.Recorded);
     }
 }
