@@ -12,7 +12,7 @@ public interface IFinishedSceneStore
     /// <summary>Remembers a finished picture; <c>false</c> when the record did not land.</summary>
     bool Remember(SceneImage image);
 
-    /// <summary>Forgets the scene at this path.</summary>
+    /// <summary>Deletes the picture at this path and forgets its scene.</summary>
     SceneForgetResult ForgetScene(string path);
 }
 

@@ -1,7 +1,7 @@
 /*
  * Keeps finished scenes as JSON lines in scenes/finished.jsonl under the app data root: one line
- * per picture, appended when it is remembered. Forgetting rewrites the file without the path's
- * lines, staged beside it and moved over it. A line that cannot be read is skipped.
+ * per picture, appended when it is remembered. Forgetting deletes the picture, then rewrites the
+ * file without the path's lines, staged beside it and moved over it. A line that cannot be read is skipped.
  */
 using System.IO;
 using System.Text.Json;
@@ -58,6 +58,8 @@ public sealed class JsonLinesFinishedSceneStore : IFinishedSceneStore
         {
             try
             {
+                // The picture leaves the disk first: one that cannot be deleted keeps its record.
+                if (File.Exists(path)) File.Delete(path);
                 if (!File.Exists(_path)) return SceneForgetResult.NotRemembered;
                 var kept = new List<string>();
                 var found = false;
