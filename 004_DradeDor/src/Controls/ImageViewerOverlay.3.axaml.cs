@@ -103,7 +103,7 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
             Height = 16,
         };
         scope.Register(glyphName, glyph);
-        glyph.Data = this.FindResource(iconKey) as Geometry;
+        glyph.Bind(Path.DataProperty, glyph.GetResourceObservable(iconKey));
         // The fill follows the hidden ink's Foreground, so a style that changes that foreground
         // recolours the icon.
         glyph[!Shape.FillProperty] = ink[!TextBlock.ForegroundProperty];
