@@ -142,10 +142,13 @@ public sealed class PassageAutoStarter : IDisposable
     }
 
     /// <summary>
-    /// A change from the run-asked source acts like a local train-again and never takes the cloud
-    /// route.
+    /// A run asked for by the run-asked source acts like a local train-again and never takes the
+    /// cloud route; a withdrawn ask starts nothing.
     /// </summary>
-    private void OnRunAskedChanged(object? sender, EventArgs e) => OnRunAgainRequested(sender, e);
+    private void OnRunAskedChanged(object? sender, EventArgs e)
+    {
+        if (_runAsked?.IsAsked == true) OnRunAgainRequested(sender, e);
+    }
 
     /// <summary>
     /// Routes a train-again press: the cloud path when it is chosen, the cloud's refusal when it

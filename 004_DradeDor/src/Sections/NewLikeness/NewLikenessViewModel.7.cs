@@ -779,6 +779,8 @@ public sealed partial class NewLikenessViewModel:ObservableObject,ICalletecCloud
         // Choosing the current position again records nothing and announces nothing.
         if(_switchPosition==choice)return;
         _switchPosition=choice;
+        // The side chosen here is the one a train again asks for, as the stored choice is when the page opens.
+        _lastTrainAskedForCalletecCloud=choice==RemoteExecutionChoice.OnARentedGpu;
         RecordWhereTrainingRunsForTheSubmit();
         AnnounceExecutionChoiceChanged();
         // Choosing the rented side reads its cards, and choosing this computer forgets them.
