@@ -113,10 +113,10 @@ public partial class CloudGpuView : UserControl
     }
 
     /// <summary>
-    /// The note style sets no foreground, so each note text takes its brush from the view model's
-    /// Palette.NoteBrush through this binding.
+    /// The note style sets no foreground, so each note text takes the theme's note brush (the one
+    /// TextBlock.note is drawn in) through this binding.
     /// </summary>
-    private static Binding NoteForeground() => new("Palette.NoteBrush");
+    private static DynamicResourceExtension NoteForeground() => Resource("Brush.Ink.Advice");
 
     /// <summary>
     /// Styles on this control reach every descendant. Grid positions for the cards are set here
