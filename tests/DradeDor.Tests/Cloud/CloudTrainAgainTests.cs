@@ -1,10 +1,16 @@
+using Avalonia.Animation.Easings;
 using Calletec.Core.Cloud;
+using Calletec.Core.Lifecycle;
 using Calletec.Infrastructure.Cloud;
+using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.RunPod;
 using Calletec.Core.Training;
 using Calletec.Runtime;
+using Calletec.Worker.Client;
 using DradeDor.Ceremony.Passage;
 using DradeDor.Composition;
+using DradeDor.Likeness;
+using DradeDor.Motion;
 using DradeDor.Navigation;
 using DradeDor.Sections.CloudGpu;
 using DradeDor.Sections.NewLikeness;
@@ -85,5 +91,66 @@ public sealed class CloudTrainAgainTests
         await trainAgain.TrainAgainAsync();
         Assert.NotNull(refusal);
         Assert.Equal(refusal, screen.CloudTrainStatus);
+    }
+
+    /// <summary>The worker here: counts the trainings handed to it and refuses each, as the age screen did on the walk.</summary>
+    private sealed class RefusingWorker : IWorkerLaunchOrAttach, IJobService
+    {
+        public int Begun { get; private set; }
+
+        public Task<JobId> BeginPassageAsync(JobRequest request, CancellationToken cancellationToken) =>
+            BeginPassageAsync(request, null, cancellationToken);
+
+        public Task<JobId> BeginPassageAsync(JobRequest request, IProgress<JobProgress>? shipping, CancellationToken cancellationToken)
+        {
+            Begun++;
+            return Task.FromException<JobId>(new InvalidOperationException("Training did not start."));
+        }
+
+        public Task<ReAttachResult> ClassifyAsync(JobId job, CancellationToken cancellationToken) =>
+            Task.FromResult(new ReAttachResult(ReAttachState.NotFound));
+
+        public async IAsyncEnumerable<JobProgress> WatchProgress(JobId id, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await Task.Yield();
+            yield break;
+        }
+
+        public JobId Submit(JobSubmission submission) => throw new NotSupportedException();
+        public JobSnapshot GetStatus(JobId id) => throw new NotSupportedException();
+        public IReadOnlyList<JobSnapshot> List() => [];
+        public bool Cancel(JobId id) => false;
+        public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
+        public Task<bool> ResumeAsync(JobId id, CancellationToken cancellationToken = default) => Task.FromResult(false);
+    }
+
+    private sealed class Documents : IProjectDocumentStore
+    {
+        public string Save(IWizardProjectDraft draft, string likenessName) => "/projects/ada/likeness.json";
+        public Task<string> SaveAsync(IWizardProjectDraft draft, string likenessName, CancellationToken cancellationToken) =>
+            Task.FromResult(Save(draft, likenessName));
+    }
+
+    [Fact]
+    public void Choosing_Calletec_Cloud_which_withdraws_the_asked_run_starts_no_training_on_this_computer()
+    {
+        var worker = new RefusingWorker();
+        var dispatcher = new InlineUiDispatcher();
+        var crown = new CrownSurfaceViewModel(new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle), TimeProvider.System,
+            new AppMotion(true, TimeSpan.Zero, TimeSpan.Zero, new LinearEasing(), TimeSpan.Zero), sideSeed: 7);
+        var host = new CeremonyPassageHostViewModel(worker, worker, dispatcher, new StatusAreaViewModel(),
+            new PassageViewModel(TimeProvider.System, dispatcher: dispatcher), crown);
+        var flow = new MainWizardFlowViewModel([new PassageStep(host)], new JobActivityViewModel(), new StatusAreaViewModel(), [WizardSlot.TrainRun]);
+        var asked = new RunAsked();
+        using var starter = new PassageAutoStarter(flow, new CeremonyLikeness(LikenessLifecycle.NewDraft().Attest().Lifecycle),
+            new WizardProjectDraft(new Krea2Profile()), new Documents(), runAsked: asked);
+        asked.Ask(null, null);
+        var begun = worker.Begun;
+
+        // The new wording of the cloud's agreement unticks the box, and the screen withdraws the ask.
+        asked.Withdraw();
+
+        Assert.Equal(2, begun);
+        Assert.Equal(begun, worker.Begun);
     }
 }
