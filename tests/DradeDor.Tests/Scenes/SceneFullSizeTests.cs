@@ -5,7 +5,7 @@ using DradeDor.Sections.Scenes;
 
 namespace DradeDor.Tests.Scenes;
 
-/// <summary>The full-size details' Regenerate and Delete, on a picture the screen restored from its store.</summary>
+/// <summary>The full-size details' Regenerate and Delete, on a picture the screen restored from its store (and holds in hand).</summary>
 public sealed class SceneFullSizeTests : IDisposable
 {
     private sealed class DataRoot(string root) : IAppDataPaths
@@ -39,6 +39,7 @@ public sealed class SceneFullSizeTests : IDisposable
             "on a beach at dusk", "Portrait", "Standard", DateTimeOffset.UnixEpoch, LikenessId: "7f3c"));
         var scenes = new ScenesViewModel(new InlineUiDispatcher(), new SceneGallery(), finishedScenes: store,
             trainedRuns: new OneRun(run), appDataPaths: paths);
+        Assert.Equal(picture, scenes.PictureInHand?.Path);
         scenes.OpenSceneAtFullSizeCommand.Execute(Assert.Single(scenes.VisibleImages));
         return (scenes, store, picture);
     }
