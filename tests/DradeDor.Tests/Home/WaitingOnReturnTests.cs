@@ -15,13 +15,6 @@ namespace DradeDor.Tests.Home;
 /// <summary>Home's waiting row: photographs left in New likeness, and a run that finished while away.</summary>
 public sealed class WaitingOnReturnTests : IDisposable
 {
-    private sealed class DataRoot(string root) : IAppDataPaths
-    {
-        public string Root => root;
-        public string JournalPath => Path.Combine(root, "journal");
-        public string JournalDatabasePath => Path.Combine(root, "journal.db");
-    }
-
     private readonly string _root = Directory.CreateTempSubdirectory("waiting-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
@@ -45,7 +38,7 @@ public sealed class WaitingOnReturnTests : IDisposable
         var draft = new WizardProjectDraft(new Krea2Profile());
         draft.LoadImages([Photograph("/p/1.jpg"), Photograph("/p/2.jpg"), Photograph("/p/3.jpg")]);
         var versions = new ChosenVersion(new JsonLinesChosenVersionJournal(Path.Combine(_root, "versions.jsonl")));
-        using var reader = new WaitingOnReturnReader(new InlineUiDispatcher(), draft, versions, new FilePassageRecordStore(new DataRoot(_root)));
+        using var reader = new WaitingOnReturnReader(new InlineUiDispatcher(), draft, versions, new FilePassageRecordStore(new AppDataPaths(_root)));
 
         var waiting = Assert.IsType<PhotographsWaiting>(reader.Current);
         Assert.Equal(3, waiting.Count);
@@ -61,7 +54,7 @@ public sealed class WaitingOnReturnTests : IDisposable
     [Fact]
     public void A_run_that_finished_away_is_told_only_for_the_record_that_names_it()
     {
-        var paths = new DataRoot(_root);
+        var paths = new AppDataPaths(_root);
         var identities = new FileLikenessIdentityStore(paths, TimeProvider.System);
         identities.StartNew("Mara");
         var records = new FilePassageRecordStore(paths);

@@ -14,15 +14,6 @@ public sealed class WorkDriveReadingTests
         public void Save(DataRootLayout layout) => throw new NotSupportedException();
     }
 
-    private sealed class Paths(string root) : IAppDataPaths
-    {
-        public string Root => root;
-
-        public string JournalPath => Path.Combine(root, "journal.jsonl");
-
-        public string JournalDatabasePath => Path.Combine(root, "journal.db");
-    }
-
     private sealed class Space(long? free) : IFreeSpaceProbe
     {
         public string? Asked { get; private set; }
@@ -41,7 +32,7 @@ public sealed class WorkDriveReadingTests
     {
         var layout = DataRootLayout.For("/work-data", "/big-disk/models");
         var space = new Space(1L << 20);
-        var reading = new WorkDriveInventory(new Roots(layout), new Paths("/app"), space).Read();
+        var reading = new WorkDriveInventory(new Roots(layout), new AppDataPaths("/app"), space).Read();
 
         var drive = new MachineDriveViewModel();
         drive.Read(reading);
@@ -55,7 +46,7 @@ public sealed class WorkDriveReadingTests
     [Fact]
     public void Without_a_chosen_root_the_app_folder_is_read_and_an_unknown_free_space_shows_a_dash()
     {
-        var reading = new WorkDriveInventory(new Roots(null), new Paths("/app"), new Space(null)).Read();
+        var reading = new WorkDriveInventory(new Roots(null), new AppDataPaths("/app"), new Space(null)).Read();
 
         var drive = new MachineDriveViewModel();
         drive.Read(reading);

@@ -6,22 +6,13 @@ namespace DradeDor.Tests.NewLikeness;
 
 public sealed class UploadAgreementTests
 {
-    private sealed class Paths(string root) : IAppDataPaths
-    {
-        public string Root => root;
-
-        public string JournalPath => Path.Combine(root, "journal.jsonl");
-
-        public string JournalDatabasePath => Path.Combine(root, "journal.db");
-    }
-
     private static readonly CloudAgreementAcceptance Agreed = new("v3", new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.Zero), "local");
 
     [Fact]
     public void An_agreement_is_kept_across_windows_until_the_likeness_is_retired()
     {
         using var root = new TempRoot();
-        var paths = new Paths(root.Folder);
+        var paths = new AppDataPaths(root.Folder);
 
         Assert.True(new FileUploadAgreementStore(paths).Record("anna", Agreed));
 
@@ -38,7 +29,7 @@ public sealed class UploadAgreementTests
     public void An_unreadable_store_is_said_to_be_unread_then_set_aside_when_agreeing_afresh()
     {
         using var root = new TempRoot();
-        var paths = new Paths(root.Folder);
+        var paths = new AppDataPaths(root.Folder);
         var folder = Directory.CreateDirectory(Path.Combine(root.Folder, "likenesses")).FullName;
         File.WriteAllText(Path.Combine(folder, "agreements.json"), "{ not json");
         var store = new FileUploadAgreementStore(paths);

@@ -12,13 +12,6 @@ namespace DradeDor.Tests.Scenes;
 /// followed, its picture brought into the gallery.</summary>
 public sealed class SceneCloudRenderTests : IDisposable
 {
-    private sealed class DataRoot(string root) : IAppDataPaths
-    {
-        public string Root { get; } = root;
-        public string JournalPath => Path.Combine(Root, "journal.jsonl");
-        public string JournalDatabasePath => Path.Combine(Root, "journal.db");
-    }
-
     private sealed class OneRun(TrainedRun run) : ITrainedRuns
     {
         public IReadOnlyList<TrainedRun> Runs => [run];
@@ -89,7 +82,7 @@ public sealed class SceneCloudRenderTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(checkpoint)!);
         File.WriteAllText(checkpoint, "weights");
         var run = new TrainedRun("ohwx", checkpoint, "Ana", DateTimeOffset.UnixEpoch) { Descriptor = "woman", LikenessKey = "7f3c", LikenessId = "7f3c" };
-        var paths = new DataRoot(_root);
+        var paths = new AppDataPaths(_root);
         var box = new NoticeBox(new InlineUiDispatcher());
         var store = new JsonLinesFinishedSceneStore(paths);
         var scenes = new ScenesViewModel(new InlineUiDispatcher(), new SceneGallery(), finishedScenes: store,

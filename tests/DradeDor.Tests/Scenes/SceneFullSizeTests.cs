@@ -8,13 +8,6 @@ namespace DradeDor.Tests.Scenes;
 /// <summary>The full-size details' Regenerate and Delete, on a picture the screen restored from its store (and holds in hand).</summary>
 public sealed class SceneFullSizeTests : IDisposable
 {
-    private sealed class DataRoot(string root) : IAppDataPaths
-    {
-        public string Root { get; } = root;
-        public string JournalPath => Path.Combine(Root, "journal.jsonl");
-        public string JournalDatabasePath => Path.Combine(Root, "journal.db");
-    }
-
     private sealed class OneRun(TrainedRun run) : ITrainedRuns
     {
         public IReadOnlyList<TrainedRun> Runs => [run];
@@ -33,7 +26,7 @@ public sealed class SceneFullSizeTests : IDisposable
         };
         var picture = Path.Combine(_root, "scene-1.png");
         File.WriteAllBytes(picture, [0x89, 0x50, 0x4E, 0x47]);
-        var paths = new DataRoot(_root);
+        var paths = new AppDataPaths(_root);
         var store = new JsonLinesFinishedSceneStore(paths);
         store.Remember(new SceneImage(picture, "ohwx woman, on a beach at dusk", false, "Ana", "woman", new TrainedRunOption(run).MadeOn,
             "on a beach at dusk", "Portrait", "Standard", DateTimeOffset.UnixEpoch, LikenessId: "7f3c"));

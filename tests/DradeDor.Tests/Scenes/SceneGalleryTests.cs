@@ -9,13 +9,6 @@ namespace DradeDor.Tests.Scenes;
 
 public sealed class SceneGalleryTests : IDisposable
 {
-    private sealed class DataRoot(string root) : IAppDataPaths
-    {
-        public string Root { get; } = root;
-        public string JournalPath => Path.Combine(Root, "journal.jsonl");
-        public string JournalDatabasePath => Path.Combine(Root, "journal.db");
-    }
-
     private sealed class FlagsNamed(string flagged) : IOutputNsfwClassifier
     {
         public Task<NsfwClassification> ClassifyAsync(string imagePath, CancellationToken cancellationToken = default) =>
@@ -37,7 +30,7 @@ public sealed class SceneGalleryTests : IDisposable
 
     private void Rendered(params string[] paths)
     {
-        var store = new JsonLinesRenderedFrameStore(new DataRoot(_root));
+        var store = new JsonLinesRenderedFrameStore(new AppDataPaths(_root));
         Directory.CreateDirectory(Path.GetDirectoryName(store.FilePath)!);
         File.AppendAllLines(store.FilePath, paths.Select(path => JsonSerializer.Serialize(
             new RenderedFrameRecord { Path = path, Prompt = "ana person, on a beach", JobId = "job-1", CompletedUtc = DateTimeOffset.UnixEpoch },
@@ -45,7 +38,7 @@ public sealed class SceneGalleryTests : IDisposable
     }
 
     private RenderedFrameReconciler Reconciler(ISceneGallery gallery, IFinishedSceneStore scenes, IOutputNsfwClassifier nsfw) =>
-        new(new JsonLinesRenderedFrameStore(new DataRoot(_root)), nsfw, gallery, new InlineUiDispatcher(), new DataRoot(_root), scenes);
+        new(new JsonLinesRenderedFrameStore(new AppDataPaths(_root)), nsfw, gallery, new InlineUiDispatcher(), new AppDataPaths(_root), scenes);
 
     [Fact]
     public async Task Renders_the_store_never_heard_of_are_recovered_once_and_found_again_after_a_restart()
@@ -54,7 +47,7 @@ public sealed class SceneGalleryTests : IDisposable
         var lost = Picture("lost.png");
         var withheld = Picture("withheld.png");
         Rendered(kept, lost, withheld, Path.Combine(_root, "renders", "gone.png"));
-        var scenes = new JsonLinesFinishedSceneStore(new DataRoot(_root));
+        var scenes = new JsonLinesFinishedSceneStore(new AppDataPaths(_root));
         scenes.Remember(new SceneImage(kept, "ana person", IsFirstScene: false));
 
         var gallery = new SceneGallery();
@@ -67,7 +60,7 @@ public sealed class SceneGalleryTests : IDisposable
 
         // After a restart: the store has both pictures, and the watermark keeps the log from
         // being read again.
-        var afterRestart = new JsonLinesFinishedSceneStore(new DataRoot(_root));
+        var afterRestart = new JsonLinesFinishedSceneStore(new AppDataPaths(_root));
         Assert.Equal([kept, lost], afterRestart.Recall().Select(scene => scene.Path));
         var again = new SceneGallery();
         var second = await Reconciler(again, afterRestart, new FlagsNamed("none"))
@@ -79,7 +72,7 @@ public sealed class SceneGalleryTests : IDisposable
     [Fact]
     public void A_forgotten_scene_leaves_the_store_and_an_unknown_one_says_so()
     {
-        var scenes = new JsonLinesFinishedSceneStore(new DataRoot(_root));
+        var scenes = new JsonLinesFinishedSceneStore(new AppDataPaths(_root));
         var one = Picture("one.png");
         var two = Picture("two.png");
         scenes.Remember(new SceneImage(one, "p", false, LikenessDisplay: "Ana", FaceCount: 1));
@@ -87,7 +80,7 @@ public sealed class SceneGalleryTests : IDisposable
 
         Assert.Equal(SceneForgetResult.Forgotten, scenes.ForgetScene(one));
         Assert.Equal(SceneForgetResult.NotRemembered, scenes.ForgetScene(one));
-        var left = Assert.Single(new JsonLinesFinishedSceneStore(new DataRoot(_root)).Recall());
+        var left = Assert.Single(new JsonLinesFinishedSceneStore(new AppDataPaths(_root)).Recall());
         Assert.Equal(two, left.Path);
     }
 }

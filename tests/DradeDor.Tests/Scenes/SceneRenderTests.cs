@@ -11,13 +11,6 @@ namespace DradeDor.Tests.Scenes;
 
 public sealed class SceneRenderTests : IDisposable
 {
-    private sealed class DataRoot(string root) : IAppDataPaths
-    {
-        public string Root { get; } = root;
-        public string JournalPath => Path.Combine(Root, "journal.jsonl");
-        public string JournalDatabasePath => Path.Combine(Root, "journal.db");
-    }
-
     private sealed class OneRun(TrainedRun run) : ITrainedRuns
     {
         public IReadOnlyList<TrainedRun> Runs => [run];
@@ -72,7 +65,7 @@ public sealed class SceneRenderTests : IDisposable
         {
             Descriptor = "woman", LikenessKey = "7f3c", LikenessId = "7f3c", BaseModelKey = "base", ModelRecipeKey = "recipe",
         };
-        var paths = new DataRoot(_root);
+        var paths = new AppDataPaths(_root);
         var store = new JsonLinesFinishedSceneStore(paths);
         var worker = new Worker(new JobId(Guid.NewGuid()));
         string? picture = null;
@@ -117,7 +110,7 @@ public sealed class SceneRenderTests : IDisposable
             return new JobProgress { Done = true, Checkpoints = [picture] };
         });
         var scenes = new ScenesViewModel(new InlineUiDispatcher(), new SceneGallery(), worker: worker, jobs: jobs,
-            trainedRuns: new OneRun(run), appDataPaths: new DataRoot(_root), grader: new CopyingGrader());
+            trainedRuns: new OneRun(run), appDataPaths: new AppDataPaths(_root), grader: new CopyingGrader());
         await scenes.RenderCommand.ExecuteAsync(null);
         var original = scenes.PictureInHand!.Path;
 

@@ -15,15 +15,6 @@ public sealed class ReclaimPlanTests : IDisposable
         public void Save(DataRootLayout layout) => throw new NotSupportedException();
     }
 
-    private sealed class Paths(string root) : IAppDataPaths
-    {
-        public string Root => root;
-
-        public string JournalPath => Path.Combine(root, "journal.jsonl");
-
-        public string JournalDatabasePath => Path.Combine(root, "journal.db");
-    }
-
     public void Dispose()
     {
         if (Directory.Exists(_root))
@@ -37,7 +28,7 @@ public sealed class ReclaimPlanTests : IDisposable
         Directory.CreateDirectory(layout.ModelsRoot);
         File.WriteAllBytes(Path.Combine(layout.ModelsRoot, "base.safetensors.calletec.json"), new byte[10]);
         File.WriteAllText(Path.Combine(layout.ModelsRoot, "notes.txt"), "mine");
-        var reclaim = new FileSystemDiskReclaim(new Roots(layout), new Paths(Path.Combine(_root, "app")), new RecursiveDirectorySizeProbe());
+        var reclaim = new FileSystemDiskReclaim(new Roots(layout), new AppDataPaths(Path.Combine(_root, "app")), new RecursiveDirectorySizeProbe());
 
         var plan = reclaim.Plan(ReclaimScope.Models);
 
@@ -55,7 +46,7 @@ public sealed class ReclaimPlanTests : IDisposable
         var layout = DataRootLayout.For(data, data);
         Directory.CreateDirectory(layout.ProjectsRoot);
         File.WriteAllBytes(Path.Combine(data, "base.safetensors.calletec.json"), new byte[10]);
-        var reclaim = new FileSystemDiskReclaim(new Roots(layout), new Paths(Path.Combine(_root, "app")), new RecursiveDirectorySizeProbe());
+        var reclaim = new FileSystemDiskReclaim(new Roots(layout), new AppDataPaths(Path.Combine(_root, "app")), new RecursiveDirectorySizeProbe());
 
         var plan = reclaim.Plan(ReclaimScope.Models);
 

@@ -8,13 +8,6 @@ namespace DradeDor.Tests.Voice;
 
 public sealed class AddVoiceTests : IDisposable
 {
-    private sealed class DataRoot(string root) : IAppDataPaths
-    {
-        public string Root { get; } = root;
-        public string JournalPath => Path.Combine(Root, "journal.jsonl");
-        public string JournalDatabasePath => Path.Combine(Root, "journal.db");
-    }
-
     private readonly string _root = Directory.CreateTempSubdirectory("add-voice-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
@@ -22,7 +15,7 @@ public sealed class AddVoiceTests : IDisposable
     [Fact]
     public void Agreeing_on_the_add_voice_page_opens_the_voice_gate_of_an_existing_likeness()
     {
-        var store = new FilePicturedConsentStore(new DataRoot(_root));
+        var store = new FilePicturedConsentStore(new AppDataPaths(_root));
         store.Save(new PicturedConsentRecord("ana", "Ana", "model", PicturedConsentWording.Current,
             [PicturedConsentWording.ConsentsBox], DateTimeOffset.UnixEpoch, PicturedTrainingPlace.ThisComputer));
         var gate = new VoiceAvailability(store, () => true, () => true);
