@@ -93,7 +93,7 @@ public sealed partial class AboutViewModel : ObservableObject
     {
         AboutUpdateState.Checking => "Checking for updates…",
         AboutUpdateState.UpToDate => UpToDateCopy,
-        AboutUpdateState.Offered => "An update is ready",
+        AboutUpdateState.Offered => CanInstall ? "An update is ready" : "The update was refused",
         AboutUpdateState.Downloading => "Downloading the update",
         AboutUpdateState.CannotCheck => "Updates",
         _ => "Updates",
