@@ -78,10 +78,7 @@ public sealed class HardwareProbe : IHardwareProbe
         try
         {
             var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(workPath))!);
-            var best = DriveInfo.GetDrives()
-                .Where(d => d.IsReady && Path.GetFullPath(workPath).StartsWith(d.RootDirectory.FullName, StringComparison.Ordinal))
-                .OrderByDescending(d => d.RootDirectory.FullName.Length)
-                .FirstOrDefault() ?? drive;
+            var best = Models.DriveInfoFreeSpaceProbe.Drive(workPath) ?? drive;
             return (best.AvailableFreeSpace / BytesPerGb, best.TotalSize / BytesPerGb);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
