@@ -5,10 +5,13 @@
  * started alongside), StagingTheModels (the transfers the work waits on), then Ready, which writes
  * the setup/.preparing-ready marker. InstallProgress reads this step for the screen's headline,
  * strip and footer; its footer choice and action are this screen's chrome. Forward stays blocked
- * until the machine is prepared; Pause/Resume all is InstallProgress's footer action.
+ * until the machine is prepared; Pause/Resume all is InstallProgress's footer action. A stop offers
+ * Try again, which runs the stages again from the one that stopped, and at the data root a choice of
+ * another folder.
  */
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Calletec.Infrastructure.Journal;
 using DradeDor.Diagnostics;
 using DradeDor.FirstRun;
@@ -107,6 +110,9 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
     [ObservableProperty]
     public partial string? Failure { get; private set; }
 
+    /// <summary>True when the data root stopped setup, so another folder can be chosen.</summary>
+    public bool OffersAnotherFolder => HasFailure && Stage == PreparingStage.ChoosingTheStore;
+
     /// <summary>Whether the tools were already installed when setup began.</summary>
     public bool ToolsAreIn { get; private set; }
 
@@ -187,10 +193,36 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
         Progress.Dispose();
     }
 
+    /// <summary>Try again: runs the stages again from the one that stopped (the tools from their start).</summary>
+    [RelayCommand]
+    private void Retry()
+    {
+        if (HasFailure)
+        {
+            RunTask = RunAsync(Stage == PreparingStage.Unpacking ? PreparingStage.InstallingTheTools : Stage);
+        }
+    }
+
+    /// <summary>Choose another folder: a folder the data root takes runs the stages again from the store.</summary>
+    [RelayCommand]
+    private async Task ChooseAnotherFolder()
+    {
+        await DataRoot.ChooseCommand.ExecuteAsync(null).ConfigureAwait(true);
+        if (DataRoot.HasSelection)
+        {
+            Retry();
+        }
+        else
+        {
+            Failure = DataRoot.UnsettledReason;
+        }
+    }
+
     // ---- The stages -----------------------------------------------------------------------------
 
-    private async Task RunAsync()
+    private async Task RunAsync(PreparingStage from = PreparingStage.Certifying)
     {
+        Stage = from;
         HasFailure = false;
         IsStoppedForDisk = false;
         Failure = null;
@@ -199,9 +231,9 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
         Progress.Begin();
         Raise();
 
-        if (!await StageAsync(PreparingStage.Certifying, CertifyAsync)
-            || !await StageAsync(PreparingStage.ChoosingTheStore, ChooseTheStoreAsync)
-            || !await StageAsync(PreparingStage.InstallingTheTools, InstallTheToolsAsync)
+        if ((from <= PreparingStage.Certifying && !await StageAsync(PreparingStage.Certifying, CertifyAsync))
+            || (from <= PreparingStage.ChoosingTheStore && !await StageAsync(PreparingStage.ChoosingTheStore, ChooseTheStoreAsync))
+            || (from <= PreparingStage.InstallingTheTools && !await StageAsync(PreparingStage.InstallingTheTools, InstallTheToolsAsync))
             || !await StageAsync(PreparingStage.StagingTheModels, StageTheModelsAsync))
         {
             Raise();
@@ -363,6 +395,7 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
     private void Raise()
     {
         OnPropertyChanged(nameof(OffersBack));
+        OnPropertyChanged(nameof(OffersAnotherFolder));
         NavigationChanged?.Invoke(this, EventArgs.Empty);
     }
 }

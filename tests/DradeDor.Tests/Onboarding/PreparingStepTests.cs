@@ -28,9 +28,9 @@ public sealed class PreparingStepTests
         public string AppDirectory => directory;
     }
 
-    private sealed class Picker : IFolderPicker
+    private sealed class Picker(string? folder = null) : IFolderPicker
     {
-        public Task<string?> PickFolderAsync(string title, CancellationToken cancellationToken = default) => Task.FromResult<string?>(null);
+        public Task<string?> PickFolderAsync(string title, CancellationToken cancellationToken = default) => Task.FromResult(folder);
     }
 
     /// <summary>A machine with one 24 GB card.</summary>
@@ -56,6 +56,22 @@ public sealed class PreparingStepTests
             Task.FromResult(new RuntimeInstallResult(true, null));
 
         public Task<bool> VerifyInstalledAsync(CancellationToken cancellationToken) => Task.FromResult(true);
+    }
+
+    /// <summary>Tools that fail to install until the cause is removed.</summary>
+    private sealed class ToolsFailFirst : IRuntimeInstaller
+    {
+        public bool CauseRemoved { get; set; }
+
+        public int Installs { get; private set; }
+
+        public Task<RuntimeInstallResult> InstallAsync(IProgress<JobProgress> progress, CancellationToken cancellationToken)
+        {
+            Installs++;
+            return Task.FromResult(new RuntimeInstallResult(CauseRemoved, CauseRemoved ? null : "Python 3.11 where 3.12 is needed."));
+        }
+
+        public Task<bool> VerifyInstalledAsync(CancellationToken cancellationToken) => Task.FromResult(CauseRemoved);
     }
 
     private sealed class Registry(params ModelArtifactDescriptor[] artifacts) : IModelRegistry
@@ -190,5 +206,66 @@ public sealed class PreparingStepTests
         var fault = Record.Exception(() => setup.Progress.Begin());
 
         Assert.Null(fault);
+    }
+
+    private static PreparingStep SetupOn(TempProfile profile, IRuntimeInstaller tools, IFolderPicker picker)
+    {
+        var dispatcher = new InlineUiDispatcher();
+        var app = new App(Path.Combine(profile.Root, "app", "bin"));
+        var store = new JsonDataRootStore(profile);
+        var intent = new JsonComputeIntentStore(profile);
+        intent.Save(ComputeIntent.ThisMachine);
+        var transport = new HttpClientDownloadTransport();
+        var hardware = new HardwareCertificationStep(new Probe(), new JsonGpuSelectionStore(profile), app, new Krea2Profile(), dispatcher, machineCanHostCuda: true);
+        var dataRoot = new DataRootStep(picker, store, new Room(), new HardlinkProbe(), app);
+        var runtime = new RuntimeInstallStep(tools, profile, new JobActivityViewModel(), dispatcher, TimeProvider.System);
+        var downloads = new DownloadManagerStep(
+            new Registry(), new VerifiedDownloader(transport, new Room()), new Room(), store,
+            new FileSystemDownloadStagingProbe(), profile, dispatcher, TimeProvider.System,
+            new BandwidthThrottle(TimeProvider.System), new JsonSettingsStore(profile),
+            computeIntent: intent, machineCanHostCuda: true);
+        var setup = new PreparingStep(hardware, dataRoot, runtime, downloads, profile, dispatcher, TimeProvider.System);
+        setup.Initialize();
+        return setup;
+    }
+
+    [Fact]
+    public async Task Try_again_after_a_tools_failure_installs_the_tools_again_and_carries_on_to_ready()
+    {
+        using var profile = new TempProfile();
+        var tools = new ToolsFailFirst();
+        var setup = SetupOn(profile, tools, new Picker());
+        setup.Enter(WizardDirection.Forward);
+        await setup.RunTask!.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(setup.HasFailure);
+        Assert.True(setup.Progress.ShowsStop);
+
+        tools.CauseRemoved = true;
+        setup.RetryCommand.Execute(null);
+        await setup.RunTask!.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.True(setup.IsPrepared, setup.Failure);
+        Assert.Equal(PreparingStage.Ready, setup.Stage);
+        Assert.Equal(2, tools.Installs);
+    }
+
+    [Fact]
+    public async Task A_refused_data_root_offers_another_folder_and_setup_goes_on_there()
+    {
+        using var profile = new TempProfile();
+        // The default root beside the app cannot be made: a file stands where its folder goes.
+        Directory.CreateDirectory(Path.Combine(profile.Root, "app"));
+        File.WriteAllText(Path.Combine(profile.Root, "app", "CalletecWork"), "in the way");
+        var chosen = Directory.CreateDirectory(Path.Combine(profile.Root, "Elsewhere")).FullName;
+        var setup = SetupOn(profile, new ToolsIn(), new Picker(chosen));
+        setup.Enter(WizardDirection.Forward);
+        await setup.RunTask!.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(setup.OffersAnotherFolder, setup.Failure);
+
+        await setup.ChooseAnotherFolderCommand.ExecuteAsync(null);
+        await setup.RunTask!.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.True(setup.IsPrepared, setup.Failure);
+        Assert.Equal(chosen, new JsonDataRootStore(profile).Current!.Root);
     }
 }
