@@ -1,11 +1,14 @@
 /*
  * The app's way out. Closing runs one sequence exactly once: write every live draft autosave, tell
- * an idle worker it may go (bounded by the retire step's own wait), then stop and dispose the host.
+ * an idle worker it may go (bounded by the retire step's own wait), then stop the host, dispose the
+ * window's shell and dispose the host.
  * A shutdown asked for while windows are open is left to the windows, whose close asks decide; one
  * asked for with no window open is held until the sequence has run, then let through. If the
  * process ends some other way, the sequence runs at process exit.
  */
 using Avalonia.Controls.ApplicationLifetimes;
+using DradeDor.Views;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 namespace DradeDor.Composition;
@@ -99,6 +102,8 @@ internal sealed class AppClose
         }
         finally
         {
+            // The window's shell lets go of the work it follows before the container disposes that work.
+            _host.Services.GetService<RootShellViewModel>()?.Dispose();
             _host.Dispose();
             _done = true;
         }

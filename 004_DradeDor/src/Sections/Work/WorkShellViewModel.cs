@@ -193,12 +193,13 @@ public sealed class WorkShellViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Unhooks only the registry's Changed handler; the ledger and work register handlers added in
-    /// the constructor stay attached.
+    /// Unhooks the registry's Changed handler and the work register's, so work that ends after the
+    /// shell is gone refreshes nothing; the ledger handler added in the constructor stays attached.
     /// </summary>
     internal void DetachLikenesses()
     {
         if (_likenesses is not null) _likenesses.Changed -= OnLikenessesChanged;
+        if (_work is not null) _work.PropertyChanged -= OnWorkChanged;
     }
 
     public ObservableCollection<WorkTab> Tabs { get; }
