@@ -37,13 +37,13 @@ public sealed class ReviewTests
         return new DraftImage(reading, ImageEvaluator.Evaluate(reading, SubjectClass.Person, 1024));
     }
 
-    private static (NewLikenessViewModel Screen, WizardProjectDraft Draft, Queued Ui) Screen(int photographs)
+    private static (NewLikenessViewModel Screen, WizardProjectDraft Draft, Queued Ui) Screen(int photographs, IRunAsked? runAsked = null)
     {
         var draft = new WizardProjectDraft(new Krea2Profile());
         draft.LoadImages([.. Enumerable.Range(0, photographs).Select(i => Photograph($"/photos/p{i}.jpg"))]);
         var ui = new Queued();
         var screen = new NewLikenessViewModel(draft, new JobProjectImportService(InertPhotographIntake.Instance), new FolderPreviewViewModel(),
-            InertThumbnailLoader.Instance, ui);
+            InertThumbnailLoader.Instance, ui, runAsked: runAsked);
         ui.Drain();
         return (screen, draft, ui);
     }
@@ -76,5 +76,22 @@ public sealed class ReviewTests
         Assert.False(screen.CanStart);
         Assert.False(screen.StartCommand.CanExecute(null));
         Assert.False(string.IsNullOrWhiteSpace(screen.StartRefusal));
+    }
+
+    [Fact]
+    public void A_likeness_started_as_a_woman_is_trained_with_woman_as_its_subject_word()
+    {
+        var asked = new RunAsked();
+        var (screen, draft, ui) = Screen(6, asked);
+        screen.Name = "Ada Walker";
+        screen.ChosenSubjectClass = SubjectClass.Woman;
+        screen.UploadAgreement.Agreed = true;
+        ui.Drain();
+
+        screen.StartCommand.Execute(null);
+        ui.Drain();
+
+        Assert.True(asked.IsAsked);
+        Assert.Equal("woman", WizardProjectDocument.Compose(draft, "Ada Walker", "/projects/ada", DateTimeOffset.UnixEpoch, "ada", null).SubjectDescriptor);
     }
 }

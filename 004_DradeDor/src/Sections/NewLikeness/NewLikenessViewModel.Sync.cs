@@ -156,6 +156,7 @@ public sealed partial class NewLikenessViewModel
             if (value is not { } chosen || chosen == _draft.SubjectClass)
                 return;
             _draft.SubjectClass = chosen;
+            _draft.Descriptor = chosen.ToString().ToLowerInvariant();
             OnPropertyChanged(nameof(ChosenSubjectClass));
             OnPropertyChanged(nameof(HasChosenSubjectClass));
             RaiseCanStart();
