@@ -310,7 +310,6 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
     /// <summary>The tools, with the model transfers started alongside them.</summary>
     private async Task<bool> InstallTheToolsAsync()
     {
-        Runtime.Enter(WizardDirection.Forward);
         Downloads.Enter(WizardDirection.Forward);
         var outcome = await Runtime.EnsureInstalledAsync().ConfigureAwait(true);
         if (!outcome.Succeeded)
