@@ -73,7 +73,7 @@ public sealed class TrainingRunnerTests : IDisposable
         Assert.Equal(["krea2_cache_latents.py", "krea2_cache_text_encoder_outputs.py", "krea2_train_network.py"],
             runner.Specs.Select(spec => Path.GetFileName(spec.Arguments[0])));
         var dataset = Path.Combine(_dir, "work", "dataset");
-        Assert.Equal(["a.jpg", "a.txt", "c.png"], Directory.GetFiles(dataset).Select(Path.GetFileName).Order());
+        Assert.Equal(["a.jpg", "a.txt", "c.png", "c.txt"], Directory.GetFiles(dataset).Select(Path.GetFileName).Order());
         Assert.Contains($"image_directory = \"{dataset}\"", File.ReadAllText(Path.Combine(_dir, "work", "dataset.toml")));
         var done = context.Reports[^1];
         Assert.True(done.Done);
@@ -113,6 +113,20 @@ public sealed class TrainingRunnerTests : IDisposable
             new JobRequest(TrainingJobKinds.Train), project, document, TrainingSettings.ForPreset(Calletec.Core.Common.TrainingPreset.Balanced)));
         Assert.Equal(TrainingOutcomeCopy.DatasetHoldsThePhotographs, e.Message);
         Assert.True(File.Exists(Path.Combine(project.SourceFolder, "keep.jpg")));
+    }
+
+    [Fact]
+    public void The_dataset_step_captions_each_photograph_from_the_project_document_it_is_handed()
+    {
+        var document = Project(("a.jpg", true, null));
+        var project = LikenessProject.FromJson(File.ReadAllText(document));
+        project.Trigger = "Ada Walker";
+        project.SubjectDescriptor = "man";
+        project.Images = [project.Images[0] with { FramingClass = Calletec.Core.Common.Framing.Closeup }];
+
+        TrainingPipelineRunner.Plan(new JobRequest(TrainingJobKinds.Train), project, document, TrainingSettings.ForPreset(Calletec.Core.Common.TrainingPreset.Balanced));
+
+        Assert.Equal("Ada Walker man, close-up", File.ReadAllText(Path.Combine(_dir, "work", "dataset", "a.txt")));
     }
 
     [Theory]

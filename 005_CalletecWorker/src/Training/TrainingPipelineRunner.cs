@@ -11,6 +11,8 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using Calletec.Core.Captions;
+using Calletec.Core.Common;
 using Calletec.Core.Project;
 using Calletec.Core.Training;
 using Calletec.Infrastructure.Jobs;
@@ -134,20 +136,22 @@ public sealed partial class TrainingPipelineRunner : IJobRunnerSource
             && string.Equals(Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(dataset).TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal))
             throw new InvalidOperationException(TrainingOutcomeCopy.DatasetHoldsThePhotographs);
 
-        var included = project.Images.Where(image => image.Include).Select(image => image.Path).ToArray();
+        var included = project.Images.Where(image => image.Include).Select(image => (image.Path, image.FramingClass)).ToArray();
         if (included.Length == 0)
             throw new InvalidOperationException(NoPhotographsSentence);
 
         Directory.CreateDirectory(dataset);
         foreach (var stale in Directory.EnumerateFiles(dataset))
             File.Delete(stale);
-        foreach (var photograph in included)
+        foreach (var (photograph, framing) in included)
         {
             var target = Path.Combine(dataset, Path.GetFileName(photograph));
             File.Copy(photograph, target, overwrite: true);
             var caption = Path.ChangeExtension(photograph, ".txt");
             if (File.Exists(caption))
                 File.Copy(caption, Path.ChangeExtension(target, ".txt"), overwrite: true);
+            else
+                File.WriteAllText(Path.ChangeExtension(target, ".txt"), CaptionComposer.Compose(project.Trigger, project.SubjectDescriptor, framing, 0, CaptionStyle.TriggerPlusFraming));
         }
 
         var cache = Path.Combine(workDir, "cache");
