@@ -15,7 +15,7 @@ public static class HardwareMath
     public const long RawModelMinimumBytes = 26_283_332_608;
 
     /// <summary>Work drive space (GB) below which training cannot run, and below which it is tight.</summary>
-    public const double DiskFailGb = 40, DiskWarnGb = 80;
+    public const double DiskFailGb = 25, DiskWarnGb = 60;
 
     /// <summary>Logical processors below which training cannot run, and below which it is slow.</summary>
     public const int CpuFailThreads = 4, CpuWarnThreads = 8;
