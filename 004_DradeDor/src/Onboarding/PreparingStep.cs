@@ -215,6 +215,7 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
         else
         {
             Failure = DataRoot.UnsettledReason;
+            Raise();
         }
     }
 
