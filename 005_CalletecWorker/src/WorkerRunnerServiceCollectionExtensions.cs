@@ -62,7 +62,8 @@ public static partial class WorkerRunnerServiceCollectionExtensions
             sp.GetRequiredService<BackendOutputMark>().Seal,
             sp.GetService<IJobProcessRegistry>(),
             sp.GetService<IIdentityScorer>(),
-            sp.GetService<Calletec.Infrastructure.Consent.IPicturedConsentStore>()));
+            sp.GetService<Calletec.Infrastructure.Consent.IPicturedConsentStore>(),
+            sp.GetService<Calletec.Infrastructure.Scenes.JsonLinesRenderedFrameStore>()));
         services.AddSingleton<IJobRunnerSource>(sp => new SittingsRunJobRunner(
             sp.GetRequiredService<IProcessRunner>(),
             () => sp.GetRequiredService<RenderRunnerOptions>(),

@@ -5,6 +5,8 @@
  * job's progress. The images the child lists in its manifest are then checked for a duplicated
  * face (a hit asks the owner to look), sealed with the output mark, and reported as the job's
  * result. Failures are worded by WorkerRunnerCommon for the render phase.
+ * Each image is also appended to the rendered-frame log, so a render nobody watched reaches Scenes
+ * on the next start.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -14,6 +16,7 @@ using Calletec.Infrastructure.Consent;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Pipeline;
 using Calletec.Infrastructure.Processes;
+using Calletec.Infrastructure.Scenes;
 
 namespace Calletec.Worker.Render;
 
@@ -29,6 +32,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
     private readonly IJobProcessRegistry? _processes;
     private readonly IIdentityScorer? _identity;
     private readonly IPicturedConsentStore? _consent;
+    private readonly JsonLinesRenderedFrameStore? _frames;
 
     public RenderJobRunner(
         IProcessRunner processRunner,
@@ -40,7 +44,8 @@ public sealed class RenderJobRunner : IJobRunnerSource
         OutputMarkSeal? seal = null,
         IJobProcessRegistry? processes = null,
         IIdentityScorer? identity = null,
-        IPicturedConsentStore? consent = null)
+        IPicturedConsentStore? consent = null,
+        JsonLinesRenderedFrameStore? frames = null)
     {
         ArgumentNullException.ThrowIfNull(processRunner);
         ArgumentNullException.ThrowIfNull(options);
@@ -55,6 +60,7 @@ public sealed class RenderJobRunner : IJobRunnerSource
         _processes = processes;
         _identity = identity;
         _consent = consent;
+        _frames = frames;
     }
 
     public void RegisterInto(IJobRunnerRegistry registry)
@@ -178,6 +184,20 @@ public sealed class RenderJobRunner : IJobRunnerSource
                 foreach (var image in images)
                     await _seal(context.JobId, image, country, mark, cancellationToken).ConfigureAwait(false);
             }
+
+            foreach (var image in images)
+                _frames?.Append(new RenderedFrameRecord
+                {
+                    Path = image,
+                    Prompt = request.Parameters.GetValueOrDefault(WorkerParameters.Prompt) ?? string.Empty,
+                    JobId = context.JobId.ToString(),
+                    CompletedUtc = DateTimeOffset.UtcNow,
+                    NeedsOwnerCheck = hit,
+                    FaceCount = duplicates.FirstOrDefault(outcome => outcome.Path == image)?.FaceCount,
+                    IdentityVerdict = identity?.GetValueOrDefault(image)?.Verdict,
+                    IdentityScore = identity?.GetValueOrDefault(image)?.Score,
+                    Checkpoint = request.Parameters.GetValueOrDefault(WorkerParameters.Checkpoint),
+                });
 
             context.Report(new JobProgress
             {

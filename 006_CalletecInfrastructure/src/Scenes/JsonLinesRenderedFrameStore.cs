@@ -3,6 +3,7 @@
  * the app data root. ReadFrom skips the lines a reader has already seen and hands back the
  * records after them with the count of complete lines now seen, so the reader can keep its own
  * watermark. A torn last line and a line that does not parse are passed over but still counted.
+ * The worker appends a record for each frame it renders.
  */
 using Calletec.Core.Rendering;
 using Calletec.Infrastructure.Journal;
@@ -22,6 +23,10 @@ public sealed class JsonLinesRenderedFrameStore
     }
 
     public string FilePath { get; }
+
+    /// <summary>Appends one record as a line; false when it could not be written.</summary>
+    public bool Append(RenderedFrameRecord record) =>
+        CrossProcessJsonLines.TryAppendLine(FilePath, System.Text.Json.JsonSerializer.Serialize(record, InfrastructureJsonContext.Default.RenderedFrameRecord));
 
     public RenderedFrameBatch ReadFrom(int linesAlreadySeen)
     {
