@@ -5,8 +5,8 @@
  * job's progress. The images the child lists in its manifest are then checked for a duplicated
  * face (a hit asks the owner to look), sealed with the output mark, and reported as the job's
  * result. Failures are worded by WorkerRunnerCommon for the render phase.
- * Each image is also appended to the rendered-frame log, so a render nobody watched reaches Scenes
- * on the next start.
+ * Each image of a Scenes render is also appended to the rendered-frame log, so a render nobody
+ * watched reaches Scenes on the next start.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -185,7 +185,9 @@ public sealed class RenderJobRunner : IJobRunnerSource
                     await _seal(context.JobId, image, country, mark, cancellationToken).ConfigureAwait(false);
             }
 
-            foreach (var image in images)
+            // Only a Scenes render's pictures are logged: the log is what Scenes recovers from.
+            var logged = request.Parameters.GetValueOrDefault(WorkerParameters.Origin) == RenderOrigins.Scenes ? images : [];
+            foreach (var image in logged)
                 _frames?.Append(new RenderedFrameRecord
                 {
                     Path = image,

@@ -124,6 +124,7 @@ public sealed class SceneGalleryTests : IDisposable
                     [WorkerParameters.Prompt] = prompt,
                     [WorkerParameters.OutDir] = Directory.CreateDirectory(Path.Combine(_root, "scenes", "renders", folder)).FullName,
                     [WorkerParameters.Checkpoint] = "/likeness/ana.safetensors",
+                    [WorkerParameters.Origin] = RenderOrigins.Scenes,
                 },
             };
             await run(request, new Job(request), CancellationToken.None);
