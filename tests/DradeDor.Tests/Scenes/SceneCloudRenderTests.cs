@@ -12,12 +12,6 @@ namespace DradeDor.Tests.Scenes;
 /// followed, its picture brought into the gallery.</summary>
 public sealed class SceneCloudRenderTests : IDisposable
 {
-    private sealed class OneRun(TrainedRun run) : ITrainedRuns
-    {
-        public IReadOnlyList<TrainedRun> Runs => [run];
-        public event EventHandler Changed { add { } remove { } }
-    }
-
     /// <summary>The cloud as the screen sees it: quotes, starts, reads, delivers, completes.</summary>
     private sealed class Cloud(bool delivers, string? withdrawn = null) : ICalletecCloudJobStarter, ICalletecCloudJobPoll, ICalletecCloudJobQuote,
         ICalletecCloudTierCatalog, ICalletecCloudOptInStore, ICalletecCloudTierSelectionStore, ICalletecTrainingSetupChoice,

@@ -8,12 +8,6 @@ namespace DradeDor.Tests.Scenes;
 /// <summary>The full-size details' Regenerate and Delete, on a picture the screen restored from its store (and holds in hand).</summary>
 public sealed class SceneFullSizeTests : IDisposable
 {
-    private sealed class OneRun(TrainedRun run) : ITrainedRuns
-    {
-        public IReadOnlyList<TrainedRun> Runs => [run];
-        public event EventHandler Changed { add { } remove { } }
-    }
-
     private readonly string _root = Directory.CreateTempSubdirectory("scenes-fullsize-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);

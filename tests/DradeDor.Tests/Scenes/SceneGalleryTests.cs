@@ -21,12 +21,6 @@ public sealed class SceneGalleryTests : IDisposable
             Task.FromResult(Path.GetFileName(imagePath) == flagged ? new NsfwClassification(true, 1.0, "test") : NsfwClassification.Clean);
     }
 
-    private sealed class OneRun(TrainedRun run) : ITrainedRuns
-    {
-        public IReadOnlyList<TrainedRun> Runs => [run];
-        public event EventHandler Changed { add { } remove { } }
-    }
-
     /// <summary>render.py: one picture in the job's folder, listed in the manifest.</summary>
     private sealed class PaintsOne : IProcessRunner
     {

@@ -9,14 +9,15 @@ using DradeDor.Sections.Scenes;
 
 namespace DradeDor.Tests.Scenes;
 
+/// <summary>The trained runs the Scenes tests hand in: one run.</summary>
+internal sealed class OneRun(TrainedRun run) : ITrainedRuns
+{
+    public IReadOnlyList<TrainedRun> Runs => [run];
+    public event EventHandler Changed { add { } remove { } }
+}
+
 public sealed class SceneRenderTests : IDisposable
 {
-    private sealed class OneRun(TrainedRun run) : ITrainedRuns
-    {
-        public IReadOnlyList<TrainedRun> Runs => [run];
-        public event EventHandler Changed { add { } remove { } }
-    }
-
     private sealed class Worker(JobId id) : IWorkerLaunchOrAttach
     {
         public JobRequest? Asked { get; private set; }
