@@ -2,6 +2,7 @@ using Calletec.Core.Rendering;
 using System.Runtime.CompilerServices;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Journal;
+using Calletec.Infrastructure.Policy;
 using Calletec.Worker.Client;
 using DradeDor.Likeness;
 using DradeDor.Navigation;
@@ -56,16 +57,20 @@ public sealed class SceneRenderTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    [Fact]
-    public async Task Render_sends_the_frame_and_the_likeness_to_the_worker_and_keeps_the_picture()
+    /// <summary>A trained run of "Ana" whose checkpoint lies under the test's folder.</summary>
+    private TrainedRun TrainedAna()
     {
         var checkpoint = Path.Combine(_root, "runs", "ana-7f3c", "ana.safetensors");
         Directory.CreateDirectory(Path.GetDirectoryName(checkpoint)!);
         File.WriteAllText(checkpoint, "weights");
-        var run = new TrainedRun("ohwx", checkpoint, "Ana", DateTimeOffset.UnixEpoch)
-        {
-            Descriptor = "woman", LikenessKey = "7f3c", LikenessId = "7f3c", BaseModelKey = "base", ModelRecipeKey = "recipe",
-        };
+        return new TrainedRun("ohwx", checkpoint, "Ana", DateTimeOffset.UnixEpoch) { LikenessKey = "7f3c", LikenessId = "7f3c" };
+    }
+
+    [Fact]
+    public async Task Render_sends_the_frame_and_the_likeness_to_the_worker_and_keeps_the_picture()
+    {
+        var run = TrainedAna() with { Descriptor = "woman", BaseModelKey = "base", ModelRecipeKey = "recipe" };
+        var checkpoint = run.CheckpointPath;
         var paths = new AppDataPaths(_root);
         var store = new JsonLinesFinishedSceneStore(paths);
         var worker = new Worker(new JobId(Guid.NewGuid()));
@@ -99,10 +104,7 @@ public sealed class SceneRenderTests : IDisposable
     [Fact]
     public async Task A_look_puts_the_graded_copy_in_hand_so_the_well_and_the_export_read_it()
     {
-        var checkpoint = Path.Combine(_root, "runs", "ana-7f3c", "ana.safetensors");
-        Directory.CreateDirectory(Path.GetDirectoryName(checkpoint)!);
-        File.WriteAllText(checkpoint, "weights");
-        var run = new TrainedRun("ohwx", checkpoint, "Ana", DateTimeOffset.UnixEpoch) { LikenessKey = "7f3c", LikenessId = "7f3c" };
+        var run = TrainedAna();
         var worker = new Worker(new JobId(Guid.NewGuid()));
         var jobs = new Jobs(() =>
         {
@@ -120,5 +122,25 @@ public sealed class SceneRenderTests : IDisposable
         Assert.Equal(SceneLook.Graded[0].GradedPath(original), scenes.PictureInHand!.DisplayPath);
         scenes.Look = SceneLook.None;
         Assert.Equal(original, scenes.PictureInHand!.DisplayPath);
+    }
+
+    [Fact]
+    public async Task A_refused_scene_says_why_on_the_Pictures_step_and_renders_nothing()
+    {
+        var run = TrainedAna();
+        var worker = new Worker(new JobId(Guid.NewGuid()));
+        var scenes = new ScenesViewModel(new InlineUiDispatcher(), new SceneGallery(), worker: worker, jobs: new Jobs(() => new JobProgress { Done = true }),
+            trainedRuns: new OneRun(run), appDataPaths: new AppDataPaths(_root), contentFilter: new TermContentFilter());
+        scenes.Scene = "Waiting at a bus stop as a teen";
+        var announced = new List<string?>();
+        scenes.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
+
+        await scenes.RenderCommand.ExecuteAsync(null);
+
+        Assert.Null(worker.Asked);
+        Assert.True(scenes.IsPicturesStep);
+        Assert.True(scenes.ShowsRefusal);
+        Assert.Equal("That scene can't be made here. Calletec keeps to adult, non-explicit images.", scenes.RefusalReason);
+        Assert.Contains(nameof(ScenesViewModel.RefusalReason), announced);
     }
 }

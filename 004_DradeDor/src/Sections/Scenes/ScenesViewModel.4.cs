@@ -48,6 +48,7 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
         OnPropertyChanged(nameof(ShowsCreditPause));
         OnPropertyChanged(nameof(ShowsFailure));
         OnPropertyChanged(nameof(ShowsRefusal));
+        OnPropertyChanged(nameof(RefusalReason));
         OnPropertyChanged(nameof(ShowsOutcome));
         OnPropertyChanged(nameof(ShowsPicture));
         OnPropertyChanged(nameof(ShowsFaceAdvice));
