@@ -1,7 +1,7 @@
 /*
  * The owner's ask for a local training run, with the agreement and age-confirmed photographs it was
  * asked under, carried from the New likeness screen to the flow that starts the run. The work
- * shell opens Training when it changes.
+ * shell opens Training when a run is asked for.
  */
 using Calletec.Infrastructure.Transport;
 

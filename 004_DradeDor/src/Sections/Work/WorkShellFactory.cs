@@ -478,7 +478,7 @@ public sealed class WorkShellFactory : IDisposable, ILikenessGroupActions
     private void OnDurableFactsChanged(object? sender, EventArgs e) =>
         _shell?.RefreshGates();
 
-    /// <summary>Shows the Training tab when a run is asked for.</summary>
+    /// <summary>Shows the Training tab when a run is asked for; a withdrawn ask shows no tab.</summary>
     private void OnRunAsked(object? sender, EventArgs e)
     {
         // The run view model re-reads its state first, so HasEnded below reflects the run as it is
@@ -500,7 +500,7 @@ public sealed class WorkShellFactory : IDisposable, ILikenessGroupActions
         // Gates are re-read before Show because the Training gate has just changed through the
         // run-asked flag.
         _shell?.RefreshGates();
-        _shell?.Show(TrainingTabId);
+        if (_runAsked.IsAsked) _shell?.Show(TrainingTabId);
     }
 
     /// <summary>
