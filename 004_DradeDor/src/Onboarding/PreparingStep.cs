@@ -203,7 +203,7 @@ public sealed partial class PreparingStep : ObservableObject, IOnboardingStep, I
         }
     }
 
-    /// <summary>Choose another folder: a folder the data root takes runs the stages again from the store.</summary>
+    /// <summary>Change location: a folder the data root takes runs the stages again from the store.</summary>
     [RelayCommand]
     private async Task ChooseAnotherFolder()
     {
