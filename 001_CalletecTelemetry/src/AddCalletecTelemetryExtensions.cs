@@ -112,6 +112,7 @@ public static class AddCalletecTelemetryExtensions
                 // The runtime meter's name does not start with "Calletec.", so CalletecMeterView
                 // returns null for it and its tags keep the SDK default; a "Calletec.Jobs"
                 // instrument instead keeps only allowlisted keys.
+                m.SetResourceBuilder(resource);
                 m.AddRuntimeInstrumentation();
                 // The ceiling is scoped to Calletec's own meters, not a host-wide default: a global allowlist
                 // would strip every tag from the meters of other libraries the host adopts.
