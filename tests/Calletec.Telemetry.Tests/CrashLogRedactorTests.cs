@@ -20,6 +20,14 @@ public sealed class CrashLogRedactorTests
     }
 
     [Fact]
+    public void A_name_found_inside_the_marks_leaves_them_whole()
+    {
+        var redacted = new CrashLogRedactor("Ted").Redact("token=hunter2secret in /home/ted/run.log");
+
+        Assert.Equal("token=<redacted-secret> in <redacted-path>", redacted);
+    }
+
+    [Fact]
     public void RedactKeepingFileNames_keeps_only_the_extension_of_a_private_file()
     {
         var redacted = new CrashLogRedactor("alice").RedactKeepingFileNames("wrote /home/alice/likeness/holiday.png");

@@ -89,7 +89,11 @@ public sealed partial class CrashLogRedactor
         if (_userName is not null)
         {
             // This runs last, so it also catches the name in text that no path rule touched.
-            redacted = _userName.Replace(redacted, NameMark);
+            // The marks already inserted are left as they are.
+            var userName = _userName;
+            var marks = "(" + string.Join('|', new[] { PathMark, KeyMark, SecretMark, NameMark }.Select(Regex.Escape)) + ")";
+            redacted = string.Concat(Regex.Split(redacted, marks)
+                .Select((part, i) => i % 2 == 1 ? part : userName.Replace(part, NameMark)));
         }
 
         return redacted;

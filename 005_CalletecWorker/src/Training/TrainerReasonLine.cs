@@ -65,7 +65,11 @@ public static partial class TrainerReasonLine
         scrubbed = HexBlob().Replace(scrubbed, KeyMark);
         if (!string.IsNullOrWhiteSpace(userName))
         {
-            scrubbed = NamePattern(userName.Trim()).Replace(scrubbed, NameMark);
+            // The marks already inserted are left as they are.
+            var name = NamePattern(userName.Trim());
+            var marks = "(" + string.Join('|', new[] { PathMark, KeyMark, SecretMark, NameMark }.Select(Regex.Escape)) + ")";
+            scrubbed = string.Concat(Regex.Split(scrubbed, marks)
+                .Select((part, i) => i % 2 == 1 ? part : name.Replace(part, NameMark)));
         }
 
         return scrubbed.Length <= MaxLength ? scrubbed : scrubbed[..MaxLength];
