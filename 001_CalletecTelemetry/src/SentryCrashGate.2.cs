@@ -174,6 +174,8 @@ public static partial class SentryCrashGate
         lock (ConsentGate)
         {
             _recordedConsent = consent;
+            // A watched file is re-read on the next send, so it still wins over this value.
+            _consentStampKnown = false;
         }
     }
 
