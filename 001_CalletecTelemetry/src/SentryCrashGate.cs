@@ -261,6 +261,11 @@ public static partial class SentryCrashGate
         // Consent is recorded as true for the process before attaching. Later BeforeSend checks
         // therefore return true unless a watched file says otherwise.
         Apply(true, dsn);
+        lock (ConsentGate)
+        {
+            // A watched file is re-read at the next check, so its recorded value still wins.
+            _consentStampKnown = false;
+        }
         // CaptureException is called only when the SDK is live after Apply.
         if (SentrySdk.IsEnabled)
         {
