@@ -233,7 +233,7 @@ public static partial class RuntimeLocks
     [System.Text.RegularExpressions.GeneratedRegex(@"^(?<name>[A-Za-z0-9][A-Za-z0-9._-]*) @ (?<url>https://\S+)(?: --hash=sha256:(?<hash>[0-9a-fA-F]{64}))?\s*\\?$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
     private static partial System.Text.RegularExpressions.Regex DirectRequirement();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"-(?<version>[0-9][A-Za-z0-9.+!_]*)-py[0-9]", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
+    [System.Text.RegularExpressions.GeneratedRegex(@"-(?<version>[0-9][A-Za-z0-9.+!_]*)-(?:py|cp)[0-9]", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
     private static partial System.Text.RegularExpressions.Regex WheelFileVersion();
 
     private static string? WheelVersion(string url)
