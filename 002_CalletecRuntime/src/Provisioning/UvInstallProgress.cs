@@ -44,19 +44,19 @@ public sealed class UvInstallProgress
 
     // The summary sentences that carry a package count.
     private static readonly Regex Resolved =
-        new(@"\bResolved\s+(\d+)\s+packages\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        new(@"\bResolved\s+(\d+)\s+packages?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Like Resolved, this only raises the total, never the done count.
     /// </summary>
     private static readonly Regex Prepared =
-        new(@"\bPrepared\s+(\d+)\s+packages\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        new(@"\bPrepared\s+(\d+)\s+packages?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Matching this is also what sets HasFinishedInstall.
     /// </summary>
     private static readonly Regex Installed =
-        new(@"\bInstalled\s+(\d+)\s+packages\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        new(@"\bInstalled\s+(\d+)\s+packages?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     // The two lines printed for a download in progress: `Downloading <i>name</i> (1.7MiB)` when the size is announced, and
     // `Downloading <i>name</i> <i>have</i> / <i>announced</i>` once the bytes are arriving.
