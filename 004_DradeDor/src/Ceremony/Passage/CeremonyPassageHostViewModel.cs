@@ -272,6 +272,10 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
     /// </summary>
     private bool _watchLostProven;
     /// <summary>
+    /// Counts UnderWayAsync entries, so only the newest one settles the passage when it ends.
+    /// </summary>
+    private int _underWay;
+    /// <summary>
     /// The first look in progress, so a new run can stop it through StopTheLastLook.
     /// </summary>
     private FirstLook? _look;
@@ -811,6 +815,7 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
         _crownChoice = null;
         // Stop the last picture before the choice can move on, so it never has to choose.
         StopTheLastLook();
+        _sampleCts?.Cancel();
         // The children are cleared before the phase returns to Passage, so the passage never shows
         // the previous run's state.
         Passage.ClearForNewRun();
@@ -859,6 +864,7 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
         // Null when no in-flight seat was given. Otherwise the hold lasts through the submission
         // and the whole watch.
         using var handle = _runInFlight?.Hold();
+        var mine = ++_underWay;
         // Reset for each run, because the finally below uses RunLeftGoing to choose between
         // RunNotFollowed and RunEnded.
         RunLeftGoing = false;
@@ -870,23 +876,26 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            // A stop asked for before the id came back must not leave the stopping verb
-            // standing with no run for it to land on.
-            if (_stopBeforeId)
+            if (mine == _underWay)
             {
-                _stopBeforeId = false;
-                Passage.ClearStopping();
-            }
+                // A stop asked for before the id came back must not leave the stopping verb
+                // standing with no run for it to land on.
+                if (_stopBeforeId)
+                {
+                    _stopBeforeId = false;
+                    Passage.ClearStopping();
+                }
 
-            // Runs even when the submission threw, so the passage never stays in its under-way
-            // state.
-            if (RunLeftGoing)
-            {
-                Passage.RunNotFollowed();
-            }
-            else
-            {
-                Passage.RunEnded();
+                // Runs even when the submission threw, so the passage never stays in its under-way
+                // state.
+                if (RunLeftGoing)
+                {
+                    Passage.RunNotFollowed();
+                }
+                else
+                {
+                    Passage.RunEnded();
+                }
             }
         }
     }
@@ -1072,6 +1081,9 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
         // From here the run's fields are replaced as in StartAsync, but the children are not
         // cleared. _jobId becomes the known job, so callbacks posted for it apply.
         StopTheLastLook();
+        _startTimestamp = null;
+        _earlierRun = false;
+        _attachedDuration = null;
         _trainRequest = trainRequest;
         _crownChoice = null;
         _trigger = trigger;
