@@ -518,6 +518,8 @@ public sealed partial class CrownSurfaceViewModel : ObservableObject
         OnPropertyChanged(nameof(NameplateText));
         SetTrainingDuration(null);
         SetFirstSceneDuration(null);
+        SetTrainedOnARentedCard(false);
+        PhotographCount = 0;
         RaiseCompareCommandStates();
     }
 
