@@ -246,6 +246,10 @@ public sealed class PassageAutoStarter : IDisposable
     {
         await winding.ConfigureAwait(ConfigureAwaitOptions.ContinueOnCapturedContext
             | ConfigureAwaitOptions.SuppressThrowing);
+        if (_disposed)
+        {
+            return;
+        }
         await EnterPassageAsync(passage, ownerAskedToStart: true, ask).ConfigureAwait(false);
     }
 
