@@ -263,6 +263,8 @@ public sealed class PassageModelPrefetchViewModel : ObservableObject
         EtaText = null;
         // The state is set last, and its setter announces the flags computed from it.
         State = TurboPrefetchState.Idle;
+        // The lead text and title also feed `IsVisible`, and their setters do not raise it.
+        OnPropertyChanged(nameof(IsVisible));
     }
 
     private void OnBoundRowChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
