@@ -231,7 +231,7 @@ public sealed class LossCurve : Sparkline
         var values = LossHistory;
         // A point count equal to the sample count means the accent line holds the whole series.
         // Otherwise an earlier split is rejoined.
-        if (values is { Count: > 0 } && accent.Count == values.Count)
+        if (values is not { Count: > 0 } || accent.Count == values.Count)
             return new AvaloniaList<Point>(accent);
         if (noise.Count == 0) return new AvaloniaList<Point>(accent);
         if (accent.Count == 0) return new AvaloniaList<Point>(noise);
