@@ -76,8 +76,11 @@ internal sealed class RunSkySeaCache
             _retired.Enqueue(image);
             return;
         }
-        // The previous kept image is disposed at once here, not queued.
-        _image?.Dispose();
+        // The previous kept image is queued with the retired images, not disposed here.
+        if (_image is not null)
+        {
+            _retired.Enqueue(_image);
+        }
         _image = image;
         _key = (context, w, h, dawn, seconds, horizon);
     }
