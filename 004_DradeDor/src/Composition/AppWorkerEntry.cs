@@ -389,6 +389,7 @@ public static class AppWorkerEntry
                 catch
                 {
                     // The next beat relists it.
+                    continue;
                 }
                 // Starts watching the job right after asking it to cancel, so the beat can wait on
                 // that job actually ending.

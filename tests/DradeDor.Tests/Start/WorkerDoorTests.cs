@@ -32,4 +32,31 @@ public sealed class WorkerDoorTests
         Assert.Equal(AppWorkerEntry.JobDoor.ClosedMessage, refused.Message);
         Assert.Single(inner.Submitted);
     }
+
+    /// <summary>Lists one running job whose first cancel fails; the second ends it.</summary>
+    private sealed class OnceRefusingJobs : IJobService
+    {
+        private readonly JobId _job = JobId.New();
+        public int Asked { get; private set; }
+        public IReadOnlyList<JobSnapshot> List() =>
+            [new JobSnapshot { Id = _job, Kind = "train-pipeline", State = Asked < 2 ? JobState.Running : JobState.Cancelled }];
+        public bool Cancel(JobId id) => ++Asked < 2 ? throw new IOException("The journal is busy.") : true;
+        public IAsyncEnumerable<JobProgress> WatchProgress(JobId id, CancellationToken cancellationToken = default) => AsyncEnumerable.Empty<JobProgress>();
+        public JobId Submit(JobSubmission submission) => throw new NotSupportedException();
+        public JobSnapshot GetStatus(JobId id) => throw new NotSupportedException();
+        public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<bool> ResumeAsync(JobId id, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task A_job_whose_cancel_failed_is_asked_again_on_the_next_beat_and_the_drain_ends()
+    {
+        var jobs = new OnceRefusingJobs();
+        using var shutdown = new CancellationTokenSource();
+
+        await AppWorkerEntry.StopEveryJobThenEndAsync(
+            () => { }, () => Task.FromResult<IJobService?>(jobs), shutdown, TimeSpan.FromSeconds(5));
+
+        Assert.Equal(2, jobs.Asked);
+    }
 }
