@@ -36,7 +36,7 @@ namespace DradeDor.Controls {
                 // Focusable lets keyboard focus land on the row, which is what raises the GotFocus
                 // and LostFocus events handled below.
                 mark.Focusable = true;
-                mark.Bind(global::Avalonia.Automation.AutomationProperties.NameProperty, new global::Avalonia.Data.Binding("IsMarked"));
+                mark.Bind(global::Avalonia.Automation.AutomationProperties.NameProperty, new global::Avalonia.Data.Binding("GradeText"));
                 global::Avalonia.Controls.ToolTip.SetPlacement(mark, global::Avalonia.Controls.PlacementMode.Left);
 
                 // Pointer enter and exit are raised directly on the element, while focus events
