@@ -224,7 +224,7 @@ public sealed partial class LogSurface : TemplatedControl
 		base.OnPropertyChanged(change);
 		if (change.Property == LinesProperty)
 		{
-			Watch(change.GetNewValue<System.Collections.IEnumerable?>());
+			Watch(VisualRoot is not null ? change.GetNewValue<System.Collections.IEnumerable?>() : null);
 			Rebuild();
 			return;
 		}
