@@ -32,9 +32,11 @@ public sealed class NoticeBox : INoticeBox
 	public void Show(Notice notice)
 	{
 		ArgumentNullException.ThrowIfNull(notice);
-		// Each view model gets Close as its way to dismiss itself, together with the
-		// reduced-motion flag read once at construction.
-		Interlocked.Exchange(ref _current, new(notice, Close, _reducedMotion));
+		// Each view model gets a close action that only dismisses that same view model, together
+		// with the reduced-motion flag read once at construction.
+		NoticeViewModel? created = null;
+		created = new(notice, () => CloseIfCurrent(created!), _reducedMotion);
+		Interlocked.Exchange(ref _current, created);
 		Announce();
 	}
 
@@ -48,6 +50,14 @@ public sealed class NoticeBox : INoticeBox
 			return;
 		}
 		Announce();
+	}
+
+	private void CloseIfCurrent(NoticeViewModel viewModel)
+	{
+		if (ReferenceEquals(Interlocked.CompareExchange(ref _current, null, viewModel), viewModel))
+		{
+			Announce();
+		}
 	}
 
 	private void Announce() => _dispatcher.Post(() => Changed?.Invoke(this, EventArgs.Empty));

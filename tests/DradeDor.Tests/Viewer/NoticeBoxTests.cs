@@ -62,6 +62,19 @@ public sealed class NoticeBoxTests
 	}
 
 	[Fact]
+	public void Answering_a_replaced_notice_leaves_the_newer_one_on_screen()
+	{
+		var box = new NoticeBox(new InlineUiDispatcher());
+		box.Show(Notice.Answer("Saved", "Your choice is kept."));
+		var older = box.Current!;
+		box.Show(Notice.Decision("Remove it?", "It leaves the set.", "Remove", () => { }, "Keep", () => { }));
+
+		older.WayOutCommand.Execute(null);
+
+		Assert.Equal("Remove it?", box.Current?.Heading);
+	}
+
+	[Fact]
 	public void A_close_that_finds_nothing_announces_nothing()
 	{
 		var box = new NoticeBox(new InlineUiDispatcher());
