@@ -306,11 +306,11 @@ public sealed class PhotographMap : Control, ICustomHitTest
             return;
         }
 
-        var picture = new Rect(Bounds.Size);
+        var picture = new Rect(SizeFor(image.Size, Box));
         using (context.PushRenderOptions(Smoothed))
         {
-            // Stretches the whole image over the bounds; the aspect follows from the arranged
-            // size, which measure asks to be SizeFor's.
+            // Draws the whole image at SizeFor's size from the top-left corner, so the aspect
+            // holds whatever size the control is arranged to.
             context.DrawImage(image, new Rect(image.Size), picture);
         }
 
@@ -438,8 +438,10 @@ public sealed class PhotographMap : Control, ICustomHitTest
 
     private void MoveTo(Point at)
     {
-        // Bounds.Size is the same map size Render uses, so the press point and the drawn frame
+        // The map size is the same one Render uses, so the press point and the drawn frame
         // agree.
-        Offset = OffsetFor(at, Bounds.Size, Extent, Viewport);
+        var image = Image;
+        var map = image is null ? Bounds.Size : SizeFor(image.Size, Box);
+        Offset = OffsetFor(at, map, Extent, Viewport);
     }
 }
