@@ -544,7 +544,7 @@ public sealed class SettingsRowHeaderPanel : Panel
         if (icon is not null)
         {
             icon.Arrange(new Rect(leading, 0, icon.DesiredSize.Width, finalSize.Height));
-            leading += icon.DesiredSize.Width;
+            leading += icon.DesiredSize.Width + ColumnSpacing;
         }
 
         var trailing = finalSize.Width;
@@ -554,6 +554,7 @@ public sealed class SettingsRowHeaderPanel : Panel
             trailing -= chevron.DesiredSize.Width;
             chevron.Arrange(new Rect(
                 trailing, 0, chevron.DesiredSize.Width, finalSize.Height));
+            trailing -= ColumnSpacing;
         }
 
         if (editor is not null)
@@ -561,6 +562,7 @@ public sealed class SettingsRowHeaderPanel : Panel
             trailing -= editor.DesiredSize.Width;
             editor.Arrange(new Rect(
                 trailing, 0, editor.DesiredSize.Width, finalSize.Height));
+            trailing -= ColumnSpacing;
         }
 
         if (header is not null)
