@@ -243,7 +243,7 @@ public static class PassTicketReading
             "Ended",
             false,
             "Tied to this computer",
-            hasEnd ? "0 days left" : string.Empty,
+            string.Empty,
             Format(PassFormats.Ended, DayAndMonth(payload.ExpiresAtUtc)),
             hasEnd,
             100,
