@@ -336,9 +336,14 @@ public sealed class FileLikenessIdentityStore : ILikenessIdentityStore
 			}
 			else if (joined is not null)
 			{
-				// A joined draft keeps its id and creation time; a new identity is minted only
-				// when a different non-blank name is given.
-				result = trimmed.Length == 0 || string.Equals(joined.Name, trimmed, StringComparison.Ordinal) ? joined : Mint(joined with { Name = trimmed }, shown);
+				// A joined draft keeps its id and creation time; a different non-blank name renames
+				// it through names.json, as Adopt does.
+				if (trimmed.Length == 0 || string.Equals(joined.Name, trimmed, StringComparison.Ordinal)) result = joined;
+				else
+				{
+					Commit(names => SetName(names, id, trimmed), shown);
+					result = _current ?? joined;
+				}
 			}
 			else
 			{
@@ -696,9 +701,9 @@ public sealed class FileLikenessIdentityStore : ILikenessIdentityStore
 		// An unreadable file leaves _names as it was and only schedules a retry.
 		if (!TryReadNames(out var comparedWith)) { RetryWhileBehind(); return false; }
 		var read = new Dictionary<string, string>(comparedWith, StringComparer.OrdinalIgnoreCase);
-		// The non-short-circuit | makes the change run even when MergeHeld already changed
-		// something.
-		bool modified = MergeHeld(read) | (change?.Invoke(read) ?? false);
+		// The non-short-circuit | makes MergeHeld run even when the change already changed
+		// something, so forgotten and retired ids are stripped after the change.
+		bool modified = (change?.Invoke(read) ?? false) | MergeHeld(read);
 		bool wrote = !modified || AtomicTextFile.TryReplace(_namesPath, AppJson.Serialize(read, AppJsonContext.Default.DictionaryStringString));
 		var ids = new HashSet<string>(_names.Keys, StringComparer.OrdinalIgnoreCase);
 		ids.UnionWith(read.Keys);
