@@ -108,6 +108,7 @@ public sealed class ElapsedClock : IDisposable
         // wins, and the fresh timer is released instead of armed.
         var launched = _time.CreateTimer(
             OnTimer, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+        ITimer? replaced;
         lock (_sync)
         {
             if (!_running)
@@ -115,8 +116,10 @@ public sealed class ElapsedClock : IDisposable
                 launched.Dispose();
                 return;
             }
+            replaced = _timer;
             _timer = launched;
         }
+        replaced?.Dispose();
     }
 
     public void Stop()
