@@ -314,12 +314,15 @@ public sealed class LayoutGlide(Easing easing, TimeSpan duration, IFrameClock cl
         // while it is enumerated. Clear takes back the transform and opacity.
         if (done is not null) foreach (var element in done) { Clear(element, _flights[element]); _flights.Remove(element); }
 
-        // When nothing is still moving, every remaining flight comes to rest, so no control
-        // carries an offset nobody maintains.
+        // When nothing is still moving, every remaining flight except a held fade-out comes to
+        // rest, so no control carries an offset nobody maintains.
         if (!redrawn && _flights.Count > 0)
         {
-            foreach (var (element, flight) in _flights) Clear(element, flight);
-            _flights.Clear();
+            foreach (var element in _flights.Where(pair => !(pair.Value.Fading && pair.Value.OpacityTo <= 0)).Select(pair => pair.Key).ToList())
+            {
+                Clear(element, _flights[element]);
+                _flights.Remove(element);
+            }
         }
 
         // Also fires after the final-rest sweep above. Tick returns early with no flights, so this
