@@ -113,6 +113,7 @@ public sealed class ActivityAreaViewModel : ObservableObject, IDisposable
         var scope = new Scope(this, what);
         lock (_gate)
         {
+            ObjectDisposedException.ThrowIf(_disposed, this);
             // Example: Begin("Load") then Begin("Save") gives [Load, Save] and What is "Save".
             // Disposing Save leaves [Load], and What shows "Load" again. Disposing Load empties
             // the list, which stops the clock and clears the ledger.
@@ -177,6 +178,7 @@ public sealed class ActivityAreaViewModel : ObservableObject, IDisposable
         // this Settle even if the list changes before it runs.
         _dispatcher.Post(() =>
         {
+            if (_disposed) return; // work queued behind Dispose must not touch the ledger
             IsBusy = busy;
             What = what;
             // While busy, what is never null because Begin rejects blank names; this check only
