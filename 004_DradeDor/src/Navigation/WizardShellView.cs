@@ -213,7 +213,7 @@ public partial class WizardShellView : UserControl
         // while the bar sits just outside it.
         Styles.Add(new Style(x => x.OfType<ScrollViewer>().Name("PART_StepScroll").Template().OfType<ScrollBar>().Name("PART_VerticalScrollBar"))
         {
-            Setters = { new Setter(MarginProperty, new Thickness(-4, 0, 4, 0)) },
+            Setters = { new Setter(MarginProperty, new Thickness(4, 0, -4, 0)) },
         });
 
         // Screen grid: header, step content, progress, toasts, footer.
