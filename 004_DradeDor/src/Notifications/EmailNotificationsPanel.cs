@@ -253,14 +253,20 @@ public sealed partial class EmailNotificationsPanel : ObservableObject, IDisposa
     _turningOn = true;
     _useAddress.NotifyCanExecuteChanged();
     EmailTurnOnAnswer answer;
+    var failed = false;
     try
     {
       answer = await _notifications.TurnOnAsync(typed).ConfigureAwait(true);
     }
+    catch (Exception)
+    {
+      answer = default;
+      failed = true;
+    }
     finally
     {
-      // Cleared even when the model call throws; the exception then propagates and Apply does not
-      // run.
+      // Cleared even when the model call throws; a failed call then shows the check problem
+      // instead of running Apply.
       _checking = false;
     }
     OnUi(() =>
@@ -271,7 +277,19 @@ public sealed partial class EmailNotificationsPanel : ObservableObject, IDisposa
       {
         _turningOn = false;
       }
-      // Every attempt's answer is applied, even one from an older attempt.
+      // Only the newest attempt's answer is applied; an older attempt finishing late is ignored.
+      if (mine != _turnOns)
+      {
+        return;
+      }
+      if (failed)
+      {
+        Message =
+          "Calletec Cloud could not check the address. Try again in a moment.";
+        _useAddress.NotifyCanExecuteChanged();
+        RaiseState();
+        return;
+      }
       Apply(answer);
     });
   }
