@@ -241,7 +241,7 @@ public sealed partial class DataRootStep : ObservableObject, IWizardStep, IWizar
     /// </summary>
     internal WizardValidation CommitChosenRoot()
     {
-        if (_layout is null)
+        if (_layout is null || _displayLayout is not null)
         {
             if (SelectedPath is not null)
             {
