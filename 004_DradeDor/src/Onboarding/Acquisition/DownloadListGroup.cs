@@ -49,6 +49,10 @@ public sealed partial class DownloadListGroup : ObservableObject, IDisposable
     /// The same one-pending-post guard as _followPosted, for Announce posts caused by row changes.
     /// </summary>
     private int _announcePosted;
+    /// <summary>
+    /// Set by Dispose, so a Follow already posted to the dispatcher does nothing afterwards.
+    /// </summary>
+    private volatile bool _disposed;
 
     internal DownloadListGroup(string id, string name, string whatItIs, ObservableCollection<IDownloadListRow> all, Func<IDownloadListRow, bool> holds, DradeDor.Navigation.IUiDispatcher? dispatcher = null, Func<IReadOnlyList<IDownloadListRow>>? snapshot = null)
     {
@@ -212,6 +216,7 @@ public sealed partial class DownloadListGroup : ObservableObject, IDisposable
     /// </summary>
     public void Dispose()
     {
+        _disposed = true;
         _all.CollectionChanged -= OnAllChanged;
         foreach (IDownloadListRow row in _watched) row.PropertyChanged -= OnRowChanged;
         _watched.Clear();
@@ -262,7 +267,7 @@ public sealed partial class DownloadListGroup : ObservableObject, IDisposable
                 dispatcher.Post(() =>
                 {
                     Volatile.Write(ref _followPosted, 0);
-                    Follow();
+                    if (!_disposed) Follow();
                 });
             }
             return;
