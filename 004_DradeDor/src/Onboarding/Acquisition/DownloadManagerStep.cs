@@ -2386,8 +2386,11 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
         lock (_inFlightLock)
         {
             // Registered synchronously before any await, so IsInFlight and PauseRow see the row at
-            // once and a second start finds it already running.
-            _inFlight[row.Id] = pause;
+            // once and a second start finds it already running and returns.
+            if (!_inFlight.TryAdd(row.Id, pause))
+            {
+                return;
+            }
         }
 
         // Posted to the UI thread with the lock already released.
@@ -2425,7 +2428,8 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
     {
         // _modelsRoot is set here, because rows start only while CanTransfer holds or from a
         // reattach that resolved a root.
-        string destination = _staging.DestinationFor(_modelsRoot!, row.Artifact);
+        string root = _modelsRoot!;
+        string destination = _staging.DestinationFor(root, row.Artifact);
         PostedRowProgress progress = new(row, _dispatcher, _time);
 
         // A timeout or a transient drop waits and reconnects, up to the number of waits in
@@ -2451,7 +2455,7 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
 
                 // The receipt is written before the row is marked done, so a later reattach can
                 // accept the file from its length and receipt without hashing it.
-                ModelFiles.WriteReceiptForLanded(_modelsRoot!, row.Artifact, _time.GetUtcNow());
+                ModelFiles.WriteReceiptForLanded(root, row.Artifact, _time.GetUtcNow());
                 _dispatcher.Post(row.MarkDone);
                 break;
             }
