@@ -972,7 +972,8 @@ namespace DradeDor.Onboarding.Acquisition
 
             // The environment leaves the folder when the runtime points it elsewhere, and is then
             // measured as its own directory rather than walked out of.
-            if (inside is not null && !inside.StartsWith(rootPath + Path.DirectorySeparatorChar, paths))
+            if (inside is not null && !string.Equals(inside, rootPath, paths)
+                && !inside.StartsWith(rootPath + Path.DirectorySeparatorChar, paths))
             {
                 long outside = DirectoryBytes(inside);
                 return (Walk(rootPath, null, paths).RootBytes + outside, outside);
