@@ -162,6 +162,7 @@ public sealed partial class RuntimeInstallStep : ObservableObject, IWizardStep, 
                 OnPropertyChanged(nameof(Tip));
                 OnPropertyChanged(nameof(RowFigure));
                 OnPropertyChanged(nameof(BarPercent));
+                RunInstallCommand.NotifyCanExecuteChanged();
             }
         };
 
@@ -514,6 +515,7 @@ public sealed partial class RuntimeInstallStep : ObservableObject, IWizardStep, 
         // Set before the first await, so a repeat Enter in the meantime does not start a second
         // install.
         _started = true;
+        _dispatcher.Post(RunInstallCommand.NotifyCanExecuteChanged);
 
         var marker = FirstRunMarkers.PathFor(_paths, ".runtime-ready");
         if (File.Exists(marker))
@@ -650,7 +652,7 @@ public sealed partial class RuntimeInstallStep : ObservableObject, IWizardStep, 
         // Clearing _failed lets a retry read as installing again; _started is set for runs that
         // arrive through the retry command.
         _started = true; _failed = false;
-        RunInstallCommand.NotifyCanExecuteChanged();
+        _dispatcher.Post(RunInstallCommand.NotifyCanExecuteChanged);
         var began = _time.GetUtcNow();          // the wait the operator actually saw, under the injected clock
         _runBegan = began;
 
@@ -925,8 +927,8 @@ public sealed partial class RuntimeInstallStep : ObservableObject, IWizardStep, 
     }
 
     /// <summary>
-    /// False while the activity is busy and after any success, so a retry never overlaps a running
-    /// attempt or repeats a finished one.
+    /// False while the activity is busy, while a started attempt has not failed, and after any
+    /// success, so a retry never overlaps a running attempt or repeats a finished one.
     /// </summary>
-    private bool CanRunInstall() => !Activity.IsBusy && !_succeeded;
+    private bool CanRunInstall() => !Activity.IsBusy && !_succeeded && (!_started || _failed);
 }
