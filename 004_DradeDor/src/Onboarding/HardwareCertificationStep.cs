@@ -373,6 +373,12 @@ public sealed class HardwareCertificationStep : ObservableObject, IWizardStep
             return;
         }
 
+        // A probe still running will fill the table itself; starting another would double its rows.
+        if (CertifyTask is { IsCompleted: false })
+        {
+            return;
+        }
+
         // GPU probing must not block the initial page render.
         CertifyTask = CertifyAsync();
     }

@@ -30,6 +30,13 @@ public sealed class HardwareCertificationStepTests
         });
     }
 
+    private sealed class HeldProbe(Task<HardwareSnapshot> reading) : IHardwareProbe
+    {
+        public Task<HardwareSnapshot> ProbeAsync(string workPath, CancellationToken cancellationToken = default) => reading;
+
+        public Task<HardwareSnapshot> ProbeGpusAsync(CancellationToken cancellationToken = default) => reading;
+    }
+
     private static async Task<HardwareCertificationStep> CertifiedAsync(TempProfile profile, params GpuInfo[] gpus)
     {
         var step = new HardwareCertificationStep(
@@ -66,5 +73,26 @@ public sealed class HardwareCertificationStepTests
         second.IsSelected = true;
 
         Assert.Equal(1, new JsonGpuSelectionStore(profile).Selection?.Index);
+    }
+
+    [Fact]
+    public async Task Entering_again_while_the_check_runs_lists_each_row_once()
+    {
+        var large = new GpuInfo("Large", 24_576, 0, 24_576, ComputeCapability: 8.9, DriverVersion: "580.00");
+        using var once = new TempProfile();
+        int rows = (await CertifiedAsync(once, large)).Rows.Count;
+        using var profile = new TempProfile();
+        var reading = new TaskCompletionSource<HardwareSnapshot>();
+        var step = new HardwareCertificationStep(
+            new HeldProbe(reading.Task), new JsonGpuSelectionStore(profile), new App(Path.Combine(profile.Root, "app")),
+            new Krea2Profile(), new InlineUiDispatcher(), machineCanHostCuda: true);
+
+        step.Enter(WizardDirection.Forward);
+        var first = step.CertifyTask!;
+        step.Enter(WizardDirection.Forward);
+        reading.SetResult(await new Probe(large).ProbeGpusAsync());
+        await Task.WhenAll(first, step.CertifyTask!);
+
+        Assert.Equal(rows, step.Rows.Count);
     }
 }
