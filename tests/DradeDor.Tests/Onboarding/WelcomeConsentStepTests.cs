@@ -11,9 +11,9 @@ namespace DradeDor.Tests.Onboarding;
 /// <summary>The Welcome step: the attestation gates Forward, Forward writes the consent record, the crash toggle is kept.</summary>
 public sealed class WelcomeConsentStepTests
 {
-    private static WelcomeConsentStep StepOn(TempProfile profile, ISettingsStore? settings = null) => new(
+    private static WelcomeConsentStep StepOn(TempProfile profile, ISettingsStore? settings = null, OnboardingLikeness? likeness = null) => new(
         TimeProvider.System,
-        new OnboardingLikeness(),
+        likeness ?? new OnboardingLikeness(),
         new JsonConsentRecord(profile),
         new AppMotion(true, TimeSpan.Zero, TimeSpan.Zero, new LinearEasing(), TimeSpan.Zero),
         new InlineUiDispatcher(),
@@ -38,6 +38,20 @@ public sealed class WelcomeConsentStepTests
         Assert.True(((IConsentRecord)new JsonConsentRecord(profile)).Covers(2));
         // A second start finds the record and skips the step.
         Assert.True(StepOn(profile).ShouldSkip());
+    }
+
+    [Fact]
+    public void Forward_writes_the_consent_record_for_a_likeness_already_attested()
+    {
+        using var profile = new TempProfile();
+        var likeness = new OnboardingLikeness();
+        likeness.Attest();
+        var step = StepOn(profile, likeness: likeness);
+        step.Initialize();
+        step.Enter(WizardDirection.Forward);
+
+        Assert.True(step.Leave(WizardDirection.Forward).IsAllowed);
+        Assert.True(((IConsentRecord)new JsonConsentRecord(profile)).Covers(2));
     }
 
     [Fact]

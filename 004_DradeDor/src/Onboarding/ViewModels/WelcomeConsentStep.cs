@@ -229,10 +229,10 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
             // attestation) is not taken, whatever the standing flag claims.
             if (!IsSigned)
             {
-                // Marks the step signed and ticked without writing anything. A later Forward then
-                // finds IsSigned set, so Sign returns at once and Leave allows with no hold;
-                // setting IsAttested also raises NavigationChanged through OnIsAttestedChanged.
-                IsSigned = true;
+                // Ticks the step without writing anything, and marks it signed only when a record
+                // is on file; otherwise a later Forward lets Sign write the record first.
+                // Setting IsAttested also raises NavigationChanged through OnIsAttestedChanged.
+                IsSigned = _alreadyOnFile == true;
                 IsAttested = true;
             }
         }
