@@ -223,7 +223,7 @@ public static class CloudGpuStatusCopy
         // prices print the first one as the price of each store.
         return sizes.Distinct().Count() > 1
             ? string.Create(CultureInfo.InvariantCulture, $"{sizes.Length} stores · ${sizes.Sum():0.00} a month in all")
-            : string.Create(CultureInfo.InvariantCulture, $"{sizes.Length} stores · ${sizes.FirstOrDefault():0.00} a month each");
+            : string.Create(CultureInfo.InvariantCulture, $"{sizes.Length} {(sizes.Length == 1 ? "store" : "stores")} · ${sizes.FirstOrDefault():0.00} a month each");
     }
 
     /// <summary>The caption for a store in use by a rented run.</summary>
