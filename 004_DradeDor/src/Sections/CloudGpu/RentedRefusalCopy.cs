@@ -260,9 +260,8 @@ public static class RentedRefusalCopy
     public static bool IsRemovedFromThisLikeness(string sentence)
     {
         // A slash or backslash cannot appear in a sentence RemovedFromThisLikeness builds, so the
-        // sentence is rejected at once. A sentence with '!' is also rejected before any parsing.
-        if (string.IsNullOrWhiteSpace(sentence) || sentence.Contains('/') || sentence.Contains('\\')
-            || sentence.Contains('!'))
+        // sentence is rejected at once. A sentence with '!' goes on to parsing, since a file name may hold one.
+        if (string.IsNullOrWhiteSpace(sentence) || sentence.Contains('/') || sentence.Contains('\\'))
             return false;
 
         string listed;
