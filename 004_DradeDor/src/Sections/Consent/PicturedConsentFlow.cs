@@ -79,7 +79,17 @@ public sealed partial class PicturedConsentFlow : ObservableObject
     /// </summary>
     public bool PermitsStart => _store is null || (Consents && (Permits(_draft.LikenessId) || Permits(_trainedLikenessId)));
 
-    private bool Permits(string? likenessId) => !string.IsNullOrEmpty(likenessId) && PicturedConsentPolicy.PermitsUpload(_store?.Find(likenessId));
+    private bool Permits(string? likenessId)
+    {
+        try
+        {
+            return !string.IsNullOrEmpty(likenessId) && PicturedConsentPolicy.PermitsUpload(_store?.Find(likenessId));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
 
     public bool PermitsTrainingAgainAs(string? likenessId) => _store is null || (PermitsStart && Permits(likenessId));
 
