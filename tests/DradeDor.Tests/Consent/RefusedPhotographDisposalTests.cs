@@ -74,4 +74,25 @@ public sealed class RefusedPhotographDisposalTests : IDisposable
         Assert.Equal(["# staged", "adult.png"], File.ReadAllLines(list));
         Assert.True(File.Exists(child));
     }
+
+    [Fact]
+    public async Task A_photograph_refused_under_its_crop_copy_also_leaves_the_document()
+    {
+        string projects = Path.Combine(_profile.Root, "Projects");
+        string child = Write(Path.Combine(_profile.Root, "photos", "child.jpg"), [1, 1, 1]);
+        string adult = Write(Path.Combine(_profile.Root, "photos", "adult.jpg"), [2, 2, 2]);
+        string crop = Write(JobCropCopyService.CropPathFor(projects, child, BackendPhotographReader.PlatformFoldsCase), [3, 3, 3]);
+        var draft = new WizardProjectDraft(new Krea2Profile()) { LikenessId = "ada" };
+        draft.AddImage(Photograph(child));
+        draft.AddImage(Photograph(adult));
+        string document = Path.Combine(projects, "ada", "project.calletec.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(document)!);
+        File.WriteAllText(document, new LikenessProject { Id = "ada", Name = "Ada", Images = [.. draft.Images.Select(image => image.Evaluation)] }.ToJson());
+        var refused = new AgeScreenOutcome(crop, AgeScreenVerdict.Refused, AgeScreenReason.UnderTheRefusalLine, 1, 12,
+            Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(crop))));
+
+        await new RefusedPhotographDisposal(draft).RemoveRefusedAsync(document, [refused], CancellationToken.None);
+
+        Assert.Equal([adult], LikenessProject.FromJson(File.ReadAllText(document)).Images.Select(image => image.Path));
+    }
 }

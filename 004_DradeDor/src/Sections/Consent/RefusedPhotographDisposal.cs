@@ -125,7 +125,15 @@ public sealed class RefusedPhotographDisposal : IRefusedPhotographDisposal
             }
         }
 
-        Rewrite(documentPath, project, refused);
+        var doomedPaths = new HashSet<string>(doomed.Select(image => image.Analysis.Path), HostPaths.Comparer);
+        Rewrite(
+            documentPath,
+            project with
+            {
+                Images = [.. project.Images
+                    .Where(image => !doomedPaths.Contains(ProjectImagePaths.Resolve(project, image.Path)))],
+            },
+            refused);
 
         string? likeness = projects is not null && copies.Count > 0
             ? Path.GetDirectoryName(documentPath) is { Length: > 0 } dir ? dir : null
