@@ -97,6 +97,16 @@ public sealed class ConsentJobsTests : IDisposable
     }
 
     [Fact]
+    public void A_photograph_refused_for_no_clear_face_says_so_rather_than_under_18()
+    {
+        var refused = new AgeScreenOutcome(Photograph("small.jpg", 4), AgeScreenVerdict.Refused, AgeScreenReason.NoClearFace, 1, null, "ab");
+
+        var row = new TrainingAgeQuestionRow(refused, "small.jpg", null, () => { });
+
+        Assert.Equal("No face here is clear enough to read an age from.", row.Reason);
+    }
+
+    [Fact]
     public void Cloud_training_may_start_only_when_the_shipper_age_screens_every_photograph()
     {
         var screened = new ShippingCloudAgeScreen(() => new AgeScreenedTrainingSetShipper(

@@ -122,10 +122,9 @@ public sealed class TrainingAgeQuestionRow : ObservableObject
     internal static string ReasonFor(AgeScreenOutcome outcome)
     {
         ArgumentNullException.ThrowIfNull(outcome);
-        // The verdict is checked before the reason, so a refused outcome always gets the under-18
-        // text whatever its Reason. Any reason not listed, including an unexpected value, falls
-        // through to the could-not-open text.
-        return outcome.Verdict == AgeScreenVerdict.Refused
+        // Only a refused outcome whose Reason is TooYoung gets the under-18 text. Any reason not
+        // listed, including an unexpected value, falls through to the could-not-open text.
+        return outcome.Verdict == AgeScreenVerdict.Refused && outcome.Reason == AgeScreenReason.UnderTheRefusalLine
             ? "This photograph may show someone under 18, so Calletec will not train on it."
             : outcome.Reason switch
             {
