@@ -400,11 +400,17 @@ internal sealed class MicrophoneCapture : ISoundCapture
         // The writer is cleared first, so the file is finished only once.
         _writer = null;
 
-        writer.Flush();
-        writer.BaseStream.Position = 0;
-        PcmWave.WriteMonoHeader(writer, _sampleRate, Interlocked.Read(ref _framesWritten));
-        writer.Flush();
-        writer.Dispose();
+        try
+        {
+            writer.Flush();
+            writer.BaseStream.Position = 0;
+            PcmWave.WriteMonoHeader(writer, _sampleRate, Interlocked.Read(ref _framesWritten));
+            writer.Flush();
+        }
+        finally
+        {
+            writer.Dispose();
+        }
     }
 
     /// <summary>Removes a file that holds no take.</summary>
