@@ -40,13 +40,13 @@ public sealed partial class PartViewModel : ObservableObject
     /// The listed properties are computed, so these attributes are what makes a binding to them
     /// refresh when the field changes.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(TrimCaption), nameof(ShowsTrimCaption), nameof(ShowsCaption))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(TrimCaption), nameof(ShowsTrimCaption), nameof(ShowsCaption), nameof(IsEditing))]
     private bool _isTrimming;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(TrimCaption))]
     private string? _trimRefusal;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(FixCaption), nameof(ShowsFixCaption), nameof(ShowsCaption))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(FixCaption), nameof(ShowsFixCaption), nameof(ShowsTrimCaption), nameof(ShowsCaption), nameof(IsEditing))]
     private PartWordViewModel? _fixing;
 
     /// <summary>Every word the part may grow to, kept or not.</summary>
