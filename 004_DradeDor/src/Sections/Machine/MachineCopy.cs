@@ -342,7 +342,7 @@ public static class MachineCopy
 
     /// <summary>
     /// Whether the processor and the memory both clear Calletec's need, said as
-    /// one sentence, and null when neither is known.
+    /// one sentence, and null when neither falls short and one is not known.
     /// </summary>
     public static string? ForCalletec(bool? processorEnough, bool? memoryEnough)
         => processorEnough == null && memoryEnough == null
@@ -353,7 +353,9 @@ public static class MachineCopy
                     ? "Too little processor for Calletec."
                     : memoryEnough == false
                         ? "Too little memory for Calletec."
-                        : "Enough for Calletec.";
+                        : processorEnough == true && memoryEnough == true
+                            ? "Enough for Calletec."
+                            : null;
 
     /// <summary>
     /// The sentence <c>Calletec needs</c> <paramref name="toBegin"/> to begin
