@@ -515,9 +515,8 @@ namespace DradeDor.Sections.Machine
         {
             ArgumentNullException.ThrowIfNull(card);
             _adapter = card;
-            // For the local adapter, Model shows the memory phrase for its total rather than the
-            // name the driver reports.
-            Model = MachineCopy.AdapterMemory(card.TotalMb);
+            // For the local adapter, Model shows the name the driver reports, as in Identify.
+            Model = Stated(card.Name);
             IdentifyFacts(card);
             AnnounceMemory();
         }
