@@ -133,6 +133,9 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
     // Every job already being followed, so a pass over the worker's jobs that finds a new one
     // starts following it and one it has already seen starts nothing.
     private readonly HashSet<JobId> _watched = [];
+    // The visit token of the watcher that currently follows each job, so a watcher from an
+    // earlier visit leaves a job that a newer watcher has taken over.
+    private readonly Dictionary<JobId, CancellationToken> _watchedBy = [];
     /// <summary>
     /// Guards _watched, which WatchNewJobs changes from the timer's thread and each WatchAsync
     /// changes in its finally block.
@@ -1445,6 +1448,7 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
                 {
                     continue;
                 }
+                _watchedBy[snapshot.Id] = token;
             }
             _ = WatchAsync(jobs, snapshot.Id, token);
         }
@@ -1466,17 +1470,23 @@ public sealed class MachineViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            // Ended is posted whenever the section token is live, including when only this visit
-            // was stopped, so a Stop still silences the rented device.
-            if (!_token.IsCancellationRequested)
-            {
-                _dispatcher.Post(() => Ended(id));
-            }
-            // Removing the id lets a later tick follow the same job again if it is still pending
-            // or running.
             lock (_watchGate)
             {
-                _watched.Remove(id);
+                // A watcher whose job a later visit already follows leaves the id and the job's
+                // ending to that newer watcher.
+                if (!_watchedBy.TryGetValue(id, out var owner) || owner == token)
+                {
+                    // Ended is posted whenever the section token is live, including when only this
+                    // visit was stopped, so a Stop still silences the rented device.
+                    if (!_token.IsCancellationRequested)
+                    {
+                        _dispatcher.Post(() => Ended(id));
+                    }
+                    // Removing the id lets a later tick follow the same job again if it is still
+                    // pending or running.
+                    _watched.Remove(id);
+                    _watchedBy.Remove(id);
+                }
             }
         }
     }
