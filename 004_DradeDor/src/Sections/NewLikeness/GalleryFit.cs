@@ -119,9 +119,9 @@ public static class GalleryFit
 
         // The pixels past whole rows.
         double leftover = NewLikenessView.SnapToWholeRows(availableHeight, rowPitch);
-        // A row fits unless the leftover lies strictly between zero and one full pitch; a leftover
-        // of zero is an exact fit.
-        return !(leftover > 0 && leftover < rowPitch);
+        // A row fits when the height holds at least one full pitch; any leftover past the whole
+        // rows does not stop it fitting.
+        return availableHeight >= rowPitch;
     }
 
     // ---- fill-to-edge variants -------------------------------------------
