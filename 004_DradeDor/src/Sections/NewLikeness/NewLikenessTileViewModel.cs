@@ -241,8 +241,9 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
     /// </summary>
     public void RestateChoice()
     {
-        // Raises notices only; the values themselves are read again by whichever binding receives
-        // them.
+        // Takes the image's current choice first; the notices below then make every binding read
+        // it again.
+        WillTrain = _image.WillTrain;
         OnPropertyChanged(nameof(WillTrain));
         OnPropertyChanged(nameof(ChoiceLabel));
         OnPropertyChanged(nameof(Chosen));
@@ -280,6 +281,9 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
             _drawnFraming = _image.EffectiveFraming;
             OnPropertyChanged(nameof(Framing));
             OnPropertyChanged(nameof(KindWord));
+            OnPropertyChanged(nameof(StatusWord));
+            OnPropertyChanged(nameof(HasAdvice));
+            RestateTip();
         }
         if (criteriaChanged)
         {
