@@ -429,7 +429,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// True while Start's only unmet cause is the age check still running.
     /// </summary>
     private bool IsOnlyWaitingOnTheAgeCheck => _ageQuestion.IsChecking
-        && StartRefusalCauses() is { Count: 1 } causes
+        && StartRefusalCausesWithTheName() is { Count: 1 } causes
         && causes[0] is { } cause
         && string.Equals(cause, AgeQuestionRefusal, StringComparison.Ordinal);
 
