@@ -2,12 +2,14 @@ using Calletec.Core.Analysis;
 using Calletec.Core.Common;
 using Calletec.Core.Evaluation;
 using Calletec.Core.Training;
+using Calletec.Infrastructure.Jobs;
 using Calletec.Runtime;
 using Calletec.Runtime.Resolution;
 using DradeDor.Composition;
 using DradeDor.Likeness;
 using DradeDor.Onboarding.Acquisition;
 using DradeDor.Sections.NewLikeness;
+using DradeDor.Sections.NewLikeness.WindowRecording;
 using DradeDor.Wizard;
 using DradeDor.Wizard.FolderBrowsing;
 using Microsoft.Extensions.DependencyInjection;
@@ -48,6 +50,36 @@ public sealed class ScreenJobsTests
         Assert.Equal("No photographs arrived.", screen.ImportOutcome);
         Assert.Empty(jobs.Submitted);
         Assert.False(screen.HasPhotographs);
+    }
+
+    /// <summary>The program's intake, with every video giving one frame.</summary>
+    private sealed class OneFrameVideos(IPhotographIntake intake) : IPhotographIntake
+    {
+        public string? IntakeRoot => intake.IntakeRoot;
+        public Task<PhotographIntakeOutcome> IntakeAllAsync(SubjectClass subject, int resolution, IReadOnlyList<string> paths,
+            IProgress<JobProgress>? progress, CancellationToken stop) => intake.IntakeAllAsync(subject, resolution, paths, progress, stop);
+        public Task<DraftImage?> IntakeAsync(SubjectClass subject, int resolution, ReadOnlyMemory<byte> bytes, string extension, string stem,
+            IProgress<JobProgress>? progress, CancellationToken stop) => intake.IntakeAsync(subject, resolution, bytes, extension, stem, progress, stop);
+        public Task<PhotographIntakeOutcome> IntakePromisedAsync(SubjectClass subject, int resolution, IReadOnlyList<PromisedFile> files,
+            IProgress<JobProgress>? progress, CancellationToken stop) => intake.IntakePromisedAsync(subject, resolution, files, progress, stop);
+        public Task<TakenFrames> TakeFramesAsync(string video, IProgress<JobProgress>? progress, CancellationToken stop) =>
+            Task.FromResult(new TakenFrames([new VideoFrame(new byte[] { 0xFF, 0xD8, 0xFF, 1 }, ".jpg", "frame", new VideoFrameSource(video, 0, "1"))], 0, 0, IntakeEnd.Completed, null));
+        public Task<RecordingFrames> TakeRecordingFramesAsync(string framesFolder, string keptFolder,
+            IProgress<JobProgress>? progress, CancellationToken stop) => intake.TakeRecordingFramesAsync(framesFolder, keptFolder, progress, stop);
+    }
+
+    [Fact]
+    public async Task A_video_read_to_its_end_brings_its_frame_in_as_a_photograph()
+    {
+        using var root = new TempRoot();
+        var intake = new OneFrameVideos(new PhotographIntake(new AnalyzingJobApi(), root));
+        var screen = new NewLikenessViewModel(new WizardProjectDraft(new Krea2Profile()), new JobProjectImportService(intake),
+            new FolderPreviewViewModel(), InertThumbnailLoader.Instance, new InlineUiDispatcher(), intake: intake);
+        screen.UploadAgreement.Agreed = true;
+
+        await screen.BeginImportPathsAsync([Path.Combine(root.Folder, "clip.mp4")]);
+
+        Assert.True(screen.HasPhotographs);
     }
 
     [Fact]

@@ -92,6 +92,7 @@ public sealed partial class NewLikenessViewModel
                videoArrival.Failure ??= took.Failure;
             }
          }
+         videoArrival.End ??= IntakeEnd.Completed;
          var fromVideos = new PhotographIntakeOutcome(
          [], [], IntakeEnd.Completed, null);
          if (videoArrival.End is IntakeEnd.Completed && frames.Count > 0)
