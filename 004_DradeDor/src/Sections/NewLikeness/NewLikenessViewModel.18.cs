@@ -66,6 +66,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
 
             if (chosen is null)
             {
+                SharpenedCopies.Remove(image.Path);
                 SharpenProblems[image.Path] = SharpenDidNotFinish;
                 return;
             }
@@ -76,6 +77,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         {
             // An InvalidOperationException that has a message shows that message. Every other
             // failure shows the general SharpenDidNotFinish text.
+            SharpenedCopies.Remove(image.Path);
             SharpenProblems[image.Path] = exception is InvalidOperationException { Message.Length: > 0 } invalid
                 ? invalid.Message
                 : SharpenDidNotFinish;
