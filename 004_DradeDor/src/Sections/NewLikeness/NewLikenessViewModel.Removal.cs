@@ -285,6 +285,8 @@ public sealed partial class NewLikenessViewModel : ObservableObject
         // The marks are dropped after the draft change, so photographs removed by any sweep, the
         // wipe included, stop counting as marked.
         _marked.ExceptWith(going);
+        OnPropertyChanged(nameof(MarkedCount));
+        RaiseRemovalActions();
         // For the wipe, clearsTheSet becomes sweepIntake, which widens the release from the
         // removed rows' copies to the whole intake.
         ReleaseCopies(going, clearsTheSet);
