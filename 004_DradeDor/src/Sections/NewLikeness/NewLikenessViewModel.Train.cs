@@ -312,7 +312,7 @@ public sealed partial class NewLikenessViewModel
         RaiseChooseReason();
     }
 
-    public bool NeedsPicturedConsent => PicturedConsent.IsConnected && !PicturedConsent.PermitsStart;
+    public bool NeedsPicturedConsent => PicturedConsent is { IsConnected: true, PermitsStart: false };
 
     /// <summary>
     /// The command's CanExecute reads NeedsPicturedConsent. The method checks it again before going
