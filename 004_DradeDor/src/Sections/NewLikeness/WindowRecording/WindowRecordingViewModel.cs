@@ -777,9 +777,10 @@ public sealed partial class WindowRecordingViewModel : ObservableObject, IDispos
                         Apply(tick);
                     }
                 });
-                // Resize, protection and close each end this loop; Apply pauses or stops, and
-                // resuming starts a fresh loop.
-                if (tick.Kind is RecorderTickKind.Resized or RecorderTickKind.Protected or RecorderTickKind.Closed)
+                // A resize that carries the new frame, protection and close each end this loop;
+                // Apply pauses or stops, and resuming starts a fresh loop.
+                if (tick.Kind is RecorderTickKind.Protected or RecorderTickKind.Closed
+                    || (tick.Kind == RecorderTickKind.Resized && tick.Window is not null))
                 {
                     return;
                 }
@@ -1167,9 +1168,17 @@ public sealed partial class WindowRecordingViewModel : ObservableObject, IDispos
             }
             return Task.CompletedTask;
         }).ConfigureAwait(true);
+        var retired = _disposed || (!Recordings.Contains(item) && _removed?.Recording != item);
         for (var i = 0; i < tiles.Count; i++)
         {
-            tiles[i].Picture = decoded[i];
+            if (retired)
+            {
+                decoded[i]?.Dispose();
+            }
+            else
+            {
+                tiles[i].Picture = decoded[i];
+            }
         }
     }
 
