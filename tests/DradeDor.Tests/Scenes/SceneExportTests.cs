@@ -36,4 +36,19 @@ public sealed class SceneExportTests : IDisposable
         Assert.False(clear.TransparentBackground);
         Assert.Single(Directory.GetFiles(elsewhere));
     }
+
+    [Fact]
+    public async Task A_different_file_of_the_same_name_in_the_chosen_folder_is_left_as_it_was()
+    {
+        var picture = Path.Combine(_folder, "scene.png");
+        await File.WriteAllBytesAsync(picture, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+        var elsewhere = Directory.CreateDirectory(Path.Combine(_folder, "out")).FullName;
+        var theirs = Path.Combine(elsewhere, "scene.png");
+        await File.WriteAllBytesAsync(theirs, [9, 9, 9]);
+
+        var result = await new FileSceneExport().ExportAsync(new SceneImage(picture, "ana at the sea", IsFirstScene: false), elsewhere);
+
+        Assert.True(result.Refused);
+        Assert.Equal([9, 9, 9], await File.ReadAllBytesAsync(theirs));
+    }
 }

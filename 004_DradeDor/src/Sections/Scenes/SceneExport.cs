@@ -181,12 +181,12 @@ public sealed class FileSceneExport : ISceneExport
                 .ConfigureAwait(false);
         }
 
-        // The copy keeps the source's file name, so the only name clash checked for is the source
-        // itself.
+        // The copy keeps the source's file name, so a name clash is the source itself or any file
+        // of that name already in the destination.
         var target = Path.Combine(destinationDirectory, Path.GetFileName(source));
         // Example: source C:\Shots\a.png and destination C:\Shots give target C:\Shots\a.png,
         // which equals the source and is refused before any file is opened.
-        if (SamePath(source, target))
+        if (SamePath(source, target) || File.Exists(target))
         {
             return new SceneExportResult(
                 image.Path,
@@ -200,10 +200,10 @@ public sealed class FileSceneExport : ISceneExport
         // Creates the folder and any missing parents; an existing folder is left as is.
         Directory.CreateDirectory(destinationDirectory);
 
-        // File.Create truncates any other file of the same name already in the destination, so
-        // that file is replaced by the copy.
+        // FileMode.CreateNew never truncates; a file of the same name that appears after the check
+        // above makes the open throw instead of being replaced.
         await using (var input = File.OpenRead(source))
-        await using (var output = File.Create(target))
+        await using (var output = File.Open(target, FileMode.CreateNew))
         {
             // Cancellation stops the stream copy and the exception propagates after both streams
             // are disposed.
