@@ -83,11 +83,11 @@ public static class ScenePrompt
             !prompt.AsSpan(i + inline.Length).StartsWith(
                 ("a " + d + " in their ").AsSpan(), StringComparison.Ordinal))
         {
-            // The whole text after " person, " is handed on, so the scene is whatever follows its
-            // next comma-space. "a photo of tok person, studio, at dusk" yields "at dusk", and "a
-            // photo of tok person, at dusk" yields true with an empty scene.
-            return TryExtractSceneAfterAnchor(
-                prompt.AsSpan(i + inline.Length), out scene);
+            // The whole text after " person, " is the scene. "a photo of tok person, studio, at
+            // dusk" yields "studio, at dusk", and "a photo of tok person, at dusk" yields "at
+            // dusk".
+            scene = prompt[(i + inline.Length)..].Trim();
+            return true;
         }
 
         return false;
