@@ -629,6 +629,37 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
         _providerChoiceLetGo = true;
         if (_providerChoice != null)
             _providerChoice.Changed -= OnCalletecCloudProviderChoiceChanged;
+        UnsubscribeCalletecCloudScenesOptIn();
+    }
+
+    void UnsubscribeCalletecCloudScenesOptIn()
+    {
+        if (_calletecOptIn != null)
+            _calletecOptIn.Changed -= OnCalletecCloudScenesOptInChanged;
+        if (_calletecTierSelection != null)
+            _calletecTierSelection.Changed -= OnCalletecCloudTierSelectionChanged;
+        if (_calletecOptIn is ICalletecCloudPlacementStore placement)
+            placement.EuropeOnlyChanged -= OnCalletecCloudEuropeOnlyChanged;
+    }
+
+    void OnCalletecCloudScenesOptInChanged(object? sender, EventArgs e) =>
+        _dispatcher.Post(() =>
+        {
+            AnnounceCalletecCloudRenderGate();
+            _ = RefreshCalletecCloudScenesAsync(CancellationToken.None);
+        });
+
+    void OnCalletecCloudTierSelectionChanged(object? sender, EventArgs e)
+    {
+        // The gate notice is posted to the dispatcher, but the time refresh starts at once
+        // on the thread that raised the change.
+        _dispatcher.Post(AnnounceCalletecCloudRenderGate);
+        _ = RefreshCalletecCloudTimeAsync(CancellationToken.None);
+    }
+
+    void OnCalletecCloudEuropeOnlyChanged(object? sender, EventArgs e)
+    {
+        _ = RefreshCalletecCloudTimeAsync(CancellationToken.None);
     }
 
     void OnCalletecCloudProviderChoiceChanged(object? sender, EventArgs e) =>
@@ -667,31 +698,17 @@ public sealed partial class ScenesViewModel : ObservableObject, IDisposable, ICa
     {
         if (_calletecOptIn != null)
         {
-            _calletecOptIn.Changed += (_, _) =>
-                _dispatcher.Post(() =>
-                {
-                    AnnounceCalletecCloudRenderGate();
-                    _ = RefreshCalletecCloudScenesAsync(CancellationToken.None);
-                });
+            _calletecOptIn.Changed += OnCalletecCloudScenesOptInChanged;
         }
         if (_calletecTierSelection != null)
         {
-            _calletecTierSelection.Changed += (_, _) =>
-            {
-                // The gate notice is posted to the dispatcher, but the time refresh starts at once
-                // on the thread that raised the change.
-                _dispatcher.Post(AnnounceCalletecCloudRenderGate);
-                _ = RefreshCalletecCloudTimeAsync(CancellationToken.None);
-            };
+            _calletecTierSelection.Changed += OnCalletecCloudTierSelectionChanged;
         }
         // This applies only when the opt-in store is also a placement store. A change to the
         // region setting refreshes the time estimate and nothing else.
         if (_calletecOptIn is ICalletecCloudPlacementStore placement)
         {
-            placement.EuropeOnlyChanged += (_, _) =>
-            {
-                _ = RefreshCalletecCloudTimeAsync(CancellationToken.None);
-            };
+            placement.EuropeOnlyChanged += OnCalletecCloudEuropeOnlyChanged;
         }
     }
 }
