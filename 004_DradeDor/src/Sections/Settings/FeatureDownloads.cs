@@ -340,6 +340,9 @@ public sealed class FeatureDownloads : IDisposable
             : DownloadGate.Decide(_freeSpace, _metered, drive, needed, goAhead);
         lock (_gate)
         {
+            // Disposed while the gate was consulted: nothing starts and no timer is armed.
+            if (_disposed)
+                return;
             if (verdict.Outcome == DownloadGateOutcome.NeedsSpace)
             {
                 // A refusal turns the switch off and keeps the verdict for the NeedsSpace view.
