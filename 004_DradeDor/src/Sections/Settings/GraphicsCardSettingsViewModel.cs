@@ -102,6 +102,7 @@ public sealed class GraphicsCardSettingsViewModel : ObservableObject
             // that reports success but holds something else still counts as refused.
             if (_store.TrySetSelection(chosen) && _store.Selection == chosen)
             {
+                InUse = value.Label;
                 return;
             }
 
@@ -177,6 +178,8 @@ public sealed class GraphicsCardSettingsViewModel : ObservableObject
         Cards.Clear();
         HasChoice = false;
         InUse = string.Empty;
+        _selected = null;
+        OnPropertyChanged(nameof(Selected));
     }
 
     /// <summary>
