@@ -22,7 +22,13 @@ public sealed class MaintenanceReportTests
                     [new(VerifyIssueKind.ManifestInvalid, "a"), new(VerifyIssueKind.ManifestInvalid, "b"), new(VerifyIssueKind.ManifestInvalid, "c")])
                 : new VerifyResult(component, true, []));
 
-        public Task<ProvisionResult> RepairAsync(RuntimeComponent component, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<ProvisionResult> RepairAsync(RuntimeComponent component, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new ProvisionResult(component, true, false, []));
+    }
+
+    private sealed class Lines : List<string>, IProgress<string>
+    {
+        public void Report(string value) => Add(value);
     }
 
     private sealed class NoRegistry : IModelRegistry
@@ -61,5 +67,17 @@ public sealed class MaintenanceReportTests
         Assert.Contains("The training tools are not complete. 3 items are missing or out of date, and Repair will put them back.", report.Lines);
         Assert.Equal(RuntimeComponents.ForOwners.Count, report.Lines.Count);
         Assert.Equal(["Training runtime:", "    a", "    b", "    c"], report.TechnicalLines);
+    }
+
+    [Fact]
+    public async Task A_full_repair_streams_a_line_for_each_component_to_the_live_output()
+    {
+        var maintenance = new SettingsMaintenance(() => new Runtime(), new NoRegistry(), new NoDownloads(), new NoRoot());
+        var live = new Lines();
+
+        await maintenance.RepairRuntimeAsync(live);
+
+        Assert.Contains("Repairing the training tools.", live);
+        Assert.Equal(RuntimeComponents.ForOwners.Count, live.Count);
     }
 }

@@ -157,6 +157,10 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         bool succeeded = true;
         // Read once for the whole pass, so every component is checked against the same runtime.
         var runtime = _runtime();
+        if (runtime is null)
+        {
+            return new MaintenanceReport(false, ["The tools could not be checked, because they are not set up yet."]);
+        }
 
         // Components are checked in ForOwners order, and the plain lines follow that order with
         // one line per component.
@@ -255,6 +259,10 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         // repaired.
         var components = RuntimeComponents.ForOwners.ToArray();
         int index = 0;
+        if (_runtime() is null)
+        {
+            return new MaintenanceReport(false, ["The tools could not be repaired, because they are not set up yet."]);
+        }
 
         // Room first, once for the whole pass, so a drive that cannot take the set is
         // said up front rather than found part of the way through the first component.
@@ -284,6 +292,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
             // The size slot is null here, so the full pass shows shares of the whole rather than
             // download figures.
             detail?.Report(new RuntimeRepairLive(title, RepairingStatus, completed, null, null));
+            liveOutput?.Report($"Repairing the {tools}.");
 
             // BuildInstallerOutput gives the installer a filtered technical sink, or none when
             // technicalOutput is null. This path runs no live download measurement.
@@ -370,6 +379,10 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         liveOutput?.Report(running);
 
         var runtime = _runtime();
+        if (runtime is null)
+        {
+            return new MaintenanceReport(false, ["The tools could not be repaired, because they are not set up yet."]);
+        }
         // Issues are echoed to technicalOutput whether or not the reconciliation left the
         // component valid.
         VerifyResult result = await runtime.VerifyWithStampReconciliationAsync(gap.Component, cancellationToken).ConfigureAwait(false);
@@ -456,6 +469,10 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         List<string> technical = [];
         try
         {
+            if (_runtime() is null)
+            {
+                return new MaintenanceReport(false, ["The tools could not be repaired, because they are not set up yet."]);
+            }
             // Room first, for this component alone, so the installer does not run out part-way.
             List<string> said = [];
             // A room-unknown warning lands in said and is appended after the outcome line of
