@@ -768,9 +768,8 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
             var text = File.ReadAllText(newest).Replace("\r\n", "\n", StringComparison.Ordinal);
             var takenAt = ReadExamineRecordedAt(text);
 
-            // The finding is the body below the header.
-            var split = text.IndexOf("\n\n", StringComparison.Ordinal);
-            var body = (split >= 0 ? text[(split + 2)..] : text).Trim();
+            // The finding is the body below the header, or the whole text when there is no header.
+            var body = StripExamineHeader(text);
             return body.Length == 0 ? null : new LatestExamine(body, takenAt);
         } catch (IOException) {
             return null;
