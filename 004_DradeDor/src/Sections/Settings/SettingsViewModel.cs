@@ -493,11 +493,15 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         HostingerOutcome = "Disconnecting Hostinger…";
         try
         {
-            // Unlike connect, there is no catch here. An exception leaves through the command
-            // after the finally block has cleared the flag and announced the change.
+            // As with connect, a failure is caught below and shown as an error sentence, and the
+            // finally block then clears the flag and announces the change.
             HostingerOutcome = await _hostingerOAuth
                 .DisconnectAsync(CancellationToken.None)
                 .ConfigureAwait(true);
+        }
+        catch (Exception)
+        {
+            HostingerOutcome = "Hostinger disconnect did not finish. Try again from Settings.";
         }
         finally
         {
