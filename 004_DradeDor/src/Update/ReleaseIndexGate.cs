@@ -31,6 +31,7 @@ internal sealed class ReleaseIndexGate : IReleaseIndexGate
     /// Null means nothing is proved, and Demand refuses every manifest until ProveAsync sets it.
     /// </summary>
     private string? _provedFile;
+    private string[] _provedDeltas = [];
     private ReleaseIndexDecision _decision;
 
     /// <summary>
@@ -101,7 +102,8 @@ internal sealed class ReleaseIndexGate : IReleaseIndexGate
         ReleaseIndexVerifier.ApplyOrThrow(decision, static () => { });
         _decision = decision;
 
-        _provedFile = info.TargetFullRelease.FileName;
+        _provedDeltas = decision.DeltasVouched ? [.. info.DeltasToTarget.Select(AssetIdentity)] : [];
+        _provedFile = AssetIdentity(info.TargetFullRelease);
 
         // Deltas the index cannot vouch for are dropped, so the full release is installed instead.
         return decision.DeltasVouched || info.DeltasToTarget.Length == 0
@@ -112,13 +114,15 @@ internal sealed class ReleaseIndexGate : IReleaseIndexGate
     /// <inheritdoc />
     public void Demand(UpdateInfo info)
     {
-        // Demand matches on the full release's file name alone, compared ordinally, so a manifest
-        // whose deltas were dropped by ProveAsync still passes.
+        // Demand matches on the full release's file name, digests and size, compared ordinally, and
+        // accepts only deltas that ProveAsync vouched for, so a manifest whose deltas were dropped
+        // by ProveAsync still passes.
         ArgumentNullException.ThrowIfNull(info);
 
         // A manifest that was not proved is never installed: a caller that bypassed ProveAsync, or a
         // feed that served a different manifest the second time it was asked.
-        if (_provedFile is null || !string.Equals(_provedFile, info.TargetFullRelease.FileName, StringComparison.Ordinal))
+        if (_provedFile is null || !string.Equals(_provedFile, AssetIdentity(info.TargetFullRelease), StringComparison.Ordinal)
+            || !(info.DeltasToTarget ?? []).All(d => _provedDeltas.Contains(AssetIdentity(d), StringComparer.Ordinal)))
         {
             throw new UpdateRefusedException(UpdateRefusal.NotProven);
         }
@@ -126,4 +130,7 @@ internal sealed class ReleaseIndexGate : IReleaseIndexGate
         // No I/O: the decision already made is applied again.
         ReleaseIndexVerifier.ApplyOrThrow(_decision, static () => { });
     }
+
+    private static string AssetIdentity(VelopackAsset asset) =>
+        $"{asset.FileName}|{asset.SHA1}|{asset.SHA256}|{asset.Size}";
 }
