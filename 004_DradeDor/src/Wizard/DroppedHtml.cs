@@ -227,6 +227,7 @@ internal static class DroppedHtml
                 var end = at;
                 while (end < html.Length && html[end] != '>' && !char.IsWhiteSpace(html[end])) end++;
                 value = html[at..end];
+                at = end;
             }
             if (name.Equals("src", StringComparison.OrdinalIgnoreCase))
             {
