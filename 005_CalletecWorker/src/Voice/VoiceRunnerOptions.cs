@@ -38,7 +38,7 @@ public sealed record VoiceRunnerOptions
     // Prepare synthesizes and never waits on 2.A.1 — and an outer NeMo model list has been measured
     // at ≈27 minutes cold, most of it spent TRAINING a vocoder inside the NeMo adapter (RH-091).
     // Seconds would deadline every cold first synthesis into a kill.
-    public TimeSpan PrepareDeadline { get; init; } = TimeSpan.FromMinutes(15);
+    public TimeSpan PrepareDeadline { get; init; } = TimeSpan.FromMinutes(45);
 
     // Synthesize + convert loads whichever engines the selected model names against a domain that
     // allows no network access, and the cost of any one of them is unknown on a machine that has
