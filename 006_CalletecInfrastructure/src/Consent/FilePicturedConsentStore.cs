@@ -136,7 +136,7 @@ public sealed class FilePicturedConsentStore : IPicturedConsentStore
         ChangeAndSay(file =>
         {
             removed = file.Records.RemoveAll(row =>
-                string.Equals(row.LikenessId, likenessId, StringComparison.Ordinal)) > 0;
+                row is not null && string.Equals(row.LikenessId, likenessId, StringComparison.Ordinal)) > 0;
 
             return removed;
         });
