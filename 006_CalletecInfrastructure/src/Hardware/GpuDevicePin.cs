@@ -141,7 +141,7 @@ public static class GpuDevicePin
 
     internal static int? Forced()
     {
-        string? raw = Environment.GetEnvironmentVariable(DeviceEnvVar);
+        string? raw = global::System.Environment.GetEnvironmentVariable(DeviceEnvVar);
         // Surrounding whitespace is trimmed, so " 1 " gives 1; unparsable text such as "abc"
         // counts as unset.
         return string.IsNullOrWhiteSpace(raw)
