@@ -201,9 +201,14 @@ public static class PreflightReportBuilder
         ArgumentNullException.ThrowIfNull(models);
         ArgumentNullException.ThrowIfNull(runtime);
 
-        // Unlike BuildHardware, this adds no driver row and always uses the single work-drive row,
+        // Unlike BuildHardware, this always uses the single work-drive row,
         // even when per-drive readings exist.
         var rows = new List<PreflightRow> { GpuRow(profile, hardware) };
+        var driverRow = DriverRow(hardware);
+        if (driverRow is not null)
+        {
+            rows.Add(driverRow);
+        }
 
         var cppRow = CppRuntimeRow(hardware);
         if (cppRow is not null)
