@@ -154,7 +154,8 @@ public sealed class RemoteHostingerWithdrawStore : IHostingerRemoteWithdrawStore
                     };
                 }
 
-                if (root.TryGetProperty("status", out JsonElement statusEl))
+                if (root.TryGetProperty("status", out JsonElement statusEl)
+                    && statusEl.ValueKind == JsonValueKind.String)
                 {
                     return string.Equals(
                         statusEl.GetString(),
