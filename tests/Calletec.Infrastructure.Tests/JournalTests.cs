@@ -1,5 +1,6 @@
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Journal;
+using Calletec.Infrastructure.RunPod;
 using Calletec.Infrastructure.Serialization;
 
 namespace Calletec.Infrastructure.Tests;
@@ -51,6 +52,18 @@ public sealed class JournalTests : IDisposable
         Assert.Equal("no face found", state.LastProgress?.Error);
         Assert.Equal(50, state.LastProgress?.Percent);
         Assert.Empty(journal.HistoryOf(JobId.New()).Value);
+    }
+
+    [Fact]
+    public void A_job_run_again_after_it_ended_owns_its_new_volume()
+    {
+        var id = JobId.New();
+        using var journal = new SqliteJobJournal(Path.Combine(_root, "journal.db"), SqliteDurability.Normal);
+        journal.Append(JobJournalEntry.Submitted(id, "train", new Dictionary<string, string> { [RentedRunStore.VolumeKey] = "vol-a" }, T0));
+        journal.Append(JobJournalEntry.StateChanged(id, JobState.Succeeded, T0.AddSeconds(1)));
+        journal.Append(JobJournalEntry.Submitted(id, "train", new Dictionary<string, string> { [RentedRunStore.VolumeKey] = "vol-b" }, T0.AddSeconds(2)));
+
+        Assert.Equal(["vol-b"], journal.StoresOwnedByUnfinishedRuns().Value);
     }
 
     [Fact]

@@ -151,6 +151,10 @@ public class InMemoryJobJournal : IJobJournal
                 // are already updated, so only the volume map is skipped.
                 if (!Calletec.Infrastructure.RunPod.RentedRunStore.TryRead(entry.Parameters, out var rentedStore))
                     return;
+                // A new run after a terminal one starts again as Queued.
+                if (_storeOfJob.ContainsKey(entry.JobId)
+                    && _lastStateOfJob.TryGetValue(entry.JobId, out var previous) && previous.IsTerminal())
+                    _lastStateOfJob[entry.JobId] = JobState.Queued;
                 _storeOfJob[entry.JobId] = rentedStore.VolumeId;
                 // TryAdd keeps any state that arrived earlier, so a StateChanged recorded before
                 // its Submitted is not overwritten by Queued.

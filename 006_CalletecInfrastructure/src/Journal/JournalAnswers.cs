@@ -125,7 +125,15 @@ internal static class JournalAnswers
                     // never matter.
                     if (RentedRunStore.TryRead(record.Parameters, out var store))
                     {
-                        // A later submission of the same job replaces its volume.
+                        // A later submission of the same job replaces its volume, and a new run
+                        // after a terminal one starts again as Queued.
+                        if (stores.ContainsKey(record.JobId)
+                            && states.TryGetValue(record.JobId, out var previous)
+                            && previous.IsTerminal())
+                        {
+                            states[record.JobId] = JobState.Queued;
+                        }
+
                         stores[record.JobId] = store.VolumeId;
                         // TryAdd keeps a state already seen, so a state change recorded before the
                         // submission still counts.
