@@ -351,7 +351,8 @@ public sealed class JsonOutputMarkProfile : IOutputMarkProfile
         {
             // Unread, and treated as not chosen, until this file is rewritten.
             _writable = false;
-            // _current keeps whatever it held before this read.
+            // _current is reset, so nothing recorded earlier stays in force.
+            _current = new();
             _couldNotRead = true;
             _parseFailed = true;
         }
