@@ -45,6 +45,7 @@ namespace Calletec.Infrastructure.RunPod.Billing
             }
             decimal sum = 0m;
             bool sawRecordInWindow = false;
+            decimal spendOutsideWindow = 0m;
             foreach (ServerlessBillingRecord record in this.Records ?? Array.Empty<ServerlessBillingRecord>())
             {
                 // Both ranges are half-open, so a record ending at 10:00 misses a window starting
@@ -52,6 +53,7 @@ namespace Calletec.Infrastructure.RunPod.Billing
                 // amount.
                 if (record.StartTime >= windowEnd || record.EndTime <= windowStart)
                 {
+                    spendOutsideWindow += record.TotalAmount;
                     continue;
                 }
                 sawRecordInWindow = true;
@@ -70,9 +72,9 @@ namespace Calletec.Infrastructure.RunPod.Billing
                     sum += record.TotalAmount;
                 }
             }
-            // Nonzero totals with no record in the window mean spend the records can't place, so
-            // the result is a refusal, not zero.
-            if (!sawRecordInWindow && metadata.Totals is not null && metadata.Totals.TotalAmount != 0m)
+            // With no record in the window, nonzero totals other than the spend of the records
+            // outside it mean spend the records can't place, so the result is a refusal, not zero.
+            if (!sawRecordInWindow && metadata.Totals is not null && metadata.Totals.TotalAmount != 0m && metadata.Totals.TotalAmount != spendOutsideWindow)
             {
                 return PlanWindowAmount.Refused(PlanWindowRefusal.UnattributableSpend);
             }
