@@ -4,8 +4,9 @@
  * Everywhere else they are sealed with AES-256-GCM under a 32-byte wrapping key. On macOS that key
  * is read from, or generated into, a Keychain generic-password item; on every other platform, or
  * when the Keychain yields nothing usable, it is derived with HKDF from the machine id and user
- * name. Protect and Unprotect must see the same platform and key source, because an AES blob
- * records only a version byte, not which key sealed it.
+ * name. Protect and Unprotect must see the same platform, because an AES blob records only a
+ * version byte, not which key sealed it; on macOS Unprotect tries the Keychain key, then the
+ * derived key.
  */
 using System;
 using System.IO;
@@ -88,9 +89,22 @@ public sealed class PlatformSecretProtector : ISecretProtector
             return WindowsDpapi.Unprotect(protectedBytes);
         }
 
-        // The key is resolved the same way Protect resolved it; if it differs from the key that
-        // sealed the blob, Decrypt throws rather than returning garbage.
-        return AesGcmUnprotect(protectedBytes, ResolveWrappingKey());
+        // On macOS Protect may have fallen back to the derived key, so a blob that does not open
+        // under the Keychain key is retried under the derived key. A key that did not seal the
+        // blob makes Decrypt throw rather than return garbage.
+        if (OperatingSystem.IsMacOS() && MacKeychain.TryGetOrCreateWrappingKey(out var key))
+        {
+            try
+            {
+                return AesGcmUnprotect(protectedBytes, key);
+            }
+            catch (CryptographicException)
+            {
+                // Not sealed under the Keychain key; try the derived key below.
+            }
+        }
+
+        return AesGcmUnprotect(protectedBytes, DeriveWrappingKey());
     }
 
     // Where the wrapping key comes from. On macOS this is the Keychain: a genuine random key the
