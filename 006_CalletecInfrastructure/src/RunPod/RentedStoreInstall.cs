@@ -49,14 +49,15 @@ public static class RentedStoreInstall
             var minted = Mint();
             // The settings folder may not exist on first run; creating it is a no-op when it does.
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // The tag is written whole to a file of this call's own first, so the tag file never
+            // appears half written to another process.
+            var staged = path + "." + minted + ".tmp";
+            File.WriteAllText(staged, minted);
             try
             {
-                // CreateNew throws IOException if the file already exists, and that is what lets
+                // Move throws IOException if the file already exists, and that is what lets
                 // the first writer win.
-                using var stream = new FileStream(
-                    path, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
-                using var writer = new StreamWriter(stream);
-                writer.Write(minted);
+                File.Move(staged, path);
             }
             catch (IOException) when (File.Exists(path))
             {
@@ -70,6 +71,10 @@ public static class RentedStoreInstall
                 // Reached when the winning file holds something that is not a valid tag; it is
                 // replaced with this call's tag.
                 File.WriteAllText(path, minted);
+            }
+            finally
+            {
+                File.Delete(staged);
             }
 
             return minted;
