@@ -257,29 +257,30 @@ public sealed class StandingStoreSwitch : IDisposable
             var files = ModelFiles;
             var onOld = await PresentAsync(leaving, files, cancellationToken).ConfigureAwait(false);
             var onNew = await PresentAsync(standing.Store, files, cancellationToken).ConfigureAwait(false);
-            // Any failed read of the old store, including a refused key, counts as gone here.
-            var oldGone = onOld is null;
             // The new store must hold, at the right length, every file the old one held; files
             // missing on both do not block. Old [true,true,false] against new [true,false,true]
-            // fails on the second file.
-            var modelArrived = onOld is not null && onNew is not null
-                && !onOld.Where((held, index) => held && !onNew[index]).Any();
-            // An old store that no longer answers is forgotten without a delete; otherwise the
-            // move waits until the new store holds the model and every likeness.
-            var likenessesArrived = oldGone
-                || await LikenessesPresentAsync(standing.Store, standing.Likenesses, cancellationToken).ConfigureAwait(false)
+            // fails on the second file. An old store that cannot be read asks for every file.
+            var modelArrived = onNew is not null
+                && (onOld is null
+                    ? onNew.All(held => held)
+                    : !onOld.Where((held, index) => held && !onNew[index]).Any());
+            // The move waits until the new store holds the model and every likeness, whether or
+            // not the old store answers.
+            var likenessesArrived = await LikenessesPresentAsync(standing.Store, standing.Likenesses, cancellationToken).ConfigureAwait(false)
                     == standing.Likenesses.Count;
-            // A readable old store stays until both checks pass; a null likeness count from a
-            // failed read never equals the recorded count, so that also waits.
-            if (!oldGone && !(modelArrived && likenessesArrived))
+            // A null likeness count from a failed read never equals the recorded count, so that
+            // also waits.
+            if (!(modelArrived && likenessesArrived))
             {
                 return false;
             }
-            if (!oldGone)
+            // The new store's id is passed so the journal line reads as a move rather than a
+            // plain delete; an old store already gone answers AlreadyGone, and a refused or
+            // unreachable delete keeps the move open for a later call.
+            if (await DeleteWithALineAsync(leaving, cancellationToken, standing.Store.VolumeId).ConfigureAwait(false)
+                == StandingStoreEnding.NotDeleted)
             {
-                // The new store's id is passed so the journal line reads as a move rather than a
-                // plain delete.
-                await DeleteWithALineAsync(leaving, cancellationToken, standing.Store.VolumeId).ConfigureAwait(false);
+                return false;
             }
             // Only Leaving is cleared; the current store, its size and its likenesses are written
             // back unchanged.
