@@ -128,12 +128,13 @@ public sealed class StagedUv : IStagedUv
             // exists at the destination.
             return File.Exists(executable) ? executable : null;
         }
-        catch (Exception)
+        catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // An unreachable download site, a drive with no room, a copy another programme holds
             // open: this is said plainly and the work goes on rather than being the thing that fails.
             progress?.Report(CouldNotStageCopy);
-            // Any exception above, including an archive without the expected entry, ends in the
+            // Any exception above other than the caller's cancellation, including an archive
+            // without the expected entry, ends in the
             // CouldNotStageCopy sentence and a null result.
             return null;
         }
