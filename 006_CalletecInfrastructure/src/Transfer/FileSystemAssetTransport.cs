@@ -152,13 +152,13 @@ public sealed class FileSystemAssetTransport : IAssetTransport
         var candidate = Path.GetFullPath(Path.Combine(_root, normalized));
         // Trailing separators are trimmed from the root so it can be compared both bare and with
         // one separator appended. That appended separator stops a sibling such as /data-old from
-        // passing as inside /data. The comparison ignores case on every platform.
+        // passing as inside /data. The comparison is case-sensitive on every platform.
         var rooted = Path.GetFullPath(_root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
         // A key escaping the root is refused outright rather than clamped.
-        if (!string.Equals(candidate, rooted, StringComparison.OrdinalIgnoreCase) &&
-            !candidate.StartsWith(rooted + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
-            !candidate.StartsWith(rooted + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(candidate, rooted, StringComparison.Ordinal) &&
+            !candidate.StartsWith(rooted + Path.DirectorySeparatorChar, StringComparison.Ordinal) &&
+            !candidate.StartsWith(rooted + Path.AltDirectorySeparatorChar, StringComparison.Ordinal))
         {
             throw new AssetVerificationException($"'{key}' resolves outside the volume root.");
         }
