@@ -300,7 +300,8 @@ internal sealed class RentedLikenessCollector
                 || ex is IOException
                 || ex is UnauthorizedAccessException
                 || ex is HttpRequestException
-                || ex is InvalidOperationException)
+                || ex is InvalidOperationException
+                || ex is TimeoutException)
             {
             }
         }
