@@ -202,13 +202,13 @@ internal static partial class SentryEventRedactor
         {
             // After Clear, this property supplies the os context that receives the five saved
             // values; its other fields stay unset.
-            var os2 = contexts.OperatingSystem;
-            (os2.Name, os2.Version, os2.Build, os2.KernelVersion, os2.RawDescription) = o;
+            var newOs = contexts.OperatingSystem;
+            (newOs.Name, newOs.Version, newOs.Build, newOs.KernelVersion, newOs.RawDescription) = o;
         }
         if (savedRt is { } r)
         {
-            var rt2 = contexts.Runtime;
-            (rt2.Name, rt2.Version, rt2.Build, rt2.RawDescription, rt2.Identifier) = r;
+            var newRt = contexts.Runtime;
+            (newRt.Name, newRt.Version, newRt.Build, newRt.RawDescription, newRt.Identifier) = r;
         }
     }
 

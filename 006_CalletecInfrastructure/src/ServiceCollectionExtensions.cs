@@ -631,19 +631,19 @@ public static class ServiceCollectionExtensions
                 .ConfigureAwait(false);
             return balance;
         }
-        catch (RunPodException panic)
+        catch (RunPodException ex)
         {
             throw new UncostedSubmissionException(
                 "Calletec could not read what this account holds, so it cannot check that the " +
                 "run can be paid for before it starts. Nothing has been submitted.",
-                panic);
+                ex);
         }
-        catch (HostingerException panic) when (panic.IsBalanceUnavailable)
+        catch (HostingerException ex) when (ex.IsBalanceUnavailable)
         {
             throw new UncostedSubmissionException(
                 "Calletec could not read what this account holds, so it cannot check that the " +
                 "run can be paid for before it starts. Nothing has been submitted.",
-                panic);
+                ex);
         }
     }
 

@@ -73,12 +73,12 @@ public static class AppWorkerComposition
 
         // An application's own type-registered copy of the passage is REPLACED, the same
         // rule the options follow.
-        var connectingPassage = services.FirstOrDefault(d =>
+        var launchOrAttachRegistration = services.FirstOrDefault(d =>
             d.ServiceType == typeof(IWorkerLaunchOrAttach) &&
             d.ImplementationType == typeof(WorkerLaunchOrAttach));
-        if (connectingPassage is not null)
+        if (launchOrAttachRegistration is not null)
         {
-            services.Remove(connectingPassage);
+            services.Remove(launchOrAttachRegistration);
         }
 
         services.TryAddSingleton<IWorkerLaunchOrAttach>(sp =>

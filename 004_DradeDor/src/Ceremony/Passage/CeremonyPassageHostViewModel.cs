@@ -2759,12 +2759,12 @@ public sealed class CeremonyPassageHostViewModel : ObservableObject, IDisposable
             }
 
             // Only pictures the final frame still carries count.
-            var atTheSheet = new HashSet<string>(last.Checkpoints, StringComparer.Ordinal);
+            var finalCheckpoints = new HashSet<string>(last.Checkpoints, StringComparer.Ordinal);
             // Only pictures the final frame still lists are kept in made; the rest go back to
             // null.
             foreach (var k in round)
             {
-                if (made[k] is { } seen && !atTheSheet.Contains(seen))
+                if (made[k] is { } seen && !finalCheckpoints.Contains(seen))
                 {
                     made[k] = null;
                 }

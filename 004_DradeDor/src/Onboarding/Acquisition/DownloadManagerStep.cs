@@ -2088,11 +2088,11 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
             // Reusing the drawn instance keeps its identity. When the Ids are unchanged,
             // SetTheStrip keeps the old entries, and these assignments are what bring the strip up
             // to date.
-            InstallPart village = drawn.FirstOrDefault(part => part.Id == row.Id) ?? new InstallPart(row.Id, row.Name);
-            village.Bytes = bytes;
-            village.Percent = row.IsComplete ? 100 : Math.Clamp(row.Percent, 0, 100);
+            InstallPart shownPart = drawn.FirstOrDefault(part => part.Id == row.Id) ?? new InstallPart(row.Id, row.Name);
+            shownPart.Bytes = bytes;
+            shownPart.Percent = row.IsComplete ? 100 : Math.Clamp(row.Percent, 0, 100);
             // States not listed, such as Pending or Checking, draw as Waiting.
-            village.State = row.State switch
+            shownPart.State = row.State switch
             {
                 DownloadRowState.Downloading => InstallPartState.Live,
                 DownloadRowState.Paused => InstallPartState.Paused,
@@ -2101,8 +2101,8 @@ public sealed partial class DownloadManagerStep : ObservableObject, IWizardStep,
                     InstallPartState.Failed,
                 _ => InstallPartState.Waiting,
             };
-            village.Tip = row.Tip;
-            parts.Add(village);
+            shownPart.Tip = row.Tip;
+            parts.Add(shownPart);
         }
 
         return parts;

@@ -97,14 +97,14 @@ public sealed class RetirementViewModel : ObservableObject
             // WS-06 wordbank section 5.C: a single-likeness delete removes everything that likeness
             // wrote, including the checkpoints filed under another label. Say so before the user
             // commits, in the user's own likeness-centric terms, never mechanism.
-            var coware = AlsoTrainedAs();
+            var otherNames = AlsoTrainedAs();
             // The other-names sentence wins when any names exist; otherwise the folder check
             // decides, so at most one extra sentence is added before "This cannot be undone."
-            if (coware is { Count: > 0 })
+            if (otherNames is { Count: > 0 })
             {
                 // For recorded names ["Ava", "Bo"] this ends "the ones trained as Ava and Bo among
                 // them." With three names Listed gives "Ava, Bo, and Cy".
-                return $"{prompt} That includes every checkpoint in its folder, the ones trained as {Listed(coware)} among them. This cannot be undone.";
+                return $"{prompt} That includes every checkpoint in its folder, the ones trained as {Listed(otherNames)} among them. This cannot be undone.";
             }
 
             // C-234: this likeness's files share a folder with other checkpoints, and that whole

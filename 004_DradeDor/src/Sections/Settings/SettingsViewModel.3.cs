@@ -230,7 +230,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         // dependency is missing, _features stays null and ShowsFeatures is false.
         if (features is null && metered is not null && downloader is not null)
         {
-            var pierceFeatureSet = new List<IFeatureFiles>();
+            var featureFiles = new List<IFeatureFiles>();
             // Recomputed from _paths at each call rather than captured as a string.
             string Models() => OutputMarkEnvironment.WeightsDirectory(_paths);
 
@@ -238,12 +238,12 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
             // added in every built set.
             if (_modelDownloads is not null)
             {
-                pierceFeatureSet.Add(new PicturesFeatureFiles(_modelDownloads, Models, _dispatcher));
+                featureFiles.Add(new PicturesFeatureFiles(_modelDownloads, Models, _dispatcher));
             }
 
-            pierceFeatureSet.Add(new VoiceFeatureFiles(ModelChoice, downloader, Models, _timeProvider));
+            featureFiles.Add(new VoiceFeatureFiles(ModelChoice, downloader, Models, _timeProvider));
 
-            features = new FeatureDownloads(pierceFeatureSet, _settingsStore, _freeSpace, metered,
+            features = new FeatureDownloads(featureFiles, _settingsStore, _freeSpace, metered,
                 _dispatcher, _timeProvider);
             // Recorded so DisconnectFeatures disposes only a set this class created, never one
             // passed in.
