@@ -626,10 +626,9 @@ public static class ServiceCollectionExtensions
         {
             // The costing source is shared, so the read goes through the
             // chosen provider, whichever one it is.
-            decimal balance = await services.GetRequiredService<ICloudProvider>()
+            return await services.GetRequiredService<ICloudProvider>()
                 .GetAvailableBalanceUsdAsync(cancellationToken)
                 .ConfigureAwait(false);
-            return balance;
         }
         catch (RunPodException ex)
         {

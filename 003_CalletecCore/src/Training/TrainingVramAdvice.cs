@@ -173,14 +173,12 @@ public static class TrainingVramAdvice
         // reads "about 10% longer (6 minutes)". Under 2 extra minutes the minute count is left
         // out.
         var rounded = (int)Math.Round((percent - 1d) * 100d, MidpointRounding.AwayFromZero);
-        var percentSpoken = rounded < 1
+        return rounded < 1
             ? "less than 1% longer"
             : extraMinutes < 2
                 ? $"about {rounded.ToString(CultureInfo.InvariantCulture)}% longer"
                 : $"about {rounded.ToString(CultureInfo.InvariantCulture)}% longer"
                   + $" ({extraMinutes.ToString(CultureInfo.InvariantCulture)} minutes)";
-
-        return percentSpoken;
     }
 
     /// <summary>

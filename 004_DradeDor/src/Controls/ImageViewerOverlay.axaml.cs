@@ -821,7 +821,7 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
         };
         // Forward fill keeps the last key frame: arrival ends at full size in place, departure
         // ends at the origin's scale and position.
-        var animation = new Animation
+        return new Animation
         {
             Duration = time,
             Easing = arriving ? EntranceCurve : ExitCurve,
@@ -829,7 +829,6 @@ public partial class ImageViewerOverlay : UserControl, IDisposable
             Children = { arriving ? Place(0, scale, travel) : Place(0, 1, default),
                 arriving ? Place(1, 1, default) : Place(1, scale, travel) }
         };
-        return animation;
     }
 
     /// <summary>

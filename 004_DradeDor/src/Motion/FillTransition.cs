@@ -78,9 +78,8 @@ public sealed class FillTransition : InterpolatingTransitionBase<IBrush>
         }
         // The new brush carries the blended alpha in its colour, because Ink already folded each
         // source brush's Opacity into alpha.
-        var result = new ImmutableSolidColorBrush(
+        return new ImmutableSolidColorBrush(
             Mix(fromColor.Value, toColor.Value, progress));
-        return result;
     }
 
     // A solid brush's colour at the weight the sheet paints it: the opacity is

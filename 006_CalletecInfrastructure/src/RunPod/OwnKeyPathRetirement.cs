@@ -466,14 +466,13 @@ public sealed class OwnKeyPathRetirement
             // Endpoints are grouped by name, and the flag is true only if every endpoint of that
             // name has a worker Max of 0. For example, two rendering endpoints with Max 0 and Max
             // 2 give one entry marked false.
-            var ours = all
+            return all
                 .Where(endpoint => endpoint.Name is "calletec-training" or "calletec-rendering")
                 .GroupBy(endpoint => endpoint.Name, StringComparer.Ordinal)
                 .Select(named => new OwnKeyEndpointLeft(named.Key, named.All(endpoint =>
                     endpoint.Workers is { Max: 0 })))
                 .OrderBy(endpoint => endpoint.Name, StringComparer.Ordinal)
                 .ToList();
-            return ours;
         }
         catch (RunPodException)
         {

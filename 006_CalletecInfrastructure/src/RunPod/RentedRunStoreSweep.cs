@@ -40,11 +40,9 @@ public static class RentedRunStoreSweep
             listing.Install is { } install
             && !string.Equals(install, thisInstall, StringComparison.Ordinal));
         // Comparison is ordinal, so tags differing only in case count as different installs.
-        IReadOnlyList<RentedRunStoreListing> ours =
-            [.. listed.Where(listing => listing.Install is { } install
+        return [.. listed.Where(listing => listing.Install is { } install
                 ? string.Equals(install, thisInstall, StringComparison.Ordinal)
                 : !anotherInstallIsHere)];
-        return ours;
     }
 
     /// <summary>

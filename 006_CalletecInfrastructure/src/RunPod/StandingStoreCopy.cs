@@ -58,12 +58,11 @@ public static class StandingStoreCopy
         // ends "...deleted when you turn this off: about $2.45 a month for 35 GB while it exists.
         // Either way, the copies on this computer are not touched." A negative size throws from
         // CostWords, not here.
-        var words = "Off, every rented run fetches the model onto the card, "
+        return "Off, every rented run fetches the model onto the card, "
             + "about " + ModelSizeWords + ", and sends your likeness up, which takes a few "
             + "minutes. On, one store in your own RunPod account holds the model and every "
             + "likeness you train or render on a rented card, " + Clause + ": "
             + CostWords(gigabytes) + ". Either way, the copies on this computer are not touched.";
-        return words;
     }
 
     /// <summary>The cost in the words a user is shown, never a bare unit rate; the same sentence wherever the store's size is known.</summary>

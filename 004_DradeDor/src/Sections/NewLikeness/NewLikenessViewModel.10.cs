@@ -129,10 +129,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // The drift fold and its refusal are the wizard's one line (the E193 caption) — re-folded
         // off the same figure — so the only drift statement still speaks here is the one the
         // proof line prints; naming the cliff again at this picker would say the same thing twice.
-        var seconds = HonestDuration.Describe(plan.EstMinutes * 60);
         // The on-device card time is the bare description, with no trailing full stop, and null
         // when Describe gives no figure.
-        return seconds;
+        return HonestDuration.Describe(plan.EstMinutes * 60);
     }
 
     /// <summary>
