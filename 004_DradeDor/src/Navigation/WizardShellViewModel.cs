@@ -148,7 +148,7 @@ public sealed class WizardShellViewModel : ObservableObject
     /// The centred content: the current step's screen, or the step itself
     /// when it presents no screen of its own.
     /// </summary>
-    public object StepScreen => _chrome?.Screen ?? (object)Wizard.CurrentStep;
+    public object StepScreen => _chrome?.Screen ?? Wizard.CurrentStep;
 
     /// <summary>
     /// The navbar's back arrow — the screen's own stance

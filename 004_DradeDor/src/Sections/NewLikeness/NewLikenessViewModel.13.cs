@@ -912,8 +912,8 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         item != null
         && HasPhotographs
         && !Preview.IsOpen
-        && ((int)item.Step < (int)Step
-            || ((int)item.Step == (int)Step + 1 && (Step != NewLikenessStep.Choose || UploadAgreement.CanContinue)));
+        && (item.Step < Step
+            || (item.Step == Step + 1 && (Step != NewLikenessStep.Choose || UploadAgreement.CanContinue)));
 
     /// <summary>
     /// Moves to <paramref name="step"/> and records it, for whichever entry point reaches the step.

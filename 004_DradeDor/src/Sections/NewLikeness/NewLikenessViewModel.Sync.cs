@@ -111,7 +111,7 @@ public sealed partial class NewLikenessViewModel
         var step = Step;
         foreach (var item in Steps)
         {
-            item.Mark = step == NewLikenessStep.Parts || (int)item.Step > (int)step
+            item.Mark = step == NewLikenessStep.Parts || item.Step > step
                 ? NewLikenessStepMark.Ahead
                 : item.Step == step ? NewLikenessStepMark.Current : NewLikenessStepMark.Done;
         }
