@@ -98,10 +98,10 @@ public sealed class Krea2ModelFamily : ModelFamily
         // Each block defaults to its own preset's table, so the same dial can default differently
         // per block; dimension and alpha are bounded 4 to 128, epochs and repeats 1 to 20.
         TrainingConfig table = TrainingConfig.ForPreset(preset);
-        yield return RecipeSetting.Whole(prefix + "." + NetworkDim, table.NetworkDim, 4, 128);
-        yield return RecipeSetting.Whole(prefix + "." + NetworkAlpha, table.NetworkAlpha, 4, 128);
-        yield return RecipeSetting.Whole(prefix + "." + MaxTrainEpochs, table.MaxTrainEpochs, 1, 20);
-        yield return RecipeSetting.Whole(prefix + "." + NumRepeats, table.NumRepeats, 1, 20);
+        yield return RecipeSetting.Whole(prefix + "." + NetworkDim, table.NetworkDim, TrainingSettings.NetworkDimMin, TrainingSettings.NetworkDimMax);
+        yield return RecipeSetting.Whole(prefix + "." + NetworkAlpha, table.NetworkAlpha, TrainingSettings.NetworkDimMin, TrainingSettings.NetworkDimMax);
+        yield return RecipeSetting.Whole(prefix + "." + MaxTrainEpochs, table.MaxTrainEpochs, TrainingSettings.EpochsMin, TrainingSettings.EpochsMax);
+        yield return RecipeSetting.Whole(prefix + "." + NumRepeats, table.NumRepeats, TrainingSettings.NumRepeatsMin, TrainingSettings.NumRepeatsMax);
     }
 
     /// <summary>Applies one recipe over a project's remembered settings. Only

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using Calletec.Core.Common;
+using Calletec.Core.Speech;
 using Calletec.Core.Training;
 
 namespace Calletec.Core.ModelChoice;
@@ -86,7 +87,7 @@ public static class ShippedModelChoice
         Feature = "voice",
         Family = Qwen3TtsModelFamily.FamilyKey,
         DisplayName = "Qwen3-TTS 1.7B Base",
-        GpuNeedMb = 5981,
+        GpuNeedMb = VoiceHardware.SpeakPeakVramMb,
         MinAppVersion = new Version(0, 0, 0),
         Files = new[]
         {

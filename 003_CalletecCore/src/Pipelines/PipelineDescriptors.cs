@@ -6,6 +6,7 @@
  * kind's floor in that fixed instance, and All returns both descriptors with image first.
  */
 using Calletec.Core.Rendering;
+using Calletec.Core.Speech;
 using Calletec.Core.Training;
 
 namespace Calletec.Core.Pipelines;
@@ -123,7 +124,7 @@ public static class PipelineDescriptors
         new[] { "voice" },
         new[]
         {
-            new GpuNeed("voice-prepare", 2311, "VoiceHardware.PreparePeakVramMb, docs/campaigns/voice-model/README.md"),
-            new GpuNeed("voice-speak", 5981, "VoiceHardware.SpeakPeakVramMb, docs/campaigns/voice-model/README.md"),
+            new GpuNeed("voice-prepare", VoiceHardware.PreparePeakVramMb, "VoiceHardware.PreparePeakVramMb, docs/campaigns/voice-model/README.md"),
+            new GpuNeed("voice-speak", VoiceHardware.SpeakPeakVramMb, "VoiceHardware.SpeakPeakVramMb, docs/campaigns/voice-model/README.md"),
         });
 }

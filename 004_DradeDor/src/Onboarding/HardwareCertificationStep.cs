@@ -220,7 +220,7 @@ public sealed class HardwareCertificationStep : ObservableObject, IWizardStep
     /// <summary>
     /// Binary gigabytes, truncated by the cast: 1.5 becomes 1,610,612,736 bytes.
     /// </summary>
-    private static long FreeBytes(double freeGb) => (long)(freeGb * 1024L * 1024L * 1024L);
+    private static long FreeBytes(double freeGb) => (long)(freeGb * DiskSpace.BytesPerGb);
 
     /// <summary>
     /// What the probe read on this machine, or null before CertifyAsync has run.

@@ -40,7 +40,7 @@ internal sealed class HttpReleaseIndexFeed : IReleaseIndexFeed
     public async Task<ReleaseIndexFetch> FetchAsync(CancellationToken cancellationToken)
     {
         (byte[]? index, string? indexFailure) =
-            await ReadAsync("The index fetch", _options.ReleaseIndexUrl, 262144, cancellationToken)
+            await ReadAsync("The index fetch", _options.ReleaseIndexUrl, ReleaseIndexVerifier.MaxIndexBytes, cancellationToken)
                 .ConfigureAwait(false);
         // Without the index there is nothing to check a signature against, so the signature is
         // never requested and the index failure text is returned as it is.

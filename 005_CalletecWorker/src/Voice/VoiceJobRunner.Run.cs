@@ -260,7 +260,7 @@ public sealed partial class VoiceJobRunner
             "--transcriber", "openai/whisper-large-v3-turbo@41f01f3fe87f28c78e2fbf8b568835947dd65ed9",
             "--reference-min-seconds", Invariant(minimum),
             "--reference-max-seconds", Invariant(maximum),
-            "--recording-max-seconds", Invariant(1800d),
+            "--recording-max-seconds", Invariant(RecordingAnalysis.MaxRecordingSeconds),
         };
 
         // The map turns clip-unreadable and clip-no-speech into the recording sentences. Any other
@@ -289,7 +289,7 @@ public sealed partial class VoiceJobRunner
         // The text is counted in Unicode scalar values, not UTF-16 units. A character outside the
         // basic plane, such as many emoji, counts once here but twice in string.Length. The limit
         // of 2000 matches the one the text-too-long sentence states.
-        if (text.EnumerateRunes().Count() > 2000)
+        if (text.EnumerateRunes().Count() > VoiceLimits.MaxTextChars)
             throw new InvalidOperationException(RefusalSentence("text-too-long"));
 
         // Calletec picks this location and names it, so only a file it asked for

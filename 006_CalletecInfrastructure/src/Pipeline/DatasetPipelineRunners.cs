@@ -16,6 +16,7 @@ using Calletec.Core.Analysis;
 using Calletec.Core.Captions;
 using Calletec.Core.Common;
 using Calletec.Core.Evaluation;
+using Calletec.Core.Training;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Processes;
 using Calletec.Infrastructure.Serialization;
@@ -1523,8 +1524,8 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
                 NumberStyles.Integer,
                 CultureInfo.InvariantCulture,
                 out int resolution)
-            || resolution < 768
-            || resolution > 1280)
+            || resolution < TrainingSettings.ResolutionMin
+            || resolution > TrainingSettings.ResolutionMax)
         {
             throw new InvalidOperationException(
                 "Job parameter 'trainingResolution' must be a training resolution "

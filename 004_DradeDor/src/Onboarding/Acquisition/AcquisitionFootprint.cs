@@ -116,7 +116,7 @@ public static class ByteSize
         // 950 MB is large; "1 GB of 1 GB" is a measured stutter (§5.7). Putting
         // the fine decimal back to shed it printed the old tenth bug instead
         // (item 116): half a megabyte now goes to the smaller unit.
-        if (total < 1_000_000_000 || Math.Round(done / 1_000_000d, 1) >= Kilo)
+        if (total < Giga || Math.Round(done / Mega, 1) >= Kilo)
         {
             // This branch covers a total under a gigabyte, or a done figure that rounds to 1000.0
             // MB or more. Example: 999_960_000 of 2_500_000_000 rounds to 1000.0 MB and prints
@@ -126,8 +126,8 @@ public static class ByteSize
 
         // A total of a terabyte or more is scaled to TB, otherwise GB; the total keeps one decimal
         // below 100 units.
-        var scale = total >= 1_000_000_000_000 ? Tera : Giga;
-        var unit = total >= 1_000_000_000_000 ? "TB" : "GB";
+        var scale = total >= Tera ? Tera : Giga;
+        var unit = total >= Tera ? "TB" : "GB";
         var digits = total / scale >= 100 ? "0" : "0.0";
         // Example: 3_400_000 of 2_500_000_000 prints "3.4 MB of 2.5 GB"; a negative done is
         // floored at zero and prints "0 MB".
@@ -162,8 +162,8 @@ public static class ByteSize
 
         // Both figures are whole megabytes: 2_000_000_000 of 12_345_000_000 gives "2000 of 12345
         // MB".
-        var totalMb = total / 1_000_000d;
-        var doneMb = Math.Clamp(done, 0, total) / 1_000_000d;
+        var totalMb = total / Mega;
+        var doneMb = Math.Clamp(done, 0, total) / Mega;
         return $"{doneMb.ToString("0", CultureInfo.InvariantCulture)}{between}{totalMb.ToString("0", CultureInfo.InvariantCulture)} MB";
     }
 
@@ -171,12 +171,12 @@ public static class ByteSize
     private static string FinePair(long done, long total, string between)
     {
         // A total below 1000 bytes goes to Pair and prints in bytes.
-        if (total < 1_000) return Pair(done, total, between);
+        if (total < Kilo) return Pair(done, total, between);
 
         double scale;
         string unit;
         // Only KB or MB is used here, never GB, so 9_500_000_000 still prints as "9500 MB".
-        if (total < 1_000_000)
+        if (total < Mega)
         {
             scale = Kilo;
             unit = "KB";

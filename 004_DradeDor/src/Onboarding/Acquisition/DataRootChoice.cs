@@ -139,7 +139,7 @@ internal static class DataRootChoice
     // gives 13,421,772,800 bytes, which falls short of a 16,000,000,000-byte minimum, so the
     // default is passed over.
     if (holding.CanKeepWork &&
-        (long)(holding.FreeGb * 1073741824d) >= space.MinimumFreeBytes &&
+        (long)(holding.FreeGb * DiskSpace.BytesPerGb) >= space.MinimumFreeBytes &&
         RefusalForPath(defaultRoot, hardlinks, appLocation) is null)
       return null;
 
@@ -150,7 +150,7 @@ internal static class DataRootChoice
       // A candidate drive must be able to keep work, have at least the minimum free space, and
       // have a work folder that RefusalForPath accepts.
       if (!drive.CanKeepWork) continue;
-      if ((long)(drive.FreeGb * 1073741824d) < space.MinimumFreeBytes) continue;
+      if ((long)(drive.FreeGb * DiskSpace.BytesPerGb) < space.MinimumFreeBytes) continue;
       if (RefusalForPath(WorkFolderOn(drive.Name), hardlinks, appLocation) is not null) continue;
       // With free space of 50, 80 and 80 in that order, the first 80 is chosen.
       if (roomiest is null || drive.FreeGb > roomiest.FreeGb) roomiest = drive;

@@ -322,7 +322,7 @@ internal static class RuntimeComponentsHere
         // Backend, or an empty list, gets the photograph-tools figure. Per component, each image
         // tier gets (8,000,000,000 − tools) / 2, so Backend plus both tiers adds up to the flat
         // figure, give or take one byte of integer division.
-        return components.Any(component => component != RuntimeComponent.Backend) ? 8_000_000_000L : AcquisitionFootprint.ImageToolsRuntimeBytes;
+        return components.Any(component => component != RuntimeComponent.Backend) ? AcquisitionFootprint.RuntimeBytes : AcquisitionFootprint.ImageToolsRuntimeBytes;
     }
 
     /// <summary>
@@ -332,6 +332,6 @@ internal static class RuntimeComponentsHere
     public static long BytesFor(RuntimeComponent component) => component switch
     {
         RuntimeComponent.Backend => AcquisitionFootprint.ImageToolsRuntimeBytes,
-        _ => (8_000_000_000L - AcquisitionFootprint.ImageToolsRuntimeBytes) / 2,
+        _ => (AcquisitionFootprint.RuntimeBytes - AcquisitionFootprint.ImageToolsRuntimeBytes) / 2,
     };
 }

@@ -84,7 +84,7 @@ public sealed partial class RuntimeInstallStep : ObservableObject, IWizardStep, 
     /// </summary>
     private bool _started; private bool _succeeded; private bool _failed; private bool _disposed;
     // The estimated payload, which the figures read against the bytes actually transferred.
-    internal long ExpectedBytes { get; set; } = 8_000_000_000;
+    internal long ExpectedBytes { get; set; } = AcquisitionFootprint.RuntimeBytes;
     // Whether the install's progress last reported it stalled.
     private volatile bool _stalled;
     // Where the cancel command finds its confirmation, given by the page's notice.

@@ -516,7 +516,7 @@ public static class MachineCopy
     {
         // This returns null when saving here, when there is no install figure, or when the gap
         // between the total and the install is anything other than exactly 5_000_000_000 bytes.
-        if (savesHere || comesBytes <= 0 || inAllBytes - comesBytes != 5_000_000_000L)
+        if (savesHere || comesBytes <= 0 || inAllBytes - comesBytes != AcquisitionFootprint.WorkingMarginBytes)
         {
             return null;
         }

@@ -100,7 +100,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// Opening value only; the constructor replaces it with the nearest allowed size to the stored
     /// setting or to DefaultTileSize.
     /// </summary>
-    private int _tileSize = 124;
+    private int _tileSize = DefaultTileSize;
 
     private readonly HashSet<DraftImage> _live = new HashSet<DraftImage>();
     private readonly List<NewLikenessTileViewModel> _shown = new List<NewLikenessTileViewModel>();

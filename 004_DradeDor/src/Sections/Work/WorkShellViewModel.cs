@@ -297,7 +297,7 @@ public sealed class WorkShellViewModel : ObservableObject
 
     /// <summary>The width on screen, bounded as the owner's width is.</summary>
     public double PaneWidth =>
-        Math.Max(200, Math.Min(PaneWidths.Clamp(_ownerPaneWidth), WidestPane()));
+        Math.Max(PaneWidths.Narrowest, Math.Min(PaneWidths.Clamp(_ownerPaneWidth), WidestPane()));
 
     /// <summary>
     /// Clamps a drag to 200–400. If the result reaches the widest the window allows, the larger of
@@ -309,7 +309,7 @@ public sealed class WorkShellViewModel : ObservableObject
     {
         // NaN is dropped here because Math.Clamp would pass it through unchanged.
         if (double.IsNaN(width)) return;
-        var owner = Math.Clamp(width, 200, 400);
+        var owner = Math.Clamp(width, PaneWidths.Narrowest, PaneWidths.Widest);
         OwnerPaneWidth = owner >= WidestPane() ? Math.Max(_ownerPaneWidth, owner) : owner;
     }
 

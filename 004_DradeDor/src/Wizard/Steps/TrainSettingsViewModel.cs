@@ -201,7 +201,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
         // Clamped before the record copy is stored, e.g. 200 becomes 128 and 2 becomes 4. The
         // caller-member name passed to SetKnob is this property's name, so only this knob is
         // raised.
-        set => SetKnob(_draft.TrainingSettings with { NetworkDim = Clamp(value, 4, 128) });
+        set => SetKnob(_draft.TrainingSettings with { NetworkDim = Clamp(value, TrainingSettings.NetworkDimMin, TrainingSettings.NetworkDimMax) });
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
         get => _draft.TrainingSettings.NetworkAlpha;
         // Uses the same 4 to 128 range as the dimension, but each is clamped on its own; nothing
         // here ties the alpha to the dimension.
-        set => SetKnob(_draft.TrainingSettings with { NetworkAlpha = Clamp(value, 4, 128) });
+        set => SetKnob(_draft.TrainingSettings with { NetworkAlpha = Clamp(value, TrainingSettings.NetworkDimMin, TrainingSettings.NetworkDimMax) });
     }
 
     /// <summary>
@@ -222,7 +222,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
     {
         get => _draft.TrainingSettings.MaxTrainEpochs;
         // Epochs are held between 1 and 20, so a value of 0 is stored as 1.
-        set => SetKnob(_draft.TrainingSettings with { MaxTrainEpochs = Clamp(value, 1, 20) });
+        set => SetKnob(_draft.TrainingSettings with { MaxTrainEpochs = Clamp(value, TrainingSettings.EpochsMin, TrainingSettings.EpochsMax) });
     }
 
     /// <summary>
@@ -232,7 +232,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
     {
         get => _draft.TrainingSettings.NumRepeats;
         // Repeats use the same 1 to 20 range, e.g. 25 is stored as 20.
-        set => SetKnob(_draft.TrainingSettings with { NumRepeats = Clamp(value, 1, 20) });
+        set => SetKnob(_draft.TrainingSettings with { NumRepeats = Clamp(value, TrainingSettings.NumRepeatsMin, TrainingSettings.NumRepeatsMax) });
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
         get => _draft.TrainingSettings.LearningRate;
         // The double overload of Clamp is used, e.g. 0.001 becomes 0.0002 and 0.00001 becomes
         // 0.00005.
-        set => SetKnob(_draft.TrainingSettings with { LearningRate = Clamp(value, 0.00005, 0.0002) });
+        set => SetKnob(_draft.TrainingSettings with { LearningRate = Clamp(value, TrainingSettings.LearningRateMin, TrainingSettings.LearningRateMax) });
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
     {
         get => _draft.TrainingSettings.SaveEveryNEpochs;
         // Saving is held between every 1 and every 4 epochs.
-        set => SetKnob(_draft.TrainingSettings with { SaveEveryNEpochs = Clamp(value, 1, 4) });
+        set => SetKnob(_draft.TrainingSettings with { SaveEveryNEpochs = Clamp(value, TrainingSettings.SaveEveryMin, TrainingSettings.SaveEveryMax) });
     }
 
     /// <summary>
@@ -264,7 +264,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
         get => _draft.TrainingSettings.Resolution;
         // Only the range is enforced, e.g. 512 becomes 768 and 2048 becomes 1280; any value
         // between the bounds is kept as given.
-        set => SetKnob(_draft.TrainingSettings with { Resolution = Clamp(value, 768, 1280) });
+        set => SetKnob(_draft.TrainingSettings with { Resolution = Clamp(value, TrainingSettings.ResolutionMin, TrainingSettings.ResolutionMax) });
     }
 
     /// <summary>
@@ -275,7 +275,7 @@ public sealed partial class TrainSettingsViewModel : ObservableObject
         get => _draft.TrainingSettings.DiscreteFlowShift;
         // Clamped and stored even when the sampling is not Shift; ShowsDiscreteFlowShift only
         // hides the control.
-        set => SetKnob(_draft.TrainingSettings with { DiscreteFlowShift = Clamp(value, 1.6, 3.2) });
+        set => SetKnob(_draft.TrainingSettings with { DiscreteFlowShift = Clamp(value, TrainingSettings.DiscreteFlowShiftMin, TrainingSettings.DiscreteFlowShiftMax) });
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ public sealed partial class VoiceViewModel : ObservableObject, IFollowsLikeness,
     public static readonly TimeSpan TickInterval = TimeSpan.FromMilliseconds(50);
 
     /// <summary>Listening to what this computer plays stops by itself after this long.</summary>
-    public static readonly TimeSpan LongestListen = TimeSpan.FromSeconds(1800);
+    public static readonly TimeSpan LongestListen = TimeSpan.FromSeconds(RecordingAnalysis.MaxRecordingSeconds);
 
     /// <summary>
     /// Compared case-insensitively in ChooseAFileAsync: a picked file with one of these extensions
@@ -1780,16 +1780,16 @@ public sealed partial class VoiceViewModel : ObservableObject, IFollowsLikeness,
     private object PlayingTake { get; } = new();
 
     /// <summary>Shows the real count — never capped at the entry.</summary>
-    public string Count => VoiceCopy.Count(Runes(Text), 2000);
+    public string Count => VoiceCopy.Count(Runes(Text), VoiceLimits.MaxTextChars);
 
     /// <summary>
     /// Counted in runes: 2000 characters outside the Basic Multilingual Plane are allowed even
     /// though they are 4000 UTF-16 units.
     /// </summary>
-    public bool CountIsError => Runes(Text) > 2000;
+    public bool CountIsError => Runes(Text) > VoiceLimits.MaxTextChars;
 
     /// <summary>What is said when the text is over the 2000-character limit.</summary>
-    public static string TooMuchTextLine => VoiceCopy.TooMuchText(2000);
+    public static string TooMuchTextLine => VoiceCopy.TooMuchText(VoiceLimits.MaxTextChars);
     public bool ShowsTooMuchText => CountIsError;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Count), nameof(CountIsError),
@@ -1838,7 +1838,7 @@ public sealed partial class VoiceViewModel : ObservableObject, IFollowsLikeness,
     /// their attributes, and RefreshSpeak does so after a refresh.
     /// </summary>
     private bool CanSpeak() => Mode == VoiceMode.Speak && !LineInFlight
-        && Text.Trim().Length > 0 && Runes(Text) <= 2000;
+        && Text.Trim().Length > 0 && Runes(Text) <= VoiceLimits.MaxTextChars;
 
     /// <summary>Stops whatever is speaking, as the generate page's own Stop.</summary>
     [RelayCommand]
