@@ -7,7 +7,7 @@ namespace Calletec.Infrastructure.RunPod.Billing;
 /// <param name="QuotedTotal">The promised dollar total at the committed duration and rate; strictly positive.</param>
 /// <param name="PlanId">The stable per-plan identity the readout names; non-whitespace.</param>
 /// <param name="GpuPool">The GPU pool the plan runs in; non-whitespace.</param>
-/// <param name="RateUsed">The dollars-per-GPU-second rate the quote was priced at; strictly positive.</param>
+/// <param name="RateUsed">The dollars-per-GPU-hour rate the quote was priced at; strictly positive.</param>
 /// <param name="DurationProvenance">Where the quoted duration's estimate came from; non-whitespace.</param>
 public sealed record RentedPlanQuote(
     decimal QuotedTotal,
