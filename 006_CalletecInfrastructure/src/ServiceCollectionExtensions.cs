@@ -626,24 +626,23 @@ public static class ServiceCollectionExtensions
         {
             // The costing source is shared, so the read goes through the
             // chosen provider, whichever one it is.
-            decimal balance = await services.GetRequiredService<ICloudProvider>()
+            return await services.GetRequiredService<ICloudProvider>()
                 .GetAvailableBalanceUsdAsync(cancellationToken)
                 .ConfigureAwait(false);
-            return balance;
         }
-        catch (RunPodException panic)
+        catch (RunPodException ex)
         {
             throw new UncostedSubmissionException(
                 "Calletec could not read what this account holds, so it cannot check that the " +
                 "run can be paid for before it starts. Nothing has been submitted.",
-                panic);
+                ex);
         }
-        catch (HostingerException panic) when (panic.IsBalanceUnavailable)
+        catch (HostingerException ex) when (ex.IsBalanceUnavailable)
         {
             throw new UncostedSubmissionException(
                 "Calletec could not read what this account holds, so it cannot check that the " +
                 "run can be paid for before it starts. Nothing has been submitted.",
-                panic);
+                ex);
         }
     }
 
