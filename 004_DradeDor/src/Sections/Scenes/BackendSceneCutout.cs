@@ -26,11 +26,11 @@ namespace DradeDor.Sections.Scenes;
 /// <summary>
 /// Cuts the figure out of the chosen picture into the backend's
 /// <see cref="SceneCutoutPath"/> copy through the bundled
-/// <c>cutout_frame.py</c> script (issue 419, northstar 6.14).
+/// <c>cutout_frame.py</c> script.
 ///
-/// The live subject mask (<c>person-mask-pphumanseg</c>, ADR-026 TWO) is a
+/// The live subject mask (<c>person-mask-pphumanseg</c>) is a
 /// continuous matte — one survivor of its three-model cutout comparison
-/// (issue 356) — so the copy keeps the figure's real edges instead of
+/// — so the copy keeps the figure's real edges instead of
 /// cutting a hard silhouette hole. The script stays on the python line, the
 /// same line <c>LatentFrameGenerator</c> drives: no C#
 /// re-implementation of the model, no oracle.
@@ -47,7 +47,7 @@ public sealed class BackendSceneCutout : ISceneCutout
 
     /// <summary>
     /// The pack artefact cuts the figure out. The live subject mask is a
-    /// continuous matte (ADR-026 TWO, northstar 6.14): the combed dance
+    /// continuous matte: the combed dance
     /// copy's edges spread 10.00 px where the hard RVM matte's spread to
     /// 12.30, a halo the flood fill converted into speckle, not removed.
     /// rvm-mobilenetv3-fp32 leaves the RVM series column in place until a
@@ -124,7 +124,7 @@ public sealed class BackendSceneCutout : ISceneCutout
 
     /// <summary>
     /// Whether this machine could cut a figure out now, and the blocker when
-    /// it cannot (issue 795). Order mirrors <see cref="CutOutAsync"/>: a
+    /// it cannot. Order mirrors <see cref="CutOutAsync"/>: a
     /// missing runtime or script answers <see cref="SceneCutoutGap.Script"/>
     /// first; a staged runtime with the model not downloaded answers
     /// <see cref="SceneCutoutGap.Model"/>.
@@ -283,9 +283,9 @@ public sealed class BackendSceneCutout : ISceneCutout
                 return script;
             }
 
-            // The backend sits on the pack shell now (northstar 6.10): the
+            // The backend sits on the pack shell now: the
             // runtime extracts the script out of it before a caller may run
-            // it, whatever the configured backend directory says (#1001).
+            // it, whatever the configured backend directory says.
             runtime.EnsureBackendScripts();
             // The scripts directory comes from the environment resolved above; a null or empty
             // value skips the second lookup.
@@ -373,8 +373,8 @@ public sealed class BackendSceneCutout : ISceneCutout
             return Refused(sourcePath, predicted, "the cutout script named a different file for this frame");
         }
 
-        // Ok is the script's claim; the file is the fact (issue 360's loop
-        // lesson: read the written file back). A claimed copy that is not in
+        // Ok is the script's claim; the file is the fact, so read
+        // the written file back. A claimed copy that is not in
         // place reads as refused, so no surface ever shows a missing cutout.
         var written = File.Exists(predicted);
         // Ok in the result is true only when the script reported success, named the predicted
@@ -407,16 +407,16 @@ public sealed class BackendSceneCutout : ISceneCutout
     // schema, matched case-insensitively by System.Text.Json. The schema is
     // this file's own private contract with a file in scripts/latent/** — a
     // source tree the shared serializer registry (src/Core/Common) must not
-    // be re-opened for (PR #1000 review; the J-foundation is issue 1001). The
+    // be re-opened for. The
     // kebab artefact-id record shape that registry's generator rule guards is
-    // what actually trips here: it is the shared pack manifest shape (ICT
-    // 1213875). One Core source-generation context carrying both fields is
-    // the remaining door; the call is issue 1002, and the waiver retires with
-    // it (issue 759 triage).
+    // what actually trips here: it is the shared pack manifest shape.
+    // One Core source-generation context carrying both fields is
+    // the remaining door, and the waiver retires with
+    // it.
     [UnconditionalSuppressMessage(
         "Trimming",
         "IL2026",
-        Justification = "ScriptRecord is a private python-script wire shape; CalletecJson carries Core source generation for shared fields (issue 759 triage).")]
+        Justification = "ScriptRecord is a private python-script wire shape; CalletecJson carries Core source generation for shared fields.")]
     private static async Task<List<ScriptRecord>> DeserializeAsync(
         Stream json,
         CancellationToken cancellationToken)

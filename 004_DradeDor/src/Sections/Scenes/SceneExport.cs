@@ -19,7 +19,7 @@ namespace DradeDor.Sections.Scenes;
 /// of silently colliding names.
 ///
 /// The PNG default keeps the SDXL <c>latent_frame_path</c> geometry and the
-/// ControlNet hand-off that builds on it. The transparent PNG (issue 419)
+/// ControlNet hand-off that builds on it. The transparent PNG
 /// comes from <see cref="ISceneCutout"/>, which cuts the figure out into the
 /// backend's copy.
 /// </summary>
@@ -42,7 +42,7 @@ public interface ISceneExport
 }
 
 /// <summary>
-/// The transparent export's provider (issue 419).
+/// The transparent export's provider.
 ///
 /// The live provider is <see cref="BackendSceneCutout"/>, which runs the
 /// bundled cutout script on the python line and writes the copy where the
@@ -53,7 +53,7 @@ public interface ISceneCutout
 {
     /// <summary>
     /// Whether this machine could cut a figure out now, and the blocker when
-    /// it cannot (issue 795). The answer is the same one
+    /// it cannot. The answer is the same one
     /// <see cref="CutOutAsync"/> starts with, and it changes when the model
     /// finishes downloading — a long-lived consumer asks again instead of
     /// keeping the first answer.
@@ -99,7 +99,7 @@ public sealed record SceneExportResult(
     public bool LookApplied => !Look.IsNone;
 
     /// <summary>
-    /// Whether the exported file's outskirts are transparent (issue 419):
+    /// Whether the exported file's outskirts are transparent:
     /// the figure kept on a clear canvas.
     /// </summary>
     public bool TransparentBackground => Format == SceneExportFormat.TransparentPng && ExportedPath is not null;
@@ -109,9 +109,9 @@ public sealed record SceneExportResult(
 }
 
 /// <summary>
-/// Copies the source into the destination folder (issue 283).
+/// Copies the source into the destination folder.
 ///
-/// The transparent format (issue 419) hands the picture to the cutout
+/// The transparent format hands the picture to the cutout
 /// provider and reports the copy it wrote. A figure that was not found, with
 /// nothing saved, is a refusal with its message, never a plain copy dressed
 /// as a cutout.
@@ -119,7 +119,7 @@ public sealed record SceneExportResult(
 /// <remarks>
 /// The PNG arm keeps the source bytes, so the chosen frame's geometry, seed
 /// and any look stored beside it travel unchanged:
-/// <c>latent_frame_path</c> (northstar 3.2) and the ControlNet hand-off can
+/// <c>latent_frame_path</c> and the ControlNet hand-off can
 /// still read the file out of the destination, and the export makes sense
 /// where backend callers already look for <c>latent_frame.png</c>,
 /// <c>latent_frame.json</c> and its <c>.look</c> sidecar seam.

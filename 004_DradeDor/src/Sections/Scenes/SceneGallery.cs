@@ -29,7 +29,7 @@ public interface ISceneGallery
 
     /// <summary>
     /// Appends <paramref name="images"/> in order, announcing the arrivals as
-    /// one collection change instead of one per picture (issue 282).
+    /// one collection change instead of one per picture.
     /// </summary>
     /// <remarks>
     /// Startup restores and the post-generation follow both append a batch;
@@ -48,7 +48,7 @@ public interface ISceneGallery
 
     /// <summary>
     /// Swaps the exact <paramref name="image"/> the caller last observed for
-    /// <paramref name="replacement"/> (issue 282). The replacement keeps the
+    /// <paramref name="replacement"/>. The replacement keeps the
     /// image's place; returns <c>false</c> when no matching entry remains.
     /// Used by late-arriving metadata or decoded preview bytes so the
     /// gallery's identity contract is the rewrite's, not an invariant of the
@@ -58,7 +58,7 @@ public interface ISceneGallery
 
     /// <summary>
     /// Rewrites every loaded image through <paramref name="rewrite"/> under one
-    /// publication (issue 282): one reset. An image the rewrite hands back
+    /// publication: one reset. An image the rewrite hands back
     /// unchanged keeps its entry; nothing is announced when no image changed.
     /// </summary>
     /// <returns>How many images the rewrite replaced.</returns>

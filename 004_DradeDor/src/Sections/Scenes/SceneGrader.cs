@@ -103,7 +103,7 @@ public sealed class BackendSceneGrader : ISceneGrader
     private readonly Func<Calletec.Infrastructure.Journal.IAppDataPaths?> _paths;
 
     /// <summary>
-    /// Late-bound: every access resolves the value at that time (issue 451).
+    /// Late-bound: every access resolves the value at that time.
     /// </summary>
     public BackendSceneGrader(
         Func<IProcessRunner> processRunner,
@@ -432,7 +432,7 @@ public sealed class BackendSceneGrader : ISceneGrader
     // The script's own wire shape; private, so the unreferenced members are trim-safe to live.
     [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage(
         "Trimming", "IL2026",
-        Justification = "ScriptRecord is a private python-script wire shape; CalletecJson carries Core source generation for shared fields (issue 759 triage).")]
+        Justification = "ScriptRecord is a private python-script wire shape; CalletecJson carries Core source generation for shared fields.")]
     private static async Task<List<ScriptRecord>?> DeserializeAsync(Stream json, CancellationToken cancellationToken)
         => await JsonSerializer.DeserializeAsync<List<ScriptRecord>>(
                 json, CalletecJson.Options, cancellationToken)

@@ -57,7 +57,7 @@ namespace DradeDor.Sections.Scenes
     /// decision wears.
     /// </para>
     /// <para>
-    /// Scene colouring was removed in #281. #261 had added a second step for it,
+    /// Scene colouring was removed. An earlier build had added a second step for it,
     /// inside this passage; this build takes it right back out rather than leaving
     /// a step the owner does not want anywhere in Calletec.
     /// </para>
@@ -97,11 +97,11 @@ namespace DradeDor.Sections.Scenes
         // The note WHY that time was quoted, a line with its heading of its own. It
         // NAMES THE PLACE, when the render asked this computer rather than the cloud,
         // without which "Estimated: 6 minutes" is not the same claim owned in two
-        // renders, and the line a test greps (#283, #326-A).
+        // renders, and the line a test greps.
         private string _calletecCloudAdviceLine;
 
         // The standing line for a run that is going NOW, the same line whichever pane
-        // wears it (#191-J): one line for an owner running this on the cloud and one
+        // wears it: one line for an owner running this on the cloud and one
         // watching Calletec run its own render, or none when there is no time to quote.
         private string _calletecCloudLiveLine;
 
@@ -109,7 +109,7 @@ namespace DradeDor.Sections.Scenes
         // render already spends a page for its estimate, and the colour scene finding
         // its light adds a second, so two reads are in flight at once; a read still
         // asking the cloud when the other arrives would otherwise land afterwards and
-        // put back the answer nobody asked for (#267-M).
+        // put back the answer nobody asked for.
         private int _calletecCloudEstimateGeneration;
 
         // The windows the honest two-line rule is judged against: how long this render
@@ -146,8 +146,7 @@ namespace DradeDor.Sections.Scenes
         /// The one notice renderer for this section, or null. Relayed to the gallery and
         /// the retirement view model, the painters that raise the notices this section
         /// wears. The window's own host is what paints them when the window assigns it
-        /// one; this keeps the test friend's promise that a notice got COMPOSED
-        /// (#177-G19).
+        /// one; this keeps the test friend's promise that a notice got COMPOSED.
         /// </summary>
         private readonly INoticeBox _notice;
         /// <summary>
@@ -275,8 +274,8 @@ namespace DradeDor.Sections.Scenes
 
         /// <summary>
         /// Why the shape, size and style panels are away while Your machine
-        /// points at a rented card. Those pictures cross the cut unmarked
-        /// (#278), so the panels go rather than promise what the content
+        /// points at a rented card. Those pictures cross the cut unmarked,
+        /// so the panels go rather than promise what the content
         /// filter cannot clear; the strength stays, it is an honest dial.
         /// </summary>
         internal const string SceneStylesUnavailableOnRentedCardCopy = "Scene styles are not available while Your machine points at a rented card.";
@@ -405,8 +404,8 @@ namespace DradeDor.Sections.Scenes
 
         /// <summary>
         /// Why the currently chosen shape is being tagged Trained, said on the card
-        /// itself rather than only on the likeness page. Pointer only, per #278
-        /// point 8: the colour scene's own workbench repeats the trained tag user
+        /// itself rather than only on the likeness page. Pointer only:
+        /// the colour scene's own workbench repeats the trained tag user
         /// to user on its own page, so the per-control support text stops before
         /// it becomes noisy beside that.
         /// </summary>
@@ -432,7 +431,7 @@ namespace DradeDor.Sections.Scenes
         /// <summary>
         /// The standing line under the scene box. This window only ever renders
         /// adult scenes, so the wording never names or assumes a gender, and there is
-        /// no colouring scene any more (#281).
+        /// no colouring scene any more.
         /// </summary>
         public const string AdultSubjectCopy = "Every scene is set for an adult subject, and Calletec never guesses a gender from a name.";
 
@@ -444,7 +443,7 @@ namespace DradeDor.Sections.Scenes
 
         /// <summary>
         /// The scene box's heading, short because the idea pills above hold the
-        /// longer examples (#277). Short enough that a pill's own caption cannot
+        /// longer examples. Short enough that a pill's own caption cannot
         /// say the same thing at the same size under it.
         /// </summary>
         public const string SceneBoxLabel = "Describe the scene";
@@ -465,11 +464,11 @@ namespace DradeDor.Sections.Scenes
         public const string PaneLikenessLabel = "Likeness";
 
         /// <summary>
-        /// The right column: the frame around what is in it (#255).
+        /// The right column: the frame around what is in it.
         /// </summary>
         public const string PaneFrameLabel = "Frame";
 
-        /// <summary>The plus sign naming the Frame column's toggle, a modal over the whole screen (#255).</summary>
+        /// <summary>The plus sign naming the Frame column's toggle, a modal over the whole screen.</summary>
         public const string ChangeFrameLabel = "Change the frame";
 
         /// <summary>Shown while the frame matches the one the owner's likeness was trained at.</summary>
@@ -492,7 +491,7 @@ namespace DradeDor.Sections.Scenes
 
         /// <summary>
         /// The centre column. Name only: its test in Views/ScenesView.axaml.cs isolates
-        /// the XAML safety scoping from the view model (#251).
+        /// the XAML safety scoping from the view model.
         /// </summary>
         public const string PaneSceneLabel = "Scene";
         /// <summary>
@@ -513,7 +512,7 @@ namespace DradeDor.Sections.Scenes
 
         /// <summary>
         /// Short on purpose, so a row that wrapped here would not cover the
-        /// Create button that sits right under (#251).
+        /// Create button that sits right under.
         /// </summary>
         public const string NoLikenessLeftHeading = "No likeness";
         /// <summary>
@@ -541,7 +540,7 @@ namespace DradeDor.Sections.Scenes
         /// </summary>
         private string _followedLikenessId;
 
-        // The one row's facts (#308). FOLLOWED by value rather than living in the folder
+        // The one row's facts. FOLLOWED by value rather than living in the folder
         // scan's own models, so it survives a re-scan that the delete below then runs,
         // and so a row that was never listed still has something to show: the re-scan's
         // "hide a broken row" filter, which under one row is exactly the button, never
@@ -554,7 +553,7 @@ namespace DradeDor.Sections.Scenes
         private bool _followedWasListed;
 
         /// <summary>
-        /// The likeness's name, written down where the list is not (#308). It WAS only
+        /// The likeness's name, written down where the list is not. It WAS only
         /// there, rows filter away and a re-scan rebuilds them, so the window forgot a
         /// name the owner had just read back.
         /// </summary>
@@ -582,7 +581,7 @@ namespace DradeDor.Sections.Scenes
         private ICalletecCloudSession _calletecCloudSession;
 
         // The SHARED likeness + tier pickers, the panel Cloud GPU and Out of GPU credits
-        // wear (#1665): the Likeness dropdown and the Signed in / Sign in / Register header
+        // wear: the Likeness dropdown and the Signed in / Sign in / Register header
         // are built by CalletecCloudSignInStrip and bound from this section's own picker.
         // Every LIKENESS behaviour below (the follow, the clear, load, persist) still runs
         // through ApplySelectedLikeness; the tier picker carries the tier.
@@ -593,8 +592,8 @@ namespace DradeDor.Sections.Scenes
         /// </summary>
         private CalletecCloudTierPickerViewModel _calletecTierPicker;
 
-        // The §4.2C Quality/Speed strip beside the pictures model, built from the same
-        // enabled catalogues the strip's tier picker joins (BUG #2070-B). Null until a
+        // The Quality/Speed strip beside the pictures model, built from the same
+        // enabled catalogues the strip's tier picker joins. Null until a
         // render tab provides those catalogues.
         private IReadOnlyList<CalletecCloudQualitySpeedRowViewModel> _calletecQualitySpeedRows;
         /// <summary>
@@ -604,7 +603,7 @@ namespace DradeDor.Sections.Scenes
         private CalletecCloudIslandCapabilities _scenesIslandCapabilities;
         private bool _providerChoiceLetGo;
 
-        // The §12.4 copy, one truthful reason per state (#409 point 8).
+        // The copy, one truthful reason per state.
         internal const string TurnOnCalletecCloudToMakeScenesCopy = "Turn on Calletec Cloud on Cloud GPU to make a scene. This computer is set up to make them there.";
         /// <summary>
         /// Internal const wording for the states that can stop a render, one sentence for each.
@@ -619,10 +618,10 @@ namespace DradeDor.Sections.Scenes
         /// </summary>
         internal const string CalletecCloudHasNothingForScenesCopy = "Calletec Cloud has nothing to offer right now, so no scene can be made. Choose Try again later.";
 
-        /// <summary>Every gate this series adds names the missing step and is never inert (#409/#410).</summary>
+        /// <summary>Every gate this series adds names the missing step and is never inert.</summary>
         internal const string SignInForTheChosenTierCopy = "Sign in to Calletec Cloud to make a scene on the tier you chose.";
 
-        /// <summary>The tiers read's own state and its retry (#441-ARJ-A II.c), the shape Cloud GPU wears.</summary>
+        /// <summary>The tiers read's own state and its retry, the shape Cloud GPU wears.</summary>
         internal const string ReadingCalletecCloudTiersCopy = "Calletec Cloud's tiers are on their way. Choose one to make a scene once they are here.";
         /// <summary>
         /// The wording for an unreached cloud, paired with the label of the retry that reads the
@@ -647,18 +646,18 @@ namespace DradeDor.Sections.Scenes
         // waiting: the first pass can give up at its deadline while the one behind
         // it is still going, and with no record a guard asking whether anyone waits
         // would clear the state a stacked read then noticed was wrong, and every
-        // button with it (#476-K-B 2,5).
+        // button with it.
         private TiersRead _calletecTiersRead;
 
         // Token-free, so its wording pins in the seam.
         internal const string SignInToMakeScenesCopy = "Sign in to Calletec Cloud to make a scene. This computer is set up to make them there.";
 
-        // M9 switch one: §4.3 idle ON, §4.4 machine-check OFF. The toggle is where
-        // them-away-they-pay becomes checkable instead of a promise (#244-P).
-        // M9 switch two (#423 point 7): ON, the owner chose the tab's own remembered
+        // Switch one: idle ON, machine-check OFF. The toggle is where
+        // them-away-they-pay becomes checkable instead of a promise.
+        // Switch two: ON, the owner chose the tab's own remembered
         // drop shape, "like everything else does". ONLY once the inputs are real and
         // the identity resolved (shownWhereItIsMade is not None);
-        // a missing input shows a visible note rather than hiding (#423 point 9).
+        // a missing input shows a visible note rather than hiding.
         private bool? _shownWhereItIsMade;
         /// <summary>
         /// The file name given to a likeness sent to the cloud. The suffix is the safetensors
@@ -762,7 +761,7 @@ namespace DradeDor.Sections.Scenes
         /// The subject word the likeness's trigger pairs with, verbatim, or null when
         /// the run has not answered. The materialised caption a custom scene wears and
         /// the gallery and the spoken line name the owner by is always the trigger and
-        /// subject joined like this (#325); the name on its own is how a caption of a
+        /// subject joined like this; the name on its own is how a caption of a
         /// different SHAPE, the one a scene style fuses into the adapter, is named, in
         /// the words that adapter was actually given.
         /// </summary>
@@ -795,7 +794,7 @@ namespace DradeDor.Sections.Scenes
         /// <summary>Said next to the field when the names will not be kept, rather than the rename silently doing nothing.</summary>
         public const string NameNotSavedLine = "The name was not saved.";
 
-        /// <summary>Why, when the protection under the list would not let Calletec save the name (#125-F).</summary>
+        /// <summary>Why, when the protection under the list would not let Calletec save the name.</summary>
         public const string NameNotSavedReason = "Calletec could not read or write its file of likeness names, so the likeness keeps the name it had.";
         /// <summary>
         /// Readonly stores for identities, the likeness registry, the execution choice, the rented
@@ -843,7 +842,7 @@ namespace DradeDor.Sections.Scenes
         private readonly RetirementViewModelFactory _retirementFactory;
 
         /// <summary>
-        /// Deletes the one likeness the Likeness pane has chosen (#283), asking first on the same page when a render still wants it. Disabled until there is a likeness.
+        /// Deletes the one likeness the Likeness pane has chosen, asking first on the same page when a render still wants it. Disabled until there is a likeness.
         /// </summary>
         private readonly RelayCommand _retireLikenessCommand;
         /// <summary>
@@ -865,7 +864,7 @@ namespace DradeDor.Sections.Scenes
         /// <summary>The heading over the answer to a delete that was asked for but never made, which names what kept it.</summary>
         public const string RetireRefusedHeading = "Before this likeness can be deleted";
 
-        /// <summary>The acting sentence while a likeness is still being made (#348-E).</summary>
+        /// <summary>The acting sentence while a likeness is still being made.</summary>
         public const string RetireDuringRenderCopy = "A scene of this likeness is being made. It can be deleted once the scene is done or stopped.";
 
         /// <summary>The likeness a render is being made under, held for as long as the render is so a second render cannot start and two of them cannot share one card.</summary>
@@ -893,7 +892,7 @@ namespace DradeDor.Sections.Scenes
         /// <summary>The scene page's Make the picture button.</summary>
         public const string RenderLabel = "Render";
 
-        /// <summary>Clears the form for another scene without changing the likeness (#283, BUG #2727 includes scene styles).</summary>
+        /// <summary>Clears the form for another scene without changing the likeness, scene styles included.</summary>
         public const string NewSceneLabel = "New scene";
 
         /// <summary>Says each page's own Back button, which is the toolbar's Previous by its other name everywhere else.</summary>
@@ -902,8 +901,8 @@ namespace DradeDor.Sections.Scenes
         /// <summary>
         /// Hands the Likeness page's own banner Train easier button to the screen that
         /// makes a training decision, because the Scenes screen's further addition and
-        /// train-worker creation both live there (#318-A). FAST-PATH: when the
-        /// Library's own section owns the same creation (#323), the owner marked the
+        /// train-worker creation both live there. FAST-PATH: when the
+        /// Library's own section owns the same creation, the owner marked the
         /// foundation page a skip, so this goes straight to it rather than racing a
         /// screen that is still reading the card.
         /// </summary>
@@ -914,7 +913,7 @@ namespace DradeDor.Sections.Scenes
         public const string OpenSettingsLabel = "Open Settings";
 
         /// <summary>
-        /// The passage. Starts on This likeness (#252), so a fresh install opens on
+        /// The passage. Starts on This likeness, so a fresh install opens on
         /// the one decision with nothing already chosen for it rather than on a frame
         /// and a scene box the owner has no likeness for yet.
         /// </summary>
@@ -969,7 +968,7 @@ namespace DradeDor.Sections.Scenes
         /// chosen, or says nothing when there is no price to say. Every exit clears
         /// what it set, back to what Calletec said before this screen had a tier.
         /// <para>
-        /// <b>Placement</b>, chosen by WHO runs this render (#283, #326-A). A render
+        /// <b>Placement</b>, chosen by WHO runs this render. A render
         /// is ONE picture, and this is the screen that spends it: the owner's own card
         /// when <see cref="IRenderRoad" /> has answered it, the cloud when the answer
         /// is Calletec Cloud. Deciding it again here, from headline availability alone,
@@ -989,7 +988,7 @@ namespace DradeDor.Sections.Scenes
             // with three now in flight they patiently miss: a read still asking the
             // cloud may land after one that carried the card's numbers, or the one
             // that carried the card's numbers may land after one asking, and either
-            // way a caller reads the wrong label for the render it is about (#267-M).
+            // way a caller reads the wrong label for the render it is about.
             int generation = Interlocked.Increment(ref _calletecCloudEstimateGeneration);
             // Each exit path takes a generation number first. So even a refresh that stops here
             // makes any older read still in flight fail its check when it lands, and it is
@@ -1089,7 +1088,7 @@ namespace DradeDor.Sections.Scenes
         /// </summary>
         /// <param name="state">The state the read said.</param>
         /// <param name="heldUntilMs">
-        /// The host deadline for this hold (#341-C episode key). Rebound while the same
+        /// The host deadline for this hold, its episode key. Rebound while the same
         /// holding hold is being shown: a late or merged read must name the deadline
         /// of the job the user actually pressed, never a later job's.
         /// </param>
@@ -1137,7 +1136,7 @@ namespace DradeDor.Sections.Scenes
             {
                 // What follows a HELD line is a fresh running window, not the hold quoted
                 // on from the press. A missed answer in between resumes rather than
-                // restarting: the render really may still be going (#191-J).
+                // restarting: the render really may still be going.
                 if (_calletecCloudSeenHeld)
                 {
                     // Worked example: pressed at 10:00, held reports from 10:01 to 10:20, first
