@@ -16,18 +16,18 @@ using DradeDor.Voice;
 namespace DradeDor.Sections.Home;
 
 /// <summary>
-/// What the return speaks to the operator. IA §1.3-bis.
+/// What the return speaks to the operator.
 ///
-/// A greeting that is true when it is said, and held until the operator enters. The only turn that carries an exception in the whole product (`D7-app/ia.md` §0.2, `design.md` Q16): the phrase is clock-true against
+/// A greeting that is true when it is said, and held until the operator enters. The only turn that carries an exception in the whole product: the phrase is clock-true against
 /// the machine clock; the conditional fact that lets a locally driven past read as away is carried on the stamp, named and held — that is where the operator's clock is asked.
 ///
 /// Deliberately thin: the phrase from <see cref="ClockTrueGreeting"/>, the third line of the authored triple (<see cref="Tagline"/>), the enter affordance, and —
 /// above that, while it stands — <c>what the machine did while the operator was away</c> (<see cref="WaitingOnReturnReader"/>): training finished an hour ago, photographs wait in New likeness. Voice review
-/// is not here; it is deferred behind Gate 3 (<c>docs/d14-plan.md</c> §3).
+/// is not here; it is deferred.
 /// </summary>
 public sealed partial class HomeViewModel : ObservableObject
 {
-    // §0.4: the shell's own register, the same sentence written here and on the Welcome screen; the words are the operator's.
+    // The shell's own register, the same sentence written here and on the Welcome screen; the words are the operator's.
     internal const string SeeYourLikenessLabel = "See your likeness";
     internal const string GoOnWithYourPhotographsLabel = "Go on with your photographs";
     /// <summary>
@@ -89,10 +89,10 @@ public sealed partial class HomeViewModel : ObservableObject
     /// <summary>"Good morning / afternoon / evening" — the clock read once, when the view is composed. See <see cref="ClockTrueGreeting"/> for why once.</summary>
     public string Greeting { get; }
 
-    /// <summary>The third line of the triple: "Your likeness. On your machine." (IA §0.1.)</summary>
+    /// <summary>The third line of the triple: "Your likeness. On your machine."</summary>
     public string Tagline { get; } = "Your likeness. On your machine.";
 
-    /// <summary>The primary affordance's label when nothing waits: "Enter Calletec" (IA §0.4).</summary>
+    /// <summary>The primary affordance's label when nothing waits: "Enter Calletec".</summary>
     public string EnterLabel { get; } = "Enter Calletec";
 
     /// <summary>
@@ -101,18 +101,18 @@ public sealed partial class HomeViewModel : ObservableObject
     /// </summary>
     public bool HasWaiting => _current is not null;
 
-    /// <summary>Training finished while the window was closed (IA §1.3-bis row one).</summary>
+    /// <summary>Training finished while the window was closed.</summary>
     public bool WaitingIsTraining => _current is TrainingFinishedWhileAway;
 
-    /// <summary>Photographs wait in New likeness's second step (IA §1.3-bis row two) — never under a running job: the step is unreachable then and this row never forms. Design decision Q30.</summary>
+    /// <summary>Photographs wait in New likeness's second step — never under a running job: the step is unreachable then and this row never forms.</summary>
     public bool WaitingIsPhotographs => _current is PhotographsWaiting;
 
     /// <summary>
-    /// What the machine did while the window was closed — computed at return time and held until the operator reads it (IA §1.3-bis).
+    /// What the machine did while the window was closed — computed at return time and held until the operator reads it.
     ///
     /// Training wins when both stand: a finished run is the news of the moment, and <see cref="PrimaryLabel"/> already points the visit at its work. Null when nothing waits.
-    /// The sentence says where the machine left off without addressing the operator or inviting him (§0.2); the detail line, a second alpha-dim tone under it (§0.1), speaks the journal's own words —
-    /// the first-picture tripwire, and where a stopped accumulation last settled. Both prose the operator authors is authored once (§0.3).
+    /// The sentence says where the machine left off without addressing the operator or inviting him; the detail line, a second alpha-dim tone under it, speaks the journal's own words —
+    /// the first-picture tripwire, and where a stopped accumulation last settled. Both prose the operator authors is authored once.
     /// </summary>
     public string? WaitingHeadline
     {
@@ -155,13 +155,13 @@ public sealed partial class HomeViewModel : ObservableObject
     };
 
     /// <summary>
-    /// The primary affordance's label: the work to see, or enter (IA §0.4).
+    /// The primary affordance's label: the work to see, or enter.
     /// </summary>
     /// <remarks>
-    /// <see cref="PhotographsWaiting"/> never has a component to carry it: New likeness's second step is unreachable while the accumulation it displays runs
-    /// (design decision Q26; <c>../docs/d14-plan.md</c> §9). Left null it would click as <see cref="Primary"/>'s null-tab fallthrough — a plain <see cref="Enter"/> that lands
-    /// on New likeness's first step while the run reports it busy, inviting a restart the spam guard then refuses (Architect §9.1).
-    /// Calling back to New likeness is the right invitation regardless: the distilling ending (Q15) and the access-denied refusal
+    /// <see cref="PhotographsWaiting"/> never has a component to carry it: New likeness's second step is unreachable while the accumulation it displays runs.
+    /// Left null it would click as <see cref="Primary"/>'s null-tab fallthrough — a plain <see cref="Enter"/> that lands
+    /// on New likeness's first step while the run reports it busy, inviting a restart the spam guard then refuses.
+    /// Calling back to New likeness is the right invitation regardless: the distilling ending and the access-denied refusal
     /// meet the operator there (<c>HomeView</c>).
     /// </remarks>
     public string PrimaryLabel => _current switch
@@ -171,7 +171,7 @@ public sealed partial class HomeViewModel : ObservableObject
         _ => EnterLabel,
     };
 
-    /// <summary>The secondary affordance's label, present exactly when there is work to see (IA §0.4).</summary>
+    /// <summary>The secondary affordance's label, present exactly when there is work to see.</summary>
     public string? SecondLabel => HasWaiting ? EnterLabel : null;
 
     /// <summary>The tab the primary affordance opens, or <c>null</c> when there is none (<see cref="PrimaryLabel"/>).</summary>
@@ -190,7 +190,7 @@ public sealed partial class HomeViewModel : ObservableObject
         _enterWork = enterWork ?? throw new ArgumentNullException(nameof(enterWork));
     }
 
-    /// <summary>Gap 20 (d14-plan §4.2): the shell's own open, for the waiting row's buttons. Returns false when the shell's policy refuses it.</summary>
+    /// <summary>The shell's own open, for the waiting row's buttons. Returns false when the shell's policy refuses it.</summary>
     internal void AttachOpenTab(Func<string, bool> openTab)
     {
         // A null opener is rejected here; leaving the opener unattached instead makes every
@@ -200,8 +200,8 @@ public sealed partial class HomeViewModel : ObservableObject
 
     /// <summary>
     /// The operator has come back to Home (every entry into the shell: the first screen after startup, and every return).
-    /// The fact behind the waiting row reads again (design decision Q22): the return moment is exactly when "away" just changed its answer, and
-    /// <c>KickOff</c> runs on a thread pool thread — the first reads land before the exit checkpoint's state is settled (<c>../docs/d14-plan.md</c> §14).
+    /// The fact behind the waiting row reads again: the return moment is exactly when "away" just changed its answer, and
+    /// <c>KickOff</c> runs on a thread pool thread — the first reads land before the exit checkpoint's state is settled.
     /// </summary>
     internal void Shown()
     {
@@ -210,7 +210,7 @@ public sealed partial class HomeViewModel : ObservableObject
         _waiting?.ReadAgain();
     }
 
-    /// <summary>Gap 20 (d14-plan §4.2): the shell's own open, for <c>HomeView</c>'s buttons, after invocation-time gating. False when the shell's policy refuses it.</summary>
+    /// <summary>The shell's own open, for <c>HomeView</c>'s buttons, after invocation-time gating. False when the shell's policy refuses it.</summary>
     internal bool OpenTab(string tabId)
     {
         // Returns false both when the shell refuses and when AttachOpenTab was never called, so
@@ -219,7 +219,7 @@ public sealed partial class HomeViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The single entry bar (IA §0.4): one primary affordance, carrying the words and the long Space acceleration — view-level key handling, never this bar nor Esc —
+    /// The single entry bar: one primary affordance, carrying the words and the long Space acceleration — view-level key handling, never this bar nor Esc —
     /// and one secondary affordance, present exactly when <see cref="SecondLabel"/> is.
     /// </summary>
     [RelayCommand]
@@ -243,7 +243,7 @@ public sealed partial class HomeViewModel : ObservableObject
     [RelayCommand]
     private void Primary()
     {
-        // A waiting-on-return row's affordance opens the tab it names (IA §1.3-bis). The shell's OpenTab can
+        // A waiting-on-return row's affordance opens the tab it names. The shell's OpenTab can
         // refuse (e.g. Training while a run is busy) — then the visit falls back to a plain Enter rather than
         // doing nothing for a click.
         if (WaitingTabId is { } tab && OpenTab(tab))
@@ -259,7 +259,7 @@ public sealed partial class HomeViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The fact moved — possibly on a job or snapshot thread (<c>../docs/d14-plan.md</c> §12.2); marshal before touching the bound state.
+    /// The fact moved — possibly on a job or snapshot thread; marshal before touching the bound state.
     /// </summary>
     private void OnWaitingChanged(object? sender, EventArgs e)
     {

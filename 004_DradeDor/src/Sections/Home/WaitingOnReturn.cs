@@ -20,7 +20,7 @@ using Microsoft.Extensions.Logging;
 namespace DradeDor.Sections.Home;
 
 /// <summary>
-/// The held fact Home reads for its waiting row (IA §1.3-bis): the current report, its change notification, and the invitation to read it again.
+/// The held fact Home reads for its waiting row: the current report, its change notification, and the invitation to read it again.
 /// </summary>
 public interface IWaitingOnReturn
 {
@@ -45,40 +45,40 @@ public interface IWaitingOnReturn
 }
 
 /// <summary>
-/// What the machine did while the operator was away (IA §1.3-bis).
+/// What the machine did while the operator was away.
 /// </summary>
 /// <remarks>
-/// A named held report, computed at return time and held until Home is entered (design decisions Q22, Q27) — never the passage the operator just crossed: the wizard's exits are deliberately silent (Q7), so a thing said as it happened would double in the place it is said. Computed by <see cref="WaitingOnReturnReader"/>.
+/// A named held report, computed at return time and held until Home is entered — never the passage the operator just crossed: the wizard's exits are deliberately silent, so a thing said as it happened would double in the place it is said. Computed by <see cref="WaitingOnReturnReader"/>.
 /// <para>Record-shaped so the view model's change detection is value equality against its held copy.</para>
 /// </remarks>
 public abstract record WaitingOnReturn;
 
 /// <summary>
-/// Training finished while the runtime worked in the background — a terminal state this run's own journal reported (IA §1.3-bis row one). The line above Home's own: <c>X finished training at 14:32</c> (IA §0.2).
+/// Training finished while the runtime worked in the background — a terminal state this run's own journal reported. The line above Home's own: <c>X finished training at 14:32</c>.
 /// </summary>
-/// <param name="LikenessName">The run's own <see cref="TrainingRequest.LikenessName"/> — the operator's own words (design decision Q28).</param>
+/// <param name="LikenessName">The run's own <see cref="TrainingRequest.LikenessName"/> — the operator's own words.</param>
 /// <param name="FinishedAt">When the run ended: the producer's own timestamp (<c>JobSnapshot.CompletedUtc</c> under a live attach, the journal's newest record when only the journal had the run), rendered in the machine's local time.</param>
-/// <param name="FirstPictureReady">The run passed the first-picture tripwire (IA §1.3): training proved it was working, and past a delivered interruption this read is the truth — the derived best never moves by itself, so the fact itself does (design decision Q29). Decides the line's second tone.</param>
+/// <param name="FirstPictureReady">The run passed the first-picture tripwire: training proved it was working, and past a delivered interruption this read is the truth — the derived best never moves by itself, so the fact itself does. Decides the line's second tone.</param>
 public sealed record TrainingFinishedWhileAway(string LikenessName, DateTimeOffset FinishedAt, bool FirstPictureReady)
     : WaitingOnReturn;
 
 /// <summary>
-/// Photographs wait in New likeness's second step — its accumulation ran away (IA §1.3-bis row two): no run active, a project open, and the accumulation's moment recorded. Never under a running job: the operator cannot reach the step with one active, so a live run satisfies the row outright (design decision Q30).
+/// Photographs wait in New likeness's second step — its accumulation ran away: no run active, a project open, and the accumulation's moment recorded. Never under a running job: the operator cannot reach the step with one active, so a live run satisfies the row outright.
 /// </summary>
 /// <param name="Count">The open project's included photographs — <see cref="IWizardProjectDraft.IncludedCount"/>, the same count the step displays.</param>
-/// <param name="StoppedOn">Where the operator's work last settled, spelled the way <c>ShellView</c>'s first-run invitation spells it (<c>new-likeness</c> names the step): the step's own record raises the fact for this too (design decision Q27).</param>
+/// <param name="StoppedOn">Where the operator's work last settled, spelled the way <c>ShellView</c>'s first-run invitation spells it (<c>new-likeness</c> names the step): the step's own record raises the fact for this too.</param>
 public sealed record PhotographsWaiting(int Count, string? StoppedOn) : WaitingOnReturn;
 
 /// <summary>
-/// The downward, in-process channel from a classification — the single crossing that learns what a fresh attach's classification answered (Gate 3): the one
+/// The downward, in-process channel from a classification — the single crossing that learns what a fresh attach's classification answered: the one
 /// place the running window hears not merely "run state changed" (<see cref="IRunState.Changed"/>, which fires in every recovery mode and carries no cause) but
 /// that this very attach's <see cref="ReAttachResult"/> named the producer's own terminal statement on the wire — the finished state and its timestamp, which
 /// nothing downstream of the mode → run-state projection can recover.
 /// </summary>
 /// <remarks>
-/// Nobody calls a method on anyone here: <see cref="ResultWatcher"/> <see cref="Tell"/>s after it has marked the job's return open (design decision Q12), and every
+/// Nobody calls a method on anyone here: <see cref="ResultWatcher"/> <see cref="Tell"/>s after it has marked the job's return open, and every
 /// listener does whatever reacting it needs — the same shape as <see cref="RunStateStore"/>'s own notification, which it complements rather than replaces.
-/// Singleton: one per process, injected into the watcher and into whoever notices (<c>../docs/d14-plan.md</c> §4.3).
+/// Singleton: one per process, injected into the watcher and into whoever notices.
 /// </remarks>
 public sealed class RunsClassified
 {
@@ -91,9 +91,9 @@ public sealed class RunsClassified
     /// </summary>
     private readonly Action<Action> _raiseOn;
 
-    /// <param name="logger">Receives the fault a listener severs the chain with — <b>never</b> the one the operator's retry keeps from looking like one (<c>../docs/d14-plan.md</c> §13 result 2).</param>
+    /// <param name="logger">Receives the fault a listener severs the chain with — <b>never</b> the one the operator's retry keeps from looking like one.</param>
     /// <param name="raiseOn">
-    /// Where listeners are raised (<c>../docs/d14-plan.md</c> §12.3): the watcher's own thread pool thread by default, which is where the classification arrives — a listener that belongs on the UI thread marshals itself.
+    /// Where listeners are raised: the watcher's own thread pool thread by default, which is where the classification arrives — a listener that belongs on the UI thread marshals itself.
     /// Injectable so a test raises on the thread it asked from.
     /// </param>
     public RunsClassified(ILogger? logger = null, Action<Action>? raiseOn = null)
@@ -111,7 +111,7 @@ public sealed class RunsClassified
     public event EventHandler<RunClassifiedEventArgs>? Classified;
 
     /// <summary>
-    /// Told once the return mechanism has marked the job's return open (design decision Q12): an event nobody receives is free from out here, so the mechanism
+    /// Told once the return mechanism has marked the job's return open: an event nobody receives is free from out here, so the mechanism
     /// pays only for tellings somebody asked for.
     /// </summary>
     public void Tell(JobId job, ReAttachResult result)
@@ -133,7 +133,7 @@ public sealed class RunsClassified
         var told = new RunClassifiedEventArgs(job, result);
         _raiseOn(() =>
         {
-            // One listener's failure severs the rest from a remount alone (InvocationList; Architect §11.3 finding 7, §12.3): the later listeners still want
+            // One listener's failure severs the rest from a remount alone (InvocationList): the later listeners still want
             // the answer, and the earlier ones have already done their work. The fault is written, not dropped — a chain that dies silently looks exactly
             // like one of the retries that dying chain exists to write.
             foreach (var listener in listeners.GetInvocationList().Cast<EventHandler<RunClassifiedEventArgs>>())
@@ -158,10 +158,10 @@ public sealed class RunsClassified
     }
 
     /// <summary>
-    /// Written outside every batch on purpose, like <c>RecoveryCoordinator.LogSnapshotPersistFailure</c> (<c>../docs/d14-plan.md</c> §13 result 2): a run-specific
+    /// Written outside every batch on purpose, like <c>RecoveryCoordinator.LogSnapshotPersistFailure</c>: a run-specific
     /// answer fans out one retry chain per discovered run, and a per-run fault is neither a startup-once nor a per-Likenes-store one — the per-run retry's
     /// own guard is that <b>refresh</b> producing this code, so the guard cannot promise it, and an unreachable store's reads also fault beneath buckets apiece.
-    /// Telemetry dedupes by fingerprint (D15 §4.12); this written line is the forensic copy the telemetry cap could otherwise lose — the failure caused it.
+    /// Telemetry dedupes by fingerprint; this written line is the forensic copy the telemetry cap could otherwise lose — the failure caused it.
     /// </summary>
     private static readonly Action<ILogger, string, Exception> LogListenerFault =
         LoggerMessage.Define<string>(
@@ -175,24 +175,24 @@ public sealed class RunClassifiedEventArgs(JobId job, ReAttachResult result) : E
 {
     public JobId Job { get; } = job;
 
-    /// <summary>Never in <see cref="ReAttachState.UnreachableOpenStale"/> (design decision Q14): reachability removed the last stated terminal state before the attach was read.</summary>
+    /// <summary>Never in <see cref="ReAttachState.UnreachableOpenStale"/>: reachability removed the last stated terminal state before the attach was read.</summary>
     public ReAttachResult Result { get; } = result;
 }
 
 /// <summary>
-/// The operator's immediate moments (IA §1.3-bis) as a held fact: training that finished while away, and photographs waiting in New likeness's second step.
+/// The operator's immediate moments as a held fact: training that finished while away, and photographs waiting in New likeness's second step.
 /// </summary>
 /// <remarks>
-/// One owner, not two row builders in <c>HomeView</c> — which would compute the same fact twice (design decision Q30). Three lifetimes for three sources — the fact the row displays survives on exactly one, which event handler removal cannot express against a singleton:
+/// One owner, not two row builders in <c>HomeView</c> — which would compute the same fact twice. Three lifetimes for three sources — the fact the row displays survives on exactly one, which event handler removal cannot express against a singleton:
 /// <list type="bullet">
-/// <item><description>The run grain rides <see cref="RunsClassified"/>: <b>singleton</b>, so its handler is removed here on dispose — plus a disposed check, which unsubscription does not imply once a chain is mid-flight. The capture it leaves is advisory only: it is the one moment a terminal state arrived at this object <i>while the shell was shut</i> (training's return crossings are withheld in §12.9, so the ordinary paths say nothing) — and the xmin rewind means a finish during the withheld crossing re-arrives on a later attach, when the window is showing again.</description></item>
+/// <item><description>The run grain rides <see cref="RunsClassified"/>: <b>singleton</b>, so its handler is removed here on dispose — plus a disposed check, which unsubscription does not imply once a chain is mid-flight. The capture it leaves is advisory only: it is the one moment a terminal state arrived at this object <i>while the shell was shut</i> (training's return crossings are withheld, so the ordinary paths say nothing) — and the xmin rewind means a finish during the withheld crossing re-arrives on a later attach, when the window is showing again.</description></item>
 /// <item><description>The two others ride plain <b>singleton</b> draft/likeness CLR events: removed on dispose too — the startup-derived same-name make-newer confirmation raises the likeness fact from this constructor's own terminal line, constructed wherever a first-run continuation qualifies, which is every app start on every platform with a recorded passage (<see cref="ShellViewModel"/>, <c>//src/DradeDor</c>).</description></item>
-/// <item><description>The passage record store is likewise a singleton with an event now (D16: it stopped being reachable only through a per-open shell view). RECOVERY-DEFERRED-ONLY deletion and the settled-away step write raise it for the same-version cases the likeness fact cannot follow.</description></item>
+/// <item><description>The passage record store is likewise a singleton with an event now (it stopped being reachable only through a per-open shell view). RECOVERY-DEFERRED-ONLY deletion and the settled-away step write raise it for the same-version cases the likeness fact cannot follow.</description></item>
 /// </list>
-/// Every update marshals to the UI thread (<c>../docs/d14-plan.md</c> §12.2), and every piece of the fact's own state lands on that one thread — the passage / likeness checkpoints included, so the one reader is unreachable once disposed:
+/// Every update marshals to the UI thread, and every piece of the fact's own state lands on that one thread — the passage / likeness checkpoints included, so the one reader is unreachable once disposed:
 /// <see cref="IPassageRecordStore.CheckpointTerminalRecordAsync"/> is awaited by <see cref="ReturnMechanism.OnJobsSnapshot"/> before it reports a settled away and
 /// before <see cref="ResultsPageHandling"/> hands the final settle off, and <see cref="ReturnMechanism.RestartOverlappedReattachIfWindowIsShowing">its stop-time own read</see>
-/// waits for that same crossing to finish before reporting away (design decisions Q41, Q42, Q44): the record row may form
+/// waits for that same crossing to finish before reporting away: the record row may form
 /// for a run that ended while the window was showing, landing exactly as <see cref="ShellWindow"/> raises <c>Closed</c>, and the return home the frozen-return overlap leaves
 /// to persistence fires the same way — while a strong <see cref="RunsClassified"/>
 /// handler held past <c>Closed</c> would keep reacting into the disposed viewmodel behind <c>Home</c>.
@@ -231,9 +231,9 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
     private bool _disposed;
 
     /// <param name="draft">The open wizard project — <c>null</c> when the shell opened none.</param>
-    /// <param name="versions">The chosen Version — its <b>null</b> is the one fact making the second row valid: not because working sets keep a chosen Version's payload (they do), but because Result Activation replaces <c>likeness/works</c> with the new set before liveness verification and then clears the chosen pointer, and its purge of the abandoned previous working set runs best-effort outside the transaction (design decision Q34; <c>../docs/d14-plan.md</c> §9.3).</param>
-    /// <param name="records">The passage record — its absence, combined with the draft's content under <b>no</b> active run, is the <c>StopLine</c> shape one level down: the accumulation stopped, and said nothing then (d14-design.md §7.1).</param>
-    /// <param name="identity">The likeness identity — the draft's display name when an active online run exists (d14 §D1.3).</param>
+    /// <param name="versions">The chosen Version — its <b>null</b> is the one fact making the second row valid: not because working sets keep a chosen Version's payload (they do), but because Result Activation replaces <c>likeness/works</c> with the new set before liveness verification and then clears the chosen pointer, and its purge of the abandoned previous working set runs best-effort outside the transaction.</param>
+    /// <param name="records">The passage record — its absence, combined with the draft's content under <b>no</b> active run, is the <c>StopLine</c> shape one level down: the accumulation stopped, and said nothing then.</param>
+    /// <param name="identity">The likeness identity — the draft's display name when an active online run exists.</param>
     public WaitingOnReturnReader(IUiDispatcher ui,
         IWizardProjectDraft? draft = null,
         IChosenVersion? versions = null,
@@ -257,7 +257,7 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
         if (_draft is not null)
         {
             _draft.Changed += OnFactChanged;
-            // The event form the wizard's own StepChanged rides (design decision Q27): the derived photograph fact changes on the export's success bit and the draft's clear, neither of which raises Changed.
+            // The event form the wizard's own StepChanged rides: the derived photograph fact changes on the export's success bit and the draft's clear, neither of which raises Changed.
             _draft.PhotographsStepChanged += OnFactChanged;
         }
 
@@ -284,7 +284,7 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
 
         // Only a stored passage record can make this reader read identity while idle: the shell constructs it
         // before the startup reconciliation below can raise a record write or record settlements
-        // (AggregatedRunState.Startup — design decision Q42), and a construct-time Connect can fault with the
+        // (AggregatedRunState.Startup), and a construct-time Connect can fault with the
         // runtime still idle — ConfirmAsync is the read that actually learns whether one is active (RunStartup).
         // A fault here never surfaces as an update: the next record change, classification, or RunState tell reads again.
         if (runs is not null && _records?.Current is not null)
@@ -308,7 +308,7 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
     public WaitingOnReturn? Current => _current;
 
     /// <summary>
-    /// Home's entry point (IA §1.3-bis) — the same call this reader makes on its own events, and the view model's invitation to re-read a fact it holds on its own. Marshaled and deduplicated like the events being its whole content (<c>../docs/d14-plan.md</c> §12.10).
+    /// Home's entry point — the same call this reader makes on its own events, and the view model's invitation to re-read a fact it holds on its own. Marshaled and deduplicated like the events being its whole content.
     /// </summary>
     public void ReadAgain() => OnUi(Refresh);
 
@@ -336,7 +336,7 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
             _records.Changed -= OnFactChanged;
         }
 
-        // The leak this lifetime model exists to foreclose (D14Integrity5): RunsClassified is the one singleton this reader listens to.
+        // The leak this lifetime model exists to foreclose: RunsClassified is the one singleton this reader listens to.
         if (_classified is not null)
         {
             _classified.Classified -= OnClassified;
@@ -362,7 +362,7 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
         }
 
         // Only the producer's own attached statement is a fact about away: ReAttachState.Attached, and live being
-        // a completed snapshot (or the journal naming one when the router could not read it) — design decision Q14.
+        // a completed snapshot (or the journal naming one when the router could not read it).
         if (e.Result is not (
             { State: ReAttachState.Attached, Live.State: JobState.Succeeded } or
             { State: ReAttachState.Attached, FromJournal.State: JobState.Succeeded, Live: null }))
@@ -385,13 +385,12 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
         // Raised from ReturnMechanism.OnJobsSnapshot, which awaits the record checkpointing this line forms, and
         // ResultsPageHandling, whose checkpoint finishes before the handler-prevention Task returns that lets the
         // listener stop the run state next and report the work's own outcome second — the same
-        // IPassageRecordStore.CheckpointTerminalRecordAsync contract the LastSettled line already rides
-        // (design decisions Q42, Q44). Awaited before the frozen-return overlap persists HomeExited, so the
+        // IPassageRecordStore.CheckpointTerminalRecordAsync contract the LastSettled line already rides.
+        // Awaited before the frozen-return overlap persists HomeExited, so the
         // RestartOverlappedReattachIfWindowIsShowing comment's register/finish contract holds with the row set.
         // A catalog store marshals the fact's own state itself (its Changed raises on the early thread pool
         // thread the bounds synchronization Post waits on — see its own type comment), and a LIVE
-        // machine-Running's "training is working" line reads the run state from there (design decision Q37 and
-        // its recursive deadlock §14).
+        // machine-Running's "training is working" line reads the run state from there.
         var job = e.Job;
         // The finish time and job are held in locals, so the posted work does not depend on the
         // event arguments.
@@ -443,10 +442,10 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
         var next = Read();
 
         // Raised only when the fact changes: every source event fires on the UI thread, in clusters (one Replace crossing can fire
-        // Changed and PhotographsStepChanged back to back — design decision Q24), and firing per event would wake ShellWindow's
+        // Changed and PhotographsStepChanged back to back), and firing per event would wake ShellWindow's
         // raise-path read cluster after cluster. The draft's per-save snapshot publish travels on PhotographsStepChanged alone,
         // so a firing that changed neither the fact nor anything the consumer reads stays silent; training's finishing lines died
-        // with the v1 distillation ceremony (D15 batches 5–9).
+        // with the v1 distillation ceremony.
         if (Equals(next, _current))
         {
             // Record value equality does the comparison. A new PhotographsWaiting(4, "x") against
@@ -468,7 +467,7 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
         var record = _records?.Current;
 
         // Training wins: a finished run is the one piece of work the product was waiting for, whatever else reads as waiting.
-        // The finish acts only on the record that names its run (d14-plan.md §5.4): a resumed accumulation's
+        // The finish acts only on the record that names its run: a resumed accumulation's
         // record belongs to another run, and an accumulation finishing — pure machine time, never the operator's
         // save — is not the return a named interruption anticipated.
         if (_finishedAt is { } finishedAt && record is not null && record.JobId == _finishedJob)
@@ -482,37 +481,37 @@ public sealed class WaitingOnReturnReader : IWaitingOnReturn, IDisposable
                 return new TrainingFinishedWhileAway(name, finishedAt, FirstPictureReady: false);
             }
             // A drafted likeness's first program still writes its terminal line at identity removal and V1 cleanup,
-            // but Home speaks only the a named likeness's training result (IA §1.3-bis row one).
+            // but Home speaks only the a named likeness's training result.
         }
 
-        // The whole row demands no active run: "no run active" is checked, never append work before touching the journal
-        // (d14-plan.md §9.4). A marked same-name refresh's first transition flips the signal still Successful with the
+        // The whole row demands no active run: "no run active" is checked, never append work before touching the journal.
+        // A marked same-name refresh's first transition flips the signal still Successful with the
         // residue still in place — one turn's window, then the row reads absent with the accumulation draining behind it.
         if (_draft is { IncludedCount: > 0 } draft && record is null)
         {
-            // The registry's own question (design decision Q24, held since 2025-07-30): the draft's projection failing to
+            // The registry's own question: the draft's projection failing to
             // read draws no claim to the operator — the shell's first-run invitation makes the same one-click-apart promise
             // this row can no longer keep.
             if (_records?.IsUnreadable != true)
             {
                 // An online Progressing accumulation's in-memory controller owns both steps, without rewriting the draft's
                 // StepSignal, and the realized update never replaces `likeness/works` — the working set it first
-                // displayed stays on disk even for a first-time likeness (design decision Q34). So a
+                // displayed stays on disk even for a first-time likeness. So a
                 // reachable store condition alone cannot distinguish "resume from here" from "your photographs are ready",
                 // and settled-away via StoppedOn would mislabel that running trough too: an active accumulation for this
                 // attach is whenever no chosen Version stands — ActivateResultAsync clears the pointer in the same
-                // transaction that replaces the files, this probe's own known staleness direction
-                // (./d14-plan.md §9.3). The finish crossing's own return does not position New likeness this way: it
+                // transaction that replaces the files, this probe's own known staleness direction.
+                // The finish crossing's own return does not position New likeness this way: it
                 // reaches its record-forming handler (its
-                // CheckpointTerminalRecordAsync resolves the record first — design decision Q26), whereas a
+                // CheckpointTerminalRecordAsync resolves the record first), whereas a
                 // GPU-locked phase-boundary return withholds the crossing entirely and waits on the same reattach
                 // gate Training's finishing line waits on. Its positioned state remains the k=1 / no-mode away
                 // branch, where Apply's candidate-consequence persistence and the next-attach return run.
                 if (_versions?.Current is null)
                 {
-                    // design.md Q26's passage.step, and ShellView.ToMode's own spelling for its first-run invitation
-                    // (d14-plan.md §11): "new-likeness" names the step. NewLikenessViewModel's own rule (Architect §17
-                    // point 2): null when the step is unreadable — the invitation then stays silent about it.
+                    // The passage.step, and ShellView.ToMode's own spelling for its first-run invitation:
+                    // "new-likeness" names the step. NewLikenessViewModel's own rule:
+                    // null when the step is unreadable — the invitation then stays silent about it.
                     var step = NewLikenessViewModel.ReadStep(draft.PhotographsStep)?.ToString();
 
                     // Reached only when all of these hold: at least one photograph is included,
