@@ -15,7 +15,7 @@ using Microsoft.Extensions.Hosting;
 namespace DradeDor.Sections.Retirement;
 
 /// <summary>
-/// #276: a set-aside agreement whose retention has lapsed is deleted at the next launch,
+/// A set-aside agreement whose retention has lapsed is deleted at the next launch,
 /// through the store's <c>DeleteSetAside</c>, taken where launch's housekeeping already is.
 /// </summary>
 public static class SetAsideAgreementRetention

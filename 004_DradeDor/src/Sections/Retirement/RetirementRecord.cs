@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace DradeDor.Sections.Retirement;
 
 /// <summary>
-/// A deletion, recorded <b>after</b> it completed (<c>likenesses/{id}/retirement.json</c>) (#409).
+/// A deletion, recorded <b>after</b> it completed (<c>likenesses/{id}/retirement.json</c>).
 /// </summary>
 /// <remarks>
 /// What remains of the deleted likeness is a file with a date and a few lines, written to a

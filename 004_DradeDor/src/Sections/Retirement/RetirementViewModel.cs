@@ -21,7 +21,7 @@ using DradeDor.Sections.Library;
 
 namespace DradeDor.Sections.Retirement;
 
-/// <summary>State graph for the retirement panel (RS-04).</summary>
+/// <summary>State graph for the retirement panel.</summary>
 public sealed class RetirementViewModel : ObservableObject
 {
     private readonly LibraryEntry _entry;
@@ -88,13 +88,13 @@ public sealed class RetirementViewModel : ObservableObject
     /// <summary>Likeness name.</summary>
     public string Name => _entry.Name;
 
-    /// <summary>SA-01 confirm prompt featuring the likeness name.</summary>
+    /// <summary>The confirm prompt featuring the likeness name.</summary>
     public string ConfirmPrompt
     {
         get
         {
             var prompt = $"Deleting {_entry.Name} removes its dataset, caches, and checkpoints from this machine.";
-            // WS-06 wordbank section 5.C: a single-likeness delete removes everything that likeness
+            // A single-likeness delete removes everything that likeness
             // wrote, including the checkpoints filed under another label. Say so before the user
             // commits, in the user's own likeness-centric terms, never mechanism.
             var coware = AlsoTrainedAs();
@@ -107,7 +107,7 @@ public sealed class RetirementViewModel : ObservableObject
                 return $"{prompt} That includes every checkpoint in its folder, the ones trained as {Listed(coware)} among them. This cannot be undone.";
             }
 
-            // C-234: this likeness's files share a folder with other checkpoints, and that whole
+            // This likeness's files share a folder with other checkpoints, and that whole
             // folder goes. Say so before the user commits, in their own words, never mechanism.
             return GoesWhole()
                 ? $"{prompt} That includes every checkpoint in its folder. This cannot be undone."
@@ -115,7 +115,7 @@ public sealed class RetirementViewModel : ObservableObject
         }
     }
 
-    /// <summary>C-51 reduced-motion branch.</summary>
+    /// <summary>Reduced-motion branch.</summary>
     public bool ReducedMotion => _motion.ReducedMotion;
 
     /// <summary>Whether deletion is in flight.</summary>
@@ -135,7 +135,7 @@ public sealed class RetirementViewModel : ObservableObject
         }
     }
 
-    /// <summary>WS-02: the user acknowledged the SA-01 prompt and is in the retirement act.</summary>
+    /// <summary>The user acknowledged the confirm prompt and is in the retirement act.</summary>
     public bool IsAgreed
     {
         get => _isAgreed;
@@ -151,13 +151,13 @@ public sealed class RetirementViewModel : ObservableObject
         }
     }
 
-    /// <summary>WS-02: shown once, before any work: the SA-01 prompt featuring the name.</summary>
+    /// <summary>Shown once, before any work: the confirm prompt featuring the name.</summary>
     public bool ShowsConfirm => !_isAgreed && !_copiesKept && !_isComplete;
 
-    /// <summary>WS-02: the panel's own close affordance once the prompt was answered and no work is running.</summary>
+    /// <summary>The panel's own close affordance once the prompt was answered and no work is running.</summary>
     public bool ShowsClose => (_isAgreed || _copiesKept) && !_isRetiring && !_isComplete;
 
-    /// <summary>Dataset removed and ledger retired (C-45, C-46).</summary>
+    /// <summary>Dataset removed and ledger retired.</summary>
     public bool IsComplete
     {
         get => _isComplete;
@@ -176,14 +176,14 @@ public sealed class RetirementViewModel : ObservableObject
         }
     }
 
-    /// <summary>C-52: affirmative verification outcome carried by the worker terminal event.</summary>
+    /// <summary>Affirmative verification outcome carried by the worker terminal event.</summary>
     public bool Verified
     {
         get => _verified;
         private set => SetProperty(ref _verified, value);
     }
 
-    /// <summary>C-50 / C-324: one-time marking ceremony earned this retirement.</summary>
+    /// <summary>One-time marking ceremony earned this retirement.</summary>
     public bool CeremonyEarned
     {
         get => _ceremonyEarned;
@@ -196,7 +196,7 @@ public sealed class RetirementViewModel : ObservableObject
         }
     }
 
-    /// <summary>Marking-nameplate view; hidden once the nameplate is extinguished (C-10).</summary>
+    /// <summary>Marking-nameplate view; hidden once the nameplate is extinguished.</summary>
     public bool ShowNameplate => _isComplete && _ceremonyEarned && !_extinguished;
 
     /// <summary>True once the nameplate is extinguished.</summary>
@@ -236,7 +236,7 @@ public sealed class RetirementViewModel : ObservableObject
     {
         get
         {
-            // The run slot is single (C-175, C-227): while it is held or was left going,
+            // The run slot is single: while it is held or was left going,
             // retirement waits.
             var presence = _runState?.Presence;
             // With no run state supplied, presence is null and neither pattern matches, so only
@@ -260,7 +260,7 @@ public sealed class RetirementViewModel : ObservableObject
     /// </summary>
     private bool IsRendering => _work?.Working.Any(item => item.Kind == WorkKind.Render) == true;
 
-    /// <summary>Retire button command (C-253 footer relationship).</summary>
+    /// <summary>Retire button command.</summary>
     public IAsyncRelayCommand RetireCommand => _retireCommand;
 
     /// <summary>Cancel command; closes the panel.</summary>
@@ -269,7 +269,7 @@ public sealed class RetirementViewModel : ObservableObject
     /// <summary>Extinguish command; available only after completion.</summary>
     public IRelayCommand ExtinguishCommand => _extinguishCommand;
 
-    /// <summary>WS-02: the user agreed to the SA-01 prompt; starts the retirement.</summary>
+    /// <summary>The user agreed to the confirm prompt; starts the retirement.</summary>
     public void BeginAgreed()
     {
         // Set before starting the work so the confirm view hides at once; ShowsClose stays false
@@ -278,7 +278,7 @@ public sealed class RetirementViewModel : ObservableObject
         _retireCommand.Execute(null);
     }
 
-    /// <summary>C-50: the marking nameplate is extinguished and the panel closes.</summary>
+    /// <summary>The marking nameplate is extinguished and the panel closes.</summary>
     public void Extinguish()
     {
         // Guard for direct calls, mirroring the command's can-execute rule: before completion this
@@ -327,7 +327,7 @@ public sealed class RetirementViewModel : ObservableObject
             }
             catch (RetirementCopiesKeptException ex)
             {
-                // Copies were kept: the likeness still leaves the library (C-45 reconciliation),
+                // Copies were kept: the likeness still leaves the library,
                 // and the panel says why. The registry still goes through ILikenessLibrary.Remove.
                 _dispatcher.Post(() =>
                 {
@@ -357,8 +357,8 @@ public sealed class RetirementViewModel : ObservableObject
                 return;
             }
 
-            // Confirm Retire (SA-01), delete, verify (C-52), retire ledger (C-45/C-46), then the
-            // marking ceremony (C-10/C-50) when one was earned.
+            // Confirm Retire, delete, verify, retire ledger, then the
+            // marking ceremony when one was earned.
             _dispatcher.Post(() =>
             {
                 // Both outcome flags are set before IsComplete, so ShowNameplate already has the
@@ -390,7 +390,7 @@ public sealed class RetirementViewModel : ObservableObject
     private void Close() => Closed?.Invoke(this, EventArgs.Empty);
 
     /// <summary>
-    /// C-234, WS-09: whether deleting this likeness takes a whole folder: true when any artifact
+    /// Whether deleting this likeness takes a whole folder: true when any artifact
     /// folder is a shared legacy folder or carries this likeness's id suffix.
     /// </summary>
     private bool GoesWhole() =>
@@ -400,7 +400,7 @@ public sealed class RetirementViewModel : ObservableObject
                 && leaf.EndsWith("-" + _entry.Id, StringComparison.OrdinalIgnoreCase))));
 
     /// <summary>
-    /// WS-06: every other name this likeness was trained as, as recorded by the library.
+    /// Every other name this likeness was trained as, as recorded by the library.
     /// Empty when there is none, which is the ordinary case.
     /// </summary>
     private List<string> AlsoTrainedAs() =>
@@ -410,7 +410,7 @@ public sealed class RetirementViewModel : ObservableObject
             .ToList()
         ?? [];
 
-    /// <summary>Joins names for a reader: "A", "A and B", "A, B, and C" (WS-08, UD-03).</summary>
+    /// <summary>Joins names for a reader: "A", "A and B", "A, B, and C".</summary>
     private static string Listed(List<string> names) => names.Count switch
     {
         1 => names[0],
