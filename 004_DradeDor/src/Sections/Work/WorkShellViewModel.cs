@@ -24,7 +24,7 @@ namespace DradeDor.Sections.Work;
 
 /// <summary>
 /// The window that Start drops you into: a rail on the left and the open screen
-/// on the right. Home is where the app opens (spec/home.spec).
+/// on the right. Home is where the app opens.
 /// </summary>
 public sealed class WorkShellViewModel : ObservableObject
 {
@@ -33,8 +33,7 @@ public sealed class WorkShellViewModel : ObservableObject
     public const string DeleteLikenessLabel = "Delete this likeness…";
 
     /// <summary>
-    /// The open screen never gets less than this much of the window
-    /// (spec/shell.spec).
+    /// The open screen never gets less than this much of the window.
     /// </summary>
     public const double ScreenFloor = 560;
 
@@ -109,7 +108,7 @@ public sealed class WorkShellViewModel : ObservableObject
     private double _shellWidth;
     /// <summary>
     /// The width the owner took: on screen only while there is room, and what
-    /// comes back when a tab that was narrower is gone (spec/shell.spec §12).
+    /// comes back when a tab that was narrower is gone.
     /// </summary>
     private double _ownerPaneWidth = 240;
     /// <summary>
@@ -118,7 +117,7 @@ public sealed class WorkShellViewModel : ObservableObject
     private WorkTab? _current;
     /// <summary>
     /// The tab just opened from home, whose screen is not handed out until the
-    /// dispatcher comes back to it (spec/home.spec §4).
+    /// dispatcher comes back to it.
     /// </summary>
     private WorkTab? _deferredBuildFor;
     /// <summary>
@@ -134,7 +133,7 @@ public sealed class WorkShellViewModel : ObservableObject
     /// flag whenever another screen is current.
     /// </summary>
     private bool _photographsFromGroup;
-    /// <summary>Why Scenes stays shut while a training run is held (spec/likeness.spec §8).</summary>
+    /// <summary>Why Scenes stays shut while a training run is held.</summary>
     internal const string ScenesDuringRunCopy = "Training is running. A scene can be rendered once it finishes.";
     public const string VoiceTabId = "voice";
     public const string AddVoiceTabId = "add-voice";
@@ -210,12 +209,12 @@ public sealed class WorkShellViewModel : ObservableObject
 
     public ActivityAreaViewModel Activity { get; }
 
-    /// <summary>The pass, once it is running, wherever anyone goes (spec/navigation.spec §8).</summary>
+    /// <summary>The pass, once it is running, wherever anyone goes.</summary>
     public IRunInFlight RunInFlight { get; }
 
     /// <summary>
-    /// Work begun somewhere now: its row points at the screen it left
-    /// (spec/navigation.spec §9). The last one begun stands for all of them
+    /// Work begun somewhere now: its row points at the screen it left.
+    /// The last one begun stands for all of them
     /// until each sets its own.
     /// </summary>
     public EffortLedgerViewModel? ActivityLedger =>
@@ -227,7 +226,7 @@ public sealed class WorkShellViewModel : ObservableObject
     /// </summary>
     public bool ShowsActivity => ActivityLedger is not null;
 
-    /// <summary>Where the card leads, until it leads away (spec/navigation.spec §11).</summary>
+    /// <summary>Where the card leads, until it leads away.</summary>
     public WorkTab? ActivityPlace
     {
         // Null when the latest non-detached work names no place, or names the open screen, so the
@@ -256,7 +255,7 @@ public sealed class WorkShellViewModel : ObservableObject
 
     /// <summary>
     /// What would keep this tab from opening now, best said before anyone tries
-    /// it (spec/navigation.spec §7). Scenes is the only one named: it reads the
+    /// it. Scenes is the only one named: it reads the
     /// model, which a running pass is rewriting.
     /// </summary>
     public Availability AvailabilityOf(WorkTab? tab) =>
@@ -272,7 +271,7 @@ public sealed class WorkShellViewModel : ObservableObject
 
     /// <summary>
     /// The width the owner asked for — what the pane returns to whenever there
-    /// is room. The width on screen can be less (spec/shell.spec §12).
+    /// is room. The width on screen can be less.
     /// </summary>
     public double OwnerPaneWidth
     {
@@ -282,8 +281,8 @@ public sealed class WorkShellViewModel : ObservableObject
     }
 
     /// <summary>
-    /// What the window is laid out in, measured before the contents are
-    /// (spec/shell.spec §10): the pane is never wider than its owner asked, nor
+    /// What the window is laid out in, measured before the contents are:
+    /// the pane is never wider than its owner asked, nor
     /// than the window is wide — so the window may be narrower than the widths
     /// added up. Zero until the window has been measured.
     /// </summary>
@@ -362,7 +361,7 @@ public sealed class WorkShellViewModel : ObservableObject
 
     public WorkTab? Current => _atHome ? null : _current;
 
-    /// <summary>The workspace is built behind the welcome, but not handed out until the first tab asks for it (spec/home.spec §4).</summary>
+    /// <summary>The workspace is built behind the welcome, but not handed out until the first tab asks for it.</summary>
     public object? CurrentContent => _atHome
         ? _home
         : _deferredBuildFor is null ? _current!.Content : null;
@@ -376,7 +375,7 @@ public sealed class WorkShellViewModel : ObservableObject
     /// <summary>
     /// Packages come and go while a screen is on. A gate that opens frees its
     /// tab for choosing; one that closes on a screen already open changes
-    /// nothing until you go back to it (spec/packages.spec §3).
+    /// nothing until you go back to it.
     /// </summary>
     public void RefreshGates()
     {
@@ -397,7 +396,7 @@ public sealed class WorkShellViewModel : ObservableObject
     /// <summary>
     /// Sends the window to the screen with this id — including one opened only
     /// for the moment, like a part tab handed wholly to whatever has no
-    /// likeness behind it (spec/shell.spec §2, §20).
+    /// likeness behind it.
     /// </summary>
     public bool Show(string id)
     {
@@ -424,7 +423,7 @@ public sealed class WorkShellViewModel : ObservableObject
 
     /// <summary>
     /// Moves to the tab after <paramref name="id"/>'s, if there is one and it
-    /// is open (spec/shell.spec §15).
+    /// is open.
     /// </summary>
     public bool AdvanceFrom(string id)
     {
@@ -476,7 +475,7 @@ public sealed class WorkShellViewModel : ObservableObject
 
     /// <summary>
     /// Reads the register's current answer and carries it onto the model each
-    /// tab is built from, then reports it (spec/navigation.spec §9).
+    /// tab is built from, then reports it.
     /// </summary>
     private void FollowWork()
     {
@@ -517,7 +516,7 @@ public sealed class WorkShellViewModel : ObservableObject
 
     /// <summary>
     /// A tab chosen on the welcome that is withheld leaves home for the first
-    /// tab instead, and the status line says why (spec/home.spec).
+    /// tab instead, and the status line says why.
     /// </summary>
     private bool OpenFromWelcome(string id)
     {
