@@ -19,7 +19,7 @@ namespace DradeDor.Sections.Settings;
 /// </summary>
 public static class FeatureCopy
 {
-    /// <summary>The group's heading — "Features", never "Configuration" (XQ-012).</summary>
+    /// <summary>The group's heading — "Features", never "Configuration".</summary>
     public const string GroupHeading = "Features";
 
     /// <summary>Picture edits.</summary>
@@ -52,7 +52,7 @@ public static class FeatureCopy
     /// <summary>What Sound does — the shared file's first line.</summary>
     public const string SoundLine = "Sound and music to go with your pictures.";
 
-    /// <summary>What a feature that is not yet built offers instead of its files (XQ-007).</summary>
+    /// <summary>What a feature that is not yet built offers instead of its files.</summary>
     public const string ComingSoon = "Coming soon";
 
     /// <summary>The line a feature shows when its model is the best this PC can run.</summary>
@@ -61,12 +61,12 @@ public static class FeatureCopy
     /// <summary>The line a feature the binary already carries shows, before any check has run.</summary>
     public const string AsShipped = "The quality Calletec came with";
 
-    /// <summary>The line a feature is on when a better model has been recommended (XP-013).</summary>
+    /// <summary>The line a feature is on when a better model has been recommended.</summary>
     public const string BetterOnItsWay = "Better quality is on its way";
 
     /// <summary>
     /// The line a feature wears when its recommended model is held back by a hold that asks for
-    /// the newer Calletec (IQ-030).
+    /// the newer Calletec.
     /// </summary>
     public const string BetterNeedsUpdate = "Better quality needs a Calletec update";
 
@@ -110,7 +110,7 @@ public static class FeatureCopy
     /// <summary>The line when some of the files are missing and nothing is fetching them.</summary>
     public const string NotAllHere = "Some of its files are not on this PC yet.";
 
-    /// <summary>The line when the choice could not be written to disk (XB-003).</summary>
+    /// <summary>The line when the choice could not be written to disk.</summary>
     public const string NotSaved = "That choice was not saved.";
 
     /// <summary>The control that stops a download, rather than refusing it.</summary>
@@ -131,7 +131,7 @@ public static class FeatureCopy
     /// <summary>The link to the storage page.</summary>
     public const string OpenStorage = "Open Storage";
 
-    /// <summary>The confirmation's question, naming the feature (XP-009).</summary>
+    /// <summary>The confirmation's question, naming the feature.</summary>
     public const string DownloadAskHeadingFormat = "Download {0} now?";
 
     /// <summary>The confirmation's metered line.</summary>
@@ -148,7 +148,7 @@ public static class FeatureCopy
 
     /// <summary>
     /// The line a feature shows about its model at its place, as distinct from its bytes — the
-    /// assets' local identity (AQ-003). Unsaved and needs-space notices keep their own places.
+    /// assets' local identity. Unsaved and needs-space notices keep their own places.
     /// </summary>
     /// <param name="choice">The feature's published choice, or <c>null</c> before any check has run.</param>
     /// <returns>The visible line for the current evidence.</returns>
@@ -162,7 +162,7 @@ public static class FeatureCopy
         {
             // A recommended model answers its own adapter's willing-and-able questions, which
             // are about hardware — so a "newer Calletec" hold arrives with the same status (the
-            // hold is a second value beside the Status; IQ-030 IQ-033). Ask the hold before
+            // hold is a second value beside the Status). Ask the hold before
             // believing the claim: one the adapter does nothing for is not an improvement.
             ModelChoiceStatus.Held when choice.Hold is { } hold
                 && ModelRecommendationsCopy.ForHold(hold) is not null => BetterNeedsUpdate,

@@ -15,7 +15,7 @@ namespace DradeDor.Sections.Settings;
 
 /// <summary>
 /// What one feature's files are doing right now — the same view every feature's toggle draws
-/// from on its place in Settings (XQ-003).
+/// from on its place in Settings.
 /// </summary>
 public sealed record FeatureView(
     string Feature,
@@ -29,7 +29,7 @@ public sealed record FeatureView(
 
 /// <summary>
 /// The files each feature's switch answers for, and the downloads those switches turn on and
-/// off (XP-004, AT-005, AT-007).
+/// off.
 /// </summary>
 /// <remarks>
 /// The gate decides whether a download goes now, waits for an answer, or is refused because it
@@ -109,7 +109,7 @@ public sealed class FeatureDownloads : IDisposable
     /// <summary>Fires on the screen's thread when any feature's state changes.</summary>
     /// <remarks>
     /// Re-raised from the files, not subscribed by Settings alone, so the promise is measured by
-    /// the same code as the screen and the naming rule holds there too (XQ-003 XT-020).
+    /// the same code as the screen and the naming rule holds there too.
     /// </remarks>
     public event EventHandler? Changed;
 
@@ -186,7 +186,7 @@ public sealed class FeatureDownloads : IDisposable
     }
 
     /// <summary>
-    /// Moves one feature's switch to where the user just put it (XP-005, XI-004).
+    /// Moves one feature's switch to where the user just put it.
     /// </summary>
     /// <param name="feature">The feature's settings key</param>
     /// <param name="on">Where it is now.</param>
@@ -223,7 +223,7 @@ public sealed class FeatureDownloads : IDisposable
             Publish();
     }
 
-    /// <summary>Stops a download whose files this is, keeping whatever arrived (XM-002).</summary>
+    /// <summary>Stops a download whose files this is, keeping whatever arrived.</summary>
     /// <param name="feature">The feature's settings key.</param>
     public void Pause(string feature)
     {
@@ -240,7 +240,7 @@ public sealed class FeatureDownloads : IDisposable
         Publish();
     }
 
-    /// <summary>Finishes a paused download from where it left off (XM-002).</summary>
+    /// <summary>Finishes a paused download from where it left off.</summary>
     /// <param name="feature">The feature's settings key.</param>
     public void Resume(string feature)
     {
@@ -257,7 +257,7 @@ public sealed class FeatureDownloads : IDisposable
         Start(slot);
     }
 
-    /// <summary>Starts a withheld download without changing the switch (XM-003).</summary>
+    /// <summary>Starts a withheld download without changing the switch.</summary>
     /// <param name="feature">The feature's settings key.</param>
     public void DownloadNow(string feature)
     {
@@ -463,7 +463,7 @@ public sealed class FeatureDownloads : IDisposable
     }
 
     /// <summary>Writes one feature's saved choice, and notices when the disk refuses it.</summary>
-    /// <remarks>XB-003: the switch moved, but the next start does not know what it was moved to.</remarks>
+    /// <remarks>The switch moved, but the next start does not know what it was moved to.</remarks>
     /// <param name="feature">The feature's settings key.</param>
     /// <param name="on">Where the switch is now.</param>
     private void Remember(string feature, bool on)

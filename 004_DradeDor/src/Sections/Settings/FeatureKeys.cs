@@ -30,13 +30,13 @@ public static class FeatureKeys
 
 /// <summary>
 /// What one feature's files are — the model files it runs off, where they are, and what still
-/// has to be fetched (XP-004, XT-020, AT-005). Settings takes each feature's sizes, progress and
+/// has to be fetched. Settings takes each feature's sizes, progress and
 /// downloads through this one contract, named by the feature rather than by position.
 /// </summary>
 public interface IFeatureFiles
 {
     /// <summary>
-    /// Which feature this is — one of <see cref="FeatureKeys.All"/> (XT-020). The screen asks the
+    /// Which feature this is — one of <see cref="FeatureKeys.All"/>. The screen asks the
     /// one downloads collection by this name rather than by which feature it happens to hold.
     /// </summary>
     string Feature { get; }
@@ -65,7 +65,7 @@ public interface IFeatureFiles
 
     /// <summary>
     /// How far along the files are when another path is the one fetching them. Null when
-    /// nothing else is downloading (XO-014).
+    /// nothing else is downloading.
     /// </summary>
     double? DownloadingElsewhere => null;
 
