@@ -74,7 +74,7 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
     /// <summary>
     /// The tile's portrait, decoded where the poster's shared one was
     /// declined: a format the running machine's codecs know but the poster
-    /// does not, read here through Avalonia instead (EVL-1.03-06). The row
+    /// does not, read here through Avalonia instead. The row
     /// shows this before the generic placeholder, so only a photograph to
     /// which both the poster and Avalonia turned away shows no portrait.
     /// </summary>
@@ -94,7 +94,7 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
     /// <summary>
     /// What the caption and read-aloud give when neither the poster, a
     /// reader nor a format name could say why a photograph went to nothing,
-    /// in the EVL-1.03-04 shape — the exact thing missing — rather than the
+    /// naming the exact thing missing, rather than the
     /// blank a refusal with no recorded answer left otherwise.
     /// </summary>
     public string NoReaderText
@@ -467,8 +467,7 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
     /// <summary>
     /// Whether the tile dulls the photograph and carries the reason as a
     /// chip. A photograph that went to nothing shows its chip too, but
-    /// without the dimming — the photograph is intact, only out of reach
-    /// (EVL-1.03-04).
+    /// without the dimming — the photograph is intact, only out of reach.
     /// </summary>
     public bool ShowsRefusal => CannotTrain && !IsMissing;
 
@@ -487,8 +486,8 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
     public Framing Framing => _image.EffectiveFraming;
 
     /// <summary>
-    /// The facing the group this photograph diverged to declares (PRODUCT.md
-    /// EVL-1.03-14); a photograph with no look of its own wears the set's
+    /// The facing the group this photograph diverged to declares;
+    /// a photograph with no look of its own wears the set's
     /// grouping as its own fallback.
     /// </summary>
     public string Facing => _image.EffectiveFacing;
@@ -500,7 +499,7 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
     public bool CanOpen => !IsMissing;
 
     /// <summary>
-    /// What a screen reader says the tile is (EVL-1.03-04). A missing one
+    /// What a screen reader says the tile is. A missing one
     /// leads with that — there is no verdict to report on a photograph that
     /// is not there — and every other tile gives its standing in the same
     /// plain words the caption prints.
@@ -634,7 +633,7 @@ public sealed partial class NewLikenessTileViewModel : ObservableObject
     internal const string SetAsideWord = "Set aside";
 
     /// <summary>
-    /// The dialog's verdict words (EVL-1.02-11): blocking reasons follow the
+    /// The dialog's verdict words: blocking reasons follow the
     /// model's criteria order, and an unusable photograph no step flags
     /// binds the generic.
     /// </summary>

@@ -126,7 +126,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             // yet known" rather than leaving the card blank.
             return modelledMinutes is { } minutes ? TrainingExecutionChoiceCopy.RentedTime(minutes) : "time not yet known";
         }
-        // The drift fold and its refusal are the wizard's one line (the E193 caption) — re-folded
+        // The drift fold and its refusal are the wizard's one line — re-folded
         // off the same figure — so the only drift statement still speaks here is the one the
         // proof line prints; naming the cliff again at this picker would say the same thing twice.
         var seconds = HonestDuration.Describe(plan.EstMinutes * 60);
@@ -216,12 +216,12 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// </summary>
     public bool ShowNameAdvice => !ShowStartRefusal && NameAdvice is not null;
 
-    // Why: the two images proof stage 4 proved (E121 §3) — a Trigger that is a known real
+    // Why: as two images proved, a Trigger that is a known real
     // English word is unpromptable, and recording the face on it from photographs that ran
     // it as one entity produced whole-body output, which is the product's defect. The prior
-    // is one honest signal among §2.6's set; this line names what the user has to weigh.
+    // is one honest signal among several; this line names what the user has to weigh.
     // The word at which its use begins, offered before the field is left when
-    // that use is foreseeable (E136 §6.8): a brief that asks to "name it" should not carry
+    // that use is foreseeable: a brief that asks to "name it" should not carry
     // the object's own name out of the first thing it shows the user.
     internal static string ComposeNameAdvice(string word)
     {
@@ -262,15 +262,15 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             ? word
             : string.Create(CultureInfo.InvariantCulture, $"{char.ToUpperInvariant(word[0])}{word.Substring(1)}");
 
-    // Why: the label that makes the offer answerable before it is accepted (proof E203's third
-    // finding -- accepting the rarer word fired the next gate nobody predicted, so the offer is
+    // Why: the label that makes the offer answerable before it is accepted
+    // (accepting the rarer word fired the next gate nobody predicted, so the offer is
     // now a decision the user takes knowing what remains open rather than a button that moves
     // the problem). Kept apart from the gender-lemma message: that warning needs no alternative,
     // a descriptor gap has an action to answer to.
     internal static string ComposeRarerNameLabel(string rarer) =>
         string.Create(CultureInfo.InvariantCulture, $"Use the name {rarer}");
 
-    // Why: the one-command repair the gate offers (E191 §4) — replacing the typed word with the
+    // Why: the one-command repair the gate offers — replacing the typed word with the
     // rarer one is on screen already, and pressed it answers the repair gate's line; accepting
     // is a choice, not a lever (the gate's refusal holds).
     [RelayCommand]
@@ -283,8 +283,8 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         if (rarer is not null) Name = rarer;
     }
 
-    // Why: the gate's readable sentence now predicts the next gate's too — one full spelling (E203's
-    // paste finding: a read-back can be pasted into the evaluator, and its own next rejection has to
+    // Why: the gate's readable sentence now predicts the next gate's too — one full spelling
+    // (a read-back can be pasted into the evaluator, and its own next rejection has to
     // predict it), and the higher-prior companion plus its adjacent missing-descriptor predictability
     // named only where the suppressed seam runs through this line.
     private void RaiseNameAdvice()
@@ -323,7 +323,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     internal void FlushRecaption()
     {
         RefreshTabName();
-        // Why: a committed choice (E139) is about to go where the typed name would, and the
+        // Why: a committed choice is about to go where the typed name would, and the
         // change handler asking the running capping to stop captioning for a name away from
         // the screen reads the box while it still holds the typed one.
         KeepTheAskedName();
@@ -334,13 +334,13 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         CaptionEverything();
     }
 
-    // Why: the one caption pass the panel makes on its own, and only ever attended (E103 §5):
+    // Why: the one caption pass the panel makes on its own, and only ever attended:
     // Name changes only when the user does, and a read-back confirmed for the tab the user
     // named is kept rather than overwritten. Run-time recaption stays the job's.
     private void CaptionEverything()
     {
         // Why: a pass with no present choice would instantiate the template's name blank while
-        // the editor shows the minted one (E318) — no label exists yet, and the first real
+        // the editor shows the minted one — no label exists yet, and the first real
         // choice reads the editor, so the pass is not made.
         var haveChoice = !string.IsNullOrWhiteSpace(_draft.Trigger);
         // Deferring the draft's changes groups all the caption writes into one update instead of
@@ -364,7 +364,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
                 }
     }
 
-    // Why (E268 §4): the answers that went out of band are the owning moment's to read — a
+    // Why: the answers that went out of band are the owning moment's to read — a
     // handler saving an answer tells it nothing — and read against one gesture they carry the
     // remark, the removal's possible follow-up and the captioning eclipse together, so the
     // user reads what happened once. Each writes at most once so a second answer out of band
@@ -378,9 +378,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         SweepAsked = null;
     }
 
-    // Why: the one place an out-of-band answer is read (E269 §9 — the handler saving an answer
+    // Why: the one place an out-of-band answer is read (the handler saving an answer
     // tells this moment nothing, its work reaching here by the paths written.txt names). The
-    // absorbing gesture's verdict rode here already (E268 §4); removal's verdict arrived on its
+    // absorbing gesture's verdict rode here already; removal's verdict arrived on its
     // own preview leg and rode nothing, so the two could never share a single-file slip — and
     // a removal refused by the mounting gesture was typed but never shown at all. Both shapes
     // ride now: the arrival lines and the remark lead the outcomes the gesture is about, the
@@ -444,11 +444,11 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     // caption that named the size named no number to confirm against.
     private void InstallPhotoTools() => StartPhotographToolsInstall();
 
-    // Why (E280 §5): the dead end's one way forward — the decision box offers the same pass, this
+    // Why: the dead end's one way forward — the decision box offers the same pass, this
     // is its named command on the refused result for whoever reads no offer. The last pass after
-    // the gallery caught up to it (§4) — the draft's count, which saves the built pictures and
+    // the gallery caught up to it — the draft's count, which saves the built pictures and
     // any pass since, moves the ceiling with it, so what the pass added is not measured against
-    // an older tally; an attach still in flight keeps the ceiling (§1). Retrying the folder
+    // an older tally; an attach still in flight keeps the ceiling. Retrying the folder
     // re-attaches what is already copied: an attach copies only what its own name is missing.
     private void RetryLastExamine()
     {
@@ -486,10 +486,10 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     /// </summary>
     private void OnNoticeChanged(object sender, EventArgs e)
     {
-        // Why: a doorway that closed the box out of band (E299 §2's open likeness) left the
+        // Why: a doorway that closed the box out of band (an open likeness) left the
         // trigger-check showing a blocker nobody reads — the echo goes with the wait, the next
         // Start re-asks and either clears the banner or shows a truthful one. Narrower than the
-        // latch release below, which a doorway beginning now survives (E296 §2).
+        // latch release below, which a doorway beginning now survives.
         if (_cloudTrainFailureBox is not null && _notice?.Current != _cloudTrainFailureBox)
         {
             // Once the cloud-training failure box is no longer current, its reference is dropped
@@ -502,9 +502,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         }
         // Why: a newer notice (the next arrival) overwrote the latched box — release the latch
         // here rather than at the reset edges, which a background finish writing the result would
-        // erase before the user could re-trigger (proof E132 §5.2). The refusal flag rides the
+        // erase before the user could re-trigger. The refusal flag rides the
         // apply gesture's own box, so it releases with it; the tick prompt rides the continue
-        // gesture's (`docs/specs/reference-view-structure.md`).
+        // gesture's.
         if (_latchedBox is null || _notice?.Current == _latchedBox) return;
         // Another notice replaced the latched one, so the latch and both flags that belonged to
         // the latched box are released together.
@@ -538,27 +538,27 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     public LikenessParts ChosenParts =>
         PartCards.Aggregate(LikenessParts.None, (set, card) => card.IsTicked ? set | card.Part : set);
 
-    // Why: the readiness rule the user asked for (E139 pass 2) — a likeness of voice alone has
+    // Why: the readiness rule the user asked for — a likeness of voice alone has
     // no pictures to answer to, and photographs and their trigger word are an attachment to a
-    // voice, not a predecessor of one (E132 owns the built form). So with nothing ticked but
+    // voice, not a predecessor of one. So with nothing ticked but
     // Voice the first step's forward line names the moment the question leads to, and
     // choosing it asks for nothing else — where the same lone tick once sent the user to
     // Photographs to be asked for photographs.
     public bool IsVoiceOnly => ChosenParts == LikenessParts.Voice;
 
-    // Why (E281 §3): a likeness of voice alone carries no picture's naming, so the wizard's next
+    // Why: a likeness of voice alone carries no picture's naming, so the wizard's next
     // line does not apply on its first step — that line promises a photograph step it will not
-    // take. The name a voice-only likeness needs is asked on the field, as the block is worded
-    // (E299 §3); pictures ride the next step, whichever part is ticked.
+    // take. The name a voice-only likeness needs is asked on the field, as the block is worded;
+    // pictures ride the next step, whichever part is ticked.
     public string FirstStepNextLabel =>
         ChosenParts.HasFlag(LikenessParts.Pictures) ? NextToPhotographsLabel
         : ChosenParts.HasFlag(LikenessParts.Voice) ? NextToVoiceLabel
         : NextLabel;
 
-    // Why: a taken name on the field is the stated reason to be blocked and the blocker (E330
-    // §4) — the attempt on screen still carries its own name, and the message is the user's
+    // Why: a taken name on the field is the stated reason to be blocked and the blocker
+    // — the attempt on screen still carries its own name, and the message is the user's
     // finding: it names the other owner, as an owned name and as a gone likeness's name
-    // (E193's unnamed message named neither).
+    // (the earlier unnamed message named neither).
     public string NameTakenRefusal
     {
         get
@@ -586,10 +586,10 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             // The checks run from most to least fundamental: no part ticked, voice-only with
             // nothing to prepare, a taken name, then a name that is too short.
             if (ChosenParts == LikenessParts.None) return TickAPartReason;
-            // Why (E281 §3 amended): the block names the cause and leaves the condition — no named
-            // shortcut (that step offers none, reason-giving-moments). The dependency’s own pass
+            // Why: the block names the cause and leaves the condition — no named
+            // shortcut (that step offers none). The dependency’s own pass
             // stays the route to the cloud, and the model file is what frees the space a likeness
-            // of voice alone needs — so as of E299 §3 the block stands until that file is on this
+            // of voice alone needs — so the block stands until that file is on this
             // PC, which is the same passage the user was always headed for.
             if (IsVoiceOnly && !_voiceOnly.CanPrepareVoice) return VoiceOnlyLaterReason;
             // A taken name gives no reason here because NameTakenRefusal states it, so the step
@@ -602,7 +602,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         }
     }
 
-    // Why: the condition's shape (E299 §3) — a likeness of voice alone, on but nothing to answer
+    // Why: the condition's shape — a likeness of voice alone, on but nothing to answer
     // with yet; the host's attaching handler is what ever turned it off.
     public bool ShowsVoiceOnlyNote => IsVoiceOnly && _voiceOnly.CanPrepareVoice;
 
@@ -612,7 +612,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         {
             // Only the parts step with at least one part ticked can be left.
             if (!IsPartsStep || ChosenParts == LikenessParts.None) return false;
-            // Why: a voice-only part is offered only where the dependency pass is wired (E299 §3);
+            // Why: a voice-only part is offered only where the dependency pass is wired;
             // without it the moment has nothing to ask for, so there is nothing to prepare and the
             // move stays held.
             if (IsVoiceOnly && !_voiceOnly.CanPrepareVoice) return false;
@@ -626,12 +626,12 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     // a photograph-side advance.
     public string VoiceOnlyMadeLine => _voiceOnlyMade is null ? null : ComposeVoiceOnlyMade(_voiceOnlyMade);
 
-    // Why: one moment's phrase for the size a part needs (E338 §5): part cards are the moment's
+    // Why: one moment's phrase for the size a part needs: part cards are the moment's
     // own atoms, so the lines live with the moment rather than in the chooser primitive.
     internal static string ComposePicturesPartNeed(ReadinessTargets targets) =>
         string.Create(CultureInfo.InvariantCulture, $"Needs {targets.TotalMin} to {targets.TotalMax} photographs");
 
-    // Why (E138 pass 2): one step and one press — applying the choice leads to the
+    // Why: one step and one press — applying the choice leads to the
     // photographs, there is no second forward gesture.
     [RelayCommand(CanExecute = nameof(CanLeaveFirstStep))]
     private void LeaveFirstStep()
@@ -644,7 +644,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // photographs.
         if (IsVoiceOnly)
         {
-            // Why (E238 §4): the choice this moment exists for — with the dependency present the
+            // Why: the choice this moment exists for — with the dependency present the
             // tickets themselves are what gets queued, so there is no handoff to walk.
             MakeVoiceOnlyLikeness();
             return;
@@ -656,14 +656,14 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
 
     // Why: the photographs-bound leave, kept apart from LeaveFirstStep so "Make it" can reuse
     // it after a likeness-of-voice-alone is recorded — without the `!IsVoiceOnly` guard the
-    // record made a few lines up would block the move (E238 amendment).
+    // record made a few lines up would block the move.
     private void LeaveTheFirstStepForThePhotographs()
     {
-        // Why (E254 §6): the binding is the panel's tell that the choice step should be shown
+        // Why: the binding is the panel's tell that the choice step should be shown
         // (not collapsed) — leaving it sets the backing field without that tell.
         if (!_onFirstStep) return;
         // Why: build routes to the pictures the choice needs; a voice-only record made under an
-        // attempt that had first picked it is reversed now that the choice changed (E118 pass 23).
+        // attempt that had first picked it is reversed now that the choice changed.
         TickPicturesForTheSet();
         // Moving toward the photographs clears any "made for its voice" line left from an earlier
         // voice-only record in this attempt.
@@ -671,7 +671,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // Clearing this flag before the step is recorded makes a second call return at the guard,
         // so the step cannot be left twice.
         _onFirstStep = false;
-        // Why (E254 §4): completing the choice stops the rail reading "Choose" from here —
+        // Why: completing the choice stops the rail reading "Choose" from here —
         // where the step is remembered records the truth rather than the moment it was
         // entered, and the rail's highlight reads what this set.
         _chosenStep = NewLikenessStep.Choose;
@@ -694,7 +694,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // The current identity's id is the key used to recognise the attempt on screen among the
         // registry rows.
         var current = _identities?.Current?.Id;
-        // Why (E295 §4 / E330 §5): only an attempt still on photographs — no built voice and
+        // Why: only an attempt still on photographs — no built voice and
         // nothing built from them yet — is the one held now; an attempt the user passed by, or
         // that finished since, holds the name like any other.
         var ownTitle = makesPictures ? _registry.Likenesses.FirstOrDefault(entry => IsTheAttemptOnScreen(entry, current))?.Id : null;
@@ -703,7 +703,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         return _registry.NameTakenBy(name, ownTitle);
     }
 
-    // Why (E330 §5): whether a registry row is the attempt this step holds — picture-making,
+    // Why: whether a registry row is the attempt this step holds — picture-making,
     // not yet built, and with no voice built either, so its name cannot sit unheld while the
     // name it holds goes with it.
     private static bool IsTheAttemptOnScreen(DradeDor.Likeness.LikenessEntry entry, string current) =>
@@ -717,7 +717,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     // recorded unasked (the step's own words). A voice-only likeness the user left through
     // "Later" keeps its place, and an attempt whose first step was once passed never returns
     // to it: the attempt's only passage there is the continue's `Reset`, which re-arms it
-    // deliberately (E213 §3 — the reset box's "set up the photographs" is that step).
+    // deliberately (the reset box's "set up the photographs" is that step).
     private bool OpensOnTheFirstStep()
     {
         // The first step opens only when there are no photographs and no photographs step was ever
@@ -759,7 +759,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     // one's and may carry a name this build has no card for — the registry line reads that union
     // through its own catalogue, the host's attach keeps the whole union for the same reason, and
     // the runners read only the card-sourced overlap: writing the union here would be a second
-    // seam across the same parts.csv (proof E254 §15).
+    // seam across the same parts.csv.
     internal static LikenessParts ParseParts(string recorded) =>
         (recorded ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Aggregate(LikenessParts.None, (set, name) => set |
@@ -819,7 +819,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             if (card.Part == LikenessParts.Pictures) card.IsTicked = true;
     }
 
-    // Why: the same immediacy the recording step runs on (E119 pass 5) — a name typed while
+    // Why: the same immediacy the recording step runs on — a name typed while
     // the user grants the permission answers the unreadiness it caused without a type,
     // defocus, press round trip. Marshalled because a registry's Changed is raised wherever
     // its file change landed.
@@ -846,7 +846,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     }
 
     // Why: the registry also raises for a name another attempt changed while this step is
-    // on screen, and the release while the typed name stays ours (E330 §3) — both mean the
+    // on screen, and the release while the typed name stays ours — both mean the
     // question has to be asked again, so the same recheck runs either way.
     private void OnRegistryChanged(object sender, EventArgs e) => _dispatcher.Post(RaiseCanStart);
 
@@ -874,14 +874,14 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // Each refusal below shows its own dead end and returns. Nothing on the step has changed
         // at that point, so the user can correct the cause and press again.
         try { voiceOnly = _identities.StartNewWithParts(name, LikenessParts.Voice); }
-        // Why (E299 §6): `WorkingState.Pending` has no way to save — without this the refusal read
+        // Why: `WorkingState.Pending` has no way to save — without this the refusal read
         // "turned into a different one", a change this line never made on a persistence-less build.
         catch (NotSupportedException) { RaiseAndLatch(Notice.DeadEnd(GestureFailedHeading, PartsNotKeptRefusal)); return; }
-        // Why (E331 §4): the file path's refusal predates the likeness mechanics and reads
+        // Why: the file path's refusal predates the likeness mechanics and reads
         // as the act's own verdict — the editing moment's words, not a second shape of them.
         catch (LikenessChangeRefusedException) { RaiseAndLatch(Notice.DeadEnd(GestureFailedHeading, VoiceOnlyDraftNotSavedRefusal)); return; }
         catch (System.IO.IOException) { RaiseAndLatch(Notice.DeadEnd(GestureFailedHeading, VoiceOnlyNotMadeRefusal)); return; }
-        // Why (E330 §3/§4): the stamp that recognises a brand-new one changes which path keeps it
+        // Why: the stamp that recognises a brand-new one changes which path keeps it
         // (`StartNewWithParts`'s doc), and on the wizard-span road the identity anchor written
         // above is what says the record's likeness displacement was wizard's own, not an adopted
         // foreign one (`Namer.LikenessDisplacementIsOurs`'s proof). The first attempt had no
@@ -891,7 +891,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // a new held name and no new step. The brand-new stamp is the line the finish's own
         // adopt-or-assign guard reads, so no second copy of it is needed here.
         var brandNew = !string.Equals(voiceOnly.Id, before, StringComparison.OrdinalIgnoreCase);
-        // Why (E188 §3): the grant stands on this PC — which model is the host's say, so the
+        // Why: the grant stands on this PC — which model is the host's say, so the
         // request is made before the step moves and a refusal shown does not invent a step the
         // PC cannot carry. Asked with the likeness this press chose, not read back off the
         // identity service, whose current now names the attempt this press just saved over.
@@ -901,7 +901,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             // one, it is left alone.
             if (brandNew)
             {
-                // Why (E332 §1/§5): the no-detach-without-claim construction leaves the
+                // Why: the no-detach-without-claim construction leaves the
                 // adoption's detach unneeded as a rule — but this is an on-screen gesture's own
                 // press whose abandon-for-collision refusal is the one the write box's own
                 // continue press makes, and the consent just shown said no, so the box this flush
@@ -921,7 +921,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
             RaiseAndLatch(Notice.DeadEnd(GestureFailedHeading, VoiceOnlyConsentRefusal));
             return;
         }
-        // Why (E254 §3): the mutations set fields directly and each's notify ends at a
+        // Why: the mutations set fields directly and each's notify ends at a
         // host-read property — leaving the step is the one property the binding watches, so it
         // is raised once at the end rather than by each setter.
         Name = string.Empty;
@@ -939,10 +939,10 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     }
 
     // Why: every place the first step's answer can change wakes the header — the host binds
-    // the leave button to this edge (proof E125 pass 8) — and re-checks the one line the
+    // the leave button to this edge — and re-checks the one line the
     // step drew on the type moment's own unreadiness, which the registry's release changes
-    // the answer to but no ticket does (E200 §6), and gathers the answers the four handoffs
-    // read off the step being left (E214 §4).
+    // the answer to but no ticket does, and gathers the answers the four handoffs
+    // read off the step being left.
     private void RaiseFirstStep()
     {
         // The made line survives only while the field is empty and exactly Pictures is ticked.
@@ -964,9 +964,9 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         LeaveFirstStepCommand.NotifyCanExecuteChanged();
     }
 
-    // Why (E306 §3/§6): the minimal set's photo-tools install, named here because WORK is what
-    // these notices speak. One attach, one observation — the host attached no second watch before
-    // E296 §11 and this must not become one.
+    // Why: the minimal set's photo-tools install, named here because WORK is what
+    // these notices speak. One attach, one observation — the host attached no second watch
+    // before, and this must not become one.
     public void AttachPhotographToolsInstall(IPhotographToolsInstall install)
     {
         // A null watch is refused outright rather than stored.
@@ -996,7 +996,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
         // Why: innocuous if reached while unsupported — no noise, and no success line either.
         if (_photographTools is null)
         {
-            // Why (settings-report §Defect 3/4): the pass ships no model on this build, and a
+            // Why: the pass ships no model on this build, and a
             // caption with no command for its own request offers the user a sentence and nothing
             // to act on — the complete thing to say is that the thing cannot be installed here.
             _settingsSurface?.Show(NamedToolsGap.PhotographToolsNotInstalled, NamedToolsGapOrigin.StoppedRun);
