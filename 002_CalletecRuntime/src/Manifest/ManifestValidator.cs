@@ -233,7 +233,7 @@ public static class ManifestValidator
     ///     its manifest names packages the manifest no longer asks for, or none of<br/>
     ///     the ones it does. It is resolved on the machine that builds the editor,<br/>
     ///     to the hashes of exactly that platform's artefacts, and the host re-checks<br/>
-    ///     it before handing anything to uv (card 2158). This method is that check;<br/>
+    ///     it before handing anything to uv. This method is that check;<br/>
     ///     <see cref="ManagedPythonRuntime"/> reuses it<br/>
     ///     over the embedded, decompressed locks.
     /// </summary>
@@ -288,8 +288,8 @@ public static class ManifestValidator
         CompareExcludes(component, locked, problems);
 
         // The host resolves the torch-family pulls against the CUDA index: the manifest's
-        // torch policy (card 2147), or the CPU index a backend declares instead of one (card
-        // 2165) — the two are mutually exclusive, as the tests already guarantee.
+        // torch policy, or the CPU index a backend declares instead of one
+        // — the two are mutually exclusive, as the tests already guarantee.
         var usesTorch = component.Packages.Any(p => IsTorchFamily(p.Name));
         // At most one torch index is expected. A torch component with a CUDA policy expects that
         // policy's URL as CudaIndex and null as CpuIndex; a component naming a CPU index expects
@@ -444,7 +444,7 @@ public static class ManifestValidator
                 problems.Add($"{entry.Name}=={entry.Version} carries no hash");
             }
 
-            // Issue #29. A CUDA torch build is a CUDA-only package; resolved against the shared
+            // A CUDA torch build is a CUDA-only package; resolved against the shared
             // index it takes the CPU wheel, and the backend then reports a CPU-only PyTorch while
             // the machine has a working GPU. The manifest answers this with a second, CPU index,
             // and the lock must carry what it names there.
@@ -532,7 +532,7 @@ public static class ManifestValidator
         // The hint carries the manifest's uv version, so regenerated locks come from the same uv
         // the host runs.
         return "Regenerate the locks with `python .github/scripts/lock-runtime-components.py --uv <uv " +
-               manifest.UvVersion + ">` and commit them (card 2158).";
+               manifest.UvVersion + ">` and commit them.";
     }
 
     /// <summary>Structural rules that apply to one component.</summary>
@@ -743,9 +743,9 @@ public static class ManifestValidator
     {
         ArgumentNullException.ThrowIfNull(component);
 
-        // CPU-PyTorch divergence, issue #29. A component may name a CPU index for the torch family
+        // CPU-PyTorch divergence. A component may name a CPU index for the torch family
         // instead of the CUDA-only pin policy — but only the backend may: the next most expensive
-        // engine, and the one that cannot move (card 2165). Training and inference stay on the
+        // engine, and the one that cannot move. Training and inference stay on the
         // CUDA index, so a component pinning both would be two universes in one venv.
         var usesTorch = component.Packages.Any(p => RuntimeManifest.TorchFamily.Contains(p.Name, StringComparer.OrdinalIgnoreCase));
 
@@ -847,7 +847,7 @@ public static class ManifestValidator
         return issues;
     }
 
-    /// <summary>Whether <paramref name="url" /> is the CPU wheel index (issue #29).</summary>
+    /// <summary>Whether <paramref name="url" /> is the CPU wheel index.</summary>
     /// <param name="url">
     ///     The index url.
     /// </param>

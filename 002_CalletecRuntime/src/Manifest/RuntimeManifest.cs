@@ -135,7 +135,7 @@ public sealed record RuntimeManifest
                     Component = RuntimeComponent.Backend,
                     LockId = "backend.lock",
                     InstalledBytes = 2_300_000_000,
-                    // The #39 research run's measured ceiling and the floor it
+                    // The research run's measured ceiling and the floor it
                     // settled to once the whole lock was installed.
                     PeakBytes = 2_519_288_520,
                     RestingBytes = 1_380_480_829,
