@@ -64,7 +64,7 @@ public static class CalletecCloudJobJournalExtensions
         // A null entry fails here, before either path is tried.
         ArgumentNullException.ThrowIfNull(entry);
 
-        // What the start request stamped (finding 228): trustworthy even where no catalogue
+        // What the start request stamped: trustworthy even where no catalogue
         // is in hand. Older journal entries fall back to the directory-name read below.
         if (string.IsNullOrWhiteSpace(entry.LikenessId))
         {

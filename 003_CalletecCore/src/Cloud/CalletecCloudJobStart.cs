@@ -39,7 +39,7 @@ public static class CalletecCloudPlacements
     /// Anywhere only where the North Star allows the wider world and the madam did not ask
     /// for Europe; Europe otherwise (the same floor as
     /// <see cref="Bridge.CalletecCloudPlacementChoice.Resolve"/>). With no North Star at all
-    /// this resolves to the standing Europe-first default (finding 247).
+    /// this resolves to the standing Europe-first default.
     /// </summary>
     public static CalletecCloudPlacement Resolve(CalletecCloudPlacement? asked, bool? ownerEuropeOnly)
     {
@@ -148,7 +148,7 @@ public sealed class CalletecCloudJobStartResult
     /// When a <see cref="CalletecCloudJobStates.Held"/> job's hold would ceiling-expire, in
     /// epoch milliseconds — the control plane's <c>held_until_ms</c>, carried so the
     /// restart-recovery preflight persists the exact server instant instead of re-deriving a
-    /// guessed one from the hold timestamps (finding 222). Null for any other state and for a
+    /// guessed one from the hold timestamps. Null for any other state and for a
     /// cloud server that does not send it.
     /// </summary>
     public long? HeldUntilMs { get; init; }

@@ -35,8 +35,8 @@ public sealed class CalletecCloudEstimateRequest
     public CalletecCloudTrainLane Lane { get; init; }
 
     /// <summary>
-    /// Where the GPU time would be booked. Europe is the price card's own man: the Gent §11
-    /// pair (finding 248) changes both made-minutes outputs and the credit hold a Europe
+    /// Where the GPU time would be booked. Europe is the price card's own man: the
+    /// pair changes both made-minutes outputs and the credit hold a Europe
     /// launch takes, so an estimate announcing the non-Europe catalogue price would hold
     /// more credits than the placed launch it precedes.
     /// </summary>
