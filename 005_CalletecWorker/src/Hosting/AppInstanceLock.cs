@@ -15,7 +15,7 @@ using System.Text;
 namespace Calletec.Worker.Hosting;
 
 /// <summary>
-/// The one-window guard (tasks.md 17.3): held by a running window, it says at most one Calletec
+/// The one-window guard: held by a running window, it says at most one Calletec
 /// runs against this install.
 /// </summary>
 /// <remarks>
@@ -27,7 +27,7 @@ namespace Calletec.Worker.Hosting;
 public sealed class AppInstanceLock : IDisposable
 {
     /// <summary>
-    /// The Windows mutex name prefix (tasks.md 17.3). Keep in step with the installer's
+    /// The Windows mutex name prefix. Keep in step with the installer's
     /// WindowGuardPrefix — it probes the same mutex.
     /// </summary>
     public const string MutexPrefix = @"Local\Calletec.Window.";

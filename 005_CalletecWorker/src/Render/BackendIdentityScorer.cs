@@ -505,7 +505,7 @@ public sealed class BackendIdentityScorer : IIdentityScorer
         "IL2026",
         Justification =
             "BackendRecord is a private Python-script wire shape; "
-            + "CalletecJson carries Core source generation for shared fields (issue 759 triage).")]
+            + "CalletecJson carries Core source generation for shared fields.")]
     private static async Task<BackendRecord?> DeserializeBackendRecordAsync(
         Stream json, CancellationToken cancellationToken)
     {
@@ -527,7 +527,7 @@ public sealed class BackendIdentityScorer : IIdentityScorer
         "IL2026",
         Justification =
             "BackendRecord is a private Python-script wire shape; "
-            + "CalletecJson carries Core source generation for shared fields (issue 759 triage).")]
+            + "CalletecJson carries Core source generation for shared fields.")]
     private static async Task<List<BackendRecord?>?> DeserializeBackendRecordsAsync(
         Stream json, CancellationToken cancellationToken)
     {

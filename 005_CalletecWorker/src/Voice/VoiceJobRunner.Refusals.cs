@@ -44,8 +44,8 @@ public static string RefusalSentence(string code, double shortest, double longes
             $"That text is longer than {2000} characters. Speak it in parts."),
     "runaway" =>
         "The voice did not stop at the end of a sentence, so Calletec ended it. Try again, or change the words.",
-    // The one recipe can change with a catalogue update after a voice was made
-    // (D-45), so a stored voice speaks only the model that made it.
+    // The one recipe can change with a catalogue update after a voice was made,
+    // so a stored voice speaks only the model that made it.
     "voice-other-model" =>
         "This voice was made with another voice model. Prepare the voice again for this one.",
     "recording-language" => RecordingLanguageSentence,

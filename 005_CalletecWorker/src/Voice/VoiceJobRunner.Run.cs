@@ -49,7 +49,7 @@ public sealed partial class VoiceJobRunner
         if (recording is { Length: > 0 })
             return AnalyseAsync(request, context, options, recording, cancellationToken);
 
-        // Exactly one way to choose the clips (D-52): either the clips
+        // Exactly one way to choose the clips: either the clips
         // themselves, or the parts of a recording the desktop has already read
         // back. A request naming both has nobody's intent to follow.
         var parts = request.Parameters.GetValueOrDefault("parts");
@@ -112,7 +112,7 @@ public sealed partial class VoiceJobRunner
             "--out-dir", voiceDirectory,
             "--whisper", Path.GetFullPath(Path.Combine(options.ModelRoot, "voice/whisper-large-v3-turbo")),
             // The transcriber is named by one pinned upstream revision, since the
-            // child never sees the catalogue (D-45).
+            // child never sees the catalogue.
             "--transcriber", "openai/whisper-large-v3-turbo@41f01f3fe87f28c78e2fbf8b568835947dd65ed9",
             "--recipe", recipe.Key,
             "--reference-min-seconds", Invariant(reference_min_seconds),
@@ -138,7 +138,7 @@ public sealed partial class VoiceJobRunner
     /// </summary>
     /// <remarks>
     /// The desktop writes this file after it has read the completed analysis
-    /// pass back (D-52), but the parameter is ordinary JSON any local writer can
+    /// pass back, but the parameter is ordinary JSON any local writer can
     /// send, so a parts file that does not hold up never reaches the renderer.
     /// </remarks>
     private static void RequirePartsFile(string parts)
@@ -175,7 +175,7 @@ public sealed partial class VoiceJobRunner
 
     /// <summary>
     /// The prepare's reference range, read from the recipe through the family
-    /// that knows what its settings mean (D-45).
+    /// that knows what its settings mean.
     /// </summary>
     private static (double Min, double Max) ReferenceRange(ModelRecipe recipe)
     {
@@ -193,7 +193,7 @@ public sealed partial class VoiceJobRunner
     }
 
     /// <summary>
-    /// An analysis pass over a recording (D-52): listen to it once, put the
+    /// An analysis pass over a recording: listen to it once, put the
     /// likeness's words against the times they were spoken in, and write what was
     /// heard. Nothing is prepared (<see cref="InvalidOperationException"/> for
     /// any failure).
@@ -230,7 +230,7 @@ public sealed partial class VoiceJobRunner
         RequireRecipeFiles(recipe);
 
         // All three listening models must be present or the pass never starts;
-        // nothing is downloaded here (D-37).
+        // nothing is downloaded here.
         if (!FilesPresent(options.ModelRoot, "voice/whisper-large-v3-turbo")
             || !FilesPresent(options.ModelRoot, "voice/wav2vec2-base-960h")
             || !FilesPresent(options.ModelRoot, "voice/wav2vec2-base-superb-sv"))
@@ -376,7 +376,7 @@ public sealed partial class VoiceJobRunner
 
     /// <summary>
     /// Validates the likeness reference a voice job names, returning the id the
-    /// store isolates by (D-49). A job with no reference is the same refusal an
+    /// store isolates by. A job with no reference is the same refusal an
     /// empty id gets, so no voice runs without one.
     /// </summary>
     private string RequireLikeness(JobRequest request)
@@ -420,7 +420,7 @@ public sealed partial class VoiceJobRunner
         // A concurrent queue, because the line callback appends to it while the progress callback
         // copies it.
         var tail = new ConcurrentQueue<string>();
-        // The child's own words for a known code, when it named one (D-52).
+        // The child's own words for a known code, when it named one.
         // The last code printed is the one that closed the run.
         string? refusalCode = null;
         // An update with Current 3 and Total 10 reports "3 of 10", together with a copy of the
@@ -448,7 +448,7 @@ public sealed partial class VoiceJobRunner
 
         // A job cancelled before this point never enters the running map or waits for the GPU.
         cancellationToken.ThrowIfCancellationRequested();
-        // Voice jobs share the one GPU lease with renders and standings (D-48);
+        // Voice jobs share the one GPU lease with renders and standings;
         // a turn that does not fit is refused before any model loads.
         _running[context.JobId] = recipe.Key;
         ProcessResult result;
@@ -482,7 +482,7 @@ public sealed partial class VoiceJobRunner
                             // replaces an earlier one.
                             WorkerRunnerCommon.AppendTail(tail, line.Text);
                             // The child's words for itself, which exit code 3
-                            // alone could not say (D-52).
+                            // alone could not say.
                             if (line is { Channel: OutputChannel.StandardError, Text: var text }
                                 && text.StartsWith("VOICE-REFUSED ", StringComparison.Ordinal))
                                 refusalCode = text["VOICE-REFUSED ".Length..].Trim();
@@ -553,7 +553,7 @@ public sealed partial class VoiceJobRunner
 
     /// <summary>
     /// Every recipe key owned by a job working now or a stored voice on this
-    /// computer (D-45). A voice whose descriptor cannot be read vetoes removal
+    /// computer. A voice whose descriptor cannot be read vetoes removal
     /// rather than letting its recipe go.
     /// </summary>
     public IEnumerable<string> PinnedRecipeKeys()
@@ -585,7 +585,7 @@ public sealed partial class VoiceJobRunner
         catch (UnauthorizedAccessException exception)
         {
             // A root that cannot be opened vetoes rather than answering as if it
-            // were empty (D-41).
+            // were empty.
             throw new IOException(
                 "The likenesses folder cannot be read, so no voice model recipe may be removed.",
                 exception);
@@ -599,7 +599,7 @@ public sealed partial class VoiceJobRunner
     /// <summary>
     /// The active recipe, checking only that it names the one family this
     /// runner knows rather than one exact member. An update's new member name
-    /// (D-45) is expected; an unknown family is a build that cannot run the
+    /// is expected; an unknown family is a build that cannot run the
     /// recipe, named as itself.
     /// </summary>
     private ModelRecipe ActiveRecipe()
@@ -617,7 +617,7 @@ public sealed partial class VoiceJobRunner
 
     /// <summary>
     /// The stored voice's recipe, resolved in the catalogue by the key its
-    /// descriptor named (D-45).
+    /// descriptor named.
     /// </summary>
     /// <exception cref="InvalidOperationException">
     /// The descriptor names no key, a key the catalogue does not know, or a
@@ -642,7 +642,7 @@ public sealed partial class VoiceJobRunner
 
     /// <summary>
     /// The model folder for a recipe, with every file it pins present at its
-    /// pinned length (D-37).
+    /// pinned length.
     /// </summary>
     private string RequireRecipeFiles(ModelRecipe recipe)
     {
@@ -676,7 +676,7 @@ public sealed partial class VoiceJobRunner
     /// What a voice's descriptor says about its recipe key, carrying whether the
     /// read happened at all. A <c>false</c> first element tells a descriptor that
     /// cannot be read apart from one that names no key, so the pin errs on the
-    /// side of keeping a recipe (D-45).
+    /// side of keeping a recipe.
     /// </summary>
     private static (bool Readable, string? Key) ReadRecipeKey(string voiceDirectory)
     {
@@ -750,7 +750,7 @@ public sealed partial class VoiceJobRunner
 
     private static bool FilesPresent(string modelRoot, string directory)
     {
-        // A model's files are every descriptor under its folder (D-37), so
+        // A model's files are every descriptor under its folder, so
         // present is every one at its expected length, not one file that
         // happens to exist.
         foreach (var artifact in VoiceModelArtifacts.All)

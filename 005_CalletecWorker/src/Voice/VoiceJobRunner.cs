@@ -28,18 +28,18 @@ using Calletec.Worker.Render;
 namespace Calletec.Worker.Voice;
 
 /// <summary>
-/// Runs the two voice commands on the worker (D-49), each in its own Python
-/// process through the one shared process runner (D-12, D-41):
+/// Runs the two voice commands on the worker, each in its own Python
+/// process through the one shared process runner:
 /// <c>voice-prepare</c> reads reference clips of a likeness and writes that
 /// likeness's voice into <c>likenesses/&lt;id&gt;/voice/</c>; <c>voice-speak</c>
 /// voices text in it and writes a <c>.wav</c> where the caller asks. Both sit
 /// in the ordinary queue and event stream, so they are cancellable and
 /// restart-visible, and both name the likeness as a gate reference, so a
-/// consent revoked while the job waits refuses it (D-33, D-35).
+/// consent revoked while the job waits refuses it.
 ///
 /// <para>
 /// Voicing takes the video pipeline's shared GPU lease (<see cref="IGpuLease"/>):
-/// a voice never holds the GPU while another job holds it (D-48).
+/// a voice never holds the GPU while another job holds it.
 /// </para>
 ///
 /// <para>
@@ -53,13 +53,13 @@ public sealed partial class VoiceJobRunner : IJobRunnerSource, IModelRecipePinSo
 {
     /// <summary>
     /// The one model family this runner can run, which reads a recipe's
-    /// settings (D-45).
+    /// settings.
     /// </summary>
     private static readonly Qwen3TtsModelFamily Family = new();
 
     /// <summary>
     /// The sentence a reader sees when a recording is longer than the 1800
-    /// seconds the analysis pass accepts (D-52).
+    /// seconds the analysis pass accepts.
     /// </summary>
     public static readonly string RecordingTooLongSentence = string.Create(
         CultureInfo.InvariantCulture,
@@ -76,7 +76,7 @@ public sealed partial class VoiceJobRunner : IJobRunnerSource, IModelRecipePinSo
     /// <summary>
     /// Seen when the voice models are not all present and intact for the model
     /// the recipe names. Naming the download is the fix; Calletec itself
-    /// fetches nothing (D-37).
+    /// fetches nothing.
     /// </summary>
     public const string ModelsMissingSentence =
         "The voice model files are not on this computer. Run calletec voice download, then try again.";
@@ -177,7 +177,7 @@ public sealed partial class VoiceJobRunner : IJobRunnerSource, IModelRecipePinSo
 
     /// <summary>
     /// The refusal sentences an analysis pass can raise, by the code the child
-    /// printed, where a code means the recording rather than a clip (D-52, D-37).
+    /// printed, where a code means the recording rather than a clip.
     /// The other codes fall to <see cref="RefusalSentence(string, double, double)"/>.
     /// </summary>
     private static readonly Dictionary<string, string> AnalysisRefusals = new(StringComparer.Ordinal)
@@ -220,7 +220,7 @@ public sealed partial class VoiceJobRunner : IJobRunnerSource, IModelRecipePinSo
     private readonly Func<VoiceRunnerOptions> _options;
 
     /// <summary>
-    /// Serialises voicing against the video pipeline's other GPU work (D-48).
+    /// Serialises voicing against the video pipeline's other GPU work.
     /// </summary>
     private readonly IGpuLease _gpuLease;
     /// <summary>
@@ -236,8 +236,8 @@ public sealed partial class VoiceJobRunner : IJobRunnerSource, IModelRecipePinSo
 
     /// <summary>
     /// Records each voice child's process under its queue job id, so a cancel from
-    /// another process can terminate it (D-41); a same-worker cancel already does
-    /// through the job's own source (D-12).
+    /// another process can terminate it; a same-worker cancel already does
+    /// through the job's own source.
     /// </summary>
     private readonly IJobProcessRegistry? _processes;
 
@@ -289,7 +289,7 @@ public sealed partial class VoiceJobRunner : IJobRunnerSource, IModelRecipePinSo
         _models = models;
     }
 
-    /// <summary>Claims both voice job kinds (D-45).</summary>
+    /// <summary>Claims both voice job kinds.</summary>
     public void RegisterInto(IJobRunnerRegistry registry)
     {
         // A null registry fails here, before either kind is registered.
@@ -305,8 +305,8 @@ public sealed partial class VoiceJobRunner : IJobRunnerSource, IModelRecipePinSo
     }
 
     /// <summary>
-    /// The sentence a reader sees for a known refusal code the child printed
-    /// (D-37). An unknown code always falls to the generic sentence, never leaking a
+    /// The sentence a reader sees for a known refusal code the child printed.
+    /// An unknown code always falls to the generic sentence, never leaking a
     /// raw exception. The reference range spelled is the default one of 9 to 14
     /// seconds.
     /// </summary>

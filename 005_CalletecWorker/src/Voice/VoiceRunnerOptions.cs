@@ -7,7 +7,7 @@ namespace Calletec.Worker.Voice;
 // Python and its OWN copy of the scripts — and it shares nothing with Tier C: not the engine
 // executable, not ComfyUI's environment, not the face-swap scripts. Those independences are
 // BEHAVIOR reproducibility levers exactly as strong as the renderer's, and this module holds one
-// of each on its own behalf (RH-084, RH-089).
+// of each on its own behalf.
 //
 // The runner is MODEL-BASED rather than donor-cloning: it synthesizes in the primary's voice and
 // converts onto the selected model's timbre. So there is no donor registry to configure here, and
@@ -20,7 +20,7 @@ public sealed record VoiceRunnerOptions
 
     // Where the four runner scripts live. The recipe's spawn descriptor names them by FILENAME
     // only, so where the directory actually is is this module's deployment fact, not the
-    // descriptor's (RH-080).
+    // descriptor's.
     public required string ScriptsDirectory { get; init; }
 
     // The root the model catalog grounds its paths in, resolved at load: every model's `path` and
@@ -36,7 +36,7 @@ public sealed record VoiceRunnerOptions
     public bool PlaceScripts { get; init; } = true;
 
     // Prepare synthesizes and never waits on 2.A.1 — and an outer NeMo model list has been measured
-    // at ≈27 minutes cold, most of it spent TRAINING a vocoder inside the NeMo adapter (RH-091).
+    // at ≈27 minutes cold, most of it spent TRAINING a vocoder inside the NeMo adapter.
     // Seconds would deadline every cold first synthesis into a kill.
     public TimeSpan PrepareDeadline { get; init; } = TimeSpan.FromMinutes(45);
 
