@@ -7,11 +7,11 @@ namespace Calletec.Infrastructure.Hardware;
 using Calletec.Infrastructure.Pipeline;
 
 /// <summary>
-/// Whether the pinned GPU/ML runtime is present and can run (NZ_RUNTIME_PLAN §3.9).
+/// Whether the pinned GPU/ML runtime is present and can run.
 /// <see cref="Unknown"/> is reserved for a future probe that cannot finish in
 /// time; the current concrete probe always resolves to one of the other three.
 /// <see cref="PipelineJobKinds.Frames"/> does not consult this: the assessed
-/// move ships no GPU components (§A12), so that kind's strand runs CPU-only
+/// move ships no GPU components, so that kind's strand runs CPU-only
 /// whatever this says.
 /// </summary>
 public enum RuntimeState

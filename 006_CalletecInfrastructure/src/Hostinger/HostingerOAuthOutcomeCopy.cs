@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.Hostinger;
 
 /// <summary>
-/// The fixed, owner-readable line M175 shows once Hostinger has been reached,
+/// The fixed, owner-readable line shown once Hostinger has been reached,
 /// and once its credential has been removed.
 ///
 /// This is deliberately narrower than a remote-account result. <c>Connected</c>

@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.Hostinger;
 
 /// <summary>
-/// Fixed values for NZ's Hostinger rust-fs S3 API surface (M175).
+/// Fixed values for NZ's Hostinger rust-fs S3 API surface.
 ///
 /// The region is the value verified against Hostinger's vendor documentation
 /// (2026-09-29, developers.hostinger.com/llms.txt):

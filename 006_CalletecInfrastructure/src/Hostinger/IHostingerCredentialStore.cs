@@ -4,14 +4,14 @@ namespace Calletec.Infrastructure.Hostinger;
 /// Sets up and clears Hostinger's per-user, machine-protected secrets: the
 /// API key and this computer's SSH private key.
 ///
-/// The OAuth-obtained MCP bearer token is deliberately not here at all
-/// (HOSTINGER_RESEARCH.md A1). This never writes plaintext; callers only ever
+/// The OAuth-obtained MCP bearer token is deliberately not here at all.
+/// This never writes plaintext; callers only ever
 /// see the opaque result a connect/clear returns, never the secret value itself.
 /// </summary>
 public interface IHostingerCredentialStore
 {
     /// <summary>
-    /// True once this account has completed setup (NZ_RUNTIME_PLAN §3.7): a
+    /// True once this account has completed setup: a
     /// further import or restore then comes from Settings, and a blank box is
     /// "leave it alone", not "back to guided first use".
     /// </summary>

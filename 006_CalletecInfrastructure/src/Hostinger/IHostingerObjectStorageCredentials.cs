@@ -3,7 +3,7 @@ namespace Calletec.Infrastructure.Hostinger;
 using Calletec.Infrastructure.RunPod;
 
 /// <summary>
-/// Account-level Hostinger object-storage credential read (M175): one
+/// Account-level Hostinger object-storage credential read: one
 /// account-level rust-fs credential pair, kept apart from the per-run
 /// object-storage credentials a user brings themselves.
 /// </summary>

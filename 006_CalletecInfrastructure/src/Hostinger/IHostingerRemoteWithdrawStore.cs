@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.Hostinger;
 
 /// <summary>
-/// The store's remote withdrawal side (M154, HOSTINGER_RESEARCH.md A19).
+/// The store's remote withdrawal side.
 /// Deliberately absent from <see cref="IHostingerRunStores"/>.
 /// </summary>
 public interface IHostingerRemoteWithdrawStore

@@ -5,8 +5,8 @@
 namespace Calletec.Infrastructure.Hostinger;
 
 /// <summary>
-/// The narrow VPS control surface, verified against official documentation (M159,
-/// HOSTINGER_RESEARCH.md A1): list/get/start/stop virtual machines, and Docker
+/// The narrow VPS control surface, verified against official documentation:
+/// list/get/start/stop virtual machines, and Docker
 /// project deployment/deletion with raw YAML content. Nothing here is
 /// user-arbitrary.
 /// </summary>

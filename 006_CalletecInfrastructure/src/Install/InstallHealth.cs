@@ -10,7 +10,7 @@ public enum InstallHealth
 
     /// <summary>
     /// The installation is there but could not vouch for itself. Repair is the
-    /// remedy (§4).
+    /// remedy.
     /// </summary>
     Broken
 }

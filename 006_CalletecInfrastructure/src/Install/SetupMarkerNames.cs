@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.Install;
 
 /// <summary>
-/// The one place the plan's path and file names are written (NZ_VERSIONS_PLAN §5.2-5.3).
+/// The one place the plan's path and file names are written.
 /// Read by both programs — the setup writer, and the main process reporting an
 /// interrupted repair or naming an older folder — so they can never drift apart.
 /// </summary>
@@ -9,13 +9,13 @@ public static class SetupMarkerNames
 {
     /// <summary>
     /// The fixed folder the current setup lives in, under the roaming folder.
-    /// The writer's destination contract (§5.3) is built around this name.
+    /// The writer's destination contract is built around this name.
     /// </summary>
     public const string Folder = "setup";
 
     /// <summary>
     /// The name of the marker file the setup writer leaves while an
-    /// installation is being prepared (§5.2, §5.5).
+    /// installation is being prepared.
     /// </summary>
     public const string Preparing = ".preparing-ready";
 }

@@ -25,7 +25,7 @@ namespace Calletec.Infrastructure.Jobs;
 /// <remarks>
 /// State and progress live only in process memory; nothing is shared with other
 /// processes or persisted — a restart forgets all jobs. This is the initial
-/// single-process foundation (decision D-081): IPC-visible state, a progress
+/// single-process foundation: IPC-visible state, a progress
 /// stream, non-blocking submission and cancellation.
 /// </remarks>
 public sealed class JobService : IJobService
@@ -80,7 +80,7 @@ public sealed class JobService : IJobService
     internal TimeSpan TerminalRetriesInBackgroundFor { get; init; } = TimeSpan.FromMinutes(10);
 
     /// <param name="journal">
-    /// The durable record job lifecycles are appended to (D-115). <see langword="null"/>
+    /// The durable record job lifecycles are appended to. <see langword="null"/>
     /// disables journaling — the service is otherwise unchanged, which is how the core's
     /// own tests run without a data directory; the host always passes one.
     /// </param>
@@ -139,7 +139,7 @@ public sealed class JobService : IJobService
 
     /// <summary>
     /// Prunes finished jobs that have aged past <see cref="FinishedJobRetention"/>
-    /// (approaches in plan 6.11.5). A pruned job is forgotten by <see cref="GetStatus"/> and
+    /// A pruned job is forgotten by <see cref="GetStatus"/> and
     /// by <see cref="WatchProgress"/> (which completes cleanly). Running/queued jobs are
     /// never pruned. Runs opportunistically on <see cref="Submit"/> and <see cref="List"/>.
     /// </summary>
@@ -172,7 +172,7 @@ public sealed class JobService : IJobService
         ArgumentNullException.ThrowIfNull(submission.Work);
 
         // Pruning on submission keeps the dictionary bounded even if nothing ever calls List.
-        ForgetFinishedJobs(); // bounded memory over a long-running service (plan 6.11.5)
+        ForgetFinishedJobs(); // bounded memory over a long-running service
 
         var id = JobId.New();
         var submittedUtc = _clock.GetUtcNow();
@@ -196,7 +196,7 @@ public sealed class JobService : IJobService
             AppendInTurn(entry, JobJournalEntry.StateChanged(id, JobState.Queued, submittedUtc), owedIfRefused: true);
         }
 
-        // Start asynchronously; never block the submitter (D-081).
+        // Start asynchronously; never block the submitter.
         _ = Task.Run(() => RunAsync(entry, submission.Work));
 
         // The caller gets the id immediately, while the job is still Queued.
@@ -276,7 +276,7 @@ public sealed class JobService : IJobService
         if (wasPaused)
         {
             // A paused job's process is frozen, so the cancellation below could only
-            // reach it after something resumed it (decision D-090).
+            // reach it after something resumed it.
             _processRegistry?.TryResume(id);
         }
 
@@ -287,13 +287,13 @@ public sealed class JobService : IJobService
         return true;
     }
 
-    // Sync at heart (plan 8.4.5, decision D-167): the async facade awaits nothing but wraps
+    // Sync at heart: the async facade awaits nothing but wraps
     // THIS, so there is one implementation of the decision below and it cannot diverge from
     // whichever seam a caller takes. A sync caller is on the thread serving the request and
     // pays no queue, no state-machine allocation, and no context switch.
     //
     // The decision is the race-safe pause/resume below — it is the part of this class with
-    // a recorded reason (D-090); the sync seam adds none.
+    // a recorded reason; the sync seam adds none.
 
     public Task<bool> PauseAsync(JobId id, CancellationToken cancellationToken = default)
         => Task.FromResult(PauseCore(id));
@@ -315,7 +315,7 @@ public sealed class JobService : IJobService
         }
 
         // Reserve the job under its entry gate so a second pause loses the race and
-        // no resume can interleave before the reservation is decided (D-090).
+        // no resume can interleave before the reservation is decided.
         lock (entry.Gate)
         {
             // Only a Running job that is not already paused, has no pause in flight and has no
@@ -367,7 +367,7 @@ public sealed class JobService : IJobService
             return false;
         }
 
-        // Decision D-097: push the paused beat now, not at the next change — the beat
+        // Push the paused beat now, not at the next change — the beat
         // carries no move count, so there is nothing to trade off against.
         Report(entry, LatestSnapshot(entry));
         return true;
@@ -465,7 +465,7 @@ public sealed class JobService : IJobService
     // JournalGate): the record's place in the journal equals its step's place in the job's
     // story, the records a step brought go in front of it, and the record itself lands or
     // enters the job's owed queue at once — so what is owed is always a suffix of the
-    // record order, never a hole in it (Append swallows a refused write, D-115).
+    // record order, never a hole in it (Append swallows a refused write).
 
     private void TransitionToRunning(JobEntry entry)
     {
@@ -500,7 +500,7 @@ public sealed class JobService : IJobService
         // The world's readings ride on every report, stamped where the hardware
         // service buffered them — so reporters, subscribers and the journal all see one
         // and the same truth, and a reader of a paused job sees the weights the pause
-        // report froze with (decision D-166).
+        // report froze with.
         if (_hardware is not null)
         {
             // The readings are stamped before any lock is taken, so the hardware feed is never
@@ -522,7 +522,7 @@ public sealed class JobService : IJobService
                 // Whatever Paused value a reporter sends, the service's UserPaused decides it.
                 if (progress.Paused != entry.UserPaused)
                 {
-                    // Only the job-side state wins (decision D-090): keeps LatestProgress and
+                    // Only the job-side state wins: keeps LatestProgress and
                     // pushes consistent however many reporters forward into this service.
                     progress = progress with { Paused = entry.UserPaused };
                 }
@@ -547,7 +547,7 @@ public sealed class JobService : IJobService
     /// One journal turn: the job's owed suffix first, then <paramref name="record"/> when it
     /// is the newest — or into the owed suffix when the journal refused it. Runs under the
     /// caller's <see cref="JobEntry.JournalGate"/>, which is what keeps the owed suffix and
-    /// the records appended after it in one order (decision D-115).
+    /// the records appended after it in one order.
     /// </summary>
     private void AppendInTurn(JobEntry entry, JobJournalEntry record, bool owedIfRefused)
     {
@@ -558,7 +558,7 @@ public sealed class JobService : IJobService
         }
 
         // Stop at the first refusal so the order is kept. Owed records retry at most once per
-        // second, not on every beat after one refusal (plan 6.12 sad path) — unless this record
+        // second, not on every beat after one refusal — unless this record
         // must not be lost, which always takes its turn.
         if (entry.Owed.Count > 0)
         {
@@ -751,7 +751,7 @@ public sealed class JobService : IJobService
     /// <summary>
     /// The job's closing pair did not land in journal order; count what is at stake now and
     /// give the disk a few quick chances, then keep trying in the background for a bounded
-    /// time on its own throwaway thread (decision D-142). Returns whether a retry is in
+    /// time on its own throwaway thread. Returns whether a retry is in
     /// flight — it owns the entry's owed flag from then on.
     /// </summary>
     private bool RetryTerminalPair(JobEntry entry, JobJournalEntry[] pair, int landed, int owed)
@@ -851,7 +851,7 @@ public sealed class JobService : IJobService
     /// </summary>
     private static readonly TimeSpan TerminalRetryBackgroundEvery = TimeSpan.FromSeconds(1);
 
-    /// <summary>The least time between two retries of a job's owed records by its progress beats (plan 6.12 sad path).</summary>
+    /// <summary>The least time between two retries of a job's owed records by its progress beats.</summary>
     internal static readonly TimeSpan OwedRetryEvery = TimeSpan.FromSeconds(1);
 
     /// <summary>
@@ -879,13 +879,13 @@ public sealed class JobService : IJobService
 
         public DateTimeOffset? CompletedUtc { get; set; }
 
-        /// <summary>Set when the operator pauses the job; <see cref="State"/> stays <see cref="JobState.Running"/> (decision D-090).</summary>
+        /// <summary>Set when the operator pauses the job; <see cref="State"/> stays <see cref="JobState.Running"/>.</summary>
         public bool UserPaused { get; set; }
 
-        /// <summary>A pause is being reserved/applied; guards against a concurrent pause (decision D-090).</summary>
+        /// <summary>A pause is being reserved/applied; guards against a concurrent pause.</summary>
         public bool PauseInFlight { get; set; }
 
-        /// <summary>Set by <see cref="Cancel"/>; wins if a pause races the cancellation (decision D-090).</summary>
+        /// <summary>Set by <see cref="Cancel"/>; wins if a pause races the cancellation.</summary>
         public bool CancelRequested { get; set; }
 
         /// <summary>
@@ -942,7 +942,7 @@ public sealed class JobService : IJobService
         public object Gate { get; } = new();
 
         /// <summary>
-        /// Journal record and state/progress move become one step in the journal per job (decision D-115).
+        /// Journal record and state/progress move become one step in the journal per job.
         /// </summary>
         public object JournalGate { get; } = new();
 
@@ -1030,7 +1030,7 @@ public sealed class JobService : IJobService
             yield break;
         }
 
-        // Decision D-127: cancelling the watch unsubscribes promptly — without it a departed
+        // Cancelling the watch unsubscribes promptly — without it a departed
         // watcher would stay subscribed until the job ended, and publishing into its channel
         // would grow it unbounded.
         var registration = cancellationToken.UnsafeRegister(

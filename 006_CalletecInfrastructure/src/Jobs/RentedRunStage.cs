@@ -24,12 +24,12 @@ public enum RentedRunStage
     RemovingStore,
 
     /// <summary>
-    /// The good ending (NZ_RUNTIME_PLAN §5.4): the work is done and nothing more
+    /// The good ending: the work is done and nothing more
     /// needs doing to end the bill. Not a stage in the failure wording's sense
-    /// (§5.6) — nothing happened to the store — and not an opening either.
+    /// — nothing happened to the store — and not an opening either.
     /// </summary>
     StoreStanding,
 
-    /// <summary>The interruption ending (§5.5): the renting ended though the work had not, and the store remains yours to keep or remove.</summary>
+    /// <summary>The interruption ending: the renting ended though the work had not, and the store remains yours to keep or remove.</summary>
     StoreStays
 }

@@ -9,12 +9,12 @@ public enum ProfileMigrationKind
     OldHomeMoved,
     /// <summary>
     /// The repair discarded this build's partial new home and put the one the
-    /// previous version moved away back where it was (NZ_VERSIONS_PLAN §5.6).
+    /// previous version moved away back where it was.
     /// </summary>
     RepairRollbackRescued,
     /// <summary>
-    /// A keep-prompt answer read from where an interrupted version left it
-    /// (NZ_VERSIONS_PLAN §5.8). Thereafter it is the ordinary older data home.
+    /// A keep-prompt answer read from where an interrupted version left it.
+    /// Thereafter it is the ordinary older data home.
     /// </summary>
     KeptTreeMoved,
     /// <summary>A row an interrupted move left at the old home was copied to the profile; the old copy is never deleted.</summary>
@@ -22,7 +22,7 @@ public enum ProfileMigrationKind
     /// <summary>
     /// A long-running setting or rent missing at its data home was read from the
     /// synced folder. The synced copy is only seeded — never deleted — so the
-    /// per-device helpers stay independent (NZ_VERSIONS_PLAN §8).
+    /// per-device helpers stay independent.
     /// </summary>
     RoamingCopied,
 }

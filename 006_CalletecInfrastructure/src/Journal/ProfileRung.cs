@@ -7,8 +7,7 @@
 namespace Calletec.Infrastructure.Journal;
 
 /// <summary>
-/// Where a profile's folder was read from, in the order the plan fixes
-/// (NZ_VERSIONS_PLAN §5.7).
+/// Where a profile's folder was read from, in the order the plan fixes.
 ///
 /// The order is the point: an ephemeral application image is never retained as
 /// a profile root, the sibling folder outranks everything under the old path,
@@ -18,8 +17,7 @@ public enum ProfileRung
 {
     /// <summary>
     /// A setup environment variable, outranking everything: its consumers run
-    /// against the directory it names, and nothing replaces it mid-run (§5.7,
-    /// §5.9.1).
+    /// against the directory it names, and nothing replaces it mid-run.
     /// </summary>
     EnvironmentVariable,
 
@@ -29,21 +27,21 @@ public enum ProfileRung
     /// </summary>
     EphemeralAppImage,
 
-    /// <summary>The folder beside the old roaming identity: the product's stored path for every version before 0.52, through its interim reissue (§5.7).</summary>
+    /// <summary>The folder beside the old roaming identity: the product's stored path for every version before 0.52, through its interim reissue.</summary>
     Sibling,
 
-    /// <summary>The identity kept through every interim 0.52-0.54 build, whose data already lives there (§5.4.2).</summary>
+    /// <summary>The identity kept through every interim 0.52-0.54 build, whose data already lives there.</summary>
     OldHome,
 
-    /// <summary>A Renew or repair never deletes the previous working installation — it moves that data aside to be restored if the rebuild fails (§5.6).</summary>
+    /// <summary>A Renew or repair never deletes the previous working installation — it moves that data aside to be restored if the rebuild fails.</summary>
     RepairRollback,
 
     /// <summary>A fresh installation's own data home.</summary>
     DataHome,
 
     /// <summary>
-    /// Data an older version left beside its installation when it was removed
-    /// (§5.8): the setup program may move it here once it has asked the owner.
+    /// Data an older version left beside its installation when it was removed:
+    /// the setup program may move it here once it has asked the owner.
     /// Nothing reads the folder without that answer — silently adopting what the
     /// machine already holds is exactly what this rung exists to avoid.
     /// </summary>

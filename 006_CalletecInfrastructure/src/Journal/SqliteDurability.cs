@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.Journal;
 
 /// <summary>
-/// The database's sync mode as the owner chose it (NZ_VERSIONS_PLAN §B8.2).
+/// The database's sync mode as the owner chose it.
 /// </summary>
 public enum SqliteDurability
 {

@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.Journal;
 
 /// <summary>
-/// <c>SqliteRemoteHistoryJournal.ImportFromLegacyJsonAsync</c> の結果サマリ (F14 W6)。
+/// <c>SqliteRemoteHistoryJournal.ImportFromLegacyJsonAsync</c> の結果サマリ。
 /// </summary>
 /// <param name="LinesRead">legacy ファイルから読んだ行数 (空行・不正行を含む)。</param>
 /// <param name="Imported">実際に INSERT した行数。</param>

@@ -3,7 +3,7 @@ using System;
 namespace Calletec.Infrastructure.Journal;
 
 /// <summary>
-/// <c>SqliteRemoteHistoryJournal.TrimAsync</c> の結果サマリ (F14 W6)。
+/// <c>SqliteRemoteHistoryJournal.TrimAsync</c> の結果サマリ。
 /// </summary>
 /// <param name="LinesDropped">削除した行数。</param>
 /// <param name="BytesBefore">削除前のファイルサイズ (バイト)。</param>

@@ -20,12 +20,12 @@ public enum ActivationFailureReason
     /// <summary>The build carries no policy, so there was nothing to ask. Only a development build.</summary>
     NotConfigured,
 
-    /// <summary>The server refused this key (NZ_LICENSING_PLAN §12.2) — invalid, revoked or expired.</summary>
+    /// <summary>The server refused this key — invalid, revoked or expired.</summary>
     KeyRejected,
 
     /// <summary>
     /// The server, asked to find a key by its full value, could not — either this build has
-    /// the wrong policy or the key is not one anyone issued (NZ_LICENSING_PLAN §13).
+    /// the wrong policy or the key is not one anyone issued.
     /// </summary>
     KeyNotRecognised,
 

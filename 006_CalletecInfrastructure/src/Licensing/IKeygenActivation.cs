@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.Licensing;
 
 /// <summary>
-/// The registration handshake with the licensing service (NZ_LICENSING_PLAN §12).
+/// The registration handshake with the licensing service.
 ///
 /// An interface rather than the concrete client, matching every other external boundary
 /// in the main process: the managed side builds on this without a live network, and tests
@@ -19,15 +19,14 @@ public interface IKeygenActivation
     Task<ActivationResult> ActivateAsync(string licenceKey, string machineFingerprint, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Asks whether <paramref name="licenceKey"/> belongs on this machine
-    /// (NZ_LICENSING_PLAN §13). Never registers a machine, and
+    /// Asks whether <paramref name="licenceKey"/> belongs on this machine.
+    /// Never registers a machine, and
     /// confirms a licence this machine already activated rather than counting it twice.
     /// </summary>
     Task<ActivationResult> ValidateAsync(string licenceKey, string machineFingerprint, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Releases the machine on the service side, so the licence can be activated elsewhere
-    /// (NZ_LICENSING_PLAN §12.3, §12.5).
+    /// Releases the machine on the service side, so the licence can be activated elsewhere.
     /// </summary>
     Task<ActivationResult> DeactivateAsync(string licenceKey, string machineFingerprint, CancellationToken cancellationToken = default);
 }

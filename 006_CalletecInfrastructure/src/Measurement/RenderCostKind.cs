@@ -7,7 +7,7 @@ namespace Calletec.Infrastructure.Measurement;
 /// </summary>
 /// <remarks>
 /// A closed set rather than a free string: the figure is uploaded with the
-/// owner's consent (<c>M-190</c>), so a value a future build invents has to be
+/// owner's consent, so a value a future build invents has to be
 /// one this build chose to accept and keep, and the uploader's guard refuses
 /// the rest rather than passing them through.
 /// </remarks>

@@ -3,10 +3,10 @@ namespace Calletec.Infrastructure.ModelChoice;
 /// <summary>
 /// Where the catalogue comes from. A seam so a test can hand over a catalogue it signed
 /// itself, with a key it generated for the occasion — and so a build that fixes every model
-/// (NZ_MODELS_PLAN §3.3) runs against nobody's network at all.
+/// runs against nobody's network at all.
 ///
 /// It returns the bytes rather than a parsed catalogue, because the check has to verify before
-/// it reads (NZ_MODELS_PLAN §3.6).
+/// it reads.
 /// </summary>
 public interface IModelCatalogueSource
 {

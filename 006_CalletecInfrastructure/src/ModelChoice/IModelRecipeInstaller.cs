@@ -5,7 +5,7 @@ using Jobs;
 using Models;
 
 /// <summary>
-/// Pins one <see cref="ModelRecipe"/> as a local artifact (NZ_MODELS_PLAN §3.5): fetches each
+/// Pins one <see cref="ModelRecipe"/> as a local artifact: fetches each
 /// of its weight files, verifies every one against that recipe's own published hash and
 /// length — never a value merely echoed back or reported as given by the very source being
 /// checked — and records the result unless it cancelled.
@@ -19,7 +19,7 @@ public interface IModelRecipeInstaller
 {
     /// <summary>
     /// The folder this recipe's files live under, relative to the models root.
-    /// A different revision is a different folder (NZ_MODELS_PLAN §3.2), which is what lets
+    /// A different revision is a different folder, which is what lets
     /// two pins of the same model sit side by side.
     /// </summary>
     string FolderOf(ModelRecipe recipe);
@@ -27,7 +27,7 @@ public interface IModelRecipeInstaller
     /// <summary>
     /// Fetches and verifies every weight file <paramref name="recipe"/> names, resuming
     /// anything already present intact the way every other model fetch in this project
-    /// already does (NZ_M130_PLAN §5). Never saves a file this project did not fetch itself
+    /// already does. Never saves a file this project did not fetch itself
     /// whole and has not proven, and records the recipe pinned only once every file is in
     /// place — so a cancelled or failed download leaves nothing to be misread later as a
     /// real pinned recipe.
@@ -42,7 +42,7 @@ public interface IModelRecipeInstaller
 }
 
 /// <summary>
-/// Where the pinned-model record lives (NZ_MODELS_PLAN §3.7).
+/// Where the pinned-model record lives.
 ///
 /// The one method is what the removal housekeeping needs and what nothing else takes: which
 /// pins exist is a different question from which one a feature has chosen, and asking the one

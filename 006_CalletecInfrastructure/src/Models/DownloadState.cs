@@ -14,7 +14,7 @@ public enum DownloadState
 
     /// <summary>
     /// The person paused. The partial copy remains, resumable the next time a download
-    /// runs (NZ_M130_PLAN §5.2, §5.3).
+    /// runs.
     ///
     /// A returned state, never a thrown exception: a pause is the person's own act and is
     /// not a failure, and the caller that needs to park a whole job needs to be able to tell

@@ -3,7 +3,7 @@ namespace Calletec.Infrastructure.Models;
 /// <summary>
 /// The speed limit <see cref="FileTransfer.DownloadAsync"/> reads between reads.
 ///
-/// <b>The contract</b> (NZ_M130_PLAN §5.2): the value is read live, once per block, with no
+/// <b>The contract</b>: the value is read live, once per block, with no
 /// caching — a slider move takes effect on the very next read of the loop rather than
 /// waiting on a restart of the transfer.
 /// </summary>

@@ -3,8 +3,7 @@ namespace Calletec.Infrastructure.Models;
 using Calletec.Core.Rendering.Provenance;
 
 /// <summary>
-/// Reads the provenance a trained .safetensors file carries about itself (NZ_M230, NZ_SQLITE_PLAN
-/// §2.1 marks 11-12).
+/// Reads the provenance a trained .safetensors file carries about itself.
 /// </summary>
 public interface ILoraProvenanceProbe
 {

@@ -6,7 +6,7 @@ using Calletec.Core.Training;
 /// Supplies the models and adapters the Schnell profile needs.
 ///
 /// An interface rather than the in-memory registry itself, so a test's stub supplies its own
-/// set without reaching a network (NZ_TRAINING_PLAN §3.6).
+/// set without reaching a network.
 /// </summary>
 public interface IModelRegistry
 {

@@ -18,6 +18,6 @@ public static class ModelComponents
     /// <summary>Whichever backend's inference the renderer uses — self-hosted today, a provider's own later.</summary>
     public const string Inference = "inference";
 
-    /// <summary>Speaks a lyric (NZ_M320 §3.5) — a synthesiser, kept apart so a sung render's licences are shown for what they actually are.</summary>
+    /// <summary>Speaks a lyric — a synthesiser, kept apart so a sung render's licences are shown for what they actually are.</summary>
     public const string Voice = "voice";
 }

@@ -1,7 +1,7 @@
 namespace Calletec.Infrastructure.OutputMark;
 
 /// <summary>
-/// The country a payment card was issued in, reported by Windows (NZ_OUTPUT_MARKING_PLAN §4).
+/// The country a payment card was issued in, reported by Windows.
 /// </summary>
 public interface IPaymentCardCountry
 {

@@ -26,8 +26,8 @@ using Calletec.Runtime.Resolution;
 namespace Calletec.Infrastructure.Pipeline;
 
 /// <summary>
-/// The Dataset workspace's job runners: the document stage's analyze (task
-/// 0125) and the curation stage's prep (task 0126), run for the owner through
+/// The Dataset workspace's job runners: the document stage's analyze
+/// and the curation stage's prep, run for the owner through
 /// <see cref="JobRunner" />. They do not reimplement the worker's stages; each
 /// one builds the exact argv <c>analyze_image.py</c> and <c>prep_dataset.py</c>
 /// accept, under the managed runtime's environment (the model paths the
@@ -70,7 +70,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
 
     /// <summary>
     /// Creates runners that use one fixed worker root, interpreter, every
-    /// frames model path the owner configured, and process runner. The t838
+    /// frames model path the owner configured, and process runner. The
     /// leakage probe's stage entry points use this shape because they receive
     /// their worker state through explicit parameters; the Dataset pipeline
     /// runners use
@@ -135,9 +135,9 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
 
     /// <summary>
     /// Registers the Dataset runners under their stable job kinds: "analyze"
-    /// (document stage, task 0125), "prep" (curation stage, task 0126),
-    /// "curate" (curation stage, task 0127), "caption" (document stage,
-    /// task 0129), and "frames" (source stage, t910).
+    /// (document stage), "prep" (curation stage),
+    /// "curate" (curation stage), "caption" (document stage),
+    /// and "frames" (source stage).
     /// </summary>
     /// <param name="registry">The registry to populate.</param>
     public void RegisterInto(IJobRunnerRegistry registry)
@@ -159,7 +159,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
     /// glue-owned evaluations) as one JSON document at the requested out path.
     /// Required parameters: out (the JSON out path), subject (the class's wire
     /// enum name), and trainingResolution. Selection is a folder with optional
-    /// recursive (task 0128, the worker's scan-then-filter) or explicit paths
+    /// recursive (the worker's scan-then-filter) or explicit paths
     /// (joined with newlines).
     /// </summary>
     private async Task RunAnalyzeAsync(
@@ -174,7 +174,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
         string outPath = RequireParameter(p, "out");
         // The glue-owned policy inputs, parsed before the worker spawns so a
         // bad value fails before work runs: the class's thresholds are
-        // Core's, so the glue never invents a default (t868).
+        // Core's, so the glue never invents a default.
         SubjectClass subject = ParseSubject(Get(p, "subject"));
         // Only whole numbers from 768 to 1280 inclusive pass: '1024' passes, while '640' or
         // '1024.5' throws before the worker starts.
@@ -182,7 +182,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
 
         // Private temp outputs: the worker's result list (whole file at end)
         // and its per-image completion stream, so a cancel or crash still
-        // leaves an honest partial (t930), swept here.
+        // leaves an honest partial, swept here.
         string stem = Path.Combine(
             Path.GetTempPath(),
             $"calletec-analyze-{Guid.NewGuid():N}");
@@ -208,7 +208,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
             // are ignored and no list file is written.
             if (!TryAppendFolder(args, p))
             {
-                // --list-file rather than a long --paths (task 0135): a full
+                // --list-file rather than a long --paths: a full
                 // Dataset's argv is well past the Windows command line's 32,767
                 // character ceiling. The worker folds both forms through the
                 // same path normalization, so the results are unchanged.
@@ -246,7 +246,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
             string? emotionModel = Get(p, "emotionModel");
             if (emotionModel is { Length: > 0 })
             {
-                // The watched emotion classifier (t885): present only on an
+                // The watched emotion classifier: present only on an
                 // Expert machine that has completed its opt-in download. The
                 // optional emotions block round-trips per image like the other
                 // optional measurements.
@@ -258,7 +258,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
             string? faceQualityModel = Get(p, "faceQualityModel");
             if (faceQualityModel is { Length: > 0 })
             {
-                // Private face-quality observations (t1072): absent means the
+                // Private face-quality observations: absent means the
                 // optional measurements are unavailable everywhere, never guessed.
                 args.Add("--face-quality-model");
                 args.Add(faceQualityModel!);
@@ -267,7 +267,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
             // The minor-signal facts survive a spawn fault, a cancel, and a
             // process fault alike: every failure path below is given the
             // partial stream first, so an interrupted examination still bears
-            // the facts of every photograph it reached (t930).
+            // the facts of every photograph it reached.
             args.Add("--partial-out");
             // Always added, so every failure path below has a stream it can try to fold.
             args.Add(partialOut);
@@ -359,7 +359,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
         "Trimming",
         "IL2026",
         Justification =
-            "ImageAnalysis is read with CalletecJson, whose Core source generation covers it, exactly as ReadJson does (issue 759 triage).")]
+            "ImageAnalysis is read with CalletecJson, whose Core source generation covers it, exactly as ReadJson does.")]
     private static void WriteFinished(
         string partialOut, string outPath, SubjectClass subject, int trainingResolution)
     {
@@ -475,7 +475,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
             }
             else
             {
-                // --list-file rather than a long --paths (task 0135): a full
+                // --list-file rather than a long --paths: a full
                 // Dataset's argv is well past the Windows command line's 32,767
                 // character ceiling. A JSON array rather than one object per
                 // line: the worker's parse_in_list reads a whole document.
@@ -485,7 +485,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
             }
 
             // The explicit working size the owner chose on the prep
-            // card (task 0135): the glue resizes after crop and
+            // card: the glue resizes after crop and
             // normalize, so --expect-size verifies the finished files
             // rather than the crop's size.
             string? workSize = Get(p, "expectedSize");
@@ -533,7 +533,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
     /// <summary>
     /// Runs the curation stage's <c>curate.py</c> worker over a chosen set of
     /// photographs (a folder or explicit paths) toward a target count, then
-    /// reports how many were kept and dropped (task 0127). Required parameters:
+    /// reports how many were kept and dropped. Required parameters:
     /// out (the JSON result path). Optional: target (the curated count; 30
     /// when omitted) and either folder or paths, the same selection pair the
     /// analyze runner accepts.
@@ -579,7 +579,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
     /// <summary>
     /// Runs the source stage's <c>extract_frames.py</c> worker over a video or
     /// a folder (exactly one of them) and reports how many frames it kept and
-    /// why the others were left out (t910).
+    /// why the others were left out.
     /// </summary>
     private async Task RunFramesAsync(
         JobRequest request,
@@ -771,14 +771,14 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
     }
 
     /// <summary>
-    /// Caption (task 0129): reads the analyze result the document stage wrote
+    /// Caption: reads the analyze result the document stage wrote
     /// (<c>analysisIn</c>), composes a caption for each accepted image from its
     /// quality evaluation (<c>trigger</c>, <c>descriptor</c>, <c>style</c>),
     /// and writes one <c>.txt</c> sidecar per accepted image, next to the
     /// image or into <c>captionDir</c> when supplied. Optionally writes a
     /// <see cref="PipelineCaptionResult" /> JSON document listing every caption
     /// and its sidecar path. No Python runs: composition is deterministic and
-    /// belongs to the C# glue (AIPIPE 7), so the owner sees nothing leave this
+    /// belongs to the C# glue, so the owner sees nothing leave this
     /// machine.
     /// </summary>
     /// <param name="request">Parameters <c>analysisIn</c>, <c>trigger</c>, <c>descriptor</c> required; <c>style</c>, <c>out</c>, <c>captionDir</c> optional.</param>
@@ -905,7 +905,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
     /// consumer stopped reading is reported with what the reading had
     /// reached: nothing in a <see cref="ProcessResult" /> holds it, and the
     /// exit code the worker finishes with says nothing of whether it ran to
-    /// its own end (t937).
+    /// its own end.
     /// </summary>
     private async Task RunBackendAsync(
         string phase,
@@ -929,7 +929,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
         {
             // The job's own channel says what happened; a start failure
             // whose message names nothing would leave the owner with only
-            // the title (task 0131).
+            // the title.
             context.Report(new JobProgress
             {
                 Phase = phase,
@@ -1016,7 +1016,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
             // The spawn failed with the runtime present: keep the full
             // message in the job's own channel, where the workspace panel
             // and the Diagnostics -> jobs status bundle read (the
-            // 0f.37/t871 lesson - the title alone leaves the owner and
+            // title alone leaves the owner and
             // us nothing to work with).
             context.Report(new JobProgress
             {
@@ -1037,7 +1037,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
 
         // A kept-open reading of the worker's output is not the worker's
         // failure the way its exit code is: the worker may well have
-        // finished, and t936's diagnostic already named why the consumer
+        // finished, and the diagnostic already named why the consumer
         // stopped. But the result document is still unread and possibly
         // incomplete, so the step fails honestly - naming why and what the
         // finished stream reached - instead of reading a partial as done.
@@ -1150,7 +1150,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
 
     /// <summary>
     /// The reading of the worker's output ended with the result unread:
-    /// t936's diagnostic already named why, so this owner-voice line needs
+    /// the diagnostic already named why, so this owner-voice line needs
     /// only the step side - the stage stopped, nothing changed, nothing
     /// left this machine.
     /// </summary>
@@ -1207,7 +1207,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
     }
 
     /// <summary>
-    /// folder (with optional recursive per task 0128, the worker's
+    /// folder (with optional recursive, the worker's
     /// scan-then-filter) or the newline-joined explicit path list.
     /// </summary>
     private static void AppendInputSelection(
@@ -1320,7 +1320,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
     }
 
     /// <summary>
-    /// The <c>.txt</c> sidecar next to the image (same stem, per AIPIPE 11),
+    /// The <c>.txt</c> sidecar next to the image (same stem),
     /// unless <paramref name="captionDir"/> redirects it into that associated
     /// directory instead.
     /// </summary>
@@ -1392,7 +1392,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
         "Trimming",
         "IL2026",
         Justification =
-            "T is PipelineAnalyzeResult or PipelineCaptionResult at every call site; both use EvaluationJson with Core source generation (issue 759 triage).")]
+            "T is PipelineAnalyzeResult or PipelineCaptionResult at every call site; both use EvaluationJson with Core source generation.")]
     private static T? ReadJson<T>(string path, JsonSerializerOptions options) =>
         JsonSerializer.Deserialize<T>(File.ReadAllText(path), options);
 
@@ -1404,7 +1404,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
         "Trimming",
         "IL2026",
         Justification =
-            "T is PipelineAnalyzeResult or PipelineCaptionResult at every call site; both use EvaluationJson with Core source generation (issue 759 triage).")]
+            "T is PipelineAnalyzeResult or PipelineCaptionResult at every call site; both use EvaluationJson with Core source generation.")]
     private static void WriteJson<T>(string path, T value, JsonSerializerOptions options)
     {
         string? dir = Path.GetDirectoryName(Path.GetFullPath(path));
@@ -1534,7 +1534,7 @@ public sealed class DatasetPipelineRunners : IJobRunnerSource
         return resolution;
     }
 
-    // ---- Caption (task 0129) ------------------------------------------
+    // ---- Caption ------------------------------------------
 
     private static CaptionStyle ParseStyle(string? value) => value?.ToLowerInvariant() switch
     {

@@ -19,7 +19,7 @@ public static class PipelineJobKinds
 
     /// <summary>
     /// Reads a training set's brightness and crop characteristics and files it under one of
-    /// Core's section names (NZ_TRAINING_PLAN §3.4, NZ_MODELS_PLAN §3.9). The surface it shows
+    /// Core's section names. The surface it shows
     /// is Curation.
     /// </summary>
     public const string Curate = "curate";

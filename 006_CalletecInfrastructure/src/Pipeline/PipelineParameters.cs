@@ -53,7 +53,7 @@ public static class PipelineParameters
     public const string TextHeuristic = "textHeuristic";
 
     /// <summary>
-    /// The opt-in for the read every reviewed image gets (NZ_MODELS_PLAN §3.9): the recipe's
+    /// The opt-in for the read every reviewed image gets: the recipe's
     /// own weights file, named in full. Omitted when the model is not there, so the worker
     /// reports <c>unavailable</c> rather than quietly settling for the model other work uses.
     /// </summary>
@@ -88,6 +88,6 @@ public static class PipelineParameters
     /// </summary>
     public const string CaptionDir = "captionDir";
 
-    /// <summary>The separator every multi-value parameter this program writes uses — see CLI_INTEROP.md §7.</summary>
+    /// <summary>The separator every multi-value parameter this program writes uses.</summary>
     public const char PathSeparator = '\n';
 }

@@ -279,7 +279,7 @@ public sealed class RemoteJobLedger
 
     /// <summary>
     /// Records a journal-only note against an accepted job. A rented GPU's budget ceiling "never
-    /// materialized" (DD2086) and its terminal settlement were each reconstructed by interpreting
+    /// materialized" and its terminal settlement were each reconstructed by interpreting
     /// a different journal row on screen; each is now an explicit, finite note the surface reads
     /// directly. Note-only - never writes a snapshot, progress, or state transition.
     /// </summary>
@@ -499,7 +499,7 @@ public sealed class RemoteJobLedger
     /// same id strands earlier transitions, which belong to that earlier submission and must not
     /// be applied to this one - the last progress it took in that span, and the journal-only
     /// notes recorded in it, so the surface can tell this job's terminal snapshot from another
-    /// pipeline that produces the same state (DD2087).
+    /// pipeline that produces the same state.
     ///
     /// <para>
     /// The first terminal transition after the submission is the outcome; any transition after
@@ -595,7 +595,7 @@ public sealed class RemoteJobLedger
         // the authoritative failure message: the final Progress snapshot was recorded before this
         // process's own decision to fail — to abandon as Stalled, or to honour the cancellation —
         // and carries no Error of its own, so trusting it alone would lose exactly the words on
-        // whether the work gave up or was cancelled. JobProgress has init-only members (DD2085)
+        // whether the work gave up or was cancelled. JobProgress has init-only members
         // and is rebuilt with `with` rather than mutated.
         if (error is not null)
         {

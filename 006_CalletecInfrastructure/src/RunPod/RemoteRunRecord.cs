@@ -36,7 +36,7 @@ public static class RemoteRunRecord
 
     /// <summary>
     /// The job kind a rented <b>render</b> is recorded under, so a render survives a restart the
-    /// same way a train does rather than silently re-queueing from nothing (DD1819). A render and
+    /// same way a train does rather than silently re-queueing from nothing. A render and
     /// a train are different kinds of work, so they must not share a kind name: they are recorded,
     /// listed, and recovered independently.
     /// </summary>
@@ -52,7 +52,7 @@ public static class RemoteRunRecord
     /// <summary>
     /// The restricted RunPod key's <b>fingerprint</b> (see <see cref="RunPodApiKey.Fingerprint"/>),
     /// never its text. The journal is a plaintext audit file; the full management key and the
-    /// per-part job key coexisting in it is the DD0147/DD0150 conflation this split exists to
+    /// per-part job key coexisting in it is the conflation this split exists to
     /// remove. The fingerprint is non-sensitive and is what proves which key a job was handed
     /// under.
     /// </summary>
@@ -68,7 +68,7 @@ public static class RemoteRunRecord
     /// The balance-ceiling <b>setting</b> a job was submitted under. Rented renders are prepaid up
     /// front, so a job cannot be skipped outright when the balance already sits at or below the
     /// configured floor - instead it submits at a ceiling of its own with this caller's declared
-    /// estimate as that ceiling (DD1579). The setting only ever says "too low" or "not too low"
+    /// estimate as that ceiling. The setting only ever says "too low" or "not too low"
     /// once submitted; what that ceiling is does not outlive the submission, because there is no
     /// spend left for anything to compare a balance against. The key defaults to absence rather
     /// than a false value: a job submitted before ceilings were a setting carries no ceiling and
@@ -84,8 +84,8 @@ public static class RemoteRunRecord
     public const string BalanceCeilingEstimate = "estimate";
 
     /// <summary>
-    /// The GPU card a rented train run is submitted with (DD2152): one endpoint offers both WAN
-    /// 2.2 training paths, and DD2152's architecture points the WAN 14B run at a pod with enough
+    /// The GPU card a rented train run is submitted with: one endpoint offers both WAN
+    /// 2.2 training paths, and the architecture points the WAN 14B run at a pod with enough
     /// GPU memory to hold the high and low pair - so a separately-chosen pool is what carries
     /// that choice to the cloud executor.
     /// Both keys travel together: naming a card is meaningless without the endpoint whose card
@@ -108,7 +108,7 @@ public static class RemoteRunRecord
     public const string PoolKey = "rented.pool";
 
     /// <summary>
-    /// <paramref name="parameters"/> extended with <paramref name="choice"/>'s card (DD2152) - a
+    /// <paramref name="parameters"/> extended with <paramref name="choice"/>'s card - a
     /// copy, never the caller's map. Returns <paramref name="parameters"/> unchanged when there is
     /// no choice, so a job submitted anywhere but the WAN 14B train picker carries exactly the
     /// parameters it always did.
@@ -170,7 +170,7 @@ public static class RemoteRunRecord
     /// reads as <see cref="RentedBalanceCeiling.Permitted"/>.
     ///
     /// <para>
-    /// A ceiling is a <b>submit-time</b> fact, not a job-lifetime one (DD1582): it is enforced
+    /// A ceiling is a <b>submit-time</b> fact, not a job-lifetime one: it is enforced
     /// exactly once, where the RunPod account's balance is known, and has no effect once the
     /// remote service owns the job. The ceiling outlives the submission only as this recorded
     /// value, which says nothing about what the account held since.
@@ -190,7 +190,7 @@ public static class RemoteRunRecord
 
     /// <summary>
     /// <paramref name="request"/> submitted at this caller's own declared estimate as the balance
-    /// floor (DD1579) - ceiling <see cref="RentedBalanceCeiling.Estimate"/>. A copy; the caller's
+    /// floor - ceiling <see cref="RentedBalanceCeiling.Estimate"/>. A copy; the caller's
     /// request is left untouched.
     /// </summary>
     public static JobRequest WithBalanceCeilingAtEstimate(JobRequest request)

@@ -24,9 +24,9 @@ namespace Calletec.Infrastructure.RunPod;
 public sealed record RentedRunEstimate(TimeSpan Duration, RentedEstimateBasis? Basis = null);
 
 /// <summary>
-/// The length a rented submission is estimated to run (PRD §8.13): measured from the work and
+/// The length a rented submission is estimated to run: measured from the work and
 /// the chosen card, not guessed on the host's box. What the machine does — the steps a project
-/// will run, the hardware their speed is measured on — lives in Core (§8.6). This assembles the
+/// will run, the hardware their speed is measured on — lives in Core. This assembles the
 /// one submission a ledger entry is taken for.
 /// </summary>
 public static class RentedSubmissionEstimate

@@ -14,7 +14,7 @@ using Calletec.Infrastructure.RunPod.Provision;
 namespace Calletec.Infrastructure.RunPod;
 
 /// <summary>
-/// Where a rented store's pod lands, decided at the moment it runs (PRD §8.13): the ticked
+/// Where a rented store's pod lands, decided at the moment it runs: the ticked
 /// card's stock across the data centres a place pass has proved holding a pod
 /// (<see cref="IRunPlaceChoiceStore"/>) — a card in several, leaving where it is best stocked —
 /// else the nearest place that still holds one.

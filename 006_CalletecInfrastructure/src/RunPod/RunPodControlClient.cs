@@ -356,7 +356,7 @@ public sealed class RunPodControlClient : IRunPodControlApi, IDisposable
         {
             throw new ArgumentException(
                 "An endpoint update that sets nothing would spend a write and change nothing;"
-                + " compare with the plan first and send only the difference (issue 1565).",
+                + " compare with the plan first and send only the difference.",
                 nameof(update));
         }
 

@@ -146,7 +146,7 @@ public static class RunPodJobStatusMap
         "Trimming",
         "IL2026",
         Justification =
-            "RunPod /status progress blob; JobProgress uses reflection defaults for additive wire fields (issue 759 triage).")]
+            "RunPod /status progress blob; JobProgress uses reflection defaults for additive wire fields.")]
     private static JobProgress? DeserializePublishedProgress(JsonElement progress)
     {
         return JsonSerializer.Deserialize<JobProgress>(progress, InfrastructureJson.Options);

@@ -19,7 +19,7 @@ internal static class BillingJson
     [UnconditionalSuppressMessage(
         "Trimming",
         "IL2026",
-        Justification = "T is always one of the BillingJsonContext listed wire shapes (issue 759 triage).")]
+        Justification = "T is always one of the BillingJsonContext listed wire shapes.")]
     public static T Read<T>(string json, string what)
         where T : class
     {

@@ -3,7 +3,7 @@ namespace Calletec.Infrastructure.RunPod.Billing;
 using Provision;
 
 /// <summary>
-/// The machine's memory of its own paid renting, cloud plan by cloud plan (RENDERS_SERVICE_PLAN Appendix B) —
+/// The machine's memory of its own paid renting, cloud plan by cloud plan —
 /// and the write boundary the (verified) endpoint-identity refusal lives behind, together with its read half.
 ///
 /// The two are one interface on purpose: <see cref="AttachActualAsync"/> must not begin without a
@@ -14,7 +14,7 @@ public interface IRentedPlanLedger
 {
     /// <summary>
     /// Records the session the plan just built, carrying the opening estimate already settled for it and —
-    /// when the session went through the split-and-merge place (NZ_RUNTIME_PLAN §3.4.1) — the endpoint ids that
+    /// when the session went through the split-and-merge place — the endpoint ids that
     /// place returned, so the actual read can be filtered down to what this process's own spend left behind.
     ///
     /// <c>null</c> means the no-place path, which kept zero endpoints (Settings's connection test) and carries
@@ -32,13 +32,13 @@ public interface IRentedPlanLedger
     Task<RentedPlanReconciliation> AttachActualAsync(
         string planId, DateTimeOffset windowStart, DateTimeOffset windowEnd, CancellationToken cancellationToken = default);
 
-    /// <summary>What the work showed (<c>M-163</c>, NZ_RUNTIME_PLAN §6.3): what the plan set against <c>M-164</c>,
+    /// <summary>What the work showed: what the plan set,
     /// its one reconciled period folded in, the current rate kept apart from both, and what may be shown about the cache.</summary>
     RentedPlanReadout Readout(string planId);
 
     /// <summary>
     /// What a gpuIds-filtered attach reads at for a pool: the measured figure when the read
-    /// recorded one (NZ_HOSTINGER_PLAN §6.2.2), otherwise the published rate.
+    /// recorded one, otherwise the published rate.
     /// </summary>
     decimal RateForPool(string gpuPool, decimal publishedRate);
 

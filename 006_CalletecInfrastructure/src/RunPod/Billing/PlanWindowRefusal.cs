@@ -1,8 +1,8 @@
 namespace Calletec.Infrastructure.RunPod.Billing;
 
 /// <summary>
-/// Why endpoint-bearing billing metadata could not be attributed to a plan's own place (RENDERS_SERVICE_PLAN Appendix B §5.2,
-/// NZ_RUNPOD_PLAN.md §12.2.1). The two honest cases are kept apart and neither is a third outcome:
+/// Why endpoint-bearing billing metadata could not be attributed to a plan's own place.
+/// The two honest cases are kept apart and neither is a third outcome:
 ///
 ///   <c>UnattributableSpend</c>  — the page said, with reasons written down, that it carries endpoint
 ///                                 metadata but not filterable spend per endpoint, so "this plan spent
