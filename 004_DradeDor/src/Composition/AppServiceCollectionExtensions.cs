@@ -230,7 +230,7 @@ public static partial class AppServiceCollectionExtensions
 
         services.AddCalletecUpdate();
 
-        // Offline model choice (§15): the model answers, downloads, memory fit and license
+        // Offline model choice: the model answers, downloads, memory fit and license
         // decisions the Work wizard renders once per recipe.
         AddDradeDorModelChoice(services);
 
@@ -239,7 +239,7 @@ public static partial class AppServiceCollectionExtensions
     }
 
     /// <summary>
-    /// The offline model-choice slice (§15) with its App providers: the data-root layout, the
+    /// The offline model-choice slice with its App providers: the data-root layout, the
     /// selected GPU's total memory, the metered-connection reading and the model improvements
     /// scheduler.
     /// </summary>
@@ -249,7 +249,7 @@ public static partial class AppServiceCollectionExtensions
         // that they already cover are skipped.
         services.AddCalletecModelChoiceParts();
 
-        // The App's memory source: the selected GPU's total (hardware probe, §15.11), read
+        // The App's memory source: the selected GPU's total (hardware probe), read
         // synchronously by the host's eligibility call. A user override of selection wins. A
         // reading that cannot be reached now is retried after a bounded backoff.
         services.TryAddSingleton(sp => new GpuMemoryReading(
@@ -350,7 +350,7 @@ public static partial class AppServiceCollectionExtensions
 
     /// <summary>
     /// The total memory (MB) of the GPU the offline worker will select, read by the App's own
-    /// hardware probe (§15.11): the first reading is kicked off in the background because the
+    /// hardware probe: the first reading is kicked off in the background because the
     /// probe is asynchronous while eligibility calls are synchronous — until it completes the
     /// reading is unknown. The persisted GPU selection, when it carries a total, answers
     /// without a probe. Kick-off and retry run under a lock.

@@ -13,7 +13,7 @@ using Avalonia.Styling;
 namespace DradeDor.Motion;
 
 /// <summary>
-/// SHOW-G6's shared reveal form, the one place fades are built so every
+/// The shared reveal form, the one place fades are built so every
 /// opacity animation in the app carries one shape: a composited `Opacity`
 /// playback, `Fill="Forward"` so the value holds after the animation ends
 /// instead of reverting to the underlying local value, and the calling gate's

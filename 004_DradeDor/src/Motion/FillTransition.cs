@@ -12,7 +12,7 @@ using Avalonia.Media.Immutable;
 
 namespace DradeDor.Motion;
 
-// The one colour-fill tween the product shares (SHOW-N6, SHOW-D6), so the
+// The one colour-fill tween the product shares, so the
 // ceremony endings cannot drift into different ways of filling a shape. A
 // brush does not tween on its own - it flips at the halfway point - which is
 // why this interpolates the Color underneath.

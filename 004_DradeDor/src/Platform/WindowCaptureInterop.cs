@@ -19,7 +19,7 @@ namespace DradeDor.Platform;
 /// What this avoids is a package, not the projection itself: <c>Microsoft.Windows.SDK.Contracts</c>
 /// ships the WinRT types without a single architecture - its <c>runtimes</c> directory holds
 /// <c>any</c> and nothing else - so the Arm64 build of this project could not restore it, would not
-/// do, and could not be repaired by waiting (decision log D-091). The interfaces, their vtable order,
+/// do, and could not be repaired by waiting. The interfaces, their vtable order,
 /// their IIDs and their error codes are public, stable WinRT contracts, declared here from those
 /// sources alone: <c>windows.graphics.capture.h</c>, <c>GraphicsCaptureItem.idl</c>,
 /// <c>Direct3D11CaptureFramePool.idl</c>, <c>GraphicsCaptureSession.idl</c> and

@@ -14,8 +14,8 @@ namespace DradeDor.Platform;
 
 /// <summary>
 /// One window's running capture: a GraphicsCaptureSession delivering frames into a FreeThreaded
-/// Direct3D11CaptureFramePool, which is the one way to receive them without a dispatcher queue
-/// (decision log D-083). New frames arrive even for a fully occluded window.
+/// Direct3D11CaptureFramePool, which is the one way to receive them without a dispatcher queue.
+/// New frames arrive even for a fully occluded window.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows10.0.19041")]
 internal sealed class WindowCaptureSession : IWindowCaptureSession

@@ -20,14 +20,14 @@ using Calletec.Infrastructure.Journal;
 namespace DradeDor.Wizard;
 
 /// <summary>
-/// Tidying up after a photograph will never be opened again (components.studio.md v7).
-/// The backend prepares a photograph's copy differently for every project type (PR #465):
+/// Tidying up after a photograph will never be opened again.
+/// The backend prepares a photograph's copy differently for every project type:
 /// a Lora job works from a converted copy in <c>converted/</c>, a Likeness one from a cropped
 /// copy in <c>cropped/</c>, and both keep the photographs' panels in <c>repaired/</c>.
 /// Those copies live in the one projects folder every project shares, named only by who made
 /// them (<c>intake/&lt;name&gt;</c>, <c>intake/&lt;name&gt;.__&lt;hash of settings&gt;</c>
 /// or <c>repaired/&lt;set&gt;/&lt;name&gt;</c>), so settings keep <strong>one series of copies
-/// per kind regardless of type</strong> (components.folder-browsing.md) —
+/// per kind regardless of type</strong> —
 /// never under the job's own folder — so deleting a project folder or replacing a project on
 /// disk leaves them behind with nothing pointing at them. The wizard remembers what its last
 /// run prepared, per project, in <see cref="ManifestFileName"/>. When a project is renamed
@@ -45,8 +45,8 @@ public static class PhotographCopies
     public const string ManifestFileName = "photograph-copies.json";
 
     /// <summary>
-    /// Where each copy came from, by device path (components.photograph-copies.md,
-    /// <c>06 Copies/04 each source</c>): records under the folder the person picked, written
+    /// Where each copy came from, by device path:
+    /// records under the folder the person picked, written
     /// as the copy is named and read when the copy is repaired, named by the repair or
     /// restored by a backup. The person's own files: recorded there so every copy of them,
     /// including a named one they restored from another computer, can be traced to a source
@@ -59,7 +59,7 @@ public static class PhotographCopies
     /// </summary>
     private const string DraftFilePattern = "wizard-draft*.json";
 
-    // keys of a .sources record (06 Copies/04 tooling uses the same)
+    // keys of a .sources record (the tooling uses the same)
     private const string SourceKey = "source";
     /// <summary>
     /// Length in bytes of the source file when the record was written. CopiedFromAFile compares it
@@ -80,29 +80,26 @@ public static class PhotographCopies
 
     /// <summary>
     /// How long a scan waits for the wizard's draft to finish being written and to stop naming
-    /// the copies it is about to offer (PhotographCopies.md, <c>06 Copies/02 inside the window</c>).
+    /// the copies it is about to offer.
     /// </summary>
     internal static TimeSpan SnapshotBudget { get; } = TimeSpan.FromSeconds(5);
 
     /// <summary>
-    /// How long the sweep waits for the drives holding copies' source files to answer
-    /// (<c>06 Copies/19</c>).
+    /// How long the sweep waits for the drives holding copies' source files to answer.
     /// </summary>
     internal static TimeSpan SourceLookBudget { get; set; } = TimeSpan.FromSeconds(2);
 
     /// <summary>
     /// Serialises deleting copies and their source records against copies that arrive while
-    /// a converting service writes them (section 4, <c>06 Copies/09 copies arrive after the
-    /// window</c>).
+    /// a converting service writes them.
     /// </summary>
     internal static object ArrivalGate { get; } = new();
 
     // One folder's retirement at a time, one retirement at a time per projects folder
     // (the values are the settled task), and the holds that keep copies of an open project
     // safe: who is writing them right now, and what arrived since the retirement that did
-    // not ask (06 Copies/09 copies arrive after the window; components.photograph-copies.md
-    // section 4). OwnedPath.Full's keys because they live until an install or a folder move
-    // stops the app (section 8).
+    // not ask. OwnedPath.Full's keys because they live until an install or a folder move
+    // stops the app.
     private static readonly Dictionary<string, Task> Releases = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Guards Landing, Arrived, Unseen, Found, LeftByItsMaker, Pending and _observations. Every
@@ -136,8 +133,8 @@ public static class PhotographCopies
     /// Copies the person repaired away (<see cref="LandedLocked"/>) and their makers are still
     /// to take away: the home both lists end up in, and what every lister skipped while it
     /// stayed, so the next sweep that finds nothing of it deletes it
-    /// (components.photograph-copies.md, <c>06 Copies/15 whose copy this is is not read off
-    /// the name alone</c>).
+    /// (whose copy this is is not read off
+    /// the name alone).
     /// </summary>
     private static readonly HashSet<string> LeftByItsMaker = new(StringComparer.OrdinalIgnoreCase);
 
@@ -161,7 +158,7 @@ public static class PhotographCopies
 
     /// <summary>
     /// True for a path that is a photograph copy the backend made (any project type's
-    /// folder) rather than one to leave alone (native.md §1: repaired photographs are
+    /// folder) rather than one to leave alone (repaired photographs are
     /// its own migration, untouched copies stay as made).
     /// </summary>
     public static bool IsSharedCopy(string projectsRoot, string path)
@@ -197,7 +194,7 @@ public static class PhotographCopies
 
     /// <summary>
     /// Every copy these photographs were named (or were going to be named) with, in the names
-    /// the last run gave them (components.photograph-copies.md, <c>06 Copies/14</c>).
+    /// the last run gave them.
     /// </summary>
     public static IReadOnlyList<string> NamedBy(IEnumerable<DraftImage> records)
     {
@@ -288,7 +285,6 @@ public static class PhotographCopies
         || Arrived.ContainsKey(key)
         // a found member leaves the folder too: the repair's write can keep a new member's
         // name, and the member takes the copy with it only when it leaves
-        // (06 Copies/15, W50's case 3)
         || Found.GetValueOrDefault(key) > 0;
 
     /// <summary>
@@ -308,7 +304,7 @@ public static class PhotographCopies
             if (!made)
             {
                 // the repaired closes first: the change that removed the member is what
-                // said so (06 Copies/15)
+                // said so
                 if (Found.GetValueOrDefault(key) > 1)
                 {
                     Found[key]--;
@@ -344,8 +340,8 @@ public static class PhotographCopies
     /// <summary>
     /// The repair's settling in that set's holdings: it made the copy afresh, so what the set
     /// held under that name is not this photograph's any longer; left it in place, the change
-    /// gained one more member holding the copy (components.photograph-copies.md, section 8:
-    /// the sets settle together, alike on every closing form).
+    /// gained one more member holding the copy:
+    /// the sets settle together, alike on every closing form.
     /// </summary>
     internal static void LandedLocked(string copy, bool made)
     {
@@ -371,10 +367,10 @@ public static class PhotographCopies
     }
 
     /// <summary>
-    /// The scan's hand-over at 07 Checking's start, holding-aware (06 Copies/09): window 1's
+    /// The scan's hand-over at Checking's start, holding-aware: window 1's
     /// last change promised copies that the converting services have not written yet, and
     /// the holding ends here rather than at window close. Each handed-over copy is the record
-    /// the window opened with (06 Copies/13; W48): saving the window before Continue does not
+    /// the window opened with: saving the window before Continue does not
     /// mint a copy under a new settings hash, because that hash is not computed until
     /// Continue is pressed.
     /// </summary>
@@ -429,7 +425,7 @@ public static class PhotographCopies
     /// <summary>
     /// A draft saved mid-work (watching a scan holds each stamp it read, so a second scan
     /// started before the first finishes keeps what the first saw) has begun to name these
-    /// copies (6.06.14): seen from that moment on, even when the run the copy was promised
+    /// copies: seen from that moment on, even when the run the copy was promised
     /// for is still running.
     /// </summary>
     private static void SeenInADraft(IEnumerable<string> named)
@@ -491,7 +487,7 @@ public static class PhotographCopies
     /// <summary>
     /// Keeps what the next scan still has to tell apart: the oldest scan that asked and has
     /// not yet answered. A copy seen no later than that stamp has at worst been confirmed
-    /// already (06 Copies/09). With no scan pending nothing is kept (the next scan starts
+    /// already. With no scan pending nothing is kept (the next scan starts
     /// after the present one).
     /// </summary>
     private static void ForgetSeenLocked()
@@ -513,10 +509,9 @@ public static class PhotographCopies
     /// <summary>
     /// Whether a copy's record names only work under way (a holding), or one of these
     /// photographs' copies arrived for a run other than the scan's own, or there is no
-    /// knowing: a PC-O scan excuses nothing (components.settings.md, <c>05 Intake/09</c>).
+    /// knowing: a PC-O scan excuses nothing.
     /// <paramref name="askedAt"/> is the scan's own stamp: the scan's own write
-    /// keeps its names, and shows them at the next ask rather than this one
-    /// (<c>06 Copies/09</c>).
+    /// keeps its names, and shows them at the next ask rather than this one.
     /// </summary>
     private static bool Held(string projectsRoot, string copy, long askedAt)
     {
@@ -541,7 +536,7 @@ public static class PhotographCopies
         }
         // the copies of the same device path that the other open records name, whatever
         // form their structured names wrote them in (intake/<name> and intake/<name>.__<hash>
-        // are one copy, PhotographCopy.md, native.md section 1); a copy this folder does not
+        // are one copy); a copy this folder does not
         // hold names no copy at all (their backstops are --input and length-and-stamp)
         if (!OwnedPath.IsInside(copy, Path.Combine(projectsRoot, "converted"))
             && !OwnedPath.IsInside(copy, Path.Combine(projectsRoot, "cropped")))
@@ -587,14 +582,13 @@ public static class PhotographCopies
     /// <summary>
     /// The copies the given Likeness projects name that no other project, no draft and not the
     /// open wizard still names; or, when a project folder or record could not be read, that it
-    /// could not tell (components.photograph-copies.md, <c>06 Copies/05</c>, W13).
+    /// could not tell.
     /// </summary>
     /// <param name="projectsRoot">The projects folder to scan.</param>
     /// <param name="likenessFolders">Likeness projects whose copies are offered (at an open).</param>
-    /// <param name="liveDraft">Copies the open wizard's own photographs name, in memory
-    /// (<c>06 Copies/02</c>).</param>
+    /// <param name="liveDraft">Copies the open wizard's own photographs name, in memory.</param>
     /// <param name="foldCase">Whether the filesystem folds the case in project paths, as
-    /// PhotographCopy's own comparisons do (native.md §1).</param>
+    /// PhotographCopy's own comparisons do.</param>
     public static CopyChoice OnlyUsedBy(
         string projectsRoot,
         IReadOnlyCollection<string> likenessFolders,
@@ -643,14 +637,14 @@ public static class PhotographCopies
 
     /// <summary>
     /// Every copy a retired photograph name mentions that nothing else claims, for the settings
-    /// confirmation opened by a replacing rename, Remove, going back, closing or quitting
-    /// (components.photograph-copies.md, <c>06 Copies/12</c>). The released names' copies are
-    /// this project's own copies of its photographs (section 1); the intake folder's copies are
+    /// confirmation opened by a replacing rename, Remove, going back, closing or quitting.
+    /// The released names' copies are
+    /// this project's own copies of its photographs; the intake folder's copies are
     /// swept along when <paramref name="sweepIntake"/> is true. An intake copy made from a file
     /// outside the projects folder goes only when <paramref name="sourcesThere"/> says its file
     /// is still there; otherwise, when a released name leads to it, it is listed as kept for
     /// its file. Backend owned only, and only what no open record, no photograph elsewhere and
-    /// no other project folder still holds (section 4).
+    /// no other project folder still holds.
     /// </summary>
     public static CopyChoice NoLongerUsed(string projectsRoot, IEnumerable<string> released, IEnumerable<string> liveDraft, bool sweepIntake, bool foldCase, System.Collections.Generic.IReadOnlySet<string>? sourcesThere = null)
     {
@@ -677,11 +671,10 @@ public static class PhotographCopies
         {
             return CopyChoice.CouldNotTell(scan.Unreadable);
         }
-        // a picked job folder's retired record names the copies its placement minted (capture
-        // 6.06.15, W50's case 2; XPP2 W44 round 2's case 9) even unsaved in an open draft (W50's
-        // case 3), which no name's set covers; swept only when a backend record prepared the
-        // copy (migration-or-custom.md v21, W45) and nothing, record included, still holds it
-        // (06 Copies/20)
+        // a picked job folder's retired record names the copies its placement minted
+        // even unsaved in an open draft,
+        // which no name's set covers; swept only when a backend record prepared the
+        // copy and nothing, record included, still holds it
         var sweep = scan.CopiesOf(names);
         if (sweepIntake)
         {
@@ -727,8 +720,8 @@ public static class PhotographCopies
 
     /// <summary>
     /// The intake copies in <paramref name="copies"/> whose source file is still where the
-    /// copy's record says it came from, with the recorded length (components.photograph-copies.md,
-    /// <c>06 Copies/19</c>). Each drive's files are read on a thread of their own, and no caller
+    /// copy's record says it came from, with the recorded length.
+    /// Each drive's files are read on a thread of their own, and no caller
     /// waits longer than <paramref name="budget"/> for a drive that answers nothing: a copy not
     /// checked within the budget is not listed. With no <paramref name="copies"/> given, every
     /// copy the intake folder's .sources records name is looked at.
@@ -806,7 +799,7 @@ public static class PhotographCopies
 
     /// <summary>The same bounded reads as <see cref="SourcesStillThere"/>, from a thread of
     /// their own: the check waits on the drive's answer up to the budget, so it is taken off
-    /// any caller that boot-adjacent work (<c>04 Checking</c> t1) or a window's front must not
+    /// any caller that boot-adjacent work or a window's front must not
     /// wait on.</summary>
     internal static Task<IReadOnlySet<string>> SourcesStillThereAsync(string projectsRoot, IEnumerable<string>? copies, TimeSpan budget)
     {
@@ -834,7 +827,7 @@ public static class PhotographCopies
     /// <summary>
     /// The root of a path, so that <see cref="SourcesStillThere"/> reads each volume's files
     /// on their own thread, one after another within the volume and in parallel across
-    /// volumes, and no drive that answers nothing holds another behind it (06 Copies/19; W49).
+    /// volumes, and no drive that answers nothing holds another behind it.
     /// A path with no root shares the root-less group.
     /// </summary>
     private static string DriveOf(string path)
@@ -888,7 +881,7 @@ public static class PhotographCopies
 
     /// <summary>
     /// Those of <paramref name="candidates"/> that are the backend's copies and that nothing
-    /// else names, for a project's per-image removal (6.06.16). Proposed only, through a
+    /// else names, for a project's per-image removal. Proposed only, through a
     /// confirmation, by the same rules as the whole-photograph prompt: nothing outside the
     /// backend's folders, nothing the open wizard, another project or a draft names. When a
     /// project cannot be read, the choice says it could not tell.
@@ -917,7 +910,6 @@ public static class PhotographCopies
             return CopyChoice.Of(Array.Empty<string>());
         }
         // the photographs being opened, whose transfer refresh repairs are the same moment
-        // (06 Copies/09)
         AwaitSnapshotWithout(projectsRoot, scan, new HashSet<string>(shared, paths));
         // The project whose images are being removed is excluded, so only other projects, drafts
         // and the open wizard keep a candidate.
@@ -931,15 +923,15 @@ public static class PhotographCopies
 
     /// <summary>
     /// Deletes, once, the backend's copies that nothing names — copies no project, draft or
-    /// record opens (components.photograph-copies.md, <c>06 Copies/18</c>; W49). An intake copy
+    /// record opens. An intake copy
     /// made from a file outside the projects folder goes only while that file is still where
-    /// its record says (<c>06 Copies/19</c>). Afterwards the intake folder's orphaned source
+    /// its record says. Afterwards the intake folder's orphaned source
     /// records and the repaired folder's empty groups go too.
     /// </summary>
     /// <param name="projectsRoot">The projects folder to scan.</param>
     /// <param name="markerFile">The sweep's marker file: a sweep whose deletions all went
     /// writes it, one that could not tell which copies nothing names, or left one on disk,
-    /// does not, and a present marker turns the call into a no-op (<c>06 Copies/18</c>).
+    /// does not, and a present marker turns the call into a no-op.
     /// </param>
     internal static LeftoverCopySweep SweepOnce(string projectsRoot, string markerFile, bool foldCase)
     {
@@ -996,11 +988,11 @@ public static class PhotographCopies
         // The public Delete takes its own ask stamp, so copies held or arriving during the sweep
         // are skipped and reported as held.
         var result = Delete(projectsRoot, delete);
-        // a record whose copy is gone describes nothing any more (06 Copies/04)
+        // a record whose copy is gone describes nothing any more
         SweepOrphanedSources(intake);
         RemoveEmptyRepairGroups(projectsRoot);
         // the mark is written only when every chosen copy went, so a copy left on disk is
-        // tried again by the next sweep (06 Copies/18)
+        // tried again by the next sweep
         var markVerdict = true;
         // Checks the disk rather than the result lists: a held, failed or re-created copy still
         // present stops the marker.
@@ -1024,7 +1016,7 @@ public static class PhotographCopies
     /// <summary>
     /// Waits, up to the snapshot budget, until the wizard's draft file in the projects folder
     /// reads whole and names none of <paramref name="copies"/>, and — when the draft was there
-    /// as the wait began — is still there (<c>06 Copies/02</c>), so a save while the window is
+    /// as the wait began — is still there, so a save while the window is
     /// open is read rather than raced.
     /// </summary>
     private static void AwaitSnapshotWithout(string projectsRoot, Scan scan, HashSet<string> copies)
@@ -1068,8 +1060,8 @@ public static class PhotographCopies
     }
 
     /// <summary>
-    /// <see cref="Delete"/> asked on its own thread, returning its result through the task
-    /// (<c>04 Checking</c> t1.2, <c>06 Copies/21</c>): tidying up at boot begins on a
+    /// <see cref="Delete"/> asked on its own thread, returning its result through the task:
+    /// tidying up at boot begins on a
     /// thread of its own rather than on the dialog's, so boot-adjacent work is never holding the
     /// thread. Delete's asking is registered before it returns (<see cref="Register"/>), so
     /// writes asked after this call returns queue behind the deletion: an open on the same
@@ -1088,7 +1080,7 @@ public static class PhotographCopies
 
     /// <summary>
     /// <see cref="ReleaseAsync"/> for a caller whose offer moment must observe a read of the
-    /// folder before deciding (<c>06 Copies/02</c>): the caller's stamp predates <paramref name="lookFirst"/>,
+    /// folder before deciding: the caller's stamp predates <paramref name="lookFirst"/>,
     /// so copies arriving while the look runs — and therefore counted as seen when the look
     /// reads their draft — are still ahead of the stamp, and the verdict must wait for the
     /// look before it may exclude them. <paramref name="choose"/> receives whatever the look
@@ -1112,8 +1104,8 @@ public static class PhotographCopies
 
     /// <summary>
     /// One retirement per projects folder at a time: the next appends to the current one's
-    /// task, so no write can ask while deletions are in flight (W50), and the holds' stamps
-    /// keep their order (06 Copies/09). An exception faults the chain, which an image open
+    /// task, so no write can ask while deletions are in flight, and the holds' stamps
+    /// keep their order. An exception faults the chain, which an image open
     /// already treats as an unanswered confirmation.
     /// </summary>
     private static Task<PhotographCopyRelease> Register(string projectsRoot, long askedAt, Func<CopyChoice> choose)
@@ -1144,7 +1136,7 @@ public static class PhotographCopies
                             : Delete(projectsRoot, choice.Copies, askedAt) with
                             {
                                 // the chosen changes the confirmation decided are part of the
-                                // same choice (W58's repair-era settings siblings), set after
+                                // same choice (the repair-era settings siblings), set after
                                 // the deletion rather than widening what it asks about too
                                 KeptForTheirFile = choice.KeptForTheirFile,
                             };
@@ -1169,7 +1161,7 @@ public static class PhotographCopies
     /// <summary>
     /// True deletions begun before this are over: a new closing or renaming behind one
     /// writes on a thread of its own rather than on the dialog's, and waits here instead of
-    /// freezing the window while a conversion's files open under antivirus (W50).
+    /// freezing the window while a conversion's files open under antivirus.
     /// </summary>
     internal static Task SettledAsync(string projectsRoot)
     {
@@ -1183,10 +1175,10 @@ public static class PhotographCopies
 
     /// <summary>
     /// Deletes the copies the person chose, containment re-checked at the moment of deletion
-    /// (WIZARD_OPEN_CONFIGURATIONS.md §14: projects folder only). Returns what was gone and what
+    /// (projects folder only). Returns what was gone and what
     /// could not be removed.
     /// <para/>
-    /// At the moment of deletion (components.folder-browsing.md, section 4), the
+    /// At the moment of deletion, the
     /// arrival gate serialises against an arriving write, and two asks keep a write that
     /// arrived after the scan from being deleted together with what was vetted: a copy held
     /// for a record written after the ask (closing behind the confirmation), or one that landed
@@ -1265,11 +1257,11 @@ public static class PhotographCopies
                         undeleted.Add(copy);
                         continue;
                     }
-                    // read back under the same gate (CodeComments.md W54 case 8): a re-created
+                    // read back under the same gate: a re-created
                     // copy is not this deletion's
                     if (!File.Exists(copy))
                     {
-                        // the record no longer describes a copy: the backup can go (06 Copies/15)
+                        // the record no longer describes a copy: the backup can go
                         ForgetSource(copy);
                     }
                     }
@@ -1294,8 +1286,8 @@ public static class PhotographCopies
 
     /// <summary>
     /// Records where an intake copy came from — device path, length and last write — in the
-    /// .sources folder beside the copy (<c>06 Copies/04</c>, <c>06 Copies/13</c>,
-    /// <c>06 Copies/15</c>). Returns false when the record could not be written: the copy is
+    /// .sources folder beside the copy.
+    /// Returns false when the record could not be written: the copy is
     /// usable without it.
     /// </summary>
     internal static bool RecordSource(string copy, PhotographSource source)
@@ -1334,7 +1326,7 @@ public static class PhotographCopies
 
     /// <summary>
     /// Whether <paramref name="copy"/> is a copy the converting service made of a file outside
-    /// the projects folder, by the record its run left (<c>06 Copies/04</c>), and still has the
+    /// the projects folder, by the record its run left, and still has the
     /// recorded length.
     /// </summary>
     internal static bool CopiedFromAFile(string projectsRoot, string copy)
@@ -1416,15 +1408,15 @@ public static class PhotographCopies
     }
 
     /// <summary>
-    /// A discarded copy's source record may go once the copy itself is gone
-    /// (components.photograph-copies.md, <c>06 Copies/15</c>): a copy still in place keeps
+    /// A discarded copy's source record may go once the copy itself is gone:
+    /// a copy still in place keeps
     /// its record. The folder's other orphaned records go with it.
     /// </summary>
     internal static void ForgetDiscarded(string copy)
     {
         // A blank copy path is refused, since the record and folder are derived from it.
         ArgumentException.ThrowIfNullOrWhiteSpace(copy);
-        // the record goes under the arrival gate along with the copy (06 Copies/15)
+        // the record goes under the arrival gate along with the copy
         lock (ArrivalGate)
         {
             // A copy still present keeps its record; only a deleted copy's record goes.
@@ -1433,7 +1425,7 @@ public static class PhotographCopies
                 ForgetSource(copy);
             }
 
-        // the .sources folder empties with its last record (06 Copies/04)
+        // the .sources folder empties with its last record
         var directory = Path.GetDirectoryName(copy);
         // A bare file name has no directory, so no folder is swept.
         if (directory is { Length: > 0 })
@@ -1452,7 +1444,6 @@ public static class PhotographCopies
     {
         // the members' work moves copies and records inside these folders; a record's
         // delete between the move and this check would read its own arrival as an orphan
-        // (06 Copies/15)
         lock (ArrivalGate)
         {
             // Records sit in the .sources subfolder of the given folder; without it there is
@@ -1569,7 +1560,7 @@ public static class PhotographCopies
 
     /// <summary>
     /// Drops a deleted copy from its repair group's sources record; when nothing but the
-    /// record is left in the group, the group goes, its record and all (<c>06 Copies/15</c>).
+    /// record is left in the group, the group goes, its record and all.
     /// </summary>
     private static void ForgetPreparedCopy(string projectsRoot, string copy)
     {
@@ -1630,7 +1621,7 @@ public static class PhotographCopies
     /// Reads <paramref name="file"/>'s strings into <paramref name="into"/>, or returns why
     /// not. A file that reads fine but does not parse yet reports <see cref="UnreadableReason.Incomplete"/>
     /// when <paramref name="strict"/>: a converting service may be about to write exactly that
-    /// file (components.photograph-copies.md, <c>06 Copies/09</c>). A file that is not there
+    /// file. A file that is not there
     /// reads as naming nothing.
     /// </summary>
     private static UnreadableReason? TryCollect(string file, List<string> into, bool strict) =>
@@ -1638,14 +1629,14 @@ public static class PhotographCopies
 
     /// <summary>
     /// <see cref="TryCollect(string,List{string},bool)"/> with a file that did not parse
-    /// flagged as torn (06 Copies/02).
+    /// flagged as torn.
     /// </summary>
     private static UnreadableReason? TryCollect(string file, List<string> into, bool strict, out bool torn) =>
         TryCollect(file, into, strict, out torn, out _);
 
     /// <summary>
     /// <see cref="TryCollect(string,List{string},bool,out bool)"/> with a file that is not
-    /// there flagged as missing too (06 Copies/19).
+    /// there flagged as missing too.
     /// </summary>
     private static UnreadableReason? TryCollect(string file, List<string> into, bool strict, out bool torn, out bool missing)
     {
@@ -1818,7 +1809,7 @@ public static class PhotographCopies
         private List<string> CroppedFiles => _croppedFiles ??= Files(Path.Combine(_projectsRoot, "cropped"));
 
         /// <summary>The derived directories' files: a backend-made copy whose source is the
-        /// other copy is still derivative of the same photograph (06 Copies/17).</summary>
+        /// other copy is still derivative of the same photograph.</summary>
         private HashSet<string> DerivedOnDisk
         {
             get
@@ -1847,7 +1838,7 @@ public static class PhotographCopies
 
         /// <summary>
         /// Widens what the scan looks at to the photographs a name outside the scan's known
-        /// sets named (multiple repaired sets, section 8): later mentions may name derived
+        /// sets named (multiple repaired sets): later mentions may name derived
         /// copies of the newly known photographs, so repaired groups not yet matched are
         /// matched again.
         /// </summary>
@@ -1891,8 +1882,7 @@ public static class PhotographCopies
         /// <summary>
         /// The copies of the photographs the project names: the open photograph's own copy and
         /// what the backend made of it (<c>intake/&lt;name&gt;</c>, the repaired folders'
-        /// mirrored copies, and the converted directory), wherever the name chain leads
-        /// (06 Copies/17, section 4).
+        /// mirrored copies, and the converted directory), wherever the name chain leads.
         /// </summary>
         public HashSet<string> CopiesOf(IEnumerable<string> named)
         {
@@ -1922,7 +1912,7 @@ public static class PhotographCopies
 
         /// <summary>
         /// The copies every project not being opened right now, every draft and the open
-        /// wizard's own photographs name (section 4), or null when a project folder, record or
+        /// wizard's own photographs name, or null when a project folder, record or
         /// draft could not be read (<see cref="Unreadable"/> says which).
         /// </summary>
         public HashSet<string>? InUse(IEnumerable<string> liveDraft, IReadOnlyCollection<string> except)
@@ -1988,7 +1978,7 @@ public static class PhotographCopies
                     return null;
                 }
                 // a torn draft's file mentions are its names: half-written files are
-                // continuously rewritten and stay live (native.md §8)
+                // continuously rewritten and stay live
                 if (torn)
                 {
                     // A torn draft also counts every shared file whose name appears anywhere in
@@ -2001,7 +1991,7 @@ public static class PhotographCopies
         }
 
         /// <summary>
-        /// A draft file's mentions of the shared folders' own copies (06 Copies/15), read as
+        /// A draft file's mentions of the shared folders' own copies, read as
         /// plain text split at quotes and path separators, with \u-escapes read back first.
         /// </summary>
         private List<string> MentionedIn(string file)
@@ -2054,8 +2044,7 @@ public static class PhotographCopies
 
         /// <summary>
         /// <paramref name="text"/> with its \u-escapes read back to the characters they stand
-        /// for, so a path's characters survive the split the way the reader takes them apart
-        /// (06 Copies/19).
+        /// for, so a path's characters survive the split the way the reader takes them apart.
         /// </summary>
         private static string WithoutUnicodeEscapes(string text)
         {

@@ -57,7 +57,7 @@ public sealed class ConstellationSky
             stars[i] = new StarPoint(x, y, radius);
         }
 
-        // §4.2: deterministic twinkle phase from seed.
+        // Deterministic twinkle phase from seed.
         for (var i = 0; i < count; i++)
         {
             // Phases are drawn only after all positions and radii, so inserting or reordering any
@@ -89,7 +89,7 @@ public sealed class ConstellationSky
             }
         }
 
-        // Fallback: deterministic grid fill, still respecting §8 when possible.
+        // Fallback: deterministic grid fill, still respecting the minimum separation when possible.
         var step = usable / FallbackGridSteps;
         // Scans cell centres row by row, about 0.105 apart, starting at 0.1325, and takes the
         // first one that is far enough from the placed stars.
@@ -107,7 +107,7 @@ public sealed class ConstellationSky
         }
 
         throw new InvalidOperationException(
-            $"Could not place constellation point {index + 1} with §8 minimum separation ({MinSeparation:P0}).");
+            $"Could not place constellation point {index + 1} with minimum separation ({MinSeparation:P0}).");
     }
 
     /// <summary>

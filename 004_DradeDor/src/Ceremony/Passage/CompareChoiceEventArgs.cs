@@ -8,10 +8,10 @@ namespace DradeDor.Ceremony.Passage;
 
 /// <summary>
 /// Raised when the owner confirms a pick in the compare panel. The champion is one
-/// checkpoint either way (§4 <c>CompareEpoch.IsChampion</c> — the zip's
+/// checkpoint either way (<c>CompareEpoch.IsChampion</c> — the zip's
 /// <c>is_champion</c> decides); <paramref name="ownerPicked"/> distinguishes the two
 /// real grounds: the owner clicked the highlighted card itself, or they named a
-/// different epoch explicitly (§4: "or epoch 1, if the owner prefers an earlier
+/// different epoch explicitly ("or epoch 1, if the owner prefers an earlier
 /// checkpoint").
 /// </summary>
 public sealed class CompareChoiceEventArgs(

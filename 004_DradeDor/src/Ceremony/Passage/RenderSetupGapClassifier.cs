@@ -11,7 +11,7 @@ using DradeDor.Sections.Settings;
 namespace DradeDor.Ceremony.Passage;
 
 /// <summary>
-/// Typed WT408 render-setup kind from the Train worker's honest <c>Reason</c>
+/// Typed render-setup kind from the Train worker's honest <c>Reason</c>
 /// plus the render-model arrival snapshot. Keeps English substring matching
 /// out of XAML and out of <see cref="CrownSurfaceViewModel"/> branching.
 /// </summary>

@@ -11,7 +11,7 @@ using DradeDor.Onboarding;
 namespace DradeDor.Ceremony.Passage;
 
 /// <summary>
-/// One command on the run titlebar (<c>list-run-titlebar.md</c>: capped by the
+/// One command on the run titlebar (capped by the
 /// host, one authored order, a single <see cref="IsPrimary"/>): label, glyph
 /// key, primary flag, and the tip shown on hover.
 /// </summary>

@@ -15,7 +15,7 @@ using DradeDor.Onboarding;
 namespace DradeDor.Ceremony.Passage;
 
 /// <summary>
-/// The run titlebar (<c>list-run-titlebar.md</c> v1). While the ceremony runs
+/// The run titlebar. While the ceremony runs
 /// it shows the passage's own commands. Otherwise it is capped at three, one
 /// authored order: "Train again" from the Crown surface, "Make a scene" in the
 /// first-light state, then the version pick. Which one is primary — and what

@@ -70,7 +70,7 @@ public static class AcquisitionFootprint
 
 /// <summary>
 /// SI units in invariant culture, one decimal place below a hundred. Large
-/// derived figures are rounded to whole gigabytes (§3.4).
+/// derived figures are rounded to whole gigabytes.
 /// </summary>
 public static class ByteSize
 {
@@ -87,7 +87,7 @@ public static class ByteSize
         return string.Create(CultureInfo.InvariantCulture, $"{value} B");
     }
 
-    /// <summary>A derived footprint: from ten gigabytes up, a whole number of gigabytes (§3.4).</summary>
+    /// <summary>A derived footprint: from ten gigabytes up, a whole number of gigabytes.</summary>
     public static string About(long bytes)
     {
         // Below ten gigabytes this is Describe. From there Math.Round (banker's rounding by
@@ -99,7 +99,7 @@ public static class ByteSize
 
     /// <summary>
     /// <c>{done} of {total}</c> where every piece carries its own unit: the live
-    /// download line and what it leaves for the disk estimate (item 126).
+    /// download line and what it leaves for the disk estimate.
     /// </summary>
     public static string DescribeOf(long done, long total)
     {
@@ -107,15 +107,15 @@ public static class ByteSize
     }
 
     /// <summary>
-    /// The Evaluation row's headline (item 126): size and transferred figures.
+    /// The Evaluation row's headline: size and transferred figures.
     /// Under a gigabyte it is the plain pair; above it the done figure is kept
     /// small and the total is printed in gigabytes or terabytes.
     /// </summary>
     public static string DescribeHeadline(long done, long total)
     {
-        // 950 MB is large; "1 GB of 1 GB" is a measured stutter (§5.7). Putting
-        // the fine decimal back to shed it printed the old tenth bug instead
-        // (item 116): half a megabyte now goes to the smaller unit.
+        // 950 MB is large; "1 GB of 1 GB" is a measured stutter. Putting
+        // the fine decimal back to shed it printed the old tenth bug instead:
+        // half a megabyte now goes to the smaller unit.
         if (total < 1_000_000_000 || Math.Round(done / 1_000_000d, 1) >= Kilo)
         {
             // This branch covers a total under a gigabyte, or a done figure that rounds to 1000.0
@@ -135,7 +135,7 @@ public static class ByteSize
     }
 
     /// <summary>
-    /// The Evaluation row's live figures, clock-true (§6.3): fine decimals
+    /// The Evaluation row's live figures, clock-true: fine decimals
     /// under ten gigabytes (= "106 MB / 350 MB"), published sizes above it.
     /// </summary>
     public static string DescribePair(long done, long total)
@@ -153,7 +153,7 @@ public static class ByteSize
 
     /// <summary>
     /// From ten gigabytes up everything is one unit (MB), so both figures read
-    /// alike in one sentence (item 118); below that the fine pair.
+    /// alike in one sentence; below that the fine pair.
     /// </summary>
     private static string LivePair(long done, long total, string between)
     {
@@ -167,7 +167,7 @@ public static class ByteSize
         return $"{doneMb.ToString("0", CultureInfo.InvariantCulture)}{between}{totalMb.ToString("0", CultureInfo.InvariantCulture)} MB";
     }
 
-    /// <summary>One fine unit for both figures, so the sense comes from units, not adjectives (§5.3).</summary>
+    /// <summary>One fine unit for both figures, so the sense comes from units, not adjectives.</summary>
     private static string FinePair(long done, long total, string between)
     {
         // A total below 1000 bytes goes to Pair and prints in bytes.
@@ -197,7 +197,7 @@ public static class ByteSize
 
     /// <summary>
     /// A small done figure: zero reads 0 MB, below a megabyte a whole number of
-    /// kilobytes floored at one, above it megabytes with one decimal (item 126).
+    /// kilobytes floored at one, above it megabytes with one decimal.
     /// </summary>
     private static string Small(long bytes)
     {
@@ -251,7 +251,7 @@ public static class ByteSize
 
     /// <summary>
     /// Below this (ten gigabytes) a figure publishes its own fine decimals
-    /// (item 119) rather than a whole number of gigabytes.
+    /// rather than a whole number of gigabytes.
     /// </summary>
     private const long FineBelow = 10_000_000_000;
 }

@@ -44,7 +44,7 @@ public static class AcquisitionServiceCollectionExtensions
             sp.GetService<TimeProvider>(),
             sp.GetService<IFreeSpaceProbe>()));
         // Registered as singletons, so the scope is shared between the surface
-        // and the install and announces on Changed (item 44).
+        // and the install and announces on Changed.
         services.TryAddSingleton<PhotographToolsInstallScope>();
         services.TryAddSingleton<IPhotographToolsInstall, PhotographToolsInstall>();
         services.TryAddSingleton<IModelsLocation, ModelsLocation>();

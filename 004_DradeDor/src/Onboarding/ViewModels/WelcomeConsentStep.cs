@@ -26,7 +26,7 @@ namespace DradeDor.Onboarding.ViewModels;
 /// The first stop. The title, the greeting, the assurance, the attestation, and
 /// the checkbox. The first Forward past a ticked box signs the consent and seals
 /// the likeness (the irreversible act, done in Leave). Unticking after signing
-/// does not reopen it (audit-5/§3.3): sealed and signed are bits that can
+/// does not reopen it: sealed and signed are bits that can
 /// diverge, and the seal outlives the click.
 ///
 /// A second visit re-asks nothing: once some wording version of the consent is
@@ -152,7 +152,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
             var before = _crashReportsConsent;
             _crashReportsConsent = value;
             // The one consent path (also Settings): a rejected choice is named
-            // here (§3.3) rather than dressed as a choice that took.
+            // here rather than dressed as a choice that took.
             var recorded = DradeDor.Sections.Settings.SettingsViewModel.RecordCrashReportsConsent(_settings, value);
             // The note is cleared on every successful write, so it only ever describes the latest
             // attempt.
@@ -167,14 +167,14 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
         }
     }
 
-    /// Shown under the checkbox when the choice would not persist (§3.3); the
+    /// Shown under the checkbox when the choice would not persist; the
     /// checkbox additionally states whether it is in effect this session.
     public string? CrashReportsSaveNote => _crashReportsSaveNote;
 
-    /// §3.3(29): checked where a failure would reach the one machine it names.
+    /// Checked where a failure would reach the one machine it names.
     public static string CrashReportsLabel => "Crash reports";
 
-    /// Names the destination (§3.3(30)) under the label, at rest.
+    /// Names the destination under the label, at rest.
     public static string CrashReportsNote =>
         "If Calletec fails, the stack and framework frames may leave this machine for Sentry, hosted in the United States. Photos, prompts, likeness files, and your name stay here. Off until you choose.";
 
@@ -204,7 +204,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
     public void Initialize()
     {
         // One read per appearance: the Right that calls both never re-reads the
-        // store and can never disagree about whether this step is shown (item 45).
+        // store and can never disagree about whether this step is shown.
         _alreadyOnFile ??= _consent.Covers(_wordingVersion);
     }
 
@@ -214,16 +214,16 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
         // Cleared on every entry, so IsSealed only reports a seal Sign made during the current
         // visit; Leave reads it to decide whether the post-seal hold is needed.
         IsSealed = false;
-        // A failure comes from flipping the tick, and the tick left (item 24),
+        // A failure comes from flipping the tick, and the tick left,
         // or a pass back here would announce a write that is not being retried.
         SaveFailure = null;
 
         // A second visit re-asks nothing. State, not ShouldSkip: a saved session
         // that has sealed but not ticked (the restore's honest omission) still
-        // needs to fill in here, and nothing false is claimed (item 49).
+        // needs to fill in here, and nothing false is claimed.
         if ((_likeness.Lifecycle.State != LikenessState.Draft) || _alreadyOnFile == true)
         {
-            // Never unticks an earlier signing (item 34). The assertion writes
+            // Never unticks an earlier signing. The assertion writes
             // no file, which Leave does, so an unwritable machine still refuses
             // a statement the record will not carry; a seal on file (a foreign
             // attestation) is not taken, whatever the standing flag claims.
@@ -251,7 +251,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
     /// <inheritdoc />
     /// <remarks>Validate runs first, so this never sees an un-attested Forward;
     /// signing states the attestation the gate just enforced, and a failure to
-    /// write it holds the step open with the reason, never silently (§5.4).</remarks>
+    /// write it holds the step open with the reason, never silently.</remarks>
     public LeaveVerdict Leave(WizardDirection direction)
     {
         // Back has nothing to state: it keeps what you tick, so a flipped switch
@@ -263,7 +263,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
         }
 
         // A machine that will not keep the attestation does not get the step's
-        // statement (§3.3), and Leave is the one place that fires.
+        // statement, and Leave is the one place that fires.
         if (!Sign())
         {
             // The refusal stays until the box is unticked, the step is entered again, or a later
@@ -323,7 +323,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
     /// <remarks>Skipped both directions only while the consent is on file. A
     /// restored likeness that has sealed out of the box is already signed and
     /// sealed, so it restores on this step; skipping on the sealed bit would
-    /// hide it in a machine's backward sweep (audit-5/§3.3) — which is why this
+    /// hide it in a machine's backward sweep — which is why this
     /// reads the file, not the bits.</remarks>
     public bool ShouldSkip()
     {
@@ -334,7 +334,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
     }
 
     /// <inheritdoc />
-    /// <remarks>This step alone escapes back to Welcome for Intent (ADR-013, F30):
+    /// <remarks>This step alone escapes back to Welcome for Intent:
     /// engaging it from a keyboard Back cannot displace a source step the archive
     /// content had committed.</remarks>
     public bool ReturnsOnBack => true;
@@ -349,15 +349,15 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
 
         // The record is irreversible: a machine that cannot keep it does not get
         // to assert it either, or the screen would tell a lie the machine forgot
-        // (§3.3, §5.4) — the record is written before the assertion.
+        // — the record is written before the assertion.
         try { _consent.Record(_timeProvider.GetUtcNow(), _wordingVersion); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
 
         // Sealing the assertion is the one irreversible act the attestation
-        // gates (sec-5.2.1): performed here, so Back through this step — which
+        // gates: performed here, so Back through this step — which
         // writes nothing — stays free.
         //
-        // Review here, not the bare sealed bit (audit-4/§3.1): the bit outlives a
+        // Review here, not the bare sealed bit: the bit outlives a
         // seal that fails its own guards, and gating on it would tick "Signed"
         // for an attestation nobody holds.
         if (_likeness.Lifecycle.State == LikenessState.Draft
@@ -383,7 +383,7 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
 
     /// <remarks>
     /// Unticking clears the failure too: the annotation described a switch that
-    /// is no longer ticked (item 24).
+    /// is no longer ticked.
     /// </remarks>
     partial void OnIsAttestedChanged(bool value)
     {
@@ -406,18 +406,18 @@ public sealed partial class WelcomeConsentStep : ObservableObject, IOnboardingSt
     [ObservableProperty]
     public partial bool IsSigned { get; set; }
 
-    /// <summary>A failure to record the signature, for the screen to show (item 17).</summary>
+    /// <summary>A failure to record the signature, for the screen to show.</summary>
     [ObservableProperty]
     public partial string? SaveFailure { get; set; }
 }
 
 /// <summary>
 /// The card's promise copy: the heading and every promise line, words only
-/// (§6.24) — no identity disc, no name, no dialog.
+/// — no identity disc, no name, no dialog.
 /// </summary>
 public static class WelcomePromiseCopy
 {
-    /// <summary>The one statement card on the Welcome surface (calibration #9, D1).</summary>
+    /// <summary>The one statement card on the Welcome surface.</summary>
     public const string Heading = "Your likeness. On your machine.";
     /// <summary>
     /// Each promise is a title and line pair; only the photographs line is computed, and the rest
@@ -425,7 +425,7 @@ public static class WelcomePromiseCopy
     /// </summary>
     public const string PhotographsTitle = "Add photographs of one person";
 
-    /// <summary>No timing is asserted here (§6.3).</summary>
+    /// <summary>No timing is asserted here.</summary>
     public const string TrainsTitle = "Calletec trains a likeness";
 
     /// <summary>
@@ -437,8 +437,8 @@ public static class WelcomePromiseCopy
     public const string PicturesLine = "Describe a scene. Calletec puts the likeness in it.";
 
     /// <summary>
-    /// The engine's real floor, not a numeral beside the counter (audit-5/§5.1;
-    /// item 92). Interpolates the same values the Open-and-import meter reads.
+    /// The engine's real floor, not a numeral beside the counter.
+    /// Interpolates the same values the Open-and-import meter reads.
     /// </summary>
     internal static string PhotographsLineFor(
         Calletec.Core.Evaluation.ReadinessTargets targets)
