@@ -3,7 +3,7 @@
 namespace Calletec.Core.Rendering.Sittings;
 
 /// <summary>
-/// What one calibration image became, read from the sitting it rendered into -- the fact FR-C7's
+/// What one calibration image became, read from the sitting it rendered into -- the fact the calibration
 /// tally is made of.
 /// </summary>
 /// <remarks>

@@ -13,7 +13,7 @@ using System.Globalization;
 namespace Calletec.Core.Rendering.Sittings;
 
 /// <summary>
-/// The planner of FR-C7's calibration pass: eight seeds, one plain baseline per seed, and every term
+/// The planner of the calibration pass: eight seeds, one plain baseline per seed, and every term
 /// in the vocabulary that composes a clause, each of them composed through the path the seed engine
 /// composes a real sitting's frame -- same clause, same prompt, same screen. Trigger, descriptor and
 /// LoRA multiplier are the caller's, so a frame renders the way a real frame does.

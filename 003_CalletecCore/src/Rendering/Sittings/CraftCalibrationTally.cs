@@ -3,7 +3,7 @@
 namespace Calletec.Core.Rendering.Sittings;
 
 /// <summary>
-/// FR-C7's tally over a run of calibration images: the availability counts and the seats left
+/// The tally over a run of calibration images: the availability counts and the seats left
 /// without a baseline.
 /// </summary>
 /// <seealso cref="CraftCalibrationPlanner"/>
