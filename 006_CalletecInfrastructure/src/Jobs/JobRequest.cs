@@ -1,11 +1,19 @@
-/*
- * Describes a job by its kind, its string parameters and an optional EntitlementPass, and the
- * parameters default to an empty dictionary.
- */
 namespace Calletec.Infrastructure.Jobs;
 
+/// <summary>
+/// A back-office job a supervised process will perform.
+/// Kind is a string rather than an enum so a job boundary does not need a new
+/// contract every time an evaluation strategy grows a fork.
+/// </summary>
 public sealed record JobRequest(string Kind)
 {
-    public IReadOnlyDictionary<string, string> Parameters { get; init; } = new Dictionary<string, string>();
+    /// <summary>Everything the job supplies, by key.</summary>
+    public IReadOnlyDictionary<string, string> Parameters { get; init; } =
+        new Dictionary<string, string>(StringComparer.Ordinal);
+
+    /// <summary>
+    /// The evaluation pass this work is attributed to, so a reader can group one
+    /// pass's events without guessing where one pass ended and the next began.
+    /// </summary>
     public string? EntitlementPass { get; init; }
 }
