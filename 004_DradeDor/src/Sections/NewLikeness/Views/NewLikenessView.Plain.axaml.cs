@@ -2,7 +2,7 @@
  * Loads the plain New likeness markup (NewLikenessView.Plain.axaml); its behaviour comes from its
  * bindings to NewLikenessViewModel, plus the two roads in that markup can't bind: a drop of files
  * (or a picture, a promised file, an address) on the screen, and Ctrl+V, handed to the view model
- * the way the designed view's code-behind (NewLikenessView.2) hands them.
+ * the way the designed view's code-behind (NewLikenessView.LayoutAndInput) hands them.
  */
 using Avalonia.Controls;
 using Avalonia.Input;

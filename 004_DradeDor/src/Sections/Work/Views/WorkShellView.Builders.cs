@@ -1,5 +1,5 @@
 /*
- * The parts of the work shell that WorkShellView.2 builds and no other part defines: the spacing
+ * The parts of the work shell that WorkShellView.Layout builds and no other part defines: the spacing
  * the title and activity rows share, the content of a rail entry (icon and label), the rail's
  * sizer, a toast, and the rename/delete menu a likeness group opens on a context request.
  */
