@@ -16,6 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace DradeDor.Tests.Start;
 
 /// <summary>The close sequence over the program's own host, on a set-up profile with a likeness.</summary>
+[Collection("Avalonia UI thread")]
 public sealed class AppCloseTests
 {
     [Fact]

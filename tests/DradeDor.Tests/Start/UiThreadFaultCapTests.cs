@@ -4,6 +4,7 @@ using DradeDor.Navigation;
 
 namespace DradeDor.Tests.Start;
 
+[Collection("Avalonia UI thread")]
 public sealed class UiThreadFaultCapTests
 {
     [Fact]

@@ -11,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace DradeDor.Tests.Work;
 
 /// <summary>The owner's ask for a run, which the work shell and the passage starter read.</summary>
+[Collection("Avalonia UI thread")]
 public sealed class WorkRunAskedTests
 {
     [Fact]
