@@ -91,8 +91,7 @@ public sealed partial class CrashLogRedactor
             // This runs last, so it also catches the name in text that no path rule touched.
             // The marks already inserted are left as they are.
             var userName = _userName;
-            var marks = "(" + string.Join('|', new[] { PathMark, KeyMark, SecretMark, NameMark }.Select(Regex.Escape)) + ")";
-            redacted = string.Concat(Regex.Split(redacted, marks)
+            redacted = string.Concat(Marks().Split(redacted)
                 .Select((part, i) => i % 2 == 1 ? part : userName.Replace(part, NameMark)));
         }
 
@@ -217,6 +216,10 @@ public sealed partial class CrashLogRedactor
     // The first eight hex characters of the stem's SHA-256.
     private static string ShortHash(string stem) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(stem))).Substring(0, 8).ToLowerInvariant();
+
+    /// <summary>The marks the rules insert, captured so a split keeps them.</summary>
+    [GeneratedRegex("(" + PathMark + "|" + KeyMark + "|" + SecretMark + "|" + NameMark + ")")]
+    private static partial Regex Marks();
 
     /// <summary>
     /// An unterminated block is removed through to the end of the text.

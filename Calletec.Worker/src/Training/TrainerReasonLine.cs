@@ -67,8 +67,7 @@ public static partial class TrainerReasonLine
         {
             // The marks already inserted are left as they are.
             var name = NamePattern(userName.Trim());
-            var marks = "(" + string.Join('|', new[] { PathMark, KeyMark, SecretMark, NameMark }.Select(Regex.Escape)) + ")";
-            scrubbed = string.Concat(Regex.Split(scrubbed, marks)
+            scrubbed = string.Concat(Marks().Split(scrubbed)
                 .Select((part, i) => i % 2 == 1 ? part : name.Replace(part, NameMark)));
         }
 
@@ -91,6 +90,10 @@ public static partial class TrainerReasonLine
         var pattern = name.Length >= 3 ? alternation : @"(?<![\p{L}\p{N}])" + alternation + @"(?![\p{L}\p{N}])";
         return new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
+
+    /// <summary>The marks the rules insert, captured so a split keeps them.</summary>
+    [GeneratedRegex("(" + PathMark + "|" + KeyMark + "|" + SecretMark + "|" + NameMark + ")")]
+    private static partial Regex Marks();
 
     // An armored key is excluded rather than caught by the long run of Base64 it is built from.
     [GeneratedRegex(@"-----BEGIN [A-Z0-9 ]+-----[\s\S]*?(?:-----END [A-Z0-9 ]+-----|\z)", RegexOptions.None)]
