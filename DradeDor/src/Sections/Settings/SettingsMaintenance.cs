@@ -79,6 +79,9 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
     /// </summary>
     internal const string ToolNotStartedNextStep = "Check the internet connection and that nothing on this computer blocked it, then try again.";
 
+    /// <summary>Said by a repair that finds no runtime to repair.</summary>
+    private const string NotSetUpForRepair = "The tools could not be repaired, because they are not set up yet.";
+
     /// <summary>The runtime is read where the work is done rather than when this is built.</summary>
     public SettingsMaintenance(Func<IPythonRuntime?> runtime,
                                IModelRegistry models,
@@ -261,7 +264,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         int index = 0;
         if (_runtime() is null)
         {
-            return new MaintenanceReport(false, ["The tools could not be repaired, because they are not set up yet."]);
+            return new MaintenanceReport(false, [NotSetUpForRepair]);
         }
 
         // Room first, once for the whole pass, so a drive that cannot take the set is
@@ -381,7 +384,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         var runtime = _runtime();
         if (runtime is null)
         {
-            return new MaintenanceReport(false, ["The tools could not be repaired, because they are not set up yet."]);
+            return new MaintenanceReport(false, [NotSetUpForRepair]);
         }
         // Issues are echoed to technicalOutput whether or not the reconciliation left the
         // component valid.
@@ -471,7 +474,7 @@ public sealed partial class SettingsMaintenance : ISettingsMaintenance
         {
             if (_runtime() is null)
             {
-                return new MaintenanceReport(false, ["The tools could not be repaired, because they are not set up yet."]);
+                return new MaintenanceReport(false, [NotSetUpForRepair]);
             }
             // Room first, for this component alone, so the installer does not run out part-way.
             List<string> said = [];
