@@ -54,7 +54,7 @@ public sealed class TrainingAgeQuestionRow : ObservableObject
         Path = outcome.Path;
         Sha256 = outcome.ContentSha256;
         IsRefused = outcome.Verdict == AgeScreenVerdict.Refused;
-        // True only for a refused outcome whose reason is TooYoung. A refused outcome with any
+        // True only for a refused outcome whose reason is UnderTheRefusalLine. A refused outcome with any
         // other reason is refused but not under the line.
         IsUnderTheLine = IsRefused && outcome.Reason == AgeScreenReason.UnderTheRefusalLine;
         Outcome = outcome;
@@ -122,8 +122,8 @@ public sealed class TrainingAgeQuestionRow : ObservableObject
     internal static string ReasonFor(AgeScreenOutcome outcome)
     {
         ArgumentNullException.ThrowIfNull(outcome);
-        // Only a refused outcome whose Reason is TooYoung gets the under-18 text. Any reason not
-        // listed, including an unexpected value, falls through to the could-not-open text.
+        // Only a refused outcome whose Reason is UnderTheRefusalLine gets the under-18 text. Any
+        // reason not listed, including an unexpected value, falls through to the could-not-open text.
         return outcome.Verdict == AgeScreenVerdict.Refused && outcome.Reason == AgeScreenReason.UnderTheRefusalLine
             ? "This photograph may show someone under 18, so Calletec will not train on it."
             : outcome.Reason switch
