@@ -129,7 +129,7 @@ public sealed class RentedStorePlacer : IRentedStorePlacer
         // when the catalogue was read.
         if (holdingStores.Count == 0)
             throw new RentedStoreNotPlaceableException(rule.Choice, pool, rule.AnyStorePlaceUnread);
-        // A null reading gives the first store place with `Nearest: false`.
+        // A null reading gives the first store place with `BesideTheCard: false`.
         if (reading is null)
             return new RentedStorePlace(holdingStores[0], BesideTheCard: false);
         var member = CatalogueGpuOffers.TickedMember(reading, ticked);
@@ -142,8 +142,8 @@ public sealed class RentedStorePlacer : IRentedStorePlacer
                 member is null ? [] : CatalogueGpuOffers.StockedOutsideThePin(member, pool));
         var placed = CatalogueGpuOffers.PinnedDataCentres(member, holdingStores);
         // When the card is stocked at a store-holding place, the best of those is returned with
-        // `Nearest: true`. Otherwise the card's best-stocked pinned place is mapped to the closest
-        // store place, with `Nearest: false`.
+        // `BesideTheCard: true`. Otherwise the card's best-stocked pinned place is mapped to the closest
+        // store place, with `BesideTheCard: false`.
         return placed.Count > 0
             ? new RentedStorePlace(BestStocked(member, placed), BesideTheCard: true)
             : new RentedStorePlace(
