@@ -61,4 +61,19 @@ public sealed class ManifestValidationTests
         var missing = Assert.Single(ManifestValidator.ValidateLock(Default, Training, null));
         Assert.Equal(ManifestValidationIssueKind.LockMissing, missing.Kind);
     }
+
+    [Theory]
+    [InlineData(RuntimePlatform.OsxArm64, "darwin")]
+    [InlineData(RuntimePlatform.LinuxX64, "linux")]
+    public void A_skip_on_an_unshipped_platform_is_resolved_by_a_lock_entry_marked_for_that_platform(RuntimePlatform platform, string sysPlatform)
+    {
+        var cpu = new Uri("https://download.pytorch.org/whl/cpu");
+        var skipping = Training with { PlatformSkips = [new PlatformSkip("torch", platform, cpu, "no cu130 wheel there")] };
+        var lockText =
+            $"torch==2.13.0 ; sys_platform == '{sysPlatform}' \\\n" +
+            $"    --hash=sha256:{new string('0', 64)}\n" +
+            $"    # from {cpu.AbsoluteUri}\n";
+
+        Assert.Empty(ManifestValidator.ValidatePlatformReplacements(Default, skipping, _ => lockText));
+    }
 }

@@ -190,8 +190,8 @@ public static class ManifestValidator
     }
 
     /// <summary>
-    /// Returns true only for the arm64 macOS platform, and only when the entry carries a marker
-    /// containing the darwin sys_platform test; a null marker or any other platform gives false.
+    /// Returns true only when the entry carries a marker containing the sys_platform test of
+    /// <paramref name="platform"/> ('darwin', 'linux' or 'win32'); a null marker gives false.
     /// </summary>
     private static bool MarkedFor(string? marker, RuntimePlatform platform)
     {
@@ -199,8 +199,12 @@ public static class ManifestValidator
         // without one the OR in uv's markers would pull a second, incompatible copy in beside
         // the normal build.
         return marker is not null &&
-               platform == RuntimePlatform.OsxArm64 &&
-               marker.Contains("sys_platform == 'darwin'", StringComparison.Ordinal);
+               marker.Contains(platform switch
+               {
+                   RuntimePlatform.OsxArm64 => "sys_platform == 'darwin'",
+                   RuntimePlatform.LinuxX64 => "sys_platform == 'linux'",
+                   _ => "sys_platform == 'win32'",
+               }, StringComparison.Ordinal);
     }
 
     /// <summary>
