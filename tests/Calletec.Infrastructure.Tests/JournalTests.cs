@@ -1,3 +1,5 @@
+using Calletec.Core.Cloud;
+using Calletec.Infrastructure.Cloud;
 using Calletec.Infrastructure.Jobs;
 using Calletec.Infrastructure.Journal;
 using Calletec.Infrastructure.RunPod;
@@ -102,5 +104,22 @@ public sealed class JournalTests : IDisposable
         Assert.Equal(
             [JobJournalEntryKind.Submitted, JobJournalEntryKind.StateChanged, JobJournalEntryKind.StateChanged, JobJournalEntryKind.Progress, JobJournalEntryKind.StateChanged],
             journal.HistoryOf(id).Value.Select(entry => entry.Kind));
+    }
+
+    [Fact]
+    public void A_cloud_job_recorded_when_its_record_cannot_be_replaced_is_kept_when_another_process_writes_the_record()
+    {
+        var paths = new AppDataPaths(_root);
+        var record = Path.Combine(paths.Root, "settings", JsonCalletecCloudJobJournal.FileName);
+        // A folder standing where the record goes reads as no record yet, but no replace can land on it.
+        Directory.CreateDirectory(record);
+        var journal = new JsonCalletecCloudJobJournal(paths);
+        journal.Record(new CalletecCloudJournalEntry("job-a", CalletecCloudJobJournalKinds.Render, DateTimeOffset.UtcNow));
+        Directory.Delete(record);
+
+        new JsonCalletecCloudJobJournal(paths).Record(new CalletecCloudJournalEntry("job-b", CalletecCloudJobJournalKinds.Render, DateTimeOffset.UtcNow));
+
+        Assert.Equal(["job-a", "job-b"], journal.InFlight.Select(e => e.JobId).Order());
+        Assert.Equal(["job-a", "job-b"], new JsonCalletecCloudJobJournal(paths).InFlight.Select(e => e.JobId).Order());
     }
 }

@@ -2,10 +2,10 @@
  * Keeps the record of cloud jobs, pending starts and each job's sending process as one JSON file,
  * mirrored in memory and guarded by a single lock. Every public call takes the lock and calls
  * EnsureLoaded to pick up the file first. Mutations go through Change, which edits the in-memory
- * lists and then rewrites the whole file with TryWrite. When a read fails, changes are queued
- * instead of written and replayed on top of the next successful read, so local edits merge with
- * what another process wrote rather than overwrite it. Changed fires only for job entries, after
- * the lock is released.
+ * lists and then rewrites the whole file with TryWrite. When a read or a write fails, changes are
+ * queued until a write saves them and replayed on top of the next successful read, so local edits
+ * merge with what another process wrote rather than overwrite it. Changed fires only for job
+ * entries, after the lock is released.
  */
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -47,8 +47,9 @@ namespace Calletec.Infrastructure.Cloud
         // file alongside the job it belongs to.
         private Dictionary<string, CalletecCloudInputSender> _senders = new(StringComparer.Ordinal);
 
-        // Whether the last read of the record succeeded. Until it does, every
-        // change is kept in `_unwritten` and replayed into the next record read.
+        // Whether the last read of the record succeeded. Every change is kept
+        // in `_unwritten` until a write saves it, and replayed into the next
+        // record read.
         private bool _writable;
         private readonly List<Action> _unwritten = [];
 
@@ -210,18 +211,18 @@ namespace Calletec.Infrastructure.Cloud
         }
 
         // Every mutation runs under the gate, through here. It applies the change
-        // and saves the record; while the record is not writable the change is
-        // kept in `_unwritten`, and `EnsureLoaded` replays the kept ones into
-        // whatever the next read brings back.
+        // and saves the record; until a save succeeds the change is kept in
+        // `_unwritten`, and `EnsureLoaded` replays the kept ones into whatever
+        // the next read brings back.
         private void Change(Action change)
         {
             // Applied first even when it cannot be saved, so reads in this process see it at once.
             // Each change must act on the fields rather than on lists captured earlier, because
             // EnsureLoaded swaps in new lists and then replays the same delegate on them.
             change();
+            _unwritten.Add(change);
             if (!_writable)
             {
-                _unwritten.Add(change);
                 return;
             }
             TryWrite();
