@@ -49,4 +49,15 @@ public sealed class TrainingSetShipperTests : IDisposable
         Assert.True(await shipper.RemoveAsync(shipped.Parameters));
         Assert.False(File.Exists(tar));
     }
+
+    [Fact]
+    public async Task A_chunk_written_again_below_the_staged_length_leaves_nothing_staged_past_it()
+    {
+        var transport = new FileSystemAssetTransport(_dir);
+        await transport.AppendAsync("a.bin", 0, new byte[] { 1, 2, 3, 4, 5 });
+
+        await transport.AppendAsync("a.bin", 2, new byte[] { 9 });
+
+        Assert.Equal([1, 2, 9], await File.ReadAllBytesAsync(Path.Combine(_dir, "a.bin")));
+    }
 }

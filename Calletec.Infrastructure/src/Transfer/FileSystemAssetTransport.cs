@@ -65,9 +65,10 @@ public sealed class FileSystemAssetTransport : IAssetTransport
                 $"'{key}': a write at {offset.ToString(System.Globalization.CultureInfo.InvariantCulture)} " +
                 $"would leave a hole; only {file.Length.ToString(System.Globalization.CultureInfo.InvariantCulture)} bytes are staged.");
 
-        // An offset equal to the length appends, and a smaller offset overwrites in place without
-        // shortening the file. With 100 bytes staged, a 10-byte chunk at offset 40 changes bytes
-        // 40 to 49 and leaves bytes 50 to 99 as they were.
+        // An offset equal to the length appends, and a smaller offset cuts the file there before
+        // the chunk lands. With 100 bytes staged, a 10-byte chunk at offset 40 changes bytes 40
+        // to 49 and drops bytes 50 to 99.
+        file.SetLength(offset);
         file.Seek(offset, SeekOrigin.Begin);
         await file.WriteAsync(chunk, cancellationToken).ConfigureAwait(false);
         await file.FlushAsync(cancellationToken).ConfigureAwait(false);
