@@ -187,7 +187,10 @@ public interface ILikenessIdentityStore
     /// </summary>
     /// <param name="likenessId">The Likeness to rename.</param>
     /// <param name="name">The new Name; trimmed, and an empty one is refused.</param>
-    /// <returns>False when the name is empty or that Likeness is not the current one.</returns>
+    /// <returns>
+    /// False when the name is empty, that Likeness is not the current one, another Likeness presents
+    /// the name, or Adopt gave back another Likeness.
+    /// </returns>
     /// <remarks>
     /// The default holds one current identity, so a rename applies only to the current identity.
     /// </remarks>
@@ -198,15 +201,17 @@ public interface ILikenessIdentityStore
         var trimmed = name?.Trim() ?? string.Empty;
         var current = Current;
         if (trimmed.Length == 0 || current is null
-            || !string.Equals(current.Id, likenessId, StringComparison.OrdinalIgnoreCase))
+            || !string.Equals(current.Id, likenessId, StringComparison.OrdinalIgnoreCase)
+            || Names.Any(named => !string.Equals(named.Key, likenessId, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(named.Value, trimmed, StringComparison.Ordinal)))
         {
             return false;
         }
 
-        // The new name is applied by calling Adopt with it, and true is returned as soon as Adopt
-        // returns, without checking which identity it gave back.
-        Adopt(trimmed);
-        return true;
+        // The new name is applied by calling Adopt with it. Adopt binds to the Likeness presenting
+        // the name, so a name another Likeness presents is refused above, and the rename holds only
+        // when Adopt gave back this same identity.
+        return string.Equals(Adopt(trimmed)?.Id, likenessId, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Raised after a rename is stored.</summary>

@@ -48,6 +48,19 @@ public sealed class WorkRailGroupTests
     }
 
     [Fact]
+    public void Renaming_to_the_name_of_another_likeness_on_a_plain_store_neither_switches_nor_reports_success()
+    {
+        var ada = new LikenessIdentity("a", "Ada", DateTimeOffset.UnixEpoch);
+        var bea = new LikenessIdentity("b", "Bea", DateTimeOffset.UnixEpoch);
+        ILikenessIdentityStore store = new PlainStore(ada, bea);
+
+        Assert.False(store.Rename("a", "Bea"));
+        Assert.Equal("a", store.Current.Id);
+        Assert.True(store.Rename("a", "Ann"));
+        Assert.Equal(("a", "Ann"), (store.Current.Id, store.Current.Name));
+    }
+
+    [Fact]
     public void Entry_ids_follow_the_chosen_group()
     {
         var group = new LikenessGroup(Entry("a.b", LikenessProgress.Ready, new LikenessPartEntry(LikenessParts.Pictures, LikenessPartState.Ready)), collapsed: false);
@@ -60,5 +73,20 @@ public sealed class WorkRailGroupTests
         Assert.Equal("Tab.chosen.add-voice", voice.AutomationId);
         Assert.True(LikenessGroupIds.TrySplit(voice.Id, out var likeness, out var item));
         Assert.Equal(("a.b", "add-voice"), (likeness, item));
+    }
+
+    /// <summary>A store that keeps its own Rename default: Adopt binds to the likeness presenting the name.</summary>
+    private sealed class PlainStore(params LikenessIdentity[] likenesses) : ILikenessIdentityStore
+    {
+        public LikenessIdentity Current { get; private set; } = likenesses[0];
+
+        public IReadOnlyDictionary<string, string> Names => likenesses.ToDictionary(likeness => likeness.Id, likeness => likeness.Name);
+
+        public LikenessIdentity Adopt(string name) =>
+            Current = likenesses.FirstOrDefault(likeness => likeness.Name == name) ?? Current with { Name = name };
+
+        public LikenessIdentity StartNew(string name) => throw new NotSupportedException();
+
+        public bool Forget(string likenessId) => false;
     }
 }
