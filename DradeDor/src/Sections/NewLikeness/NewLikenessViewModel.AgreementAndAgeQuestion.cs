@@ -81,7 +81,7 @@ public sealed partial class NewLikenessViewModel : ObservableObject, ICalletecCl
     }
 
     /// <summary>Reads the owners' files into the aggregates the signed statement certifies.</summary>
-    private (AttestedPhotograph Photograph, string Path)[] TheOwnersPhotographs(
+    private (AttestedPhotograph Photograph, string OnDiskSha256)[] TheOwnersPhotographs(
         (string Path, double? YoungestClearAgeYears, string ContentSha256)[] owners, CancellationToken cancellationToken)
     {
         // One entry per readable owner file; a file that cannot be read is dropped, so the result
