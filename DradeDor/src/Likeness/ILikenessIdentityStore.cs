@@ -211,7 +211,7 @@ public interface ILikenessIdentityStore
         // The new name is applied by calling Adopt with it. Adopt binds to the Likeness presenting
         // the name, so a name another Likeness presents is refused above, and the rename holds only
         // when Adopt gave back this same identity.
-        return string.Equals(Adopt(trimmed)?.Id, likenessId, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(Adopt(trimmed).Id, likenessId, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Raised after a rename is stored.</summary>
